@@ -1,0 +1,14 @@
+using System.Linq;
+using System.Reflection;
+
+namespace FensaFen.Linq {
+  /// <summary>
+  /// Defines a common interface for wrapping <see cref="MemberInfo"/> from different object services.
+  /// </summary>
+  public interface IMemberInfoWrapper {
+
+    /// <summary>The underlying property info.</summary>
+    MemberInfo MemberInfo { get; set; }
+
+  }
+}

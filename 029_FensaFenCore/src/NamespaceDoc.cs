@@ -1,0 +1,6 @@
+namespace FensaFen.Core {
+  /// <summary>
+  /// Documentation holder for the Core namespace.
+  /// </summary>
+  public class NamespaceDoc{ }
+}

@@ -1,0 +1,4 @@
+namespace FensaFen.Persistence
+{
+	public delegate void ClientNotifyDelegate(object pUserToken, params object[] pArgs);
+}

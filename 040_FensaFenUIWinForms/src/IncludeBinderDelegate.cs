@@ -1,0 +1,5 @@
+#region Namespace Imports
+#endregion
+
+namespace FensaFen.UI.WinForms {
+}

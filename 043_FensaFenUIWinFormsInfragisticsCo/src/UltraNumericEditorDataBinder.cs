@@ -1,0 +1,68 @@
+using System;
+
+using Infragistics.Win.UltraWinEditors;
+using FensaFen.UI;
+using FensaFen.UI.WinForms.Controls;
+using FensaFen.UI.WinForms.Editors;
+using FensaFen.Util;
+
+using System.Windows.Forms;
+
+namespace FensaFen.UI.WinForms.InfragisticsControls
+{
+  /// <summary>
+  /// Binds <see cref="UltraNumericEditor"/> <see cref="Control"/>'s Value property to a data element.
+  /// </summary>
+  public class UltraNumericEditorDataBinder : UltraControlDataBinder
+  {
+    public override Type ControlType
+    {
+      get { return typeof(UltraNumericEditor); }
+    }
+
+    /// <summary>
+    /// The fitness is fixed: 80 for any NumericConverter, 0 otherwise.
+    /// </summary>
+    protected override double GetBaseFitness(IDataConverter pConverter)
+    {
+      if (pConverter is NumericConverter) return 80;
+      return 0;
+    }
+
+    protected override void SetControlEditability(Control pControl, Editability pEditability)
+    {
+      base.SetControlEditability(pControl, pEditability);
+      UltraNumericEditor lUNE = (UltraNumericEditor)pControl;
+      // View makes the editor read-only but still enabled; None disables it.
+      lUNE.ReadOnly = (pEditability == Editability.View);
+      lUNE.Enabled = !(pEditability == Editability.None);
+    }
+
+    public override void InitializeControl(Control pControl,
+      ViewDescriptor pDescriptor)
+    {
+      base.InitializeControl(pControl, pDescriptor);
+      UltraNumericEditor lUIA = (UltraNumericEditor)pControl;
+      // The control accepts null unless the converter is Read; NullText only matters when it is
+      // nullable.
+      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Read);
+      if (lUIA.Nullable)
+        lUIA.NullText = UltraFns.NullValueText;
+
+      // An InputMaskConverter takes precedence. Mask and numeric type are set, and the
+      // format-string branch is skipped.
+      if (pDescriptor.DataConverter is InputMaskConverter)
+      {
+        InputMaskConverter lIMC = (InputMaskConverter)pDescriptor.DataConverter;
+        lUIA.MaskInput = lIMC.InputMask;
+        lUIA.NumericType = lIMC.NumericType;
+      }
+      else
+      if (pDescriptor.DataConverter is NumericConverter)
+      {
+        NumericConverter lIMC = (NumericConverter)pDescriptor.DataConverter;
+        lUIA.FormatString = lIMC.FormatString;
+      }
+    }
+  }
+}

@@ -1,0 +1,10 @@
+namespace FensaFen.Core {
+  /// <summary>
+  /// Starts at 1; 0 is not a named direction.
+  /// </summary>
+  public enum PropertyDirection {
+    Get = 1,
+    Set = 2,
+  }
+
+}

@@ -1,0 +1,10 @@
+namespace FensaFen.EntityModel {
+  internal interface INotificationCallbackManager {
+    /// <summary>
+    /// Server-side handling of notification subscriptions; Initialize prepares the manager.
+    /// </summary>
+    void Subscribe(SessionBundle sessionBundle, SubscribeWorkState workstate);
+    void Unsubscribe(UnsubscribeWorkState workstate);
+    void Initialize();
+  }
+}

@@ -1,0 +1,7 @@
+#if SILVERLIGHT
+namespace System.ComponentModel.DataAnnotations {
+  public enum DatabaseGeneratedOption {
+    None, Identity, Computed
+  }
+}
+#endif
