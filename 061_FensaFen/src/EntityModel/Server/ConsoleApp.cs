@@ -103,8 +103,8 @@ namespace FensaFen.EntityModel.Server {
       // Start the EntityService and EntityServer objects in DevForce
       // Create delegate for PInvoked HandlerRoutine call
       Win32.HandlerRoutine hr = new Win32.HandlerRoutine(ConsoleEventHandler);
-      // Set control handler method
-      Win32.SetConsoleCtrlHandler(hr, true);
+      // Set control handler method (Kernel32 is Windows only: elsewhere the host runs without it)
+      try { Win32.SetConsoleCtrlHandler(hr, true); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
       try {
         // Runs before the trace publisher and the controller so a configuration failure stops
         // startup before any service is exposed.
@@ -121,7 +121,8 @@ namespace FensaFen.EntityModel.Server {
       } catch (System.Exception ex) {
         string message = "An error was encountered: " + ex.ToString();
         Console.WriteLine(message);
-        DevForceTypes.TryTraceWrite(message);
+        // A failed type initializer is raised at the call itself, before TryTraceWrite's own try.
+        try { DevForceTypes.TryTraceWrite(message); } catch (TypeInitializationException) { }
         Console.WriteLine("");
         // Keep console open.
         Console.WriteLine("Press <Enter> to exit server.");
