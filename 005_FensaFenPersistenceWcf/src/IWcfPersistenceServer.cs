@@ -5,6 +5,7 @@ namespace FensaFen.Persistence.Wcf {
   using System.ServiceModel;
   using FensaFen.Util;
   using FensaFen.Util.Wcf.Extensions;
+  using Garvinex.NHEntities.DB;
 
   /// <summary>
   /// The PersistenceService contract for WCF.
@@ -189,6 +190,21 @@ namespace FensaFen.Persistence.Wcf {
     [FaultContract(typeof(PersistenceServerFault))]
     [NetDataContractFormat]
     object InvokeServerMethod(SessionBundle pSessionBundle, Type pDelegateType, string pTypeName, string pMethodName, params object[] pArgs);
+
+    [OperationContract]
+    [FaultContract(typeof(PersistenceServerFault))]
+    [NetDataContractFormat]
+    List<SubscriberCompany> GetUserCompanyList(SessionBundle pSessionBundle);
+
+    [OperationContract]
+    [FaultContract(typeof(PersistenceServerFault))]
+    [NetDataContractFormat]
+    void SetSubscriberCompanyId(SessionBundle pSessionBundle, Guid SubscriberCompanyId);
+
+    [OperationContract]
+    [FaultContract(typeof(PersistenceServerFault))]
+    [NetDataContractFormat]
+    void LogComment(SessionBundle pSessionBundle, Guid assignmentId, Guid userId, string comment, bool isNote = false, Guid? processTypeId = null, int? noteNbr = null, bool? isManual = null);
 
   }
 }

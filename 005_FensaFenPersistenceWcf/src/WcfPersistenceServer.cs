@@ -5,6 +5,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using FensaFen.Util;
 using FensaFen.Util.Wcf.Extensions;
+using Garvinex.NHEntities.DB;
 
 namespace FensaFen.Persistence.Wcf
 {
@@ -63,6 +64,21 @@ namespace FensaFen.Persistence.Wcf
       public object InvokeServerMethod(SessionBundle pSessionBundle,Type pDelegateType, string pTypeName, string pMethodName, params object[] pArgs)
       {
          return mBasePersistenceServer.InvokeServerMethod(pSessionBundle, pDelegateType, pTypeName, pMethodName, pArgs);
+      }
+
+      public List<SubscriberCompany> GetUserCompanyList(SessionBundle pSessionBundle)
+      {
+         return mBasePersistenceServer.GetUserCompanyList(pSessionBundle);
+      }
+
+      public void SetSubscriberCompanyId(SessionBundle pSessionBundle, Guid SubscriberCompanyId)
+      {
+         mBasePersistenceServer.SetSubscriberCompanyId(pSessionBundle, SubscriberCompanyId);
+      }
+
+      public void LogComment(SessionBundle pSessionBundle, Guid assignmentId, Guid userId, string comment, bool isNote = false, Guid? processTypeId = null, int? noteNbr = null, bool? isManual = null)
+      {
+         mBasePersistenceServer.LogComment(pSessionBundle, assignmentId, userId, comment, isNote, processTypeId, noteNbr, isManual);
       }
 
       #endregion

@@ -8,6 +8,7 @@ using FensaFen.Util;
 using System.IO;
 using FensaFen.Persistence;
 using FensaFen.Persistence.Wcf;
+using Garvinex.NHEntities.DB;
 
 namespace FensaFen.Persistence.Wcf
 {
@@ -82,6 +83,21 @@ namespace FensaFen.Persistence.Wcf
       protected override object InvokeServerMethodCore(SessionBundle pSessionBundle, Type pDelegateType, string pTypeName, string pMethodName, params object[] pArgs)
       {
          return GetPersistenceServer().InvokeServerMethod(pSessionBundle, pDelegateType, pTypeName, pMethodName, pArgs);
+      }
+
+      protected override void SetSubscriberCompanyIdCore(SessionBundle pSessionBundle, Guid pSubscriberCompanyId)
+      {
+         GetPersistenceServer().SetSubscriberCompanyId(pSessionBundle, pSubscriberCompanyId);
+      }
+
+      protected override List<SubscriberCompany> GetUserCompanyListCore(SessionBundle pSessionBundle)
+      {
+         return GetPersistenceServer().GetUserCompanyList(pSessionBundle);
+      }
+
+      public override void LogComment(SessionBundle pSessionBundle, Guid assignmentId, Guid userId, string comment, bool isNote = false, Guid? processTypeId = null, int? noteNbr = null, bool? isManual = null)
+      {
+         GetPersistenceServer().LogComment(pSessionBundle, assignmentId, userId, comment, isNote, processTypeId, noteNbr, isManual);
       }
 
       protected override void RegisterCallbackCore(SessionBundle pSessionBundle, string pServerTypeName, string pServerMethodName, ClientNotifyDelegate pClientDelegate, object pUserToken, params object[] pClientArgs)

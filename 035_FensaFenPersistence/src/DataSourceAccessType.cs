@@ -23,6 +23,11 @@ namespace FensaFen.Persistence
 		/// <summary>
 		/// The entity class does not have a database operation configured for it.
 		/// </summary>
-		[XmlEnum(Name = "None")] None
+		[XmlEnum(Name = "None")] None,
+
+		/// <summary>
+		/// The column is written by neither the insert nor the update the server builds.
+		/// </summary>
+		[XmlEnum(Name = "Create")] Create
 	}
 }

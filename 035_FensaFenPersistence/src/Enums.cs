@@ -37,7 +37,11 @@ namespace FensaFen.Persistence {
     /// <summary>
     /// The login was OK, but the user does not belongto the subscriber and do not have access to the requested data. 
     /// </summary>
-    UnauthorizedForCompany
+    UnauthorizedForCompany,
+    /// <summary>
+    /// The name the server's session manager uses for <see cref="NoLoginManager"/>.
+    /// </summary>
+    PersistenceLoginManagerNotFound = NoLoginManager
   }
 
   /// <summary>
@@ -198,7 +202,19 @@ namespace FensaFen.Persistence {
     /// <summary>
     /// The schema will be initialized from the actual underlying data source.
     /// </summary>
-    FromDataSource
+    FromDataSource,
+    /// <summary>
+    /// The prototype table counts as initialized at once; the schema comes with the first fetch.
+    /// </summary>
+    Deferred,
+    /// <summary>
+    /// The server builds a fresh table for saving until the prototype's schema is initialized.
+    /// </summary>
+    ForCreateFromDataGrid,
+    /// <summary>
+    /// All columns of the source table are loaded (source column names "*").
+    /// </summary>
+    LoadAll
   }
 
   /// <summary>
@@ -247,7 +263,28 @@ namespace FensaFen.Persistence {
     /// No subscriber injection is applied. It is declared last, so its value is three, not zero; a
     /// default-initialized field of this type therefore means SubscriberCompanyId, not None.
     /// </summary>
-    None
+    None,
+    // The names the server's adapter provider and the Rdb query builders use for the values above.
+    /// <summary>What an entity without the attribute gets: <see cref="SubscriberCompanyId"/>.</summary>
+    Default = SubscriberCompanyId,
+    /// <summary>Same as <see cref="SubscriberCompanyId"/>.</summary>
+    CompanyId = SubscriberCompanyId,
+    /// <summary>Same as <see cref="SubscriberCompanyId"/>.</summary>
+    Id_Filtered_By_SubscriberCompanyId = SubscriberCompanyId,
+    /// <summary>Same as <see cref="SubscriberCompanyId"/> (stored procedures: the company id is required).</summary>
+    Required = SubscriberCompanyId,
+    /// <summary>Same as <see cref="SubscriberCompanyIdPlusDefaultData"/>: the company's rows and the global (empty company id) rows.</summary>
+    Id_Filtered_By_SubscriberCompanyId_With_Global_Exception = SubscriberCompanyIdPlusDefaultData,
+    /// <summary>Same as <see cref="SubscriberCompanyIdPlusDefaultData"/> (stored procedures: keyed on the company, not the subscriber).</summary>
+    NotUsingSubscriber = SubscriberCompanyIdPlusDefaultData,
+    /// <summary>Same as <see cref="SubscriberId"/>.</summary>
+    Id = SubscriberId,
+    /// <summary>Same as <see cref="SubscriberId"/>.</summary>
+    Id_Filtered_By_SubscriberId = SubscriberId,
+    /// <summary>Same as <see cref="SubscriberId"/> (stored procedures: the company id may be left out).</summary>
+    IgnoreCompanyId = SubscriberId,
+    /// <summary>Same as <see cref="None"/>.</summary>
+    Bypass = None
   }
 
   /// <summary>

@@ -33,6 +33,22 @@ namespace FensaFen.Persistence
 		/// A sub-query situation is assumed whenever one-or-more rowDatas involved in the computation may have additional related rows
 		/// that still need to be examined.
 		/// </summary>
-		InvolvesSubqueries = 0x04
+		InvolvesSubqueries = 0x04,
+
+		/// <summary>
+		/// Indicates the result is the rows returned by the data source plus the matching rows added locally,
+		/// without rerunning the query over the cache.
+		/// </summary>
+		ExcludesQueryResult = 0x08,
+
+		/// <summary>
+		/// Indicates a query that cannot be evaluated locally (e.g. pass-through SQL): the result is what the data source returns.
+		/// </summary>
+		Sync = None,
+
+		/// <summary>
+		/// Indicates a query with subqueries whose result is the data source rows plus the local ones (no query inversion).
+		/// </summary>
+		BothReturnParentsOnly = Implemented | InvolvesSubqueries | ExcludesQueryResult
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using FensaFen.Util;
-using Envio.Server.SessionManagement;
+using Garvinex.Server.SessionManagement;
 
 namespace FensaFen.Persistence {
 
@@ -55,7 +55,7 @@ namespace FensaFen.Persistence {
     /// </summary>
     /// <param name="pDataSet">The DataSet to host the results.</param>
     /// <param name="pDataSourceKey">The DataSourceKey that identifies the target data source.</param>
-    void Fetch(DataSet pDataSet, IDataSourceKey pDataSourceKey, Envio.Server.SessionManagement.Session pEnvioSession);
+    void Fetch(DataSet pDataSet, IDataSourceKey pDataSourceKey, Garvinex.Server.SessionManagement.Session pEnvioSession);
 
     /// <summary>
     /// Determines whether the specified QueryCache instance has cached

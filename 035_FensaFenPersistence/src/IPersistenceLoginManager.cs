@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Envio.NHEntities.DB;
+using Garvinex.NHEntities.DB;
 
 namespace FensaFen.Persistence {
   /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using FensaFen.Util;
-using Envio.NHEntities.DB;
+using Garvinex.NHEntities.DB;
 
 namespace FensaFen.Persistence {
     /// <summary>

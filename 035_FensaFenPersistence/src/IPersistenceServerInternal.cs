@@ -18,5 +18,10 @@ namespace FensaFen.Persistence {
     /// the same arguments.
     /// </summary>
     void LogComment(SessionBundle pSessionBundle, Guid assignmentId, Guid userId, string comment, bool isNote = false, Guid? processTypeId = null, int? noteNbr = null, bool? isManual = null);
+    /// <summary>
+    /// Returns the principal of the session identified by the bundle, the same instance for every
+    /// call of one session.
+    /// </summary>
+    System.Security.Principal.IPrincipal GetPrincipal(SessionBundle pSessionBundle);
   }
 }

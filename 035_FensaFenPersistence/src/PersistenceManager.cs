@@ -4112,7 +4112,7 @@ namespace FensaFen.Persistence {
             throw lSaveResult.Exception;
           case ThrowExceptionRule.OnConnectionError:
             if (lSaveResult.Exception.FailureType
-                == PersistenceServerExceptionFailureType.Connection) {
+                == PersistenceFailure.Connection) {
               throw lSaveResult.Exception;
             }
             break;
@@ -4938,7 +4938,7 @@ namespace FensaFen.Persistence {
       }
 
       // A connection failure disconnects this PersistenceManager
-      if (lException.FailureType == PersistenceServerExceptionFailureType.Connection) {
+      if (lException.FailureType == PersistenceFailure.Connection) {
         Disconnect();
       }
       return lException;

@@ -7,21 +7,7 @@ using System.Data;
 using FensaFen.Util;
 
 namespace FensaFen.Persistence {
-  #region PersistenceFailure Enum
-  /// <summary>Describes a <see cref="PersistenceServerException" />.</summary>
-  public enum PersistenceFailure {
-    /// <summary>Failure typically being a connection problem, e.g. Web or Remoting exception</summary>
-    Connection,
-    /// <summary>Data access failure</summary>
-    Data,
-    /// <summary>Optimistic concurrency failure</summary>
-    Concurrency,
-    /// <summary>Licensing failure</summary>
-    License,
-    /// <summary>Fallback failure</summary>
-    Other
-  }
-  #endregion
+  // PersistenceFailure is declared in Enums.cs.
 
   #region PersistenceServerException Class
   /// <summary>Raised by <see cref="PersistenceManager" />.</summary>

@@ -6,7 +6,7 @@ using FensaFen.Persistence;
 
 using log4net;
 using System.Reflection;
-using Envio.Server.SessionManagement;
+using Garvinex.Server.SessionManagement;
 
 
 

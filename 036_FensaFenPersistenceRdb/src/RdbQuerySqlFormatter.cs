@@ -435,8 +435,8 @@ namespace FensaFen.Persistence.Rdb {
           throw new FensaFenException("Invalid query clause");
       } //else
       } // foreach
-      switch (FensaFen.Persistence.Rdb.SubscriberInjection.GetEntitySubscriberInjection(pEntityQuery.EntityType)) {
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId:
+      switch (FensaFen.Persistence.SubscriberInjection.GetEntitySubscriberInjection(pEntityQuery.EntityType)) {
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId:
           if (!specifiedSubscriberCo) {
             if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberCompanyId while injecting Subscriber into " + pEntityQuery.EntityType.FullName;
@@ -450,7 +450,7 @@ namespace FensaFen.Persistence.Rdb {
             clauseStack.Push(simpleExpr);
           }
           break;
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId_With_Global_Exception:
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId_With_Global_Exception:
           if (!specifiedSubscriberCo) {
             if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberCompanyId while injecting Subscriber into " + pEntityQuery.EntityType.FullName;
@@ -473,7 +473,7 @@ namespace FensaFen.Persistence.Rdb {
             clauseStack.Push(orParameterizedSql);
           }
           break;
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberId:
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberId:
           if (!specifiedSubscriberId) {
             if (mGarvinexSession.SubscriberId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberID while injecting Subscriber into " + pEntityQuery.EntityType.FullName;

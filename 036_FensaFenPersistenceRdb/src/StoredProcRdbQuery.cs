@@ -7,7 +7,7 @@ using System.Text;
 using FensaFen.Util;
 using FensaFen.Rdb;
 using FensaFen.Persistence;
-using Envio.Server.SessionManagement;
+using Garvinex.Server.SessionManagement;
 
 namespace FensaFen.Persistence.Rdb {
   /// <summary>

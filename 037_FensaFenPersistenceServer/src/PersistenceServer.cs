@@ -708,6 +708,10 @@ namespace FensaFen.Persistence.Server {
       mSessionManager.LogComment(pSessionBundle, assignmentId, userId, comment, isNote, processTypeId, noteNbr, isManual);
     }
 
+    public IPrincipal GetPrincipal(SessionBundle pSessionBundle) {
+      return mSessionManager.GetPrincipal(pSessionBundle.SessionId);
+    }
+
 
     #endregion
   }

@@ -125,7 +125,7 @@ namespace FensaFen.Persistence.Server {
         ChannelServices.RegisterChannel(msChannel, false);
 
         // Register the server object
-        msPersistenceService = RemotingPersistenceService.LocalInstance;
+        msPersistenceService = (MarshalByRefObject)RemotingPersistenceService.LocalInstance;
         RemotingServices.Marshal(msPersistenceService, PersistenceService.ServiceName);
       }
       catch (Exception ex) {

@@ -363,7 +363,6 @@ namespace FensaFen.Persistence.Server {
       }
 
       switch (SubscriberInjection.GetEntitySubscriberInjection(mEntityType)) {
-        case SubscriberInjectionEnum.Default:
         case SubscriberInjectionEnum.CompanyId:
           if (foundSubscriberKey) {
             Log.Error("Potential configuration Issue RdbAdapterProvider.BuildSqlInsert! Attempting to inject SubscriberCompanyId into " +
@@ -453,7 +452,6 @@ namespace FensaFen.Persistence.Server {
       }
 
       switch (SubscriberInjection.GetEntitySubscriberInjection(mEntityType)) {
-        case SubscriberInjectionEnum.Default:
         case SubscriberInjectionEnum.CompanyId:
           if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
             string errMsg = "Garvinex session contains Guid.Empty for SubscriberCompanyID while injecting Subscriber into " + mEntityType.FullName;

@@ -114,6 +114,23 @@ namespace FensaFen.Persistence.Server
             return (true);
         }
 
+        /// <summary>
+        /// Return the principal of a session, creating it on first use.
+        /// </summary>
+        public IPrincipal GetPrincipal (Guid pSessionId)
+        {
+            lock (mSessionMap)
+            {
+                IPrincipal principal;
+                if (!mSessionMap.TryGetValue(pSessionId, out principal))
+                {
+                    principal = new GenericPrincipal(new GenericIdentity(pSessionId.ToString()), new string[0]);
+                    mSessionMap[pSessionId] = principal;
+                }
+                return (principal);
+            }
+        }
+
         public void SetSubscriberCompanyId (Guid pSessionId, Guid pSubscriberCompanyId)
         {
             Session.SetSubscriberCompanyId(pSessionId, pSubscriberCompanyId);

@@ -10,6 +10,7 @@ namespace FensaFen.Persistence.Server
     using System.Reflection;
     using System.Text;
     using FensaFen.Persistence.Rdb;
+    using FensaFen.Rdb;
     using FensaFen.Util;
     using log4net;
     using Garvinex.Server.SessionManagement;
@@ -641,7 +642,7 @@ namespace FensaFen.Persistence.Server
                 cmd.Transaction = GetTransaction(conn);
             }
 
-            string fullTableName = new RdbQuerySqlFormatter(GetRdbKey(table.RowType).AdoHelper).QualifyTableName(table);
+            string fullTableName = new RdbQuerySqlFormatter(GetRdbKey(table.RowType).AdoHelper, mGarvinexSession).QualifyTableName(table);
             string tempTableName = SqlServerIdentityGeneratorProc.GetTempTableName(fullTableName);
             IDataAdapter adapter;
             IAdapterProvider provider;

@@ -38,6 +38,17 @@ namespace FensaFen.Persistence.Server
             msServiceType.InvokeMember("Start", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, parameters);
         }
 
+        /// <summary>
+        /// Stops the WCF service started by <see cref="Start"/>; does nothing if it was never started.
+        /// </summary>
+        public static void Stop ()
+        {
+            if (msServiceType != null)
+            {
+                msServiceType.InvokeMember("Stop", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
+            }
+        }
+
         private static ILog Log = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
     }
 }

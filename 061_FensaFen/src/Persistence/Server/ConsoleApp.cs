@@ -9,7 +9,8 @@ namespace FensaFen.Persistence.Server {
       // Stored in a local so the same delegate instance can be kept alive below; passing the
       // method group directly would leave nothing referencing it.
       Win32.HandlerRoutine eventHandler = ConsoleEventHandler;
-      Win32.SetConsoleCtrlHandler(eventHandler, true);
+      // Kernel32 is Windows only: elsewhere the host runs without it
+      try { Win32.SetConsoleCtrlHandler(eventHandler, true); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
       try {
         TracePublisher.LocalInstance.MakeRemotable();
         var syncTech = FensaFenConfig.Instance.Remoting.CommunicationsTechnology;
