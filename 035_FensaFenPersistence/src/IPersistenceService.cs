@@ -1,3 +1,4 @@
+using FensaFen.Util;
 using FensaFen.Verification;
 
 namespace FensaFen.Persistence {
