@@ -20,7 +20,11 @@ namespace FensaFen.Util {
     /// <summary>Zero or more</summary>
     ZeroOrMore = Zero | One | MoreThanOne,
     /// <summary>One or more</summary>
-    OneOrMore = One | MoreThanOne
+    OneOrMore = One | MoreThanOne,
+    /// <summary>Exactly one (the spelling some callers use for One)</summary>
+    ExactlyOne = One,
+    /// <summary>Zero or more (the spelling some callers use for ZeroOrMore)</summary>
+    ZeroOrMany = ZeroOrMore
   }
 
   #endregion
@@ -125,7 +129,43 @@ namespace FensaFen.Util {
     /// <summary>
     /// All current enterprise strength EDTS codes.
     /// </summary>
-    X_AllEnterprise = 784
+    X_AllEnterprise = 784,
+
+    /// <summary>
+    /// The Express product codes, current and legacy (4 + 64).
+    /// </summary>
+    ExpressProduct = Express | _Legacy_Express,
+
+    /// <summary>
+    /// Every product code except the Express ones (16 + 128 + 256 + 512 + 1024 + 2048). Like all
+    /// X_ codes it leaves out None (8), so a missing key never grants a right.
+    /// </summary>
+    X_Asynch = X_Any & ~ExpressProduct,
+
+    /// <summary>
+    /// Stored procedures: as X_Asynch.
+    /// </summary>
+    X_StoredProcs = X_Asynch,
+
+    /// <summary>
+    /// Professional and enterprise codes (16 + 128 + 256 + 512 + 2048).
+    /// </summary>
+    X_Disconnected = X_AllEnterprise | Professional | _Legacy_Professional,
+
+    /// <summary>
+    /// Control suites other than Microsoft's: as X_Disconnected.
+    /// </summary>
+    X_ThirdPartyControls = X_Disconnected,
+
+    /// <summary>
+    /// The Business Object Server: the enterprise codes that include it (16 + 512).
+    /// </summary>
+    X_BOS = Enterprise | _Legacy_EnterpriseLanOnly,
+
+    /// <summary>
+    /// IIS hosting: Enterprise only.
+    /// </summary>
+    X_IIS = Enterprise
   }
  
   /// <summary>
@@ -182,7 +222,19 @@ namespace FensaFen.Util {
     /// <summary>
     /// Specific WCF configuration.
     /// </summary>
-    Wcf = 1
+    Wcf = 1,
+
+    /// <summary>Remoting (the .NET Remoting spelling some callers use).</summary>
+    DotNet = Remoting,
+
+    /// <summary>WCF (the upper-case spelling some callers use).</summary>
+    WCF = Wcf,
+
+    /// <summary>Remoting over a TCP channel (trace publisher/subscriber).</summary>
+    TCP = 2,
+
+    /// <summary>Remoting over an HTTP channel (trace publisher/subscriber).</summary>
+    HTTP = 3
   }
 
 
@@ -203,6 +255,32 @@ namespace FensaFen.Util {
     /// <summary> Symbol for Adaptive Server database product. </summary>
     AdaptiveServer=4,
     /// <summary> Symbol for Sql Server Compact Edition product.</summary>
-    SqlServerCe = 5
+    SqlServerCe = 5,
+    /// <summary> Symbol for PostgreSQL database product. </summary>
+    PostgreSql = 6,
+
+    // Other spellings of the products above, as callers name them.
+    /// <summary> SQL Server. </summary>
+    MSSQLServer = SqlServer,
+    /// <summary> SQL Server 7 or 2000. </summary>
+    SQLServer_7_or_2000 = SqlServer,
+    /// <summary> SQL Server 2005 or 2008. </summary>
+    SQLServer_2005_or_2008 = SqlServer,
+    /// <summary> SQL Server Compact Edition. </summary>
+    SqlServerCE = SqlServerCe,
+    /// <summary> SQL Server Compact Edition. </summary>
+    SQLServerCE = SqlServerCe,
+    /// <summary> SQL Server Compact Edition. </summary>
+    SqlCe = SqlServerCe,
+    /// <summary> SQL Server Compact Edition. </summary>
+    SqlCompact = SqlServerCe,
+    /// <summary> Oracle (through its own ADO.NET provider). </summary>
+    OracleADO = Oracle,
+    /// <summary> DB2. </summary>
+    Db2 = DB2,
+    /// <summary> Sybase Adaptive Server. </summary>
+    Sybase = AdaptiveServer,
+    /// <summary> Sybase Adaptive Server Enterprise. </summary>
+    SybaseAdaptiveServerEnterprise = AdaptiveServer
   }
 }
