@@ -31,6 +31,14 @@ namespace FensaFen.Verification {
     /// <summary>
     /// Success, but there is a warning.
     /// </summary>
-    OkWarning
+    OkWarning,
+    /// <summary>
+    /// The verification failed (the spelling some verifiers use for Error).
+    /// </summary>
+    Fail = Error,
+    /// <summary>
+    /// The verification succeeded (the spelling some verifiers use for Ok).
+    /// </summary>
+    Success = Ok
   }
 }
