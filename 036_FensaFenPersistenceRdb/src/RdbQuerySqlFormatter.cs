@@ -65,6 +65,9 @@ namespace FensaFen.Persistence.Rdb {
             string fetchFirstClause = String.Format(" FETCH FIRST {0} ROWS ONLY", pQuery.Top);
             rawSql = @"select " + disitnctClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause + fetchFirstClause;
             break;
+          case DatabaseProduct.PostgreSql:
+            rawSql = @"select " + disitnctClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause + String.Format(" LIMIT {0}", pQuery.Top);
+            break;
           case DatabaseProduct.SQLServerCE:
             throw new FensaFenException("SQL Server Compact Edition doesn't support Top N query semantics or PagedRdbQuery");
           default:

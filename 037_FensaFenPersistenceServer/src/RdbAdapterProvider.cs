@@ -374,7 +374,7 @@ namespace FensaFen.Persistence.Server {
               Log.Error(errMsg);
               throw new System.InvalidCastException(errMsg);
             }
-            insertColSqlList.Add("[SubscriberCompanyID]");
+            insertColSqlList.Add(mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberCompanyID"));
             insertColValueSqlList.Add(String.Format("'{0}'", mGarvinexSession.SubscriberCompanyId));
           }
           break;
@@ -388,7 +388,7 @@ namespace FensaFen.Persistence.Server {
               Log.Error(errMsg);
               throw new System.InvalidCastException(errMsg);
             }
-            insertColSqlList.Add("[SubscriberID]");
+            insertColSqlList.Add(mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberID"));
             insertColValueSqlList.Add(String.Format("'{0}'", mGarvinexSession.SubscriberId));
           }
           break;
@@ -460,7 +460,7 @@ namespace FensaFen.Persistence.Server {
             Log.Error(errMsg);
             throw new System.InvalidCastException(errMsg);
           }
-          whereSqlList.Add(String.Format("[SubscriberCompanyID] = '{0}'", mGarvinexSession.SubscriberCompanyId));
+          whereSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberCompanyID"), mGarvinexSession.SubscriberCompanyId));
           break;
         case SubscriberInjectionEnum.Id:
           if (mGarvinexSession.SubscriberId == Guid.Empty) {
@@ -468,7 +468,7 @@ namespace FensaFen.Persistence.Server {
             Log.Error(errMsg);
             throw new System.InvalidCastException(errMsg);
           }
-          whereSqlList.Add(String.Format("[SubscriberID] = '{0}'", mGarvinexSession.SubscriberId));
+          whereSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberID"), mGarvinexSession.SubscriberId));
           break;
         case SubscriberInjectionEnum.Bypass:
         default:
