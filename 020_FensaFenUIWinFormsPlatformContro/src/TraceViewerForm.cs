@@ -26,14 +26,14 @@ namespace FensaFen.UI.WinForms.PlatformControls {
     }
 
     /// <summary>
-    /// The protocol is taken from the URL prefix, case-insensitively: anything not starting with
-    /// "tcp" is treated as HTTP. A null URL throws here.
+    /// The technology is taken from the URL prefix, case-insensitively: a "tcp" URL is a Remoting
+    /// publisher, anything else is treated as WCF. A null URL throws here.
     /// </summary>
     public TraceViewerForm(string pTracePublisherURL) {
       CommunicationsTechnology communicationsTechnology =
         pTracePublisherURL.ToLower().StartsWith("tcp")
-        ? CommunicationsTechnology.TCP
-        : CommunicationsTechnology.HTTP;
+        ? CommunicationsTechnology.Remoting
+        : CommunicationsTechnology.Wcf;
       Initialize(communicationsTechnology);
       Subscribe(pTracePublisherURL, null);
     }

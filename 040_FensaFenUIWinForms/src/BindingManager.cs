@@ -103,7 +103,7 @@ namespace FensaFen.UI.WinForms {
     ///</summary>
     [Description("Type of object that is being bound to.")]
     [DefaultValue(null)]
-    [TypeConverter("FensaFen.UI.WinForms.Design.ClassTypeTypeConverter, FensaFen.UI.WinForms.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+    [TypeConverter("FensaFen.UI.WinForms.Design.ClassTypeTypeConverter, FensaFen.UI.WinForms.Design")]
     public Type BoundType {
       get { return mBoundType; }
       set {

@@ -9,7 +9,7 @@ namespace FensaFen.UI.WinForms {
   ///<summary>
   /// NOT Documented
   ///</summary>
-  [TypeConverter("FensaFen.UI.WinForms.Design.ControlBindingDescriptorTypeConverter, FensaFen.UI.WinForms.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+  [TypeConverter("FensaFen.UI.WinForms.Design.ControlBindingDescriptorTypeConverter, FensaFen.UI.WinForms.Design")]
   public class ControlBindingDescriptor : BindingDescriptor {
 
     #region Fields

@@ -96,7 +96,7 @@ lDataBinder.SetControlValue(pLabelControl, pViewDescriptor.DisplayName);
 
 
 namespace FensaFen.UI.WinForms {
-[DesignerAttribute("FensaFen.UI.WinForms.Design.ControlBindingManagerDesigner, FensaFen.UI.WinForms.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+[DesignerAttribute("FensaFen.UI.WinForms.Design.ControlBindingManagerDesigner, FensaFen.UI.WinForms.Design")]
 [ToolboxBitmap(typeof(Bitmap))]
 [ToolboxItem(true)]
 public class ControlBindingManager : BindingManager {
@@ -732,7 +732,7 @@ set {
 this.mThreeState = value;
 }
 }
-public ThreeStateBooleanConverter() : this(Editability.ReadWrite) {
+public ThreeStateBooleanConverter() : this(Editability.Optional) {
 }
 public ThreeStateBooleanConverter(Editability pEditability) : base (pEditability) {
 }

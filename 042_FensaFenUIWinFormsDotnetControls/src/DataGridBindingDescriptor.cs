@@ -7,7 +7,7 @@ using System.Windows.Forms;
 /// The converter is named by string, so the design-time assembly is loaded only when the converter
 /// is requested.
 /// </summary>
-[TypeConverter("FensaFen.UI.WinForms.DotnetControls.Design.DataGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.DotnetControls.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+[TypeConverter("FensaFen.UI.WinForms.DotnetControls.Design.DataGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.DotnetControls.Design")]
 public class DataGridBindingDescriptor : GridBindingDescriptor {
 #region Properties - Public
 

@@ -15,7 +15,7 @@ using FensaFen.Util;
 /// </remarks>
 [
   ToolboxItem(true),
-  Designer("FensaFen.UI.WinForms.DotnetControls.Design.DataGridBindingManagerDesigner, FensaFen.UI.WinForms.DotnetControls.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0"),
+  Designer("FensaFen.UI.WinForms.DotnetControls.Design.DataGridBindingManagerDesigner, FensaFen.UI.WinForms.DotnetControls.Design"),
   System.Drawing.ToolboxBitmap(typeof(System.Drawing.Bitmap)),
 ]
 public class DataGridBindingManager : GridBindingManager {

@@ -16,7 +16,7 @@ namespace FensaFen.UI.WinForms.DotnetControls
     /// </summary>
     [ToolboxItem(true)]
 
-    [Designer("FensaFen.UI.WinForms.DotnetControls.Design.DataGridViewBindingManagerDesigner, FensaFen.UI.WinForms.DotnetControls.Design, Version=3.6.5.4, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+    [Designer("FensaFen.UI.WinForms.DotnetControls.Design.DataGridViewBindingManagerDesigner, FensaFen.UI.WinForms.DotnetControls.Design")]
 
     [ToolboxBitmap(typeof(Bitmap))]
     public class DataGridViewBindingManager : GridBindingManager

@@ -90,7 +90,7 @@ namespace FensaFen.UI.WinForms.DotnetControls {
                 }
 
                 // Set up nullability
-                picker.ShowCheckBox = converter.Editability == Editability.None;
+                picker.ShowCheckBox = converter.Editability == Editability.Optional;
             }
         }
     }
