@@ -34,7 +34,7 @@ namespace FensaFen.Util {
 
     public Type ItemType { get { return mType; } }
     public int Count { get { return mDescriptors.Count; } }
-    public int Version { get { return mVersion; } }
+    public string Version { get { return mVersion.ToString(); } }
     public PropertyDescriptor this[int pIndex] { get { return mDescriptors[pIndex]; } }
 
     public PropertyDescriptorCollection PropertyDescriptorCollection {

@@ -11,7 +11,7 @@ namespace FensaFen.Util {
   /// Reflection helpers: attributes, embedded files, list item types and the probing of assemblies
   /// for types that implement a contract.
   /// </summary>
-  public static class ReflectionFns {
+  public static partial class ReflectionFns {
 
     public static Attribute GetAttribute(ICustomAttributeProvider pProvider, Type pAttributeType) {
       var attrs = pProvider.GetCustomAttributes(pAttributeType, true);
