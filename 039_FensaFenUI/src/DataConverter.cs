@@ -809,7 +809,7 @@ namespace FensaFen.UI {
     }
 
     private static BooleanConverter CreateBooleanConverter(Editability pEditability) {
-      Type cType = InternalFns.GetFensaFenType("FensaFen.UI.WinForms.ThreeStateBooleanConverter", true);
+      Type cType = InternalFns.GetFensaFenType("FensaFen.UI.WinForms.ThreeStateBooleanConverter", false);
       BooleanConverter cvt;
       try {
         // A fall-back to the plain BooleanConverter happens if the three-state type cannot be
