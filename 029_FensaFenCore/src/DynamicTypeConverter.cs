@@ -14,7 +14,7 @@ namespace FensaFen.Core {
       if (anonObject == null) return null;
 
       var anonType = anonObject.GetType();
-      if (!FensaFen.Core.Reflection.AnonymousFns.IsAnonymousType(anonType))
+      if (!FensaFen.Core.AnonymousFns.IsAnonymousType(anonType))
         throw new ArgumentException("Argument must be an object of anonymous type");
         
       var dynamicTypeInfo = DynamicTypeInfo.FindOrCreate(anonType);
@@ -29,7 +29,7 @@ namespace FensaFen.Core {
       var anonType = GetItemType(anonObjects);
       if (anonType == null) return null;
 
-      if (!FensaFen.Core.Reflection.AnonymousFns.IsAnonymousType(anonType))
+      if (!FensaFen.Core.AnonymousFns.IsAnonymousType(anonType))
         throw new ArgumentException("Argument must be an IEnumerable of anonymous types");
       
       // The item type comes from the first item only, and every item is deconstructed as that

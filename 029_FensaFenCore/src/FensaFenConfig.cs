@@ -21,7 +21,7 @@ namespace FensaFen.Core {
   /// </summary>
   [XmlType("fensafen.configuration")]
   [XmlRoot(Namespace = FensaFenConfig.CfgNamespace)]
-  public class FensaFenConfig : ICloneable {
+  public partial class FensaFenConfig : ICloneable {
 
     #region Configuration Element Name constants
 

@@ -12,7 +12,7 @@ namespace FensaFen.Core {
   /// <summary>
   /// Utility class for providing some convenience types and member functions related to the <see cref="System.Type"/> class.
   /// </summary>
-  public static class ReflectionFns {
+  public static partial class ReflectionFns {
 
     /// <summary>
     /// Names that failed Assembly.Load are added here and never removed, so after the first failure

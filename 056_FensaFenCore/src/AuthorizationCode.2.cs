@@ -50,5 +50,10 @@ namespace FensaFen.Core {
 
     /// <summary>Design encompasses Silverlight</summary>
     X_SLDesign = Express | ProfessionalSL, //2176
+
+    /// <summary>Bits never set on a valid code (the reserved bit).</summary>
+    InvalidMask = X_InternalUseOnly,
+    /// <summary>The name the product key uses for DateRestriction.</summary>
+    RestrictDate = DateRestriction,
   }
 }

@@ -17,6 +17,9 @@ namespace FensaFen.Core {
     ZeroOrOne=3,
     ZeroOrMore=7,
     OneOrMore=6,
+    // the names the type lookups use
+    ExactlyOne=One,
+    Many=MoreThanOne,
   }
 
 }

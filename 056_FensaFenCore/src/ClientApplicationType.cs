@@ -14,5 +14,11 @@ namespace FensaFen.Core {
     Silverlight=2,
     /// <summary>The current assembly is both WinClient and Silverlight (Universal)</summary>
     Both=3,
+    /// <summary>The current assembly is a Windows Store application</summary>
+    WindowsStore=4,
+    /// <summary>The current assembly is a Windows Phone application</summary>
+    WindowsPhone=8,
+    /// <summary>The current assembly uses the standard (portable) API</summary>
+    Standard=16,
   }
 }

@@ -9,7 +9,7 @@ namespace FensaFen.Core {
   /// <summary>
   /// Helper functions for creating encryption keys based off of passwords for use with AES encryption.
   /// </summary>
-  public static class CryptoFns {
+  public static partial class CryptoFns {
     /// <summary>
     /// Derives a key from a string password which can be used a the key to <see cref="AesEncrypt"/> and <see cref="AesDecrypt"/>.
     /// </summary>

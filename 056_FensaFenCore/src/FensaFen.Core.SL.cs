@@ -339,6 +339,7 @@ namespace FensaFen.Core {
             
             __defaultSubscriber = new DefaultSubscriber();
 
+#if SILVERLIGHT
             // If the configuration is not ready yet, completion is deferred to its initialized
             // event. Until then the filter list is empty, so every message passes.
             if (FensaFenConfig.Initialized) {
@@ -346,9 +347,12 @@ namespace FensaFen.Core {
             } else {
                 FensaFenConfig.FensaFenConfigInitialized += ((o, e) => CompleteTracingInitialization());
             }
+#endif
+            // On the desktop FensaFenConfig completes tracing once the CompositionHost is
+            // initialized. Until then the filter list is empty, so every message passes.
         }
         
-        private static void CompleteTracingInitialization() {
+        internal static void CompleteTracingInitialization() {
             var oConfig = FensaFenConfig.Instance.Logging;
             // A failure reading the reject filters is swallowed so tracing can still start. Any
             // filters added before the failure stay in place.
@@ -528,6 +532,7 @@ namespace FensaFen.Core {
         private static object __lockObject;
     }
     
+#if SILVERLIGHT // the desktop class of this name is in 029
     /// <summary>
     /// A set of static methods that are very similar to 
     /// <see cref="FensaFen.Core.TraceFns"/>. (see FensaFen configuration topic for details)
@@ -594,6 +599,7 @@ namespace FensaFen.Core {
         }
     }
     
+#endif
     /// <summary>
     /// Default component that offers the ability to get a logger. 
     /// </summary>
@@ -708,6 +714,7 @@ namespace FensaFen.Core {
         }
     }
     
+#if SILVERLIGHT // the desktop class of this name is in 029
     internal class BootstrapLogger : ITraceLogger {
         
         private List<TraceMessage> __messages = new List<TraceMessage>();
@@ -742,9 +749,13 @@ namespace FensaFen.Core {
         private static object _lock = new object();
     }
     
+#endif
     [DataContract()]
     public class TraceMessage {
         
+        public TraceMessage(string pMessage) : 
+                this(null, pMessage) {
+        }
         public TraceMessage(System.Diagnostics.StackFrame pStackFrame, string pMessage) : 
                 this(pStackFrame, pMessage, true) {
         }
@@ -852,6 +863,7 @@ namespace FensaFen.Core {
         private string mMessage;
     }
     
+#if SILVERLIGHT // the desktop class of this name is in 029
     public class TracePublisher : ITracePublisher, IDisposable {
         public static TracePublisher LocalInstance {
             get {
@@ -1019,6 +1031,7 @@ namespace FensaFen.Core {
     }
 
     
+#endif
     public class TraceSubscriber : ITraceSubscriberCallback {
         
         public TraceSubscriber() {
@@ -1103,6 +1116,7 @@ namespace FensaFen.Core {
         private TraceMessage mTraceMessage;
     }
 
+#if SILVERLIGHT // the desktop class of this name is in 029
     /// <summary>
     /// Writes to the Debugger or NUnit window on any call type.
     /// </summary>
@@ -1122,6 +1136,7 @@ namespace FensaFen.Core {
         }
     }
     
+#endif
     /// <include file='../Doc/Code.xml' path='Code/Tracing/NullLogger/Class/*' />
     public class NullLogger : ITraceLogger {
         

@@ -5,6 +5,9 @@ namespace FensaFen.Core {
   public enum PropertyDirection {
     Get = 1,
     Set = 2,
+    // The names the entity properties use for the same two directions.
+    Output = Get,
+    Input = Set,
   }
 
 }

@@ -84,7 +84,7 @@ namespace FensaFen.Core {
     /// </summary>
     public Type Type { 
       get { return Restore(); }
-      private set { Initialize(value); }
+      set { Initialize(value); }
     }
 
     /// <summary>

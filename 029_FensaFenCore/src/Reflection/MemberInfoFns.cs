@@ -1,4 +1,4 @@
-namespace FensaFen.Core.Reflection {
+namespace FensaFen.Core {
   using System;
   using System.Linq;
   using System.Linq.Expressions;

@@ -11,10 +11,10 @@ namespace FensaFen.Core {
     public const string DynamicAssemblyNameSuffix = "_FensaFen";
 
     /// <summary>
-    /// Appended to a bare assembly name to build the full signed display name, so loading binds to
-    /// this exact version and key.
+    /// Appended to a bare assembly name; empty, since FensaFen assemblies load by simple name
+    /// (no version or public key token).
     /// </summary>
-    public const string FensaFenAssemblyExtn = ", Version=7.0.3.0, Culture=neutral, PublicKeyToken=287b5094865421c0";
+    public const string FensaFenAssemblyExtn = "";
 
     /// <summary>
     /// Return an assembly with the specified version, preferring an FensaFen-signed version.
