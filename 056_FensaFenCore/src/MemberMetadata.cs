@@ -31,7 +31,7 @@ namespace FensaFen.Core {
 
     #endregion
 
-    internal MemberMetadata GetMemberMetadata(MemberInfo member, Func<MemberInfo, MemberMetadata> memberMetadataCtor) {
+    internal MemberMetadata GetMemberMetadata(MemberInfo member, Func<MemberInfo, MemberMetadata> memberMetadataCtor = null) {
       lock (_lock) {
         MemberMetadata memberMetadata;
         if (!_map.TryGetValue(member, out memberMetadata)) {
