@@ -74,7 +74,8 @@ namespace FensaFen.Core {
       
       NetTcpBinding tcpBinding = new NetTcpBinding();
       tcpBinding.Security.Mode = SecurityMode.None;
-      tcpBinding.ReliableSession.Enabled = false;
+      // Mono's NetTcpBinding has no reliable session object (no reliable sessions at all).
+      if (tcpBinding.ReliableSession != null) tcpBinding.ReliableSession.Enabled = false;
 
       InstanceContext instanceContext = new InstanceContext(pSubscriber);
       DuplexChannelFactory<ITracePublisher> channelFactory = new DuplexChannelFactory<ITracePublisher>(instanceContext, tcpBinding, pTracePublisherUrl);
@@ -186,7 +187,8 @@ namespace FensaFen.Core {
 
       NetTcpBinding tcpBinding = new NetTcpBinding();
       tcpBinding.Security.Mode = SecurityMode.None;
-      tcpBinding.ReliableSession.Enabled = false;
+      // Mono's NetTcpBinding has no reliable session object (no reliable sessions at all).
+      if (tcpBinding.ReliableSession != null) tcpBinding.ReliableSession.Enabled = false;
 
       string publisherUrl = GetPublisherUrl(null);
       mServiceHost.AddServiceEndpoint(typeof(ITracePublisher), tcpBinding, publisherUrl);

@@ -1,10 +1,26 @@
 using System;
+using System.ServiceModel;
 
 namespace FensaFen.Core {
   /// <summary>
   /// Manages multicast notification of objects wishing to subscribe to its output.
   /// </summary>
+  [ServiceContract(CallbackContract = typeof(ITraceSubscriberCallback))]
   public interface ITracePublisher {
+
+    /// <summary>
+    /// Request subscription of the calling remote client (its callback channel) to one-way
+    /// notification of <see cref="TraceMessage"/> events.
+    /// </summary>
+    /// <param name="pKey">The Subscriber's unique Id.</param>
+    [OperationContract]
+    void Subscribe(Guid pKey);
+
+    /// <summary>
+    /// Whether the publisher is running.
+    /// </summary>
+    [OperationContract]
+    bool Ping();
 
     /// <summary>
     /// Request subscription to one-way notification of <see cref="TraceMessage"/> events.
@@ -17,6 +33,7 @@ namespace FensaFen.Core {
     /// Request unsubscription to one-way notification of <see cref="TraceMessage"/> events.
     /// </summary>
     /// <param name="pKey">The Subscriber's unique Id.</param>
+    [OperationContract]
     void Unsubscribe(Guid pKey);
 
   }
@@ -30,6 +47,7 @@ namespace FensaFen.Core {
     /// Triggers notification of an event with associated details.
     /// </summary>
     /// <param name="pTraceMessage">A <see cref="TraceMessage"/> object containing message information.</param>
+    [OperationContract(IsOneWay = true)]
     void OnPublish(TraceMessage pTraceMessage);
   }
 
