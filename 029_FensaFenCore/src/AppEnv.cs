@@ -20,5 +20,13 @@ namespace FensaFen.Core {
         }
       }
     }
+
+    /// <summary>
+    /// Whether code runs inside a designer or a build tool (see <see cref="FensaFen.Portable.Interfaces.IAppEnvironment.DesignTimeExecution"/>).
+    /// </summary>
+    public static bool DesignTimeExecution {
+      get { return Current.DesignTimeExecution; }
+      set { Current.DesignTimeExecution = value; }
+    }
   }
 }

@@ -10,6 +10,18 @@ namespace FensaFen.Core.Tests {
       Assert.StartsWith("FensaFenLicenseException: Cannot find a valid license key in any domain model assembly.", result);
     }
 
+    [Fact]
+    public void ALicenceAlreadyHeldIsKeptWhenNoModelAssemblyCarriesOne() {
+      var result = IsolatedDomain.Run<string>(IsolatedDomain.Create(null), CheckLicenceAfterPassedCheck, "result");
+      Assert.Equal("no exception", result);
+    }
+
+    static void CheckLicenceAfterPassedCheck() {
+      FensaFen.Tests.LicenseState.SetLicensed();
+      CheckLicence();
+      if (!AuthHelper.Instance.IsAuthorizedFor(AuthorizationRight.Universal)) AppDomain.CurrentDomain.SetData("result", "not authorized");
+    }
+
     static void CheckLicence() {
       // the host's initialization runs the licence check (FensaFenConfig, then CompositionHost).
       var config = FensaFenConfig.Instance;

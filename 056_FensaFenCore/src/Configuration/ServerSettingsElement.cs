@@ -101,6 +101,14 @@ namespace FensaFen.Core.Configuration {
     public Boolean UseAspNetSecurityServices { get; set; }
 
     /// <summary>
+    /// Whether each user session keeps one database connection open for its lifetime.
+    /// </summary>
+    [System.ComponentModel.DefaultValue(false)]
+    [System.ComponentModel.Description("Whether each user session keeps one database connection open for its lifetime.")]
+    [XmlAttribute("usePersistentDbConnectionPerSession")]
+    public Boolean UsePersistentDbConnectionPerSession { get; set; }
+
+    /// <summary>
     /// The timeout, in minutes, after which inactive user sessions will be discarded.
     /// Reerved for future use.
     /// </summary>
