@@ -1032,7 +1032,7 @@ namespace FensaFen.Core {
 
     
 #endif
-    public class TraceSubscriber : ITraceSubscriberCallback {
+    public partial class TraceSubscriber : ITraceSubscriberCallback {
         
         public TraceSubscriber() {
             // Captures the creating thread's context, so Publish handlers run there, for example
