@@ -79,12 +79,10 @@ namespace FensaFen.Core {
     }
 
     /// <summary>
-    /// The sequence repeated the given number of times.
+    /// A sequence holding the item the given number of times.
     /// </summary>
-    public static IEnumerable<T> Repeat<T>(this IEnumerable<T> items, int count) {
-      for (var i = 0; i < count; i++) {
-        foreach (var item in items) yield return item;
-      }
+    public static IEnumerable<T> Repeat<T>(this T item, int count) {
+      return Enumerable.Repeat(item, count);
     }
   }
 }
