@@ -7,9 +7,8 @@ namespace FensaFen.Core
 {
     internal static class AuthorizationCodeExtensionFns
     {
-        // Bits of the authorization code that may be set on a valid key: every flag and product
-        // bit of AuthorizationCode (X_AnyFlags | X_AnyProduct).
-        private const int KnownRightsMask = 0xFF9;
+        // Bits of the authorization code that may be set on a valid key.
+        private const int KnownRightsMask = 0x1D71;
 
         public static bool IsValid(this AuthorizationCode code)
         {
