@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using System.Linq;
+using FensaFen.Core;
 
 namespace FensaFen.Linq {
   /// <summary>

@@ -43,7 +43,7 @@ namespace FensaFen.Linq
     /// <param name="baseQuery">A query that has been written in Linq as a <c>IQueryable</c>.</param>
     /// <param name="predicateDescription">Predicate to apply</param>
     /// <returns>An <c>IQueryable</c> that has the type specific filter applied.</returns>
-    public static IQueryable FilterQuery(IQueryable baseQuery, IPredicateDescription predicateDescription) {
+    public static IQueryable FilterQuery(this IQueryable baseQuery, IPredicateDescription predicateDescription) {
       // The query's element type is read from the runtime type of the query object, so the
       // filter's lambda must take that same type as its parameter or Expression.Call cannot bind
       // Queryable.Where.

@@ -62,9 +62,9 @@ namespace FensaFen.Linq {
     }
 
     // e.g. t => new Blah { Name = t.Name }
-    public LambdaExpression ToLambdaExpression() {
+    public LambdaExpression ToLambdaExpression(Type delegateType = null) {
 
-      return ToNonObsoleteProjectionSelector().ToLambdaExpression(null);
+      return ToNonObsoleteProjectionSelector().ToLambdaExpression(delegateType);
 
     }
 
