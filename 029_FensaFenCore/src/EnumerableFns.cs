@@ -79,11 +79,11 @@ namespace FensaFen.Core {
     }
 
     /// <summary>
-    /// The sequence repeated the given number of times.
+    /// A sequence holding the item the given number of times.
     /// </summary>
-    public static IEnumerable<T> Repeat<T>(this IEnumerable<T> items, int count) {
+    public static IEnumerable<T> Repeat<T>(this T item, int count) {
       for (var i = 0; i < count; i++) {
-        foreach (var item in items) yield return item;
+        yield return item;
       }
     }
   }

@@ -211,7 +211,7 @@ namespace FensaFen.Core {
     /// <summary>
     /// The property or field of that name on the type, its base types or its interfaces; null if none.
     /// </summary>
-    public static MemberInfo FindPropertyOrField(Type type, string memberName, BindingFlags flags) {
+    public static MemberInfo FindPropertyOrField(this Type type, string memberName, BindingFlags flags) {
       flags |= BindingFlags.DeclaredOnly;
       foreach (var t in GetSelfAndBaseTypes(type)) {
         var members = t.FindMembers(MemberTypes.Property | MemberTypes.Field, flags, Type.FilterNameIgnoreCase, memberName);
@@ -239,7 +239,7 @@ namespace FensaFen.Core {
       return pi.GetValue(instance, null);
     }
 
-    public static MethodInfo FindMethod(Type type, string methodName, Type[] parameterTypes) {
+    public static MethodInfo FindMethod(this Type type, string methodName, Type[] parameterTypes) {
       return FindMethod(type, methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, parameterTypes);
     }
 

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Runtime.Serialization;
+using FensaFen.Core;
+using FensaFen.Linq;
+using Xunit;
+
+namespace FensaFen.Linq.Tests {
+
+  public class Person {
+    public string Name { get; set; }
+    public int Age { get; set; }
+    public string City { get; set; }
+  }
+
+  public class LinqJobTests {
+
+    private static readonly List<Person> People = new List<Person> {
+      new Person { Name = "Anna", Age = 34, City = "Oslo" },
+      new Person { Name = "Bert", Age = 52, City = "Oslo" },
+      new Person { Name = "alma", Age = 41, City = "Bergen" },
+      new Person { Name = "Carl", Age = 29, City = "Oslo" },
+      new Person { Name = "Dora", Age = 60, City = "Tromso" },
+      new Person { Name = "Axel", Age = 30, City = "Bergen" },
+    };
+
+    // Job "Dynamic queries": predicates, sorts and projections built from strings.
+    [Fact]
+    public void DynamicQuery_FiltersOrdersAndProjectsIntoDynamicType() {
+      // Age >= "30" (coerced to int) and (Name starts with "a", any case, or City == "Oslo")
+      var predicate = PredicateBuilder.And(
+        new PredicateDescription(typeof(Person), "Age", FilterOperator.IsGreaterThanOrEqualTo, "30"),
+        new PredicateDescription("Name", FilterOperator.StartsWith, "a")
+          .Or(new PredicateDescription("City", FilterOperator.IsEqualTo, "Oslo")));
+      var sort = new SortSelector("City").ThenBy("Age", ListSortDirection.Descending);
+      var projection = new ProjectionSelector("Name").Combine(new ProjectionSelector("Age", "Years"));
+
+      IQueryable query = People.AsQueryable();
+      var result = query.Where(predicate).OrderBySelector(sort).Select(projection);
+
+      var rowType = result.ElementType;
+      Assert.True(DynamicTypeInfo.IsDynamicType(rowType));
+      var rows = result.Cast<object>().Select(r => rowType.GetProperty("Name").GetValue(r, null) + ":" + rowType.GetProperty("Years").GetValue(r, null));
+      Assert.Equal(new[] { "alma:41", "Axel:30", "Bert:52", "Anna:34" }, rows.ToArray());
+    }
+
+    // Job "Query serialisation": an expression tree through SerializedExpression and a DataContractSerializer round trip.
+    [Fact]
+    public void SerializedExpression_RoundTripGivesSameResults() {
+      Expression<Func<IEnumerable<Person>, IEnumerable<object>>> expr =
+        ps => ps.Where(p => p.Age > 30 && p.Name.ToLower().StartsWith("a")).OrderBy(p => p.Name).Select(p => new { p.Name, Decade = p.Age / 10 });
+
+      var serializer = new DataContractSerializer(typeof(SerializedExpression), new[] { typeof(TypeWrapper) });
+      var stream = new MemoryStream();
+      serializer.WriteObject(stream, SerializedExpression.ToSerializedExpression(expr));
+      stream.Position = 0;
+      var restored = (LambdaExpression)((SerializedExpression)serializer.ReadObject(stream)).ToExpression();
+
+      Func<object, string> show = o => o.GetType().GetProperty("Name").GetValue(o, null) + ":" + o.GetType().GetProperty("Decade").GetValue(o, null);
+      var expected = expr.Compile()(People).Select(show).ToArray();
+      var actual = ((IEnumerable<object>)restored.Compile().DynamicInvoke(People)).Select(show).ToArray();
+      Assert.Equal(new[] { "alma:4", "Anna:3" }, expected);
+      Assert.Equal(expected, actual);
+    }
+  }
+}
