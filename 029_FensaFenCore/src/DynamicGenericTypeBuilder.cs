@@ -59,6 +59,7 @@ namespace FensaFen.Core {
       } else {
         asmBuilder = domain.DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Run);
       }
+      DynamicAssemblyResolver.Register(asmBuilder);
       return asmBuilder;
     }
 
