@@ -547,9 +547,8 @@ namespace FensaFen.Linq {
     /// <param name="initializers">The enumeration being visited.</param>
     /// <returns>Original enumeration of element initializers to do "visitor" work in subtypes.</returns>
     protected virtual IEnumerable<ElementInit> VisitInitializers(IEnumerable<ElementInit> initializers) {
-      // Initializer arguments are passed without being visited, so no child expressions inside
-      // them are logged or rewritten.
-      return initializers.Select(i => VisitInitializer(i, i.Arguments)).ToArray();
+      // Each initializer's arguments are visited first and handed on as the already-visited arguments.
+      return initializers.Select(i => VisitInitializer(i, VisitExpressions(i.Arguments))).ToArray();
     }
 
     /// <summary>

@@ -451,6 +451,10 @@ namespace FensaFen.Linq {
           }
         }
         else {
+          // the collection alone, or the collection and the predicate's lambda.
+          if (pis.Length != (Predicate == null ? 1 : 2)) {
+            return false;
+          }
           if (Predicate == null) {
             if (!method.IsGenericMethod) {
               // Non-generic overloads must take exactly this element type, e.g. Sum over a

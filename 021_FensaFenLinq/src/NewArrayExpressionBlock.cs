@@ -20,7 +20,7 @@ namespace FensaFen.Linq {
       // the translated form of its block.
       if (WasTranslated || ExpressionBlocks.Any(b => b.WasTranslated)) {
         TranslatedExpression = GetExpression(()
-          => Expression.NewArrayInit(Type, ExpressionBlocks.Select(b => b.TranslatedExpression)));
+          => Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
       }
     }
 
@@ -35,7 +35,7 @@ namespace FensaFen.Linq {
       ExpressionBlocks.ForEach(b => b.Context = Context);
       var expressions = ExpressionBlocks.Select(b => b.ToExpression());
       // An empty ExpressionBlocks list gives an empty array of the element type.
-      return GetExpression(() => Expression.NewArrayInit(Type, expressions));
+      return GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), expressions));
     }
 
     /// <summary>

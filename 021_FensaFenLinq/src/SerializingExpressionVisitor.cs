@@ -204,13 +204,13 @@ namespace FensaFen.Linq {
     }
 
     /// <summary>
-    /// Initializers are visited directly, then their blocks are collected into one list entry.
+    /// Each initializer is visited after its arguments, then the blocks are collected into one list entry.
     /// </summary>
     protected override IEnumerable<ElementInit> VisitInitializers(IEnumerable<ElementInit> initializers) {
       var ae = new List<ElementInit>();
       var blocks = new List<InitializerBlock>();
       foreach (var init in initializers) {
-        ae.Add(VisitInitializer(init, init.Arguments));
+        ae.Add(VisitInitializer(init, VisitExpressions(init.Arguments)));
         blocks.Add(PopInitializer());
       };
       Push(blocks);

@@ -131,7 +131,7 @@ namespace FensaFen.Linq {
       if (nae.Type == type && nae.Expressions.SequenceEqual(expressions)) {
         return nae;
       } else {
-        return Expression.NewArrayInit(type, expressions);
+        return Expression.NewArrayInit(type.GetElementType(), expressions);
       }
     }
 

@@ -17,7 +17,31 @@ namespace FensaFen.Linq.Tests {
     public string City { get; set; }
   }
 
+  public class Order {
+    public decimal Amount { get; set; }
+  }
+
+  public class Customer {
+    public string Name { get; set; }
+    public int? Rank { get; set; }
+    public List<Order> Orders { get; set; }
+  }
+
   public class LinqJobTests {
+
+    private static readonly List<Customer> Customers = new List<Customer> {
+      new Customer { Name = "Ann", Rank = 1, Orders = new List<Order> { new Order { Amount = 50 }, new Order { Amount = 150 } } },
+      new Customer { Name = "Bob", Rank = null, Orders = new List<Order>() },
+      new Customer { Name = "Cid", Rank = 3, Orders = new List<Order> { new Order { Amount = 20 } } },
+    };
+
+    private static LambdaExpression RoundTrip(LambdaExpression expr) {
+      var serializer = new DataContractSerializer(typeof(SerializedExpression), new[] { typeof(TypeWrapper) });
+      var stream = new MemoryStream();
+      serializer.WriteObject(stream, SerializedExpression.ToSerializedExpression(expr));
+      stream.Position = 0;
+      return (LambdaExpression)((SerializedExpression)serializer.ReadObject(stream)).ToExpression();
+    }
 
     private static readonly List<Person> People = new List<Person> {
       new Person { Name = "Anna", Age = 34, City = "Oslo" },
@@ -54,17 +78,43 @@ namespace FensaFen.Linq.Tests {
       Expression<Func<IEnumerable<Person>, IEnumerable<object>>> expr =
         ps => ps.Where(p => p.Age > 30 && p.Name.ToLower().StartsWith("a")).OrderBy(p => p.Name).Select(p => new { p.Name, Decade = p.Age / 10 });
 
-      var serializer = new DataContractSerializer(typeof(SerializedExpression), new[] { typeof(TypeWrapper) });
-      var stream = new MemoryStream();
-      serializer.WriteObject(stream, SerializedExpression.ToSerializedExpression(expr));
-      stream.Position = 0;
-      var restored = (LambdaExpression)((SerializedExpression)serializer.ReadObject(stream)).ToExpression();
+      var restored = RoundTrip(expr);
 
       Func<object, string> show = o => o.GetType().GetProperty("Name").GetValue(o, null) + ":" + o.GetType().GetProperty("Decade").GetValue(o, null);
       var expected = expr.Compile()(People).Select(show).ToArray();
       var actual = ((IEnumerable<object>)restored.Compile().DynamicInvoke(People)).Select(show).ToArray();
       Assert.Equal(new[] { "alma:4", "Anna:3" }, expected);
       Assert.Equal(expected, actual);
+    }
+  
+    // Array and list initializers inside a serialised expression keep their elements.
+    [Fact]
+    public void SerializedExpression_InitializersRoundTrip() {
+      Expression<Func<IEnumerable<Customer>, IEnumerable<string>>> expr =
+        cs => cs.Where(c => new[] { "Ann", "Cid" }.Contains(c.Name) && new List<int> { 1, c.Orders.Count }.Max() > 1).Select(c => c.Name);
+      var restored = (Func<IEnumerable<Customer>, IEnumerable<string>>)RoundTrip(expr).Compile();
+      Assert.Equal(new[] { "Ann" }, restored(Customers));
+    }
+
+    // An Enumerable method chained with a predicate takes the overload that accepts the predicate.
+    [Fact]
+    public void MemberSelector_ChainedAnyTakesPredicate() {
+      var hasSmallOrder = new ProjectionSelector(typeof(Customer), "Orders")
+        .Chain("Any", new PredicateDescription(typeof(Order), "Amount", FilterOperator.IsLessThan, 30));
+      var predicate = new PredicateDescription(hasSmallOrder, FilterOperator.IsEqualTo, true);
+      Assert.Equal(new[] { "Cid" }, Customers.AsQueryable().Where(predicate).Select(c => c.Name));
+    }
+
+    // Comparisons with null order null first; a constant that does not convert to the member type, or a string operator on a non-string member, is refused.
+    [Fact]
+    public void PredicateDescription_NullAndConversionRules() {
+      Func<FilterOperator, object, string> names = (op, value) => string.Join(",",
+        Customers.AsQueryable().Where(new PredicateDescription(typeof(Customer), "Rank", op, value)).Select(c => c.Name));
+      Assert.Equal("Ann,Cid", names(FilterOperator.IsGreaterThan, null));
+      Assert.Equal("Ann,Bob,Cid", names(FilterOperator.IsGreaterThanOrEqualTo, null));
+      Assert.Equal("", names(FilterOperator.IsLessThan, null));
+      Assert.Throws<InvalidCastException>(() => names(FilterOperator.IsEqualTo, "abc"));
+      Assert.Throws<InvalidOperationException>(() => names(FilterOperator.StartsWith, "1"));
     }
   }
 }
