@@ -11,7 +11,7 @@ namespace FensaFen.EntityModel.Server {
   /// Constants and member accesses are both checked, so a type reached only through navigation is
   /// caught too.
   /// </summary>
-  class EntityQueryAuthorizationVisitor : ExpressionVisitor {
+  class EntityQueryAuthorizationVisitor : FensaFen.Linq.ExpressionVisitor {
     Func<Type, bool> _authorizeQueryForTypeFunc;
 
     public EntityQueryAuthorizationVisitor(Func<Type, bool> authorizeQueryForTypeFunc) {
