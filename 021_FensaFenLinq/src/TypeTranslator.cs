@@ -13,7 +13,8 @@ namespace FensaFen.Core {
   /// A mapping may be made between two closed types or between two open generic type definitions
   /// (e.g. <c>EntityQuery&lt;&gt;</c> to <c>EntityQueryProxy&lt;&gt;</c>); in the latter case every
   /// closed type built on the first definition is translated to the second with the same (translated)
-  /// type arguments. Types without a mapping translate to themselves.
+  /// type arguments. Types without a mapping translate to themselves, and a method, member or
+  /// constructor that the translated type does not have stays as it was.
   /// </remarks>
   public class TypeTranslator {
 
@@ -88,20 +89,14 @@ namespace FensaFen.Core {
         var newMethodDef = newDeclaringType.GetMethods(AllMembers)
           .FirstOrDefault(m => m.Name == method.Name && m.IsGenericMethodDefinition
             && m.GetGenericArguments().Length == newArgs.Length && m.GetParameters().Length == paramCount);
-        if (newMethodDef == null) {
-          throw new FensaFenException("Unable to translate method: " + method + " to type: " + newDeclaringType);
-        }
+        if (newMethodDef == null) return method.GetGenericMethodDefinition().MakeGenericMethod(newArgs);
         return newMethodDef.MakeGenericMethod(newArgs);
       }
 
       var paramTypes = method.GetParameters().Select(p => p.ParameterType).ToArray();
       var newParamTypes = paramTypes.Select(t => TranslateType(t)).ToArray();
       if (newDeclaringType == declaringType && paramTypes.SequenceEqual(newParamTypes)) return method;
-      var newMethod = newDeclaringType.GetMethod(method.Name, AllMembers, null, newParamTypes, null);
-      if (newMethod == null) {
-        throw new FensaFenException("Unable to translate method: " + method + " to type: " + newDeclaringType);
-      }
-      return newMethod;
+      return newDeclaringType.GetMethod(method.Name, AllMembers, null, newParamTypes, null) ?? method;
     }
 
     /// <summary>
@@ -117,10 +112,7 @@ namespace FensaFen.Core {
         if (newType == member.DeclaringType) return member;
       }
       var members = newType.GetMember(member.Name, member.MemberType, AllMembers);
-      if (members.Length == 0) {
-        throw new FensaFenException("Unable to translate member: " + member.Name + " to type: " + newType);
-      }
-      return members[0];
+      return members.Length == 0 ? member : members[0];
     }
 
     /// <summary>
@@ -133,11 +125,7 @@ namespace FensaFen.Core {
       var newDeclaringType = TranslateType(declaringType);
       var paramTypes = constructor.GetParameters().Select(p => p.ParameterType);
       if (newDeclaringType == declaringType && paramTypes.SequenceEqual(argTypes)) return constructor;
-      var newConstructor = newDeclaringType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, argTypes, null);
-      if (newConstructor == null) {
-        throw new FensaFenException("Unable to translate constructor: " + constructor + " to type: " + newDeclaringType);
-      }
-      return newConstructor;
+      return newDeclaringType.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, argTypes, null) ?? constructor;
     }
 
     private const BindingFlags AllMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
