@@ -138,6 +138,14 @@ namespace FensaFen.Core {
       return GetSelfAndBaseClasses(type).Concat(type.GetInterfaces());
     }
 
+    /// <summary>
+    /// Whether the type is an anonymous type, or with <paramref name="includeDynamicCheck"/> also a
+    /// dynamic type (see <see cref="AnonymousFns.IsAnonymousType(Type, bool)"/>).
+    /// </summary>
+    public static bool IsAnonymousType(this Type type, bool includeDynamicCheck = false) {
+      return AnonymousFns.IsAnonymousType(type, includeDynamicCheck);
+    }
+
     /// <summary>Runs the type's static constructor.</summary>
     public static void InitializeType(Type type) {
       RuntimeHelpers.RunClassConstructor(type.TypeHandle);
