@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using FensaFen.Core;
 using FensaFen.Core.Reflection;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 
 namespace FensaFen.EntityModel.Edm {
   internal class DbContextBuilder : IDbContextBuilder{

@@ -2,7 +2,7 @@ namespace FensaFen.EntityModel.Edm {
   using System;
   using System.Collections.Generic;
   using System.Data.Common;
-  using System.Data.Metadata.Edm;
+  using System.Data.Entity.Core.Metadata.Edm;
   using System.Linq;
   using System.Linq.Expressions;
   

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Objects.DataClasses;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Objects.DataClasses;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Diagnostics.CodeAnalysis;
 using FensaFen.Core;
 using FensaFen.Core.Reflection;
 using System.Reflection;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 
 namespace FensaFen.EntityModel.Edm {
   /// <summary>

@@ -1,9 +1,9 @@
 namespace FensaFen.EntityModel.Edm {
   using System;
   using System.Collections.Generic;
-  using System.Data.Metadata.Edm;
-  using System.Data.Objects;
-  using System.Data.Objects.DataClasses;
+  using System.Data.Entity.Core.Metadata.Edm;
+  using System.Data.Entity.Core.Objects;
+  using System.Data.Entity.Core.Objects.DataClasses;
   using System.Reflection;
   using System.Linq;
   using FensaFen.Core;

@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using FensaFen.EntityModel;
-using System.Data.Objects;
-using System.Data.EntityClient;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.ComponentModel.Composition;
 
 using FensaFen.Core;
@@ -499,7 +499,7 @@ namespace FensaFen.EntityModel.Edm {
 
     private void DumpObjectStateManager() {
       var objectStateManager = Context.ObjectStateManager;
-      var objectStates = (System.Data.EntityState[])Enum.GetValues(typeof(System.Data.EntityState));
+      var objectStates = (System.Data.Entity.EntityState[])Enum.GetValues(typeof(System.Data.Entity.EntityState));
       foreach (var state in objectStates) {
         try {
           var entries = objectStateManager.GetObjectStateEntries(state);

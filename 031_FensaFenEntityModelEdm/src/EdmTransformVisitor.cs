@@ -4,7 +4,7 @@ namespace FensaFen.EntityModel.Edm {
   using FensaFen.Linq;
   using System;
   using System.Collections.Generic;
-  using System.Data.Objects;
+  using System.Data.Entity.Core.Objects;
   using System.Linq;
   using System.Linq.Expressions;
   using System.Reflection;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reflection;
 using FensaFen.Core.Reflection;

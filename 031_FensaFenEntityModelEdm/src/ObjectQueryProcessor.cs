@@ -7,8 +7,8 @@ namespace FensaFen.EntityModel.Edm {
   using System.Collections;
   using System.Collections.Generic;
   using System.Data.Common;
-  using System.Data.Metadata.Edm;
-  using System.Data.Objects;
+  using System.Data.Entity.Core.Metadata.Edm;
+  using System.Data.Entity.Core.Objects;
   using System.Linq;
   
   internal class ObjectQueryProcessor {

@@ -1,8 +1,8 @@
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Collections.Generic;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System;
 using System.ComponentModel.Composition;
 using System.Reflection;
@@ -104,7 +104,7 @@ namespace FensaFen.EntityModel.Edm {
       get { return (EntityConnection) Context.Connection; }
     }
 
-    private System.Data.Objects.ObjectContext _context;
+    private System.Data.Entity.Core.Objects.ObjectContext _context;
     private EdmKey EdmKey { get; set; }
 
 

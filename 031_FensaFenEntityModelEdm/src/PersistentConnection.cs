@@ -1,6 +1,6 @@
 using System;
 using System.Data.Common;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Threading;
 using FensaFen.EntityModel;
 using FensaFen.EntityModel.Edm;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using FensaFen.Core;
 using FensaFen.EntityModel;
 

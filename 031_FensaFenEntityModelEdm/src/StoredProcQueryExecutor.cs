@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reflection;
 
@@ -41,8 +41,8 @@ namespace FensaFen.EntityModel.Edm {
       }
     }
 
-    private System.Data.EntityClient.EntityConnection Connection {
-      get { return (System.Data.EntityClient.EntityConnection)Context.Connection; }
+    private System.Data.Entity.Core.EntityClient.EntityConnection Connection {
+      get { return (System.Data.Entity.Core.EntityClient.EntityConnection)Context.Connection; }
     }
 
     private EdmKey EdmKey { get; set; }
@@ -146,7 +146,7 @@ namespace FensaFen.EntityModel.Edm {
     /// declared type.
     /// </summary>
     private ObjectParameter[] ToObjectParameters(IEnumerable<QueryParameter> esqlParameters) {
-      // Create Array of System.Data.Objects.ObjectParameter
+      // Create Array of System.Data.Entity.Core.Objects.ObjectParameter
       return esqlParameters.Select(p => p.Value == null
                                           ? new ObjectParameter(p.Name, p.ParameterType)
                                           : new ObjectParameter(p.Name, p.Value)).ToArray();

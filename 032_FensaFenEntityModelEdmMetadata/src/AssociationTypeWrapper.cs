@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 using System.Collections.ObjectModel;
 

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.CodeDom;
 using System.Linq;
-using System.Data.Metadata.Edm;
-using System.Data.Entity.Design;
-using System.Data.Mapping;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Mapping;
 using System.CodeDom.Compiler;
-using System.Data.Metadata;
+using System.Data.Entity.Core.Metadata;
 using System.Data;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using FensaFen.Core;
 
 using FensaFen.CodeGen;

@@ -1,4 +1,4 @@
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 
 namespace FensaFen.EntityModel.Edm.Metadata {
   /// <summary>

@@ -1,7 +1,7 @@
 using FensaFen.Core;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity.Design.PluralizationServices;
+using System.Data.Entity.Infrastructure.Pluralization;
 using System.Linq;
 using System.Xml.Linq;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Collections.ObjectModel;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 
 using FensaFen.CodeGen;
 

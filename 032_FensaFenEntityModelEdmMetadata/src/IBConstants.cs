@@ -1,6 +1,6 @@
 using FensaFen.Core;
 using System;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Xml.Linq;
 
 namespace FensaFen.EntityModel.Edm.Metadata {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using System.Data.Entity.Design;
-using System.Data.Mapping;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Mapping;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Xml;
 
 namespace FensaFen.EntityModel.Edm.Metadata {
@@ -66,10 +66,10 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     }
 
     public override ItemCollection CreateItemCollection(IEnumerable<XmlReader> readers, out IList<EdmSchemaError> errors) {
-      return MetadataItemCollectionFactory.CreateStorageMappingItemCollection(
+      return StorageMappingItemCollection.Create(
          _edmItemCollection,
          _storeItemCollection,
-         readers,
+         readers, null,
          out errors);
     }
   }
@@ -83,7 +83,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     }
 
     public override ItemCollection CreateItemCollection(IEnumerable<XmlReader> readers, out IList<EdmSchemaError> errors) {
-      return MetadataItemCollectionFactory.CreateStoreItemCollection(readers, out errors);
+      return StoreItemCollection.Create(readers, null, null, out errors);
     }
 
   }

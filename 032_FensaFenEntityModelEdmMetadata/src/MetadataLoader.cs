@@ -1,9 +1,9 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Data.Entity.Design;
-using System.Data.Mapping;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Mapping;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -73,7 +73,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
         }
 
         IList<EdmSchemaError> errors = null;
-        var edmItemCollection = MetadataItemCollectionFactory.CreateEdmItemCollection(readers, out errors);
+        var edmItemCollection = EdmItemCollection.Create(readers, null, out errors);
 
         // Note: don't include referenceSchemas, since we can't process errors for them.
         // This will only process the errors for the sourceFile

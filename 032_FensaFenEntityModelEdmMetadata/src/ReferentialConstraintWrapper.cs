@@ -1,6 +1,6 @@
 using FensaFen.Core;
 using System.Collections.Generic;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 
 namespace FensaFen.EntityModel.Edm.Metadata {
