@@ -10,6 +10,8 @@ using FensaFen.Core;
 using FensaFen.Core.ComponentModel;
 using FensaFen.Validation;
 using IDataErrorInfo = System.ComponentModel.IDataErrorInfo;
+using INotifyDataErrorInfo = System.ComponentModel.INotifyDataErrorInfo;
+using DataErrorsChangedEventArgs = System.ComponentModel.DataErrorsChangedEventArgs;
 
 namespace FensaFen.EntityModel
 {

@@ -7,8 +7,6 @@ using System.Runtime.Serialization;
 
 using FensaFen.Core;
 using FensaFen.Core.Reflection;
-using FensaFen.EntityModel.Metadata;
-using FensaFen.Linq.Visitor;
 using FensaFen.Validation;
 using FensaFen.Core.ComponentModel;
 using System.ComponentModel;

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 
 using FensaFen.Core;
 using FensaFen.Core.Composition;
-using FensaFen.EntityModel.Core;
 using FensaFen.Linq;
 
 namespace FensaFen.EntityModel {

@@ -1,6 +1,5 @@
 using System;
 using FensaFen.Core;
-using FensaFen.Core.Util;
 
 namespace FensaFen.EntityModel {
 

@@ -82,9 +82,9 @@ namespace FensaFen.EntityModel {
     FetchStrategy ResolvedFetchStrategy { get; set; }
 
     /// <summary>
-    /// Read-only here, though AbstractEntityFinder also exposes a setter.
+    /// The changed objects returned from the server; EntityManager assigns them after a fetch.
     /// </summary>
-    IList ChangedObjects {get;}
+    IList ChangedObjects {get; set;}
     bool WasFetched { get; set; } 
     void Reset();
   }

@@ -49,7 +49,7 @@ namespace FensaFen.EntityModel {
     /// </summary>
     internal EntityCacheState(EntityManager entityManager, IEnumerable entities) {
       Initialize(entityManager);
-      _entityWrappers = EntityWrapper.WrapAll(entities).ToList();
+      _entityWrappers = EntityAspect.WrapAll(entities).ToList();
       if (entityManager != null) {
         _tempIds = new UniqueIdCollection(
           IdFixupHelper.ValidateTempIds(entityManager, EntityWrappers)
@@ -179,7 +179,7 @@ namespace FensaFen.EntityModel {
     /// it then merges the later changes that were not present when the EntityCacheState was saved.
     /// </remarks>
     public void Merge(EntityManager entityManager, RestoreStrategy strategy) {
-      IEnumerable<IGrouping<Type, EntityWrapper>> groupsToMerge;
+      IEnumerable<IGrouping<Type, EntityAspect>> groupsToMerge;
       if (_entityManager != null) {
         // in this branch both EntityManagers are local to this app domain.
         var clone = DeepClone();
@@ -233,7 +233,7 @@ namespace FensaFen.EntityModel {
 
     }
 
-    private void FixupTempIds(EntityManager manager, IEnumerable<IGrouping<Type, EntityWrapper>> entityWrappersGroupedByType) {
+    private void FixupTempIds(EntityManager manager, IEnumerable<IGrouping<Type, EntityAspect>> entityWrappersGroupedByType) {
       UniqueIdMap idMap = null;
       // Each property that holds a temp id is processed once, however many temp ids it has.
       var propertiesWithTempIds = _tempIds.Select(uid => uid.Property).Distinct();
@@ -288,7 +288,7 @@ namespace FensaFen.EntityModel {
 
     }
 
-    private void DoEntityKeyFixup(EntityWrapper anEntity, IDictionary idMap, UniqueId uniqueId, DataEntityProperty relatedProperty, long tempId) {
+    private void DoEntityKeyFixup(EntityAspect anEntity, IDictionary idMap, UniqueId uniqueId, DataEntityProperty relatedProperty, long tempId) {
       // if found then recurse
       if (uniqueId.Property == relatedProperty) {
         // Ensures we fix the related entity only once if it's valid, or stop if it's a cyclic situation
@@ -348,13 +348,13 @@ namespace FensaFen.EntityModel {
       return tempIdFixupMap;
     }
 
-    private IList<EntityWrapper> EntityWrappers {
+    private IList<EntityAspect> EntityWrappers {
       get { return _entityWrappers; }
       // The grouping is cached, so any new wrapper list has to discard it.
       set { _entityWrappers = value; _entityWrappersGroupedByType = null; }
     }
 
-    private IEnumerable<IGrouping<Type, EntityWrapper>> EntityWrappersGroupedByType {
+    private IEnumerable<IGrouping<Type, EntityAspect>> EntityWrappersGroupedByType {
       get {
         if (_entityWrappersGroupedByType == null) {
           _entityWrappersGroupedByType = EntityWrappers.GroupBy(ew => ew.Entity.GetType()).ToList();
@@ -368,10 +368,10 @@ namespace FensaFen.EntityModel {
       get {
       // Need to keep this property distinct from DataContractSerializer, since this collection contains any POCO entities
       // and POCO entities are NOT serializable by DataContractSerializer.
-        return EntityWrappers.Select(w => (w is PocoEntityWrapper) ? (Object) w : w.Entity).ToList();
+        return EntityWrappers.Select(w => (w is PocoEntityAspect) ? (Object) w : w.Entity).ToList();
       }
       // Used on deserialization; this setter resets the cached grouping.
-      set { EntityWrappers = EntityWrapper.WrapAll(value).ToList(); }
+      set { EntityWrappers = EntityAspect.WrapAll(value).ToList(); }
     }
 
     [DataMember]
@@ -421,8 +421,8 @@ namespace FensaFen.EntityModel {
     #region Private fields
 
     private EntityManager _entityManager;
-    private IList<EntityWrapper> _entityWrappers;
-    private IEnumerable<IGrouping<Type, EntityWrapper>> _entityWrappersGroupedByType;
+    private IList<EntityAspect> _entityWrappers;
+    private IEnumerable<IGrouping<Type, EntityAspect>> _entityWrappersGroupedByType;
 
     private DataSourceResolver _dataSourceResolver;
     private UniqueIdCollection _tempIds;

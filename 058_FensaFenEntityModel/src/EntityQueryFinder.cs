@@ -150,7 +150,7 @@ namespace FensaFen.EntityModel {
     /// </summary>
     /// <param name="wrapper">Entity potentially detached as result of query or exists in an accumulated gesture</param>
     /// <returns>True if deletion logic succeeded</returns>
-    private bool DetachIfGhostEntity(EntityWrapper wrapper, Guid queryGuid) {
+    private bool DetachIfGhostEntity(EntityAspect wrapper, Guid queryGuid) {
       // A matching id means the entity came back in these results. Only Unchanged entities are
       // removed, so pending edits survive. Returns true only when the entity was removed.
       if (wrapper.CurrentQueryId == queryGuid)

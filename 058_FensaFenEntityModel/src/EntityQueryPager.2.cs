@@ -5,7 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using FensaFen.Core;
 using FensaFen.Linq;
-using IPS = FensaFen.Core.IPredicateDescription;
+using IPS = FensaFen.Linq.IPredicateDescription;
 
 namespace FensaFen.EntityModel {
   /// <summary>

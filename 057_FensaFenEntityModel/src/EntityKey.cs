@@ -1,0 +1,5 @@
+using System;
+namespace FensaFen.EntityModel {
+  public class EntityKey {
+  }
+}
