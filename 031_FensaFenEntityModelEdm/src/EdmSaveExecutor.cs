@@ -10,7 +10,7 @@ using System.Reflection;
 using FensaFen.Core;
 using FensaFen.Core.Composition;
 using St = System.Threading;
-using Sd = System.Data;
+using Sd = System.Data.Entity;
 
 namespace FensaFen.EntityModel.Edm {
 
@@ -408,7 +408,7 @@ namespace FensaFen.EntityModel.Edm {
     }
 
     private List<EntityAspect> GetEntityAspectsWithErrors(Exception e) {
-      var ex = e as Sd.UpdateException;
+      var ex = e as Sd.Core.UpdateException;
       if (ex == null) return null;
       // Relationship entries are left out, since only entity entries carry the records that are
       // reported back as faulty.
@@ -420,7 +420,7 @@ namespace FensaFen.EntityModel.Edm {
     private static Exception GetInnerException(Exception ex) {
       // For update failures the innermost exception is returned, since it usually holds the
       // database's own message.
-      if (typeof(Sd.UpdateException).IsAssignableFrom(ex.GetType())) {
+      if (typeof(Sd.Core.UpdateException).IsAssignableFrom(ex.GetType())) {
         var innerEx = ex;
         while (innerEx.InnerException != null) innerEx = innerEx.InnerException;
         return innerEx;
