@@ -1766,7 +1766,7 @@ namespace FensaFen.EntityModel {
     }
     void IEntityManagerAsync.EndConnect(IAsyncResult asyncResult) {
       AsyncResult aResult = (AsyncResult)asyncResult;
-      BaseOperation op = aResult.End();
+      var op = aResult.End();
     }
 
     /// <summary>
@@ -2454,7 +2454,7 @@ namespace FensaFen.EntityModel {
       EntityGroup eGroup = EntityGroup.Create(entityType);
       this.AddEntityGroup(eGroup);
       eGroup.AcceptChanges();
-      DataSourceKey dsKey = this.DataSourceResolver.GetDataSourceKey(entityType);
+      IDataSourceKey dsKey = this.DataSourceResolver.GetDataSourceKey(entityType);
       // force loading containing assemblies to create missing complete relationships.
       MetadataStore.InitializeEntityRelations(entityType.Assembly);
 

@@ -127,12 +127,20 @@ namespace FensaFen.EntityModel {
     DataSourceOnly = 1,
     DataSourceThenCache = 2,
     Optimized = 3,
-    DataSourceAndCache = 4
+    DataSourceAndCache = 4,
+    /// <summary>
+    /// No fetch at all: a navigation returns what it already holds.
+    /// </summary>
+    None = 5
   }
 
   public enum FixupTempIds {
     All = 0,
-    InSaveListOnly = 1
+    InSaveListOnly = 1,
+    /// <summary>
+    /// No temp id fixup.
+    /// </summary>
+    None = 2
   }
 
   public enum GuidOrdering {

@@ -21,7 +21,7 @@ namespace FensaFen.EntityModel {
     /// Constructor
     /// </summary>
     public EntityQuery()
-      : this(null) {
+      : this((string)null) {
     }
 
     /// <summary>

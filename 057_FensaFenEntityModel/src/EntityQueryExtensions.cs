@@ -125,12 +125,12 @@ namespace FensaFen.EntityModel {
     public static TQuery Filter<TQuery>(this TQuery query, EntityQueryFilterCollection filters)
       where TQuery : ITypedEntityQuery {
       // The query must actually be an EntityQuery; any other ITypedEntityQuery fails this cast.
-      EntityQuery baseQuery = (EntityQuery)query;
+      EntityQuery baseQuery = (EntityQuery)(object)query;
       var visitor = new EntityQueryFilterVisitor(filters);
       // The visitor builds the filtered query, and the result is cast back so callers keep their
       // static query type.
       var newQuery = visitor.FilterQuery(baseQuery);
-      return (TQuery)newQuery;
+      return (TQuery)(object)newQuery;
     }
 
     /// <summary>
@@ -157,12 +157,12 @@ namespace FensaFen.EntityModel {
       where T : class
       where TQuery : ITypedEntityQuery {
       // The query must be a concrete EntityQuery here as well.
-      EntityQuery baseQuery = (EntityQuery)query;
+      EntityQuery baseQuery = (EntityQuery)(object)query;
       var visitor = new EntityQueryFilterVisitor();
       // This visitor carries only this one filter, for entities of type T.
       visitor.AddFilter(filter);
       var newQuery = visitor.FilterQuery(baseQuery);
-      return (TQuery)newQuery;
+      return (TQuery)(object)newQuery;
     }
 
     /// <summary>
@@ -176,10 +176,10 @@ namespace FensaFen.EntityModel {
       where TQuery : ITypedEntityQuery
     {      
       // Include works only on concrete EntityQuery instances.
-      EntityQuery baseQuery = (EntityQuery)query;
+      EntityQuery baseQuery = (EntityQuery)(object)query;
       // The path is passed as-is; whether it can be resolved is not checked here.
       // GetIncludedEntityTypes resolves paths later and skips any that fail.
-      return (TQuery)baseQuery.AddIncludePaths(new string[] { propertyPath });
+      return (TQuery)(object)baseQuery.AddIncludePaths(new string[] { propertyPath });
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ namespace FensaFen.EntityModel {
     /// <param name="expr"></param>
     /// <returns></returns>
     public static IEntityQuery<T> Include<T>(this IEntityQuery<T> query, Expression<Func<T, object>> expr) {
-      EntityQuery baseQuery = (EntityQuery)query;
+      EntityQuery baseQuery = (EntityQuery)(object)query;
       // The lambda is turned into the dotted string form used by the string-based Include. For
       // example, x => x.Customer becomes "Customer".
       string ip = FensaFen.Core.PropertyPath.For<T>(expr);

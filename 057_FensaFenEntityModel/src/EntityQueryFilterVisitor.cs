@@ -29,7 +29,7 @@ namespace FensaFen.EntityModel {
     }
 
     public void AddFilter(Type type, Func<IQueryable, IQueryable> transformFunc, bool canReplaceIfAlreadyExists = false) {
-      var query = (EntityQuery)transformFunc(EntityQuery.Create(type));
+      var query = (EntityQuery)transformFunc((IQueryable)EntityQuery.Create(type));
       AddOrReplace(type, query, canReplaceIfAlreadyExists);
     }
 

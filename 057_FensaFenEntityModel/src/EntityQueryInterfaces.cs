@@ -19,7 +19,7 @@ namespace FensaFen.EntityModel {
   /// A strongly typed, LINQ composable query.
   /// </summary>
   /// <typeparam name="T">The type of element returned.</typeparam>
-  public interface IEntityQuery<T> : IEntityQuery, IOrderedQueryable<T> {
+  public interface IEntityQuery<T> : ITypedEntityQuery, IOrderedQueryable<T> {
 
     /// <summary>
     /// The type of the elements returned by the query.

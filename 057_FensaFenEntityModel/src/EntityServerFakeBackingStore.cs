@@ -215,7 +215,7 @@ namespace FensaFen.EntityModel {
             this.EntityManager.Clear();
           }
           var rs = new RestoreStrategy(false, false, mergeStrategy);
-          this.EntityManager.CacheStateManager.RestoreCacheState(stream: stream, restoreStrategy: rs, useBinaryFormat: useBinaryFormat);
+          this.EntityManager.CacheStateManager.RestoreCacheState(stream: stream, strategy: rs, useBinaryFormat: useBinaryFormat);
           this.EntityManager.AcceptChanges();
         }
       }

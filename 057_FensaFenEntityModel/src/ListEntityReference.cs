@@ -64,7 +64,7 @@ namespace FensaFen.EntityModel {
       if (fStrat == FetchStrategy.None) return InternalList;
 
       // If not ReloadStrategy and has already been traversed, return current value
-      if (erStrategy.LoadStrategy == LoadStrategy.AllowCache && IsLoaded)
+      if (erStrategy.LoadStrategy == EntityReferenceLoadStrategy.Lazy && IsLoaded)
         return InternalList;
 
       // If entity is a pending entity, return the pending entity

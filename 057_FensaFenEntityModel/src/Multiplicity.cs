@@ -17,6 +17,11 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// Zero to many.
     /// </summary>
-    Many
+    Many,
+
+    /// <summary>
+    /// Zero or more (the target of an optional one-to-many relation).
+    /// </summary>
+    ZeroOrMore
   }
 }

@@ -23,7 +23,11 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// The save operation completed normally.
     /// </summary>
-    Normal = 4
+    Normal = 4,
+    /// <summary>
+    /// No save has run.
+    /// </summary>
+    None = 5
   };
 
 }

@@ -93,7 +93,7 @@ namespace FensaFen.EntityModel {
       if (FromWrapper.IsPendingEntity) return CreateOrFindPendingEntity(strategy);
 
       // If not ReloadStrategy and has already been traversed, return current value
-      if (strategy.LoadStrategy == LoadStrategy.AllowCache && IsLoaded)
+      if (strategy.LoadStrategy == EntityReferenceLoadStrategy.Lazy && IsLoaded)
         return TypedValue;
 
       // Need to query, but if query does not happen, return the current value

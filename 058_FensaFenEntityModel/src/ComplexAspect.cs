@@ -6,7 +6,7 @@ namespace FensaFen.EntityModel {
   /// <summary>
   /// An object that provides services for a ComplexObject.
   /// </summary>
-  public class ComplexAspect {
+  public partial class ComplexAspect {
     /// <summary>
     /// ComplexAspect constructor.
     /// </summary>
@@ -31,7 +31,7 @@ namespace FensaFen.EntityModel {
     /// If the ComplexObject is not contained by a Complex Property, this will be null.
     /// </summary>
     public DataEntityProperty ParentProperty {
-      get { return _co.ParentProperty; }
+      get { return _parentProperty; }
     }
 
     /// <summary>
@@ -39,7 +39,7 @@ namespace FensaFen.EntityModel {
     /// If the ComplexObject is not contained by an Entity hierachy, this will be null.
     /// </summary>
     public Entity ParentEntity {
-      get { return _co.ParentEntity; }
+      get { return GetParentEntity(); }
     }
 
     /// <summary>
@@ -48,28 +48,28 @@ namespace FensaFen.EntityModel {
     /// hierachy, this will be null.
     /// </summary>
     public DataEntityProperty ParentEntityProperty {
-      get { return _co.ParentEntityProperty; }
+      get { return GetParentEntityProperty(); }
     }
 
     /// <summary>
     /// VerifierEngine for the ComplexObject.  Used in assembling validation.
     /// </summary>
     public FensaFen.Validation.VerifierEngine VerifierEngine {
-      get { return _co.VerifierEngine; }
+      get { return GetVerifierEngine(); }
     }
 
     /// <summary>
     /// EntityManager in Template context, if any.
     /// </summary>
     public EntityManager EntityManager {
-      get { return _co.EntityManager; }
+      get { return GetEntityManager(); }
     }
 
     /// <summary>
     /// The EntityMetaData, if any, for the ComplexObject.
     /// </summary>
     public EntityMetadata EntityMetadata {
-      get { return _co.EntityMetadata; }
+      get { return GetEntityMetadata(); }
     }
     #endregion
 
@@ -83,7 +83,7 @@ namespace FensaFen.EntityModel {
     public object GetValue(string propertyName) {
       // Looks the property up by name on each call. An unknown name throws instead of returning
       // null.
-      return _co.GetDataProperty(propertyName).GetValue(_co);
+      return FindDataProperty(propertyName).GetValue(_co);
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ namespace FensaFen.EntityModel {
     /// <param name="propertyName">Property name.</param>
     /// <returns>DataEntityProperty with specified name.</returns>
     public DataEntityProperty GetDataProperty(string propertyName) {
-      return _co.GetDataProperty(propertyName);
+      return FindDataProperty(propertyName);
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ namespace FensaFen.EntityModel {
     /// against the Entity or ComplexObject being manipulated by this Aspect.
     /// </summary>
     public ICollection<VerifierResult> ValidationErrors {
-      get { return _co.ValidationErrors; }
+      get { return ValidationErrorList; }
     }
     #endregion
 

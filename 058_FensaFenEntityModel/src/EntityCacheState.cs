@@ -8,6 +8,7 @@ using System.Runtime.Serialization;
 using System.Xml;
 
 using FensaFen.Core;
+using FensaFen.Core.Composition;
 
 namespace FensaFen.EntityModel {
   /// <summary>
@@ -133,7 +134,7 @@ namespace FensaFen.EntityModel {
 
     private static IList<Type> GetDefaultKnownTypes() {
       // instantiate a dummy resolver and probe all keynames within our metadata; causing all potentialy used IdGenerators to be instantiated.
-      var dummyResolver = new DataSourceResolver("", false);
+      var dummyResolver = new DataSourceResolver("", CompositionContext.Default);
       // Asking for each distinct data source key name instantiates the id generators those keys
       // use, so their types can be listed as known types.
       EntityMetadataStore.Instance.GetEntityTypes().Select(
@@ -158,7 +159,7 @@ namespace FensaFen.EntityModel {
       }
       // AdoPlus queries are known types, but we don't know if they are present yet. They are JIT'd when traffic goes through to the server.
       // The fact that they're known types is workaround to the WCF communication issue around empty objects/collections
-      knownTypes.AddRange(KnownTypeHelper.GetServiceKnownTypes());
+      knownTypes.AddRange(KnownTypeHelper.GetServiceKnownTypes(null));
       return knownTypes;
 
     }
@@ -178,7 +179,7 @@ namespace FensaFen.EntityModel {
     /// 2) The client saves its current state, makes changes locally, and then restores its pre-saved state in which
     /// it then merges the later changes that were not present when the EntityCacheState was saved.
     /// </remarks>
-    public void Merge(EntityManager entityManager, RestoreStrategy strategy) {
+    public List<Tuple<EntityKey, EntityAspect>> Merge(EntityManager entityManager, RestoreStrategy strategy) {
       IEnumerable<IGrouping<Type, EntityAspect>> groupsToMerge;
       if (_entityManager != null) {
         // in this branch both EntityManagers are local to this app domain.
@@ -188,6 +189,8 @@ namespace FensaFen.EntityModel {
         groupsToMerge = this.EntityWrappersGroupedByType;
 
       }
+      // The keys are taken before the temp id fixup, so each can be paired with its merged entity.
+      var sourceKeys = groupsToMerge.SelectMany(g => g).Select(w => Tuple.Create(w, w.EntityKey)).ToList();
       // Temp ids are renumbered before the merge so that imported temp keys can't collide with
       // temp keys the target manager has already issued.
       FixupTempIds(entityManager, groupsToMerge);
@@ -208,6 +211,7 @@ namespace FensaFen.EntityModel {
       if (strategy.RestoreQueryStrategy && ((DefaultQueryStrategy) != null)) {
         entityManager.DefaultQueryStrategy = DefaultQueryStrategy;
       }
+      return sourceKeys.Select(t => Tuple.Create(t.Item2, entityManager.FindEntityWrapper(t.Item1.EntityKey, true))).ToList();
     }
 
     internal EntityCacheState DeepClone() {
@@ -305,7 +309,7 @@ namespace FensaFen.EntityModel {
       var idx = anEntity.EntityGroup.KeyProperties.IndexOf(relatedProperty);
       var vals = anEntity.EntityKey.Values.ToArray();
       vals[idx] = val;
-      var testKey = new EntityKey(anEntity.GetType(), vals);
+      var testKey = new EntityKey(anEntity.Entity.GetType(), vals);
       // Probes whether another entity already holds the new key value before it is assigned.
       var existingEntity = anEntity.EntityGroup.FindEntityWrapper(testKey, false);
 

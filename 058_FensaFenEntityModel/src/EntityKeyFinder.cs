@@ -103,7 +103,7 @@ namespace FensaFen.EntityModel {
     /// <param name="wrappers">Entities from cache matching query criteria without Skip or Take</param>
     /// <param name="queryQuid">ID of the EntityQuery</param>
     /// <returns>A new subset of list of Entities without any Ghosts</returns>
-    protected IEnumerable<EntityWrapper> RemoveGhosts(IEnumerable<EntityWrapper> wrappers, Guid queryQuid) {
+    protected IEnumerable<EntityAspect> RemoveGhosts(IEnumerable<EntityAspect> wrappers, Guid queryQuid) {
       // Runs lazily: nothing is removed until the sequence is enumerated. A removed wrapper is
       // never yielded.
       var mergeStrategy = this.QueryStrategy.MergeStrategy;
@@ -170,8 +170,8 @@ namespace FensaFen.EntityModel {
     /// Find the specified <see cref="EntityKey" /> in any of the <see cref="EntityGroup" />s this finder describes
     /// </summary>
     /// <param name="key">The <see cref="EntityKey" /> to search for</param>
-    /// <returns>An <see cref="EntityWrapper"/> or <c>null</c></returns>
-    private EntityWrapper FindEntityWrapper(EntityKey key) {
+    /// <returns>An <see cref="EntityAspect"/> or <c>null</c></returns>
+    private EntityAspect FindEntityWrapper(EntityKey key) {
       // The first group that holds the key wins.
       var result = (from g in _entityGroups 
                     select g.FindEntityWrapper(key, false)).Where(w => w != null).FirstOrDefault();
@@ -184,7 +184,7 @@ namespace FensaFen.EntityModel {
     /// Result is set at once.
     /// </summary>
     private void ExecuteFindThenFetch() {
-      var results = new List<EntityWrapper>();
+      var results = new List<EntityAspect>();
       var missingKeyList = new EntityKeyList(Query.QueryableType);
       foreach (var key in KeyQuery.Keys) {
         var wrapper = FindEntityWrapper(key);

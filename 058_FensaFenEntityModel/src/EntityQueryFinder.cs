@@ -113,7 +113,7 @@ namespace FensaFen.EntityModel {
       // recursively. A List of entities is pruned in place. Object arrays are recursed into. Any
       // other shape is left untouched.
       if (resultsType.IsCompatibleWith(typeof(Entity))) {
-        DetachIfGhostEntity((Entity)results, queryGuid);
+        DetachIfGhostEntity(EntityAspect.Wrap(results), queryGuid);
       } else if (resultsType.IsAnonymousType(true)) {
         var entities = results.Deconstruct(true);
         DetachGhosts(entities, queryGuid);
@@ -124,7 +124,7 @@ namespace FensaFen.EntityModel {
           // ToList finishes detaching before any removal, so the list is never modified while it
           // is being enumerated.
           var ghostList = (from e in list.Cast<Entity>()
-                           where DetachIfGhostEntity(e, queryGuid)
+                           where DetachIfGhostEntity(e.EntityAspect, queryGuid)
                            select e).ToList();
           if (ghostList.Count > 0) {
             ghostList.ForEach(g => list.Remove(g)); 
