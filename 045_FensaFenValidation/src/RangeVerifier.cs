@@ -49,7 +49,7 @@ namespace FensaFen.Validation {
       }
       if (MaxValue.HasValue) {
         hi = IncludeMaxEndpoint ? MaxValueResource : MaxValueExclusiveResource;
-        hi = string.Format(hi, DisplayName, MaxValue.Value);
+        hi = string.Format(hi, DisplayName, MinValue, MaxValue.Value);
       }
       if (hi != null && lo != null) {
         var and = VerifierErrorMessageManager.VerifierAnd;

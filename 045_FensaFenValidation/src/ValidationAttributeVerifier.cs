@@ -113,8 +113,8 @@ namespace FensaFen.Validation {
     /// <summary>
     /// Shared, read-only applicability answers avoid allocating one per call.
     /// </summary>
-    private VerifierApplicability _applicable = new VerifierApplicability(VerifierApplicabilityCode.Yes);
-    private VerifierApplicability _notApplicable = new VerifierApplicability(VerifierApplicabilityCode.No);
+    private VerifierApplicability _applicable = new VerifierApplicability(VerifierApplicabilityCode.Yes, string.Empty);
+    private VerifierApplicability _notApplicable = new VerifierApplicability(VerifierApplicabilityCode.No, string.Empty);
 
   }
 }

@@ -345,7 +345,7 @@ namespace FensaFen.Validation {
     }
 
     internal void AddTriggerBase(TriggerItem triggerItem) {
-      var triggerLink = new TriggerLink(triggerItem);
+      var triggerLink = new TriggerLink(triggerItem, null, false);
       AddTriggerLink(triggerLink);
     }
 

@@ -34,7 +34,7 @@ namespace FensaFen.Validation {
     private void UpdateVerifierArgs(VerifierArgs args) {
       args.SortValue = SortValue;
       args.Tag = Tag;
-      if (ExecutionModes != VerifierExecutionModes.Default) {
+      if (ExecutionModes != VerifierExecutionModes.Inherit) {
         args.VerifierOptions.ExecutionModes = ExecutionModes;
       }
       if (!String.IsNullOrEmpty(ErrorMessage)) {
