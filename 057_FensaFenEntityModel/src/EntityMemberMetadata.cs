@@ -23,8 +23,8 @@ namespace FensaFen.EntityModel {
 
     private void Initialize() {
       if (this.Member == null) return;
-      // Present is the default when the member carries no VerifierSetterOptionsAttribute.
-      VerifierSetterOptions = VerifierSetterOptions.Present;
+      // Both is the default when the member carries no VerifierSetterOptionsAttribute.
+      VerifierSetterOptions = VerifierSetterOptions.Both;
       var atr = this.Member.GetAttribute<VerifierSetterOptionsAttribute>();
       if (atr != null) {
         VerifierSetterOptions = atr.Options;

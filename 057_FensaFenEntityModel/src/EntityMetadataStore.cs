@@ -145,7 +145,7 @@ namespace FensaFen.EntityModel {
         Type[] subtypes;
         if (!_selfAndSubclassTypeMap.TryGetValue(entityType, out subtypes)) {
           // The result is cached per type; later changes are not seen.
-          subtypes = entityType.GetTypesImplementing(entityType.Assembly);
+          subtypes = ReflectionFns.GetTypesImplementing(entityType, entityType.Assembly);
           _selfAndSubclassTypeMap[entityType] = subtypes;
         }
         return subtypes;
@@ -278,7 +278,7 @@ namespace FensaFen.EntityModel {
     }
 
     private void InitializeEntityRelationsCore(Assembly assembly) {
-      var types = typeof(IEntityRelations).GetTypesImplementing(assembly);
+      var types = ReflectionFns.GetTypesImplementing(typeof(IEntityRelations), assembly);
       types.ForEach(t => {
         object instance;
         try {

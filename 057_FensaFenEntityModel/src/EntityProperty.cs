@@ -263,10 +263,10 @@ namespace FensaFen.EntityModel {
     private static bool IsNavigationPropertyType(Type propertyType) {
       // For a generic type such as a list of orders, the test is applied to its generic argument.
       // For a non-generic type it is applied to the type itself.
-      if (propertyType.IsPredefinedType() ) 
+      if (TypeFns.IsPredefinedType(propertyType) ) 
         return false;
       
-      var genericArgument = propertyType.GetGenericArgument();
+      var genericArgument = TypeFns.GetGenericArgument(propertyType);
       if (genericArgument == null) {
         return typeof(IEntity).IsAssignableFrom(propertyType);
       } else {
@@ -307,7 +307,7 @@ namespace FensaFen.EntityModel {
       // For user-defined types, only properties of predefined types are kept. Each becomes a
       // DataEntityProperty with no concurrency strategy, and [Key] marks it as part of the key.
       var scalarProperties = from p in properties
-                         where p.PropertyType.IsPredefinedType(true)
+                         where TypeFns.IsPredefinedType(p.PropertyType, true)
                          select BuildDataEntityProperty(entityType, p);
 
       return scalarProperties.OfType<EntityProperty>().ToList();
@@ -332,7 +332,7 @@ namespace FensaFen.EntityModel {
             // The accessor delegates are built lazily from PropertyInfo. A null PropertyInfo
             // therefore surfaces only on the first get or set through these delegates.
             if (_getFunc == null)
-                _getFunc = this.PropertyInfo.BuildPropertyGet();
+                _getFunc = MemberInfoFns.BuildPropertyGet(this.PropertyInfo);
             return _getFunc;
         }
     }
@@ -345,7 +345,7 @@ namespace FensaFen.EntityModel {
         get
         {
             if (_setFunc == null)
-                _setFunc = this.PropertyInfo.BuildPropertySet();
+                _setFunc = MemberInfoFns.BuildPropertySet(this.PropertyInfo);
             return _setFunc;
         }
     }

@@ -25,7 +25,7 @@ namespace FensaFen.EntityModel {
       // ToDictionary throws ArgumentException on duplicate names or duplicate PropertyInfo, and on
       // a null PropertyInfo key.
       _map = Items.ToDictionary(ep => ep.Name, ep => ep);
-      _mapMi = Items.ToDictionary(ep => ep.PropertyInfo, ep => ep);
+      _mapMi = Items.ToDictionary(ep => (MemberInfo)ep.PropertyInfo, ep => ep);
     }
 
     private static IList<EntityProperty> ReorderAndAssignOrdinals(IEnumerable<EntityProperty> properties) {

@@ -36,7 +36,7 @@ namespace FensaFen.EntityModel {
 
     [DataMember(Order = 1)]
     public SerializedExpression SerializedExpression {
-      get { return _query.Expression.ToSerializedExpression(); }
+      get { return SerializedExpression.ToSerializedExpression(_query.Expression); }
       // Rebuilding replaces _query, so the Order 2 members must be set after this one.
       set { _query = CreateActualQuery(_queryableType, value.ToExpression()); }
     }

@@ -1,5 +1,5 @@
 namespace FensaFen.EntityModel {
-  internal interface INotificationCallbackManager {
+  internal interface INotificationCallbackManager : System.IDisposable {
     /// <summary>
     /// Server-side handling of notification subscriptions; Initialize prepares the manager.
     /// </summary>

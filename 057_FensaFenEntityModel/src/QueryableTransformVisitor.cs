@@ -36,7 +36,7 @@ namespace FensaFen.EntityModel {
     private static MethodInfo FindMatchingQueryableMethod(MethodInfo method) {
       // find matching method among all queryable methods;
       var paramTypes = method.GetParameters().Select(p => TransformQueryableType(p.ParameterType)).ToArray();
-      var queryableMethod = typeof(Queryable).FindMethod(method.Name, BindingFlags.Static | BindingFlags.Public, paramTypes);
+      var queryableMethod = TypeFns.FindMethod(typeof(Queryable), method.Name, BindingFlags.Static | BindingFlags.Public, paramTypes);
       // note returns IQueryable method and generic param types match that of input types; fix up.
       var otherQueryableMethod = queryableMethod.MakeGenericMethod(method.GetGenericArguments());
       return otherQueryableMethod;

@@ -139,7 +139,7 @@ namespace FensaFen.EntityModel {
       bindingElements.Add(transportElm);
 
       var msgEncodingElm = new GZipMessageEncodingBindingElement();
-      SetReaderQuotas(msgEncodingElm.ReaderQuotas);
+      SetReaderQuotas(((BinaryMessageEncodingBindingElement)msgEncodingElm.InnerMessageEncodingBindingElement).ReaderQuotas);
       bindingElements.Insert(0, msgEncodingElm);
 
       var customBinding = new CustomBinding(bindingElements);
@@ -239,7 +239,7 @@ namespace FensaFen.EntityModel {
       bindingElements.Add(transportElm);
 
       var msgEncodingElm = new GZipMessageEncodingBindingElement();
-      SetReaderQuotas(msgEncodingElm.ReaderQuotas);
+      SetReaderQuotas(((BinaryMessageEncodingBindingElement)msgEncodingElm.InnerMessageEncodingBindingElement).ReaderQuotas);
       bindingElements.Insert(0, msgEncodingElm);
 
       var customBinding = new CustomBinding(bindingElements);

@@ -406,7 +406,7 @@ namespace FensaFen.EntityModel {
         if (referencesOfFrom.Any(r => !r.IsEmpty && r != this)) {
           // The exception is thrown only when a key-part value would actually change; assigning
           // the same key values is allowed.
-          if (fkProperties.Any((p, i) => p.IsPartOfKey && !Object.Equals(fromWrapper.GetValueRaw(p), toWrapper.GetValueRaw(toProperties[i])))) {
+          if (fkProperties.Where((p, i) => p.IsPartOfKey && !Object.Equals(fromWrapper.GetValueRaw(p), toWrapper.GetValueRaw(toProperties[i]))).Any()) {
             string msg = String.Format("You may not change the entity’s EntityKey (currently ‘{0}’) while any of its related, dependent " + 
               "entities are in the entity cache. Are you sure you want to change the EntityKey? " + 
               "Consider reordering your operations such that you set the EntityKey first. " + 

@@ -115,7 +115,7 @@ namespace FensaFen.EntityModel {
       if (resultsType.IsCompatibleWith(typeof(Entity))) {
         DetachIfGhostEntity(EntityAspect.Wrap(results), queryGuid);
       } else if (resultsType.IsAnonymousType(true)) {
-        var entities = results.Deconstruct(true);
+        var entities = AnonymousFns.Deconstruct(results, true);
         DetachGhosts(entities, queryGuid);
       } else if (resultsType.IsGenericType && resultsType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) {
         var genericArgInfo = resultsType.GetGenericArguments().First();
@@ -131,7 +131,7 @@ namespace FensaFen.EntityModel {
           }
         } else if (genericArgInfo.IsAnonymousType(true)) {
           // results not an Entity but might be anonymous type that contains entities
-          var deconstructedLists = ((IEnumerable)results).DeconstructMany(true, genericArgInfo);
+          var deconstructedLists = AnonymousFns.DeconstructMany((IEnumerable)results, true, genericArgInfo);
           foreach (var rList in deconstructedLists) {
             foreach (var item in rList) {
               DetachGhosts(item, queryGuid);

@@ -810,7 +810,7 @@ namespace FensaFen.EntityModel {
         _isDsOnly = fetchStrategy == FetchStrategy.DataSourceOnly;
       }
 
-      if (typeof(T).IsAnonymousType() && !_isCacheOnly && !_isDsOnly) {
+      if (AnonymousFns.IsAnonymousType(typeof(T)) && !_isCacheOnly && !_isDsOnly) {
         throw new ArgumentException("With anonymously type queries, only DataSourceOnly or CacheOnly FetchStrategies may be used. " +
           "This is because the local cache does not store instances of anonymous types.");
       }
