@@ -113,9 +113,9 @@ namespace FensaFen.EntityModel {
       // recursively. A List of entities is pruned in place. Object arrays are recursed into. Any
       // other shape is left untouched.
       if (resultsType.IsCompatibleWith(typeof(Entity))) {
-        DetachIfGhostEntity((Entity)results, queryGuid);
+        DetachIfGhostEntity(EntityAspect.Wrap(results), queryGuid);
       } else if (resultsType.IsAnonymousType(true)) {
-        var entities = results.Deconstruct(true);
+        var entities = AnonymousFns.Deconstruct(results, true);
         DetachGhosts(entities, queryGuid);
       } else if (resultsType.IsGenericType && resultsType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) {
         var genericArgInfo = resultsType.GetGenericArguments().First();
@@ -124,14 +124,14 @@ namespace FensaFen.EntityModel {
           // ToList finishes detaching before any removal, so the list is never modified while it
           // is being enumerated.
           var ghostList = (from e in list.Cast<Entity>()
-                           where DetachIfGhostEntity(e, queryGuid)
+                           where DetachIfGhostEntity(e.EntityAspect, queryGuid)
                            select e).ToList();
           if (ghostList.Count > 0) {
             ghostList.ForEach(g => list.Remove(g)); 
           }
         } else if (genericArgInfo.IsAnonymousType(true)) {
           // results not an Entity but might be anonymous type that contains entities
-          var deconstructedLists = ((IEnumerable)results).DeconstructMany(true, genericArgInfo);
+          var deconstructedLists = AnonymousFns.DeconstructMany((IEnumerable)results, true, genericArgInfo);
           foreach (var rList in deconstructedLists) {
             foreach (var item in rList) {
               DetachGhosts(item, queryGuid);
