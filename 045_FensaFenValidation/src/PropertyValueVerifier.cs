@@ -64,7 +64,7 @@ namespace FensaFen.Validation {
             // member metadata display name.
             if (VerifierEngine != null && VerifierEngine.PropertyNameToDisplayNameTranslator != null) _displayName = VerifierEngine.PropertyNameToDisplayNameTranslator(ApplicableType, PropertyName);
             if (string.IsNullOrEmpty(_displayName)) {
-              _displayName = MemberMetadataMap.Instance.GetMemberMetadata(_propertyInfo, null).DisplayName;
+              _displayName = MemberMetadataMap.Instance.GetMemberMetadata(_propertyInfo).DisplayName;
             }
           }
           // The result is never null, so string.Format callers can use it directly.

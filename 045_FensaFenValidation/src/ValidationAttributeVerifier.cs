@@ -9,7 +9,7 @@ namespace FensaFen.Validation {
   /// </summary>
   public class ValidationAttributeVerifier : PropertyValueVerifier {
 
-    public ValidationAttributeVerifier(Type declaringType, MemberInfo info, ValidationAttribute validationAttr) : base(new PropertyValueVerifierArgs(declaringType, info.Name)) {
+    public ValidationAttributeVerifier(Type declaringType, MemberInfo info, ValidationAttribute validationAttr) : base(new PropertyValueVerifierArgs(declaringType, info.Name, false, null)) {
 
       DeclaringType = declaringType;
       // True when the attribute was found on a type other than the one that declares the member.
