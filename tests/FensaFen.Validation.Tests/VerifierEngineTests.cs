@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
 using System.Linq;
+using FensaFen.Core.Composition;
 using FensaFen.Validation;
 using Xunit;
 
@@ -21,7 +23,8 @@ namespace FensaFen.Validation.Tests {
     public decimal Price { get; set; }
   }
 
-  /// <summary>Found by the engine as an IVerifierProvider export.</summary>
+  /// <summary>Found by the engine as an IVerifierProvider export (FensaFen.* assemblies are not probed, so
+  /// the test adds its own assembly to the CompositionHost as an application would add a catalog).</summary>
   public class OrderVerifierProvider : IVerifierProvider {
     public IEnumerable<Verifier> GetVerifiers(object verifierProviderContext) {
       yield return new DelegateVerifier<Order>("Price must be positive",
@@ -33,6 +36,7 @@ namespace FensaFen.Validation.Tests {
 
     [Fact]
     public void Validation_AttributesAndProvider_ExecuteAndBeforeSet() {
+      CompositionHost.Add(new AssemblyCatalog(typeof(OrderVerifierProvider).Assembly));
       var engine = new VerifierEngine();
       var order = new Order { Quantity = 20, Code = "TOOLONG", Customer = null, Zip = "12a", Price = 0 };
 
