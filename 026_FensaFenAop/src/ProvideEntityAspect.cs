@@ -15,6 +15,7 @@ namespace FensaFen.Aop
   using PostSharp.Aspects.Internals;
   using PostSharp.Extensibility;
   using PostSharp.Reflection;
+  using FensaFen.Core;
   using FensaFen.Core.Reflection;
   using FensaFen.EntityModel;
   using FensaFen.Validation;
