@@ -32,7 +32,7 @@ namespace FensaFen.EntityModel.Edm {
 
     }
 
-    void IDisposable.Dispose() {
+    public void Dispose() {
       _objectContext.Dispose();
       if (FensaFenConfig.Instance.ObjectServer.ServerSettings.UsePersistentDbConnectionPerSession && _connection != null) {
         CheckEntityConnection(_connection.EntityConnection);

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 
 namespace FensaFen.EntityModel.Edm {
-  internal class EdmHelperFns {
+  internal static class EdmHelperFns {
 
     /// <summary>
     /// Lists entity and complex types, leaving out types with a nested PropertyMetadata class that
@@ -22,7 +22,7 @@ namespace FensaFen.EntityModel.Edm {
       return types;
     }
 
-    public static bool IsAssignableFromByName(Type t1, Type t2) {
+    public static bool IsAssignableFromByName(this Type t1, Type t2) {
       // Interfaces are matched by full name among the interfaces t2 implements; matching by name
       // lets types from other loads of an assembly count as the same type.
       if (t1.IsInterface) { // Can't use the inheritance chain for interfaces

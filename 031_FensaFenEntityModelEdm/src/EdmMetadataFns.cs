@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
 using System.Data.Common;
+using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 
@@ -41,7 +42,7 @@ namespace FensaFen.EntityModel.Edm
             return !IsRefType(property);
         }
 
-        public static StoreGeneratedPattern GetStoreGeneratedPattern(EdmProperty item)
+        public static StoreGeneratedPattern GetStoreGeneratedPattern(this EdmProperty item)
         {
             string storeGeneratedPattern;
             // The annotation is matched by exact, case-sensitive name; a missing, non-string or
@@ -116,7 +117,7 @@ namespace FensaFen.EntityModel.Edm
             return null;
         }
 
-        public static ConcurrencyMode GetConcurrencyMode(EdmProperty property)
+        public static ConcurrencyMode GetConcurrencyMode(this EdmProperty property)
         {
             Facet lengthFacet = null;
             // A facet found under this name is cast straight to ConcurrencyMode; a property
@@ -129,7 +130,7 @@ namespace FensaFen.EntityModel.Edm
             return ConcurrencyMode.None;
         }
 
-        public static bool IsNullable(EdmProperty property)
+        public static bool IsNullable(this EdmProperty property)
         {
             return property != null && IsNullable(property.TypeUsage);
         }
@@ -143,7 +144,7 @@ namespace FensaFen.EntityModel.Edm
         }
 
 
-        public static bool IsPartOfKey(EdmProperty property)
+        public static bool IsPartOfKey(this EdmProperty property)
         {
             // Properties declared on complex types are never key members, even when the complex
             // type belongs to a key.

@@ -131,7 +131,7 @@ namespace FensaFen.EntityModel.Edm {
 
       // Accepting all changes after the save puts every entry back to Unchanged, so the refresh
       // that follows does not see stale added or modified states.
-      _context.SaveChanges(SaveOptions.AcceptAllChangesAfterSave);
+      _context.SaveChanges(System.Data.Entity.Core.Objects.SaveOptions.AcceptAllChangesAfterSave);
 
       // Must run after SaveChanges, because store-generated keys are only written back into the
       // entities by the save.

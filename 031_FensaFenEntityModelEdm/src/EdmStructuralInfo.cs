@@ -5,6 +5,7 @@ namespace FensaFen.EntityModel.Edm {
   using System.Collections.Generic;
   using System.Data;
   using System.Data.Common;
+  using System.Data.Entity.Core.Common;
   using System.Data.Entity.Core.Metadata.Edm;
   using System.Linq;
   using System.Linq.Expressions;

@@ -172,11 +172,11 @@ namespace FensaFen.EntityModel.Edm {
       Type clrType;
       // Exactly one of complex, primitive or enum must match. Any other EDM type raises
       // FensaFenException.
-      if (cspaceProperty.IsComplexType()) {
+      if (cspaceProperty.IsComplexType) {
         var complexType = typeUsage.EdmType as StructuralType;
         var ospaceType = _metadataWs.GetObjectSpaceType(complexType);
         clrType = GetClrType(ospaceType);
-      } else if (cspaceProperty.IsPrimitiveType()) {
+      } else if (cspaceProperty.IsPrimitiveType) {
         var primitiveType = typeUsage.EdmType as PrimitiveType;
         clrType = primitiveType.ClrEquivalentType;
         if (isNullable) {
@@ -189,7 +189,7 @@ namespace FensaFen.EntityModel.Edm {
         // isGuid is true for any store-generated pattern other than None, such as Identity or
         // Computed. Only primitive properties can be true.
         isGuid = cspaceProperty.GetStoreGeneratedPattern() != StoreGeneratedPattern.None;
-      } else if (cspaceProperty.IsEnumType()) {
+      } else if (cspaceProperty.IsEnumType) {
         var csType = typeUsage.EdmType as EnumType;
         var ospaceType = _metadataWs.GetObjectSpaceType(csType);
         clrType = GetClrType(ospaceType);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reflection;
+using FensaFen.Core;
 using FensaFen.Core.Reflection;
 using FensaFen.Linq;
 using System;

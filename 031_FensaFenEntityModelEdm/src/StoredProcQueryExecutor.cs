@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reflection;
+using FensaFen.Core;
 
 namespace FensaFen.EntityModel.Edm {
 

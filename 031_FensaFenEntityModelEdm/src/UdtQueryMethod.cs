@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using FensaFen.Core;
 using FensaFen.Core.Reflection;
 using FensaFen.Core.DomainServices;
 

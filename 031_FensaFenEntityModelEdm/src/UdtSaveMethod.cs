@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using FensaFen.Core;
 using FensaFen.Core.Reflection;
 
 namespace FensaFen.EntityModel.Edm {
