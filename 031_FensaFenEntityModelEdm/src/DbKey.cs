@@ -111,7 +111,7 @@ namespace FensaFen.EntityModel.Edm {
       } catch (Exception e) {
         // Every failure, including the server check, is wrapped as a data-source Connect failure
         // whose message is prefixed with the key name.
-        throw new EntityServerException("Key '" + Name + "': " + e.Message, e, PersistenceOperation.Connect, PersistenceFailure.DataSource);
+        throw new EntityServerException("Key '" + Name + "': " + e.Message, e, PersistenceOperation.Connect, PersistenceFailure.Connection);
       }
     }
     #endregion

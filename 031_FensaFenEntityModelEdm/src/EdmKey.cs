@@ -112,7 +112,7 @@ namespace FensaFen.EntityModel.Edm
       }
       catch (MetadataException ex) {
         throw new EntityServerException(GetMetadataErrorMessage(this), ex,
-          PersistenceOperation.DataSourceInitiailzation, PersistenceFailure.Exception);
+          PersistenceOperation.Connect, PersistenceFailure.Other);
       }
       catch (ArgumentException ex) {
         var message = "The connection string for Key '" + Name + "' was not found or is invalid. ";
@@ -122,12 +122,12 @@ namespace FensaFen.EntityModel.Edm
           message += " Check that either a connectionStrings element or EdmKey is defined for this key in the configuration file, or implement a custom IDataSourceKeyResolver. ";
         }
         throw new EntityServerException(message, ex,
-          PersistenceOperation.DataSourceInitiailzation, PersistenceFailure.Exception);
+          PersistenceOperation.Connect, PersistenceFailure.Other);
 
       }
       catch (Exception ex) {
         throw new EntityServerException("Key '" + Name + "': " + ex.Message, ex,
-          PersistenceOperation.DataSourceInitiailzation, PersistenceFailure.Exception);
+          PersistenceOperation.Connect, PersistenceFailure.Other);
       }
     }
     private ObjectContext CreateObjectContext() {

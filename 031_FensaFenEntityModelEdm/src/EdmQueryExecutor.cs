@@ -110,7 +110,7 @@ namespace FensaFen.EntityModel.Edm {
               msg2 += "Perhaps the query compares entities or non-primitive types.  ";
               msg2 += " For example, “Where(o => o == anOrder)” compares Order entities. ";
               msg2 += " Instead, please try “Where(o => o.Id == anOrder.Id)” which compares integer Id values.";
-              throw new EntityServerException(msg2, ex, PersistenceOperation.Query, PersistenceFailure.ParameterProblem);
+              throw new EntityServerException(msg2, ex, PersistenceOperation.Query, PersistenceFailure.Other);
 
             }
           }
@@ -216,7 +216,7 @@ namespace FensaFen.EntityModel.Edm {
       // A null type usage means a non-entity result, which is wrapped as a primitive block with no
       // navigation processing.
       if (resultTypeUsage == null) {
-        dataBlock = new PrimitiveDataBlock(result);
+        dataBlock = new PrimitiveDataBlock(result, query.ElementType);
         results = new DataQueryResultCollection(new DataQueryResult(dataBlock), queryInfo);
       } else {
         var resultType = resultTypeUsage.EdmType;
@@ -253,7 +253,7 @@ namespace FensaFen.EntityModel.Edm {
       // Manual inversion leaves caching to the caller, so the result is never classified as
       // cacheable.
       if (inversionMode == QueryInversionMode.Manual) {
-        return new QueryInfo(QueryClassification.Never);
+        return new QueryInfo(QueryClassification.Mergeable);
       }
 
       var optimizing = fetchStrategy == FetchStrategy.DataSourceThenCache || fetchStrategy == FetchStrategy.Optimized;
@@ -268,7 +268,7 @@ namespace FensaFen.EntityModel.Edm {
             "It cannot be executed unless either its QueryInversionMode is set to 'Manual' or its FetchStrategy is set to " +
             "Optimized, DataSourceOnly or CacheOnly and its QueryInversionMode set to 'Off' or 'Try' ");
           } else {
-            return new QueryInfo(QueryClassification.Primitive);
+            return new QueryInfo(QueryClassification.Mergeable);
           }
         }
         var structuralInfo = EdmMetadataHelper.Instance.GetStructuralInfo(entityType);
@@ -283,13 +283,13 @@ namespace FensaFen.EntityModel.Edm {
             "It cannot be executed unless either its QueryInversionMode is set to 'Manual' or its FetchStrategy is set to " +
             "Optimized, DataSourceOnly or CacheOnly");
           } else {
-            return new QueryInfo(QueryClassification.Primitive);
+            return new QueryInfo(QueryClassification.Mergeable);
           }
         } else {
-          return new QueryInfo(QueryClassification.MethodQuery);
+          return new QueryInfo(QueryClassification.Mergeable | QueryClassification.QueryCacheable);
         }
       } else {
-        return new QueryInfo(QueryClassification.Never);
+        return new QueryInfo(QueryClassification.Mergeable);
       }
     }
 

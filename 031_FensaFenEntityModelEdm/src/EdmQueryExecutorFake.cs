@@ -78,7 +78,7 @@ namespace FensaFen.EntityModel.Edm
                 // result.
                 if (!entityQuery.IsExecuteQuery &&
                     entityQuery.ElementType != TypeFns.GetElementType(entityQuery.Expression.Type)) {
-                    var q = entityQuery.Provider.CreateQuery(entityQuery.Expression);
+                    var q = ((IQueryable)entityQuery).Provider.CreateQuery(entityQuery.Expression);
                     entityQuery = (EntityQuery)q;
                 }
 
@@ -105,7 +105,7 @@ namespace FensaFen.EntityModel.Edm
             // The query is redirected to the backing store's manager and forced to cache only, so
             // the fake store answers it without any data source.
             var q = query.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager).With(QueryStrategy.CacheOnly);
-            var result = q.Provider.Execute(q.Expression);
+            var result = ((IQueryable)q).Provider.Execute(q.Expression);
             // Translate the result into a DataQueryresultCollection
             if (query.ElementType.IsPredefinedType(true)) {
                 var dt = new PrimitiveDataBlock(result, null);
@@ -133,7 +133,7 @@ namespace FensaFen.EntityModel.Edm
                 entityType = null;
             }
 
-            var navInfo = EdmQueryExecutor.GetNavigationInfo(entityQuery, query, entityType);
+            var navInfo = EdmQueryExecutor.GetNavigationInfo(entityQuery, (IQueryable)query, entityType);
             NavigationSet navSet = navInfo.Item1;
             QueryInfo queryInfo = navInfo.Item2;
 

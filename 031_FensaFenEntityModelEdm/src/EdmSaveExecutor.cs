@@ -39,7 +39,7 @@ namespace FensaFen.EntityModel.Edm {
         TraceFns.WriteLine("Entity Save Error: " + e.ToString());
         // Records at fault are only collected for update failures; other errors leave this list
         // null.
-        _workState.EntityAspectsWithErrors = GetEntityAspectsWithErrors(e);
+        _workState.EntityWrappersWithErrors = GetEntityAspectsWithErrors(e);
         _workState.CoerceAndSetException(GetInnerException(e));
       } finally {
         SerializationContext.ThreadLocalValue = null;
@@ -49,7 +49,7 @@ namespace FensaFen.EntityModel.Edm {
     private void SaveWithinContext() {
 
       // Only groups whose types resolve to this data source key are saved here.
-      var groupsByType = _workState.EntityAspectsGroupedByType.Where(g =>
+      var groupsByType = _workState.EntityWrappersGroupedByType.Where(g =>
         _dataSourceResolver.GetDataSourceKey(g.Key) == _edmKey).ToList();
 
       var entities = ProcessSaves(groupsByType);
@@ -231,7 +231,7 @@ namespace FensaFen.EntityModel.Edm {
             object originalValue;
             if (entity.EntityAspect.OriginalValuesMap.TryGetValue(property.Name,
                   out originalValue)) {
-              property.SetValueRaw(entity.EntityAspect, originalValue);
+              entity.EntityAspect.SetValueRaw(property, originalValue);
             }
           });
         }
@@ -516,7 +516,7 @@ namespace FensaFen.EntityModel.Edm {
             val = Convert.ChangeType(Convert.ToInt64(val) + 1, val.GetType());
           entity.EntityAspect.SetValueRaw(property, val);
           break;
-        case ConcurrencyStrategy.Server:
+        case ConcurrencyStrategy.ServerCallback:
           try {
             // The configured concurrency strategy sets the new value; its failure is traced and
             // then rethrown so that the whole save fails.

@@ -44,7 +44,7 @@ namespace FensaFen.EntityModel.Edm
                 _entityManager = _backingStore.EntityManager;
 
                 // Metadata for the requested DSs
-                var groupsByType = _workState.EntityAspectsGroupedByType
+                var groupsByType = _workState.EntityWrappersGroupedByType
                     .Where(g => _dataSourceResolver.GetDataSourceKey(g.Key) == _dsKey)
                     .ToList();
 
@@ -299,7 +299,7 @@ namespace FensaFen.EntityModel.Edm
                     }
                     entity.EntityAspect.SetValueRaw(property, value);
                     break;
-                case ConcurrencyStrategy.Server:
+                case ConcurrencyStrategy.ServerCallback:
                     try {
                         _concurrencyStrategy.SetNewConcurrencyValue(property, entity);
                     }

@@ -143,7 +143,7 @@ namespace FensaFen.EntityModel.Edm {
         private static Type GetEdmBaseEntitySubtype(Type type) {
           // Last on the self-then-bases sequence picks the most distant mapped ancestor; if none
           // is mapped, Last throws.
-          var eType = type.GetSelfAndBaseClasses().Last(t => EntityMetadata.IsMappedEntityType(t));
+          var eType = type.GetSelfAndBaseClasses().Last(t => EntityMetadata.IsConcreteEntityType(t));
           return eType;
         }
 

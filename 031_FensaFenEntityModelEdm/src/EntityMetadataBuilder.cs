@@ -297,7 +297,7 @@ namespace FensaFen.EntityModel.Edm {
       // ToRole, or otherwise end 0. The BuildEntityRelation method treats that same end as role 1,
       // so both must keep using GetToEnd.
       var queryDirection = (GetToEnd(cspaceAssocType) == cspaceProperty.ToEndMember) ?
-           QueryDirection.Forward : QueryDirection.Reverse;
+           QueryDirection.ToRole1 : QueryDirection.ToRole2;
 
       if (isScalar) {
         return (EntityProperty)TypeFns.ConstructGenericInstance(typeof(NavigationScalarEntityProperty<,>), new[] { entityType, entityType2 },

@@ -52,7 +52,7 @@ namespace FensaFen.EntityModel.Edm {
         } catch (System.NullReferenceException ex) {
           // This might be caused by an exception that is thrown when the Value property of a System.Data.SqlTypes structure is set to null; 
           // can occur where a Nullable column is created within a query or union.
-          throw new EntityServerException("Unable to iterate over query results. This might be caused by an exception that is thrown when the Value property of a System.Data.SqlTypes structure is set to null", ex, PersistenceOperation.Query, PersistenceFailure.ConcurrencyViolation);
+          throw new EntityServerException("Unable to iterate over query results. This might be caused by an exception that is thrown when the Value property of a System.Data.SqlTypes structure is set to null", ex, PersistenceOperation.Query, PersistenceFailure.Concurrency);
         }
       } finally {
         SerializationContext.ThreadLocalValue = null;

@@ -32,7 +32,7 @@ namespace FensaFen.EntityModel {
        KeyName = "Name",
        ValueName = "ChangeMemo"
    )]
-  internal class ManyToManyChangeMap : Dictionary<string, List<ManyToManyChangeMemo>> {
+  internal partial class ManyToManyChangeMap : Dictionary<string, List<ManyToManyChangeMemo>> {
 
     public ManyToManyChangeMap() { }
 

@@ -277,7 +277,7 @@ namespace FensaFen.EntityModel {
     private IStructuralObject _parent;
     private DataEntityProperty _parentProperty;
     private object[] _currentValues;
-    private OriginalValuesMap _originalValuesMap;
+    internal OriginalValuesMap _originalValuesMap;
     private List<VerifierResult> _validationErrors;
     private SerializationContext _serializationContext;
     private EventHandler<DataErrorsChangedEventArgs> _errorsChanged;

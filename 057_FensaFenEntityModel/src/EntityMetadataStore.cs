@@ -13,7 +13,7 @@ namespace FensaFen.EntityModel {
   /// Shared registry of entity metadata, relations and navigation properties; most maps are read
   /// and written under _lock.
   /// </summary>
-  public class EntityMetadataStore {
+  public partial class EntityMetadataStore {
 
     static EntityMetadataStore __instance;
     LazyRecomposable<HashSet<Type>> _entityAndComplexTypes;

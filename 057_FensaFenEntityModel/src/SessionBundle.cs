@@ -18,7 +18,7 @@ namespace FensaFen.EntityModel {
   [KnownType(typeof(GenericPrincipal))]
   [KnownType(typeof(WindowsPrincipal))]
   [KnownType(typeof(WindowsIdentity))]
-  public class SessionBundle {
+  public partial class SessionBundle {
     #region Ctors
     /// <summary>
     /// Initializes a new instance of the SessionBundle class.
