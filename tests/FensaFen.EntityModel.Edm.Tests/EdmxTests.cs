@@ -6,6 +6,9 @@ using System.Linq;
 using FensaFen.EntityModel.Edm.Metadata;
 using Xunit;
 
+// The tests share static state (licence state, the fake backing store, metadata stores), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FensaFen.EntityModel.Edm.Tests {
   public class EdmxTests {
     internal static string ShopEdmx {
