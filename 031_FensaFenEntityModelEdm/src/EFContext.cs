@@ -2,8 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Common;
-using System.Data.EntityClient;
-using System.Data.Objects;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.Remoting.Messaging;
@@ -32,7 +32,7 @@ namespace FensaFen.EntityModel.Edm {
 
     }
 
-    void IDisposable.Dispose() {
+    public void Dispose() {
       _objectContext.Dispose();
       if (FensaFenConfig.Instance.ObjectServer.ServerSettings.UsePersistentDbConnectionPerSession && _connection != null) {
         CheckEntityConnection(_connection.EntityConnection);

@@ -2,15 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Objects;
-using System.Data.Objects.DataClasses;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 using System.Reflection;
 using FensaFen.Core;
 using FensaFen.Core.Composition;
 using St = System.Threading;
-using Sd = System.Data;
+using Sd = System.Data.Entity;
 
 namespace FensaFen.EntityModel.Edm {
 
@@ -39,7 +39,7 @@ namespace FensaFen.EntityModel.Edm {
         TraceFns.WriteLine("Entity Save Error: " + e.ToString());
         // Records at fault are only collected for update failures; other errors leave this list
         // null.
-        _workState.EntityAspectsWithErrors = GetEntityAspectsWithErrors(e);
+        _workState.EntityWrappersWithErrors = GetEntityAspectsWithErrors(e);
         _workState.CoerceAndSetException(GetInnerException(e));
       } finally {
         SerializationContext.ThreadLocalValue = null;
@@ -49,7 +49,7 @@ namespace FensaFen.EntityModel.Edm {
     private void SaveWithinContext() {
 
       // Only groups whose types resolve to this data source key are saved here.
-      var groupsByType = _workState.EntityAspectsGroupedByType.Where(g =>
+      var groupsByType = _workState.EntityWrappersGroupedByType.Where(g =>
         _dataSourceResolver.GetDataSourceKey(g.Key) == _edmKey).ToList();
 
       var entities = ProcessSaves(groupsByType);
@@ -131,7 +131,7 @@ namespace FensaFen.EntityModel.Edm {
 
       // Accepting all changes after the save puts every entry back to Unchanged, so the refresh
       // that follows does not see stale added or modified states.
-      _context.SaveChanges(SaveOptions.AcceptAllChangesAfterSave);
+      _context.SaveChanges(System.Data.Entity.Core.Objects.SaveOptions.AcceptAllChangesAfterSave);
 
       // Must run after SaveChanges, because store-generated keys are only written back into the
       // entities by the save.
@@ -231,7 +231,7 @@ namespace FensaFen.EntityModel.Edm {
             object originalValue;
             if (entity.EntityAspect.OriginalValuesMap.TryGetValue(property.Name,
                   out originalValue)) {
-              property.SetValueRaw(entity.EntityAspect, originalValue);
+              entity.EntityAspect.SetValueRaw(property, originalValue);
             }
           });
         }
@@ -408,7 +408,7 @@ namespace FensaFen.EntityModel.Edm {
     }
 
     private List<EntityAspect> GetEntityAspectsWithErrors(Exception e) {
-      var ex = e as Sd.UpdateException;
+      var ex = e as Sd.Core.UpdateException;
       if (ex == null) return null;
       // Relationship entries are left out, since only entity entries carry the records that are
       // reported back as faulty.
@@ -420,7 +420,7 @@ namespace FensaFen.EntityModel.Edm {
     private static Exception GetInnerException(Exception ex) {
       // For update failures the innermost exception is returned, since it usually holds the
       // database's own message.
-      if (typeof(Sd.UpdateException).IsAssignableFrom(ex.GetType())) {
+      if (typeof(Sd.Core.UpdateException).IsAssignableFrom(ex.GetType())) {
         var innerEx = ex;
         while (innerEx.InnerException != null) innerEx = innerEx.InnerException;
         return innerEx;
@@ -516,7 +516,7 @@ namespace FensaFen.EntityModel.Edm {
             val = Convert.ChangeType(Convert.ToInt64(val) + 1, val.GetType());
           entity.EntityAspect.SetValueRaw(property, val);
           break;
-        case ConcurrencyStrategy.Server:
+        case ConcurrencyStrategy.ServerCallback:
           try {
             // The configured concurrency strategy sets the new value; its failure is traced and
             // then rethrown so that the whole save fails.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 using System.Reflection;
 using FensaFen.Core;
@@ -172,11 +172,11 @@ namespace FensaFen.EntityModel.Edm {
       Type clrType;
       // Exactly one of complex, primitive or enum must match. Any other EDM type raises
       // FensaFenException.
-      if (cspaceProperty.IsComplexType()) {
+      if (cspaceProperty.IsComplexType) {
         var complexType = typeUsage.EdmType as StructuralType;
         var ospaceType = _metadataWs.GetObjectSpaceType(complexType);
         clrType = GetClrType(ospaceType);
-      } else if (cspaceProperty.IsPrimitiveType()) {
+      } else if (cspaceProperty.IsPrimitiveType) {
         var primitiveType = typeUsage.EdmType as PrimitiveType;
         clrType = primitiveType.ClrEquivalentType;
         if (isNullable) {
@@ -189,7 +189,7 @@ namespace FensaFen.EntityModel.Edm {
         // isGuid is true for any store-generated pattern other than None, such as Identity or
         // Computed. Only primitive properties can be true.
         isGuid = cspaceProperty.GetStoreGeneratedPattern() != StoreGeneratedPattern.None;
-      } else if (cspaceProperty.IsEnumType()) {
+      } else if (cspaceProperty.IsEnumType) {
         var csType = typeUsage.EdmType as EnumType;
         var ospaceType = _metadataWs.GetObjectSpaceType(csType);
         clrType = GetClrType(ospaceType);
@@ -297,7 +297,7 @@ namespace FensaFen.EntityModel.Edm {
       // ToRole, or otherwise end 0. The BuildEntityRelation method treats that same end as role 1,
       // so both must keep using GetToEnd.
       var queryDirection = (GetToEnd(cspaceAssocType) == cspaceProperty.ToEndMember) ?
-           QueryDirection.Forward : QueryDirection.Reverse;
+           QueryDirection.ToRole1 : QueryDirection.ToRole2;
 
       if (isScalar) {
         return (EntityProperty)TypeFns.ConstructGenericInstance(typeof(NavigationScalarEntityProperty<,>), new[] { entityType, entityType2 },

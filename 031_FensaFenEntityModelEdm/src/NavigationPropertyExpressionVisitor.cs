@@ -1,7 +1,8 @@
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reflection;
+using FensaFen.Core;
 using FensaFen.Core.Reflection;
 using FensaFen.Linq;
 using System;

@@ -9,7 +9,7 @@ namespace FensaFen.Validation {
   /// </summary>
   public class ValidationAttributeVerifier : PropertyValueVerifier {
 
-    public ValidationAttributeVerifier(Type declaringType, MemberInfo info, ValidationAttribute validationAttr) : base(new PropertyValueVerifierArgs(declaringType, info.Name)) {
+    public ValidationAttributeVerifier(Type declaringType, MemberInfo info, ValidationAttribute validationAttr) : base(new PropertyValueVerifierArgs(declaringType, info.Name, false, null)) {
 
       DeclaringType = declaringType;
       // True when the attribute was found on a type other than the one that declares the member.
@@ -113,8 +113,8 @@ namespace FensaFen.Validation {
     /// <summary>
     /// Shared, read-only applicability answers avoid allocating one per call.
     /// </summary>
-    private VerifierApplicability _applicable = new VerifierApplicability(VerifierApplicabilityCode.Yes);
-    private VerifierApplicability _notApplicable = new VerifierApplicability(VerifierApplicabilityCode.No);
+    private VerifierApplicability _applicable = new VerifierApplicability(VerifierApplicabilityCode.Yes, string.Empty);
+    private VerifierApplicability _notApplicable = new VerifierApplicability(VerifierApplicabilityCode.No, string.Empty);
 
   }
 }
