@@ -18,7 +18,7 @@ namespace FensaFen.EntityModel.Edm.Tests {
         Assert.True(EdmxTests.LoadShop().Csdl.ODataEnabled);
         Assert.Equal(11, Load(ModelOf(11)).Csdl.EntityTypes.Count());
 
-        LicensedAs("ProfessionalWinClient", "Express");
+        LicensedAs("EnterpriseWinClient", "Express");
         Assert.False(EdmxTests.LoadShop().Csdl.ODataEnabled);
         Assert.Equal(10, Load(ModelOf(10)).Csdl.EntityTypes.Count());
         Assert.Throws<FensaFenLicenseException>(() => Load(ModelOf(11)));
