@@ -141,7 +141,7 @@ namespace FensaFen.Aop {
     [CopyCustomAttributes(typeof(DisplayAttribute), OverrideAction = CustomAttributeOverrideAction.Ignore)]
     [IntroduceMember(OverrideAction = MemberOverrideAction.Ignore)]
     [Display(AutoGenerateField = false)]
-    public ComplexAspect ComplexAspect { get { if (_complexAspect==null) { _complexAspect = new ComplexAspect((IComplexObject) Instance); } return _complexAspect; } }
+    public ComplexAspect ComplexAspect { get { if (_complexAspect==null) { _complexAspect = new ComplexAspect((ComplexObject) Instance); } return _complexAspect; } }
 
 
     /// <summary>
@@ -159,7 +159,7 @@ namespace FensaFen.Aop {
     public void ComplexAspectGet(LocationInterceptionArgs args) {
       // This mirrors the lazy creation in the ComplexAspect property, so both access paths share
       // one instance.
-      if (_complexAspect==null){ _complexAspect=new ComplexAspect((IComplexObject) Instance);}
+      if (_complexAspect==null){ _complexAspect=new ComplexAspect((ComplexObject) Instance);}
       args.Value = _complexAspect; 
     }
 
@@ -236,8 +236,8 @@ namespace FensaFen.Aop {
         this.SerializationContext = null;
       }
 
-      // With no context, or only an unhosted one, the object is marked as serializing on its own.
-      if (this.SerializationContext == null || this.SerializationContext.State == SerializationState.UnHosted) {
+      // With no context, or one in none of the states, the object is marked as serializing on its own.
+      if (this.SerializationContext == null || this.SerializationContext.State == default(SerializationState)) {
         this.SerializationContext = SerializationContext.Serializing;
       }
 

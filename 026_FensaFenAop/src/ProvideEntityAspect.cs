@@ -422,7 +422,7 @@ namespace FensaFen.Aop
       } else {
         SerializationContext = null;
       }
-      if (SerializationContext == null || SerializationContext.State== SerializationState.None) {
+      if (SerializationContext == null || SerializationContext.State== default(SerializationState)) {
         SerializationContext = SerializationContext.Serializing;
       }
       

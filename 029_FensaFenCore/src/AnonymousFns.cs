@@ -19,7 +19,7 @@ namespace FensaFen.Core {
     /// </summary>
     /// <param name="type">The type to check.</param>
     /// <param name="includeDynamicCheck">Whether dynamic types also count as anonymous types.</param>
-    public static Boolean IsAnonymousType(this Type type, Boolean includeDynamicCheck) {
+    public static Boolean IsAnonymousType(Type type, Boolean includeDynamicCheck) {
       if (includeDynamicCheck)
         return IsAnonymousType(type) || DynamicTypeInfo.IsDynamicType(type);
       return IsAnonymousType(type);

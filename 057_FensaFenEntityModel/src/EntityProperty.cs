@@ -10,7 +10,7 @@ namespace FensaFen.EntityModel {
   /// <summary>
   /// Represents a property on an <see cref="IEntity" /> or <see cref="IComplexObject" /> type.
   /// </summary>
-  public abstract class EntityProperty {
+  public abstract partial class EntityProperty {
     /// <summary>
     /// The flag is separate from the cached field because a null lookup result is a valid answer,
     /// and without the flag a property with no matching PropertyInfo would be looked up by
