@@ -152,6 +152,7 @@ IAdaptiveList lList = this.DataSource as IAdaptiveList;
 lList.AddPropertyDescriptor(lPropertyDesc);
 } else
 PropertyDescriptorList.Get(this.BoundType).Add(lPropertyDesc);
+BoundTypeDescriptionProvider.Register(this.BoundType);
 FensaFenBinding lBinding = lDataBinder.Bind(this.BindingSource, lDescriptor);
 // Bindings without their own error provider share this manager's single provider.
 if (lBinding.ErrorProvider == null) lBinding.ErrorProvider = this.mErrorProvider;

@@ -37,7 +37,7 @@ namespace FensaFen.UI.WinForms.Tests {
         Assert.Equal("Sales", dept.Text);
         Assert.Equal(CheckState.Checked, active.CheckState);
         Assert.Equal(new DateTime(2010, 5, 1), hired.Value);
-        Assert.Equal(30m, age.Value);
+        Assert.Equal("30", age.Text);
         Assert.Equal(new DateTime(1990, 1, 2), birth.Value);
         Assert.Equal("Oslo", city.Text);
 
