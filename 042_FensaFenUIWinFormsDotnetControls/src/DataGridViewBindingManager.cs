@@ -182,7 +182,7 @@ namespace FensaFen.UI.WinForms.DotnetControls
                     // after the add, so DisplayIndex becomes 3.
                     column.DisplayIndex = this.mDataGridView.Columns.Count-1;
 
-                    column.HeaderCell.Value = viewDescriptor.DisplayName;
+                    column.HeaderText = viewDescriptor.DisplayName;
                     mRuntimeColumns.Add(column);
                 }
                 // Only unnamed columns get a generated name; names set in the designer are kept.

@@ -169,10 +169,10 @@ namespace FensaFen.Util {
       return Delegate.CreateDelegate(typeof(T), method) as T;
     }
 
-    /// <summary>The type and its base types, most derived first, stopping after <paramref name="pStopType"/>.</summary>
+    /// <summary>The base types of the type, most derived first, stopping after <paramref name="pStopType"/>.</summary>
     public static Type[] GetBaseTypes(Type pType, Type pStopType) {
       var result = new List<Type>();
-      for (var type = pType; type != null; type = type.BaseType) {
+      for (var type = pType.BaseType; type != null; type = type.BaseType) {
         result.Add(type);
         if (type == pStopType) break;
       }
