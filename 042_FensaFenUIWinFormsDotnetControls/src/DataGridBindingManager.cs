@@ -219,7 +219,10 @@ public class DataGridBindingManager : GridBindingManager {
       stylesCollection.Clear();
     }
 
+    // Mono's collection drops the column's PropertyDescriptor on Add, so it is set again.
+    PropertyDescriptor propertyDescriptor = columnStyle.PropertyDescriptor;
     stylesCollection.Add(columnStyle);
+    columnStyle.PropertyDescriptor = propertyDescriptor;
   }
 #endregion
 }

@@ -49,11 +49,11 @@ namespace FensaFen.UI.WinForms.Tests {
       using (var form = new Form()) {
         var grid = new DataGrid { Dock = DockStyle.Fill };
         form.Controls.Add(grid);
+        form.Show(); // Mono's DataGrid takes a data source only once its handle exists
         var manager = new DataGridBindingManager(grid, employees);
         manager.Descriptors.Add("Name", "FirstName", new TextConverter(5));
         manager.Descriptors.Add("Active", "Active", DataConverter.ReadOnlyBoolean);
         manager.Descriptors.Add("Name again", "FirstName", DataConverter.ReadOnlyString);
-        form.Show();
 
         var styles = grid.TableStyles[0].GridColumnStyles;
         Assert.Equal(3, styles.Count);
