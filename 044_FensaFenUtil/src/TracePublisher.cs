@@ -58,7 +58,7 @@ namespace FensaFen.Util {
       var props = new Hashtable();
       props["port"] = mPort;
       props["name"] = "TracePublisherChannel";
-      mChannel = new TcpChannel(props, null, null);
+      mChannel = new TcpChannel(props, null, new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full });
       ChannelServices.RegisterChannel(mChannel, false);
       RemotingServices.Marshal(this, mServiceName);
       mIsRemoted = true;

@@ -1,0 +1,44 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using FensaFen.UI.WinForms.PlatformControls;
+using FensaFen.Util;
+using Xunit;
+
+namespace FensaFen.UI.WinForms.Tests {
+  public class TraceViewerTests {
+
+    [Fact]
+    public void TraceViewerShowsWhatTraceFnsPublishes() {
+      using (var form = new TraceViewerForm(CommunicationsTechnology.Remoting)) {
+        form.Show();
+        TraceFns.WriteLine("hello from the test");
+        Application.DoEvents();
+        var grid = form.Controls.OfType<DataGridView>().Single();
+        var messages = grid.Rows.Cast<DataGridViewRow>().Select(r => ((TraceMessage)r.DataBoundItem).Message).ToList();
+        Assert.Contains("Connected to Local Publisher", messages);
+        Assert.Contains("hello from the test", messages);
+        Assert.Contains(grid.Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "Message");
+      }
+    }
+
+    [Fact]
+    public void TraceViewerSubscribesToARemotePublisherOverTcp() {
+      var publisher = TracePublisher.CreateInstance(CommunicationsTechnology.Remoting);
+      publisher.MakeRemotable(19922, "TraceViewerTestPublisher");
+      using (var form = new TraceViewerForm(publisher.GetPublisherUrl())) {
+        form.Show();
+        publisher.Publish(new TraceMessage("hello over tcp"));
+        var grid = form.Controls.OfType<DataGridView>().Single();
+        var deadline = DateTime.Now.AddSeconds(20);
+        while (DateTime.Now < deadline && !grid.Rows.Cast<DataGridViewRow>().Any(r => ((TraceMessage)r.DataBoundItem).Message == "hello over tcp")) {
+          Application.DoEvents();
+          System.Threading.Thread.Sleep(20);
+        }
+        var messages = grid.Rows.Cast<DataGridViewRow>().Select(r => ((TraceMessage)r.DataBoundItem).Message).ToList();
+        Assert.True(messages.Contains("Connected to tcp://localhost:19922/TraceViewerTestPublisher"), string.Join(" | ", messages));
+        Assert.Contains("hello over tcp", messages);
+      }
+    }
+  }
+}
