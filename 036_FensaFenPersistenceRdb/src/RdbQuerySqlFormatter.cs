@@ -65,6 +65,9 @@ namespace FensaFen.Persistence.Rdb {
             string fetchFirstClause = String.Format(" FETCH FIRST {0} ROWS ONLY", pQuery.Top);
             rawSql = @"select " + disitnctClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause + fetchFirstClause;
             break;
+          case DatabaseProduct.PostgreSql:
+            rawSql = @"select " + disitnctClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause + String.Format(" LIMIT {0}", pQuery.Top);
+            break;
           case DatabaseProduct.SQLServerCE:
             throw new FensaFenException("SQL Server Compact Edition doesn't support Top N query semantics or PagedRdbQuery");
           default:
@@ -435,8 +438,8 @@ namespace FensaFen.Persistence.Rdb {
           throw new FensaFenException("Invalid query clause");
       } //else
       } // foreach
-      switch (FensaFen.Persistence.Rdb.SubscriberInjection.GetEntitySubscriberInjection(pEntityQuery.EntityType)) {
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId:
+      switch (FensaFen.Persistence.SubscriberInjection.GetEntitySubscriberInjection(pEntityQuery.EntityType)) {
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId:
           if (!specifiedSubscriberCo) {
             if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberCompanyId while injecting Subscriber into " + pEntityQuery.EntityType.FullName;
@@ -450,7 +453,7 @@ namespace FensaFen.Persistence.Rdb {
             clauseStack.Push(simpleExpr);
           }
           break;
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId_With_Global_Exception:
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberCompanyId_With_Global_Exception:
           if (!specifiedSubscriberCo) {
             if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberCompanyId while injecting Subscriber into " + pEntityQuery.EntityType.FullName;
@@ -473,7 +476,7 @@ namespace FensaFen.Persistence.Rdb {
             clauseStack.Push(orParameterizedSql);
           }
           break;
-        case FensaFen.Persistence.Rdb.SubscriberInjectionEnum.Id_Filtered_By_SubscriberId:
+        case FensaFen.Persistence.SubscriberInjectionEnum.Id_Filtered_By_SubscriberId:
           if (!specifiedSubscriberId) {
             if (mGarvinexSession.SubscriberId == Guid.Empty) {
               string message = "Garvinex session contains Guid.Empty for SubscriberID while injecting Subscriber into " + pEntityQuery.EntityType.FullName;

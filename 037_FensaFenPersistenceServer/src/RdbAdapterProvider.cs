@@ -363,7 +363,6 @@ namespace FensaFen.Persistence.Server {
       }
 
       switch (SubscriberInjection.GetEntitySubscriberInjection(mEntityType)) {
-        case SubscriberInjectionEnum.Default:
         case SubscriberInjectionEnum.CompanyId:
           if (foundSubscriberKey) {
             Log.Error("Potential configuration Issue RdbAdapterProvider.BuildSqlInsert! Attempting to inject SubscriberCompanyId into " +
@@ -374,7 +373,7 @@ namespace FensaFen.Persistence.Server {
               Log.Error(errMsg);
               throw new System.InvalidCastException(errMsg);
             }
-            insertColSqlList.Add("[SubscriberCompanyID]");
+            insertColSqlList.Add(mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberCompanyID"));
             insertColValueSqlList.Add(String.Format("'{0}'", mGarvinexSession.SubscriberCompanyId));
           }
           break;
@@ -388,7 +387,7 @@ namespace FensaFen.Persistence.Server {
               Log.Error(errMsg);
               throw new System.InvalidCastException(errMsg);
             }
-            insertColSqlList.Add("[SubscriberID]");
+            insertColSqlList.Add(mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberID"));
             insertColValueSqlList.Add(String.Format("'{0}'", mGarvinexSession.SubscriberId));
           }
           break;
@@ -453,14 +452,13 @@ namespace FensaFen.Persistence.Server {
       }
 
       switch (SubscriberInjection.GetEntitySubscriberInjection(mEntityType)) {
-        case SubscriberInjectionEnum.Default:
         case SubscriberInjectionEnum.CompanyId:
           if (mGarvinexSession.SubscriberCompanyId == Guid.Empty) {
             string errMsg = "Garvinex session contains Guid.Empty for SubscriberCompanyID while injecting Subscriber into " + mEntityType.FullName;
             Log.Error(errMsg);
             throw new System.InvalidCastException(errMsg);
           }
-          whereSqlList.Add(String.Format("[SubscriberCompanyID] = '{0}'", mGarvinexSession.SubscriberCompanyId));
+          whereSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberCompanyID"), mGarvinexSession.SubscriberCompanyId));
           break;
         case SubscriberInjectionEnum.Id:
           if (mGarvinexSession.SubscriberId == Guid.Empty) {
@@ -468,7 +466,7 @@ namespace FensaFen.Persistence.Server {
             Log.Error(errMsg);
             throw new System.InvalidCastException(errMsg);
           }
-          whereSqlList.Add(String.Format("[SubscriberID] = '{0}'", mGarvinexSession.SubscriberId));
+          whereSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier("SubscriberID"), mGarvinexSession.SubscriberId));
           break;
         case SubscriberInjectionEnum.Bypass:
         default:
