@@ -62,6 +62,10 @@ namespace FensaFen.UI.WinForms.Tests {
         Assert.Equal("Bea", employees[1].FirstName);
         var binding = (FensaFenBinding)name.DataBindings["Text"];
         Assert.NotEqual("", binding.ErrorProvider.GetError(name));
+
+        // removing a descriptor unbinds its control
+        manager.Descriptors.Remove(city);
+        Assert.Equal(0, city.DataBindings.Count);
       }
     }
 
@@ -73,6 +77,15 @@ namespace FensaFen.UI.WinForms.Tests {
       Assert.IsType<TextBoxDataBinder>(map.GetDataBinder(DataConverter.OptionalString));
       Assert.Equal(typeof(DateTimePicker), map.GetDataBinder(DataConverter.OptionalDate).ControlType);
       Assert.Same(map.GetDataBinder(typeof(TextBox)), map.GetDataBinder(typeof(MaskedTextBox)));
+
+      // an adjustment lets a less fit binder win, until the adjustments are reset
+      map.AdjustBinderFitness(typeof(ListBoxDataBinder), 30);
+      try {
+        Assert.IsType<ListBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
+      } finally {
+        map.ResetAllBinderFitnesses();
+      }
+      Assert.IsType<ComboBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
     }
   }
 }
