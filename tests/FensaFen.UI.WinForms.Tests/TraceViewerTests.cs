@@ -25,7 +25,11 @@ namespace FensaFen.UI.WinForms.Tests {
     [Fact]
     public void TraceViewerSubscribesToARemotePublisherOverTcp() {
       var publisher = TracePublisher.CreateInstance(CommunicationsTechnology.Remoting);
-      publisher.MakeRemotable(19922, "TraceViewerTestPublisher");
+      var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      publisher.MakeRemotable(port, "TraceViewerTestPublisher");
       using (var form = new TraceViewerForm(publisher.GetPublisherUrl())) {
         form.Show();
         publisher.Publish(new TraceMessage("hello over tcp"));
@@ -36,7 +40,7 @@ namespace FensaFen.UI.WinForms.Tests {
           System.Threading.Thread.Sleep(20);
         }
         var messages = grid.Rows.Cast<DataGridViewRow>().Select(r => ((TraceMessage)r.DataBoundItem).Message).ToList();
-        Assert.True(messages.Contains("Connected to tcp://localhost:19922/TraceViewerTestPublisher"), string.Join(" | ", messages));
+        Assert.True(messages.Contains("Connected to tcp://localhost:" + port + "/TraceViewerTestPublisher"), string.Join(" | ", messages));
         Assert.Contains("hello over tcp", messages);
       }
     }
