@@ -71,6 +71,8 @@ namespace FensaFen.UI.WinForms.Tests {
 
     [Fact]
     public void BinderMapPicksTheFittestControlForAConverter() {
+      // the .NET suite's binders load by name and version
+      Assert.True(ControlSuite.Dotnet.IsUsable);
       var map = ControlBinderMap.Instance;
       Assert.IsType<ComboBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
       Assert.IsType<CheckBoxDataBinder>(map.GetDataBinder(DataConverter.OptionalBoolean));
