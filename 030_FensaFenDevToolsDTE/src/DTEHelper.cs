@@ -75,7 +75,7 @@ namespace FensaFen.DevTools.DTE
     {
       // Matches only an IDE registered under this process's own id, for example
       // "!VisualStudio.DTE.17.0:4312", so an IDE in another process is not found.
-      return "!" + dteName + ":" + Process.GetCurrentProcess().Id;
+      return "!" + dteName + ":" + System.Diagnostics.Process.GetCurrentProcess().Id;
     }
 
     public static DTE2 GetNewDTE()
@@ -94,7 +94,7 @@ namespace FensaFen.DevTools.DTE
     public DTEHelper(DTE2 pDTE2)
     {
       mDTE = pDTE2;
-      mSolution = (Solution2)pDTE2.Solution;
+      mSolution = pDTE2 == null ? null : (Solution2)pDTE2.Solution;
     }
 
     public DTE2 DTE { get { return mDTE; } }
