@@ -449,7 +449,7 @@ namespace FensaFen.Persistence.Rdb {
 
             EntityQueryClause qClause = new EntityQueryClause("SubscriberCompanyID",
                                                       EntityQueryOp.EQ, mGarvinexSession.SubscriberCompanyId);
-            ParameterizedSql simpleExpr = FormatQueryClause(qClause.ColumnName, qClause.ColumnDataType, qClause.Operator, qClause.TransformedColumnValue, ref pNextBindingId);
+            ParameterizedSql simpleExpr = FormatQueryClause(QualifyColumnName(etInfo, qClause.ColumnName), qClause.ColumnDataType, qClause.Operator, qClause.TransformedColumnValue, ref pNextBindingId);
             clauseStack.Push(simpleExpr);
           }
           break;
@@ -464,12 +464,12 @@ namespace FensaFen.Persistence.Rdb {
             EntityQueryClause subscriberCoClause = new EntityQueryClause(
               "SubscriberCompanyID",
               EntityQueryOp.EQ, mGarvinexSession.SubscriberCompanyId);
-            ParameterizedSql simpleExprSubscriberCo = FormatQueryClause(subscriberCoClause.ColumnName,
+            ParameterizedSql simpleExprSubscriberCo = FormatQueryClause(QualifyColumnName(etInfo, subscriberCoClause.ColumnName),
               subscriberCoClause.ColumnDataType, subscriberCoClause.Operator, subscriberCoClause.TransformedColumnValue, ref pNextBindingId);
 
             EntityQueryClause globalOrSystemSubscriberCoClause = new EntityQueryClause("SubscriberCompanyID",
                 EntityQueryOp.EQ, System.Guid.Empty);
-            ParameterizedSql simpleExprGlobalOrSystemSubscriberCo = FormatQueryClause(globalOrSystemSubscriberCoClause.ColumnName,
+            ParameterizedSql simpleExprGlobalOrSystemSubscriberCo = FormatQueryClause(QualifyColumnName(etInfo, globalOrSystemSubscriberCoClause.ColumnName),
               globalOrSystemSubscriberCoClause.ColumnDataType, globalOrSystemSubscriberCoClause.Operator, globalOrSystemSubscriberCoClause.TransformedColumnValue, ref pNextBindingId);
 
             ParameterizedSql orParameterizedSql = ProcessBinaryOperator(EntityBooleanOp.Or, simpleExprSubscriberCo, simpleExprGlobalOrSystemSubscriberCo);
@@ -486,7 +486,7 @@ namespace FensaFen.Persistence.Rdb {
 
             EntityQueryClause qClause = new EntityQueryClause("SubscriberID",
                                                       EntityQueryOp.EQ, mGarvinexSession.SubscriberId);
-            ParameterizedSql simpleExpr = FormatQueryClause(qClause.ColumnName, qClause.ColumnDataType, qClause.Operator, qClause.TransformedColumnValue, ref pNextBindingId);
+            ParameterizedSql simpleExpr = FormatQueryClause(QualifyColumnName(etInfo, qClause.ColumnName), qClause.ColumnDataType, qClause.Operator, qClause.TransformedColumnValue, ref pNextBindingId);
             clauseStack.Push(simpleExpr);
           }
           break;

@@ -271,11 +271,11 @@ namespace FensaFen.Persistence.Server {
           && column.ColumnName != "CrtnTs"
           && column.ColumnName != "CrtnUsrId") {
           if (column.ColumnName == "ModTs") {
-            updateColSqlList.Add(String.Format("ModTs = '{0}'", mDateTimeNowString));
+            updateColSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier(mapping.SourceColumn), mDateTimeNowString));
             continue;
           }
           else if (column.ColumnName == "ModUsrId") {
-            updateColSqlList.Add(String.Format("ModUsrId = '{0}'", EscapeSqlLiteral(mGarvinexSession.UserId)));
+            updateColSqlList.Add(String.Format("{0} = '{1}'", mAdoHelper.ProviderHelper.FormatIdentifier(mapping.SourceColumn), EscapeSqlLiteral(mGarvinexSession.UserId)));
             continue;
           }
           else {

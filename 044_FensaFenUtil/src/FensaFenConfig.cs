@@ -245,10 +245,10 @@ namespace FensaFen.Util {
       public string Connection { get; set; } = String.Empty;
 
       [XmlElement("probeAssemblyName")]
-      public string[] ProbeAssemblyNames { get; set; } = new string[0];
+      public string[] ProbeAssemblyNames { get { return mProbeAssemblyNames ?? new string[0]; } set { mProbeAssemblyNames = value; } } private string[] mProbeAssemblyNames;
 
       [XmlElement("option")]
-      public string[] Options { get; set; } = new string[0];
+      public string[] Options { get { return mOptions ?? new string[0]; } set { mOptions = value; } } private string[] mOptions;
 
       [XmlElement("tag")]
       public string Tag { get; set; } = String.Empty;
