@@ -1,7 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using FensaFen.Persistence.Rdb;
+using FensaFen.Util;
 using Xunit;
 
 namespace FensaFen.Persistence.Tests {
@@ -15,12 +17,23 @@ namespace FensaFen.Persistence.Tests {
       TestSupport.CreateSchema();
     }
 
-    private static PersistenceManager LoggedIn(Guid pCompany) {
-      var pm = new PersistenceManager(true, null, PersistenceServiceOption.UseLocalService);
-      var bundle = pm.Login(new LoginCredential("user", "password", "domain"));
-      Assert.NotNull(bundle);
+    internal static PersistenceManager LoggedIn(Guid pCompany, PersistenceServiceOption pOption = PersistenceServiceOption.UseLocalService) {
+      var pm = new PersistenceManager(true, null, pOption);
+      Assert.NotNull(pm.Login(new LoginCredential("user", "password", "domain")));
       pm.SetSubscriberCompanyId(pCompany);
       return pm;
+    }
+
+    [Fact]
+    public void ConnectLoginAnonymouslyAndLogout() {
+      var pm = new PersistenceManager(true, null, PersistenceServiceOption.UseLocalService);
+      Assert.True(pm.IsConnected);
+      var bundle = pm.Login(new LoginCredential("user", "password", "domain"));
+      Assert.NotNull(bundle);
+      // No login manager is configured: the server hands out an anonymous session.
+      Assert.False(bundle.IsAuthenticated);
+      Assert.False(pm.IsLoggedIn);
+      pm.Logout();
     }
 
     [Fact]
@@ -36,6 +49,153 @@ namespace FensaFen.Persistence.Tests {
       var orders = customers.Single(c => c.Name == "Alpha").Orders;
       Assert.Equal(new[] { 10, 11 }, orders.Select(o => o.Id).OrderBy(i => i).ToArray());
       Assert.Equal("Beta", pm.GetEntity<Order>(new PrimaryKey(typeof(Order), 12)).Customer.Name);
+    }
+
+    [Fact]
+    public void FetchByTypeByPassThroughSqlAndPaged() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      Assert.Equal(3, pm.GetEntities<Order>(new EntityQuery(typeof(Order))).Count);
+
+      var sql = new PassthruRdbQuery(typeof(Order), "select \"Id\", \"CustomerId\", \"Amount\" from \"Order\" where \"Amount\" > 6");
+      Assert.Equal(new[] { 11 }, pm.GetEntities<Order>(sql).Select(o => o.Id).ToArray());
+
+      var ordered = new EntityQuery(typeof(Order));
+      ordered.AddOrderBy(Order.IdEntityColumn);
+      var pageSize = PagedRdbQuery.DefaultPageSize;
+      PagedRdbQuery.DefaultPageSize = 2;
+      try {
+        var paged = new PagedRdbQuery(ordered);
+        Assert.Equal(new[] { 10, 11 }, pm.GetEntities<Order>(paged).Select(o => o.Id).ToArray());
+        paged.NextPage();
+        // Pages overlap by their boundary row.
+        Assert.Equal(new[] { 11, 12 }, pm.GetEntities<Order>(paged).Select(o => o.Id).ToArray());
+      } finally {
+        PagedRdbQuery.DefaultPageSize = pageSize;
+      }
+    }
+
+    [Fact]
+    public void SaveInsertsUpdatesAndDeletesWithTempIdFixupAndAuditColumns() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      var delta = pm.CreateEntity<Customer>();
+      pm.GenerateId(delta, Customer.IdEntityColumn);
+      delta.Name = "Delta";
+      pm.AddEntity(delta);
+      var order = pm.CreateEntity<Order>();
+      pm.GenerateId(order, Order.IdEntityColumn);
+      order.CustomerId = delta.Id;
+      order.Amount = 3m;
+      pm.AddEntity(order);
+      Assert.True(delta.Id < 0);
+      pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 1)).Name = "Alpha2";
+      pm.GetEntity<Order>(new PrimaryKey(typeof(Order), 12)).Delete();
+
+      Assert.True(pm.SaveChanges().Ok);
+
+      Assert.True(delta.Id >= 100);
+      Assert.Equal(delta.Id, order.CustomerId);
+      Assert.Equal("Delta", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = " + delta.Id));
+      Assert.Equal(TestSupport.CompanyA, TestSupport.Scalar("select \"SubscriberCompanyID\" from \"Customer\" where \"Id\" = " + delta.Id));
+      Assert.IsType<DateTime>(TestSupport.Scalar("select \"CrtnTs\" from \"Customer\" where \"Id\" = " + delta.Id));
+      Assert.IsType<DateTime>(TestSupport.Scalar("select \"ModTs\" from \"Customer\" where \"Id\" = 1"));
+      Assert.Equal("Alpha2", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = 1"));
+      Assert.Equal(0L, TestSupport.Scalar("select count(*) from \"Order\" where \"Id\" = 12"));
+    }
+
+    [Fact]
+    public void ConcurrencyConflictIsReportedAndTheSaveRolledBack() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      var beta = pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 2));
+      pm.GetEntity<Order>(new PrimaryKey(typeof(Order), 12)).Delete();
+      // Another user moves Beta to company B: the update, scoped to company A, finds no row.
+      TestSupport.Execute("update \"Customer\" set \"SubscriberCompanyID\" = '" + TestSupport.CompanyB + "' where \"Id\" = 2");
+      beta.Name = "Beta2";
+
+      var e = Assert.Throws<PersistenceManagerSaveException>(() => pm.SaveChanges());
+      Assert.Equal(PersistenceFailure.Concurrency, e.FailureType);
+      Assert.Contains("Concurrency violation", beta.RowError);
+      Assert.Equal(3L, TestSupport.Scalar("select count(*) from \"Order\""));
+    }
+
+    [Fact]
+    public void SubscriberCompanyScopesTheFetch() {
+      Assert.Equal(new[] { "Alpha", "Beta" }, LoggedIn(TestSupport.CompanyA).GetEntities<Customer>(new EntityQuery(typeof(Customer)))
+        .Select(c => c.Name).OrderBy(n => n).ToArray());
+      Assert.Equal(new[] { "Gamma" }, LoggedIn(TestSupport.CompanyB).GetEntities<Customer>(new EntityQuery(typeof(Customer)))
+        .Select(c => c.Name).ToArray());
+    }
+
+    [Fact]
+    public void LogCommentRecordsThroughTheSessionLayer() {
+      var appender = new log4net.Appender.MemoryAppender();
+      log4net.Config.BasicConfigurator.Configure(appender);
+      var assignment = Guid.NewGuid();
+      LoggedIn(TestSupport.CompanyB).LogComment(assignment, Guid.Empty, "called the customer", true);
+      var line = appender.GetEvents().Select(e => e.RenderedMessage).Single(m => m.Contains(assignment.ToString()));
+      Assert.Contains(TestSupport.CompanyB.ToString(), line);
+      Assert.Contains("called the customer", line);
+    }
+
+    [Fact]
+    public void InvokeServerMethodRunsOnlyAllowRpcMethods() {
+      using (TestSupport.Licensed()) {
+        var pm = LoggedIn(TestSupport.CompanyA);
+        Assert.Equal(2, pm.InvokeServerMethod(new ServerRpcPersistenceDelegate(ServerMethods.CountCustomers)));
+        var e = Assert.ThrowsAny<Exception>(() => pm.InvokeServerMethod(new ServerRpcPersistenceDelegate(ServerMethods.NotAllowed)));
+        Assert.Contains("AllowRpcAttribute", e.ToString());
+      }
+    }
+
+    [Fact]
+    public void CheckpointRollbackUndoesChanges() {
+      using (TestSupport.Licensed()) {
+        var pm = LoggedIn(TestSupport.CompanyA);
+        var alpha = pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 1));
+        pm.BeginCheckpoint();
+        alpha.Name = "Changed";
+        var added = pm.CreateEntity<Order>();
+        pm.GenerateId(added, Order.IdEntityColumn);
+        added.CustomerId = 1;
+        pm.AddEntity(added);
+        pm.RollbackCheckpoint();
+        Assert.Equal("Alpha", alpha.Name);
+        Assert.False(pm.HasChanges());
+      }
+    }
+
+    [Fact]
+    public void EntitySetRoundTripsTheCacheThroughAFile() {
+      using (TestSupport.Licensed()) {
+        var pm = LoggedIn(TestSupport.CompanyA);
+        pm.GetEntities<Customer>(new EntityQuery(typeof(Customer)))[0].Name = "Offline";
+        var file = Path.Combine(Path.GetTempPath(), "entityset-" + Guid.NewGuid().ToString("N") + ".bin");
+        pm.SaveEntitySet(file);
+
+        var restored = new PersistenceManager(false, null, PersistenceServiceOption.UseLocalService);
+        restored.RestoreEntitySet(file);
+        var names = restored.GetEntities<Customer>(new EntityQuery(typeof(Customer)), QueryStrategy.CacheOnly).Select(c => c.Name).ToArray();
+        Assert.Contains("Offline", names);
+        Assert.Equal(2, names.Length);
+        Assert.True(restored.HasChanges());
+      }
+    }
+
+    [Fact]
+    public void GatedFeaturesReportTheLicenceErrorWithoutAKey() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      Assert.Throws<FensaFenLicenseException>(() => pm.BeginCheckpoint());
+    }
+  }
+
+  /// <summary>Server methods called through InvokeServerMethod.</summary>
+  public static class ServerMethods {
+    [AllowRpc]
+    public static object CountCustomers(SessionBundle pBundle, PersistenceManager pManager, object[] pArgs) {
+      return pManager.GetEntities<Customer>(new EntityQuery(typeof(Customer))).Count;
+    }
+
+    public static object NotAllowed(SessionBundle pBundle, PersistenceManager pManager, object[] pArgs) {
+      return null;
     }
   }
 
