@@ -6,7 +6,7 @@ namespace FensaFen.Util {
   /// Internal FensaFen functions: the loading of FensaFen assemblies and types by name, so that an
   /// assembly is needed only when the feature that lives in it is used.
   /// </summary>
-  public static class InternalFns {
+  public static partial class InternalFns {
 
     /// <summary>
     /// The name under which an FensaFen assembly is loaded: its simple name (no version or key).

@@ -1,0 +1,17 @@
+using System;
+
+namespace FensaFen.Util {
+  /// <summary>
+  /// The executables path part of InternalFns (the installer helpers and the toolbox installer).
+  /// </summary>
+  public static partial class InternalFns {
+
+    /// <summary>
+    /// The folder that holds the FensaFen executables and assemblies, with the "Instructional Units"
+    /// beneath it: the folder of the running program.
+    /// </summary>
+    public static string GetFensaFenExecutablesPath() {
+      return AppDomain.CurrentDomain.BaseDirectory;
+    }
+  }
+}
