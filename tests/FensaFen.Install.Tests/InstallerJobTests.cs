@@ -26,7 +26,7 @@ namespace FensaFen.Install.Tests {
       var backup = Write(Path.Combine(UnitsPath, "Lesson1", "Model", "Lesson.orm.bak"), "<orm dbConnectionString=\"Data Source=old\" />");
       try {
         // the state a known SQL Server login leaves; no SQL Server answers on this machine
-        Helper.TargetDir = ExePath;
+        Helper.TargetDir = ExePath + "\\"; // as Program sets it from the executables path
         Helper.SQLServerName = "localhost";
         Helper.SQLAccountName = "tutor";
         Helper.SQLAccountPassword = "pw";
