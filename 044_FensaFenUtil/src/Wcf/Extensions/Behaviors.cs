@@ -9,40 +9,65 @@ using System.Xml;
 
 namespace FensaFen.Util.Wcf.Extensions {
   /// <summary>
-  /// Makes an operation serialize with the NetDataContractSerializer (full .NET type information)
-  /// instead of the DataContractSerializer.
+  /// Makes an operation serialize with full .NET type information, as the NetDataContractSerializer
+  /// does, instead of the DataContractSerializer: the operation's client and dispatch formatters carry
+  /// the parameters (request) and the result (reply) as one serialized graph. The graph is written with
+  /// the BinaryFormatter into a byte array body, because Mono's NetDataContractSerializer does not read
+  /// back the nested objects it writes.
   /// </summary>
   [AttributeUsage(AttributeTargets.Method)]
   public sealed class NetDataContractFormatAttribute : Attribute, IOperationBehavior {
     public void AddBindingParameters(OperationDescription pDescription, BindingParameterCollection pParameters) { }
 
     public void ApplyClientBehavior(OperationDescription pDescription, ClientOperation pProxy) {
-      ReplaceSerializerBehavior(pDescription);
+      pProxy.Formatter = new NetDataContractMessageFormatter(pDescription);
     }
 
     public void ApplyDispatchBehavior(OperationDescription pDescription, DispatchOperation pDispatch) {
-      ReplaceSerializerBehavior(pDescription);
+      pDispatch.Formatter = new NetDataContractMessageFormatter(pDescription);
     }
 
     public void Validate(OperationDescription pDescription) { }
 
-    private static void ReplaceSerializerBehavior(OperationDescription pDescription) {
-      var dcs = pDescription.Behaviors.Find<DataContractSerializerOperationBehavior>();
-      if (dcs == null || dcs is NetDataContractSerializerOperationBehavior) return;
-      var index = pDescription.Behaviors.IndexOf(dcs);
-      pDescription.Behaviors.Remove(dcs);
-      pDescription.Behaviors.Insert(index, new NetDataContractSerializerOperationBehavior(pDescription));
-    }
+    private class NetDataContractMessageFormatter : IClientMessageFormatter, IDispatchMessageFormatter {
+      private readonly OperationDescription mOperation;
 
-    private class NetDataContractSerializerOperationBehavior : DataContractSerializerOperationBehavior {
-      public NetDataContractSerializerOperationBehavior(OperationDescription pOperation) : base(pOperation) { }
-
-      public override XmlObjectSerializer CreateSerializer(Type pType, string pName, string pNs, System.Collections.Generic.IList<Type> pKnownTypes) {
-        return new NetDataContractSerializer(pName, pNs);
+      public NetDataContractMessageFormatter(OperationDescription pOperation) {
+        mOperation = pOperation;
       }
 
-      public override XmlObjectSerializer CreateSerializer(Type pType, XmlDictionaryString pName, XmlDictionaryString pNs, System.Collections.Generic.IList<Type> pKnownTypes) {
-        return new NetDataContractSerializer(pName, pNs);
+      private string ReplyAction {
+        get { return mOperation.Messages.Count > 1 ? mOperation.Messages[1].Action : null; }
+      }
+
+      public Message SerializeRequest(MessageVersion pVersion, object[] pParameters) {
+        return Message.CreateMessage(pVersion, mOperation.Messages[0].Action, ToBytes(pParameters));
+      }
+
+      public object DeserializeReply(Message pMessage, object[] pParameters) {
+        return pMessage.IsEmpty ? null : ((object[])FromBytes(pMessage.GetBody<byte[]>()))[0];
+      }
+
+      public void DeserializeRequest(Message pMessage, object[] pParameters) {
+        var values = (object[])FromBytes(pMessage.GetBody<byte[]>());
+        Array.Copy(values, pParameters, Math.Min(values.Length, pParameters.Length));
+      }
+
+      public Message SerializeReply(MessageVersion pVersion, object[] pParameters, object pResult) {
+        return Message.CreateMessage(pVersion, ReplyAction, ToBytes(new[] { pResult }));
+      }
+
+      private static byte[] ToBytes(object pGraph) {
+        using (var stream = new System.IO.MemoryStream()) {
+          new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, pGraph);
+          return stream.ToArray();
+        }
+      }
+
+      private static object FromBytes(byte[] pBytes) {
+        using (var stream = new System.IO.MemoryStream(pBytes)) {
+          return new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
+        }
       }
     }
   }
