@@ -220,7 +220,7 @@ namespace FensaFen.UI.WinForms.Design {
       mGridBinder.Descriptors.Add("Control Name", "UIControlName");
       // The list of containers is built once, when the grid is bound, so containers added later do
       // not appear until the bindings are set up again.
-      ListConverter converter = new ListConverter(GetContainerControls(), Editability.None, false, "Name");
+      ListConverter converter = new ListConverter(GetContainerControls(), Editability.Optional, false, "Name");
       mGridBinder.Descriptors.Add("Container", "UIControlTarget", converter);
       GridAddConverterColumns();
     }

@@ -466,7 +466,7 @@ namespace FensaFen.UI.WinForms.Design {
       finder.Add(UIAssemblyFns.LoadQualified("FensaFen.UI"));
       finder.Add(UIAssemblyFns.LoadQualified("FensaFen.UI.WinForms"));
       finder.AddRange(GetReferencedAssemblies());
-      finder.AddRange(ReflectionFns.GetUserAssemblies(true));
+      finder.AddRange(FensaFen.Core.ReflectionFns.GetUserAssemblies(true));
       finder.AddRange(ControlBinderMap.Instance.GetAllBinderRelatedAssemblies());
       return finder.Items;
     }

@@ -164,7 +164,7 @@ namespace FensaFen.UI.WinForms.Design {
       if (!pDecl.Bound) {
         return true;
       }
-      UIBinder lBinder = ControlBinderMap.Instance.GetBinder(pDecl.UIControlType);
+      IUIBinder lBinder = ControlBinderMap.Instance.GetBinder(pDecl.UIControlType);
       return (lBinder != null);
     }
 

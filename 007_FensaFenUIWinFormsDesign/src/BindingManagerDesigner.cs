@@ -17,7 +17,7 @@ namespace FensaFen.UI.WinForms.Design {
       GC.Collect();
       GC.WaitForPendingFinalizers();
       BindingDesignFns.RefreshAssemblies();
-      FensaFen.Util.FensaFenConfig lConfig = FensaFen.Util.FensaFenConfig.Initialized;
+      FensaFen.Util.FensaFenConfig lConfig = FensaFen.Util.FensaFenConfig.Instance;
     }
 
     /// <summary>

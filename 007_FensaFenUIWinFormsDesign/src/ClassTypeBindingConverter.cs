@@ -10,7 +10,7 @@ namespace FensaFen.UI.WinForms.Design {
     private ClassTypeTypeConverter mConverter;
 
     public ClassTypeBindingConverter()
-      : this (Editability.Editable) {
+      : this (Editability.Optional) {
     }
 
     public ClassTypeBindingConverter(Editability pEditability)

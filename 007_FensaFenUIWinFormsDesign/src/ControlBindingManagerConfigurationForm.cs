@@ -56,7 +56,7 @@ namespace FensaFen.UI.WinForms.Design {
         // grid.
         if (desc.Control.Parent != null) {
           d.DataBinderMap = ControlBinderMap.Instance;
-          d.DeclaringType = desc.ViewDescriptor.PropertyRoot;
+          d.DeclaringType = (Type)desc.ViewDescriptor.PropertyRoot;
           d.PropertyPath = desc.ViewDescriptor.PropertyPath;
           d.UIControl = desc.Control;
           d.Converter = desc.DataConverter;

@@ -34,7 +34,7 @@ namespace FensaFen.UI.WinForms.Design
       GridAddBindingCodeColumn();
       GridAddPropertyPathColumns();
       mGridBinder.Descriptors.Add("Control Type", "UIControlType.Name", DataConverter.DisabledField);
-      ListConverter vUICtrlNameConverter = new ListConverter(GetBindableControlNames(), Editability.New, true);
+      ListConverter vUICtrlNameConverter = new ListConverter(GetBindableControlNames(), Editability.Optional, true);
       mUIControlNameDescriptor = mGridBinder.Descriptors.Add("Control Name", "UIControlName", vUICtrlNameConverter);
       GridAddConverterColumns();
     }

@@ -563,7 +563,7 @@ namespace FensaFen.UI.WinForms.Design
 
 			// create the converter and assign it to the selector combobox.
 			ListConverter aConverter = new ListConverter(
-				aControlList, Editability.NotEditable, true, "Name");
+				aControlList, Editability.Optional, true, "Name");
 
 			// Binds the combo box to this form's BoundControl property through a converter over
 			// the filtered controls.

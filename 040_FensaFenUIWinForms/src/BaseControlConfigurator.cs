@@ -76,6 +76,10 @@ namespace FensaFen.UI.WinForms {
       pLabel.Width = 100;
       pLabel.Height = 21;
     }
+    ///<summary>
+    /// References are added with their specific version, as AddReferenceToCurrentProject does by default.
+    ///</summary>
+    public virtual bool UseSpecificVersionReference { get { return true; } }
   }
 
 }

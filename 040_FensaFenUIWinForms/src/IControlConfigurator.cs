@@ -61,5 +61,8 @@ namespace FensaFen.UI.WinForms {
     /// <summary>Configures the specified label.</summary>
     /// <param name="pLabel">The label control to configure.</param>
     void ConfigureLabel(Control pLabel);    
+
+    /// <summary>Whether the assembly references named by this configurator are added as specific-version references.</summary>
+    bool UseSpecificVersionReference { get; }
   }
 }

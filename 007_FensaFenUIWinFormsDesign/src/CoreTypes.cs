@@ -1,0 +1,3 @@
+// Classes that the designer uses under their plain name from the classic FensaFen.Util and that
+// FensaFen.Core holds in the same shape: the callers are pointed at Core's copy.
+global using StringFns = FensaFen.Core.StringFns;
