@@ -51,7 +51,24 @@ namespace FensaFen.DevTools.DTE
         if (dte2 != null)
           break;
       }
+      // Where there is no Running Object Table (no COM, so no Visual Studio can run), the stand-in of
+      // the IDE's automation objects is handed out.
+      if (dte2 == null && !HasRunningObjectTable())
+        dte2 = VisualStudio.StandIn.Ide.Current;
       return dte2;
+    }
+
+    private static bool HasRunningObjectTable()
+    {
+      try
+      {
+        IRunningObjectTable rot;
+        return GetRunningObjectTable(0, out rot) == 0 && rot != null;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
     }
 
     public static string GetCurrentDTEVersionName()

@@ -104,6 +104,7 @@ namespace FensaFen.UI.WinForms {
     [Description("Type of object that is being bound to.")]
     [DefaultValue(null)]
     [TypeConverter("FensaFen.UI.WinForms.Design.ClassTypeTypeConverter, FensaFen.UI.WinForms.Design")]
+    [Editor("FensaFen.UI.WinForms.Design.ClassTypeUITypeEditor, FensaFen.UI.WinForms.Design", typeof(System.Drawing.Design.UITypeEditor))]
     public Type BoundType {
       get { return mBoundType; }
       set {
