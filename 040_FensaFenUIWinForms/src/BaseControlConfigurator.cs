@@ -32,11 +32,11 @@ namespace FensaFen.UI.WinForms {
       if (pControlType.IsAbstract) return false;
       if (typeof(Form).IsAssignableFrom(pControlType)) return false;
       if (typeof(Control).IsAssignableFrom(pControlType)) {
-        // A control whose ToolboxItem attribute has no item type, as ToolboxItem(false) produces,
+        // A control whose ToolboxItem attribute names no item type, as ToolboxItem(false) produces,
         // is rejected. Control types without the attribute pass.
         ToolboxItemAttribute item = (ToolboxItemAttribute) ReflectionFns.GetAttribute(pControlType, typeof(ToolboxItemAttribute));
         if (item != null) {
-          if (item.ToolboxItemType == null)
+          if (String.IsNullOrEmpty(item.ToolboxItemTypeName))
             return false;
         }
       }

@@ -136,6 +136,7 @@ namespace FensaFen.Util {
     /// <summary>The descriptor for a property or a nested property path of the type; null if there is none.</summary>
     public static PropertyDescriptor GetPropertyDescriptor(Type pType, string pPropertyPath) {
       if (pType == null || String.IsNullOrEmpty(pPropertyPath)) return null;
+      if (pPropertyPath == "__Self") return new AdaptedPropertyDescriptor(pType);
       var pd = PropertyDescriptorList.Get(pType).Find(pPropertyPath);
       if (pd != null || pPropertyPath.IndexOf('.') < 0) return pd;
       try {

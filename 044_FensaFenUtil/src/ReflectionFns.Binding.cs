@@ -42,6 +42,7 @@ namespace FensaFen.Util {
       if (adaptiveList != null && adaptiveList.ItemType != null) return adaptiveList.ItemType;
       var type = GetListItemType(source);
       if (type != null) return type;
+      if (source is Type) return (Type)source;
       return ListBindingHelper.GetListItemType(source);
     }
   }
