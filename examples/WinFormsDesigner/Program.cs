@@ -45,12 +45,12 @@ namespace WinFormsDesigner {
       view.Dock = DockStyle.Fill;
       window.Controls.Add(view);
       window.Shown += (s, e) => {
-        if (shot > 0) CloseDialogWithPicture(window, args[shot + 1]);
+        if (shot >= 0) CloseDialogWithPicture(window, args[shot + 1]);
         foreach (DesignerVerb verb in designer.Verbs)
           if (verb.Text == verbText) verb.Invoke();
         foreach (ControlBindingDescriptor descriptor in manager.Descriptors)
           Console.WriteLine("{0} -> {1}", descriptor.Control.Name, descriptor.ViewDescriptor.PropertyPath);
-        if (shot > 0) window.Close();
+        if (shot >= 0) window.Close();
       };
       Application.Run(window);
       return 0;
