@@ -46,11 +46,18 @@ namespace FensaFen.UI.WinForms.Design.Tests {
       return control;
     }
 
-    /// <summary>
-    /// Invokes the designer verb; the dialog it opens is handed to pDrive once shown. A dialog or
-    /// message box still open some seconds later is cancelled and reported.
-    /// </summary>
+    /// <summary>Invokes the designer verb and drives the dialog it opens.</summary>
     public void InvokeVerb(IComponent pComponent, string pVerb, Action<Form> pDrive) {
+      Drive(() => {
+        foreach (DesignerVerb verb in DesignerHost.GetDesigner(pComponent).Verbs)
+          if (verb.Text == pVerb) verb.Invoke();
+      }, pDrive);
+    }
+
+    /// <summary>
+    /// Runs pOpen, which opens a modal dialog; the dialog is handed to pDrive once shown.
+    /// </summary>
+    public static void Drive(Action pOpen, Action<Form> pDrive) {
       Form dialog = null;
       string failure = null;
       // A message box the drive did not expect cannot be closed from here: the run is ended with
@@ -58,7 +65,12 @@ namespace FensaFen.UI.WinForms.Design.Tests {
       var watchdog = new Timer { Interval = 10000 };
       watchdog.Tick += (s, e) => {
         string open = "";
-        foreach (Form form in Application.OpenForms) open += "\n" + form.Text + ": " + Texts(form);
+        foreach (Form form in Application.OpenForms) {
+          open += "\n" + form.Text + ": " + Texts(form);
+          // a message box keeps its message in a field
+          foreach (var field in form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            if (field.FieldType == typeof(string)) open += " " + field.GetValue(form);
+        }
         Console.Error.WriteLine("The designer dialog did not close." + open + "\n" + failure);
         Environment.Exit(1);
       };
@@ -73,8 +85,7 @@ namespace FensaFen.UI.WinForms.Design.Tests {
         catch (Exception ex) { failure = ex.ToString(); dialog.DialogResult = DialogResult.Cancel; }
       };
       timer.Start();
-      foreach (DesignerVerb verb in DesignerHost.GetDesigner(pComponent).Verbs)
-        if (verb.Text == pVerb) verb.Invoke();
+      pOpen();
       timer.Dispose();
       watchdog.Dispose();
       Assert.NotNull(dialog);
@@ -92,12 +103,17 @@ namespace FensaFen.UI.WinForms.Design.Tests {
     // --- what the user does in the configuration forms ---
 
     public static T Find<T>(Control pParent) where T : Control {
+      var all = FindAll<T>(pParent);
+      return all.Count == 0 ? null : all[0];
+    }
+
+    public static System.Collections.Generic.List<T> FindAll<T>(Control pParent) where T : Control {
+      var found = new System.Collections.Generic.List<T>();
       foreach (Control child in pParent.Controls) {
-        if (child is T) return (T)child;
-        var found = Find<T>(child);
-        if (found != null) return found;
+        if (child is T) found.Add((T)child);
+        found.AddRange(FindAll<T>(child));
       }
-      return null;
+      return found;
     }
 
     /// <summary>Drags a property from the form's tree over the grid of a binding control and drops it below the rows.</summary>
