@@ -27,6 +27,9 @@ namespace WinFormsDesigner {
 
       var surface = new DesignSurface(typeof(Form));
       var host = (IDesignerHost)surface.GetService(typeof(IDesignerHost));
+      // Controls take their site's name, as Control.Name does under the .NET Framework's designer.
+      var changes = (IComponentChangeService)surface.GetService(typeof(IComponentChangeService));
+      changes.ComponentAdded += (s, e) => { if (e.Component is Control) ((Control)e.Component).Name = e.Component.Site.Name; };
       var form = (Form)host.RootComponent;
       form.Text = "Employee form";
       var first = (TextBox)host.CreateComponent(typeof(TextBox), "firstNameTextBox");
