@@ -56,7 +56,7 @@ namespace FensaFen.DevTools.Orm {
           // "where 1=0" returns no rows, so only column metadata is read.
           String selectCommand = "select * from " + FormatIdentifier(pMetaEntity.MetaTable.Owner, pMetaEntity.MetaTable.SqlTableName) + " where 1=0";
           pAdapter = mAdoHelper.CreateDbDataAdapter(Connection, selectCommand);
-        } else if (pMetaEntity.SourceType == EntitySourceType.StoredProcedure) {
+        } else if (pMetaEntity.SourceType == EntitySourceType.StoredProc) {
           IDbCommand procCommand = mAdoHelper.CreateDbCommand(Connection);
           procCommand.CommandText = FormatIdentifier(pMetaEntity.MetaProcedure.Owner, pMetaEntity.MetaProcedure.SqlProcedureName);
           procCommand.CommandType = CommandType.StoredProcedure;

@@ -29,7 +29,7 @@ namespace FensaFen.DevTools.Orm
 
       Type type = typeof(MetaEntity);
       ListConverter columnOptionsConverter = new ListConverter(Enum.GetValues(typeof(ColumnSelectionOption)), 
-        Editability.None, false);
+        Editability.Optional, false);
       mEntityBinder.Descriptors.Add(mSourceTypeLabel,
         new ViewDescriptor("Source Type", type, "SourceType", DataConverter.RequiredField));
       mEntityBinder.Descriptors.Add(mSourceNameDataLabel,
@@ -62,12 +62,12 @@ namespace FensaFen.DevTools.Orm
 
       Type type = typeof(MetaProperty);
       ListConverter dataSourceOptionsConverter = new ListConverter(Enum.GetValues(typeof (DataSourceAccessType)),
-        Editability.None, false);
+        Editability.Optional, false);
       ListConverter accessModifierConverter = new ListConverter(Enum.GetValues(typeof(AccessType)),
-        Editability.None, false);
+        Editability.Optional, false);
       // The data type names in mDataTypeNames are bound as the list, and that same list is also
       // used by the abstract properties grid.
-      ListConverter dataTypeConverter = new ListConverter(mDataTypeNames, Editability.Bind, false);
+      ListConverter dataTypeConverter = new ListConverter(mDataTypeNames, Editability.Optional, false);
 
       binder.Descriptors.Add(new ViewDescriptor("Include", type, "IsIncluded", DataConverter.RequiredBoolean));
       binder.Descriptors.Add(new ViewDescriptor("Property Name", type, "Name", DataConverter.RequiredField));
@@ -106,8 +106,8 @@ namespace FensaFen.DevTools.Orm
       DataGridViewBindingManager binder = new DataGridViewBindingManager(grid, mMetaProperties);
       Type type = typeof(MetaProperty);
       ListConverter accessConverter = new ListConverter(Enum.GetValues(typeof(AccessType)),
-        Editability.None, false);
-      ListConverter dataTypeConverter = new ListConverter(mDataTypeNames, Editability.Bind, false);
+        Editability.Optional, false);
+      ListConverter dataTypeConverter = new ListConverter(mDataTypeNames, Editability.Optional, false);
       binder.Descriptors.Add(new ViewDescriptor("Include", type, "IsIncluded", DataConverter.RequiredBoolean));
       binder.Descriptors.Add(new ViewDescriptor("Property Name", type, "Name", DataConverter.RequiredField));
       binder.Descriptors.Add(new ViewDescriptor("Inherited", type, "IsInherited", DataConverter.DisabledBoolean));
@@ -142,7 +142,7 @@ namespace FensaFen.DevTools.Orm
         mMetaRelationProperties);
       Type type = typeof(MetaRelationProperty);
       ListConverter accessConverter = new ListConverter(Enum.GetValues(typeof(AccessType)),
-        Editability.None, false);
+        Editability.Optional, false);
       binder.Descriptors.Add(new ViewDescriptor("Include", type, "IncludeInGeneratedCode"));
       binder.Descriptors.Add(new ViewDescriptor("Property Name", type, "Name", DataConverter.RequiredField));
       binder.Descriptors.Add(new ViewDescriptor("AutoUpdate Name", type, "AutoUpdateName", DataConverter.RequiredBoolean));
@@ -235,7 +235,7 @@ namespace FensaFen.DevTools.Orm
           pairs.Add(new KeyValuePair<SetterGenerationOption, string>(SetterGenerationOption.Neither, "Neither"));
           pairs.Add(new KeyValuePair<SetterGenerationOption, string>(SetterGenerationOption.Default, "Default"));
           // The pair list shows Value (the name) as display text and stores Key (the enum value).
-          mSetterGenerationOptionConverter = new ListConverter(pairs, Editability.None, false, "Value", "Key");
+          mSetterGenerationOptionConverter = new ListConverter(pairs, Editability.Optional, false, "Value", "Key");
         }
         return mSetterGenerationOptionConverter;
       }

@@ -45,7 +45,7 @@ namespace FensaFen.DevTools.Orm {
       // Entities without a source or backed by a web method have no SQL columns or WHERE clause to
       // choose, so these editors are disabled for them.
       var editability = metaEntity.SourceType == EntitySourceType.None || metaEntity.SourceType == EntitySourceType.WebMethod
-      ? Editability.Disabled : Editability.Default;
+      ? Editability.Disabled : Editability.Optional;
 
       var cbd = mEntityBinder.Descriptors.Get(mColumnSelectionOptionsComboBox);
       cbd.DataConverter.Editability = editability;
@@ -63,7 +63,7 @@ namespace FensaFen.DevTools.Orm {
       cbd.DataConverter.Editability = editability;
 
       cbd = mEntityBinder.Descriptors.Get(mBaseClassComboBox);
-      var bc = new ListConverter(metaEntity.GetPossibleBaseClasses(), Editability.Default, false, "ClassName", "ClassId");
+      var bc = new ListConverter(metaEntity.GetPossibleBaseClasses(), Editability.Optional, false, "ClassName", "ClassId");
       if (cbd == null) {
         cbd = mEntityBinder.Descriptors.Add(mBaseClassComboBox, new ViewDescriptor("BaseClass", typeof(MetaEntity), "BaseClassId", bc));
         // A base class choice that fails validation rolls back the edit instead of leaving the
@@ -102,21 +102,21 @@ namespace FensaFen.DevTools.Orm {
 
       DataGridViewBindingDescriptor cbd;
       cbd = mPropertyBinder.Descriptors.Get("DataTypeName");
-      cbd.DataConverter.Editability = editable ? Editability.Modifiable : Editability.ReadOnly;
+      cbd.DataConverter.Editability = editable ? Editability.Optional : Editability.ReadOnly;
 
       cbd = mPropertyBinder.Descriptors.Get("SourceDataTypeName");
       cbd.Column.Visible = editable;
 
       cbd = mPropertyBinder.Descriptors.Get("AllowNull");
-      cbd.DataConverter.Editability = editable ? Editability.Modifiable : Editability.ReadOnly;
+      cbd.DataConverter.Editability = editable ? Editability.Optional : Editability.ReadOnly;
 
       cbd = mPropertyBinder.Descriptors.Get("SourceAllowNull");
       cbd.Column.Visible = editable;
 
       // NEW - WebEnabled
       cbd = mPropertyBinder.Descriptors.Get("WebEnabledBool");
-      cbd.Column.Visible = metaEntity.WebEnabled != WebEnabledType.None;
-      cbd.DataConverter.Editability = editable ? Editability.Modifiable : Editability.ReadOnly;
+      cbd.Column.Visible = metaEntity.WebEnabled != WebEnabledOption.No;
+      cbd.DataConverter.Editability = editable ? Editability.Optional : Editability.ReadOnly;
 
       cbd = mPropertyBinder.Descriptors.Get("IsIncluded");
       // Only tables and views support including or excluding columns and carrying SQL insert or
@@ -137,7 +137,7 @@ namespace FensaFen.DevTools.Orm {
       }
 
       cbd = mPropertyBinder.Descriptors.Get("IsPrimaryKeyColumn");
-      cbd.DataConverter.Editability = editable ? Editability.Modifiable : Editability.Disabled;
+      cbd.DataConverter.Editability = editable ? Editability.Optional : Editability.Disabled;
 
       // Rows are reloaded last, after column visibility and editability are set, so the grid binds
       // against its final column layout.
@@ -161,7 +161,7 @@ namespace FensaFen.DevTools.Orm {
       mPropertyNameToPascalCaseMenuItem.Enabled = true;
 
       // NEW - WebEnabled
-      mAbstractPropertiesGridView.Columns["WebEnabledBool"].Visible = metaEntity.WebEnabled != WebEnabledType.None;
+      mAbstractPropertiesGridView.Columns["WebEnabledBool"].Visible = metaEntity.WebEnabled != WebEnabledOption.No;
 
       mMetaProperties.ReplaceRange(metaEntity.MetaProperties);
       mAbstractPropertiesGridView.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
@@ -190,7 +190,7 @@ namespace FensaFen.DevTools.Orm {
       if (!ShouldUpdateTab()) { return; }
 
       // NEW - WebEnabled
-      mRelationPropertiesGridView.Columns["WebEnabledBool"].Visible = metaEntity.WebEnabled != WebEnabledType.None;
+      mRelationPropertiesGridView.Columns["WebEnabledBool"].Visible = metaEntity.WebEnabled != WebEnabledOption.No;
 
       mMetaRelationProperties.ReplaceRange(metaEntity.MetaRelationProperties);
       mRelationPropertiesGridView.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
@@ -257,7 +257,7 @@ namespace FensaFen.DevTools.Orm {
       // An empty MetaProperty is appended so the combo box offers a blank entry for clearing the
       // chosen column.
       var list = new List<MetaProperty>(pMetaEntity.MetaProperties) { new MetaProperty() };
-      var entityColumnNameConverter = new ListConverter(list, Editability.Default, true, "Name", "RdbColumnName");
+      var entityColumnNameConverter = new ListConverter(list, Editability.Optional, true, "Name", "RdbColumnName");
       return entityColumnNameConverter;
     }
 

@@ -515,7 +515,7 @@ namespace FensaFen.DevTools.Orm {
       mRootBinder = new ControlBindingManager(typeof(OrmRoot));
 
       var csharpVBList = new ListConverter(new[] {DotNetLanguage.CSharp, DotNetLanguage.VB},
-        Editability.Editable, false, "Name");
+        Editability.Optional, false, "Name");
       mRootBinder.Descriptors.Add(mLanguageComboBox.ComboBox, "CurrentDotNetLanguage", csharpVBList);
       mRootBinder.Descriptors.Add(mNamespaceTextBox, "Namespace",
         DataConverter.OptionalField);
@@ -528,7 +528,7 @@ namespace FensaFen.DevTools.Orm {
       // None is taken out of the enum values so that it cannot be picked for a data source type.
       var dataSourceTypes = new System.Collections.ArrayList(Enum.GetValues(typeof(DataSourceType)));
       dataSourceTypes.Remove(DataSourceType.None);
-      var dataSourceTypeList = new	ListConverter(dataSourceTypes, Editability.Editable, false);
+      var dataSourceTypeList = new	ListConverter(dataSourceTypes, Editability.Optional, false);
 
       // Key is a required field. The two numbers passed after each column are width settings for
       // that column.
@@ -570,7 +570,7 @@ namespace FensaFen.DevTools.Orm {
 
       // Each option is paired with its display text: Value is shown and Key is stored.
       // AsRelatedObject appears as "As span object".
-      var webEnabledList = new ListConverter(new List<KeyValuePair<WebEnabledOption, string>> { new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.No, "No"), new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.AsRelatedObject, "As span object"), new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.AsWebMethod, "As web method") }, Editability.Editable, false, "Value", "Key");
+      var webEnabledList = new ListConverter(new List<KeyValuePair<WebEnabledOption, string>> { new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.No, "No"), new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.AsRelatedObject, "As span object"), new KeyValuePair<WebEnabledOption, string>(WebEnabledOption.AsWebMethod, "As web method") }, Editability.Optional, false, "Value", "Key");
 
       binder.Descriptors.Add(new ViewDescriptor("Class Name", entityType, "ClassName", DataConverter.RequiredField));
       binder.Descriptors.Add(new ViewDescriptor("Modified", entityType, "Modified", DataConverter.DisabledBoolean));

@@ -915,7 +915,7 @@ namespace FensaFen.DevTools.Orm {
 
       foreach (MetaEntity metaEntity in pRoot.MetaEntities) {
         if (metaEntity.Modified || pRoot.GenerateAllFiles) {
-          if (metaEntity.WebEnabled != MetaEntity.WebEnabledState.False) {
+          if (metaEntity.WebEnabled != WebEnabledOption.No) {
             fileName = pProjectStruct.GetStubFileName(metaEntity.ClassName);
             if (File.Exists(fileName)) {
               if (IsPartialClassFixupNeeded(fileName, metaEntity.ClassName, pProjectStruct.DotNetLanguage))

@@ -237,7 +237,7 @@ namespace FensaFen.DevTools.Orm {
         if (Root != null && GetMetaEntities().Count > 0) {
           CreateSchemaHelper();
           if (SchemaHelper != null) {
-            ((FensaFen.Persistence.WS.WsSchemaProvider)SchemaHelper.SchemaProvider).ResetAfterProxyChange();
+            ((WsSchemaProvider)SchemaHelper.SchemaProvider).ResetAfterProxyChange();
           }
         }
       }

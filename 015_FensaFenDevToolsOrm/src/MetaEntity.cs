@@ -337,7 +337,7 @@ namespace FensaFen.DevTools.Orm {
         Modified = true;
         // Every property is updated to match the entity. Both related-object and web-method
         // exposure map to Enabled.
-        var flagType = mWebEnabled == WebEnabledOption.NotEnabled ? WebServiceVisibility.NotWebEnabled : WebServiceVisibility.Enabled;
+        var flagType = mWebEnabled == WebEnabledOption.No ? WebServiceVisibility.NotWebEnabled : WebServiceVisibility.Enabled;
         MarkPropertiesWebVisibility(flagType);
         MarkSubclassesModified(true);
       }
@@ -1049,7 +1049,7 @@ namespace FensaFen.DevTools.Orm {
           metaRelation = new MetaRelation();
           metaRelation.ParentClassId = ClassId;
           metaRelation.ChildClassId = childEntity.ClassId;
-          metaRelation.Cardinality = Cardinality.OneToMany;
+          metaRelation.Cardinality = RelationCardinality.OneToMany;
           metaRelation.AutoUpdateName = true;
           Root.MetaRelations.Add(metaRelation);
         }

@@ -18,7 +18,7 @@ namespace FensaFen.DevTools.Orm {
     private bool mAutoUpdateName;
     private int mParentClassId;
     private int mChildClassId;
-    private Cardinality mCardinality;
+    private RelationCardinality mCardinality;
     private bool mConstraintEnforced;
     private MetaPropertyPairList mMetaPropertyPairs;
 
@@ -247,7 +247,7 @@ namespace FensaFen.DevTools.Orm {
     /// Gets/sets Cardinality. This applies to the current relationship.
     /// </summary>
     [XmlAttribute(AttributeName = "cardinality")]
-    public Cardinality Cardinality {
+    public RelationCardinality Cardinality {
       get {
         if (IsInherited) {
           return BaseRelation.Cardinality;

@@ -472,7 +472,7 @@ namespace FensaFen.DevTools.Orm
             {
                 // Entity-level disabling overrides the stored visibility without changing it.
                 // Re-enabling the entity restores the earlier per-property value.
-                if (GetMetaEntity().WebEnabled== WebEnabledOption.Disabled)
+                if (GetMetaEntity().WebEnabled== WebEnabledOption.No)
                 {
                     return WebServiceVisibility.None;
                 }
@@ -499,7 +499,7 @@ namespace FensaFen.DevTools.Orm
                 if (value == WebServiceVisibility.Visible)
                 {
                     MetaEntity parentEntity = GetRelatedEntity();
-                    if (parentEntity.WebEnabled == WebEnabledOption.Disabled)
+                    if (parentEntity.WebEnabled == WebEnabledOption.No)
                         parentEntity.WebEnabled = WebEnabledOption.AsRelatedObject;
                 }
             }

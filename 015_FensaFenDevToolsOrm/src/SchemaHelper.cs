@@ -44,7 +44,7 @@ namespace FensaFen.DevTools.Orm
                 // MSSQLCE needs the SSCE right, MSSQL and ACCESS need no right, and every other
                 // product needs ThirdPartyDatabases.
                 var product = (mDataSourceKey as RdbKey).AdoHelper.DatabaseDriver.DatabaseProduct;
-                if (product == DatabaseProduct.MSSQLCE)
+                if (product == DatabaseProduct.SqlServerCe)
                 {
                     if (!AuthHelper.IsAuthorizedFor(AuthorizationRight.SSCE))
                     {
@@ -52,7 +52,7 @@ namespace FensaFen.DevTools.Orm
                         return;
                     }
                 }
-                else if (product != DatabaseProduct.MSSQL && product != DatabaseProduct.ACCESS)
+                else if (product != DatabaseProduct.SqlServer && product != DatabaseProduct.Access)
                 {
                     if (!AuthHelper.IsAuthorizedFor(AuthorizationRight.ThirdPartyDatabases))
                     {

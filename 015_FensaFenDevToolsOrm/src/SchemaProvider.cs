@@ -128,7 +128,7 @@ namespace FensaFen.DevTools.Orm {
       IList<MetaProperty> lParentProperties = new List<MetaProperty>();
       IList<MetaProperty> lChildProperties = new List<MetaProperty>();
       MetaRelation lMetaRelation = new MetaRelation();
-      lMetaRelation.Cardinality = Cardinality.OneToMany;
+      lMetaRelation.Cardinality = RelationCardinality.OneToMany;
       lMetaRelation.ParentClassId = pParentEntity.ClassId;
       lMetaRelation.ChildClassId = pChildEntity.ClassId;
       foreach (FkSchema.FkColumnMapping lColumnMapping in pFkSchema.ColumnMappings) {

@@ -161,6 +161,7 @@ namespace FensaFen.Rdb {
           .Replace("_", "[_]");
     }
 
+    public virtual string IdentifierPrefix { get { return "\""; } }
     public virtual string FormatIdentifier(string pIdentifier) {
       return "[" + pIdentifier + "]";
     }

@@ -258,6 +258,8 @@ namespace FensaFen.Util {
     SqlServerCe = 5,
     /// <summary> Symbol for PostgreSQL database product. </summary>
     PostgreSql = 6,
+    /// <summary> Access, SQLite, another OLE DB source, any other product (the Object Mapper names them). </summary>
+    Access = 7, SqLite = 8, OleDb = 9, Other = 10,
 
     // Other spellings of the products above, as callers name them.
     /// <summary> SQL Server. </summary>

@@ -273,6 +273,7 @@ namespace FensaFen.Util {
 
       [XmlElement("tag")]
       public string Tag { get; set; } = String.Empty;
+      [XmlElement("url")] public string Url { get; set; } = String.Empty;
 
       public override string ToString() { return Name; }
     }
