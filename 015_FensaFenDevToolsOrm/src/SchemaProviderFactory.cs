@@ -1,3 +1,4 @@
+using System;
 using FensaFen.Rdb;
 using FensaFen.Persistence;
 
@@ -55,8 +56,11 @@ namespace FensaFen.DevTools.Orm {
         }
       }
       else {
-        // Unrecognised provider helpers return null, so callers must check the result.
-        return null;
+        // Another driver (a provider helper found in a probe or user assembly, such as PostgreSQL's)
+        // takes the DbSchemaProvider a loaded user assembly supplies for it. With none, null is
+        // returned, so callers must check the result.
+        Type lType = ReflectionFns.GetTypeImplementing(typeof(DbSchemaProvider), null, Cardinality.ZeroOrOne, true);
+        return lType == null ? null : (SchemaProvider)Activator.CreateInstance(lType, pAdoHelper);
       }
     }
   }

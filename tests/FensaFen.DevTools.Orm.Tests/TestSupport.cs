@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using FensaFen.DevTools.DTE;
+using FensaFen.Util;
+
+namespace FensaFen.DevTools.Orm.Tests {
+  internal static class TestSupport {
+
+    public static string PgConnection {
+      get {
+        return Environment.GetEnvironmentVariable("FENSAFEN_PG")
+          ?? "Host=127.0.0.1;Port=5432;Username=postgres;Database=fensafen_test";
+      }
+    }
+
+    public static string NewTempDir() {
+      var dir = Path.Combine(Path.GetTempPath(), "fform-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(dir);
+      return dir;
+    }
+
+    /// <summary>A new model in C#, with no data source but its default one.</summary>
+    public static OrmRoot NewRoot() {
+      var root = OrmRoot.Initialize(null);
+      root.CurrentDotNetLanguage = DotNetLanguage.CSharp;
+      root.Namespace = "Sample.Model";
+      return root;
+    }
+
+    public static MetaEntity AddTableEntity(OrmRoot pRoot, string pClassName, string pTable, params string[] pColumnsAndTypes) {
+      var entity = new MetaEntity(pRoot.MetaDataSources[0].DataSourceId);
+      entity.MetaTable = new MetaTable { Owner = "public", SqlTableName = pTable };
+      entity.ClassName = pClassName;
+      pRoot.MetaEntities.Add(entity);
+      for (int i = 0; i < pColumnsAndTypes.Length; i += 2) {
+        var property = new MetaProperty { RdbColumnName = pColumnsAndTypes[i], SourceDataTypeName = pColumnsAndTypes[i + 1] };
+        property.Name = pColumnsAndTypes[i];
+        property.ForcePropertyRename();
+        property.IsPrimaryKeyColumn = i == 0;
+        entity.MetaProperties.Add(property);
+      }
+      return entity;
+    }
+
+    /// <summary>What the relation dialog does on OK: a one-to-many relation on one column pair.</summary>
+    public static MetaRelation AddRelation(OrmRoot pRoot, MetaEntity pParent, string pParentProperty, MetaEntity pChild, string pChildProperty) {
+      var relation = new MetaRelation { ParentClassId = pParent.ClassId, ChildClassId = pChild.ClassId, Cardinality = RelationCardinality.OneToMany, AutoUpdateName = true };
+      pRoot.MetaRelations.Add(relation);
+      relation.SetProperties(new List<MetaProperty> { pParent.MetaProperties.GetByPropertyName(pParentProperty) },
+        new List<MetaProperty> { pChild.MetaProperties.GetByPropertyName(pChildProperty) });
+      pRoot.UpdateAllRelationProperties();
+      return relation;
+    }
+
+    /// <summary>
+    /// Test-only: puts the classic licence state a passed check leaves (a registered Enterprise
+    /// code) on AuthHelper by reflection, and restores it when disposed.
+    /// </summary>
+    public static IDisposable Licensed() {
+      var authHelperType = Type.GetType("FensaFen.Util.AuthHelper, FensaFen.Util", true);
+      var codeType = authHelperType.Assembly.GetType("FensaFen.Util.AuthorizationCode", true);
+      var instance = authHelperType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null, null);
+      var field = authHelperType.GetField("mAuthorizationCode", BindingFlags.NonPublic | BindingFlags.Instance);
+      var old = field.GetValue(instance);
+      field.SetValue(instance, Enum.Parse(codeType, "Enterprise"));
+      return new Restore(() => field.SetValue(instance, old));
+    }
+
+    private class Restore : IDisposable {
+      public Restore(Action pAction) { mAction = pAction; }
+      public void Dispose() { mAction(); }
+      private readonly Action mAction;
+    }
+  }
+}
