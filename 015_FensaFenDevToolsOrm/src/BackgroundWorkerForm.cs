@@ -77,6 +77,15 @@ namespace FensaFen.DevTools.Orm{
       mBackgroundWorker.RunWorkerAsync();
     }
 
+    // Where no window manager activates the dialog (X11 without one, as under Xvfb), being shown
+    // starts the work instead.
+    protected override void OnShown(EventArgs e) {
+      base.OnShown(e);
+      if(mAlreadyRunning) return;
+      mAlreadyRunning = true;
+      mBackgroundWorker.RunWorkerAsync();
+    }
+
     private void OnDoWork(object pSender, DoWorkEventArgs pDoWorkArgs) {
       BackgroundWorker worker = pSender as BackgroundWorker;
       pDoWorkArgs.Result = null;

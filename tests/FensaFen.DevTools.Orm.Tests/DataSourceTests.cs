@@ -1,0 +1,74 @@
+using System.Linq;
+using FensaFen.Rdb;
+using Xunit;
+
+namespace FensaFen.DevTools.Orm.Tests {
+  public class DataSourceTests {
+
+    private static void CreateTables() {
+      var ado = new RdbKey("Setup", "Npgsql", TestSupport.PgConnection, new[] { "PostgreSqlProvider" }, null).AdoHelper;
+      using (var connection = ado.CreateDbConnection()) {
+        connection.Open();
+        var command = connection.CreateCommand();
+        command.CommandText = "drop schema if exists orm_test cascade; create schema orm_test;" +
+          "create table orm_test.customer (id int primary key, full_name varchar(40) not null, note text);" +
+          "create table orm_test.orders (id int primary key, customer_id int references orm_test.customer(id), placed date not null);";
+        command.ExecuteNonQuery();
+      }
+    }
+
+    [Fact]
+    public void PostgreSqlSourceIsCheckedAndItsTablesBecomeClasses() {
+      CreateTables();
+      // the stand-ins are found among the loaded assemblies, as a host that ships them beside the mapper has them
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PostgreSqlProvider.PostgreSqlSchemaProvider).TypeHandle);
+      using (TestSupport.Licensed()) {
+        var root = TestSupport.NewRoot();
+        var source = new MetaDataSource { Key = "pg", SourceType = DataSourceType.Database };
+        root.MetaDataSources.Add(source);
+        source.ConnectionString = TestSupport.PgConnection;
+        Assert.True(string.IsNullOrEmpty(source.Status), source.Status);
+        Assert.True(source.CheckConnection());
+
+        var provider = source.SchemaHelper.SchemaProvider;
+        var tables = provider.GetMetaTables("orm_test", 100, false);
+        Assert.Equal(new[] { "customer", "orders" }, tables.Select(t => t.SqlTableName).ToArray());
+
+        // what the Add Classes dialog does for each table picked
+        foreach (var table in tables) {
+          var entity = new MetaEntity(source.DataSourceId) { MetaTable = new MetaTable(table) };
+          root.MetaEntities.Add(entity);
+          Assert.True(source.SchemaHelper.UpdateFromDs(entity, root.ShouldUpdateRelationSchemas, SchemaHelper.UpdateFromDsType.Add),
+            entity.ErrorMessage);
+        }
+        root.UpdateAllRelationProperties();
+
+        var customer = root.MetaEntities[0];
+        var order = root.MetaEntities[1];
+        Assert.Equal(new[] { "id", "full_name", "note" }, customer.MetaProperties.Select(p => p.RdbColumnName).ToArray());
+        Assert.Equal(new[] { true, false, false }, customer.MetaProperties.Select(p => p.IsPrimaryKeyColumn).ToArray());
+        Assert.Equal(new[] { false, false, true }, customer.MetaProperties.Select(p => p.AllowNull).ToArray());
+        Assert.Equal("System.String", customer.MetaProperties[1].DataTypeName);
+        Assert.Equal("System.DateTime", order.MetaProperties[2].DataTypeName);
+
+        var relation = root.MetaRelations.Single();
+        Assert.Same(customer, relation.ParentEntity);
+        Assert.Same(order, relation.ChildEntity);
+        Assert.Equal("customer_id", relation.ColumnPairs.Single().ChildProperty.RdbColumnName);
+        Assert.Single(order.MetaRelationProperties);
+      }
+    }
+
+    [Fact]
+    public void WithoutTheRightForOtherDatabasesTheSourceReportsItAndHasNoSchema() {
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PostgreSqlProvider.PostgreSqlSchemaProvider).TypeHandle);
+      var root = TestSupport.NewRoot();
+      var source = new MetaDataSource { Key = "pg", SourceType = DataSourceType.Database };
+      root.MetaDataSources.Add(source);
+      source.ConnectionString = TestSupport.PgConnection;
+      Assert.Equal("PostgreSql is supported in the Enterprise version only", source.Status);
+      Assert.Null(source.SchemaHelper.SchemaProvider);
+      Assert.False(source.CheckConnection());
+    }
+  }
+}
