@@ -6,42 +6,24 @@ namespace FensaFen.DevTools.Orm.Tests {
   public class DataSourceTests {
 
     private static void CreateTables() {
-      var ado = new RdbKey("Setup", "Npgsql", TestSupport.PgConnection, new[] { "PostgreSqlProvider" }, null).AdoHelper;
-      using (var connection = ado.CreateDbConnection()) {
-        connection.Open();
-        var command = connection.CreateCommand();
-        command.CommandText = "drop schema if exists orm_test cascade; create schema orm_test;" +
-          "create table orm_test.customer (id int primary key, full_name varchar(40) not null, note text);" +
-          "create table orm_test.orders (id int primary key, customer_id int references orm_test.customer(id), placed date not null);";
-        command.ExecuteNonQuery();
-      }
+      TestSupport.RunSql("drop schema if exists orm_test cascade; create schema orm_test;" +
+        "create table orm_test.customer (id int primary key, full_name varchar(40) not null, note text);" +
+        "create table orm_test.orders (id int primary key, customer_id int references orm_test.customer(id), placed date not null);");
     }
 
     [Fact]
     public void PostgreSqlSourceIsCheckedAndItsTablesBecomeClasses() {
       CreateTables();
       // the stand-ins are found among the loaded assemblies, as a host that ships them beside the mapper has them
-      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PostgreSqlProvider.PostgreSqlSchemaProvider).TypeHandle);
       using (TestSupport.Licensed()) {
         var root = TestSupport.NewRoot();
-        var source = new MetaDataSource { Key = "pg", SourceType = DataSourceType.Database };
-        root.MetaDataSources.Add(source);
-        source.ConnectionString = TestSupport.PgConnection;
+        var source = TestSupport.AddPgSource(root);
         Assert.True(string.IsNullOrEmpty(source.Status), source.Status);
         Assert.True(source.CheckConnection());
 
-        var provider = source.SchemaHelper.SchemaProvider;
-        var tables = provider.GetMetaTables("orm_test", 100, false);
+        var tables = source.SchemaHelper.SchemaProvider.GetMetaTables("orm_test", 100, false);
         Assert.Equal(new[] { "customer", "orders" }, tables.Select(t => t.SqlTableName).ToArray());
-
-        // what the Add Classes dialog does for each table picked
-        foreach (var table in tables) {
-          var entity = new MetaEntity(source.DataSourceId) { MetaTable = new MetaTable(table) };
-          root.MetaEntities.Add(entity);
-          Assert.True(source.SchemaHelper.UpdateFromDs(entity, root.ShouldUpdateRelationSchemas, SchemaHelper.UpdateFromDsType.Add),
-            entity.ErrorMessage);
-        }
-        root.UpdateAllRelationProperties();
+        TestSupport.AddClasses(root, source, tables);
 
         var customer = root.MetaEntities[0];
         var order = root.MetaEntities[1];
@@ -61,11 +43,7 @@ namespace FensaFen.DevTools.Orm.Tests {
 
     [Fact]
     public void WithoutTheRightForOtherDatabasesTheSourceReportsItAndHasNoSchema() {
-      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PostgreSqlProvider.PostgreSqlSchemaProvider).TypeHandle);
-      var root = TestSupport.NewRoot();
-      var source = new MetaDataSource { Key = "pg", SourceType = DataSourceType.Database };
-      root.MetaDataSources.Add(source);
-      source.ConnectionString = TestSupport.PgConnection;
+      var source = TestSupport.AddPgSource(TestSupport.NewRoot());
       Assert.Equal("PostgreSql is supported in the Enterprise version only", source.Status);
       Assert.Null(source.SchemaHelper.SchemaProvider);
       Assert.False(source.CheckConnection());

@@ -15,6 +15,37 @@ namespace FensaFen.DevTools.Orm.Tests {
       }
     }
 
+    /// <summary>Runs SQL on the test database (setup only).</summary>
+    public static void RunSql(string pSql) {
+      var ado = new FensaFen.Rdb.RdbKey("Setup", "Npgsql", PgConnection, new[] { "PostgreSqlProvider" }, null).AdoHelper;
+      using (var connection = ado.CreateDbConnection()) {
+        connection.Open();
+        var command = connection.CreateCommand();
+        command.CommandText = pSql;
+        command.ExecuteNonQuery();
+      }
+    }
+
+    /// <summary>A PostgreSQL data source on the test database, added to the model (the stand-ins loaded as a host has them).</summary>
+    public static MetaDataSource AddPgSource(OrmRoot pRoot) {
+      System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(PostgreSqlProvider.PostgreSqlSchemaProvider).TypeHandle);
+      var source = new MetaDataSource { Key = "pg", SourceType = DataSourceType.Database };
+      pRoot.MetaDataSources.Add(source);
+      source.ConnectionString = PgConnection;
+      return source;
+    }
+
+    /// <summary>What the Add Classes dialog does for each table picked: a class per table, read from the source.</summary>
+    public static void AddClasses(OrmRoot pRoot, MetaDataSource pSource, IEnumerable<MetaTable> pTables) {
+      foreach (var table in pTables) {
+        var entity = new MetaEntity(pSource.DataSourceId) { MetaTable = new MetaTable(table) };
+        pRoot.MetaEntities.Add(entity);
+        if (!pSource.SchemaHelper.UpdateFromDs(entity, pRoot.ShouldUpdateRelationSchemas, SchemaHelper.UpdateFromDsType.Add))
+          throw new InvalidOperationException(entity.ErrorMessage);
+      }
+      pRoot.UpdateAllRelationProperties();
+    }
+
     public static string NewTempDir() {
       var dir = Path.Combine(Path.GetTempPath(), "fform-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(dir);
