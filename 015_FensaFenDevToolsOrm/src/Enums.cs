@@ -73,13 +73,13 @@ namespace FensaFen.DevTools.Orm {
     Warning
   }
 
-  /// <summary>Access modifier of a generated property.</summary>
+  /// <summary>Access modifier of a generated property (written as the C# keyword; the generator turns it into VB's).</summary>
   public enum AccessType {
-    Public,
-    Protected,
-    Internal,
-    ProtectedInternal,
-    Private
+    [System.Xml.Serialization.XmlEnum("public")] Public,
+    [System.Xml.Serialization.XmlEnum("protected")] Protected,
+    [System.Xml.Serialization.XmlEnum("internal")] Internal,
+    [System.Xml.Serialization.XmlEnum("protected internal")] ProtectedInternal,
+    [System.Xml.Serialization.XmlEnum("private")] Private
   }
 
   /// <summary>Cardinality of a relation between two classes.</summary>
