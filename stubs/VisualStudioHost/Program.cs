@@ -1,0 +1,39 @@
+// The example host: Visual Studio's part in opening the Object Mapper, done over the stand-in.
+using System;
+using System.ComponentModel.Design;
+using System.IO;
+using System.Windows.Forms;
+using FensaFen.DevTools.Orm.VSPackage;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace VisualStudio.StandIn {
+  public static class Program {
+    public static readonly Guid CommandSet = new Guid("437cd2c5-f1d5-43d2-b71e-f5dfa64542ba");
+    public const int OpenMapperCommand = 0x100;
+
+    [STAThread]
+    public static void Main(string[] args) {
+      Application.EnableVisualStyles();
+      var package = Open(args.Length > 0 ? args[0] : null);
+      Application.Run();
+      GC.KeepAlive(package);
+    }
+
+    /// <summary>
+    /// Creates the package, sites it on the service provider (which initialises it) and invokes its
+    /// menu command. A solution file in the given folder is opened first.
+    /// </summary>
+    public static OrmVSPackage Open(string pSolutionFolder) {
+      var dte = new Dte();
+      if (pSolutionFolder != null) {
+        foreach (var sln in Directory.GetFiles(pSolutionFolder, "*.sln")) { dte.Solution.Open(sln); break; }
+      }
+      var package = new OrmVSPackage();
+      ((IVsPackage)package).SetSite(new ServiceProvider(dte));
+      var commands = (OleMenuCommandService)((IServiceProvider)package).GetService(typeof(IMenuCommandService));
+      commands.FindCommand(new CommandID(CommandSet, OpenMapperCommand)).Invoke();
+      return package;
+    }
+  }
+}

@@ -1,0 +1,31 @@
+// Stand-in for Visual Studio's service provider, the site a package is given: it answers the DTE service
+// (SDTE/DTE) with the stand-in's automation root. Other services are not offered.
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Shell.Interop;
+using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
+
+namespace VisualStudio.StandIn {
+  public class ServiceProvider : IOleServiceProvider, IServiceProvider {
+    private readonly Dte mDte;
+
+    public ServiceProvider(Dte pDte) { mDte = pDte; }
+
+    public object GetService(Type serviceType) {
+      if (serviceType == typeof(SDTE) || serviceType == typeof(EnvDTE.DTE) || serviceType == typeof(EnvDTE80.DTE2)) return mDte;
+      return null;
+    }
+
+    public int QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject) {
+      ppvObject = IntPtr.Zero;
+      if (guidService != typeof(SDTE).GUID && guidService != typeof(EnvDTE.DTE).GUID) return VSConstants.E_NOINTERFACE;
+      IntPtr unknown = Marshal.GetIUnknownForObject(mDte);
+      try {
+        return Marshal.QueryInterface(unknown, ref riid, out ppvObject);
+      } finally {
+        Marshal.Release(unknown);
+      }
+    }
+  }
+}
