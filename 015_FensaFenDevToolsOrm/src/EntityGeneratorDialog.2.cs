@@ -513,6 +513,10 @@ namespace FensaFen.DevTools.Orm
       // UpdateUI again while it is running.
       if (mUISemaphore.InUse)
         return;
+      // Mono's binding raises a position change while the view is built, before any model is
+      // loaded; there is nothing to show then.
+      if (Root == null)
+        return;
 
       using (mUISemaphore.Handle)
       {
@@ -540,7 +544,9 @@ namespace FensaFen.DevTools.Orm
         }
         else
         {
-          mClassTabControl.SelectedIndex = 0;
+          // With every page hidden there is no first page to select (Mono's tab control would then
+          // fail on SelectedTab instead of answering null).
+          mClassTabControl.SelectedIndex = mClassTabControl.TabPages.Count > 0 ? 0 : -1;
         }
         TabPage currentClassPage = mClassTabControl.SelectedTab;
 

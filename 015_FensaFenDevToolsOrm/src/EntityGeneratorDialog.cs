@@ -205,6 +205,9 @@ namespace FensaFen.DevTools.Orm {
         // InitializeEvents also subscribes ActivatedHandler, so after construction the handler is
         // attached twice and runs twice on each activation.
         Activated += ActivatedHandler;
+        // Where no window manager activates the window (X11 without one, as under Xvfb), being
+        // shown loads the model instead.
+        Shown += ActivatedHandler;
       }
       catch (Exception ex) {
         MessageBox.Show("Load failed: " + ex.Message);

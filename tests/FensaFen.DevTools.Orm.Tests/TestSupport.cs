@@ -87,16 +87,19 @@ namespace FensaFen.DevTools.Orm.Tests {
 
     /// <summary>
     /// Test-only: puts the classic licence state a passed check leaves (a registered Enterprise
-    /// code) on AuthHelper by reflection, and restores it when disposed.
+    /// code, no registration message) on AuthHelper by reflection, and restores it when disposed.
     /// </summary>
     public static IDisposable Licensed() {
       var authHelperType = Type.GetType("FensaFen.Util.AuthHelper, FensaFen.Util", true);
       var codeType = authHelperType.Assembly.GetType("FensaFen.Util.AuthorizationCode", true);
       var instance = authHelperType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null, null);
       var field = authHelperType.GetField("mAuthorizationCode", BindingFlags.NonPublic | BindingFlags.Instance);
+      var message = authHelperType.GetField("mMessage", BindingFlags.NonPublic | BindingFlags.Instance);
       var old = field.GetValue(instance);
+      var oldMessage = message.GetValue(instance);
       field.SetValue(instance, Enum.Parse(codeType, "Enterprise"));
-      return new Restore(() => field.SetValue(instance, old));
+      message.SetValue(instance, null);
+      return new Restore(() => { field.SetValue(instance, old); message.SetValue(instance, oldMessage); });
     }
 
     private class Restore : IDisposable {

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace FensaFen.DevTools.Orm.Tests {
+  public class PackageTests {
+
+    [Fact]
+    public void MenuCommandOpensTheMapperOnTheSolutionsMappingFile() {
+      // a solution whose project holds a mapping file, as the generator leaves it
+      var dir = TestSupport.NewTempDir();
+      OrmHelper.Initialize(new VisualStudio.StandIn.Dte());
+      var root = TestSupport.NewRoot();
+      TestSupport.AddTableEntity(root, "Customer", "customer", "id", "System.Int32");
+      root.FileName = Path.Combine(dir, "Model.orm");
+      root.Save(dir);
+      OrmHelper.Instance.Generator.Generate(root, OrmUIType.None, false);
+
+      // the user's part: the one-time schema options dialog is answered with its preselected choice
+      var done = new System.Threading.ManualResetEvent(false);
+      var answer = new System.Threading.Thread(() => {
+        while (!done.WaitOne(100)) {
+          foreach (var f in Application.OpenForms.Cast<Form>().ToList().OfType<DbOptionsDialog>().Where(f => f.Visible))
+            f.BeginInvoke((Action)(() => f.Close()));
+        }
+      }) { IsBackground = true };
+      answer.Start();
+      using (TestSupport.Licensed()) {
+        var package = VisualStudio.StandIn.Program.Open(dir);
+        var dialog = Application.OpenForms.OfType<EntityGeneratorDialog>().Single();
+        try {
+          for (int i = 0; i < 20 && dialog.Root == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+          Assert.True(dialog.Visible);
+          Assert.False(dialog.IsDone);
+          Assert.Equal(Path.Combine(dir, "Model.orm"), dialog.Root.FileName);
+          Assert.Equal("Customer", dialog.Root.MetaEntities.Single().ClassName);
+          Assert.Same(OrmHelper.Instance.DTE, ((IServiceProvider)package).GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)));
+        } finally {
+          done.Set();
+          dialog.Dispose();
+        }
+      }
+    }
+  }
+}
