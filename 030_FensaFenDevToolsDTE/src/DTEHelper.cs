@@ -54,7 +54,7 @@ namespace FensaFen.DevTools.DTE
       // Where there is no Running Object Table (no COM, so no Visual Studio can run), the stand-in of
       // the IDE's automation objects is handed out.
       if (dte2 == null && !HasRunningObjectTable())
-        dte2 = VisualStudio.StandIn.Ide.Current;
+        dte2 = VisualStudio.StandIn.Dte.Current;
       return dte2;
     }
 
