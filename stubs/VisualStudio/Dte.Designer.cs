@@ -17,21 +17,27 @@ namespace VisualStudio.StandIn {
 
     /// <summary>The IDE where none runs: the first made in this process, else one over the entry assembly.</summary>
     public static Dte Current {
-      get { return msCurrent ?? (msCurrent = ForProjectOf(Assembly.GetEntryAssembly())); }
+      get { return msCurrent ?? (msCurrent = new Ide(Assembly.GetEntryAssembly())); }
       set { msCurrent = value; }
     }
 
-    /// <summary>An IDE whose solution holds one project, selected, whose output is the given assembly.</summary>
-    public static Dte ForProjectOf(Assembly pOutputAssembly) {
-      var dte = new Dte();
+    /// <summary>Opens a solution whose one project, selected, has the given assembly as its output.</summary>
+    protected void OpenProjectOf(Assembly pOutputAssembly) {
       string name = pOutputAssembly.GetName().Name;
-      var project = new VsProject(dte.mSolution, Path.Combine(Path.GetDirectoryName(pOutputAssembly.Location), name + ".csproj")) { Name = name };
+      var project = new VsProject(mSolution, Path.Combine(Path.GetDirectoryName(pOutputAssembly.Location), name + ".csproj")) { Name = name };
       foreach (AssemblyName reference in pOutputAssembly.GetReferencedAssemblies())
         ((VsVSProject)project.Object).ReferenceList.Add(reference.Name);
-      dte.mSolution.ProjectList.Add(project);
-      dte.mSelectedProject = project;
-      return dte;
+      mSolution.ProjectList.Add(project);
+      mSelectedProject = project;
     }
+  }
+
+  /// <summary>An IDE whose open solution holds one project, selected, built into the given assembly.</summary>
+  public class Ide : Dte {
+    public Ide(Assembly pOutputAssembly) { OpenProjectOf(pOutputAssembly); }
+
+    /// <summary>The same IDE as <see cref="Dte.Current"/>.</summary>
+    public static new Dte Current { get { return Dte.Current; } set { Dte.Current = value; } }
   }
 
   public partial class VsReference {

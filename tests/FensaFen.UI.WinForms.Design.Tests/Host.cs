@@ -34,7 +34,7 @@ namespace FensaFen.UI.WinForms.Design.Tests {
     }
 
     static Host() {
-      VisualStudio.StandIn.Dte.Current = VisualStudio.StandIn.Dte.ForProjectOf(typeof(Host).Assembly);
+      VisualStudio.StandIn.Dte.Current = new VisualStudio.StandIn.Ide(typeof(Host).Assembly);
     }
 
     public IDesignerHost DesignerHost { get { return (IDesignerHost)mSurface.GetService(typeof(IDesignerHost)); } }
