@@ -234,7 +234,7 @@ namespace FensaFen.EntityModel {
     }
 
     IEnumerable<string> INotifyVerifierResults.GetPropertyNames(VerifierResult verifierResult) {
-      return verifierResult.PropertyNames;
+      return EntityAspect.GetVerifierResultPropertyNames(verifierResult);
     }
 
     bool INotifyDataErrorInfo.HasErrors {

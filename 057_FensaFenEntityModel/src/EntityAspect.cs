@@ -1057,7 +1057,20 @@ namespace FensaFen.EntityModel {
     }
 
     IEnumerable<string> INotifyVerifierResults.GetPropertyNames(VerifierResult verifierResult) {
-      return verifierResult.PropertyNames;
+      return GetVerifierResultPropertyNames(verifierResult);
+    }
+
+    /// <summary>
+    /// The properties a verifier result is about: the property of a property verifier, else the
+    /// members that trigger the verifier, else the member whose set ran it.
+    /// </summary>
+    internal static IEnumerable<string> GetVerifierResultPropertyNames(VerifierResult verifierResult) {
+      var propertyVerifier = verifierResult.Verifier as PropertyValueVerifier;
+      if (propertyVerifier != null) return new[] { propertyVerifier.PropertyName };
+      var names = verifierResult.Verifier == null ? new List<string>()
+        : verifierResult.Verifier.TriggerLinks.Select(tl => tl.TriggerItem.MemberName).Distinct().ToList();
+      if (!names.Any() && !String.IsNullOrEmpty(verifierResult.TriggerMemberName)) names.Add(verifierResult.TriggerMemberName);
+      return names;
     }
 
     /// <summary>

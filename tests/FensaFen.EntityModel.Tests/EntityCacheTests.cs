@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FensaFen.EntityModel.Tests.Model;
+using Xunit;
+
+namespace FensaFen.EntityModel.Tests {
+  public class EntityCacheTests {
+
+    [Fact]
+    public void AddAttachFindRemoveRejectAndEvents() {
+      var em = TestEnv.NewManager();
+      var changed = new List<EntityAction>();
+      em.EntityChanged += (s, e) => changed.Add(e.Action);
+
+      var c = new Customer { Id = 1, Name = "Alpha" };
+      Assert.Equal(EntityState.Detached, c.EntityAspect.EntityState);
+      em.AttachEntity(c);
+      Assert.Equal(EntityState.Unchanged, c.EntityAspect.EntityState);
+      Assert.Same(c, em.FindEntity(new EntityKey(typeof(Customer), 1)));
+
+      c.Name = "Beta";
+      Assert.Equal(EntityState.Modified, c.EntityAspect.EntityState);
+      em.RejectChanges();
+      Assert.Equal("Alpha", c.Name);
+      Assert.Equal(EntityState.Unchanged, c.EntityAspect.EntityState);
+
+      var added = new Customer { Id = 2, Name = "Gamma" };
+      em.AddEntity(added);
+      Assert.Equal(EntityState.Added, added.EntityAspect.EntityState);
+      Assert.True(em.HasChanges());
+      em.RemoveEntities(new object[] { added });
+      Assert.Equal(EntityState.Detached, added.EntityAspect.EntityState);
+      Assert.Null(em.FindEntity(new EntityKey(typeof(Customer), 2)));
+
+      Assert.Contains(EntityAction.AddOnAttach, changed);
+      Assert.Contains(EntityAction.Change, changed);
+      Assert.Contains(EntityAction.Rollback, changed);
+      Assert.Contains(EntityAction.Remove, changed);
+    }
+  }
+}

@@ -1,0 +1,26 @@
+using System;
+using FensaFen.Core;
+using FensaFen.Core.Composition;
+using FensaFen.EntityModel.Tests.Model;
+using FensaFen.Tests;
+
+namespace FensaFen.EntityModel.Tests {
+  /// <summary>
+  /// Starts Core (configuration and composition, whose start runs the licence check), then puts the
+  /// licence state a passed check leaves (test-only helper), and builds cache-only managers.
+  /// </summary>
+  internal static class TestEnv {
+    static TestEnv() {
+      var config = FensaFenConfig.Instance;
+      var host = CompositionHost.Instance;
+      LicenseState.SetLicensed();
+      EntityRelation.InitializeEntityRelations(typeof(Customer).Assembly);
+    }
+
+    public static EntityManager NewManager() {
+      var em = new EntityManager(false);
+      em.DefaultQueryStrategy = QueryStrategy.CacheOnly;
+      return em;
+    }
+  }
+}
