@@ -333,6 +333,9 @@ namespace FensaFen.EntityModel {
     public EntityManager(EntityManagerContext context) {
       // validate config has been loaded 
       FensaFen.Core.FensaFenConfig.AssertNonDefaultVersion(false);
+      // The licence is loaded when the composition host starts; it is started here so that the
+      // check below sees the outcome.
+      var compositionHost = CompositionHost.Instance;
 
       if (FensaFen.Core.FensaFenConfig.Instance.InitializationException != null) {
         throw FensaFen.Core.FensaFenConfig.Instance.InitializationException;

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
+using FensaFen.Core;
 using FensaFen.EntityModel;
 using FensaFen.Validation;
 
@@ -27,6 +28,12 @@ namespace FensaFen.EntityModel.Tests.Model {
     public String Name {
       get { return PropertyMetadata.Name.GetValue(this); }
       set { PropertyMetadata.Name.SetValue(this, value); }
+    }
+
+    // A property interceptor action in the form the generated partial classes use.
+    [BeforeSet("Name")]
+    public static void TrimName(PropertyInterceptorArgs<Customer, String> args) {
+      if (args.Value != null) args.Value = args.Value.Trim();
     }
 
     [DataMember]
