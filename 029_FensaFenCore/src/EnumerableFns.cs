@@ -82,9 +82,7 @@ namespace FensaFen.Core {
     /// A sequence holding the item the given number of times.
     /// </summary>
     public static IEnumerable<T> Repeat<T>(this T item, int count) {
-      for (var i = 0; i < count; i++) {
-        yield return item;
-      }
+      return Enumerable.Repeat(item, count);
     }
   }
 }
