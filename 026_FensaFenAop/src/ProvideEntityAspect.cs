@@ -15,6 +15,7 @@ namespace FensaFen.Aop
   using PostSharp.Aspects.Internals;
   using PostSharp.Extensibility;
   using PostSharp.Reflection;
+  using FensaFen.Core;
   using FensaFen.Core.Reflection;
   using FensaFen.EntityModel;
   using FensaFen.Validation;
@@ -421,7 +422,7 @@ namespace FensaFen.Aop
       } else {
         SerializationContext = null;
       }
-      if (SerializationContext == null || SerializationContext.State== SerializationState.None) {
+      if (SerializationContext == null || SerializationContext.State== default(SerializationState)) {
         SerializationContext = SerializationContext.Serializing;
       }
       
