@@ -260,7 +260,9 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect {
                 string backupTimestamp = DateTime.Now.ToString("yyyy-MM-dd-hhmmss");
                 string backupMachineConfigFilePath = machineConfiguration.FilePath + "." + backupTimestamp;
                 
-                machineConfiguration.SaveAs(backupMachineConfigFilePath);
+                // A copy of the file itself: Mono's SaveAs writes nothing for a configuration
+                // without changes.
+                File.Copy(machineConfiguration.FilePath, backupMachineConfigFilePath);
 
                 return new FileInfo(backupMachineConfigFilePath);
             } catch (ConfigurationErrorsException e) {
@@ -276,6 +278,8 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect {
                 ConfigurationSection runtimeSection = machineConfig.GetSection("runtime");
 
                 string runtimeSectionRawXml = runtimeSection.SectionInformation.GetRawXml();
+                // Mono's machine.config declares the runtime section but holds no element for it.
+                if (String.IsNullOrEmpty(runtimeSectionRawXml)) runtimeSectionRawXml = "<runtime />";
 
                 TypedXmlDocument runtimeXmlDoc = new TypedXmlDocument();
                 runtimeXmlDoc.LoadXml(runtimeSectionRawXml);
@@ -291,12 +295,20 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect {
                 // Add assembly redirection for current users 3rd party assemblies.
                 AddAssemblyRedirection(ref runtimeXmlDoc);
 
-                // The edited XML replaces the whole runtime section. Only Modified content is
-                // saved, and the section is then refreshed for this process.
-                runtimeSection.SectionInformation.SetRawXml(runtimeXmlDoc.OuterXml);
+                // The edited XML replaces the whole runtime element of the file, and the section is
+                // then refreshed for this process. Mono's configuration system writes back neither
+                // raw XML set on the runtime section (an IgnoreSection) nor an element the file did
+                // not have, so the element is replaced in the file itself.
+                XmlDocument machineXmlDoc = new XmlDocument();
+                machineXmlDoc.PreserveWhitespace = true;
+                machineXmlDoc.Load(machineConfig.FilePath);
+                XmlNode oldRuntime = machineXmlDoc.DocumentElement.SelectSingleNode("runtime");
+                XmlNode newRuntime = machineXmlDoc.ImportNode(runtimeXmlDoc.DocumentElement, true);
+                if (oldRuntime != null) machineXmlDoc.DocumentElement.ReplaceChild(newRuntime, oldRuntime);
+                else machineXmlDoc.DocumentElement.AppendChild(newRuntime);
 
                 // Save and refresh config on disk
-                machineConfig.Save(ConfigurationSaveMode.Modified);
+                machineXmlDoc.Save(machineConfig.FilePath);
                 ConfigurationManager.RefreshSection("runtime");
 
             } catch (ConfigurationErrorsException e) {
