@@ -15,7 +15,23 @@ namespace FensaFen.Persistence.Tests {
   public class RemoteHostTests {
     private static string BaseDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
+    /// <summary>
+    /// The hosts publish their trace on TracePublisher's fixed port 9922, which other test assemblies
+    /// may hold for a moment: wait until it is free.
+    /// </summary>
+    internal static void WaitForTracePort() {
+      for (int i = 0; i < 300; i++) {
+        try {
+          using (new System.Net.Sockets.TcpClient("127.0.0.1", 9922)) { }
+          Thread.Sleep(100);
+        } catch (System.Net.Sockets.SocketException) {
+          return;
+        }
+      }
+    }
+
     internal static Process StartHost(string pExe, string pArguments = "") {
+      WaitForTracePort();
       var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BaseDir, pExe) + "\" " + pArguments) {
         UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = BaseDir
       };
@@ -77,6 +93,7 @@ namespace FensaFen.Persistence.Tests {
       var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "FensaFen.Persistence.Server.ConsoleHost.exe") + "\"") {
         UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir
       };
+      WaitForTracePort();
       using (var host = Process.Start(psi)) {
         try {
           Assert.True(WaitForPrompt(host));
@@ -105,6 +122,7 @@ namespace FensaFen.Persistence.Tests {
     public void ServiceHostStartsAndStopsUnderMonoService() {
       TestSupport.CreateSchema();
       var lockFile = Path.Combine(Path.GetTempPath(), "persistence-service-" + Guid.NewGuid().ToString("N") + ".lock");
+      WaitForTracePort();
       var start = Process.Start(new ProcessStartInfo("mono-service",
           "-l:\"" + lockFile + "\" -d:\"" + BaseDir + "\" FensaFen.Persistence.Server.ServiceHost.exe") { UseShellExecute = false });
       Assert.True(start.WaitForExit(30000));
