@@ -29,7 +29,7 @@ using Infragistics.Win.UltraWinEditors;
 		/// NumericType.Integer.
 		/// </summary>
 		public InputMaskConverter(Type pDataType)
-		: this(pDataType, Editability.ReadWrite, GetDefaultFormat(pDataType), NumericType.Integer) {
+		: this(pDataType, Editability.Optional, GetDefaultFormat(pDataType), NumericType.Integer) {
 		}
 
 		public InputMaskConverter(Type pDataType, Editability pEditability)
@@ -41,7 +41,7 @@ using Infragistics.Win.UltraWinEditors;
 		}
 
 		public InputMaskConverter(Type pDataType, String pInputMask)
-		: this(pDataType, Editability.ReadWrite, pInputMask, NumericType.Integer) {
+		: this(pDataType, Editability.Optional, pInputMask, NumericType.Integer) {
 		}
 
 		public InputMaskConverter(Type pDataType, Editability pEditability, String pInputMask, NumericType pNumericType)

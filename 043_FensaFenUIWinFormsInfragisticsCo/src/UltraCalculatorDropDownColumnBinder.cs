@@ -21,9 +21,9 @@ using Infragistics.Win.UltraWinGrid;
 				// number of values should never be > 32K for this control
 				return 0;
 			}
-			// ReadWrite columns score 0 even when numeric, so only other editability levels can
+			// ReadOnly columns score 0 even when numeric, so only other editability levels can
 			// select this binder.
-			if (pConverter.Editability == Editability.ReadWrite) {
+			if (pConverter.Editability == Editability.ReadOnly) {
 				return 0;
 			}
             if (pConverter is NumericConverter) {

@@ -37,8 +37,8 @@ using Infragistics.Win.UltraWinGrid;
 			if (vUserConv != null) {
 				if (vConv is ThreeStateBooleanConverter) {
 					var conv = (ThreeStateBooleanConverter)vConv;
-					// WriteOnce always gives a two-state box, even for a three-state converter.
-					col.Style = conv.Editability == Editability.WriteOnce ?
+					// ReadOnly always gives a two-state box, even for a three-state converter.
+					col.Style = conv.Editability == Editability.ReadOnly ?
 						Infragistics.Win.UltraWinGrid.ColumnStyle.CheckBox :
 						conv.ThreeState ?
 						Infragistics.Win.UltraWinGrid.ColumnStyle.TriStateCheckBox :

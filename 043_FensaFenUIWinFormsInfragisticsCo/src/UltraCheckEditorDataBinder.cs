@@ -35,7 +35,7 @@ using Infragistics.Win.UltraWinEditors;
 					var conv = (ThreeStateBooleanConverter)vConv;
 					// WriteOnce forces two states; otherwise the converter's ThreeState flag is
 					// copied.
-					control.ThreeState = conv.Editability == Editability.WriteOnce ? false : conv.ThreeState ? true : false;
+					control.ThreeState = conv.Editability == Editability.ReadOnly ? false : conv.ThreeState ? true : false;
 				} else {
 					control.ThreeState = false;
 				}

@@ -26,7 +26,7 @@ using Infragistics.Win.UltraWinGrid;
 			control.ReadOnly = pEditability == Editability.ReadOnly;
 			// WriteOnce disallows null so that once a value is picked it cannot be cleared back to
 			// empty.
-			if (pEditability == Editability.WriteOnce) {
+			if (pEditability == Editability.Required) {
 				control.AllowNull = Infragistics.Win.DefaultableBoolean.False;
 			}
 		}

@@ -34,7 +34,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       }
       control.DropDownStyle = DropDownStyle.DropDown;
       // Only a nullable field lets the user clear the value, shown with the shared null text.
-      if (listConv.Editability == Editability.ReadWriteNullable) {
+      if (listConv.Editability == Editability.Optional) {
         control.Nullable = true;
         control.NullText = UltraFns.NullValueText;
       }
@@ -60,7 +60,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       base.SetControlEditability(pControl, pEditability);
       UltraComboEditor control = (UltraComboEditor) pControl;
       // Hidden-read-only disables the editor; plain read-only keeps it enabled but not editable.
-      control.Enabled = pEditability != Editability.ReadOnlyHidden;
+      control.Enabled = pEditability != Editability.Disabled;
       control.ReadOnly = pEditability == Editability.ReadOnly;
     }
 

@@ -18,7 +18,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
 
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Nullable fields score zero so another binder that can show an empty value wins.
-      if (pConverter.Editability == Editability.ReadWriteNullable) {
+      if (pConverter.Editability == Editability.Optional) {
         return 0.0;
       }
       if (pConverter as NumericConverter != null) {

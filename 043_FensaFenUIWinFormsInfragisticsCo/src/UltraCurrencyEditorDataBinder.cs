@@ -48,7 +48,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       base.SetControlEditability(pControl, pEditability);
       UltraCurrencyEditor control = (UltraCurrencyEditor) pControl;
       control.ReadOnly = pEditability == Editability.ReadOnly;
-      control.Enabled = pEditability != Editability.ReadOnlyHidden;
+      control.Enabled = pEditability != Editability.Disabled;
     }
 
   }

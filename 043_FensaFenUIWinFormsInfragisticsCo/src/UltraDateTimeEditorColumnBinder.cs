@@ -29,8 +29,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       base.BindColumn(pBindingDescriptor);
       UltraGridColumn column = pBindingDescriptor.Column;
       // An explicit style already on the column is left unchanged.
-      if (column.Style == ColumnStyle.Default) {
-        column.Style = ColumnStyle.DropDownCalendar;
+      if (column.Style == Infragistics.Win.UltraWinGrid.ColumnStyle.Default) {
+        column.Style = Infragistics.Win.UltraWinGrid.ColumnStyle.DropDownCalendar;
       }
       // An editor already assigned is reused rather than replaced.
       if (column.EditorControl == null) {

@@ -26,7 +26,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       UltraDateTimeEditor control = (UltraDateTimeEditor) pControl;
       IDataConverter conv = pDescriptor.DataConverter;
       // Only a nullable field gets an empty state, shown with the shared null text.
-      if (conv.Editability == Editability.ReadWriteNullable) {
+      if (conv.Editability == Editability.Optional) {
         control.Nullable = true;
         control.NullText = UltraFns.NullValueText;
       }
@@ -41,7 +41,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
       base.SetControlEditability(pControl, pEditability);
       UltraDateTimeEditor control = (UltraDateTimeEditor) pControl;
       control.ReadOnly = pEditability == Editability.ReadOnly;
-      control.Enabled = pEditability != Editability.ReadOnlyHidden;
+      control.Enabled = pEditability != Editability.Disabled;
     }
 
   }

@@ -104,23 +104,22 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       switch (pEditability)
       {
-        // Inferred allows activation but not editing.
-        case Editability.Inferred:
+        // ReadOnly allows activation but not editing.
+        case Editability.ReadOnly:
           pGridColumn.CellActivation = Activation.ActivateOnly;
           break;
 
-        // AppendOnly disables the cells completely.
-        case Editability.AppendOnly:
+        // Disabled disables the cells completely.
+        case Editability.Disabled:
           pGridColumn.CellActivation = Activation.Disabled;
           break;
 
-        // ReadOnly still uses AllowEdit here; it differs from ReadWrite only in the Nullable
-        // setting.
-        case Editability.ReadOnly:
+        // Optional and Required both allow editing; they differ only in the Nullable setting.
+        case Editability.Optional:
           pGridColumn.CellActivation = Activation.AllowEdit;
           pGridColumn.Nullable = Infragistics.Win.UltraWinGrid.Nullable.Nothing;
           break;
-        case Editability.ReadWrite:
+        case Editability.Required:
           pGridColumn.CellActivation = Activation.AllowEdit;
           pGridColumn.Nullable = Infragistics.Win.UltraWinGrid.Nullable.Disallow;
           break;

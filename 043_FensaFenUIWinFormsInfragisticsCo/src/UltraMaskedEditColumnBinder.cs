@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 using System.ComponentModel;
@@ -54,8 +55,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       var column = pBindingDescriptor.Column;
 
       // If the column's style is the default, change that to an edit style.
-      if (column.Style == ColumnStyle.Default)
-        column.Style = ColumnStyle.Edit;
+      if (column.Style == Infragistics.Win.UltraWinGrid.ColumnStyle.Default)
+        column.Style = Infragistics.Win.UltraWinGrid.ColumnStyle.Edit;
 
       // Only use the editor as the column's editor if the editor has not
       // been explicitly set on the grid

@@ -2,8 +2,6 @@ using System;
 
 using Infragistics.Win.UltraWinMaskedEdit;
 using FensaFen.UI;
-using FensaFen.UI.WinForms.Controls;
-using FensaFen.UI.WinForms.Editors;
 using FensaFen.Util;
 using System.Windows.Forms;
 using Infragistics.Win;
@@ -38,7 +36,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       UltraMaskedEdit lUME = (UltraMaskedEdit)pControl;
       // The control accepts null unless the converter is Read; NullText only matters when it is
       // nullable.
-      lUME.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Read);
+      lUME.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
       if (lUME.Nullable)
         lUME.NullText = UltraFns.NullValueText;
 
@@ -59,8 +57,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       base.SetControlEditability(pControl, pEditability);
       UltraMaskedEdit lUME = (UltraMaskedEdit)pControl;
       // View makes the editor read-only but still enabled; None disables it.
-      lUME.ReadOnly = (pEditability == Editability.View);
-      lUME.Enabled = !(pEditability == Editability.None);
+      lUME.ReadOnly = (pEditability == Editability.ReadOnly);
+      lUME.Enabled = !(pEditability == Editability.Disabled);
     }
   }
 }

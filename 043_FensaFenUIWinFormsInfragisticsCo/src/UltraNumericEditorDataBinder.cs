@@ -2,8 +2,6 @@ using System;
 
 using Infragistics.Win.UltraWinEditors;
 using FensaFen.UI;
-using FensaFen.UI.WinForms.Controls;
-using FensaFen.UI.WinForms.Editors;
 using FensaFen.Util;
 
 using System.Windows.Forms;
@@ -34,8 +32,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       base.SetControlEditability(pControl, pEditability);
       UltraNumericEditor lUNE = (UltraNumericEditor)pControl;
       // View makes the editor read-only but still enabled; None disables it.
-      lUNE.ReadOnly = (pEditability == Editability.View);
-      lUNE.Enabled = !(pEditability == Editability.None);
+      lUNE.ReadOnly = (pEditability == Editability.ReadOnly);
+      lUNE.Enabled = !(pEditability == Editability.Disabled);
     }
 
     public override void InitializeControl(Control pControl,
@@ -45,7 +43,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       UltraNumericEditor lUIA = (UltraNumericEditor)pControl;
       // The control accepts null unless the converter is Read; NullText only matters when it is
       // nullable.
-      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Read);
+      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
       if (lUIA.Nullable)
         lUIA.NullText = UltraFns.NullValueText;
 

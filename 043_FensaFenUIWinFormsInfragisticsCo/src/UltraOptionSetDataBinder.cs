@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Infragistics.Win.UltraWinEditors;
 using FensaFen.UI;
-using FensaFen.UI.WinForms.Controls;
-using FensaFen.UI.WinForms.Editors;
 using FensaFen.Util;
 
 using System.Windows.Forms;

@@ -30,13 +30,13 @@ using Infragistics.Win.UltraWinEditors;
 			var control = (UltraPictureBox)pControl;
 		}
 		/// <summary>
-		/// There is no read-only mode here, so ReadOnly also disables the control; only WriteOnce
-		/// and ReadWrite leave it enabled.
+		/// There is no read-only mode here, so ReadOnly also disables the control; only Optional
+		/// and Required leave it enabled.
 		/// </summary>
 		protected override void SetControlEditability(Control pControl, Editability pEditability) {
 			base.SetControlEditability(pControl, pEditability);
 			var control2 = (Control)(UltraPictureBox)pControl;
-			control2.Enabled = (pEditability == Editability.WriteOnce) || (pEditability == Editability.ReadWrite);
+			control2.Enabled = (pEditability == Editability.Optional) || (pEditability == Editability.Required);
 		}
 	}
 }

@@ -2,8 +2,6 @@ using System;
 
 using Infragistics.Win.UltraWinEditors;
 using FensaFen.UI;
-using FensaFen.UI.WinForms.Controls;
-using FensaFen.UI.WinForms.Editors;
 using FensaFen.Util;
 
 using System.Windows.Forms;
@@ -50,8 +48,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       base.SetControlEditability(pControl, pEditability);
       UltraTextEditor lUTE = (UltraTextEditor)pControl;
       // View makes the editor read-only but still enabled; None disables it.
-      lUTE.ReadOnly = (pEditability == Editability.View);
-      lUTE.Enabled = !(pEditability == Editability.None);
+      lUTE.ReadOnly = (pEditability == Editability.ReadOnly);
+      lUTE.Enabled = !(pEditability == Editability.Disabled);
     }
   }
 }
