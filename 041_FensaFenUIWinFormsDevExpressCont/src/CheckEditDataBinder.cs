@@ -4,7 +4,7 @@ using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using FensaFen.UI;
-using Binding=FensaFen.UI.Binding;
+
 
 namespace FensaFen.UI.WinForms.DevExpressControls {
   /// <summary>
@@ -61,9 +61,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
         // Set on user specified converter, but inspect 
         // the new supposed editability of the control.
         var loc = (ThreeStateBooleanConverter) converter;
-        // Grayed is allowed only for a ThreeState converter that is not ReadWrite; a ReadWrite
+        // Grayed is allowed only for a ThreeState converter that is not ReadOnly; a ReadOnly
         // field never offers the grayed state.
-        control.Properties.AllowGrayed = loc.Editability != Editability.ReadWrite && loc.ThreeState;
+        control.Properties.AllowGrayed = loc.Editability != Editability.ReadOnly && loc.ThreeState;
       }
       else
         control.Properties.AllowGrayed = false;

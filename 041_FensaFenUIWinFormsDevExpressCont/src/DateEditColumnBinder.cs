@@ -7,7 +7,7 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Columns;
 using FensaFen.Util;
-using Binding=FensaFen.UI.Binding;
+
 using Control=System.Windows.Forms.Control;
 using TextBox = System.Windows.Forms.TextBox;
 

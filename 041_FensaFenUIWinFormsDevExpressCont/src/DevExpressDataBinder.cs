@@ -114,7 +114,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       properties.ReadOnly = (pEditability == Editability.ReadOnly);
       // Hidden fields are disabled rather than removed; ReadOnly is true only for the ReadOnly
       // state.
-      properties.Enabled = (pEditability != Editability.Hide);
+      properties.Enabled = (pEditability != Editability.Disabled);
     }
 
     /// <summary>

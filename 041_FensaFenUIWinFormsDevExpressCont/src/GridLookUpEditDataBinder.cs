@@ -66,7 +66,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
 
         // The check on existing buttons keeps repeated initialization from adding a second minus
         // button.
-        if (converter.Editability == Editability.NotNull && !ContainsDeleteButton(properties.Buttons)) {
+        if (converter.Editability == Editability.Optional && !ContainsDeleteButton(properties.Buttons)) {
           properties.Buttons.Insert(0, new EditorButton(ButtonPredefines.Minus));
           // The minus button is inserted at index 0, so the drop-down button moves to index 1 and
           // must stay the action button.

@@ -44,7 +44,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
 
       // The ContainsDeleteButton check stops a second delete button on repeat calls; the handler
       // is hooked only alongside a new button.
-      if(converter.Editability == Editability.Full && !ContainsDeleteButton(edit.Buttons)) {
+      if(converter.Editability == Editability.Optional && !ContainsDeleteButton(edit.Buttons)) {
         edit.Buttons.Insert(0, new EditorButton(ButtonPredefines.Delete));
         edit.ActionButtonIndex = 1;
         edit.ButtonPressed += new ButtonPressedEventHandler(this.ButtonPressedHandler);

@@ -53,7 +53,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       if(!AlreadyBound(pControl)) {
         edit.CloseUp += new CloseUpEventHandler(this.CloseUpHandler);
 
-        if(converter.Editability == Editability.Full && !ContainsDeleteButton(properties.Buttons)) {
+        if(converter.Editability == Editability.Optional && !ContainsDeleteButton(properties.Buttons)) {
           // The delete button goes first, so the dropdown button moves to index 1 and stays the
           // action button.
           properties.Buttons.Insert(0, new EditorButton(ButtonPredefines.Delete));

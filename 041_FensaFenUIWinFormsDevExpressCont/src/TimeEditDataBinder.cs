@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using FensaFen.UI;
-using Binding=FensaFen.UI.Binding;
+
 
 namespace FensaFen.UI.WinForms.DevExpressControls {
   /// <summary>

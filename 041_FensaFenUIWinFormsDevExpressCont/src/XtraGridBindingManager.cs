@@ -583,7 +583,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       // Falls back to the field name when the column is not linked to a descriptor.
       lDescriptor = Descriptors.Get(lView.FocusedColumn) as XtraGridBindingDescriptor;
       if (lDescriptor == null) {
-        lDescriptor = Descriptors.GetByBindingName(lView.FocusedColumn.FieldName) as XtraGridBindingDescriptor;
+        lDescriptor = Descriptors.GetByBindingName(lView.FocusedColumn.FieldName, 0) as XtraGridBindingDescriptor;
       }
 
       if (lDescriptor == null) {

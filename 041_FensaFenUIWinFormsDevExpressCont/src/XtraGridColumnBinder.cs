@@ -44,7 +44,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       pColumn.OptionsColumn.AllowFocus = columnEdit.Enabled;
       // This overrides the AllowFocus value set just above: focus depends only on whether the
       // converter hides the field.
-      if (converter.Editability == Editability.Hide)
+      if (converter.Editability == Editability.Disabled)
         pColumn.OptionsColumn.AllowFocus = false;
       else
         pColumn.OptionsColumn.AllowFocus = true;
@@ -100,7 +100,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
 
     protected virtual void SetControlEditability(RepositoryItem pRepositoryItem, Editability pEditability) {
       pRepositoryItem.ReadOnly = (pEditability == Editability.ReadOnly);
-      pRepositoryItem.Enabled = (pEditability != Editability.Hide);
+      pRepositoryItem.Enabled = (pEditability != Editability.Disabled);
     }
 
     protected virtual void SetCustomColors(RepositoryItem pRepositoryItem) {

@@ -10,7 +10,10 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Forms;
 
-namespace Infragistics.Shared { }
+namespace Infragistics.Shared {
+  // The callers only import this namespace; a namespace exists in an assembly only through a type.
+  internal static class NamespaceMarker { }
+}
 
 namespace Infragistics.Win.UltraWinGrid {
   public enum NewBandLoadStyle { Show, Hide }
