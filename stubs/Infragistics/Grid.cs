@@ -151,9 +151,9 @@ namespace Infragistics.Win.UltraWinGrid {
     internal void Build(object pDataSource, string pDataMember) {
       var keep = new List<UltraGridBand>();
       if (pDataSource != null) {
-        var properties = ListBindingHelper.GetListItemProperties(pDataSource, pDataMember, null);
-        string key = ListBindingHelper.GetListName(pDataSource, null);
-        BuildBand(string.IsNullOrEmpty(key) ? "Band 0" : key, null, null, properties, 1, keep);
+        object list = string.IsNullOrEmpty(pDataMember) ? pDataSource : ListBindingHelper.GetList(pDataSource, pDataMember);
+        var properties = ListBindingHelper.GetListItemProperties(list);
+        BuildBand(ListBindingHelper.GetListItemType(list).Name, null, null, properties, 1, keep);
       }
       mBands.mBands.Clear();
       mBands.mBands.AddRange(keep);
@@ -161,7 +161,8 @@ namespace Infragistics.Win.UltraWinGrid {
 
     private void BuildBand(string pKey, UltraGridBand pParentBand, UltraGridColumn pParentColumn,
                            PropertyDescriptorCollection pProperties, int pDepth, List<UltraGridBand> pBands) {
-      var band = mBands.mBands.Find(b => b.Key == pKey && b.ParentBand == pParentBand);
+      // The root band stays the same object whatever list the source holds; child bands go by key.
+      var band = mBands.mBands.Find(b => b.ParentBand == pParentBand && (pParentBand == null || b.Key == pKey));
       if (band == null) {
         band = new UltraGridBand(this, pKey, pParentBand, pParentColumn);
         band.Hidden = pParentBand != null && NewBandLoadStyle == NewBandLoadStyle.Hide;
