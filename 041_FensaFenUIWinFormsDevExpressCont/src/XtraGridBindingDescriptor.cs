@@ -22,7 +22,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
   /// <seealso href="GridBindingDescriptor"/>
   [
   // Associates a design-time type converter to the XtraGridBindingDescriptor class.
-  TypeConverter("FensaFen.UI.WinForms.DevExpressControls.Design.XtraGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.DevExpressControls.v13_1_5.Design, Version=3.8.3.0, Culture=neutral, PublicKeyToken=287b5094865421c0")
+  TypeConverter("FensaFen.UI.WinForms.DevExpressControls.Design.XtraGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.DevExpressControls.v13_1_5.Design")
   ]
   public class XtraGridBindingDescriptor : GridBindingDescriptor {
 

@@ -21,7 +21,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
   [Description("FensaFen DevForce grid binding support for the DevExpress XtraGrid Version 13.1")]
   [ToolboxItem(true)]
   [System.Drawing.ToolboxBitmap(typeof(System.Drawing.Bitmap))]
-  [System.ComponentModel.Designer("FensaFen.UI.WinForms.DevExpressControls.Design.XtraGridBindingManagerDesigner, FensaFen.UI.WinForms.DevExpressControls.v13_1_5.Design, Version=3.8.3.0, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+  [System.ComponentModel.Designer("FensaFen.UI.WinForms.DevExpressControls.Design.XtraGridBindingManagerDesigner, FensaFen.UI.WinForms.DevExpressControls.v13_1_5.Design")]
   public class XtraGridBindingManager : GridBindingManager {
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
   /// Binds one grid column to a described property and remembers the grid column once it is
   /// attached.
   /// </summary>
-  [TypeConverter("FensaFen.UI.WinForms.InfragisticsControls.Design.UltraGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.InfragisticsControls.v17_1.Design, Version=3.8.21.0, Culture=neutral, PublicKeyToken=287b5094865421c0")]
+  [TypeConverter("FensaFen.UI.WinForms.InfragisticsControls.Design.UltraGridBindingDescriptorTypeConverter, FensaFen.UI.WinForms.InfragisticsControls.v17_1.Design")]
   public class UltraGridBindingDescriptor : GridBindingDescriptor {
 
     public UltraGridBindingDescriptor(ViewDescriptor pViewDescriptor) : this(null, pViewDescriptor) {

@@ -16,7 +16,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
   /// <see cref="UltraGrid" />  and a data collection.
   /// </summary>
   [
-  Designer("FensaFen.UI.WinForms.InfragisticsControls.Design.UltraGridBindingManagerDesigner, FensaFen.UI.WinForms.InfragisticsControls.v17_1.Design, Version=3.8.21.0, Culture=neutral, PublicKeyToken=287b5094865421c0"),
+  Designer("FensaFen.UI.WinForms.InfragisticsControls.Design.UltraGridBindingManagerDesigner, FensaFen.UI.WinForms.InfragisticsControls.v17_1.Design"),
   ToolboxItem(true),
   ToolboxBitmap(typeof(Bitmap)),
   Description("FensaFen DevForce grid binding support for the Infragistics UltraGrid Vol 17.1")
