@@ -124,8 +124,8 @@ namespace FensaFen.UI.WinForms.DevExpressControls.Design
 
       foreach (var decl in Declarations)
       {
-        var propPath = decl.PropertyPath.GetBindingName();
-        GridColumn column = columnCollection.GetColumnByBindingName(propPath);
+        var propPath = PropertyDescriptorFns.GetBindingName(decl.PropertyPath);
+        GridColumn column = FensaFen.UI.WinForms.DevExpressControls.XtraGridFns.GetColumnByBindingName(columnCollection, propPath);
         if (column == null)
         {
           column = (GridColumn)DesignerHost.CreateComponent(typeof(GridColumn));

@@ -93,7 +93,7 @@ namespace DevExpress.XtraGrid.Columns {
     public bool AllowSize { get; set; }
   }
 
-  public class GridColumn {
+  public class GridColumn : Component {
     private readonly OptionsColumn mOptionsColumn = new OptionsColumn();
     private readonly AppearanceObject mAppearanceCell = new AppearanceObject();
     private RepositoryItem mDefaultEdit;
