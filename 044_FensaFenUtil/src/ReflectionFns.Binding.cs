@@ -42,6 +42,7 @@ namespace FensaFen.Util {
       if (adaptiveList != null && adaptiveList.ItemType != null) return adaptiveList.ItemType;
       var type = GetListItemType(source);
       if (type != null) return type;
+      if (source is Type) return (Type)source; // a type stands for its items, as on .NET (Mono's ListBindingHelper gives RuntimeType)
       return ListBindingHelper.GetListItemType(source);
     }
   }

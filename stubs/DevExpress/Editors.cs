@@ -340,6 +340,8 @@ namespace DevExpress.XtraEditors {
     public bool Checked { get { return mCheckState == CheckState.Checked; } set { CheckState = value ? CheckState.Checked : CheckState.Unchecked; } }
   }
 
+  // Its own toolbox item, as the real label has (the WinForms label's is missing from Mono's System.Design).
+  [ToolboxItem(true)]
   public class LabelControl : Label {
     public new LabelAutoSizeMode AutoSizeMode { get; set; }
   }

@@ -117,6 +117,8 @@ namespace Infragistics.Win.UltraWinEditors {
   }
 
   /// <summary>A check box; CheckState and ThreeState come from the WinForms check box.</summary>
+  // Its own toolbox item, as the real editor has (the WinForms check box's is missing from Mono's System.Design).
+  [ToolboxItem(true)]
   public class UltraCheckEditor : CheckBox { }
 
   /// <summary>A combo over a list data source; Value is the selected item's ValueMember value.</summary>
@@ -189,6 +191,8 @@ namespace Infragistics.Win.UltraWinSchedule {
 }
 
 namespace Infragistics.Win.Misc {
+  // Its own toolbox item, as the real label has (the WinForms label's is missing from Mono's System.Design).
+  [ToolboxItem(true)]
   public class UltraLabel : Label {
     private readonly Appearance mAppearance = new Appearance();
     public Appearance Appearance { get { return mAppearance; } }

@@ -136,7 +136,7 @@ namespace Infragistics.Win.UltraWinGrid {
     private readonly BandsCollection mBands = new BandsCollection();
     private readonly BandsCollection mBandsSerializer = new BandsCollection();
     private readonly GroupByBox mGroupByBox = new GroupByBox();
-    internal UltraGridLayout(Control pGrid) { Grid = pGrid; MaxBandDepth = 100; }
+    internal UltraGridLayout(Control pGrid) { Grid = pGrid; MaxBandDepth = 100; Build(null, null); }
     public Control Grid { get; private set; }
     public NewBandLoadStyle NewBandLoadStyle { get; set; }
     public NewColumnLoadStyle NewColumnLoadStyle { get; set; }
@@ -149,11 +149,14 @@ namespace Infragistics.Win.UltraWinGrid {
     // Builds or refreshes the bands and columns from the list's item properties; known bands and
     // columns are kept, new ones take the load styles.
     internal void Build(object pDataSource, string pDataMember) {
+      // Without a data source the layout still holds a root band, as at design time.
       var keep = new List<UltraGridBand>();
       if (pDataSource != null) {
         object list = string.IsNullOrEmpty(pDataMember) ? pDataSource : ListBindingHelper.GetList(pDataSource, pDataMember);
         var properties = ListBindingHelper.GetListItemProperties(list);
         BuildBand(ListBindingHelper.GetListItemType(list).Name, null, null, properties, 1, keep);
+      } else {
+        BuildBand("Band 0", null, null, new PropertyDescriptorCollection(null), 1, keep);
       }
       mBands.mBands.Clear();
       mBands.mBands.AddRange(keep);
