@@ -343,6 +343,6 @@ namespace DevExpress.XtraEditors {
   // Its own toolbox item, as the real label has (the WinForms label's is missing from Mono's System.Design).
   [ToolboxItem(true)]
   public class LabelControl : Label {
-    public new LabelAutoSizeMode AutoSizeMode { get; set; }
+    public LabelAutoSizeMode AutoSizeMode { get; set; }
   }
 }
