@@ -4,7 +4,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using FensaFen.UI;
 
-
 namespace FensaFen.UI.WinForms.DevExpressControls {
   /// <summary>
   /// Binds a DevExpress ButtonEdit to a BusinessObject for updating and display purposes.

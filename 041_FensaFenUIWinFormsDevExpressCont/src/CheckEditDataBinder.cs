@@ -5,7 +5,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using FensaFen.UI;
 
-
 namespace FensaFen.UI.WinForms.DevExpressControls {
   /// <summary>
   /// Binds a DevExpress CheckEdit to an fensafen Proeprty.

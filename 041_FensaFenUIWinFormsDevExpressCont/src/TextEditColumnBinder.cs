@@ -7,7 +7,6 @@ using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Columns;
 using FensaFen.Util;
-
 using Control=System.Windows.Forms.Control;
 using TextBox = System.Windows.Forms.TextBox;
 
