@@ -51,7 +51,7 @@ namespace FensaFen.EntityModel.Server {
 
         // Distinct so each data source is saved once, however many entity types map to it.
         var dataSourceKeys =
-          workState.EntityAspectsGroupedByType.Select(g => _dataSourceResolver.GetDataSourceKey(g.Key)).
+          workState.EntityWrappersGroupedByType.Select(g => _dataSourceResolver.GetDataSourceKey(g.Key)).
           Distinct().
           ToList();
 
@@ -82,7 +82,7 @@ namespace FensaFen.EntityModel.Server {
           var saveOptions2 = workState.SaveOptions;
           // remove all entities of this type after save
           saveOptions2.EntityTypesExcludedFromPostSaveRefetch.ForEach(t => {
-            workState.RemoveAspects(t);
+            workState.RemoveWrappers(t);
           });
         }
         #endregion
@@ -102,19 +102,19 @@ namespace FensaFen.EntityModel.Server {
       ((IEntityServerHelper)_entityServer).CreateServerEntityManager(workState);
       // Filters on EdmKey rather than ClientEdmKey, so key types that are neither are handled
       // here.
-      var groupedWrappers = workState.EntityAspectsGroupedByType.Where(g => 
+      var groupedWrappers = workState.EntityWrappersGroupedByType.Where(g => 
         !(_dataSourceResolver.GetDataSourceKey(g.Key) is EdmKey));
 
       // Auto prefers a composed save adapter and falls back to naming conventions when none is
       // exported.
-      if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.Auto) {
+      if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.Default) {
         if (!SavePocoUsingSaveAdapter(groupedWrappers, workState.SaveOptions)) {
           SavePocoUsingConventions(groupedWrappers, workState.SaveOptions);
         }
-      } else if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.Adapter) {
+      } else if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.UseEntitySaveAdapter) {
         if (!SavePocoUsingSaveAdapter(groupedWrappers, workState.SaveOptions))
           throw new FensaFenException("Unable to locate an EntitySaveAdapter subclass.");
-      } else if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.Convention) {
+      } else if (workState.SaveOptions.PocoSaveMode == PocoSaveMode.UseMethodsDiscoveredViaConvention) {
         SavePocoUsingConventions(groupedWrappers, workState.SaveOptions);
       } else {
         throw new FensaFenException("Invalid PocoSaveMode.");

@@ -48,8 +48,8 @@ namespace FensaFen.EntityModel.Server {
       var emProxy = EntityServerProxy.GetInstance(this.DataSourceExtension, this.CompositionContext.Name);
 
       return workState != null ? 
-        new EntityManager(emProxy, authCtx, workState) :
-        new EntityManager(emProxy, authCtx, this.DataSourceResolver);
+        new EntityManager(emProxy, authCtx.SessionBundle, workState) :
+        new EntityManager(emProxy, authCtx.SessionBundle, this.DataSourceResolver);
     }
 
     /// <summary>
@@ -184,15 +184,15 @@ namespace FensaFen.EntityModel.Server {
     /// <summary>
     /// enables users to invoke a custom server method known to the client.
     /// </summary>
-    public InvokeServerMethodResult InvokeServerMethod(SessionBundle sessionBundle, InvokeServerMethodWorkState workState) {
+    public InvokeServerMethodResult InvokeServerMethod(SessionBundle sessionBundle, ITypeWrapper entityManagerType, string typeName, string methodName, params object[] args) {
       IPrincipal principal = null;
-      var tn = workState.TypeName;
+      var tn = typeName;
       if (!tn.StartsWith(typeof(EntityServerFakeBackingStore).FullName)) {
         principal = this.SessionManager.Validate(sessionBundle, true);
       }
 
-      var methodInfo = UdtMethodMap.GetRsmMethod(workState.TypeName, workState.MethodName);
-      var result = methodInfo.Execute(principal, ConstructEntityManager(workState.EntityManagerType.Type), (object[])workState.Args);
+      var methodInfo = UdtMethodMap.GetRsmMethod(typeName, methodName);
+      var result = methodInfo.Execute(principal, ConstructEntityManager(entityManagerType == null ? null : entityManagerType.Type), args);
       return new InvokeServerMethodResult(result);
     }
 

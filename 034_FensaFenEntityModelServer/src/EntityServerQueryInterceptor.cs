@@ -6,14 +6,10 @@ using FensaFen.Validation;
 using System.Linq;
 using System;
 using FensaFen.Core.Reflection;
-using FensaFen.Core.Data;
 using System.Collections.Generic;
-using FensaFen.Validation.Composition;
 using System.Security.Principal;
 using System.Reflection;
 using FensaFen.EntityModel.Security;
-using FensaFen.DomainModel.Security;
-using FensaFen.Core.Composition.Containers;
 using System.Data.Common;
 using System.Transactions;
 using FensaFen.Core.DomainServices;
@@ -93,7 +89,7 @@ namespace FensaFen.EntityModel.Server {
     /// </summary>
     protected virtual ClientQueryPermissions DefaultClientQueryPermissions {
       get {
-        return ClientQueryPermissions.Included | ClientQueryPermissions.Projected;
+        return ClientQueryPermissions.AllowIncludes | ClientQueryPermissions.AllowProjections;
       }
     }
 
@@ -165,11 +161,11 @@ namespace FensaFen.EntityModel.Server {
     private void CheckClientQueryPermissions(EntityQuery entityQuery){
       var clientPermissions = GetClientQueryPermission(entityQuery);
       if (entityQuery.IsNamedQuery) entityQuery = (EntityQuery)entityQuery.OriginalClientQuery;
-      var queryPermissions = ClientQueryPermissions.None;
+      var queryPermissions = ClientQueryPermissions.Minimal;
       if (entityQuery.QueryableType != entityQuery.ElementType) 
-        queryPermissions |= ClientQueryPermissions.Projected;
+        queryPermissions |= ClientQueryPermissions.AllowProjections;
       if (entityQuery.IncludePaths.Any())
-        queryPermissions |= ClientQueryPermissions.Included;
+        queryPermissions |= ClientQueryPermissions.AllowIncludes;
       var permissionFailure = queryPermissions & ~clientPermissions;
       if (permissionFailure > 0){
         var msg = string.Format(
@@ -185,7 +181,7 @@ namespace FensaFen.EntityModel.Server {
     /// <param name="entityQuery">The query being tested ( a named query will have already been resolved at this point )</param>
     /// <returns></returns>
     protected virtual ClientQueryPermissions GetClientQueryPermission(EntityQuery entityQuery){
-      if (IsServerQuery) return  ClientQueryPermissions.Included | ClientQueryPermissions.Projected;
+      if (IsServerQuery) return  ClientQueryPermissions.AllowIncludes | ClientQueryPermissions.AllowProjections;
 
       if (entityQuery.NamedQueryMethod!=null){
         var queryAttrs = entityQuery.NamedQueryMethod.GetCustomAttributes(typeof(ClientQueryPermissionsAttribute), true).Cast<ClientQueryPermissionsAttribute>();
@@ -309,7 +305,7 @@ namespace FensaFen.EntityModel.Server {
     protected void ForceResult(Object result, NavigationSet navSet = null, QueryInfo queryInfo = null){
       Type ofType = _entityQuery.ElementType;
       if ((navSet == null || queryInfo == null) && _entityQuery is EntityQuery) {
-        var navInfo = EdmQueryExecutor.GetNavigationInfo(_entityQuery as EntityQuery, _entityQuery, ofType);
+        var navInfo = EdmQueryExecutor.GetNavigationInfo(_entityQuery as EntityQuery, (IQueryable)_entityQuery, ofType);
         navSet = navSet ?? navInfo.Item1;
         queryInfo = queryInfo ?? navInfo.Item2;
       }
@@ -344,7 +340,7 @@ namespace FensaFen.EntityModel.Server {
         if (FilterQuery()) return;
         HandleCancel("Cancelled during FilterQuery");
       } catch (Exception e) {
-        HandleException(e, PersistenceFailure.Business);
+        HandleException(e, PersistenceFailure.QueryFilter);
       }
     }
 
@@ -353,7 +349,7 @@ namespace FensaFen.EntityModel.Server {
         if (ExecuteQuery()) return;
         HandleCancel("Cancelled during ExecuteQuery");
       } catch (Exception e) {
-        HandleException(e, PersistenceFailure.Database);
+        HandleException(e, PersistenceFailure.Data);
       }
     }
 
@@ -417,7 +413,7 @@ namespace FensaFen.EntityModel.Server {
 
 
     private void HandleCancel(String message) {
-      throw new EntityServerException(message, null, PersistenceOperation.Query, PersistenceFailure.Cancel);
+      throw new EntityServerException(message, null, PersistenceOperation.Query, PersistenceFailure.Cancelled);
     }
 
     private void HandleException(Exception e, PersistenceFailure failureType) {

@@ -6,16 +6,9 @@ using System.Linq;
 using System;
 using FensaFen.Validation;
 using System.Collections.Generic;
-using FensaFen.Injection;
-using FensaFen.EntityModel.Core;
 using FensaFen.EntityModel.Security;
 using System.Security.Principal;
-using FensaFen.DomainModel.Security;
 using FensaFen.Core.Reflection;
-using FensaFen.EntityModel.MetadataServices;
-using FensaFen.Validation.Composition;
-using FensaFen.Core.Composition.Containers;
-using FensaFen.DomainServices.Server;
 using FensaFen.Core.DomainServices;
 
 namespace FensaFen.EntityModel.Server {
@@ -84,7 +77,7 @@ namespace FensaFen.EntityModel.Server {
           _entityManager = _entityServer.CreateServerEntityManager(_workState);
           _entityManager.VerifierEngine = _entityServer.ConcurrentVerifierEngine;
           _entityManager.EntityChanging += (s, e) => {
-            if (((e.Action & (ChangingAction.Removed | ChangingAction.Detached)) > 0)) {
+            if (((e.Action & EntityAction.Remove) > 0)) {
               WorkStateNeedsUpdating = true;
             }
           };
@@ -129,7 +122,7 @@ namespace FensaFen.EntityModel.Server {
     /// <returns></returns>
     protected virtual Boolean AuthorizeSave() {
       if (IsServerSave) return true;
-      var types = from g in _workState.EntityAspectsGroupedByType
+      var types = from g in _workState.EntityWrappersGroupedByType
                   select g.Key;
       var failedTypes = (from t in types
                         where !ClientCanSave(t)
@@ -172,7 +165,7 @@ namespace FensaFen.EntityModel.Server {
     protected virtual bool ValidateSave() {
       _wentThruBaseValidateSave = true;
       UpdateWorkState();
-      foreach (var ew in _workState.EntityAspects) {
+      foreach (var ew in _workState.EntityWrappers) {
         if (EntityStateFns.IsDeletedOrDetached(ew.EntityState)) continue;
         VerifierEngine.Execute(ew.Entity);
 
@@ -229,10 +222,10 @@ namespace FensaFen.EntityModel.Server {
 
     private Boolean CheckEntityAspectForErrors(EntityAspect ew) {
       var vrc = ew.ValidationErrors;
-      if (!vrc.HasErrors)
+      if (!vrc.Any(vr => vr.IsError))
         return true;
 
-      _workState.EntityAspectsWithErrors = new List<EntityAspect>{ew};
+      _workState.EntityWrappersWithErrors = new List<EntityAspect>{ew};
       String msg = vrc.Select(vr => vr.Message).ToAggregateString("\n");
       _workState.CoerceAndSetException(new EntityServerException(msg, null, PersistenceOperation.Save, PersistenceFailure.Validation));
 
@@ -243,7 +236,7 @@ namespace FensaFen.EntityModel.Server {
     private void PostProcessValidationErrors() {
       if (_wentThruBaseValidateSave) return;
 
-      foreach (var ew in _workState.EntityAspects) {
+      foreach (var ew in _workState.EntityWrappers) {
         if (EntityStateFns.IsDeletedOrDetached(ew.EntityState)) continue;
         CheckEntityAspectForErrors(ew);
       }
@@ -253,10 +246,10 @@ namespace FensaFen.EntityModel.Server {
     private Boolean OnExecuteSave() {
       try {
         if (ExecuteSave()) return true;
-        HandleCancelOrException("Cancelled during ExecuteSave", PersistenceFailure.Database);
+        HandleCancelOrException("Cancelled during ExecuteSave", PersistenceFailure.Data);
         return false;
       } catch (Exception e) {
-        HandleException(e, PersistenceFailure.Database);
+        HandleException(e, PersistenceFailure.Data);
         return false;
       }
     }
@@ -271,7 +264,7 @@ namespace FensaFen.EntityModel.Server {
 
     private void HandleCancelOrException(String message, PersistenceFailure defaultFailureType) {
       if (_workState.Exception == null) {
-        EntityManagerSaveException ex = new EntityManagerSaveException(message, PersistenceOperation.Save, PersistenceFailure.Cancel);
+        EntityManagerSaveException ex = new EntityManagerSaveException(message, PersistenceOperation.Save, PersistenceFailure.Cancelled);
         _workState.CoerceAndSetException( SendToErrorInterceptor(ex));
       } else {
         HandleException(_workState.Exception, defaultFailureType);

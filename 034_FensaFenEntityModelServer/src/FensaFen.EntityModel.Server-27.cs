@@ -66,7 +66,7 @@ namespace FensaFen.EntityModel.Server {
       // The reason is if the server recycles then the
       // Server will not know anything about the new SessionBundle's session key so
       // it cannot recover, since it only has EncrytedCredential on which to rely.
-      var sessionBundle = new SessionBundle(CredentialEncryptor.Encrypt(credential, _encryptionKey));
+      var sessionBundle = new SessionBundle(credential, _encryptionKey);
       // Passing true lets an unknown session key fall back to logging in with the encrypted
       // credential, which adds a new session to the map.
       Validate(sessionBundle, true);
@@ -378,7 +378,7 @@ namespace FensaFen.EntityModel.Server {
     public System.Security.Principal.IPrincipal Login(ILoginCredential credential, EntityManager entityManager) {
 
       if (ServerSettings.LoginManagerRequired) {
-        throw new LoginException(LoginExceptionType.InvalidArgument, "A Login Manager is required but was not found.");
+        throw new LoginException(LoginExceptionType.NoLoginManager, "A Login Manager is required but was not found.");
       } else if (!ServerSettings.AllowAnonymousLogin) {
         throw new LoginException("Support for Anonymous logins is not enabled.");
       }

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FensaFen.Core.Validation;
 using FensaFen.Core;
 using FensaFen.Validation;
 using System.ComponentModel.Composition.Primitives;
 using System.ComponentModel.Composition;
-using FensaFen.Validation.Composition;
 
 namespace FensaFen.EntityModel.Server {
   internal class QueryResultAuthenticator {

@@ -9,7 +9,6 @@ using System.ComponentModel.Composition;
 using FensaFen.Core;
 using FensaFen.Core.Composition;
 using FensaFen.Core.Wcf.Extensions;
-using FensaFen.Core.Extensions;
 using FensaFen.EntityModel.Edm;
 
 namespace FensaFen.EntityModel.Server {

@@ -140,7 +140,7 @@ namespace FensaFen.EntityModel.Server {
       String[] segments = uri.Segments;
       // Assumes the request path holds a .svc segment; IsHosted is what guarantees that before
       // this runs.
-      var i = segments.IndexOf(s => s.ToLower().Contains(HostedServiceExtension));
+      var i = Array.FindIndex(segments, s => s.ToLower().Contains(HostedServiceExtension));
       // The replaced segment keeps its trailing slash, e.g. "EntityService.svc/" becomes
       // "<serverKey>.svc/".
       var hasSlash = segments[i].EndsWith("/");
@@ -190,7 +190,7 @@ namespace FensaFen.EntityModel.Server {
         // Get EnsureServiceAvailable(String) method
         MethodInfo meth = TypeFns.FindMethod(type, "EnsureServiceAvailable", BindingFlags.Public | BindingFlags.Static, new Type[] { typeof(String) });
         // Create a dynamic method from it
-        _callEnsureServiceAvailable = meth.BuildStaticVoidMethodCall();
+        _callEnsureServiceAvailable = MemberInfoFns.BuildStaticVoidMethodCall(meth);
       }
 
       _callEnsureServiceAvailable(new Object[] { path });

@@ -15,7 +15,7 @@ namespace FensaFen.EntityModel.Server {
     public IPrincipal Principal { get { return Thread.CurrentPrincipal; } }
     public SessionBundle SessionBundle { get; private set; }
 
-    public LoginState LoginState { get { return LoginState.Individual; } }
+    public LoginState LoginState { get { return LoginState.LoggedIn; } }
 
     public Guid SessionKey { get { return SessionBundle.SessionKey; } }
 

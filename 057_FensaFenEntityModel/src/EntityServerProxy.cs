@@ -6,7 +6,7 @@ using FensaFen.Core;
 using FensaFen.Core.Composition;
 
 namespace FensaFen.EntityModel {
-  internal class EntityServerProxy : IEntityServerContract {
+  internal partial class EntityServerProxy : IEntityServerContract {
     #region ctor
 
     /// <summary>

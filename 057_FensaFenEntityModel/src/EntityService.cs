@@ -7,7 +7,7 @@ using FensaFen.Core;
 using FensaFen.Core.Composition;
 
 namespace FensaFen.EntityModel {
-  internal class EntityService : IEntityService {
+  internal partial class EntityService : IEntityService {
 
     #region Ctors and InitializeForm
 
@@ -112,7 +112,7 @@ namespace FensaFen.EntityModel {
     /// The map belongs to each instance, while the lock is static and shared.
     /// </summary>
     private readonly Dictionary<string, IEntityServerContract> _entityServerMap = new Dictionary<string, IEntityServerContract>();
-    private static IEntityService __localInstance;
+    protected static IEntityService __localInstance;
 
     #endregion
 

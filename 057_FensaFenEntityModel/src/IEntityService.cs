@@ -7,5 +7,6 @@ namespace FensaFen.EntityModel {
     /// Resolves a server contract for a data source extension and composition context name.
     /// </summary>
     IEntityServerContract GetEntityServer(String dataSourceExtension, String compositionContextName);
+    void AddServer(IEntityServerContract server, String dataSourceExtension, String compositionContextName);
   }
 }

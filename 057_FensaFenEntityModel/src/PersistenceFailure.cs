@@ -15,7 +15,9 @@ namespace FensaFen.EntityModel {
     Concurrency,
     Cancelled,
     License,
-    Other
+    Other,
+    Security,
+    FileNotFound
   }
 
 }

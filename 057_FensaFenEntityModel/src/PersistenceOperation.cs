@@ -33,6 +33,7 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// An unclassified operation.
     /// </summary>
-    Other
+    Other,
+    Startup
   }
 }

@@ -17,7 +17,7 @@ namespace FensaFen.EntityModel {
   /// Routines to assist in configuring <see cref="EntityServer"/> and <see cref="NotificationService"/>
   /// services.
   /// </summary>
-  public static class RemoteServiceFns {
+  public static partial class RemoteServiceFns {
 
     internal const string HostedServiceExtension = ".svc";
     internal const string SilverlightAddress = "/sl";

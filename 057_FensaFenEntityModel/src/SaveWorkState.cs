@@ -16,7 +16,7 @@ namespace FensaFen.EntityModel {
   /// or <see cref="EntityManager.BeginSaveChangesAsync"/> operation.
   /// </summary>
   [DataContract]
-  public class SaveWorkState {
+  public partial class SaveWorkState {
     [DataMember]
     internal List<EntityKey> _entityKeysExcludedFromRefetch;
     [DataMember]
