@@ -14,7 +14,7 @@ namespace FensaFen.EntityModel {
   /// cache (for example the <see cref="EntityMetadata.NullEntityGroup"/>) holds detached entities only.
   /// The group raises the entity change events and passes them on to its <see cref="EntityManager"/>.
   /// </remarks>
-  public abstract class EntityGroup {
+  public abstract class EntityGroup : IGrouping<Type, EntityAspect> {
 
     /// <summary>
     /// Creates the group for an entity type.
@@ -125,6 +125,11 @@ namespace FensaFen.EntityModel {
     internal IEnumerable<EntityAspect> LocalWrappers {
       get { return _entityCollection; }
     }
+
+    // A group is the grouping of its own entities under its entity type (IdFixupHelper reads the cache so).
+    Type IGrouping<Type, EntityAspect>.Key { get { return EntityType; } }
+    IEnumerator<EntityAspect> IEnumerable<EntityAspect>.GetEnumerator() { return LocalWrappers.GetEnumerator(); }
+    IEnumerator IEnumerable.GetEnumerator() { return LocalWrappers.GetEnumerator(); }
 
     /// <summary>
     /// The entities held by this group and by the groups of its subtypes.
@@ -345,7 +350,7 @@ namespace FensaFen.EntityModel {
       }
       if (aChangeOccurred) {
         targetWrapper.ReplaceCurrentOnLoad(sourceWrapper);
-        if (state.IsDeleted() || state.IsModified()) targetWrapper.EntityState = EntityState.Unchanged;
+        if (!state.IsUnchanged()) targetWrapper.EntityState = EntityState.Unchanged;
         targetWrapper.FirePropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(String.Empty));
         OnEntityChanged(new EntityChangedEventArgs(targetWrapper, EntityAction.ChangeCurrentAndOriginal));
       }
