@@ -1,9 +1,5 @@
 using System;
 using Telerik.Windows.Data;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using FensaFen.EntityModel;
 using SilverlightApplication1;
 using System.ComponentModel;

@@ -71,7 +71,7 @@ namespace SilverlightApplication1 {
     /// Hides the base DefaultManager so callers get the typed manager without a cast.
     /// </summary>
     new public static NorthwindEntities DefaultManager {
-      get { return EntityManager.GetDefaultEntityManager<NorthwindEntities>(); }
+      get { return EntityManager.DefaultManager as NorthwindEntities ?? (NorthwindEntities)(EntityManager.DefaultManager = new NorthwindEntities()); }
     }        
         
         

@@ -32,15 +32,15 @@ namespace SilverlightApplication1 {
           /// </summary>
           public class PropertyMetadata {
             public static readonly DataEntityProperty<Order_Detail, System.Int32>
-              OrderID = new DataEntityProperty<Order_Detail, System.Int32>("OrderID", false, true, ConcurrencyStrategy.None, false);
+              OrderID = new DataEntityProperty<Order_Detail, System.Int32>("OrderID", false, true, ConcurrencyStrategy.None, false, null);
             public static readonly DataEntityProperty<Order_Detail, System.Int32>
-              ProductID = new DataEntityProperty<Order_Detail, System.Int32>("ProductID", false, true, ConcurrencyStrategy.None, false);
+              ProductID = new DataEntityProperty<Order_Detail, System.Int32>("ProductID", false, true, ConcurrencyStrategy.None, false, null);
             public static readonly DataEntityProperty<Order_Detail, System.Decimal>
-              UnitPrice = new DataEntityProperty<Order_Detail, System.Decimal>("UnitPrice", false, false, ConcurrencyStrategy.None, false);
+              UnitPrice = new DataEntityProperty<Order_Detail, System.Decimal>("UnitPrice", false, false, ConcurrencyStrategy.None, false, null);
             public static readonly DataEntityProperty<Order_Detail, System.Int16>
-              Quantity = new DataEntityProperty<Order_Detail, System.Int16>("Quantity", false, false, ConcurrencyStrategy.None, false);
+              Quantity = new DataEntityProperty<Order_Detail, System.Int16>("Quantity", false, false, ConcurrencyStrategy.None, false, null);
             public static readonly DataEntityProperty<Order_Detail, System.Single>
-              Discount = new DataEntityProperty<Order_Detail, System.Single>("Discount", false, false, ConcurrencyStrategy.None, false);            
+              Discount = new DataEntityProperty<Order_Detail, System.Single>("Discount", false, false, ConcurrencyStrategy.None, false, null);            
           }
 
     
@@ -204,7 +204,7 @@ namespace SilverlightApplication1 {
     /// Constant names, so code can refer to properties in queries and change notices without
     /// literal strings.
     /// </summary>
-    public class EntityPropertyNames : FensaFen.EntityModel.EntityWrapper.EntityPropertyNames {
+    public class EntityPropertyNames : FensaFen.EntityModel.Entity.EntityPropertyNames {
       public const String OrderID = "OrderID";
       public const String ProductID = "ProductID";
       public const String UnitPrice = "UnitPrice";

@@ -132,7 +132,7 @@ namespace MvvmLightDemo {
 			/// Orders are reached through the FK_Order_Customer relation, so the Order side must
 			/// hold the customer reference.
 			/// </summary>
-			public static readonly NavigationListEntityProperty<Customer, Order> Orders = new NavigationListEntityProperty<Customer, Order>("Orders", true, "FK_Order_Customer", QueryDirection.ToRole2, false, true);
+			public static readonly NavigationListEntityProperty<Customer, Order> Orders = new NavigationListEntityProperty<Customer, Order>("Orders", true, "FK_Order_Customer", QueryDirection.ToRole1, false, true);
 		}
 
 		/// <summary>

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.Serialization;
-using System.Windows.Controls;
 using FensaFen.Core;
 using FensaFen.Validation;
 using FensaFen.EntityModel;
