@@ -2,11 +2,6 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
 using FensaFen.EntityModel;
 using FensaFen.Validation;
 using System.Runtime.Serialization;
@@ -35,7 +30,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.Int32>(
             "EmployeeID",
             /* isNullable */ false, /* isPrimaryKey */ true, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ true, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -46,7 +41,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "LastName",
             /* isNullable */ false, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -57,7 +52,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "FirstName",
             /* isNullable */ false, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -68,7 +63,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Title",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -79,7 +74,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "TitleOfCourtesy",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -90,7 +85,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.Nullable<System.DateTime>>(
             "BirthDate",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -101,7 +96,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.Nullable<System.DateTime>>(
             "HireDate",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -112,7 +107,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Address",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -123,7 +118,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "City",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -134,7 +129,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Region",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -145,7 +140,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "PostalCode",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -156,7 +151,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Country",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -167,7 +162,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "HomePhone",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -178,7 +173,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Extension",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -189,7 +184,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.Byte[]>(
             "Photo",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -200,7 +195,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "Notes",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -211,7 +206,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.Nullable<System.Int32>>(
             "ReportsTo",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, "Employee1",
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -222,7 +217,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Employee, System.String>(
             "PhotoPath",
             /* isNullable */ true, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -232,7 +227,7 @@ namespace DevForceSilverlightApp {
         Employees1 =
           new NavigationListEntityProperty<Employee, Employee>(
             "Employees1",
-            /* isNullable */ true, "FK_Employees_Employees", QueryDirection.Inverse,
+            /* isNullable */ true, "FK_Employees_Employees", QueryDirection.ToRole1,
             /* isPartOfKey */ false, /* isAutoNavigateable */ true
           );
 
@@ -243,7 +238,7 @@ namespace DevForceSilverlightApp {
         Employee1 =
           new NavigationScalarEntityProperty<Employee, Employee>(
             "Employee1",
-            /* isNullable */ true, "FK_Employees_Employees", QueryDirection.Forward,
+            /* isNullable */ true, "FK_Employees_Employees", QueryDirection.ToRole2,
             /* isAutoNavigateable */ true
           );
 
@@ -254,7 +249,7 @@ namespace DevForceSilverlightApp {
         Orders =
           new NavigationListEntityProperty<Employee, Order>(
             "Orders",
-            /* isNullable */ true, "FK_Orders_Employees", QueryDirection.Inverse,
+            /* isNullable */ true, "FK_Orders_Employees", QueryDirection.ToRole1,
             /* isPartOfKey */ false, /* isAutoNavigateable */ true
           );
     }

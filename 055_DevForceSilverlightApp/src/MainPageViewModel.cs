@@ -1,4 +1,3 @@
-using FensaFen.EntityModel;
 namespace DevForceSilverlightApp
 {
     using System;
@@ -10,6 +9,7 @@ namespace DevForceSilverlightApp
     using System.Windows;
     using Telerik.Windows.Data;
     using FensaFen.Core;
+    using FensaFen.EntityModel;
 
     public class MainPageViewModel
     {
@@ -49,7 +49,7 @@ namespace DevForceSilverlightApp
             }
             catch (Exception)
             {
-                MessageBox.Show("Opa");
+                System.Windows.Forms.MessageBox.Show("Opa");
             }
         }
 
@@ -78,7 +78,7 @@ namespace DevForceSilverlightApp
                     orders = new VirtualQueryableCollectionView<Order> { LoadSize = 20 };
                     // Initialization is queued on the dispatcher, so the getter returns the empty
                     // view immediately and loading runs afterwards.
-                    Deployment.Current.Dispatcher.InvokeAsync(() => InitializeOrdersVirtualized());
+                    System.Threading.SynchronizationContext.Current.Post(_ => InitializeOrdersVirtualized(), null);
                 }
                 return orders;
             }

@@ -326,8 +326,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -342,8 +341,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -358,8 +356,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -374,8 +371,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -390,8 +386,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -406,8 +401,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -422,8 +416,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -438,8 +431,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -454,8 +446,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -470,8 +461,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -486,8 +476,7 @@ namespace DevForceSilverlightApp {
       ConcurrencyStrategy.None,
       false,
       null,
-      true,
-      false
+      true
       
       );
 
@@ -499,7 +488,7 @@ namespace DevForceSilverlightApp {
       "Orders",
       true,
       "FK_Orders_Customers",
-      QueryDirection.ToRole2,
+      QueryDirection.ToRole1,
       false,
       true
       

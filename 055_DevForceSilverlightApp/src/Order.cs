@@ -5,8 +5,6 @@ using System.Linq.Expressions;
 using System.Runtime.Serialization;
 using FensaFen.Core;
 using FensaFen.EntityModel;
-using FensaFen.EntityModel.Validation;
-using FensaFen.EntityModel.TypeResolution;
 using FensaFen.Validation;
 
 namespace DevForceSilverlightApp {
@@ -26,40 +24,40 @@ namespace DevForceSilverlightApp {
             /// step with EntityPropertyNames.OrderID and the OrderID property, since the string is
             /// the name the property is looked up by.
             /// </summary>
-            public readonly static DataEntityProperty<Order, Int32> OrderID = new DataEntityProperty<Order, Int32>("OrderID", false, true, ConcurrencyStrategy.None, true, null, true, false);
+            public readonly static DataEntityProperty<Order, Int32> OrderID = new DataEntityProperty<Order, Int32>("OrderID", false, true, ConcurrencyStrategy.None, true, null, true);
             /// <summary>
             /// "Customer" ties this foreign key to the Customer navigation property below. Setting
             /// CustomerID and setting Customer address the same relationship, so renaming either
             /// side breaks the pairing.
             /// </summary>
-            public readonly static DataEntityProperty<Order, String> CustomerID = new DataEntityProperty<Order, String>("CustomerID", true, false, ConcurrencyStrategy.None, false, "Customer", true, false);
+            public readonly static DataEntityProperty<Order, String> CustomerID = new DataEntityProperty<Order, String>("CustomerID", true, false, ConcurrencyStrategy.None, false, "Customer", true);
             /// <summary>
             /// Nullable, so an order may have no employee. "Employee" links this key to the
             /// Employee navigation property.
             /// </summary>
-            public readonly static DataEntityProperty<Order, Nullable<Int32>> EmployeeID = new DataEntityProperty<Order, Nullable<Int32>>("EmployeeID", true, false, ConcurrencyStrategy.None, false, "Employee", true, false);
-            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> OrderDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("OrderDate", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> RequiredDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("RequiredDate", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> ShippedDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("ShippedDate", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, Nullable<Int32>> ShipVia = new DataEntityProperty<Order, Nullable<Int32>>("ShipVia", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, Nullable<Decimal>> Freight = new DataEntityProperty<Order, Nullable<Decimal>>("Freight", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipName = new DataEntityProperty<Order, String>("ShipName", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipAddress = new DataEntityProperty<Order, String>("ShipAddress", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipCity = new DataEntityProperty<Order, String>("ShipCity", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipRegion = new DataEntityProperty<Order, String>("ShipRegion", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipPostalCode = new DataEntityProperty<Order, String>("ShipPostalCode", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Order, String> ShipCountry = new DataEntityProperty<Order, String>("ShipCountry", true, false, ConcurrencyStrategy.None, false, null, true, false);
+            public readonly static DataEntityProperty<Order, Nullable<Int32>> EmployeeID = new DataEntityProperty<Order, Nullable<Int32>>("EmployeeID", true, false, ConcurrencyStrategy.None, false, "Employee", true);
+            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> OrderDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("OrderDate", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> RequiredDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("RequiredDate", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, Nullable<System.DateTime>> ShippedDate = new DataEntityProperty<Order, Nullable<System.DateTime>>("ShippedDate", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, Nullable<Int32>> ShipVia = new DataEntityProperty<Order, Nullable<Int32>>("ShipVia", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, Nullable<Decimal>> Freight = new DataEntityProperty<Order, Nullable<Decimal>>("Freight", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipName = new DataEntityProperty<Order, String>("ShipName", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipAddress = new DataEntityProperty<Order, String>("ShipAddress", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipCity = new DataEntityProperty<Order, String>("ShipCity", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipRegion = new DataEntityProperty<Order, String>("ShipRegion", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipPostalCode = new DataEntityProperty<Order, String>("ShipPostalCode", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Order, String> ShipCountry = new DataEntityProperty<Order, String>("ShipCountry", true, false, ConcurrencyStrategy.None, false, null, true);
             /// <summary>
             /// This is the many-to-one side of FK_Orders_Customers and is resolved through the
             /// CustomerID key. The relationship name must match the one used on the Customer side.
             /// </summary>
-            public readonly static NavigationScalarEntityProperty<Order, Customer> Customer = new NavigationScalarEntityProperty<Order, Customer>("Customer", true, "FK_Orders_Customers", QueryDirection.Inverse, true);
-            public readonly static NavigationScalarEntityProperty<Order, Employee> Employee = new NavigationScalarEntityProperty<Order, Employee>("Employee", true, "FK_Orders_Employees", QueryDirection.Inverse, true);
+            public readonly static NavigationScalarEntityProperty<Order, Customer> Customer = new NavigationScalarEntityProperty<Order, Customer>("Customer", true, "FK_Orders_Customers", QueryDirection.ToRole2, true);
+            public readonly static NavigationScalarEntityProperty<Order, Employee> Employee = new NavigationScalarEntityProperty<Order, Employee>("Employee", true, "FK_Orders_Employees", QueryDirection.ToRole2, true);
             /// <summary>
             /// This is the one-to-many side of FK_Order_Details_Orders. It has no setter below, so
             /// lines are added to or removed from the returned list rather than replacing it.
             /// </summary>
-            public readonly static NavigationListEntityProperty<Order, Order_Detail> Order_Details = new NavigationListEntityProperty<Order, Order_Detail>("Order_Details", true, "FK_Order_Details_Orders", QueryDirection.Forward, false, true);
+            public readonly static NavigationListEntityProperty<Order, Order_Detail> Order_Details = new NavigationListEntityProperty<Order, Order_Detail>("Order_Details", true, "FK_Order_Details_Orders", QueryDirection.ToRole1, false, true);
         }
 
         /// <summary>

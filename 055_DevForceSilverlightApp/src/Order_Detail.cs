@@ -2,11 +2,6 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
 using FensaFen.EntityModel;
 using FensaFen.Validation;
 using System.Runtime.Serialization;
@@ -35,7 +30,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Order_Detail, System.Int32>(
             "OrderID",
             /* isNullable */ false, /* isPrimaryKey */ true, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, "Order",
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -46,7 +41,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Order_Detail, System.Int32>(
             "ProductID",
             /* isNullable */ false, /* isPrimaryKey */ true, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, "Product",
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -57,7 +52,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Order_Detail, System.Decimal>(
             "UnitPrice",
             /* isNullable */ false, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -68,7 +63,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Order_Detail, System.Int16>(
             "Quantity",
             /* isNullable */ false, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -79,7 +74,7 @@ namespace DevForceSilverlightApp {
           new DataEntityProperty<Order_Detail, System.Single>(
             "Discount",
             /* isNullable */ false, /* isPrimaryKey */ false, /* concurrency */ ConcurrencyStrategy.None, /* isStoreGenerated */ false, null,
-            /* isNavigationKeyPart */ true, /* isKeyInSourceForeignKey */ false
+            /* isNavigationKeyPart */ true
         );
 
       /// <summary>
@@ -89,7 +84,7 @@ namespace DevForceSilverlightApp {
         Order =
           new NavigationScalarEntityProperty<Order_Detail, Order>(
             "Order",
-            /* isNullable */ true, "FK_Order_Details_Orders", QueryDirection.Forward,
+            /* isNullable */ true, "FK_Order_Details_Orders", QueryDirection.ToRole2,
             /* isAutoNavigateable */ true
           );
 
@@ -100,7 +95,7 @@ namespace DevForceSilverlightApp {
         Product =
           new NavigationScalarEntityProperty<Order_Detail, Product>(
             "Product",
-            /* isNullable */ true, "FK_Order_Details_Products", QueryDirection.Forward,
+            /* isNullable */ true, "FK_Order_Details_Products", QueryDirection.ToRole2,
             /* isAutoNavigateable */ true
           );
     }

@@ -5,8 +5,6 @@ using System.Linq.Expressions;
 using System.Runtime.Serialization;
 using FensaFen.Core;
 using FensaFen.EntityModel;
-using FensaFen.EntityModel.Validation;
-using FensaFen.EntityModel.TypeResolution;
 using FensaFen.Validation;
 
 namespace DevForceSilverlightApp {
@@ -24,42 +22,42 @@ namespace DevForceSilverlightApp {
             /// ProductID is the key column and the only non-nullable member apart from ProductName
             /// and Discontinued.
             /// </summary>
-            public readonly static DataEntityProperty<Product, Int32> ProductID = new DataEntityProperty<Product, Int32>("ProductID", false, true, ConcurrencyStrategy.None, true, null, true, false);
+            public readonly static DataEntityProperty<Product, Int32> ProductID = new DataEntityProperty<Product, Int32>("ProductID", false, true, ConcurrencyStrategy.None, true, null, true);
             /// <summary>
             /// Declared non-nullable, which matches IsRequired=true on the ProductName verifier
             /// below.
             /// </summary>
-            public readonly static DataEntityProperty<Product, String> ProductName = new DataEntityProperty<Product, String>("ProductName", false, false, ConcurrencyStrategy.None, false, null, true, false);
+            public readonly static DataEntityProperty<Product, String> ProductName = new DataEntityProperty<Product, String>("ProductName", false, false, ConcurrencyStrategy.None, false, null, true);
             /// <summary>
             /// "Supplier" pairs this nullable key with the Supplier navigation property, so a
             /// product may exist without a supplier.
             /// </summary>
-            public readonly static DataEntityProperty<Product, Nullable<Int32>> SupplierID = new DataEntityProperty<Product, Nullable<Int32>>("SupplierID", true, false, ConcurrencyStrategy.None, false, "Supplier", true, false);
+            public readonly static DataEntityProperty<Product, Nullable<Int32>> SupplierID = new DataEntityProperty<Product, Nullable<Int32>>("SupplierID", true, false, ConcurrencyStrategy.None, false, "Supplier", true);
             /// <summary>
             /// No related-entity name is given here, so CategoryID is a plain value with no
             /// navigation property on this class.
             /// </summary>
-            public readonly static DataEntityProperty<Product, Nullable<Int32>> CategoryID = new DataEntityProperty<Product, Nullable<Int32>>("CategoryID", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Product, String> QuantityPerUnit = new DataEntityProperty<Product, String>("QuantityPerUnit", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Product, Nullable<Decimal>> UnitPrice = new DataEntityProperty<Product, Nullable<Decimal>>("UnitPrice", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Product, Nullable<Int16>> UnitsInStock = new DataEntityProperty<Product, Nullable<Int16>>("UnitsInStock", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Product, Nullable<Int16>> UnitsOnOrder = new DataEntityProperty<Product, Nullable<Int16>>("UnitsOnOrder", true, false, ConcurrencyStrategy.None, false, null, true, false);
-            public readonly static DataEntityProperty<Product, Nullable<Int16>> ReorderLevel = new DataEntityProperty<Product, Nullable<Int16>>("ReorderLevel", true, false, ConcurrencyStrategy.None, false, null, true, false);
+            public readonly static DataEntityProperty<Product, Nullable<Int32>> CategoryID = new DataEntityProperty<Product, Nullable<Int32>>("CategoryID", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Product, String> QuantityPerUnit = new DataEntityProperty<Product, String>("QuantityPerUnit", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Product, Nullable<Decimal>> UnitPrice = new DataEntityProperty<Product, Nullable<Decimal>>("UnitPrice", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Product, Nullable<Int16>> UnitsInStock = new DataEntityProperty<Product, Nullable<Int16>>("UnitsInStock", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Product, Nullable<Int16>> UnitsOnOrder = new DataEntityProperty<Product, Nullable<Int16>>("UnitsOnOrder", true, false, ConcurrencyStrategy.None, false, null, true);
+            public readonly static DataEntityProperty<Product, Nullable<Int16>> ReorderLevel = new DataEntityProperty<Product, Nullable<Int16>>("ReorderLevel", true, false, ConcurrencyStrategy.None, false, null, true);
             /// <summary>
             /// Declared non-nullable because it is a Boolean. A new product therefore starts as
             /// false.
             /// </summary>
-            public readonly static DataEntityProperty<Product, Boolean> Discontinued = new DataEntityProperty<Product, Boolean>("Discontinued", false, false, ConcurrencyStrategy.None, false, null, true, false);
+            public readonly static DataEntityProperty<Product, Boolean> Discontinued = new DataEntityProperty<Product, Boolean>("Discontinued", false, false, ConcurrencyStrategy.None, false, null, true);
             /// <summary>
             /// This is the one-to-many side of FK_Order_Details_Products. Order_Detail is also
             /// reachable from Order through FK_Order_Details_Orders.
             /// </summary>
-            public readonly static NavigationListEntityProperty<Product, Order_Detail> Order_Details = new NavigationListEntityProperty<Product, Order_Detail>("Order_Details", true, "FK_Order_Details_Products", QueryDirection.Forward, false, true);
+            public readonly static NavigationListEntityProperty<Product, Order_Detail> Order_Details = new NavigationListEntityProperty<Product, Order_Detail>("Order_Details", true, "FK_Order_Details_Products", QueryDirection.ToRole1, false, true);
             /// <summary>
             /// This is the many-to-one side of FK_Products_Suppliers and is resolved through
             /// SupplierID.
             /// </summary>
-            public readonly static NavigationScalarEntityProperty<Product, Supplier> Supplier = new NavigationScalarEntityProperty<Product, Supplier>("Supplier", true, "FK_Products_Suppliers", QueryDirection.Inverse, true);
+            public readonly static NavigationScalarEntityProperty<Product, Supplier> Supplier = new NavigationScalarEntityProperty<Product, Supplier>("Supplier", true, "FK_Products_Suppliers", QueryDirection.ToRole2, true);
         }
 
         /// <summary>

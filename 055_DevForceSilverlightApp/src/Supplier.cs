@@ -159,33 +159,33 @@ namespace DevForceSilverlightApp {
           /// required rule on the property) and true in the second and fifth places, the key being
           /// the only member with them set. The key is the field that sets these flags apart.
           /// </summary>
-          public static readonly DataEntityProperty<Supplier, Int32> SupplierID = new DataEntityProperty<Supplier, Int32>("SupplierID", false, true, ConcurrencyStrategy.None, true,null, true, false);
+          public static readonly DataEntityProperty<Supplier, Int32> SupplierID = new DataEntityProperty<Supplier, Int32>("SupplierID", false, true, ConcurrencyStrategy.None, true,null, true);
 
           /// <summary>
           /// Same flags as the optional fields except the first, which is false here and matches
           /// CompanyName being the required text field.
           /// </summary>
-          public static readonly DataEntityProperty<Supplier, String> CompanyName = new DataEntityProperty<Supplier, String>("CompanyName", false, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> CompanyName = new DataEntityProperty<Supplier, String>("CompanyName", false, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> ContactName = new DataEntityProperty<Supplier, String>("ContactName", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> ContactName = new DataEntityProperty<Supplier, String>("ContactName", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> ContactTitle = new DataEntityProperty<Supplier, String>("ContactTitle", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> ContactTitle = new DataEntityProperty<Supplier, String>("ContactTitle", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> Address = new DataEntityProperty<Supplier, String>("Address", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> Address = new DataEntityProperty<Supplier, String>("Address", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> City = new DataEntityProperty<Supplier, String>("City", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> City = new DataEntityProperty<Supplier, String>("City", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> Region = new DataEntityProperty<Supplier, String>("Region", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> Region = new DataEntityProperty<Supplier, String>("Region", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> PostalCode = new DataEntityProperty<Supplier, String>("PostalCode", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> PostalCode = new DataEntityProperty<Supplier, String>("PostalCode", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> Country = new DataEntityProperty<Supplier, String>("Country", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> Country = new DataEntityProperty<Supplier, String>("Country", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> Phone = new DataEntityProperty<Supplier, String>("Phone", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> Phone = new DataEntityProperty<Supplier, String>("Phone", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> Fax = new DataEntityProperty<Supplier, String>("Fax", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> Fax = new DataEntityProperty<Supplier, String>("Fax", true, false, ConcurrencyStrategy.None, false,null, true);
 
-          public static readonly DataEntityProperty<Supplier, String> HomePage = new DataEntityProperty<Supplier, String>("HomePage", true, false, ConcurrencyStrategy.None, false,null, true, false);
+          public static readonly DataEntityProperty<Supplier, String> HomePage = new DataEntityProperty<Supplier, String>("HomePage", true, false, ConcurrencyStrategy.None, false,null, true);
           #endregion Data Member Properties
 
           #region Navigation Properties
@@ -195,7 +195,7 @@ namespace DevForceSilverlightApp {
           /// string must match that relation's name exactly, or the navigation cannot resolve its
           /// association.
           /// </summary>
-          public static readonly NavigationListEntityProperty<Supplier, Product> Products = new NavigationListEntityProperty<Supplier, Product>("Products", true, "FK_Products_Suppliers", QueryDirection.Reverse, false, true);
+          public static readonly NavigationListEntityProperty<Supplier, Product> Products = new NavigationListEntityProperty<Supplier, Product>("Products", true, "FK_Products_Suppliers", QueryDirection.ToRole1, false, true);
           #endregion Navigation Properties
         }
         /// <summary>
