@@ -58,6 +58,8 @@ namespace FensaFen.EntityModel {
 
       // One to many reference on a new entity always supplies empty list, no IsLoaded test
       if (EntityStateFns.IsAdded(FromWrapper.EntityState)) return InternalList;
+      // A detached FromEntity returns just the current list
+      if (EntityStateFns.IsDetached(FromWrapper.EntityState) && !FromWrapper.IsPendingEntity) return InternalList;
  
       // If the ER is forbidden, return the current value
       var fStrat = GetApplicableFetchStrategy(erStrategy);
