@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace FensaFen.EntityModel {
   /// <summary>
@@ -6,6 +7,7 @@ namespace FensaFen.EntityModel {
   /// data source would return: the <see cref="StringComparison"/> used for string equality and
   /// string methods, and the <see cref="GuidOrdering"/> used to sort Guids.
   /// </summary>
+  [DataContract]
   public class CacheQueryOptions {
 
     /// <summary>
@@ -25,11 +27,13 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// The comparison used for string equality, StartsWith, EndsWith and Contains.
     /// </summary>
+    [DataMember]
     public StringComparison StringComparison { get; private set; }
 
     /// <summary>
     /// The order of Guids in OrderBy and ThenBy.
     /// </summary>
+    [DataMember]
     public GuidOrdering GuidOrdering { get; private set; }
 
     public override bool Equals(object obj) {

@@ -60,6 +60,8 @@ namespace FensaFen.EntityModel {
 
     private static string BuildAddress(string serviceName, string serviceKeyName) {
       var serviceKey = FensaFenConfig.Instance.ObjectServer.GetServiceKey(serviceKeyName, true);
+      // In an address the composition context delimiter '+' stands as '~': Mono's HttpListener matches no path holding a '+'.
+      serviceName = serviceName.Replace(CCName_Delimiter, '~');
       // assume format is 'http://domain'
       if (serviceKey.ServerPort != 0) {
         return string.Format("{0}:{1}/{2}", serviceKey.RemoteBaseUrl, serviceKey.ServerPort, serviceName);

@@ -17,6 +17,8 @@ namespace FensaFen.Core.Wcf.Extensions
   internal class ParameterizedDataContractSerializerOperationBehavior : DataContractSerializerOperationBehavior
   {
     private bool _preserveObjectReferences;
+    // The operation's known types: Mono hands CreateSerializer an empty list for a synchronous operation.
+    private readonly OperationDescription _operationDescription;
 
     /// <summary>
     /// Applies to every operation of the contract; all of them share one resolver, which is null
@@ -81,6 +83,7 @@ namespace FensaFen.Core.Wcf.Extensions
       this.MaxItemsInObjectGraph = maxItemsInObjectGraph;
       this.IgnoreExtensionDataObject = ignoreExtensionDataObject;
       this._preserveObjectReferences = preserveObjectReferences;
+      this._operationDescription = operationDescription;
       this.DataContractSurrogate = dataContractSurrogate;
       this.DataContractResolver = resolver;
     }
@@ -90,13 +93,13 @@ namespace FensaFen.Core.Wcf.Extensions
     /// </summary>
     public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
     {
-      return new CustomDataContractSerializer(type, name, ns, knownTypes, this.MaxItemsInObjectGraph, this.IgnoreExtensionDataObject, this._preserveObjectReferences,
+      return new CustomDataContractSerializer(type, name, ns, knownTypes.Union(_operationDescription.KnownTypes).ToList(), this.MaxItemsInObjectGraph, this.IgnoreExtensionDataObject, this._preserveObjectReferences,
         this.DataContractSurrogate, this.DataContractResolver);
     }
 
     public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes)
     {
-      return new CustomDataContractSerializer(type, name, ns, knownTypes, this.MaxItemsInObjectGraph, this.IgnoreExtensionDataObject,
+      return new CustomDataContractSerializer(type, name, ns, knownTypes.Union(_operationDescription.KnownTypes).ToList(), this.MaxItemsInObjectGraph, this.IgnoreExtensionDataObject,
         this._preserveObjectReferences, this.DataContractSurrogate, this.DataContractResolver);
     }
 
