@@ -766,7 +766,6 @@ namespace FensaFen.EntityModel {
       clone._originalValuesMap = _originalValuesMap == null ? null : new OriginalValuesMap(_originalValuesMap);
       clone._entityState = _entityState;
       clone.EntitySetName = EntitySetName;
-      clone._entityGroup = _entityGroup;
       clone._loadedNavigationPropertyNames = _loadedNavigationPropertyNames == null ? null : _loadedNavigationPropertyNames.ToList();
       clone.ManyToManyChangeMap = ManyToManyChangeMap;
       var svcs = entity as IEntitySvcs;
