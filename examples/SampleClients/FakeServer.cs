@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FensaFen.Core.Composition;
 using FensaFen.EntityModel;
+using Sample055 = DevForceSilverlightApp;
 
 namespace SampleClients {
   /// <summary>
@@ -50,8 +51,8 @@ namespace SampleClients {
 
     /// <summary>055: three employees and 50 orders (OrderID 1 to 50), taken in turn by the employees.</summary>
     static IEnumerable<object> EmployeeAndOrderRows() {
-      var employees = new[] { "Davolio", "Fuller", "Leverling" }.Select((n, i) => new DevForceSilverlightApp.Employee { EmployeeID = i + 1, LastName = n, FirstName = "E" + (i + 1) }).ToList();
-      var orders = Enumerable.Range(1, 50).Select(i => new DevForceSilverlightApp.Order { OrderID = i, EmployeeID = 1 + i % 3, ShipCity = "City " + i });
+      var employees = new[] { "Davolio", "Fuller", "Leverling" }.Select((n, i) => new Sample055.Employee { EmployeeID = i + 1, LastName = n, FirstName = "E" + (i + 1) }).ToList();
+      var orders = Enumerable.Range(1, 50).Select(i => new Sample055.Order { OrderID = i, EmployeeID = 1 + i % 3, ShipCity = "City " + i });
       return employees.Cast<object>().Concat(orders);
     }
   }
