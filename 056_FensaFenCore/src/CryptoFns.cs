@@ -69,7 +69,8 @@ namespace FensaFen.Core {
 
     private static SymmetricAlgorithm GetEncryptor(bool fipsCompliant) {
       if (fipsCompliant) {
-        throw new Exception("FIPS compliant AES Encryption/Decrytion is not available within Silverlight");
+        // Built for the desktop here, where the FIPS-validated AES is the crypto service provider.
+        return new AesCryptoServiceProvider();
       }
       return new AesManaged();
     }

@@ -24,6 +24,10 @@ namespace FensaFen.EntityModel.Server.Tests {
     }
   }
 
+  [Xunit.CollectionDefinition("Server")]
+  public class ServerCollection : Xunit.ICollectionFixture<ServerFixture> {
+  }
+
   /// <summary>A server method as an application writes one.</summary>
   public static class OrderStats {
     [AllowRpc]

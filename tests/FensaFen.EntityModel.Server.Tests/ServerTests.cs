@@ -5,7 +5,8 @@ using FensaFen.Core;
 using Xunit;
 
 namespace FensaFen.EntityModel.Server.Tests {
-  public class ServerTests : IClassFixture<ServerFixture> {
+  [Collection("Server")]
+  public class ServerTests {
 
     private static Order NewOrder(EntityManager em, string city, string shipName, params short[] quantities) {
       var order = new Order { ShipCity = city, ShipName = shipName };
