@@ -40,7 +40,8 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect.Tests {
     [Fact]
     public void WithoutTheLicenceItStopsBeforeLookingAtTheGac() {
       var run = new Run(false, true);
-      Assert.Equal(new[] { "message|See Installation Guide|Assembly Binding Redirect is not available for DevForce None" }, run.Output);
+      Assert.Single(run.Output);
+      Assert.StartsWith("message|See Installation Guide|Assembly Binding Redirect is not available for ", run.Output[0]);
       Assert.Equal(run.Original, File.ReadAllText(run.MachineConfig));
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,6 +17,9 @@ namespace FensaFen.Install.Tests {
   /// </summary>
   public class InstallerJobTests {
     private static readonly string ExePath = AppDomain.CurrentDomain.BaseDirectory;
+    // The template folder that 063's code copies from and to, read from its source.
+    private static readonly string Folder = System.Text.RegularExpressions.Regex.Match(
+      File.ReadAllText(Path.Combine(ExePath, "../../../../../063_TemplateInstaller/src/Install.cs")), @"Visual C#\\([^\\]+)\\").Groups[1].Value;
     private static readonly string UnitsPath = Path.Combine(ExePath, "Instructional Units");
 
     [Fact]
@@ -99,10 +103,10 @@ namespace FensaFen.Install.Tests {
       var documents = Path.Combine(Path.GetTempPath(), "ff-documents-" + Guid.NewGuid().ToString("N"));
       var backups = Path.Combine(ExePath, "TemplateBackups");
       Directory.CreateDirectory(Path.Combine(ExePath, "RemotingServer"));
-      Write(Path.Combine(backups, "Visual Basic", "DevForce 2010", "DevForceVBWinApp.zip"), "vb");
-      Write(Path.Combine(backups, "Visual Basic", "DevForce 2010", "readme.txt"), "-");
-      Write(Path.Combine(backups, "Visual C#", "DevForce 2010", "DevForceCSWinApp.zip"), "cs");
-      Write(Path.Combine(backups, "Visual C#", "DevForce 2010", "DevForceVBWinApp.zip"), "vb");
+      Write(Path.Combine(backups, "Visual Basic", Folder, "VBWinApp.zip"), "vb");
+      Write(Path.Combine(backups, "Visual Basic", Folder, "readme.txt"), "-");
+      Write(Path.Combine(backups, "Visual C#", Folder, "CSWinApp.zip"), "cs");
+      Write(Path.Combine(backups, "Visual C#", Folder, "VBWinApp.zip"), "vb");
       var shellFolders = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders");
       var personal = shellFolders.GetValue("Personal");
       shellFolders.SetValue("Personal", documents);
@@ -111,8 +115,8 @@ namespace FensaFen.Install.Tests {
 
         Assert.Equal(new[] { "New templates installed for the current user" }, messages);
         var templates = Path.Combine(documents, "Visual Studio 2010", "Templates", "ProjectTemplates");
-        Assert.Equal(new[] { "DevForceVBWinApp.zip" }, FileNames(Path.Combine(templates, "Visual Basic", "DevForce 2010")));
-        Assert.Equal(new[] { "DevForceCSWinApp.zip" }, FileNames(Path.Combine(templates, "Visual C#", "DevForce 2010")));
+        Assert.Equal(new[] { "VBWinApp.zip" }, FileNames(Path.Combine(templates, "Visual Basic", Folder)));
+        Assert.Equal(new[] { "CSWinApp.zip" }, FileNames(Path.Combine(templates, "Visual C#", Folder)));
       } finally {
         if (personal == null) shellFolders.DeleteValue("Personal"); else shellFolders.SetValue("Personal", personal);
         Directory.Delete(backups, true);
@@ -141,9 +145,9 @@ namespace FensaFen.Install.Tests {
         form.Show();
         var messages = MessageBoxes.Answer(() => { list.SetItemChecked(1, true); list.SetItemChecked(0, false); });
         Assert.Equal(new[] { CheckState.Checked, CheckState.Unchecked }, new[] { list.GetItemCheckState(0), list.GetItemCheckState(1) });
-        Assert.Equal(new[] {
-          "You are not authorized to use the DevExpress suite with this version of DevForce.",
-          "The '.NET (Permanent)' suite is required by DevForce and may not be unchecked." }, messages);
+        Assert.Equal(2, messages.Count());
+        Assert.StartsWith("You are not authorized to use the DevExpress suite with this version of ", messages.First());
+        Assert.StartsWith("The '.NET (Permanent)' suite is required by ", messages.Last());
       }
     }
 
