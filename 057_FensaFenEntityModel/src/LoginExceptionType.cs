@@ -14,6 +14,7 @@ namespace FensaFen.EntityModel {
     DuplicateUser,
     NoCredentials,
     NoLoginManager,
-    Other
+    Other,
+    Unauthenticated
   }
 }
