@@ -181,7 +181,7 @@ namespace FensaFen.EntityModel.Server {
         // These are the endpoints for Metro clients
         var metroBinding = RemoteServiceFns.GetDefaultMetroBinding(baseAddress.Scheme);
 
-        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "/winrt");
+        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "winrt"); // relative to the base address, as "/winrt" is; on Mono "/winrt" reads as a file path
         OnEndpointCreated(metroEndpoint);
       }
 
@@ -189,7 +189,7 @@ namespace FensaFen.EntityModel.Server {
 
         try {
           var silverlightBinding = RemoteServiceFns.GetDefaultSilverlightBinding(baseAddress.Scheme);
-          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "/sl");
+          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "sl"); // relative to the base address, as "/sl" is; on Mono "/sl" reads as a file path
           silverlightEndpoint.Behaviors.Add(new SilverlightFaultBehavior());
           OnEndpointCreated(silverlightEndpoint);
 
@@ -396,7 +396,7 @@ namespace FensaFen.EntityModel.Server {
         // These are the endpoints for Metro clients
         var metroBinding = RemoteServiceFns.GetDefaultMetroBinding(baseAddress.Scheme);
 
-        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "/winrt");
+        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "winrt"); // relative to the base address, as "/winrt" is; on Mono "/winrt" reads as a file path
         OnEndpointCreated(metroEndpoint);
       }
 
@@ -404,7 +404,7 @@ namespace FensaFen.EntityModel.Server {
 
         try {
           var silverlightBinding = RemoteServiceFns.GetDefaultSilverlightBinding(baseAddress.Scheme);
-          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "/sl");
+          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "sl"); // relative to the base address, as "/sl" is; on Mono "/sl" reads as a file path
           silverlightEndpoint.Behaviors.Add(new SilverlightFaultBehavior());
           OnEndpointCreated(silverlightEndpoint);
 
