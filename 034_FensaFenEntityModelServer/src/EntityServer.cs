@@ -12,7 +12,7 @@ namespace FensaFen.EntityModel.Server {
   /// <summary>
   /// The core class for server-side work. 
   /// </summary>
-  internal class EntityServer : IEntityServer, IEntityServerContract, IEntityServerHelper, IEntityServerSync {
+  internal class EntityServer : IEntityServer, IEntityServerContract, IEntityServerHelper, IEntityServerSync, INotificationService {
     [ThreadStatic]
     private static Boolean _tl_saveInProgress;
 
@@ -27,6 +27,7 @@ namespace FensaFen.EntityModel.Server {
       this.QueryExecutorProvider = new EntityQueryExecutorProvider(this.CompositionContext);
       this.ConcurrentVerifierEngine = new ConcurrentVerifierEngine();
       this.SessionManager = new SessionManager(this, this.CompositionContext);
+      this.NotificationServiceManager = new NotificationServiceManager(this);
       AddServer();
     }
 
@@ -81,6 +82,11 @@ namespace FensaFen.EntityModel.Server {
     public CompositionContext CompositionContext { get; private set; }
 
     private SessionManager SessionManager { get; set; }
+
+    /// <summary>
+    /// Serves the push notifications (INotificationService) of this server's clients.
+    /// </summary>
+    private NotificationServiceManager NotificationServiceManager { get; set; }
 
     #region Login(...)
     /// <summary>
@@ -177,6 +183,22 @@ namespace FensaFen.EntityModel.Server {
         _tl_saveInProgress = false;
       }
       return workState;
+    }
+    #endregion
+
+    #region Subscribe/Unsubscribe (push notifications)
+    /// <summary>
+    /// Subscribes a client to a server-side notification service (a <see cref="ServerNotifyDelegate"/> method).
+    /// </summary>
+    public void Subscribe(SessionBundle sessionBundle, SubscribeWorkState workstate) {
+      this.NotificationServiceManager.Subscribe(sessionBundle, workstate);
+    }
+
+    /// <summary>
+    /// Ends a client's subscription.
+    /// </summary>
+    public void Unsubscribe(UnsubscribeWorkState workstate) {
+      this.NotificationServiceManager.Unsubscribe(workstate);
     }
     #endregion
 

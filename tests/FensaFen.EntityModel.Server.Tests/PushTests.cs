@@ -1,0 +1,28 @@
+using System;
+using System.Linq;
+using System.Threading;
+using DALModel;
+using FensaFen.Core.Composition;
+using Xunit;
+
+namespace FensaFen.EntityModel.Server.Tests {
+  [Collection("Server")]
+  public class PushTests {
+    [Fact]
+    public void RegisterCallbackReceivesWhatTheMessengerSends() {
+      var em = new NorthwindIBEntities(true, null, EntityServiceOption.UseLocalService, CompositionContext.Fake.Name);
+      var received = new ManualResetEvent(false);
+      MessageInfo message = null;
+      em.RegisterCallback(typeof(Messenger).AssemblyQualifiedName, "MessengerService", op => {
+        if (op.Error != null) throw op.Error;
+        message = op.NotificationData.OfType<MessageInfo>().FirstOrDefault();
+        if (message != null) received.Set();
+      }, "messages");
+      Thread.Sleep(1100); // the Messenger forwards only messages stamped after its start
+      Messenger.SendMessage("hello", "ann");
+      Assert.True(received.WaitOne(10000));
+      Assert.Equal("hello", message.Message);
+      Assert.Equal("ann", message.Sender);
+    }
+  }
+}
