@@ -8,6 +8,7 @@ using Xunit;
 namespace FensaFen.EntityModel.Server.Tests {
   [Collection("Server")]
   public class PushTests {
+    /// <summary>In-process (local EntityService): Mono's WSDualHttpBinding, the push binding over HTTP, is incomplete.</summary>
     [Fact]
     public void RegisterCallbackReceivesWhatTheMessengerSends() {
       var em = new NorthwindIBEntities(true, null, EntityServiceOption.UseLocalService, CompositionContext.Fake.Name);
