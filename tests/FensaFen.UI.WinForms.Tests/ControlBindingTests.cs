@@ -37,7 +37,7 @@ namespace FensaFen.UI.WinForms.Tests {
         Assert.Equal("Sales", dept.Text);
         Assert.Equal(CheckState.Checked, active.CheckState);
         Assert.Equal(new DateTime(2010, 5, 1), hired.Value);
-        Assert.Equal(30m, age.Value);
+        Assert.Equal("30", age.Text);
         Assert.Equal(new DateTime(1990, 1, 2), birth.Value);
         Assert.Equal("Oslo", city.Text);
 
@@ -62,17 +62,32 @@ namespace FensaFen.UI.WinForms.Tests {
         Assert.Equal("Bea", employees[1].FirstName);
         var binding = (FensaFenBinding)name.DataBindings["Text"];
         Assert.NotEqual("", binding.ErrorProvider.GetError(name));
+
+        // removing a descriptor unbinds its control
+        manager.Descriptors.Remove(city);
+        Assert.Equal(0, city.DataBindings.Count);
       }
     }
 
     [Fact]
     public void BinderMapPicksTheFittestControlForAConverter() {
+      // the .NET suite's binders load by name and version
+      Assert.True(ControlSuite.Dotnet.IsUsable);
       var map = ControlBinderMap.Instance;
       Assert.IsType<ComboBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
       Assert.IsType<CheckBoxDataBinder>(map.GetDataBinder(DataConverter.OptionalBoolean));
       Assert.IsType<TextBoxDataBinder>(map.GetDataBinder(DataConverter.OptionalString));
       Assert.Equal(typeof(DateTimePicker), map.GetDataBinder(DataConverter.OptionalDate).ControlType);
       Assert.Same(map.GetDataBinder(typeof(TextBox)), map.GetDataBinder(typeof(MaskedTextBox)));
+
+      // an adjustment lets a less fit binder win, until the adjustments are reset
+      map.AdjustBinderFitness(typeof(ListBoxDataBinder), 30);
+      try {
+        Assert.IsType<ListBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
+      } finally {
+        map.ResetAllBinderFitnesses();
+      }
+      Assert.IsType<ComboBoxDataBinder>(map.GetDataBinder(new ListConverter(typeof(DayOfWeek))));
     }
   }
 }
