@@ -35,5 +35,9 @@ namespace FensaFen.EntityModel.Server.Tests {
       var city = (string)args[0];
       return new EntityQuery<Order>("Orders", manager).With(QueryStrategy.DataSourceOnly).Where(o => o.ShipCity == city).ToList().Count;
     }
+
+    public static object NotRemote(IPrincipal principal, EntityManager manager, object[] args) {
+      return null;
+    }
   }
 }

@@ -101,6 +101,9 @@ namespace FensaFen.EntityModel.Server.Tests {
       em.SaveChanges();
       var typeName = typeof(OrderStats).FullName + ", " + typeof(OrderStats).Assembly.GetName().Name;
       Assert.Equal(1, em.InvokeServerMethod(typeName, "CountOrdersShippedTo", "Alta"));
+      // A method without [AllowRpc] is not run.
+      var refused = Assert.Throws<EntityServerException>(() => em.InvokeServerMethod(typeName, "NotRemote"));
+      Assert.Contains("AllowRpcAttribute", refused.Message);
     }
   }
 }
