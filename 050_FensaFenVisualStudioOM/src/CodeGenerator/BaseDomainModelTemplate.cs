@@ -1,7 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -327,20 +327,20 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
             Tuple.Create("System.ComponentModel.BindableAttribute",  AttributeType.Bindable),
             Tuple.Create("System.ComponentModel.DefaultValueAttribute", AttributeType.DefaultValue),
             Tuple.Create("System.ComponentModel.DataAnnotations.EditableAttribute", AttributeType.Editable),
-            Tuple.Create("System.ComponentModel.DataAnnotations.DisplayAttribute", AttributeType.Display),
+            Tuple.Create("System.ComponentModel.DataAnnotations.DisplayAttribute", AttributeType.DisplayName),
             Tuple.Create("System.ComponentModel.DataAnnotations.ReadOnlyAttribute", AttributeType.ReadOnly),
-            Tuple.Create("System.ComponentModel.DataAnnotations.RequiredAttribute", AttributeType.Verification),
-            Tuple.Create("System.ComponentModel.DataAnnotations.StringLengthAttribute", AttributeType.Verification),
-            Tuple.Create("System.ComponentModel.DataAnnotations.RangeAttribute", AttributeType.Verification),
-            Tuple.Create("System.ComponentModel.DataAnnotations.RegularExpressionAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.StringLengthVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.RequiredValueVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.DateTimeRangeVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.DecimalRangeVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.DoubleRangeVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.Int32RangeVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.Int64RangeVerifierAttribute", AttributeType.Verification),
-            Tuple.Create("FensaFen.Validation.RegexVerifierAttribute", AttributeType.Verification)
+            Tuple.Create("System.ComponentModel.DataAnnotations.RequiredAttribute", AttributeType.Validation),
+            Tuple.Create("System.ComponentModel.DataAnnotations.StringLengthAttribute", AttributeType.Validation),
+            Tuple.Create("System.ComponentModel.DataAnnotations.RangeAttribute", AttributeType.Validation),
+            Tuple.Create("System.ComponentModel.DataAnnotations.RegularExpressionAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.StringLengthVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.RequiredValueVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.DateTimeRangeVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.DecimalRangeVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.DoubleRangeVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.Int32RangeVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.Int64RangeVerifierAttribute", AttributeType.Validation),
+            Tuple.Create("FensaFen.Validation.RegexVerifierAttribute", AttributeType.Validation)
         };
 
 
@@ -965,8 +965,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     /// </summary>
     /// <param name="property"></param>
     protected virtual void WriteMetadataAttributes(IPropertyWrapper property) {
-      // A Custom suppression flag turns off every attribute taken from the metadata type.
-      if ((property.AttributesToSuppress & AttributeType.Custom) > 0) return;
+      // A Metadata suppression flag turns off every attribute taken from the metadata type.
+      if ((property.AttributesToSuppress & AttributeType.Metadata) > 0) return;
       var parent = (EntityOrComplexTypeWrapper)property.Parent;
       if (MetadataTypeHelper != null) {
         // Looked up by the namespace-qualified type name plus the property name.
@@ -997,7 +997,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected virtual void WriteEntityDataPropertyDisplayNameAttribute(EdmPropertyWrapper property) {
-      if ((property.AttributesToSuppress & AttributeType.Display) > 0) return;
+      if ((property.AttributesToSuppress & AttributeType.DisplayName) > 0) return;
       // FK properties and BindableMode None get AutoGenerateField=false; every other property gets
       // true.
       if (property.FkNavigationProperty != null || property.BindableMode == BindableMode.None) {
@@ -1063,7 +1063,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected virtual void WriteEntityDataPropertyVerificationAttributes(EdmPropertyWrapper property) {
-      if ((property.AttributesToSuppress & AttributeType.Verification) > 0) return;
+      if ((property.AttributesToSuppress & AttributeType.Validation) > 0) return;
       // Complex-type properties get no verification attributes; the .NET validation variant skips
       // them too.
       if (property.IsComplexType) return;
@@ -1089,7 +1089,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected virtual void WriteEntityDataPropertyDotNetValidationAttributes(EdmPropertyWrapper property) {
-      if ((property.AttributesToSuppress & AttributeType.Verification) > 0) return;
+      if ((property.AttributesToSuppress & AttributeType.Validation) > 0) return;
       if (property.IsComplexType) return;
       var maxLength = property.MaxLength;
       var isNullable = property.IsNullable;
@@ -1193,7 +1193,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected virtual void WriteEntityNavigationPropertyDisplayNameAttribute(NavigationPropertyWrapper property) {
-      if ((property.AttributesToSuppress & AttributeType.Display) > 0) return;
+      if ((property.AttributesToSuppress & AttributeType.DisplayName) > 0) return;
       WriteAttribute(string.Format("Display(Name=\"{0}\", AutoGenerateField=false)", property.DisplayName));
     }
 

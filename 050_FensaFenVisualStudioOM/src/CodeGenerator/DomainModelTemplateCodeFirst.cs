@@ -9,8 +9,10 @@ using FensaFen.Core;
 using FensaFen.EntityModel.Edm.Metadata;
 using FensaFen.VisualStudio.DTE;
 
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Configuration;
+using Configuration = System.Configuration.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Reflection;
 
 
@@ -188,7 +190,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     protected override void WriteEntityTypeIgnorePropertiesAttribute(EntityTypeWrapper entityType) {
       // These names are passed to the ignore-properties attribute written on each entity type.
       var ignoreProps = new List<String> { "EntityAspect", "AAAA_EntityAspectForSerialization" };
-      WriteIgnorePropertiesAttributeCore(ignoreProps);
+      WriteIgnorePropertiesAttributeCore(ignoreProps.ToArray());
     }
 
 
@@ -353,7 +355,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override ClassDef GetEntityClassDef(EntityOrComplexTypeWrapper entityOrComplexType) {
-      return GetEntityClassDefCore(entityOrComplexType);
+      return GetEntityClassDefCore(entityOrComplexType, null);
     }
 
     protected override string GetEntityBaseTypeName(EntityTypeWrapper entityType) {
@@ -361,7 +363,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override string GetComplexBaseTypeName(ComplexTypeWrapper complexType) {
-      return GetComplexBaseTypeNameCore(complexType);
+      return GetComplexBaseTypeNameCore(complexType, null);
     }
     #endregion
 
