@@ -87,7 +87,7 @@ namespace FensaFen.VisualStudio.DTE {
       }
 
       // Add the global profile
-      var globalProfileRoot = Path.Combine(Environment.GetEnvironmentVariable("APPDATA"), "NuGet");
+      var globalProfileRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NuGet");
       if (Directory.Exists(globalProfileRoot)) {
         possiblePaths.Add(globalProfileRoot);
       }

@@ -572,14 +572,14 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
       if (CodeGenLanguage.IsCSharp) {
         WriteLine("static " + csdl.EntityManagerName + "() {");
         using (new Indent(this)) {
-          var statement = "IbEm.EntityRelation.InitializeEntityRelations(FensaFen.Core.Reflection.ReflectionExtensions.GetAssembly(typeof(" + csdl.EntityManagerName + ")));";
+          var statement = "IbEm.EntityRelation.InitializeEntityRelations(FensaFen.Core.ReflectionExtensions.GetAssembly(typeof(" + csdl.EntityManagerName + ")));";
           WriteLine(statement);
         }
         WriteLine("}");
       } else {
         WriteLine("Shared Sub New()");
         using (new Indent(this)) {
-          var statement = "IbEm.EntityRelation.InitializeEntityRelations(FensaFen.Core.Reflection.ReflectionExtensions.GetAssembly(GetType(" + csdl.EntityManagerName + ")))";
+          var statement = "IbEm.EntityRelation.InitializeEntityRelations(FensaFen.Core.ReflectionExtensions.GetAssembly(GetType(" + csdl.EntityManagerName + ")))";
           WriteLine(statement);
         }
         WriteLine("End Sub");
