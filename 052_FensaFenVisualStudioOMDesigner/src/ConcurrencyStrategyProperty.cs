@@ -68,7 +68,7 @@ namespace FensaFen.VisualStudio.OM.Designer
       // The Type attribute is compared by short type name, such as "Int32" or "Guid". Strategies
       // other than these three are accepted for any type.
       if (value == IB.ConcurrencyStrategy.AutoIncrement) {
-        var typeNames = IBCore.Reflection.TypeFns.IntegerTypes.Select(t => t.Name);
+        var typeNames = IBCore.TypeFns.IntegerTypes.Select(t => t.Name);
         if (!typeNames.Contains(typeName))
           throw new Exception("AutoIncrement can only be set on properties with an Integer data type.");
       } else if (value == IB.ConcurrencyStrategy.AutoGuid) {

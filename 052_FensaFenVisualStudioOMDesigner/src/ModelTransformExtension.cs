@@ -253,7 +253,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
         }
       }
       // Now delete the Context file
-      var efName = Path.GetFileNameWithoutExtension(projectItem.Name), 
+      string efName = Path.GetFileNameWithoutExtension(projectItem.Name), 
           ctxFile = string.Format("{0}.Context.tt", efName),
           objFile = string.Format("{0}.tt", efName); // EF OM conflict - needed for v5
       foreach (ProjectItem projItem in projectItem.ProjectItems) {
