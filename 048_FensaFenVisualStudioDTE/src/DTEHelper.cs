@@ -113,12 +113,12 @@ namespace FensaFen.VisualStudio.DTE {
     }
 
     /// <summary>
-    /// Reads a metadata value of the project item from the msbuild project file; empty when it is not set.
+    /// Reads a metadata value of the project item from the msbuild project file; null when it is not set.
     /// </summary>
     public static string GetCustomAttribute(ProjectItem pProjectItem, string pName) {
       var item = FindItemElement(pProjectItem, LoadProjectFile(pProjectItem.ContainingProject));
       var value = item == null ? null : item.Element(MsBuildNs + pName);
-      return value == null ? string.Empty : value.Value;
+      return value == null ? null : value.Value;
     }
 
     /// <summary>

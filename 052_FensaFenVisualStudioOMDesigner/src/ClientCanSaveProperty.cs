@@ -37,7 +37,7 @@ namespace FensaFen.VisualStudio.OM.Designer
        TypeConverter(typeof(TriStateBooleanConverter)),
        DefaultValue("Default")
     ]
-    public IB.TriStateBoolean CanQuery
+    public IB.TriStateBoolean CanSave
     {
       get
       {

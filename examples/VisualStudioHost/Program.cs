@@ -1,6 +1,11 @@
 using System;
+using System.ComponentModel;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Microsoft.Data.Entity.Design.Extensibility;
 using Microsoft.VisualStudio.TextTemplating;
 using FensaFen.VisualStudio.OM.CodeGenerator;
 using VisualStudio.ProjectFolder;
@@ -9,6 +14,8 @@ namespace VisualStudioHost {
   /// <summary>
   /// Does the IDE's part for one start of the tooling over a copy of the Sample project folder:
   ///   generate [--vb|--codefirst] workDir   runs the model's .tt (Shop.edmx.tt) as the IDE's T4 host does
+  ///   designer [--codefirst] workDir         loads Shop.edmx in the EDM designer, (sets the model's Template
+  ///                                          property to CodeFirst,) and saves it, calling the designer extensions
   /// </summary>
   public static class Program {
 
@@ -21,6 +28,7 @@ namespace VisualStudioHost {
       try {
         switch (args[0]) {
           case "generate": Generate(workDir, args.Contains("--vb"), args.Contains("--codefirst")); break;
+          case "designer": DesignerSave(workDir, args.Contains("--codefirst") ? "CodeFirst" : null); break;
           default: throw new ArgumentException("unknown start: " + args[0]);
         }
         return 0;
@@ -51,6 +59,44 @@ namespace VisualStudioHost {
       var output = template.TransformText();
       Console.WriteLine("template output: " + host.WriteOutput(output));
       foreach (var file in Directory.GetFiles(workDir).OrderBy(f => f)) Console.WriteLine("  " + Path.GetFileName(file));
+    }
+
+    /// <summary>
+    /// The EDM designer's part: finds the designer extensions (MEF exports of the extension assembly), calls them
+    /// after the model is loaded, sets a model property through the property window's extended property (when
+    /// given) and calls them again before the model is saved.
+    /// </summary>
+    public static FolderDte DesignerSave(string workDir, string template) {
+      var projectFile = CopySample(workDir, false);
+      var dte = new FolderDte(Path.Combine(workDir, "Sample.sln"), projectFile);
+      var edmxFile = Path.Combine(workDir, "Shop.edmx");
+      var project = dte.Solution.Projects.Item(1).As<EnvDTE.Project>();
+      var edmxItem = dte.Solution.FindProjectItem(edmxFile).As<EnvDTE.ProjectItem>();
+      var doc = XDocument.Load(edmxFile);
+      var extensions = typeof(FensaFen.VisualStudio.OM.Designer.SchemaHelper).Assembly;
+      using (var container = new CompositionContainer(new AssemblyCatalog(extensions))) {
+        var transforms = container.GetExportedValues<IModelTransformExtension>().ToList();
+        var context = new ModelTransformExtensionContext(doc, project, edmxItem);
+        transforms.ForEach(t => t.OnAfterModelLoaded(context));
+        if (template != null) {
+          var schema = doc.Descendants(XName.Get("Schema", "http://schemas.microsoft.com/ado/2009/11/edm")).First();
+          SetProperty(container, EntityDesignerSelection.Model, schema, new PropertyExtensionContext(project, edmxItem), "Template", template);
+        }
+        transforms.ForEach(t => t.OnBeforeModelSaved(context));
+      }
+      doc.Save(edmxFile);
+      Console.WriteLine(File.ReadAllText(projectFile));
+      return dte;
+    }
+
+    /// <summary>The property window's part: sets a property of the extended property objects offered for the selection.</summary>
+    public static void SetProperty(CompositionContainer container, EntityDesignerSelection selection, XElement element, PropertyExtensionContext context, string name, string value) {
+      foreach (var factory in container.GetExportedValues<IEntityDesignerExtendedProperty>()) {
+        var offered = factory.GetType().GetCustomAttributes<EntityDesignerExtendedPropertyAttribute>().Any(a => (a.Selection & selection) != 0);
+        var component = offered ? factory.CreateProperty(element, context) : null;
+        var property = component == null ? null : TypeDescriptor.GetProperties(component)[name];
+        if (property != null) property.SetValue(component, property.Converter.ConvertFromString(value));
+      }
     }
   }
 

@@ -61,7 +61,11 @@ namespace Microsoft.Data.Entity.Design.Extensibility {
     object CreateProperty(XElement element, PropertyExtensionContext context);
   }
 
-  /// <summary>The kinds of designer selection for which an extended property is offered.</summary>
+  /// <summary>
+  /// The kinds of designer selection for which an extended property is offered. The short names are other names
+  /// of the same selections: Model is the designer surface (the model itself), EntityType, Property, Navigation
+  /// and ComplexType are the conceptual model's.
+  /// </summary>
   [Flags]
   public enum EntityDesignerSelection {
     DesignerSurface = 1 << 0,
@@ -71,16 +75,16 @@ namespace Microsoft.Data.Entity.Design.Extensibility {
     ConceptualModelComplexProperty = 1 << 4,
     ConceptualModelComplexType = 1 << 5,
     ConceptualModelComplexTypeProperty = 1 << 6,
-    EntityType = 1 << 7,
-    Property = 1 << 8,
-    NavigationProperty = 1 << 9,
-    Navigation = 1 << 10,
-    ComplexType = 1 << 11,
-    ComplexPropertyWithProperties = 1 << 12,
-    Association = 1 << 13,
-    Function = 1 << 14,
-    FunctionImport = 1 << 15,
-    Model = 1 << 16,
+    Association = 1 << 7,
+    Function = 1 << 8,
+    FunctionImport = 1 << 9,
+    ComplexPropertyWithProperties = 1 << 10,
+    Model = DesignerSurface,
+    EntityType = ConceptualModelEntityType,
+    Property = ConceptualModelProperty,
+    NavigationProperty = ConceptualModelNavigationProperty,
+    Navigation = ConceptualModelNavigationProperty,
+    ComplexType = ConceptualModelComplexType,
   }
 
   [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

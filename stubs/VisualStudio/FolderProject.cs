@@ -68,7 +68,7 @@ namespace VisualStudio.ProjectFolder {
     }
 
     internal FolderProjectItem AddItem(string fileName, FolderProjectItem parent) {
-      var fullPath = Path.GetFullPath(fileName);
+      var fullPath = Normalize(fileName);
       var doc = Load();
       if (!ItemElements(doc).Any(e => string.Equals(FullPath(e), fullPath, StringComparison.OrdinalIgnoreCase))) {
         var ext = Path.GetExtension(fullPath).ToLowerInvariant();
@@ -109,6 +109,11 @@ namespace VisualStudio.ProjectFolder {
 
     private static string FullPath(string include, string directory) {
       return Path.GetFullPath(Path.Combine(directory, include.Replace('\\', Path.DirectorySeparatorChar)));
+    }
+
+    /// <summary>The full path of a file name as the IDE takes it: either separator.</summary>
+    internal static string Normalize(string fileName) {
+      return Path.GetFullPath(fileName.Replace('\\', Path.DirectorySeparatorChar));
     }
 
     private string RelativePath(string fullPath) {
@@ -174,6 +179,8 @@ namespace VisualStudio.ProjectFolder {
     private object GetProperty(string name) {
       if (name == "FullPath" || name == "LocalPath") return FullPath;
       if (name == "FileName") return Name;
+      // the custom tool of an item is its Generator metadata
+      if (name == "CustomTool") name = "Generator";
       var element = _project.FindElement(_project.Load(), this);
       if (name == "BuildAction") return BuildActions.IndexOf(element.Name.LocalName);
       var value = element.Element(FolderProject.MsBuild + name);
@@ -183,6 +190,7 @@ namespace VisualStudio.ProjectFolder {
     private void SetProperty(string name, object value) {
       var doc = _project.Load();
       var element = _project.FindElement(doc, this);
+      if (name == "CustomTool") name = "Generator";
       if (name == "BuildAction") {
         element.Name = FolderProject.MsBuild + BuildActions[Convert.ToInt32(value)];
       } else {

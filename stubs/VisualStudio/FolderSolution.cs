@@ -47,7 +47,7 @@ namespace VisualStudio.ProjectFolder {
       return project;
     }
     public FolderProjectItem FindProjectItem(string fileName) {
-      return _projects.SelectMany(p => p.AllItems()).FirstOrDefault(i => string.Equals(i.FullPath, Path.GetFullPath(fileName), StringComparison.OrdinalIgnoreCase));
+      return _projects.SelectMany(p => p.AllItems()).FirstOrDefault(i => string.Equals(i.FullPath, FolderProject.Normalize(fileName), StringComparison.OrdinalIgnoreCase));
     }
   }
 
