@@ -8,6 +8,8 @@ namespace FensaFen.VisualStudio.Build.Tasks {
 
   using Microsoft.Build.Framework;
   using Microsoft.Build.Utilities;
+  using TaskItem = Microsoft.Build.Utilities.TaskItem;
+  using Thread = System.Threading.Thread;
 
   using EnvDTE;
   using EnvDTE80;

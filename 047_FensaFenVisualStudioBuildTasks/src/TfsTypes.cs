@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using FensaFen.Core;
 using FensaFen.Core.Reflection;
 using FensaFen.VisualStudio.DTE;
 using EnvDTE;
@@ -103,7 +104,7 @@ namespace FensaFen.VisualStudio.Build.Tasks {
       if (type == null) {
         return;
       }
-      _factoryMethod = type.FindMethod(
+      _factoryMethod = TypeFns.FindMethod(type,
         "GetTeamProjectCollection",
         BindingFlags.Public | BindingFlags.Static,
         new[] { typeof(Uri) });
