@@ -205,7 +205,7 @@ namespace FensaFen.VisualStudio.Build.Tasks
       // minimizes extraneous "create db" messages that could appear and cause confusion after the output
       MethodInfo method = TypeFns.FindMethod(EFCodeFirstTypes.Database, "SetInitializer",
         BindingFlags.Public | BindingFlags.Static, new Type[] { dbc.GetType() },
-        new Type[] { EFCodeFirstTypes.IDatabaseInitializer });
+        new Type[] { EFCodeFirstTypes.IDatabaseInitializer.GetGenericTypeDefinition().MakeGenericType(dbc.GetType()) });
       method.Invoke(null, new object[] { null });
     }
 

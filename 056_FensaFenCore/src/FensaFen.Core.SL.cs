@@ -380,7 +380,7 @@ namespace FensaFen.Core {
 
             // Allow the subscriber to spool troubleshooting trace messages, but not write them out 
             // until we have redirected them to console, log, or trace as appropriate.
-            __defaultSubscriber.SetRuntimeLogger();
+            __defaultSubscriber?.SetRuntimeLogger(); // none at design time (see Initialize)
 
             foreach (string oTryPath in FensaFenConfig.Instance.TryList) {
                 WriteLine("FensaFenConfig resolution: " + oTryPath);
