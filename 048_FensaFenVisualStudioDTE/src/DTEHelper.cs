@@ -96,7 +96,12 @@ namespace FensaFen.VisualStudio.DTE {
       var result = new List<KeyValuePair<string, DTE2>>();
       IRunningObjectTable rot;
       IBindCtx bindCtx;
-      if (GetRunningObjectTable(0, out rot) != 0 || CreateBindCtx(0, out bindCtx) != 0) return result;
+      try {
+        if (GetRunningObjectTable(0, out rot) != 0 || CreateBindCtx(0, out bindCtx) != 0) return result;
+      } catch (DllNotFoundException) {
+        // no running object table on this system (no ole32): no IDE is running
+        return result;
+      }
       IEnumMoniker enumMoniker;
       rot.EnumRunning(out enumMoniker);
       var monikers = new IMoniker[1];

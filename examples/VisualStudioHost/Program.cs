@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Microsoft.Build.Framework;
 using Microsoft.Data.Entity.Design.Extensibility;
 using Microsoft.VisualStudio.TextTemplating;
 using FensaFen.VisualStudio.OM.CodeGenerator;
@@ -16,6 +17,8 @@ namespace VisualStudioHost {
   ///   generate [--vb|--codefirst] workDir   runs the model's .tt (Shop.edmx.tt) as the IDE's T4 host does
   ///   designer [--codefirst] workDir         loads Shop.edmx in the EDM designer, (sets the model's Template
   ///                                          property to CodeFirst,) and saves it, calling the designer extensions
+  ///   buildtask workDir                       runs the EntityModelMetadataDeploy task after the Code First model
+  ///                                          assembly (ShopCodeFirst.dll) is built, as msbuild does
   /// </summary>
   public static class Program {
 
@@ -29,6 +32,7 @@ namespace VisualStudioHost {
         switch (args[0]) {
           case "generate": Generate(workDir, args.Contains("--vb"), args.Contains("--codefirst")); break;
           case "designer": DesignerSave(workDir, args.Contains("--codefirst") ? "CodeFirst" : null); break;
+          case "buildtask": return RunBuildTask(workDir) ? 0 : 1;
           default: throw new ArgumentException("unknown start: " + args[0]);
         }
         return 0;
@@ -89,6 +93,24 @@ namespace VisualStudioHost {
       return dte;
     }
 
+    /// <summary>
+    /// Msbuild's part after the compile of the Code First model project: runs the metadata task on the built
+    /// assembly, its output folder being workDir.
+    /// </summary>
+    public static bool RunBuildTask(string workDir) {
+      var projectFile = CopySample(workDir, false);
+      var assembly = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShopCodeFirst.dll");
+      var task = new FensaFen.VisualStudio.Build.Tasks.EntityModelMetadataDeploy {
+        BuildEngine = new ConsoleBuildEngine(),
+        Assembly = new Microsoft.Build.Utilities.TaskItem(assembly),
+        TargetFolder = new Microsoft.Build.Utilities.TaskItem(workDir),
+        ProjectFile = new Microsoft.Build.Utilities.TaskItem(projectFile),
+      };
+      var result = task.Execute();
+      Console.WriteLine("EntityModelMetadataDeploy: " + result + ", metadata changed: " + task.HasMetadataChanges);
+      return result;
+    }
+
     /// <summary>The property window's part: sets a property of the extended property objects offered for the selection.</summary>
     public static void SetProperty(CompositionContainer container, EntityDesignerSelection selection, XElement element, PropertyExtensionContext context, string name, string value) {
       foreach (var factory in container.GetExportedValues<IEntityDesignerExtendedProperty>()) {
@@ -98,6 +120,19 @@ namespace VisualStudioHost {
         if (property != null) property.SetValue(component, property.Converter.ConvertFromString(value));
       }
     }
+  }
+
+  /// <summary>Msbuild's logger: task messages go to the console.</summary>
+  public class ConsoleBuildEngine : IBuildEngine {
+    public bool ContinueOnError { get { return false; } }
+    public int LineNumberOfTaskNode { get { return 0; } }
+    public int ColumnNumberOfTaskNode { get { return 0; } }
+    public string ProjectFileOfTaskNode { get { return string.Empty; } }
+    public void LogErrorEvent(BuildErrorEventArgs e) { Console.WriteLine("error: " + e.Message); }
+    public void LogWarningEvent(BuildWarningEventArgs e) { Console.WriteLine("warning: " + e.Message); }
+    public void LogMessageEvent(BuildMessageEventArgs e) { Console.WriteLine(e.Message); }
+    public void LogCustomEvent(CustomBuildEventArgs e) { Console.WriteLine(e.Message); }
+    public bool BuildProjectFile(string projectFileName, string[] targetNames, System.Collections.IDictionary globalProperties, System.Collections.IDictionary targetOutputs) { return false; }
   }
 
   /// <summary>What T4 makes of the model's .tt (DomainModelTemplate.tt, hostspecific).</summary>
