@@ -34,11 +34,11 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       var safeName = replacementsDictionary["$safeprojectname$"];
       // Stored in globals so the server wizard, run later in a separate instance, picks up the
       // same names.
-      _DTE.Globals.set_VariableValue("DevForceApplicationName", safeName);
+      _DTE.Globals["DevForceApplicationName"] = safeName;
       replacementsDictionary.Add("$DevForceApplicationName$", safeName);
       // The server project name is the client name plus ".Web", e.g. "Acme" gives "Acme.Web".
       var safeServerPrjName = safeName + ".Web";
-      _DTE.Globals.set_VariableValue("safeserverprojectname", safeServerPrjName);
+      _DTE.Globals["safeserverprojectname"] = safeServerPrjName;
       replacementsDictionary.Add("$safeserverprojectname$", safeServerPrjName);
     }
 
@@ -71,7 +71,7 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       var solution = _DTE.Solution as Solution2;
 
       // Get the server project name from the globals.
-      var serverPrjName = _DTE.Globals.get_VariableValue("safeserverprojectname").ToString();
+      var serverPrjName = _DTE.Globals["safeserverprojectname"].ToString();
 
       // Get server project info and add it to the solution
       var language = TemplateFns.GetLanguageFromProjectFileName(_clientProject.FileName);

@@ -22,8 +22,8 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       string sn;
       // The client wizard stores its project name in this global, so both projects share one
       // application name; run alone, the name is derived from this project's own.
-      if (_DTE.Globals.get_VariableExists("DevForceApplicationName")) {
-        sn = _DTE.Globals.get_VariableValue("DevForceApplicationName") as string;
+      if (_DTE.Globals.VariableExists["DevForceApplicationName"]) {
+        sn = _DTE.Globals["DevForceApplicationName"] as string;
       } else {
         sn = replacementsDictionary["$safeprojectname$"];
         // Strips dots and the words Web and Server, so "Acme.Web" becomes "Acme" and
@@ -32,7 +32,7 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       }
       // Add throws if the key already exists in the dictionary.
       replacementsDictionary.Add("$DevForceApplicationName$", sn);
-      replacementsDictionary.Add("$silverlightversion$", TemplateFns.GetSilverlightVersion());
+      replacementsDictionary.Add("$silverlightversion$", TemplateFns.GetSilverlightVersion(Properties.Settings.Default.DefaultSdkVersion));
     }
 
     public void RunFinished() {

@@ -29,7 +29,7 @@ namespace FensaFen.VisualStudio.TemplateWizards {
 
       var projectName = replacementsDictionary["$safeprojectname$"];
       // Stored in solution globals so later wizards or templates can read the application name.
-      _DTE.Globals.set_VariableValue("DevForceApplicationName", projectName);
+      _DTE.Globals["DevForceApplicationName"] = projectName;
 
       // The original framework is kept for the web project before the client's value is
       // overwritten with the Silverlight one.
@@ -38,7 +38,7 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       if (!String.IsNullOrEmpty(silverlightTargetFramework)) {
         // The client template then generates against the Silverlight framework.
         replacementsDictionary["$targetframeworkversion$"] = silverlightTargetFramework;
-        _DTE.Globals.set_VariableValue("silverlightversion", TemplateFns.GetSilverlightVersion(silverlightTargetFramework));
+        _DTE.Globals["silverlightversion"] = TemplateFns.GetSilverlightVersion(silverlightTargetFramework);
       } else
         throw new NotSupportedException("Only Silverlight version 5 is supported by DevForce 2012.");
     }

@@ -18,8 +18,8 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       String safename;
       // A value set by an earlier wizard in the same run takes precedence. Otherwise the name is
       // derived from this project's own name.
-      if (_DTE.Globals.VariableExists("DevForceApplicationName")) {
-        safename = _DTE.Globals.VariableValue("DevForceApplicationName") as String;
+      if (_DTE.Globals.VariableExists["DevForceApplicationName"]) {
+        safename = _DTE.Globals["DevForceApplicationName"] as String;
       } else {
         // strip default namespace from project safename
         safename = replacementsDictionary["$safeprojectname$"];
@@ -29,9 +29,9 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       }
 
       String sversion;
-      if (_DTE.Globals.VariableExists("silverlightversion")) {
+      if (_DTE.Globals.VariableExists["silverlightversion"]) {
         // started from SL wizard
-        sversion = _DTE.Globals.VariableValue("silverlightversion") as String;
+        sversion = _DTE.Globals["silverlightversion"] as String;
       } else {
         // Falls back to the configured default SDK version. GetSilverlightVersion returns the bare
         // "vX.Y" key when the registry holds no detail.
