@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Build.Framework;
 using Microsoft.Data.Entity.Design.Extensibility;
+using Microsoft.VisualStudio.TemplateWizard;
+using FensaFen.VisualStudio.TemplateWizards;
 using Microsoft.VisualStudio.TextTemplating;
 using FensaFen.VisualStudio.OM.CodeGenerator;
 using VisualStudio.ProjectFolder;
@@ -19,6 +21,8 @@ namespace VisualStudioHost {
   ///                                          property to CodeFirst,) and saves it, calling the designer extensions
   ///   buildtask workDir                       runs the EntityModelMetadataDeploy task after the Code First model
   ///                                          assembly (ShopCodeFirst.dll) is built, as msbuild does
+  ///   wizard default|ntier|silverlight workDir  the New Project dialog creating the Sample project (workDir/Sample)
+  ///                                          from a template whose wizard is the one named
   /// </summary>
   public static class Program {
 
@@ -33,6 +37,7 @@ namespace VisualStudioHost {
           case "generate": Generate(workDir, args.Contains("--vb"), args.Contains("--codefirst")); break;
           case "designer": DesignerSave(workDir, args.Contains("--codefirst") ? "CodeFirst" : null); break;
           case "buildtask": return RunBuildTask(workDir) ? 0 : 1;
+          case "wizard": RunWizard(workDir, args[1]); break;
           default: throw new ArgumentException("unknown start: " + args[0]);
         }
         return 0;
@@ -109,6 +114,28 @@ namespace VisualStudioHost {
       var result = task.Execute();
       Console.WriteLine("EntityModelMetadataDeploy: " + result + ", metadata changed: " + task.HasMetadataChanges);
       return result;
+    }
+
+    /// <summary>
+    /// The New Project dialog's part: the template's project (the Sample project) is created in workDir/Sample and
+    /// the template's wizard is called around it; templates that the wizards add come from the Templates folder.
+    /// </summary>
+    public static FolderDte RunWizard(string workDir, string kind) {
+      IWizard wizard = kind == "ntier" ? new NTierClientProjectWizard()
+        : kind == "silverlight" ? new SilverlightClientProjectWizard()
+        : (IWizard)new DefaultProjectWizard();
+      var replacements = new System.Collections.Generic.Dictionary<string, string> {
+        { "$safeprojectname$", "Sample" }, { "$targetframeworkversion$", "4.5" }, { "$wizarddata$", "<packages />" },
+      };
+      var projectDir = Path.Combine(workDir, "Sample");
+      var dte = new FolderDte(Path.Combine(workDir, "Sample.sln"));
+      dte.Solution.TemplatesFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
+      wizard.RunStarted(dte.Proxy, replacements, WizardRunKind.AsNewProject, new object[0]);
+      var project = dte.Solution.AddProject(CopySample(projectDir, false));
+      wizard.ProjectFinishedGenerating(project.As<EnvDTE.Project>());
+      wizard.RunFinished();
+      foreach (EnvDTE.Project p in dte.Solution.Projects.As<EnvDTE.Projects>()) Console.WriteLine("project: " + p.FullName);
+      return dte;
     }
 
     /// <summary>The property window's part: sets a property of the extended property objects offered for the selection.</summary>

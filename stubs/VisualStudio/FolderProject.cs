@@ -44,6 +44,12 @@ namespace VisualStudio.ProjectFolder {
 
     private object GetProperty(string name) {
       if (name == "FullPath") return Directory + Path.DirectorySeparatorChar;
+      // a web project's properties (WebApplication.IISUrl, WebApplication.IsUsingIISExpress)
+      if (name.StartsWith("WebApplication.")) {
+        var webName = name == "WebApplication.IsUsingIISExpress" ? "UseIISExpress" : name.Substring("WebApplication.".Length);
+        var web = Load().Descendants(MsBuild + webName).Select(e => e.Value).FirstOrDefault();
+        return name == "WebApplication.IsUsingIISExpress" ? (object)string.Equals(web, "true", StringComparison.OrdinalIgnoreCase) : web;
+      }
       var value = Load().Root.Elements(MsBuild + "PropertyGroup").Elements(MsBuild + name).Select(e => e.Value).FirstOrDefault();
       if (value == null && name == "TargetFrameworkMoniker") {
         value = ".NETFramework,Version=" + GetProperty("TargetFrameworkVersion");

@@ -17,7 +17,10 @@ namespace VisualStudio.ProjectFolder {
       foreach (var p in projectFileNames) Solution.AddProject(p);
       Debugger = new FolderDebugger();
       ToolWindows = new FolderToolWindows();
+      GlobalValues = new Dictionary<string, object>();
     }
+    internal Dictionary<string, object> GlobalValues { get; private set; }
+    public FolderGlobals Globals { get { return new FolderGlobals(GlobalValues); } }
     public FolderSolution Solution { get; private set; }
     public FolderDebugger Debugger { get; private set; }
     public FolderToolWindows ToolWindows { get; private set; }
@@ -46,6 +49,36 @@ namespace VisualStudio.ProjectFolder {
       _projects.Add(project);
       return project;
     }
+    /// <summary>Folder of the installed project templates: one folder per template, named as its .zip.</summary>
+    public string TemplatesFolder { get; set; }
+
+    /// <summary>The template of that (.zip) name, in any template group folder, e.g. @"Group\Web.zip".</summary>
+    public string GetProjectTemplate(string templateName, string language) {
+      var dir = Path.Combine(TemplatesFolder, Path.GetFileNameWithoutExtension(templateName.Replace('\\', '/').Split('/').Last()));
+      if (!System.IO.Directory.Exists(dir)) throw new FileNotFoundException("No project template " + templateName, dir);
+      return dir;
+    }
+
+    /// <summary>
+    /// Creates the project of a template ("templateDir|$name$=value|...") in the destination folder: its files
+    /// are copied with $safeprojectname$ and the given parameters replaced, then the project is added.
+    /// </summary>
+    public object AddFromTemplate(string fileName, string destination, string projectName, bool exclusive) {
+      var parts = fileName.Split('|');
+      var replacements = parts.Skip(1).Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
+      replacements["$safeprojectname$"] = projectName;
+      Func<string, string> replace = text => replacements.Aggregate(text, (t, r) => t.Replace(r.Key, r.Value));
+      System.IO.Directory.CreateDirectory(destination);
+      string projectFile = null;
+      foreach (var file in System.IO.Directory.GetFiles(parts[0])) {
+        var dest = Path.Combine(destination, replace(Path.GetFileName(file)));
+        File.WriteAllText(dest, replace(File.ReadAllText(file)));
+        if (dest.EndsWith("proj")) projectFile = dest;
+      }
+      AddProject(projectFile);
+      return null;
+    }
+
     public FolderProjectItem FindProjectItem(string fileName) {
       return _projects.SelectMany(p => p.AllItems()).FirstOrDefault(i => string.Equals(i.FullPath, FolderProject.Normalize(fileName), StringComparison.OrdinalIgnoreCase));
     }
@@ -59,6 +92,15 @@ namespace VisualStudio.ProjectFolder {
       return index is int ? _projects[(int)index - 1] : _projects.First(p => p.Name == (string)index);
     }
     public IEnumerator GetEnumerator() { return _projects.Select(p => p.Proxy).ToList().GetEnumerator(); }
+  }
+
+  /// <summary>Solution variables: the indexer is the variable's value.</summary>
+  public class FolderGlobals : AutomationObject {
+    private readonly Dictionary<string, object> _values;
+    public FolderGlobals(Dictionary<string, object> values) : base(typeof(Globals)) { _values = values; }
+    public object get_VariableValue(string name) { return _values[name]; }
+    public void set_VariableValue(string name, object value) { _values[name] = value; }
+    public bool get_VariableExists(string name) { return _values.ContainsKey(name); }
   }
 
   public class FolderDebugger : AutomationObject {
