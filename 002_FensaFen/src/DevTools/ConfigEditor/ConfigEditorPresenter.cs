@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using FensaFen.Core.Configuration;
 using System.Configuration;
-using FensaFen.Core.DevTools;
-using FensaFen.Core.Configuration.DevTools;
 using FensaFen.Core.Configuration.Extensions;
 using FensaFen.Core;
 

@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using FensaFen.Core;
 using FensaFen.Core.Configuration;
 using FensaFen.Core.Reflection;
-using FensaFen.Core.DevTools;
 
 namespace FensaFen.DevTools.ConfigEditor {
     /// <summary>
