@@ -29,6 +29,7 @@ namespace FensaFen.VisualStudio.OM.Tests {
       Assert.Contains("CustomersByName", designer);
       Assert.Contains("public partial class PropertyMetadata", designer);
       Assert.Contains("IbEm.IEntityRelations", designer);
+      Assert.Contains("\", \"" + FensaFen.Core.FensaFenGuidAttribute.CurrentTemplateVersion + "\")]", designer);
       Assert.Contains("[module: IbCore.FensaFenLicense(", designer);
       Assert.Contains("Customer.cs", Directory.GetFiles(dir).Select(Path.GetFileName));
       // the generated files are added to the project under the template
