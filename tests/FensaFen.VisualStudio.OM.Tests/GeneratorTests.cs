@@ -50,6 +50,14 @@ namespace FensaFen.VisualStudio.OM.Tests {
     }
 
     [Fact]
+    public void ODataModelGetsTheIUpdatableManagerThatCompiles() {
+      var dir = Run("odata", false, tt => new LicensedTemplate(tt), edmx => edmx.Replace("ib12:DataSourceKey=\"Shop\"", "ib12:DataSourceKey=\"Shop\" ib12:ODataEnabled=\"true\""));
+      Assert.Contains("public partial class ShopManager : System.Data.Services.IUpdatable", File.ReadAllText(Path.Combine(dir, "ShopManager_IUpdatable.cs")));
+      var results = Compile(dir, "Shop.IB.Designer.cs", "Customer.cs", "Order.cs", "ShopManager_IUpdatable.cs");
+      Assert.Empty(results.Errors.Cast<CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString()));
+    }
+
+    [Fact]
     public void CodeFirstTemplateWritesPocoClasses() {
       var dir = Run("cf", false, tt => new LicensedCodeFirstTemplate(tt));
       var designer = File.ReadAllText(Path.Combine(dir, "Shop.IB.Designer.cs"));
@@ -88,7 +96,7 @@ namespace FensaFen.VisualStudio.OM.Tests {
     private static CompilerResults Compile(string dir, params string[] files) {
       var bin = AppDomain.CurrentDomain.BaseDirectory;
       var options = new CompilerParameters { GenerateInMemory = false, OutputAssembly = Path.Combine(dir, "Sample.Model.dll") };
-      options.ReferencedAssemblies.AddRange(new[] { "System.dll", "System.Core.dll", "System.Runtime.Serialization.dll", "System.ComponentModel.DataAnnotations.dll",
+      options.ReferencedAssemblies.AddRange(new[] { "System.dll", "System.Core.dll", "System.Runtime.Serialization.dll", "System.ComponentModel.DataAnnotations.dll", "System.Data.Services.dll", "System.Data.Services.Client.dll",
         Path.Combine(bin, "FensaFen.Core.dll"), Path.Combine(bin, "FensaFen.EntityModel.dll"), Path.Combine(bin, "FensaFen.Validation.dll") });
       using (var provider = new Microsoft.CSharp.CSharpCodeProvider()) {
         return provider.CompileAssemblyFromFile(options, files.Select(f => Path.Combine(dir, f)).ToArray());
