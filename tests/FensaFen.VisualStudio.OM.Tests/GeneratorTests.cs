@@ -63,6 +63,8 @@ namespace FensaFen.VisualStudio.OM.Tests {
       var designer = File.ReadAllText(Path.Combine(dir, "Shop.IB.Designer.cs"));
       Assert.Contains("[IbAop.ProvideEntityAspect]", designer);
       Assert.Contains("public partial class Customer {", designer);
+      var results = Compile(dir, "Shop.IB.Designer.cs", "Customer.cs", "Order.cs");
+      Assert.Empty(results.Errors.Cast<CompilerError>().Where(e => !e.IsWarning).Select(e => e.ToString()));
     }
 
     [Fact]
@@ -97,7 +99,7 @@ namespace FensaFen.VisualStudio.OM.Tests {
       var bin = AppDomain.CurrentDomain.BaseDirectory;
       var options = new CompilerParameters { GenerateInMemory = false, OutputAssembly = Path.Combine(dir, "Sample.Model.dll") };
       options.ReferencedAssemblies.AddRange(new[] { "System.dll", "System.Core.dll", "System.Runtime.Serialization.dll", "System.ComponentModel.DataAnnotations.dll", "System.Data.Services.dll", "System.Data.Services.Client.dll",
-        Path.Combine(bin, "FensaFen.Core.dll"), Path.Combine(bin, "FensaFen.EntityModel.dll"), Path.Combine(bin, "FensaFen.Validation.dll") });
+        Path.Combine(bin, "FensaFen.Core.dll"), Path.Combine(bin, "FensaFen.EntityModel.dll"), Path.Combine(bin, "FensaFen.Validation.dll"), Path.Combine(bin, "FensaFen.Aop.dll"), Path.Combine(bin, "PostSharp.dll") });
       using (var provider = new Microsoft.CSharp.CSharpCodeProvider()) {
         return provider.CompileAssemblyFromFile(options, files.Select(f => Path.Combine(dir, f)).ToArray());
       }

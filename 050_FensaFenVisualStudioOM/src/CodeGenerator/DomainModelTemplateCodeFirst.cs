@@ -151,8 +151,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override void WriteEntityManagerEntityQueryCore(EntitySetWrapper entitySet) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-                                          new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+                                          new PropertyFragDef(FragType.Set, AccessType.None, true));
 
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       // An empty or whitespace-only declaration is skipped so no blank line is written.
@@ -236,8 +236,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
   
     protected override void WriteEntityDataPropertyCore(EdmPropertyWrapper property) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-        new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+        new PropertyFragDef(FragType.Set, AccessType.None, true));
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       if (!String.IsNullOrEmpty(codeStr.Trim()))
         WriteLine(codeStr);
@@ -332,8 +332,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override void WriteEntityNavigationPropertyCore(NavigationPropertyWrapper navProperty) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-        new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+        new PropertyFragDef(FragType.Set, AccessType.None, true));
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       if (!String.IsNullOrEmpty(codeStr.Trim()))
         WriteLine(codeStr);
