@@ -51,7 +51,24 @@ namespace FensaFen.DevTools.DTE
         if (dte2 != null)
           break;
       }
+      // Where there is no Running Object Table (no COM, so no Visual Studio can run), the stand-in of
+      // the IDE's automation objects is handed out.
+      if (dte2 == null && !HasRunningObjectTable())
+        dte2 = VisualStudio.StandIn.Ide.Current;
       return dte2;
+    }
+
+    private static bool HasRunningObjectTable()
+    {
+      try
+      {
+        IRunningObjectTable rot;
+        return GetRunningObjectTable(0, out rot) == 0 && rot != null;
+      }
+      catch (Exception)
+      {
+        return false;
+      }
     }
 
     public static string GetCurrentDTEVersionName()
@@ -75,7 +92,7 @@ namespace FensaFen.DevTools.DTE
     {
       // Matches only an IDE registered under this process's own id, for example
       // "!VisualStudio.DTE.17.0:4312", so an IDE in another process is not found.
-      return "!" + dteName + ":" + Process.GetCurrentProcess().Id;
+      return "!" + dteName + ":" + System.Diagnostics.Process.GetCurrentProcess().Id;
     }
 
     public static DTE2 GetNewDTE()
@@ -94,7 +111,7 @@ namespace FensaFen.DevTools.DTE
     public DTEHelper(DTE2 pDTE2)
     {
       mDTE = pDTE2;
-      mSolution = (Solution2)pDTE2.Solution;
+      mSolution = pDTE2 == null ? null : (Solution2)pDTE2.Solution;
     }
 
     public DTE2 DTE { get { return mDTE; } }
