@@ -7,7 +7,23 @@ using System.Data;
 using FensaFen.Util;
 
 namespace FensaFen.Persistence {
-  // PersistenceFailure is declared in Enums.cs.
+#if PERSISTENCE_FAILURE_SECOND_COPY // a second copy: the built PersistenceFailure is the one in Enums.cs
+  #region PersistenceFailure Enum
+  /// <summary>Describes a <see cref="PersistenceServerException" />.</summary>
+  public enum PersistenceFailure {
+    /// <summary>Failure typically being a connection problem, e.g. Web or Remoting exception</summary>
+    Connection,
+    /// <summary>Data access failure</summary>
+    Data,
+    /// <summary>Optimistic concurrency failure</summary>
+    Concurrency,
+    /// <summary>Licensing failure</summary>
+    License,
+    /// <summary>Fallback failure</summary>
+    Other
+  }
+  #endregion
+#endif
 
   #region PersistenceServerException Class
   /// <summary>Raised by <see cref="PersistenceManager" />.</summary>

@@ -34,7 +34,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.InitializeControl(pControl, pDescriptor);
       UltraMaskedEdit lUME = (UltraMaskedEdit)pControl;
-      // The control accepts null unless the converter is Read; NullText only matters when it is
+      // The control accepts null unless the converter is Required; NullText only matters when it is
       // nullable.
       lUME.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
       if (lUME.Nullable)
@@ -56,7 +56,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.SetControlEditability(pControl, pEditability);
       UltraMaskedEdit lUME = (UltraMaskedEdit)pControl;
-      // View makes the editor read-only but still enabled; None disables it.
+      // ReadOnly makes the editor read-only but still enabled; Disabled disables it.
       lUME.ReadOnly = (pEditability == Editability.ReadOnly);
       lUME.Enabled = !(pEditability == Editability.Disabled);
     }

@@ -31,7 +31,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.SetControlEditability(pControl, pEditability);
       UltraNumericEditor lUNE = (UltraNumericEditor)pControl;
-      // View makes the editor read-only but still enabled; None disables it.
+      // ReadOnly makes the editor read-only but still enabled; Disabled disables it.
       lUNE.ReadOnly = (pEditability == Editability.ReadOnly);
       lUNE.Enabled = !(pEditability == Editability.Disabled);
     }
@@ -41,7 +41,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.InitializeControl(pControl, pDescriptor);
       UltraNumericEditor lUIA = (UltraNumericEditor)pControl;
-      // The control accepts null unless the converter is Read; NullText only matters when it is
+      // The control accepts null unless the converter is Required; NullText only matters when it is
       // nullable.
       lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
       if (lUIA.Nullable)

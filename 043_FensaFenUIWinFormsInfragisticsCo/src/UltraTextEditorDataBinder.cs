@@ -47,7 +47,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.SetControlEditability(pControl, pEditability);
       UltraTextEditor lUTE = (UltraTextEditor)pControl;
-      // View makes the editor read-only but still enabled; None disables it.
+      // ReadOnly makes the editor read-only but still enabled; Disabled disables it.
       lUTE.ReadOnly = (pEditability == Editability.ReadOnly);
       lUTE.Enabled = !(pEditability == Editability.Disabled);
     }

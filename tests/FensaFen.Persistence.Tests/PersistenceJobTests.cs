@@ -94,9 +94,9 @@ namespace FensaFen.Persistence.Tests {
 
       Assert.True(delta.Id >= 100);
       Assert.Equal(delta.Id, order.CustomerId);
-      Assert.Equal("Delta", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = " + delta.Id));
-      Assert.Equal(TestSupport.CompanyA, TestSupport.Scalar("select \"SubscriberCompanyID\" from \"Customer\" where \"Id\" = " + delta.Id));
-      Assert.IsType<DateTime>(TestSupport.Scalar("select \"CrtnTs\" from \"Customer\" where \"Id\" = " + delta.Id));
+      Assert.Equal("Delta", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = @p0", delta.Id));
+      Assert.Equal(TestSupport.CompanyA, TestSupport.Scalar("select \"SubscriberCompanyID\" from \"Customer\" where \"Id\" = @p0", delta.Id));
+      Assert.IsType<DateTime>(TestSupport.Scalar("select \"CrtnTs\" from \"Customer\" where \"Id\" = @p0", delta.Id));
       Assert.IsType<DateTime>(TestSupport.Scalar("select \"ModTs\" from \"Customer\" where \"Id\" = 1"));
       Assert.Equal("Alpha2", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = 1"));
       Assert.Equal(0L, TestSupport.Scalar("select count(*) from \"Order\" where \"Id\" = 12"));
@@ -108,7 +108,7 @@ namespace FensaFen.Persistence.Tests {
       var beta = pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 2));
       pm.GetEntity<Order>(new PrimaryKey(typeof(Order), 12)).Delete();
       // Another user moves Beta to company B: the update, scoped to company A, finds no row.
-      TestSupport.Execute("update \"Customer\" set \"SubscriberCompanyID\" = '" + TestSupport.CompanyB + "' where \"Id\" = 2");
+      TestSupport.Execute("update \"Customer\" set \"SubscriberCompanyID\" = @p0 where \"Id\" = 2", TestSupport.CompanyB);
       beta.Name = "Beta2";
 
       var e = Assert.Throws<PersistenceManagerSaveException>(() => pm.SaveChanges());

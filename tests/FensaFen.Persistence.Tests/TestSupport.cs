@@ -33,18 +33,25 @@ namespace FensaFen.Persistence.Tests {
         insert into ""Order"" (""Id"", ""CustomerId"", ""Amount"") values (10, 1, 5.00), (11, 1, 7.50), (12, 2, 1.25);");
     }
 
-    public static object Scalar(string pSql) {
+    /// <summary>Runs pSql with the values as @p0, @p1, ... parameters and returns the first column.</summary>
+    public static object Scalar(string pSql, params object[] pValues) {
       using (var conn = new NpgsqlConnection(ConnectionString)) {
         conn.Open();
-        using (var cmd = new NpgsqlCommand(pSql, conn)) return cmd.ExecuteScalar();
+        using (var cmd = Command(pSql, conn, pValues)) return cmd.ExecuteScalar();
       }
     }
 
-    public static void Execute(string pSql) {
+    public static void Execute(string pSql, params object[] pValues) {
       using (var conn = new NpgsqlConnection(ConnectionString)) {
         conn.Open();
-        using (var cmd = new NpgsqlCommand(pSql, conn)) cmd.ExecuteNonQuery();
+        using (var cmd = Command(pSql, conn, pValues)) cmd.ExecuteNonQuery();
       }
+    }
+
+    private static NpgsqlCommand Command(string pSql, NpgsqlConnection pConnection, object[] pValues) {
+      var cmd = new NpgsqlCommand(pSql, pConnection);
+      for (int i = 0; i < pValues.Length; i++) cmd.Parameters.AddWithValue("p" + i, pValues[i]);
+      return cmd;
     }
 
     /// <summary>Sets the licence state of a passed check (Enterprise) until disposed.</summary>
