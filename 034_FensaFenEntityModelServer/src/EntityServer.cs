@@ -12,7 +12,7 @@ namespace FensaFen.EntityModel.Server {
   /// <summary>
   /// The core class for server-side work. 
   /// </summary>
-  internal class EntityServer : IEntityServer, IEntityServerContract, IEntityServerHelper, IEntityServerSync {
+  internal class EntityServer : IEntityServer, IEntityServerContract, IEntityServerHelper, IEntityServerSync, INotificationService {
     [ThreadStatic]
     private static Boolean _tl_saveInProgress;
 
@@ -27,6 +27,7 @@ namespace FensaFen.EntityModel.Server {
       this.QueryExecutorProvider = new EntityQueryExecutorProvider(this.CompositionContext);
       this.ConcurrentVerifierEngine = new ConcurrentVerifierEngine();
       this.SessionManager = new SessionManager(this, this.CompositionContext);
+      this.NotificationServiceManager = new NotificationServiceManager(this);
       AddServer();
     }
 
@@ -48,8 +49,8 @@ namespace FensaFen.EntityModel.Server {
       var emProxy = EntityServerProxy.GetInstance(this.DataSourceExtension, this.CompositionContext.Name);
 
       return workState != null ? 
-        new EntityManager(emProxy, authCtx, workState) :
-        new EntityManager(emProxy, authCtx, this.DataSourceResolver);
+        new EntityManager(emProxy, authCtx.SessionBundle, workState) :
+        new EntityManager(emProxy, authCtx.SessionBundle, this.DataSourceResolver);
     }
 
     /// <summary>
@@ -81,6 +82,11 @@ namespace FensaFen.EntityModel.Server {
     public CompositionContext CompositionContext { get; private set; }
 
     private SessionManager SessionManager { get; set; }
+
+    /// <summary>
+    /// Serves the push notifications (INotificationService) of this server's clients.
+    /// </summary>
+    private NotificationServiceManager NotificationServiceManager { get; set; }
 
     #region Login(...)
     /// <summary>
@@ -180,19 +186,35 @@ namespace FensaFen.EntityModel.Server {
     }
     #endregion
 
+    #region Subscribe/Unsubscribe (push notifications)
+    /// <summary>
+    /// Subscribes a client to a server-side notification service (a <see cref="ServerNotifyDelegate"/> method).
+    /// </summary>
+    public void Subscribe(SessionBundle sessionBundle, SubscribeWorkState workstate) {
+      this.NotificationServiceManager.Subscribe(sessionBundle, workstate);
+    }
+
+    /// <summary>
+    /// Ends a client's subscription.
+    /// </summary>
+    public void Unsubscribe(UnsubscribeWorkState workstate) {
+      this.NotificationServiceManager.Unsubscribe(workstate);
+    }
+    #endregion
+
     #region InvokeServerMethod(...)
     /// <summary>
     /// enables users to invoke a custom server method known to the client.
     /// </summary>
-    public InvokeServerMethodResult InvokeServerMethod(SessionBundle sessionBundle, InvokeServerMethodWorkState workState) {
+    public InvokeServerMethodResult InvokeServerMethod(SessionBundle sessionBundle, ITypeWrapper entityManagerType, string typeName, string methodName, params object[] args) {
       IPrincipal principal = null;
-      var tn = workState.TypeName;
+      var tn = typeName;
       if (!tn.StartsWith(typeof(EntityServerFakeBackingStore).FullName)) {
         principal = this.SessionManager.Validate(sessionBundle, true);
       }
 
-      var methodInfo = UdtMethodMap.GetRsmMethod(workState.TypeName, workState.MethodName);
-      var result = methodInfo.Execute(principal, ConstructEntityManager(workState.EntityManagerType.Type), (object[])workState.Args);
+      var methodInfo = UdtMethodMap.GetRsmMethod(typeName, methodName);
+      var result = methodInfo.Execute(principal, ConstructEntityManager(entityManagerType == null ? null : entityManagerType.Type), args);
       return new InvokeServerMethodResult(result);
     }
 

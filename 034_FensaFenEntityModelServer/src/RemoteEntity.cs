@@ -9,7 +9,6 @@ using System.ComponentModel.Composition;
 using FensaFen.Core;
 using FensaFen.Core.Composition;
 using FensaFen.Core.Wcf.Extensions;
-using FensaFen.Core.Extensions;
 using FensaFen.EntityModel.Edm;
 
 namespace FensaFen.EntityModel.Server {
@@ -182,7 +181,7 @@ namespace FensaFen.EntityModel.Server {
         // These are the endpoints for Metro clients
         var metroBinding = RemoteServiceFns.GetDefaultMetroBinding(baseAddress.Scheme);
 
-        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "/winrt");
+        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "winrt"); // relative to the base address, as "/winrt" is; on Mono "/winrt" reads as a file path
         OnEndpointCreated(metroEndpoint);
       }
 
@@ -190,7 +189,7 @@ namespace FensaFen.EntityModel.Server {
 
         try {
           var silverlightBinding = RemoteServiceFns.GetDefaultSilverlightBinding(baseAddress.Scheme);
-          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "/sl");
+          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "sl"); // relative to the base address, as "/sl" is; on Mono "/sl" reads as a file path
           silverlightEndpoint.Behaviors.Add(new SilverlightFaultBehavior());
           OnEndpointCreated(silverlightEndpoint);
 
@@ -397,7 +396,7 @@ namespace FensaFen.EntityModel.Server {
         // These are the endpoints for Metro clients
         var metroBinding = RemoteServiceFns.GetDefaultMetroBinding(baseAddress.Scheme);
 
-        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "/winrt");
+        var metroEndpoint = AddServiceEndpoint(contractName, metroBinding, "winrt"); // relative to the base address, as "/winrt" is; on Mono "/winrt" reads as a file path
         OnEndpointCreated(metroEndpoint);
       }
 
@@ -405,7 +404,7 @@ namespace FensaFen.EntityModel.Server {
 
         try {
           var silverlightBinding = RemoteServiceFns.GetDefaultSilverlightBinding(baseAddress.Scheme);
-          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "/sl");
+          var silverlightEndpoint = AddServiceEndpoint(contractName, silverlightBinding, "sl"); // relative to the base address, as "/sl" is; on Mono "/sl" reads as a file path
           silverlightEndpoint.Behaviors.Add(new SilverlightFaultBehavior());
           OnEndpointCreated(silverlightEndpoint);
 

@@ -2,8 +2,6 @@ using System;
 
 using Infragistics.Win.UltraWinEditors;
 using FensaFen.UI;
-using FensaFen.UI.WinForms.Controls;
-using FensaFen.UI.WinForms.Editors;
 using FensaFen.Util;
 
 using System.Windows.Forms;
@@ -33,9 +31,9 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.SetControlEditability(pControl, pEditability);
       UltraNumericEditor lUNE = (UltraNumericEditor)pControl;
-      // View makes the editor read-only but still enabled; None disables it.
-      lUNE.ReadOnly = (pEditability == Editability.View);
-      lUNE.Enabled = !(pEditability == Editability.None);
+      // ReadOnly makes the editor read-only but still enabled; Disabled disables it.
+      lUNE.ReadOnly = (pEditability == Editability.ReadOnly);
+      lUNE.Enabled = !(pEditability == Editability.Disabled);
     }
 
     public override void InitializeControl(Control pControl,
@@ -43,9 +41,9 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     {
       base.InitializeControl(pControl, pDescriptor);
       UltraNumericEditor lUIA = (UltraNumericEditor)pControl;
-      // The control accepts null unless the converter is Read; NullText only matters when it is
+      // The control accepts null unless the converter is Required; NullText only matters when it is
       // nullable.
-      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Read);
+      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
       if (lUIA.Nullable)
         lUIA.NullText = UltraFns.NullValueText;
 

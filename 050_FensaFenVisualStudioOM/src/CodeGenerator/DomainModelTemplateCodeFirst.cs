@@ -9,8 +9,10 @@ using FensaFen.Core;
 using FensaFen.EntityModel.Edm.Metadata;
 using FensaFen.VisualStudio.DTE;
 
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Configuration;
+using Configuration = System.Configuration.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Reflection;
 
 
@@ -149,8 +151,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override void WriteEntityManagerEntityQueryCore(EntitySetWrapper entitySet) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-                                          new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+                                          new PropertyFragDef(FragType.Set, AccessType.None, true));
 
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       // An empty or whitespace-only declaration is skipped so no blank line is written.
@@ -188,7 +190,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     protected override void WriteEntityTypeIgnorePropertiesAttribute(EntityTypeWrapper entityType) {
       // These names are passed to the ignore-properties attribute written on each entity type.
       var ignoreProps = new List<String> { "EntityAspect", "AAAA_EntityAspectForSerialization" };
-      WriteIgnorePropertiesAttributeCore(ignoreProps);
+      WriteIgnorePropertiesAttributeCore(ignoreProps.ToArray());
     }
 
 
@@ -234,8 +236,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
   
     protected override void WriteEntityDataPropertyCore(EdmPropertyWrapper property) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-        new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+        new PropertyFragDef(FragType.Set, AccessType.None, true));
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       if (!String.IsNullOrEmpty(codeStr.Trim()))
         WriteLine(codeStr);
@@ -330,8 +332,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override void WriteEntityNavigationPropertyCore(NavigationPropertyWrapper navProperty) {
-      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get),
-        new PropertyFragDef(FragType.Set));
+      var frags = new AutoPropertyFragDef(new PropertyFragDef(FragType.Get, AccessType.None, true),
+        new PropertyFragDef(FragType.Set, AccessType.None, true));
       var codeStr = frags.ToDecl(CodeGenLanguage).ToAggregateString(" ");
       if (!String.IsNullOrEmpty(codeStr.Trim()))
         WriteLine(codeStr);
@@ -353,7 +355,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override ClassDef GetEntityClassDef(EntityOrComplexTypeWrapper entityOrComplexType) {
-      return GetEntityClassDefCore(entityOrComplexType);
+      return GetEntityClassDefCore(entityOrComplexType, null);
     }
 
     protected override string GetEntityBaseTypeName(EntityTypeWrapper entityType) {
@@ -361,7 +363,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     protected override string GetComplexBaseTypeName(ComplexTypeWrapper complexType) {
-      return GetComplexBaseTypeNameCore(complexType);
+      return GetComplexBaseTypeNameCore(complexType, null);
     }
     #endregion
 
