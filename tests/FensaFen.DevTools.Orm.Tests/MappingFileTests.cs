@@ -38,6 +38,11 @@ namespace FensaFen.DevTools.Orm.Tests {
       Assert.Equal(new[] { "Orders" }, read.MetaEntities[0].MetaRelationProperties.Select(p => p.Name).ToArray());
       Assert.Equal(new[] { "Customer" }, readOrder.MetaRelationProperties.Select(p => p.Name).ToArray());
 
+      // outside Visual Studio (no DTE) there is no solution to take the mapping file or the schema options from
+      OrmHelper.Initialize(null);
+      Assert.Equal(string.Empty, OrmHelper.Instance.GetOrmFileName());
+      Assert.False(OrmHelper.Instance.FetchUISchemaOptions(read));
+
       // new: a fresh model with only its default data source
       var fresh = OrmRoot.Initialize(null);
       Assert.Empty(fresh.MetaEntities);

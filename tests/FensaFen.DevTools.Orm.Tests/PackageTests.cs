@@ -14,6 +14,7 @@ namespace FensaFen.DevTools.Orm.Tests {
       OrmHelper.Initialize(new VisualStudio.StandIn.Dte());
       var root = TestSupport.NewRoot();
       TestSupport.AddTableEntity(root, "Customer", "customer", "id", "System.Int32");
+      root.MetaDataSources[0].ConnectionString = null;  // no database to check the class against
       root.FileName = Path.Combine(dir, "Model.orm");
       root.Save(dir);
       OrmHelper.Instance.Generator.Generate(root, OrmUIType.None, false);
