@@ -44,5 +44,28 @@ namespace FensaFen.DevTools.Orm.Tests {
         }
       }
     }
+
+    [Fact]
+    public void WithoutALicenceTheMapperReportsIt() {
+      string shown = null;
+      var done = new System.Threading.ManualResetEvent(false);
+      var reader = new System.Threading.Thread(() => {
+        while (!done.WaitOne(100)) {
+          foreach (var f in Application.OpenForms.Cast<Form>().ToList().Where(f => f.Visible && f.Text == "FensaFen Registration Notice")) {
+            shown = f.Text;
+            f.BeginInvoke((Action)(() => f.Close()));
+          }
+        }
+      }) { IsBackground = true };
+      reader.Start();
+      try {
+        // the constructor reports the missing licence and asks the application to exit
+        VisualStudio.StandIn.Program.Open(null);
+        Assert.Equal("FensaFen Registration Notice", shown);
+        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) dialog.Dispose();
+      } finally {
+        done.Set();
+      }
+    }
   }
 }
