@@ -40,6 +40,7 @@ namespace FensaFen.DevTools.Orm.Tests {
           Assert.Same(OrmHelper.Instance.DTE, ((IServiceProvider)package).GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)));
         } finally {
           done.Set();
+          dialog.Close();
           dialog.Dispose();
         }
       }
@@ -62,7 +63,7 @@ namespace FensaFen.DevTools.Orm.Tests {
         // the constructor reports the missing licence and asks the application to exit
         VisualStudio.StandIn.Program.Open(null);
         Assert.Equal("FensaFen Registration Notice", shown);
-        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) dialog.Dispose();
+        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) { dialog.Close(); dialog.Dispose(); }
       } finally {
         done.Set();
       }
