@@ -14,6 +14,7 @@ namespace FensaFen.DevTools.Orm.Tests {
       OrmHelper.Initialize(new VisualStudio.StandIn.Dte());
       var root = TestSupport.NewRoot();
       TestSupport.AddTableEntity(root, "Customer", "customer", "id", "System.Int32");
+      root.MetaDataSources[0].ConnectionString = null;  // no database to check the class against
       root.FileName = Path.Combine(dir, "Model.orm");
       root.Save(dir);
       OrmHelper.Instance.Generator.Generate(root, OrmUIType.None, false);
@@ -39,8 +40,32 @@ namespace FensaFen.DevTools.Orm.Tests {
           Assert.Same(OrmHelper.Instance.DTE, ((IServiceProvider)package).GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE)));
         } finally {
           done.Set();
+          dialog.Close();
           dialog.Dispose();
         }
+      }
+    }
+
+    [Fact]
+    public void WithoutALicenceTheMapperReportsIt() {
+      string shown = null;
+      var done = new System.Threading.ManualResetEvent(false);
+      var reader = new System.Threading.Thread(() => {
+        while (!done.WaitOne(100)) {
+          foreach (var f in Application.OpenForms.Cast<Form>().ToList().Where(f => f.Visible && f.Text == "FensaFen Registration Notice")) {
+            shown = f.Text;
+            f.BeginInvoke((Action)(() => f.Close()));
+          }
+        }
+      }) { IsBackground = true };
+      reader.Start();
+      try {
+        // the constructor reports the missing licence and asks the application to exit
+        VisualStudio.StandIn.Program.Open(null);
+        Assert.Equal("FensaFen Registration Notice", shown);
+        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) { dialog.Close(); dialog.Dispose(); }
+      } finally {
+        done.Set();
       }
     }
   }
