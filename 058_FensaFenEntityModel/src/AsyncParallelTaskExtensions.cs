@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows;
 using FensaFen.EntityModel;
-using FensaFen.Extension;
 using FensaFen.Core;
 
 namespace FensaFen.EntityModel {
