@@ -127,11 +127,7 @@ namespace FensaFen.EntityModel {
     DataSourceOnly = 1,
     DataSourceThenCache = 2,
     Optimized = 3,
-    DataSourceAndCache = 4,
-    /// <summary>
-    /// No fetch at all: a navigation returns what it already holds.
-    /// </summary>
-    None = 5
+    DataSourceAndCache = 4
   }
 
   public enum FixupTempIds {

@@ -248,11 +248,12 @@ namespace FensaFen.EntityModel {
     }
 
     /// <summary>
-    /// Lookup by relation name may initialize the owning assembly's relations before the property
-    /// is parked.
+    /// Called while the entity's PropertyMetadata is still being initialized, so the assembly's
+    /// relations are not set up from here (that would build the entity's metadata without this
+    /// property); a property whose relation is not known yet is parked.
     /// </summary>
     internal void UpdateNavigationProperty(NavigationEntityProperty navProperty) {
-      var relation = GetEntityRelation(navProperty.RelationName, navProperty.EntityType.Assembly);
+      var relation = GetEntityRelation(navProperty.RelationName);
       if (relation == null) {
         RegisterNavigationProperty(navProperty);
       } else {
@@ -273,7 +274,6 @@ namespace FensaFen.EntityModel {
         if (!npList.Contains(navProperty)) {
           npList.Add(navProperty);
         }
-        InitializeEntityRelations(navProperty.EntityType.Assembly);
       }
     }
 

@@ -63,7 +63,7 @@ namespace FensaFen.EntityModel {
  
       // If the ER is forbidden, return the current value
       var fStrat = GetApplicableFetchStrategy(erStrategy);
-      if (fStrat == FetchStrategy.None) return InternalList;
+      if (fStrat == FetchStrategy.CacheOnly) return InternalList;
 
       // If not ReloadStrategy and has already been traversed, return current value
       if (erStrategy.LoadStrategy == EntityReferenceLoadStrategy.Lazy && IsLoaded)

@@ -85,9 +85,9 @@ namespace FensaFen.EntityModel {
 
       // If the ER load is forbidden, return the current value
       var fStrat = GetApplicableFetchStrategy(strategy);
-      // FetchStrategy.None is checked before the pending-entity test, so a forbidden load never
-      // creates a placeholder.
-      if (fStrat == FetchStrategy.None) return TypedValue;
+      // CacheOnly is checked before the pending-entity test, so a forbidden load never creates a
+      // placeholder.
+      if (fStrat == FetchStrategy.CacheOnly) return TypedValue;
 
       // If entity is a pending entity, return the pending entity
       if (FromWrapper.IsPendingEntity) return CreateOrFindPendingEntity(strategy);

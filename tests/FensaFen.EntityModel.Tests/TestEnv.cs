@@ -1,7 +1,6 @@
 using System;
 using FensaFen.Core;
 using FensaFen.Core.Composition;
-using FensaFen.EntityModel.Tests.Model;
 using FensaFen.Tests;
 
 namespace FensaFen.EntityModel.Tests {
@@ -14,7 +13,6 @@ namespace FensaFen.EntityModel.Tests {
       var config = FensaFenConfig.Instance;
       var host = CompositionHost.Instance;
       LicenseState.SetLicensed();
-      EntityRelation.InitializeEntityRelations(typeof(Customer).Assembly);
     }
 
     public static EntityManager NewManager() {

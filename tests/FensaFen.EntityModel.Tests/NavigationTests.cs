@@ -1,0 +1,36 @@
+using System;
+using FensaFen.EntityModel.Tests.Model;
+using Xunit;
+
+namespace FensaFen.EntityModel.Tests {
+  public class NavigationTests {
+
+    [Fact]
+    public void NavigationWorksWhenTheManySideIsTouchedBeforeTheRelationsAreSetUp() {
+      // a fresh domain: no model class has been touched yet, as at a program's start
+      var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
+      var domain = AppDomain.CreateDomain("order-first", null, setup);
+      try {
+        domain.DoCallBack(NavigateFromAnOrderTouchedFirst);
+        Assert.Equal("True 1", domain.GetData("result"));
+      } finally {
+        AppDomain.Unload(domain);
+      }
+    }
+
+    static void NavigateFromAnOrderTouchedFirst() {
+      var em = TestEnv.NewManager();
+      var order = new Order { Id = 1, CustomerId = 7 };
+      em.AttachEntity(order);
+      var customer = new Customer { Id = 7 };
+      em.AttachEntity(customer);
+      string result;
+      try {
+        result = (order.Customer == customer) + " " + customer.Orders.Count;
+      } catch (Exception ex) {
+        result = ex.GetType().Name + ": " + ex.Message;
+      }
+      AppDomain.CurrentDomain.SetData("result", result);
+    }
+  }
+}
