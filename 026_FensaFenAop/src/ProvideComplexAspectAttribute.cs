@@ -141,7 +141,7 @@ namespace FensaFen.Aop {
     [CopyCustomAttributes(typeof(DisplayAttribute), OverrideAction = CustomAttributeOverrideAction.Ignore)]
     [IntroduceMember(OverrideAction = MemberOverrideAction.Ignore)]
     [Display(AutoGenerateField = false)]
-    public ComplexAspect ComplexAspect { get { if (_complexAspect==null) { _complexAspect = new ComplexAspect((ComplexObject) Instance); } return _complexAspect; } }
+    public ComplexAspect ComplexAspect { get { if (_complexAspect==null) { _complexAspect = new ComplexAspect((IComplexObject) Instance); } return _complexAspect; } }
 
 
     /// <summary>
@@ -159,7 +159,7 @@ namespace FensaFen.Aop {
     public void ComplexAspectGet(LocationInterceptionArgs args) {
       // This mirrors the lazy creation in the ComplexAspect property, so both access paths share
       // one instance.
-      if (_complexAspect==null){ _complexAspect=new ComplexAspect((ComplexObject) Instance);}
+      if (_complexAspect==null){ _complexAspect=new ComplexAspect((IComplexObject) Instance);}
       args.Value = _complexAspect; 
     }
 

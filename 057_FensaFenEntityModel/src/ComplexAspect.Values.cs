@@ -26,7 +26,7 @@ namespace FensaFen.EntityModel {
     /// complex aspect, or null).
     /// </summary>
     internal static object Create(IStructuralObject parent, DataEntityProperty parentProperty) {
-      var co = (ComplexObject)Activator.CreateInstance(parentProperty.DataType);
+      var co = (IComplexObject)Activator.CreateInstance(parentProperty.DataType);
       var aspect = co.ComplexAspect;
       aspect._parent = parent;
       aspect._parentProperty = parentProperty;

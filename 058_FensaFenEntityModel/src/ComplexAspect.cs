@@ -11,7 +11,7 @@ namespace FensaFen.EntityModel {
     /// ComplexAspect constructor.
     /// </summary>
     /// <param name="co">ComplexObject instance.</param>
-    internal ComplexAspect(ComplexObject co) {
+    internal ComplexAspect(IComplexObject co) {
       // The aspect keeps no state of its own. Every member reads through to this complex object on
       // each call, so results reflect the object's current parent and values.
       _co = co;
@@ -22,7 +22,7 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// ComplexObject instance.
     /// </summary>
-    public ComplexObject ComplexObject {
+    public IComplexObject ComplexObject {
       get { return _co; }
     }
 
@@ -146,7 +146,7 @@ namespace FensaFen.EntityModel {
     /// Assigned only in the constructor, so an aspect stays bound to one complex object for its
     /// lifetime.
     /// </summary>
-    ComplexObject _co;
+    IComplexObject _co;
     #endregion
   }
 }
