@@ -731,7 +731,7 @@ namespace DALModel {
       // foreign key would need both arrays in the same order.
       FK_OrderDetail_Order = new EntityRelation(
          typeof(OrderDetail),
-         typeof(Order), new DataEntityProperty[] {OrderDetail.PropertyMetadata.OrderID }, new DataEntityProperty[] {Order.PropertyMetadata.OrderID }, Multiplicity.Many, Multiplicity.One, OnDeleteMode.Cascade, OnDeleteMode.None, "FK_OrderDetail_Order", true);
+         typeof(Order), new DataEntityProperty[] {OrderDetail.PropertyMetadata.OrderID }, new DataEntityProperty[] {Order.PropertyMetadata.OrderID }, Multiplicity.Many, Multiplicity.One, OnDeleteMode.None, OnDeleteMode.Cascade, "FK_OrderDetail_Order", true);
     }
 
     #endregion

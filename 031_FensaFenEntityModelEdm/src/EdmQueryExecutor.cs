@@ -31,15 +31,15 @@ namespace FensaFen.EntityModel.Edm {
     }
 
     /// <summary>
-    /// Claims only EntityQuery instances whose queryable type is an IEntity and whose named query
-    /// is not already an enumerable; everything else is left for other executors.
+    /// Claims EntityQuery instances whose queryable type is an IEntity or whose named query is
+    /// already an enumerable; everything else is left for other executors.
     /// </summary>
     public Func<IEntityQuery, bool> IsApplicable {
       get { 
         return q => {
           var eq = q as EntityQuery;
           if (eq == null) { return false; }
-          if (typeof (IEntity).IsAssignableFrom(q.QueryableType) && !eq.NamedQueryResultIsEnumerable) {
+          if (typeof (IEntity).IsAssignableFrom(q.QueryableType) || eq.NamedQueryResultIsEnumerable) {
             return true;
           } else {
             return false;

@@ -41,7 +41,7 @@ namespace FensaFen.EntityModel.Edm
         /// </summary>
         public Func<IEntityQuery, bool> IsApplicable
         {
-            get { return q => q is EntityQuery && typeof(IEntity).IsAssignableFrom(q.QueryableType); } 
+            get { return q => q is EntityQuery && (typeof(IEntity).IsAssignableFrom(q.QueryableType) || ((EntityQuery)q).NamedQueryResultIsEnumerable); } 
         }
 
         /// <summary>
@@ -102,10 +102,11 @@ namespace FensaFen.EntityModel.Edm
                     + "either DataSourceOnly or CacheOnly.");
             }
 
-            // The query is redirected to the backing store's manager and forced to cache only, so
-            // the fake store answers it without any data source.
-            var q = query.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager).With(QueryStrategy.CacheOnly);
-            var result = ((IQueryable)q).Provider.Execute(q.Expression);
+            // The query is redirected to the backing store's manager and run against its cache, so
+            // the fake store answers it without any data source (a named query too, whose strategy
+            // may only be DataSourceOnly).
+            var q = query.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager);
+            var result = q.ExecuteCacheQuery();
             // Translate the result into a DataQueryresultCollection
             if (query.ElementType.IsPredefinedType(true)) {
                 var dt = new PrimitiveDataBlock(result, null);
@@ -124,8 +125,8 @@ namespace FensaFen.EntityModel.Edm
 
         private DataQueryResultCollection ProcessQuery(EntityQuery entityQuery)
         {
-            var query = entityQuery.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager).With(QueryStrategy.CacheOnly);
-            var result = query.Execute();
+            var query = entityQuery.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager);
+            var result = query.ExecuteCacheQuery();
             var entityType = entityQuery.ElementType;
             // Anonymous or projected types are passed as null so the result processor treats them
             // as plain objects.

@@ -467,15 +467,16 @@ namespace FensaFen.EntityModel {
         return;
       }
       if (!FireEntityChanging(EntityAction.Delete)) return;
-      // Dependents of a cascading relation go first, while they can still be reached.
+      // Dependents of a cascading relation are gathered first, while they can still be reached,
+      // and deleted once this entity is marked, so a cascade that leads back here stops.
       var cascaded = ReferenceManager.InternalReferences
         .Where(r => !r.IsEmpty && r.Link.ShouldCascadeDeletes)
         .SelectMany(r => r.Values.Cast<Object>())
         .Where(o => o != null)
         .ToList();
+      EntityState = EntityState.Deleted;
       cascaded.ForEach(o => Wrap(o).Delete());
       UpdateUnresolvedParentMapAfterDeleteOrRemove();
-      EntityState = EntityState.Deleted;
       ReferenceManager.InternalReferences.ToList().ForEach(r => r.FixupReferences());
       FireEntityChanged(EntityAction.Delete);
     }

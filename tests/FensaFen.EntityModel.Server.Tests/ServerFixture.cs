@@ -12,6 +12,9 @@ namespace FensaFen.EntityModel.Server.Tests {
   public class ServerFixture : IDisposable {
     public ServerFixture() {
       FensaFen.Tests.LicenseState.SetLicensed();
+      // The probe leaves out assemblies named FensaFen.*, so this one (its query methods and known
+      // types) is added as an application adds a catalog of its own.
+      CompositionHost.Add(new System.ComponentModel.Composition.Hosting.AssemblyCatalog(typeof(ServerFixture).Assembly));
       EntityServiceController.Start(false);
     }
 

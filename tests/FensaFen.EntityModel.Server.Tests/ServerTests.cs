@@ -8,7 +8,7 @@ namespace FensaFen.EntityModel.Server.Tests {
   [Collection("Server")]
   public class ServerTests {
 
-    private static Order NewOrder(EntityManager em, string city, string shipName, params short[] quantities) {
+    internal static Order NewOrder(EntityManager em, string city, string shipName, params short[] quantities) {
       var order = new Order { ShipCity = city, ShipName = shipName };
       em.AddEntity(order);
       foreach (var q in quantities) order.OrderDetails.Add(new OrderDetail { ProductID = q, Quantity = q, UnitPrice = 2m });
