@@ -350,7 +350,7 @@ public static ControlSuite Dotnet = new ControlSuite(
     "DevExpress",
     "FensaFen.UI.WinForms.DevExpressControls",
     new string[]{"DevExpress.Data.v22.2", "DevExpress.Utils.v22.2", "DevExpress.XtraEditors.v22.2", "DevExpress.XtraGrid.v22.2"},
-    new Version(22, 2, 5));
+    new Version(22, 2, 5, 0));
 
 public static ControlSuite[] AllSuites = new ControlSuite[] {Dotnet, DevExpress};
 

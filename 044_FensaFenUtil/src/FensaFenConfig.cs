@@ -295,7 +295,7 @@ namespace FensaFen.Util {
     }
 
     /// <summary>How clients reach the persistence server.</summary>
-    [Serializable]
+    [Serializable, TypeConverter(typeof(ExpandableObjectConverter))]
     public class RemotingInfo {
       [XmlElement("communicationsTechnology")]
       public string CommunicationsTechnologyName {
@@ -332,7 +332,7 @@ namespace FensaFen.Util {
     }
 
     /// <summary>The server push (notification) service.</summary>
-    [Serializable]
+    [Serializable, TypeConverter(typeof(ExpandableObjectConverter))]
     public class NotificationServiceInfo {
       [XmlElement("enabled")]
       public bool Enabled { get; set; }
@@ -345,7 +345,7 @@ namespace FensaFen.Util {
     }
 
     /// <summary>Where a client application looks for updates of itself.</summary>
-    [Serializable]
+    [Serializable, TypeConverter(typeof(ExpandableObjectConverter))]
     public class AppUpdaterInfo {
       [XmlElement("updateUrl")]
       public string UpdateUrl { get; set; }
@@ -358,7 +358,7 @@ namespace FensaFen.Util {
     }
 
     /// <summary>Diagnostic switches.</summary>
-    [Serializable]
+    [Serializable, TypeConverter(typeof(ExpandableObjectConverter))]
     public class DebugInfo {
       [XmlElement("logSql")]
       public bool LogSql { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace FensaFen.Util {
   /// <summary>
@@ -7,10 +8,11 @@ namespace FensaFen.Util {
   /// </summary>
   public static class TraceFns {
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void WriteLine(object pValue) {
       var text = pValue == null ? String.Empty : pValue.ToString();
       Trace.WriteLine(text);
-      TracePublisher.LocalInstance.Publish(new TraceMessage(text));
+      TracePublisher.LocalInstance.Publish(new TraceMessage(new StackFrame(1), text, true));
     }
 
     public static void Assert(bool pCondition) {
@@ -27,12 +29,15 @@ namespace FensaFen.Util {
   /// </summary>
   [Serializable]
   public class TraceMessage {
-    public TraceMessage(string pMessage) : this(null, pMessage, false) { }
+    public TraceMessage(string pMessage) : this(null, pMessage, true) { }
 
-    /// <summary>A message raised at the given frame; <paramref name="pIsPublished"/> marks one that came through a publisher.</summary>
-    public TraceMessage(StackFrame pStackFrame, string pMessage, bool pIsPublished) {
+    /// <summary>A message raised at the given frame; with <paramref name="pGenerateMessageId"/> it takes the next id of this process, else id 0.</summary>
+    public TraceMessage(StackFrame pStackFrame, string pMessage, bool pGenerateMessageId) {
+      if (pGenerateMessageId) {
+        lock (msLockObject) Id = msId++;
+      }
       Message = pMessage;
-      IsPublished = pIsPublished;
+      UserName = Environment.UserName;
       if (pStackFrame != null && pStackFrame.GetMethod() != null) {
         Source = pStackFrame.GetMethod().DeclaringType + "." + pStackFrame.GetMethod().Name;
       }
@@ -43,8 +48,12 @@ namespace FensaFen.Util {
     public DateTime Timestamp { get; private set; }
     public string ProcessName { get; private set; }
     public string Source { get; private set; }
-    public bool IsPublished { get; private set; }
+    public int Id { get; private set; }
+    public string UserName { get; private set; }
     public override string ToString() { return Message; }
+
+    private static int msId;
+    private static readonly object msLockObject = new object();
 
     private static string SafeProcessName() {
       try { return Process.GetCurrentProcess().ProcessName; } catch { return String.Empty; }

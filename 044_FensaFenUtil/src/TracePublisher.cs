@@ -64,14 +64,15 @@ namespace FensaFen.Util {
       mIsRemoted = true;
     }
 
+    // Subscribers are compared by reference: Equals on a remote subscriber's proxy is a call into its process.
     public void Subscribe(ITraceSubscriber pSubscriber) {
       lock (mSubscribers) {
-        if (!mSubscribers.Contains(pSubscriber)) mSubscribers.Add(pSubscriber);
+        if (!mSubscribers.Exists(s => ReferenceEquals(s, pSubscriber))) mSubscribers.Add(pSubscriber);
       }
     }
 
     public void Unsubscribe(ITraceSubscriber pSubscriber) {
-      lock (mSubscribers) mSubscribers.Remove(pSubscriber);
+      lock (mSubscribers) mSubscribers.RemoveAll(s => ReferenceEquals(s, pSubscriber));
     }
 
     /// <summary>Hands the message to every subscriber; a subscriber that fails is dropped.</summary>

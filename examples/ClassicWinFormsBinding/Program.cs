@@ -99,7 +99,7 @@ namespace ClassicWinFormsBinding {
           }
           Console.WriteLine("Name kept: " + employees[1].FirstName + "; error shown: "
             + ((FensaFenBinding)name.DataBindings["Text"]).ErrorProvider.GetError(name));
-          form.Close();
+          Application.Exit();
         };
       }
       Application.Run(form);

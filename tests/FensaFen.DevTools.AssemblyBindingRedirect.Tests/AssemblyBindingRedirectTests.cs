@@ -21,7 +21,7 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect.Tests {
     public void WritesTheRedirectOfAnotherGacVersionIntoTheMachineConfigCopyAndKeepsTheBackup() {
       var machines = File.ReadAllText(RuntimeEnvironment.SystemConfigurationFile);
       var run = new Run(true, true);
-      Assert.Contains("dialog|Version Conflict|DevExpress.Data.v22.2 22.2.5 22.2.7.0", run.Output);
+      Assert.Contains("dialog|Version Conflict|DevExpress.Data.v22.2 22.2.5.0 22.2.7.0", run.Output);
 
       var doc = new XmlDocument();
       doc.Load(run.MachineConfig);
@@ -29,7 +29,7 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect.Tests {
       ns.AddNamespace("asm", "urn:schemas-microsoft-com:asm.v1");
       var redirect = (XmlElement)doc.SelectSingleNode("/configuration/runtime/asm:assemblyBinding/asm:dependentAssembly[asm:assemblyIdentity/@name='DevExpress.Data.v22.2' and asm:assemblyIdentity/@publicKeyToken='b88d1754d700e49a']/asm:bindingRedirect", ns);
       Assert.NotNull(redirect);
-      Assert.Equal("22.2.5", redirect.GetAttribute("oldVersion"));
+      Assert.Equal("22.2.5.0", redirect.GetAttribute("oldVersion"));
       Assert.Equal("22.2.7.0", redirect.GetAttribute("newVersion"));
 
       var backup = Directory.GetFiles(run.ConfigFolder, "machine.config.*").Single(f => f != run.MachineConfig);
@@ -48,7 +48,8 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect.Tests {
     /// <summary>
     /// One run of the tool in a child process (RedirectRun) whose machine.config is a copy of this
     /// runtime's (MONO_CFG_DIR) and, where asked, whose GAC also holds DevExpress.Data.v22.2 in
-    /// version 22.2.7.0 (MONO_GAC_PREFIX) while the DevExpress suite supports 22.2.5.
+    /// version 22.2.7.0 and DevExpress.Utils.v22.2 in 22.2.5.0 (MONO_GAC_PREFIX) while the DevExpress
+    /// suite supports 22.2.5.0.
     /// </summary>
     private class Run {
       public Run(bool pLicensed, bool pConflictingGac) {
@@ -67,9 +68,11 @@ namespace FensaFen.DevTools.AssemblyBindingRedirect.Tests {
         start.EnvironmentVariables["MONO_CFG_DIR"] = dir;
         if (pConflictingGac) {
           var gac = Path.Combine(dir, "gacprefix");
-          var folder = Path.Combine(gac, "lib", "mono", "gac", "DevExpress.Data.v22.2", "22.2.7.0__b88d1754d700e49a");
-          Directory.CreateDirectory(folder);
-          File.WriteAllBytes(Path.Combine(folder, "DevExpress.Data.v22.2.dll"), new byte[0]);
+          foreach (var assembly in new[] { "DevExpress.Data.v22.2/22.2.7.0", "DevExpress.Utils.v22.2/22.2.5.0" }) {
+            var folder = Path.Combine(gac, "lib", "mono", "gac", Path.GetDirectoryName(assembly), Path.GetFileName(assembly) + "__b88d1754d700e49a");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, Path.GetDirectoryName(assembly) + ".dll"), new byte[0]);
+          }
           start.EnvironmentVariables["MONO_GAC_PREFIX"] = gac;
         }
         using (var process = Process.Start(start)) {

@@ -27,6 +27,15 @@ namespace FensaFen.DevTools.PropertyEditor.Tests {
         MenuItem(form, "&File", "&Save").PerformClick();
         Assert.True(FensaFenConfig.DeserializeFromFile(file).UseDTC);
 
+        var root = grid.SelectedGridItem;
+        while (root.Parent != null) root = root.Parent;
+        var remoting = Descendants(root).Single(i => i.Label == "Remoting");
+        remoting.Expanded = true;
+        var port = remoting.GridItems.Cast<GridItem>().Single(i => i.Label == "ServerPort");
+        port.PropertyDescriptor.SetValue(remoting.Value, 9100);
+        MenuItem(form, "&File", "&Save").PerformClick();
+        Assert.Equal(9100, FensaFenConfig.DeserializeFromFile(file).Remoting.ServerPort);
+
         TypeDescriptor(config, "LoginManagerRequired").SetValue(config, true);
         var asked = AnswerMessageBoxes(() => form.Close());
         Assert.Equal(new[] { "Lose changes" }, asked);
@@ -40,6 +49,10 @@ namespace FensaFen.DevTools.PropertyEditor.Tests {
 
     private static System.ComponentModel.PropertyDescriptor TypeDescriptor(object pObject, string pName) {
       return System.ComponentModel.TypeDescriptor.GetProperties(pObject)[pName];
+    }
+
+    private static IEnumerable<GridItem> Descendants(GridItem pItem) {
+      return pItem.GridItems.Cast<GridItem>().SelectMany(i => new[] { i }.Concat(Descendants(i)));
     }
 
     private static MenuItem MenuItem(Form pForm, string pMenu, string pItem) {

@@ -13,12 +13,18 @@ namespace FensaFen.UI.WinForms.Tests {
       using (var form = new TraceViewerForm(CommunicationsTechnology.Remoting)) {
         form.Show();
         TraceFns.WriteLine("hello from the test");
+        TraceFns.WriteLine("and again");
         Application.DoEvents();
         var grid = form.Controls.OfType<DataGridView>().Single();
         var messages = grid.Rows.Cast<DataGridViewRow>().Select(r => ((TraceMessage)r.DataBoundItem).Message).ToList();
         Assert.Contains("Connected to Local Publisher", messages);
         Assert.Contains("hello from the test", messages);
         Assert.Contains(grid.Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "Message");
+        Func<string, string, string> cell = (message, header) => grid.Rows.Cast<DataGridViewRow>().Single(r => ((TraceMessage)r.DataBoundItem).Message == message)
+          .Cells[grid.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == header).Index].FormattedValue.ToString();
+        Assert.Equal(GetType().FullName + ".TraceViewerShowsWhatTraceFnsPublishes", cell("hello from the test", "Source"));
+        Assert.Equal(Environment.UserName, cell("hello from the test", "User Name"));
+        Assert.Equal(int.Parse(cell("hello from the test", "Event Id")) + 1, int.Parse(cell("and again", "Event Id")));
       }
     }
 
