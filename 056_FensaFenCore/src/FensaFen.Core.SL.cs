@@ -610,7 +610,13 @@ namespace FensaFen.Core {
     public class DefaultLoggerProvider : ITraceLoggerProvider {
         
         public ITraceLogger GetLogger() {
+#if SILVERLIGHT
             return new NullLogger();
+#else
+            // the debug log: the logging logFile setting, resolved by FensaFenConfig
+            var oLogFile = FensaFenConfig.Instance.Logging.FullyQualifiedLogFile;
+            return string.IsNullOrEmpty(oLogFile) ? (ITraceLogger)new NullLogger() : new TraceFileLogger(oLogFile);
+#endif
         }
     }
     

@@ -26,9 +26,9 @@ namespace FensaFen.EntityModel {
       IsRemoteServer = !string.IsNullOrEmpty(serviceUri);
       EntityServerUri = serviceUri;
       ServiceKey = serviceKey;
-      // Captured here so OnNotify can post to the thread that created the manager; if created
-      // without a context this is null and OnNotify throws.
-      _synchronizationContext = SynchronizationContext.Current;
+      // Captured here so OnNotify can post to the thread that created the manager; without a
+      // context a plain one posts to the thread pool.
+      _synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
     }
 

@@ -14,11 +14,14 @@ namespace FensaFen.EntityModel.Server.Tests {
       var em = new NorthwindIBEntities(true, null, EntityServiceOption.UseLocalService, CompositionContext.Fake.Name);
       var received = new ManualResetEvent(false);
       MessageInfo message = null;
-      em.RegisterCallback(typeof(Messenger).AssemblyQualifiedName, "MessengerService", op => {
+      // registered from a thread without a SynchronizationContext, as a console client does
+      var register = new Thread(() => em.RegisterCallback(typeof(Messenger).AssemblyQualifiedName, "MessengerService", op => {
         if (op.Error != null) throw op.Error;
         message = op.NotificationData.OfType<MessageInfo>().FirstOrDefault();
         if (message != null) received.Set();
-      }, "messages");
+      }, "messages"));
+      register.Start();
+      register.Join();
       Thread.Sleep(1100); // the Messenger forwards only messages stamped after its start
       Messenger.SendMessage("hello", "ann");
       Assert.True(received.WaitOne(10000));

@@ -22,10 +22,9 @@ namespace FensaFen.Core.Composition {
       } else if (compositionContextName == CompositionContext.Default.Name) {
         return CompositionContext.Default;
       } else {
-        // Unknown names fall back to the default context instead of throwing, so a typo only shows
-        // up in the trace output.
+        // Unknown names are left to CompositionContext.GetByName, which looks in the registered contexts.
         TraceFns.WriteLine("Unable to locate a CompositionContext named: " + compositionContextName);
-        return CompositionContext.Default;
+        return null;
       }
     }
   }
