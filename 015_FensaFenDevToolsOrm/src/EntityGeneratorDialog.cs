@@ -194,6 +194,10 @@ namespace FensaFen.DevTools.Orm {
     public EntityGeneratorDialog(OrmUIType pUIType) {
       InitializeComponent();
       mUIType = pUIType;
+      // Runs before the wait form opens, so the licence dialogs never sit behind it. When no right
+      // is held it leaves the dialog done and disposed, and nothing more is set up or hooked.
+      CheckAuthorization();
+      if (IsDisposed) return;
       try {
         WaitWorkingForm.SetMessage("Loading Object Mapper . . .");
         // This subscribes to an application-wide static event, so each new dialog adds one more
@@ -218,10 +222,6 @@ namespace FensaFen.DevTools.Orm {
       finally {
         WaitWorkingForm.CloseIt();
       }
-      // Runs only after the wait form is closed in the finally block, so the licence dialogs never
-      // sit behind it. When no right is held it calls Application.Exit and returns; the
-      // constructor still finishes, so callers must not assume a usable dialog afterwards.
-      CheckAuthorization();
     }
 
     public bool IsDone {
@@ -229,16 +229,22 @@ namespace FensaFen.DevTools.Orm {
       private set { mIsDone = value; }
     }
 
+    /// <summary>A dialog disposed by its authorization check is never shown.</summary>
+    protected override void SetVisibleCore(bool value) {
+      base.SetVisibleCore(value && !IsDisposed);
+    }
+
     /// <summary>
-    /// A missing right is fatal and ends the application; a non-empty message with the right held
-    /// is only shown as a warning. The message is read before the rights check so both branches can
-    /// show it.
+    /// A missing right is fatal: the dialog is done and disposed, so it never opens; a non-empty
+    /// message with the right held is only shown as a warning. The message is read before the
+    /// rights check so both branches can show it.
     /// </summary>
     private void CheckAuthorization() {
       string message = FensaFen.Util.AuthHelper.Instance.AuthorizationMessage;
       if (!FensaFen.Util.AuthHelper.IsAuthorizedFor(FensaFen.Util.AuthorizationRight.Any)) {
         MessageBox.Show(this, message, "FensaFen Registration Notice", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        Application.Exit();
+        IsDone = true;
+        Dispose();
         return;
       }
       if (!String.IsNullOrEmpty(message)) {

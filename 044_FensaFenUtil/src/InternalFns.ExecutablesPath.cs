@@ -1,5 +1,3 @@
-using System;
-
 namespace FensaFen.Util {
   /// <summary>
   /// The executables path part of InternalFns (the installer helpers and the toolbox installer).
@@ -8,10 +6,10 @@ namespace FensaFen.Util {
 
     /// <summary>
     /// The folder that holds the FensaFen executables and assemblies, with the "Instructional Units"
-    /// beneath it: the folder of the running program.
+    /// beneath it: the product folder, as FensaFen.Core's InternalFns finds it.
     /// </summary>
     public static string GetFensaFenExecutablesPath() {
-      return AppDomain.CurrentDomain.BaseDirectory;
+      return FensaFen.Core.InternalFns.GetFensaFenExecutablesPath(FensaFen.Core.InternalFns.FensaFenExecutableType.Full);
     }
   }
 }

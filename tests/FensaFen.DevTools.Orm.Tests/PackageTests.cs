@@ -60,12 +60,13 @@ namespace FensaFen.DevTools.Orm.Tests {
       }) { IsBackground = true };
       reader.Start();
       try {
-        // the constructor reports the missing licence and asks the application to exit
+        // the constructor reports the missing licence, and after the notice the mapper does not open
         VisualStudio.StandIn.Program.Open(null);
         Assert.Equal("FensaFen Registration Notice", shown);
-        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) { dialog.Close(); dialog.Dispose(); }
+        Assert.Empty(Application.OpenForms.OfType<EntityGeneratorDialog>());
       } finally {
         done.Set();
+        foreach (var dialog in Application.OpenForms.OfType<EntityGeneratorDialog>().ToList()) { dialog.Close(); dialog.Dispose(); }
       }
     }
   }

@@ -70,6 +70,34 @@ namespace FensaFen.Install.Tests {
     }
 
     [Fact]
+    public void TutorialUninstallerDeletesTheInstructionalUnitsOfTheFolderTheInstallKeyNames() {
+      // setup's key, in a throwaway machine registry that the uninstaller's process is started on
+      var product = Path.Combine(Path.GetTempPath(), "ff-product-" + Guid.NewGuid().ToString("N"));
+      var registry = product + "-registry";
+      Write(Path.Combine(product, "Instructional Units", "Lesson1", "Lesson.orm"), "x");
+      try {
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        var domain = AppDomain.CreateDomain("setup", null, new AppDomainSetup { ApplicationBase = ExePath });  // reads it afresh
+        domain.SetData("product", product);
+        domain.DoCallBack(SetInstallKey);
+        AppDomain.Unload(domain);
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(ExePath, "TutorialUninstaller.exe") + "\"") { UseShellExecute = false };
+        start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+        using (var process = Process.Start(start)) process.WaitForExit();
+        Assert.False(Directory.Exists(Path.Combine(product, "Instructional Units")));
+      } finally {
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+        Directory.Delete(product, true);
+        if (Directory.Exists(registry)) Directory.Delete(registry, true);
+      }
+    }
+
+    private static void SetInstallKey() {
+      using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\FensaFen2010"))
+        key.SetValue("", AppDomain.CurrentDomain.GetData("product"));
+    }
+
+    [Fact]
     public void InstallCommonWithoutAProductKeyReturnsErrorAndSaysWhy() {
       var exitCode = -1;
       var messages = MessageBoxes.Answer(() => exitCode = FensaFen.Install.Common.Program.Main(new string[0]));
