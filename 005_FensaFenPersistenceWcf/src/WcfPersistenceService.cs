@@ -25,7 +25,10 @@ namespace FensaFen.Persistence.Wcf {
       msLocalInstance = this;
     }
   
-    ~WcfPersistenceService() {
+    /// <summary>
+    /// Closes the hosts opened for each data source extension; called when the service stops.
+    /// </summary>
+    internal void CloseHosts() {
       foreach (ServiceHost host in mPersistenceServerHostMap.Values) {
         ((ICommunicationObject)host).Close();
       }

@@ -109,6 +109,7 @@ namespace FensaFen.Persistence.Wcf {
       /// </summary> 
       public static void Stop() {
         if (msServiceHost != null) {
+          ((WcfPersistenceService)WcfPersistenceService.LocalInstance).CloseHosts();
           if (msServiceHost.State == CommunicationState.Opened) 
             msServiceHost.Close();
           if (msServiceHost != null)

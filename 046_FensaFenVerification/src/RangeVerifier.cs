@@ -103,7 +103,7 @@ namespace FensaFen.Verification {
         }
 
         // Reached with resultMinMax still null only when both clauses exist or neither does; with
-        // neither, formatting with two nulls gives the bare "and" template text rather than null.
+        // neither, formatting with two nulls gives " and " rather than null.
         if (resultMinMax == null) {
           resultMinMax = String.Format(VerifierErrorsResource.VerifierAnd, resultMin, resultMax);
         }

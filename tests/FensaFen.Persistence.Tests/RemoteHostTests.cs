@@ -109,8 +109,8 @@ namespace FensaFen.Persistence.Tests {
             Assert.Equal("OverWcf", TestSupport.Scalar("select \"Name\" from \"Customer\" where \"Id\" = 3"));
           }
           host.StandardInput.WriteLine();
-          // Under Mono, closing a WCF host that clients are still connected to takes its close timeouts.
-          Assert.True(host.WaitForExit(120000));
+          Assert.True(host.WaitForExit(10000));
+          Assert.Equal(0, host.ExitCode);
         } finally {
           FensaFen.Util.FensaFenConfig.ConfigFileLocation = null;
           if (!host.HasExited) host.Kill();

@@ -26,6 +26,13 @@ namespace FensaFen.Util.Tests {
     public Customer Customer { get; set; }
   }
 
+  public class Book {
+    [StringLengthVerifier(MaxValue = 10)]
+    public string Title { get; set; }
+    [Int32RangeVerifier(MinValue = 1, MaxValue = 900)]
+    public int Pages { get; set; }
+  }
+
   public class ClassicFoundationTests {
 
     private static string NewTempDir() {
@@ -132,7 +139,16 @@ namespace FensaFen.Util.Tests {
 
         var preset = engine.Execute(new Order { Number = "A1", Quantity = 5 }, "Number", (object)"");
         Assert.False(preset.AreOk);
-        Assert.Equal("Value is required.", preset.GetFirstErrorDescription());
+        Assert.Equal("Number is required.", preset.GetFirstErrorDescription());
+      }
+    }
+
+    [Fact]
+    public void VerifierMessagesNameThePropertyAndItsBounds() {
+      using (LicensedState()) {
+        var errors = new VerifierEngine().Execute(new Book { Title = "Eleven char", Pages = 0 }).Errors.Select(r => r.Description);
+        Assert.Contains("Title length must not exceed 10", errors);
+        Assert.Contains("Pages cannot be less than 1 and Pages cannot exceed 900", errors);
       }
     }
 
