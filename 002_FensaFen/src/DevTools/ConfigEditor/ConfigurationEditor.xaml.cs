@@ -97,6 +97,10 @@ namespace FensaFen.DevTools.ConfigEditor {
           } else {
             // Passing null args is acceptable because Save As never reads them.
             SaveAsCommand_Executed(this, null);
+            if (!Presenter.HasFileName) {
+              // The Save As dialog was dismissed, so nothing was saved.
+              result = allowCancel ? MessageBoxResult.Cancel : MessageBoxResult.No;
+            }
           }
         }
       }
