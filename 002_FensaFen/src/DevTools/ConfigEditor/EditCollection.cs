@@ -45,7 +45,7 @@ namespace FensaFen.DevTools.ConfigEditor {
 
     private void ReflectMethods() {
       _defaultConstructor = _collectionType.GetConstructor(Type.EmptyTypes);
-      _clearMethod = _collectionType.GetMethod("Clear");
+      _clearMethod = _collectionType.GetMethod("Clear", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
       // Add(String) is kept as a fallback for collections with no Add taking the element type.
       _stringAddMethod = _collectionType.GetMethod("Add", new Type[] { typeof(String) });
       if (_elementType != null) {
@@ -128,7 +128,9 @@ namespace FensaFen.DevTools.ConfigEditor {
 
     private void CreateNewCollection() {
       if (_collectionType.IsArray) {
-        this._sourceCollection = this.Select(ci => ci.Value).ToArray();
+        Array newArray = Array.CreateInstance(_elementType, this.Count);
+        for (int i = 0; i < this.Count; i++) newArray.SetValue(this[i].Value, i);
+        this._sourceCollection = newArray;
       } else if (_defaultConstructor != null) {
         this._sourceCollection = _defaultConstructor.Invoke(null) as ICollection;
         FillCollection();
@@ -154,7 +156,7 @@ namespace FensaFen.DevTools.ConfigEditor {
       get {
         PropertyInfo nameInfo = _source.GetType().GetProperty("Name");
         if (nameInfo != null) {
-          _stringValue = nameInfo.GetValue(_source, null).ToString();
+          _stringValue = Convert.ToString(nameInfo.GetValue(_source, null));
         } else {
           _stringValue = _source.ToString();
         }
