@@ -112,7 +112,7 @@ namespace FensaFen.DevTools.ConfigEditor {
                     // A value of a non-assignable type is converted, e.g. the double 5.0 from
                     // NumericConverter becomes 5 for an Int32 property; if conversion throws, the
                     // assignment is dropped.
-                    if (!_type.IsAssignableFrom(newValue.GetType())) {
+                    if (newValue != null && !_type.IsAssignableFrom(newValue.GetType())) {
                         try {
                             newValue = Convert.ChangeType(value, _type);
                         }
@@ -161,7 +161,7 @@ namespace FensaFen.DevTools.ConfigEditor {
             if (_propInfo == null) {
                 if (_target != null) {
                     PropertyInfo namePI = _type.GetProperty("Name");
-                    DisplayName = (namePI != null ? namePI.GetValue(_target, null).ToString() : _type.Name);
+                    DisplayName = (namePI != null ? Convert.ToString(namePI.GetValue(_target, null)) : _type.Name);
                 }
             }
             else {
@@ -218,6 +218,7 @@ namespace FensaFen.DevTools.ConfigEditor {
         }
 
         private void ReflectCollection(Type collectionType, IEnumerable collection, Type elementType) {
+            if (collection == null) return;
             foreach (var target in collection) {
                 EditItem childEditItem = new EditItem(target);
                 childEditItem.DisplayNameSet += new EventHandler(Child_DisplayNameSet);
