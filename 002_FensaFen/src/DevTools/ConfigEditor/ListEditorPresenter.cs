@@ -28,7 +28,7 @@ namespace FensaFen.DevTools.ConfigEditor {
         /// </summary>
         private void _editor_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e) {
             _editItem = e.NewValue as EditItem;
-            this.EditCollection = new EditCollection(_editItem.Value as IEnumerable);
+            this.EditCollection = _editItem == null ? null : new EditCollection(_editItem.Value as IEnumerable);
         }
 
         #region Methods
