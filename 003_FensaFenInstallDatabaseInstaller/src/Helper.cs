@@ -171,7 +171,8 @@ namespace FensaFen.Install.DatabaseInstaller {
       if (mSSqlServiceName == "MSSQLSERVER") {
         keyName = @"SOFTWARE\Microsoft\MSSQLServer\Setup";
         r = Registry.LocalMachine.OpenSubKey(keyName, true);
-         // If the Setup key is missing, r is null and this throws. SQLPath is the fallback when
+        if (r == null) { return string.Empty; }
+         // If the Setup key is missing, an empty string is returned. SQLPath is the fallback when
          // SQLDataRoot is empty.
          sqlDataRoot = (string)r.GetValue("SQLDataRoot");
         if (string.IsNullOrEmpty(sqlDataRoot)) {
