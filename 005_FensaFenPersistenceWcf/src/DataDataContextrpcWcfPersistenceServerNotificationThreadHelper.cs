@@ -65,8 +65,13 @@ namespace FensaFen.Persistence.Wcf {
     private void RunServerMethod() {
       TraceFns.WriteLine(mServerDelegate.Method.Name + " is starting on thread " + Thread.CurrentThread.ManagedThreadId);
       // Invoke the server method
-      mServerDelegate(mServiceId, mManager, mPersistenceManager);
-      TraceFns.WriteLine(mServerDelegate.Method.Name + " has completed");
+      try {
+        mServerDelegate(mServiceId, mManager, mPersistenceManager);
+        TraceFns.WriteLine(mServerDelegate.Method.Name + " has completed");
+      }
+      catch (Exception e) {
+        TraceFns.WriteLine(mServerDelegate.Method.Name + " failed: " + e.ToString());
+      }
 
       mIsStopping = true;
       // Raise this event so that clients can get notified that the thread has finished.
