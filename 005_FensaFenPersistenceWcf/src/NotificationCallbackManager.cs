@@ -28,7 +28,7 @@ namespace FensaFen.Persistence.Wcf {
       mPersistenceServer = pPersistenceServer;
       mDataSourceExtension = pDataSourcExtension;
       mIsRemoteServer = pIsRemoteServer;
-      mSynchronizationContext = SynchronizationContext.Current;
+      mSynchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
     }
 
     public void Dispose() {
