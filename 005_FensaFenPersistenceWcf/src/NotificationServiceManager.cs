@@ -270,7 +270,9 @@ namespace FensaFen.Persistence.Wcf {
           return;
 
         // Remove subscriber from the service subscriber list
-        delegateInfo.SubscriberList.Remove(callbackInfo);
+        lock (((System.Collections.ICollection)delegateInfo.SubscriberList).SyncRoot) {
+          delegateInfo.SubscriberList.Remove(callbackInfo);
+        }
 
         lock (((System.Collections.ICollection)mCallbackList).SyncRoot) {
           // Remove from the callback list
@@ -362,8 +364,11 @@ namespace FensaFen.Persistence.Wcf {
     private void TimedCleanup(object state) {
 
       // Create a copy of the list instead of locking it while we enum
-      INotificationServiceCallback[] tempArray = new INotificationServiceCallback[mCallbackList.Count];
-      mCallbackList.Keys.CopyTo(tempArray, 0);
+      INotificationServiceCallback[] tempArray;
+      lock (((System.Collections.ICollection)mCallbackList).SyncRoot) {
+        tempArray = new INotificationServiceCallback[mCallbackList.Count];
+        mCallbackList.Keys.CopyTo(tempArray, 0);
+      }
 
       OnPingDelegate doPing = new OnPingDelegate(AsyncPing);
       foreach (INotificationServiceCallback callback in tempArray) {
