@@ -22,6 +22,7 @@ namespace FensaFen.Persistence.Wcf
 
       private IPersistenceServer mBasePersistenceServer;
       private NotificationServiceManager mNotificationManager;
+      private readonly object mNotificationManagerLock = new object();
 
       public WcfPersistenceServer(string pDataSourceExtension)
       {
@@ -87,10 +88,12 @@ namespace FensaFen.Persistence.Wcf
 
       private NotificationServiceManager NotificationManager {
          get {
-            if (mNotificationManager == null) {
-               mNotificationManager = new NotificationServiceManager(mBasePersistenceServer);
+            lock (mNotificationManagerLock) {
+               if (mNotificationManager == null) {
+                  mNotificationManager = new NotificationServiceManager(mBasePersistenceServer);
+               }
+               return mNotificationManager;
             }
-            return mNotificationManager;
          }
       }
       public void Subscribe(INotificationServiceCallback pCallback, SessionBundle pSessionBundle, string pServerTypeName, string pServerMethodName, object pUserToken, params object[] pArgs) {
