@@ -84,6 +84,7 @@ namespace FensaFen.Persistence.Wcf
          {
             HttpTransportBindingElement httpTBE = new HttpTransportBindingElement();
             if (useProxy) {
+               httpTBE.UseDefaultWebProxy = false;
                httpTBE.ProxyAddress = new Uri(FensaFenConfig.Instance.Remoting.ProxyName);
             }
             httpTBE.MaxReceivedMessageSize = maxReceivedMessageSize;
@@ -93,6 +94,7 @@ namespace FensaFen.Persistence.Wcf
          {
             HttpsTransportBindingElement httpsTBE = new HttpsTransportBindingElement();
             if (useProxy) {
+               httpsTBE.UseDefaultWebProxy = false;
                httpsTBE.ProxyAddress = new Uri(FensaFenConfig.Instance.Remoting.ProxyName);
             }
             httpsTBE.MaxReceivedMessageSize = maxReceivedMessageSize;
