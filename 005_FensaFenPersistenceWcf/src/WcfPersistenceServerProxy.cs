@@ -212,7 +212,7 @@ namespace FensaFen.Persistence.Wcf
       private void DoReconnect(bool force)
       {
          if (force)
-            WcfPersistenceService.Reconnect(true);
+            WcfPersistenceService.Reconnect(mUsesRemotePersistenceService);
          AbortChannelIfNeeded(force);   // If WcfPersistenceServer.Reconnect() can guarantee that GetPersistenceServer() 
                                         // will return a new object then no abort is needed.
          GetPersistenceServer();
