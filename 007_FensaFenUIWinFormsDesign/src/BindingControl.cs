@@ -231,7 +231,7 @@ namespace FensaFen.UI.WinForms.Design
         if (!pCell.ReadOnly) return;
         pCell.ReadOnly = false;
         // Restoring the template style drops the grey BackColor set when disabling.
-        pCell.Style = mGrid.Columns[pCell.ColumnIndex].CellTemplate.Style;
+        pCell.Style = mGrid.Columns[pCell.ColumnIndex].CellTemplate.Style.Clone();
         if (lCombo != null)
           lCombo.DisplayStyle = DataGridViewComboBoxDisplayStyle.DropDownButton;
       }
