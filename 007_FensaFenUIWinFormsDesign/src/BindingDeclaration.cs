@@ -93,6 +93,8 @@ namespace FensaFen.UI.WinForms.Design
       {
         // Nullable types are shown with a trailing "?", e.g. Nullable<Int32> gives "Int32?". This
         // requires PropertyType to be resolved.
+        if (mPropertyType == null)
+          return null;
         Type lType = Nullable.GetUnderlyingType(mPropertyType);
         if (lType != null)
           return lType.Name + @"?";
@@ -172,10 +174,10 @@ namespace FensaFen.UI.WinForms.Design
 
         if (mUIControlType != null) 
         {
-          ConverterType = GetDefaultConverterType();
+          ConverterType = BindingDesignFns.IsListControlType(DataBinderMap, mUIControlType) ? typeof(ListConverter) : typeof(DefaultConverter);
           // The name is derived from PropertyPath and the control type using the configured naming
           // convention.
-          UIControlName = BindingDesignFns.FormatDesignName(PropertyPath, UIControlType, BindingDesignFns.NamingConventionFormatString, BindingDesignFns.UseLowerCamelCase);
+          UIControlName = BindingDesignFns.FormatDesignName(PropertyPath, mUIControlType, BindingDesignFns.NamingConventionFormatString, BindingDesignFns.UseLowerCamelCase);
         }
         else 
         {
