@@ -220,6 +220,7 @@ namespace FensaFen.UI.WinForms.Design {
     }
 
     private void Application_ThreadException(object sender, ThreadExceptionEventArgs e) {
+      MessageBox.Show(e.Exception.ToString(), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
     #endregion
 
@@ -450,6 +451,7 @@ namespace FensaFen.UI.WinForms.Design {
     /// </summary>
     protected override void Dispose(bool disposing) {
       if (disposing) {
+        Application.ThreadException -= new ThreadExceptionEventHandler(Application_ThreadException);
         if (components != null) {
           components.Dispose();
         }
