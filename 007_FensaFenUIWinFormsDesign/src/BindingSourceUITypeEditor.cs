@@ -15,10 +15,11 @@ namespace FensaFen.UI.WinForms.Design
 		public BindingSourceUITypeEditor()
 		{
 			mSelector = new ComponentSelector(typeof(BindingSource));
-			// "(none)" is backed by a new BindingSource that belongs to no container, not by null.
+			// "(none)" is backed by a placeholder BindingSource that belongs to no container; it reads back as null.
+			mNone = new BindingSource();
 			mSelector.AddAdditionalComponent(
 				"(none)",
-				new BindingSource());
+				mNone);
 			mSelector.SelectedComponentChanged +=
 				new EventHandler(SelectedComponentChangedHandler);
 		}
@@ -45,7 +46,7 @@ namespace FensaFen.UI.WinForms.Design
 					// pValue must be null or an IComponent, or the cast throws.
 					mSelector.SelectedComponent = (IComponent)pValue;
 					mEditorService.DropDownControl(mSelector);
-					pValue = mSelector.SelectedComponent;
+					pValue = mSelector.SelectedComponent == mNone ? null : mSelector.SelectedComponent;
 				}
 
 			}
@@ -76,6 +77,7 @@ namespace FensaFen.UI.WinForms.Design
 
 		private IWindowsFormsEditorService mEditorService;
 		private ComponentSelector mSelector;
+		private BindingSource mNone;
 	}
 
 
