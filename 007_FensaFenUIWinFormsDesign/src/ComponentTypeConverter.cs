@@ -28,7 +28,7 @@ namespace FensaFen.UI.WinForms.Design {
           return pValue;
         }
         if (pValue is IComponent) {
-          IComponent component = (Component) pValue;
+          IComponent component = (IComponent) pValue;
           if (component.Site != null) {
             return component.Site.Name;
           }
