@@ -141,7 +141,8 @@ namespace FensaFen.UI.WinForms.Design
 
     private void GridCellEnterHandler(object pSender, DataGridViewCellEventArgs pArgs)
     {
-      if (GetDecl(pArgs.RowIndex).IsAutopop)
+      BindingDeclaration vDecl = GetDecl(pArgs.RowIndex);
+      if (vDecl == null || vDecl.IsAutopop)
         return;
 
       if (pArgs.ColumnIndex == mUIControlNameDescriptor.Column.Index)
