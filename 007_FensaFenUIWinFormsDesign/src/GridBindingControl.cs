@@ -163,7 +163,7 @@ namespace FensaFen.UI.WinForms.Design
 			{
 				// Unbound rows keep their converter list. Bound rows refill it, with true instead
 				// of the false used on cell entry, once a new control type is validated.
-				if (GetDecl(pArgs.RowIndex).Bound == false)
+				if (GetDecl(pArgs.RowIndex) == null || GetDecl(pArgs.RowIndex).Bound == false)
 					return;
 				// Use has selected a control type,
 				// so we need to update the converter list based on the choice
@@ -499,10 +499,10 @@ namespace FensaFen.UI.WinForms.Design
 
 				aPopulatedGrid.Location = aPt;
 
+				Designee.Controls.Add(aPopulatedGrid);
 				// pJustCreated is true here and false when the configuration is re-applied from
 				// OnClosing.
 				ConfigureGrid(aPopulatedGrid, true);
-				Designee.Controls.Add(aPopulatedGrid);
 				aPopulatedGrid.BringToFront();
 
 				// A cancelled name goes through the catch, so the transaction is cancelled as for
