@@ -155,16 +155,21 @@ namespace FensaFen.UI.WinForms.Design {
     EventArgs pArgs) {
       // Clearing the list drops its selection, so reselect the last assembly without losing the
       // chosen type.
+      Type lType = mSelectedType;
       mPreserveSelectedType = true;
       PopulateAssemblies();
       SelectAssembly(mLastSelectedAssembly);
       mPreserveSelectedType = false;
+      mSelectedType = lType;
+      RefreshSelectedType();
     }
 
     private void TypeCheckBoxChangedHandler(object pSender,
     EventArgs pArgs) {
+      Type lType = mSelectedType;
       Assembly lAssembly = mLastSelectedAssembly;
       PopulateTypes(lAssembly);
+      mSelectedType = lType;
       // Reselects the previous type if the new filter still lists it.
       RefreshSelectedType();
     }
