@@ -240,8 +240,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       } else if (pDataType == typeof(float)) {
         return ((float)pValue).ToString(pInputMask);
       } else if (pDataType == typeof(DateTime)) {
-        // In DateTime format strings "mm" means minutes, so the default "mm/dd/yyyy" prints
-        // minutes where a month might be expected.
+        // In DateTime format strings "mm" means minutes and "MM" means months, so the default
+        // "MM/dd/yyyy" prints the month first.
         return ((DateTime)pValue).ToString(pInputMask);
       } else throw new ConverterException("Unable to format datatype '{0}'", pDataType);
     }
@@ -270,7 +270,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       } else if (pDataType == typeof(System.Single)) {
         return "###,###,###.##";
       } else if (pDataType == typeof(System.DateTime)) {        
-        return "mm/dd/yyyy";
+        return "MM/dd/yyyy";
       } else if (pDataType == typeof(System.String)) {
         return "a";
       } else return "";
