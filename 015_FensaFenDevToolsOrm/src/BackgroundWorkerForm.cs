@@ -37,7 +37,7 @@ namespace FensaFen.DevTools.Orm{
       // false.
       if(args.Error != null) 
         throw args.Error;
-      pReturnValue = args.Result;
+      pReturnValue = args.Cancelled ? null : args.Result;
       return !(args.Cancelled);
     }
 
