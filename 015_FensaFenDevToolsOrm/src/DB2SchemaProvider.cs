@@ -116,13 +116,13 @@ namespace FensaFen.DevTools.Orm {
     /// </summary>
     protected override IList<FkSchema> GetFkSchemas(string pSchemaName, string pTableName, EntityMap pEntityMap) {
       // The table may sit on either side, so both its parent and child keys come back. Rows are
-      // sorted by KEY_SEQ only, not by key name.
+      // grouped by key, then sorted by KEY_SEQ.
       string sqlString = String.Format("select FK_NAME, PKTABLE_SCHEM, PKTABLE_NAME, PKCOLUMN_NAME, FKTABLE_SCHEM, " +
         " FKTABLE_NAME, FKCOLUMN_NAME " +
         " from SYSIBM.SQLFOREIGNKEYS where " +
         " (PKTABLE_SCHEM = '{0}' and PKTABLE_NAME = '{1}') " +
         " OR (FKTABLE_SCHEM = '{0}' and FKTABLE_NAME = '{1}') " +
-        " ORDER BY KEY_SEQ",
+        " ORDER BY FKTABLE_SCHEM, FKTABLE_NAME, FK_NAME, PKTABLE_SCHEM, PKTABLE_NAME, KEY_SEQ",
         EscapeLiteral(pSchemaName), EscapeLiteral(pTableName));
       IList rows = AdoHelper.Select(sqlString);
 
@@ -148,7 +148,7 @@ namespace FensaFen.DevTools.Orm {
         " from SYSIBM.SQLFOREIGNKEYS where " +
         " (PKTABLE_SCHEM = '{0}' and PKTABLE_NAME = '{1}') " +
         " and (FKTABLE_SCHEM = '{2}' and FKTABLE_NAME = '{3}') " +
-        " ORDER BY KEY_SEQ",
+        " ORDER BY FK_NAME, KEY_SEQ",
         EscapeLiteral(pPkSchemaName), EscapeLiteral(pPkTableName), EscapeLiteral(pFkSchemaName), EscapeLiteral(pFkTableName));
       IList rows = AdoHelper.Select(sqlString);
 
