@@ -330,11 +330,12 @@ namespace FensaFen.DevTools.Orm {
       // string, so after splitting on '\r' the third piece holds the string with a leading '\n'
       // that Remove(0, 1) strips.
       var parts = text.Split('\r');
-      // With fewer than three pieces the string is cleared here, yet execution still falls through
-      // to parts[2] below.
+      // With fewer than three pieces the string is cleared here and the method returns before
+      // parts[2] is read.
       if (parts.Length < 3) {
         File.Delete(udlFileName);	
         pMetaDataSource.ConnectionString = string.Empty;
+        return;
       }
       pMetaDataSource.ConnectionString = parts[2].Remove(0, 1);
     }
