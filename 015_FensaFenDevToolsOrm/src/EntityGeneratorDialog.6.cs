@@ -102,7 +102,7 @@ namespace FensaFen.DevTools.Orm {
       /// RemoveItem to take it out again.
       /// </summary>
       public override void CancelNew(int pIndex) {
-        RemoveItem(pIndex);
+        base.CancelNew(pIndex);
       }
     }
   }
