@@ -16,6 +16,7 @@ namespace FensaFen.Util
 	public class ConnectionHelper : IDisposable
 	{
 		private IDbConnection mConnection;
+		private bool mOpenedHere;
 
 		/// <summary>
 		/// Construct a new <see cref="ConnectionHelper"/> given the specified <see cref="IDbConnection"/>.
@@ -39,6 +40,7 @@ namespace FensaFen.Util
 			if (pConnection.State == ConnectionState.Closed)
 			{
 				mConnection.Open();
+				mOpenedHere = true;
 			}
 		}
 
@@ -67,6 +69,8 @@ namespace FensaFen.Util
 				if (mConnection == null)
 					return;
 				if (mConnection.State == ConnectionState.Closed)
+					return;
+				if (!mOpenedHere)
 					return;
 
 				mConnection.Close();
