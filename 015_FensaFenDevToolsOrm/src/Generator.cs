@@ -110,6 +110,7 @@ namespace FensaFen.DevTools.Orm {
     }
 
     private void ToggleReadOnly(string fileName, bool shouldBeReadOnly) {
+      if (!File.Exists(fileName)) return;
       FileAttributes attrs = File.GetAttributes(fileName);
 
       if (shouldBeReadOnly) {
