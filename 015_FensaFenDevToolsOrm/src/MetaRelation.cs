@@ -286,8 +286,8 @@ namespace FensaFen.DevTools.Orm {
         }
       }
       set {
-        if (value) {
-          mConstraintEnforced = false;
+        if (mConstraintEnforced != value) {
+          mConstraintEnforced = value;
           MarkModified();
         }
       }
@@ -555,7 +555,7 @@ namespace FensaFen.DevTools.Orm {
     /// <param name="pMetaProperty">The property to test</param>
     /// <returns>True, if the property is in the collection of property pairs.</returns>
     public bool InvolvesProperty(MetaProperty pMetaProperty) {
-      foreach (MetaPropertyPair lProperyPair in mMetaPropertyPairs) {
+      foreach (MetaPropertyPair lProperyPair in ColumnPairs) {
         if (lProperyPair.ChildPropertyId == pMetaProperty.PropertyId ||
           lProperyPair.ParentPropertyId == pMetaProperty.PropertyId) return true;
       }
