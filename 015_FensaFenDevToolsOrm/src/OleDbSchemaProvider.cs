@@ -442,8 +442,8 @@ namespace FensaFen.DevTools.Orm
 
         private string FormatOneIdentifier(string pIdentifier)
         {
-            // The prefix is used on both sides.
-            return mIdentifierPrefix + pIdentifier + mIdentifierPrefix;
+            // The prefix opens and the suffix closes the identifier.
+            return mIdentifierPrefix + pIdentifier + mIdentifierSuffix;
         }
 
         private void GetProviderLiterals()
@@ -459,13 +459,20 @@ namespace FensaFen.DevTools.Orm
                 {
                     using (ConnectionHelper ch = new ConnectionHelper(Connection))
                     {
-                        DataRow[] lits = (Connection as OleDbConnection).GetOleDbSchemaTable(
-                            OleDbSchemaGuid.DbInfoLiterals, new object[0]).Select("LiteralName='Quote_Prefix'");
+                        DataTable literals = (Connection as OleDbConnection).GetOleDbSchemaTable(
+                            OleDbSchemaGuid.DbInfoLiterals, new object[0]);
+                        DataRow[] lits = literals.Select("LiteralName='Quote_Prefix'");
 
                         // Only an unambiguous single Quote_Prefix literal replaces the default.
                         if (lits.Length == 1)
                         {
                             mIdentifierPrefix = lits[0]["LiteralValue"].ToString();
+                        }
+
+                        lits = literals.Select("LiteralName='Quote_Suffix'");
+                        if (lits.Length == 1)
+                        {
+                            mIdentifierSuffix = lits[0]["LiteralValue"].ToString();
                         }
                     }
                 }
@@ -473,8 +480,11 @@ namespace FensaFen.DevTools.Orm
                 {
                 }
             }
-            // The suffix is always set equal to the prefix.
-            mIdentifierSuffix = mIdentifierPrefix;
+            // Without a single Quote_Suffix literal, the suffix is set equal to the prefix.
+            if (mIdentifierSuffix == null)
+            {
+                mIdentifierSuffix = mIdentifierPrefix;
+            }
         }
 
         #endregion
