@@ -253,7 +253,7 @@ namespace FensaFen.DevTools.Orm {
           && (entityMap == null || entityMap.Contains (fkOwnerName, fkTableName))) {
           // Consecutive rows with the same constraint name, owners and tables extend the current
           // FkSchema; any change starts a new one. This relies on the rows of one constraint being
-          // adjacent, since the FK query has no ORDER BY.
+          // adjacent, which the ORDER BY of the constraint load provides.
           if (fkSchema == null
               || constraintName != fkSchema.FkName
               || pkOwnerName != fkSchema.PkOwnerName || pkTableName != fkSchema.PkTableName
@@ -332,15 +332,16 @@ namespace FensaFen.DevTools.Orm {
       }
     }
     private void LoadSchemaConstraints (String pSchemaName) {
-      // Loads links where the schema owns either the FK or the referenced PK. A link between two
-      // schemas that are both loaded is therefore cached twice, and a lookup may return it twice.
-      String sql = String.Format (CultureInfo.InvariantCulture, this.FkSchemaSelect + " AND (cons.owner = '{0}' OR cons.r_owner = '{0}')", EscapeLiteral (pSchemaName));
+      // Loads links where the schema owns either the FK or the referenced PK. Links already cached
+      // by a previously loaded schema at the other end are skipped.
+      String sql = String.Format (CultureInfo.InvariantCulture, this.FkSchemaSelect + " AND (cons.owner = '{0}' OR cons.r_owner = '{0}') ORDER BY cons.owner, cons.constraint_name, fkcols.position", EscapeLiteral (pSchemaName));
       using (System.Data.Common.DbCommand command = this.AdoHelper.CreateDbCommand (this.Connection)) {
         command.CommandText = sql;
         using (IDataReader reader = command.ExecuteReader()) {
           while (reader.Read ()) {
             object[] row = new Object[reader.FieldCount];
             reader.GetValues (row);
+            if (this.mSchemaList.Contains ((String) row[1]) || this.mSchemaList.Contains ((String) row[4])) continue;
             this.mCatalogConstraints.Add (row);
           }
         }
