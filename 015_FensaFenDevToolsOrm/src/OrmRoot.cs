@@ -589,7 +589,7 @@ namespace FensaFen.DevTools.Orm {
 		/// Given a relation, will delete the generated keys from the child class entities that it implicitly generated.
 		/// </summary>
 		private void RemoveGeneratedKeysFromChildren(MetaEntity pParentEntity, MetaRelation pParentRelation) {
-			if (pParentRelation.IsInherited && pParentRelation.BaseRelation == null) return; // by definition abstract relations don't have generated keys; they have nominal relation properties
+			if (pParentRelation.IsAbstract || (pParentRelation.IsInherited && pParentRelation.BaseRelation == null)) return; // by definition abstract relations don't have generated keys; they have nominal relation properties
 			foreach (MetaPropertyPair lMetaPropertyPair in pParentRelation.ColumnPairs) {
 				// BEWARE!! There was this tacit assumption that such properties had no relationmetaproperties, because they were auogenerated
 				// and subsequently managed. However, in case someone added relationmetaproperties to this, I don't remove the whole property,
