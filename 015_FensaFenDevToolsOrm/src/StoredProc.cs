@@ -71,11 +71,11 @@ namespace FensaFen.DevTools.Orm {
     }
 
     /// <summary>
-    /// Direct unboxing: DBNull or a different numeric type throws InvalidCastException, which drops
+    /// Converts any numeric type; DBNull throws InvalidCastException, which drops
     /// the whole procedure in GetStoredProcs.
     /// </summary>
     private static int GetInt(DataRow pRow, string pColumn) {
-      return (int)pRow[pColumn];
+      return Convert.ToInt32(pRow[pColumn]);
     }
 
     private static string GetString(DataRow pRow, string pColumn) {
