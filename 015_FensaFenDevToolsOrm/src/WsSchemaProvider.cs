@@ -331,7 +331,8 @@ namespace FensaFen.DevTools.Orm {
         }
         mDiscoveryClientProtocol = null;
         mCodeUnit = null;
-        mDataSet.Clear();
+        mProxyGenerator = null;
+        mDataSet.Reset();
         mTypeTable.Clear();
       }
     }
@@ -434,6 +435,9 @@ namespace FensaFen.DevTools.Orm {
           dt0 = typeof(object);
         } else {
           dt0 = System.Type.GetType(mi.ReturnType.BaseType);
+          if (dt0 == null) {
+            dt0 = typeof(object);
+          }
           if (mi.ReturnType.ArrayRank > 0) {
             // MakeArrayType() with no argument makes a vector type (T[]), while MakeArrayType(1)
             // would make a multi-dimensional array type of rank 1, so rank 1 needs its own call.
