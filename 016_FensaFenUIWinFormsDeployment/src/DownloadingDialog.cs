@@ -66,7 +66,7 @@ namespace FensaFen.UI.WinForms.Deployment {
     }
 
     void FileProcessedHandler() {
-      mProgressBar.PerformStep();
+      Invoke(new MethodInvoker(mProgressBar.PerformStep));
       Thread.Sleep(50);
     }
 
