@@ -5,7 +5,7 @@ namespace FensaFen.Validation {
   /// <summary>
   /// A verifier list that can be marked for data contract serialization.
   /// </summary>
-  [DataContract]
+  [CollectionDataContract]
   public class VerifierCollection : List<Verifier> {
     public VerifierCollection() {
     }
