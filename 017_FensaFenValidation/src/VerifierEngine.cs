@@ -99,7 +99,7 @@ namespace FensaFen.Validation {
     public virtual void Clear() {
       // Each removal raises VerifiersChanged and takes the verifier out of the trigger and type
       // lists before those maps are emptied below.
-      _verifiers.ForEach(v => RemoveVerifier(v));
+      _verifiers.ToList().ForEach(v => RemoveVerifier(v));
       _discoveredTypes.Clear();
       _triggerVerifiersMap.Clear();
       _typeVerifiersMap.Clear();
@@ -200,7 +200,7 @@ namespace FensaFen.Validation {
       if (type == typeof(object)) return;
       // The base type is discovered first, so its verifiers already exist when this type's list is
       // built from _verifiers.
-      DiscoverVerifiers(type.BaseType);
+      if (type.BaseType != null) DiscoverVerifiers(type.BaseType);
       UpdateInheritenceChain(type);
       DiscoverPropertyVerifiers(type);
       DiscoverVerifiersFromProviders(type);
@@ -277,7 +277,7 @@ namespace FensaFen.Validation {
       } catch (Exception e) {
         // Activator wraps exceptions thrown by a constructor in a TargetInvocationException. That
         // is why the inner message is the one reported.
-        throw BuildVerifierException("Could not instantiate verifier", element, e.InnerException.Message);
+        throw BuildVerifierException("Could not instantiate verifier", element, (e.InnerException ?? e).Message);
       }
       return verifier;
     }
@@ -291,7 +291,7 @@ namespace FensaFen.Validation {
       try {
         args = (VerifierArgs)Activator.CreateInstance(vargsType, new Object[] { element });
       } catch (Exception e) {
-        throw BuildVerifierException("Could not instantiate " + vargsType.Name, element, e.InnerException.Message);
+        throw BuildVerifierException("Could not instantiate " + vargsType.Name, element, (e.InnerException ?? e).Message);
       }
       return args;
     }
@@ -614,7 +614,7 @@ namespace FensaFen.Validation {
 
       // Base types are discovered before the verifier is wired in, so the inherited verifiers of
       // the applicable type get lower InitializationOrder numbers.
-      DiscoverVerifiers(verifier.ApplicableType.BaseType);
+      if (verifier.ApplicableType.BaseType != null) DiscoverVerifiers(verifier.ApplicableType.BaseType);
       // This makes sure the applicable type has a type list before the loop below looks for keys
       // that inherit from it.
       UpdateInheritenceChain(verifier.ApplicableType);
