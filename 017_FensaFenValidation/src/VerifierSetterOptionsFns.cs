@@ -12,7 +12,7 @@ namespace FensaFen.Validation
     /// <param name="options">This <see cref="VerifierSetterOptions"/>.</param>
     public static bool CanVerifyBefore(this VerifierSetterOptions options) {
       // This is a flag test, so a value that combines Before and After answers true here as well.
-      return (options & VerifierSetterOptions.Before) > 0;
+      return (options & VerifierSetterOptions.BeforeSet) > 0;
     }
     /// <summary>
     /// Whether this enum allows for verification after the setter value is changed.
@@ -21,7 +21,7 @@ namespace FensaFen.Validation
     public static bool CanVerifyAfter(this VerifierSetterOptions options) {
       // Like CanVerifyBefore, this is true whenever the After bit is set, whatever other bits are
       // present.
-      return (options & VerifierSetterOptions.After) > 0;
+      return (options & VerifierSetterOptions.AfterSet) > 0;
     }
   }
 }
