@@ -31,18 +31,20 @@ namespace FensaFen.Validation {
 
     /// <summary>
     /// Caches one default-constructed instance per type, including null when construction fails, so
-    /// a failing type is not retried. The dictionary is not locked.
+    /// a failing type is not retried. Access to the dictionary is locked.
     /// </summary>
     protected static Object GetPrototype(Type type) {
       Object instance = null;
 
-      if (!__instanceMap.TryGetValue(type, out instance)) {
-        try {
-          instance = Activator.CreateInstance(type);
-        } catch {
-          instance = null;
+      lock (__instanceMap) {
+        if (!__instanceMap.TryGetValue(type, out instance)) {
+          try {
+            instance = Activator.CreateInstance(type);
+          } catch {
+            instance = null;
+          }
+          __instanceMap[type] = instance;
         }
-        __instanceMap[type] = instance;
       }
 
       return instance;
