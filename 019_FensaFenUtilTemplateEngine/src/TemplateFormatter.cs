@@ -151,7 +151,7 @@ namespace FensaFen.Util.TemplateEngine {
     }
 
     /// <summary>
-    /// An attribute name is read from the current node in that node's namespace. Otherwise a
+    /// An attribute name is read from the current node as an attribute in no namespace. Otherwise a
     /// node-set result yields its first node's string value. Numbers and booleans are not strings,
     /// so they fall back to DefaultValue.
     /// </summary>
@@ -160,13 +160,12 @@ namespace FensaFen.Util.TemplateEngine {
       try {
         object o;
         if (node.AttributeName != null) {
-          o = navigator.GetAttribute(node.AttributeName, navigator.NamespaceURI);
+          o = navigator.GetAttribute(node.AttributeName, string.Empty);
         } else {
           o = navigator.Evaluate(node.XPath, _namespaceResolver);
           XPathNodeIterator iter = o as XPathNodeIterator;
           if (iter != null) {
-            iter.MoveNext();
-            o = iter.Current.Value;
+            o = iter.MoveNext() ? iter.Current.Value : null;
           }
         }
         attrValue = o as string;
