@@ -182,6 +182,7 @@ namespace FensaFen.Linq {
         case ExpressionType.RightShift:
         case ExpressionType.Subtract:
         case ExpressionType.SubtractChecked:
+        case ExpressionType.Power:
           return this.CompareBinary((BinaryExpression) e1, (BinaryExpression) e2);
         // All these node kinds are UnaryExpression; a kind added here must also be a
         // UnaryExpression, or the cast throws.
@@ -191,7 +192,13 @@ namespace FensaFen.Linq {
         case ExpressionType.Not:
         case ExpressionType.Quote:
         case ExpressionType.TypeAs:
+        case ExpressionType.UnaryPlus:
+        case ExpressionType.ConvertChecked:
           return this.CompareUnary((UnaryExpression) e1, (UnaryExpression) e2);
+        case ExpressionType.Conditional:
+          return this.CompareConditional((ConditionalExpression) e1, (ConditionalExpression) e2);
+        case ExpressionType.Invoke:
+          return this.CompareInvocation((InvocationExpression) e1, (InvocationExpression) e2);
         case ExpressionType.TypeIs:
           return this.CompareTypeIs((TypeBinaryExpression) e1, (TypeBinaryExpression) e2);
         case ExpressionType.ListInit:
@@ -218,6 +225,17 @@ namespace FensaFen.Linq {
         default:
           return this.FalseWithMessage("Unknown Expression type");
       }
+    }
+
+    private Boolean CompareConditional(ConditionalExpression e1, ConditionalExpression e2) {
+      return this.CompareExpression(e1.Test, e2.Test)
+        && this.CompareExpression(e1.IfTrue, e2.IfTrue)
+        && this.CompareExpression(e1.IfFalse, e2.IfFalse);
+    }
+
+    private Boolean CompareInvocation(InvocationExpression e1, InvocationExpression e2) {
+      return this.CompareExpression(e1.Expression, e2.Expression)
+        && this.AreEquals(e1.Arguments, e2.Arguments);
     }
 
     /// <summary>
@@ -357,9 +375,9 @@ namespace FensaFen.Linq {
       if (!this.AreEquals(e1.Arguments, e2.Arguments)) {
         return false;
       } else {
-        // Constructor can be null for a parameterless struct NewExpression, in which case this
-        // call throws.
-        return e1.Constructor.Equals(e2.Constructor) || this.FalseWithMessage("Constructor");
+        // Constructor can be null for a parameterless struct NewExpression; two nulls compare as
+        // equal.
+        return Object.Equals(e1.Constructor, e2.Constructor) || this.FalseWithMessage("Constructor");
       }
     }
 
