@@ -214,6 +214,7 @@ namespace FensaFen.Linq {
         case ExpressionType.NotEqual:
         case ExpressionType.Or:
         case ExpressionType.OrElse:
+        case ExpressionType.Power:
         case ExpressionType.RightShift:
         case ExpressionType.Subtract:
         case ExpressionType.SubtractChecked: {
@@ -230,7 +231,8 @@ namespace FensaFen.Linq {
         case ExpressionType.Negate:
         case ExpressionType.Not:
         case ExpressionType.Quote:
-        case ExpressionType.TypeAs: {
+        case ExpressionType.TypeAs:
+        case ExpressionType.UnaryPlus: {
             var ue = (UnaryExpression)e;
             var operandExpr = VisitExpression(ue.Operand);
             return VisitUnary(ue, operandExpr);
@@ -297,8 +299,8 @@ namespace FensaFen.Linq {
           }
       }
 
-      // Any node type not listed, such as Invoke or UnaryPlus, ends the visit with this exception,
-      // even though the remarks list them.
+      // Any node type not listed, such as Invoke, ends the visit with this exception: subclasses
+      // rebuild or serialize nodes from their visited children, and Invoke has no handler for that.
       throw new Exception("Unknown Expression type: " + e);
     }
 
