@@ -157,6 +157,8 @@ namespace FensaFen.Linq {
           IPredicateDescription predicateDescription = Value as IPredicateDescription;
           if (predicateDescription == null)
             throw new ArgumentException("Invalid values for 'Any' or 'All' operation - Value must be of type: IPredicateDescription");
+          if (predicateDescription.InstanceType == null && predicateDescription is IHasLazyInstanceType)
+            ((IHasLazyInstanceType)predicateDescription).SetInstanceType(eltType);
           if (!predicateDescription.InstanceType.IsCompatibleWith(eltType))
             throw new ArgumentException("Invalid values for 'Any' or 'All' operation - PredicateDescription is not compatible with the rest of the expression");
         }
