@@ -18,9 +18,8 @@ namespace FensaFen.Linq {
       BodyBlock = bodyBlock;
       ParameterBlocks = parameterBlocks;
 
-      // Unlike the other blocks, the lambda's own WasTranslated is not checked; only its body and
-      // parameters decide.
-      if (BodyBlock.WasTranslated || ParameterBlocks.Any(b => b.WasTranslated)) {
+      // The lambda's own WasTranslated is checked together with its body and parameters.
+      if (WasTranslated || BodyBlock.WasTranslated || ParameterBlocks.Any(b => b.WasTranslated)) {
         TranslatedExpression = GetExpression(()
           => Expression.Lambda(Type, BodyBlock.TranslatedExpression,
             ParameterBlocks.Select(b => b.TranslatedExpression).Cast<ParameterExpression>().ToArray()));
