@@ -48,10 +48,10 @@ namespace FensaFen.Linq
       // filter's lambda must take that same type as its parameter or Expression.Call cannot bind
       // Queryable.Where.
       var genericType = TypeFns.GetGenericArgument(baseQuery.GetType());
-      // The Where call wraps the query itself as a constant and passes the lambda unquoted; the
+      // The Where call is built on the query's own expression tree and passes the lambda unquoted; the
       // result is built by the provider, not executed here.
       var whereExpr = Expression.Call(typeof(Queryable), "Where", new[] { genericType },
-        Expression.Constant(baseQuery), predicateDescription.ToLambdaExpression());
+        baseQuery.Expression, predicateDescription.ToLambdaExpression());
 
       // CreateQuery lets the original provider own the filtered query, so a database provider can
       // translate the new Where along with the rest.
