@@ -27,9 +27,9 @@ namespace FensaFen.Linq {
 
     public Type InstanceType {
       get {
-        // Null unless every selector is resolved; an empty collection also yields null because Any
-        // is false, so index 0 is never reached.
-        if (this.Selectors.Any(s => s.InstanceType == null)) {
+        // Null unless every selector is resolved; an empty collection also yields null, so index 0
+        // is never reached.
+        if (this.Selectors.Count == 0 || this.Selectors.Any(s => s.InstanceType == null)) {
           return null;
         }
         else {
