@@ -120,6 +120,9 @@ namespace FensaFen.Linq {
         // this is hard because we don't really understand the implications - finding a constructor is not sufficient - 
         // constructors can throw exceptions in arbitrary places.
         var value = ce.Value;
+        if (value == null) {
+          return Expression.Constant(null, type);
+        }
         // The constant keeps its value's runtime type, so the node type can still differ from the
         // translated type.
         return Expression.Constant(value, value.GetType());
@@ -144,13 +147,16 @@ namespace FensaFen.Linq {
         return ne;
       } else {
         // Expression.New with members requires one member per argument, in argument order. For
-        // dynamic types they come from DynamicTypeInfo; otherwise they are the declaring type's
-        // public properties.
+        // dynamic types they come from DynamicTypeInfo; otherwise they follow the original node's
+        // members, matched by name on the declaring type, or are omitted when it has none.
         if (DynamicTypeInfo.IsDynamicType(methodInfo.DeclaringType)) {
           var dti = DynamicTypeInfo.FindByDynamicTypeName(methodInfo.DeclaringType.Name);
           return Expression.New(methodInfo, argExpressions, dti.Properties.ToArray());
+        } else if (ne.Members == null) {
+          return Expression.New(methodInfo, argExpressions);
         } else {
-          return Expression.New(methodInfo, argExpressions, methodInfo.DeclaringType.GetProperties());
+          var members = ne.Members.Select(m => (MemberInfo)methodInfo.DeclaringType.GetProperty(m.Name.StartsWith("get_") ? m.Name.Substring(4) : m.Name)).ToArray();
+          return Expression.New(methodInfo, argExpressions, members);
         }
       }
     }
