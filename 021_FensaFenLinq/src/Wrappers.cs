@@ -54,7 +54,8 @@ namespace FensaFen.Linq {
     /// constructors have no name or generic arguments to disambiguate.
     /// </summary>
     protected override MemberInfo FindMember() {
-      var ci = DeclaringTypeWrapper.Type.GetConstructor(ParameterTypeWrappers.Select(w=> w.Type).ToArray());
+      var ci = DeclaringTypeWrapper.Type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+        null, ParameterTypeWrappers.Select(w=> w.Type).ToArray(), null);
       if (ci == null) {
         // Fails loudly rather than returning null so a deserialized expression never carries a
         // missing constructor.
