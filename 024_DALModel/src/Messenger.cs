@@ -18,12 +18,16 @@ namespace DALModel {
     /// </summary>
     private static List<MessageInfo> Messages = new List<MessageInfo>();
     /// <summary>
-    /// Only messages stamped after this moment are forwarded. Starting at class load means messages
-    /// queued earlier are not forwarded.
+    /// Only messages stamped after this moment are forwarded. Starting when the service call begins
+    /// means messages queued earlier are not forwarded.
     /// </summary>
+    [ThreadStatic]
     private static DateTime LastCall = DateTime.Now;
+    [ThreadStatic]
     private static Guid _ServiceKey;
+    [ThreadStatic]
     private static INotificationManager _NotifyMgr;
+    [ThreadStatic]
     private static EntityManager _EntityMgr;
 
     /// <summary>
@@ -45,11 +49,11 @@ namespace DALModel {
     public static void MessengerService(Guid serviceKey, INotificationManager nmgr,
       EntityManager emgr) {
 
-      // These are static, so a later service call overwrites the key and managers used by an
-      // earlier running loop.
+      // These are per thread, so each running loop keeps its own key, managers and cutoff.
       _ServiceKey = serviceKey;
       _NotifyMgr = nmgr;
       _EntityMgr = emgr;
+      LastCall = DateTime.Now;
 
       // This never returns. The calling thread stays busy for the life of the service and polls
       // once a second.
@@ -77,10 +81,10 @@ namespace DALModel {
         foreach(var message in sendMessages) {
           //Send notification only to EntityManagers from which ServerServicesRpcRequestor was spawned.
           _NotifyMgr.Send(_ServiceKey, new object[] { message });
-          // This moves the cutoff to one second after the forwarded message. For example, after a
+          // This moves the cutoff to the forwarded message. For example, after a
           // message stamped 10:00:00.2 is sent, the next pass only takes messages later than
-          // 10:00:01.2.
-          LastCall = message.TimeSent.AddSeconds(1);
+          // 10:00:00.2.
+          LastCall = message.TimeSent;
         }
       }
 
