@@ -38,7 +38,7 @@ namespace FensaFen.EntityModel.Web {
       }
       else {
         // With no HttpContext, "~" is removed and the path is combined with the application root.
-        var path = Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.Replace("~", string.Empty));
+        var path = Path.Combine(HttpRuntime.AppDomainAppPath, virtualPath.Replace("~", string.Empty).TrimStart('/'));
         if (File.Exists(path)) {
           return false;
         }
