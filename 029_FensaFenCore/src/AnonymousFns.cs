@@ -415,9 +415,8 @@ namespace FensaFen.Core {
       Object result;
       if (customConvertMethodInfo != null) {
         result = customConvertMethodInfo.Invoke(null, new Object[] { input });
-        // The custom converter's result is cast to IEnumerable, so a converter returning anything
-        // else throws InvalidCastException here.
-        return (IEnumerable)result;
+        // The custom converter's result is returned as is.
+        return result;
       }
 
       // else input is an array ( IEnumerable) and toType is an IEnumerable.
