@@ -181,6 +181,7 @@ namespace FensaFen.Core.Configuration {
         && this.Port.Equals(that.Port)
         && this.RejectFilters.SequenceEqual(that.RejectFilters)
         && this.ServiceName.Equals(that.ServiceName)
+        && this.ShouldLogSqlQueries.Equals(that.ShouldLogSqlQueries)
         && this.UsesSeparateAppDomain.Equals(that.UsesSeparateAppDomain);
     }
 
