@@ -244,8 +244,7 @@ namespace FensaFen.Core.Configuration {
     /// A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table.
     /// </returns>
     public override int GetHashCode() {
-      return base.GetHashCode() ^
-        RemoteBaseUrl.GetHashCode() ^
+      return RemoteBaseUrl.GetHashCode() ^
         ServerPort.GetHashCode() ^
         ServiceName.GetHashCode() ^
         ClientSettings.GetHashCode() ^
