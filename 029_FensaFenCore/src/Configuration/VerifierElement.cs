@@ -25,6 +25,7 @@ namespace FensaFen.Core.Configuration {
       Tag = string.Empty;
       ExecutionModes = "Inherit";
       ErrorContinuationMode = "Continue";
+      VerifierArgs = new VerifierArgElementCollection();
     }
 
     /// <summary>
