@@ -35,9 +35,8 @@ namespace FensaFen.Core {
       // on each lookup.
       var xValue = _selector(x);
       var yValue = _selector(y);
-      // If the selected value for x is null, the Equals call on it throws a
-      // NullReferenceException.
-      return xValue.Equals(yValue);
+      // Selected values are compared with the default comparer, which also handles null values.
+      return EqualityComparer<TResult>.Default.Equals(xValue, yValue);
     }
 
     /// <summary>
@@ -46,9 +45,8 @@ namespace FensaFen.Core {
     /// <param name="obj">Instance whose hashcode wil be returned</param>
     /// <returns>Integer calculated using the comparison logic</returns>
     public int GetHashCode(T obj) {
-      // A null selected value throws here as well, so such items cannot go into a HashSet or
-      // Dictionary that uses this comparer.
-      return _selector(obj).GetHashCode();
+      // A null selected value hashes to 0 through the default comparer, like Equals above.
+      return EqualityComparer<TResult>.Default.GetHashCode(_selector(obj));
     }
   }
 }
