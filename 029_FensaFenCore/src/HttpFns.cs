@@ -217,9 +217,10 @@ namespace FensaFen.Core {
           }
 
           if (httpResponse.StatusCode == HttpStatusCode.NotModified) {
-            // In debug builds this checks that the server's own Last-Modified is older than the
-            // date sent in If-Modified-Since.
-            Trace.Assert(lastWriteDateTime > httpResponse.LastModified);
+            // In debug builds this checks that the server's own Last-Modified, when present, is not
+            // newer than the date sent in If-Modified-Since.
+            Debug.Assert(httpResponse.Headers["Last-Modified"] == null
+              || lastWriteDateTime >= httpResponse.LastModified);
           }
           else {
             throw new WebException("Can't access file: " + url, ex);
