@@ -211,12 +211,17 @@ namespace FensaFen.Core.Reflection
       } else {
         // Without a data contract, every readable public instance property that is writable or a
         // collection counts, sorted by name.
-        var qry = from p in originalType.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy).Where(p => (p.CanRead && (p.CanWrite || IsListType(p.PropertyType)))).Cast<MemberInfo>()
+        var qry = from p in originalType.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy).Where(p => (p.CanRead && (p.CanWrite || IsListType(p.PropertyType) || IsKeyValuePairType(originalType)))).Cast<MemberInfo>()
                   orderby p.Name
                   select p;
         memberList = qry.ToList();
       }
       return memberList;
+    }
+
+    private static bool IsKeyValuePairType(Type type)
+    {
+      return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(KeyValuePair<,>);
     }
 
     private static bool IsListType(Type type)
