@@ -6,6 +6,7 @@ namespace FensaFen.Core.Reflection {
   using System.Linq;
   using System.Linq.Expressions;
   using System.Reflection;
+  using System.Runtime.CompilerServices;
   using System.Runtime.Serialization;
 
   /// <summary>
@@ -72,8 +73,8 @@ namespace FensaFen.Core.Reflection {
     }
 
     ReflectionCloner() {
-      // Keyed by the original's hash code; each bucket holds all originals with that hash, so
-      // distinct objects that collide are still told apart by Equals.
+      // Keyed by the original's identity hash code; each bucket holds all originals with that hash, so
+      // distinct objects that collide are still told apart by reference.
       _clonedMap = new Dictionary<int, List<Pair>>();
       _streamingContext = new StreamingContext(StreamingContextStates.Clone);
     }
@@ -104,12 +105,12 @@ namespace FensaFen.Core.Reflection {
       Object clone = null;
       List<Pair> list;
 
-      // Objects are matched by GetHashCode and Equals, not by reference, so two distinct originals
-      // that are equal share one clone.
-      var originalHash = original.GetHashCode();
+      // Objects are matched by reference, so two distinct originals that are equal each get their
+      // own clone.
+      var originalHash = RuntimeHelpers.GetHashCode(original);
       if (_clonedMap.TryGetValue(originalHash, out list)) {
         var p = (from e in list
-                 where e.original.Equals(original)
+                 where Object.ReferenceEquals(e.original, original)
                  select e).FirstOrDefault();
         // A Pair default has a null clone, so no match falls through and a new clone is made.
         if (p.clone != null) return p.clone;
@@ -257,10 +258,12 @@ namespace FensaFen.Core.Reflection {
       IDictionary clonedList; // will be set 1 of 2 ways;
       var itypes = propertyType.GetGenericArguments();
       Type actualType;
-      // A generic type with two arguments is rebuilt as Dictionary<,>, which fits IDictionary<K,V>
-      // declarations but drops a custom dictionary class.
-      if (itypes.Count() == 2) {
+      // A generic interface with two arguments is rebuilt as Dictionary<,>; other interfaces and
+      // Object use the original's runtime type.
+      if (itypes.Count() == 2 && propertyType.GetTypeInfo().IsInterface) {
         actualType = typeof(Dictionary<,>).MakeGenericType(itypes);
+      } else if (propertyType.GetTypeInfo().IsInterface || propertyType == typeof(Object)) {
+        actualType = original.GetType();
       } else {
         actualType = propertyType;
       }
