@@ -150,12 +150,13 @@ namespace FensaFen.Core {
 
       // A null probe list gives an empty array here. Then either the user-assembly fallback runs
       // or the cardinality check decides if zero results are allowed.
-      var matchingTypes = GetTypesImplementing(type, probeAssemblyNames);
+      // The base type itself is not counted when it is abstract or an interface.
+      var matchingTypes = GetTypesImplementing(type, probeAssemblyNames).Where(t => t != type || !t.IsAbstract).ToArray();
 
       if (checkUserAssembliesIfNotFound && matchingTypes.Length == 0) {
         // The fallback is only tried when the probe names gave nothing. FensaFen assemblies are
         // excluded here only if their product starts with "DevForce".
-        matchingTypes = GetTypesImplementing(type, GetUserAssemblies(false));
+        matchingTypes = GetTypesImplementing(type, GetUserAssemblies(false)).Where(t => t != type || !t.IsAbstract).ToArray();
       }
 
       // Cardinality is used as a bit set. For example, with 2 matches and expected ZeroOrOne, the
@@ -269,7 +270,7 @@ namespace FensaFen.Core {
       try {
         var types = GetTypesImplementing(type, probeAssemblyNames, Cardinality.ZeroOrOne, false);
         // Types without a public parameterless constructor, and abstract types or interfaces
-        // (which IsAssignableFrom also returns, including the base type itself), fail here and are
+        // (which IsAssignableFrom also returns), fail here and are
         // skipped. The next candidate is then tried.
         foreach (var t in types) {
           try {
