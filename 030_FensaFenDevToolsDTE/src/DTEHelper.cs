@@ -587,6 +587,8 @@ namespace FensaFen.DevTools.DTE
     {
       foreach (Project proj in mSolution.Projects)
       {
+        if (proj.Properties == null)
+          continue;
         if ((string)proj.Properties.Item("AssemblyName").Value == pAssemblyName)
           return proj;
       }
