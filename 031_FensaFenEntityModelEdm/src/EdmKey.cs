@@ -340,10 +340,10 @@ namespace FensaFen.EntityModel.Edm
       if (edmKey == null) return false;
 
       // The comparison is case-sensitive and ordinal here, unlike the assembly lookup. A null Tag
-      // on either side throws instead of returning false.
+      // equals only another null Tag.
       if (!edmKey.Name.Equals(Name)) return false;
       if (!edmKey.ConnectionString.Equals(ConnectionString)) return false;
-      if (!edmKey.Tag.Equals(Tag)) return false;
+      if (!String.Equals(edmKey.Tag, Tag)) return false;
 
       return true;
     }
@@ -352,9 +352,9 @@ namespace FensaFen.EntityModel.Edm
     /// See <see cref="Object.GetHashCode"/>.
     /// </summary>
     public override int GetHashCode() {
-      // This combines the same three fields Equals compares, keeping equal keys hashing alike. It
-      // also requires Tag to be non-null.
-      return Name.GetHashCode() ^ ConnectionString.GetHashCode() ^ Tag.GetHashCode();
+      // This combines the same three fields Equals compares, keeping equal keys hashing alike. A
+      // null Tag contributes zero.
+      return Name.GetHashCode() ^ ConnectionString.GetHashCode() ^ (Tag == null ? 0 : Tag.GetHashCode());
     }
     #endregion
   }
