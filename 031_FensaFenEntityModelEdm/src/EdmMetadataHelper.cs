@@ -158,10 +158,12 @@ namespace FensaFen.EntityModel.Edm {
     /// <returns></returns>
     public IEnumerable<EdmEntityTypeInfo> GetDerivedTypes(EdmEntityTypeInfo eti) {
       Type baseType = eti.ClientClrType;
-      return _clientClrTypeMap
+      lock (__lock) {
+        return _clientClrTypeMap
                   .Where(kvp => kvp.Key.BaseType == baseType)
                   .Select(kvp => kvp.Value)
-                  .OfType<EdmEntityTypeInfo>();
+                  .OfType<EdmEntityTypeInfo>().ToList();
+      }
     }
 
 
@@ -291,7 +293,7 @@ namespace FensaFen.EntityModel.Edm {
     #region Static Member Section
 
     /// <summary>
-    /// A single static lock guards all maps; every public lookup except GetDerivedTypes takes it.
+    /// A single static lock guards all maps; every public lookup takes it.
     /// </summary>
     private static Object __lock = new Object();
 
