@@ -263,7 +263,7 @@ namespace FensaFen.EntityModel.Edm {
         if (entityType == null) {
           // A result without an entity type can only be classed as Primitive. Strategies that
           // require inversion fail here instead.
-          if (fetchStrategy == FetchStrategy.DataSourceThenCache || inversionMode == QueryInversionMode.Off) {
+          if (fetchStrategy == FetchStrategy.DataSourceThenCache || inversionMode == QueryInversionMode.On) {
             throw new QueryInversionServerException("This query is not automatically invertible. (ExecuteQuery). " +
             "It cannot be executed unless either its QueryInversionMode is set to 'Manual' or its FetchStrategy is set to " +
             "Optimized, DataSourceOnly or CacheOnly and its QueryInversionMode set to 'Off' or 'Try' ");
@@ -278,7 +278,7 @@ namespace FensaFen.EntityModel.Edm {
         // cache cannot reproduce that for a method query.
         var invertible = navigationSet.HasError || navigationSet.NavigationPaths.Count > 0;
         if (invertible) {
-          if (fetchStrategy == FetchStrategy.DataSourceThenCache || inversionMode == QueryInversionMode.Off) {
+          if (fetchStrategy == FetchStrategy.DataSourceThenCache || inversionMode == QueryInversionMode.On) {
             throw new QueryInversionServerException("This query is not automatically invertible. (ExecuteQuery). " +
             "It cannot be executed unless either its QueryInversionMode is set to 'Manual' or its FetchStrategy is set to " +
             "Optimized, DataSourceOnly or CacheOnly");
@@ -470,7 +470,7 @@ namespace FensaFen.EntityModel.Edm {
       // 'First', 'Last', 'ElementAt, 'Single' etc.
       var methodCallExpr = edmExpr as MethodCallExpression;
       // methodCallExpr is null when the expression is not a method call.
-      if (!ElementQueryOperatorNames.Contains(methodCallExpr.Method.Name)) return null;
+      if (methodCallExpr == null || !ElementQueryOperatorNames.Contains(methodCallExpr.Method.Name)) return null;
       // result is 'T' instead of IQueryable<T>
       var baseQueryExpr = methodCallExpr.Arguments[0];
       var query = edmSource.Provider.CreateQuery(baseQueryExpr);
