@@ -27,9 +27,10 @@ namespace FensaFen.EntityModel.Edm {
       set { _dbConnection = value; }
     }
     private ReaderWriterLockSlim _locker = new ReaderWriterLockSlim();
+    private volatile bool _writeLockTaken;
     public bool IsLocked {
       // Counts as locked while a writer holds the lock or is waiting for it.
-      get { return _locker.WaitingWriteCount > 0 || _locker.IsWriteLockHeld; }
+      get { return _locker.WaitingWriteCount > 0 || _writeLockTaken; }
     }
 
     private DbConnection _dbConnection;
@@ -48,10 +49,12 @@ namespace FensaFen.EntityModel.Edm {
       // Blocks until other threads' scopes release the connection; the lock is registered with the
       // scope, which releases it on dispose.
       _locker.EnterWriteLock();
+      _writeLockTaken = true;
       ServerSessionInfo.SessionScope.AddPersistentConnection(this);
       return true;
     }
     internal void UnlockAtScopeCompletion() {
+      _writeLockTaken = false;
       _locker.ExitWriteLock();
     }
 
