@@ -105,7 +105,7 @@ namespace FensaFen.EntityModel.Edm {
 
         // ToDictionary throws if two probed query methods reduce to the same signature, for
         // example GetOrders and FindOrders with identical parameters after the prefix is stripped.
-        __udtQueryMethodMap = udtQueryMethods.ToDictionary(udtm => udtm.MethodSignature);
+        var udtQueryMethodMap = udtQueryMethods.ToDictionary(udtm => udtm.MethodSignature);
 
         udtQueryMethods.ForEach(m => TraceFns.WriteLine(
           String.Format("Probed for service provider query methods and found {0}", m.Method.Name)
@@ -143,6 +143,7 @@ namespace FensaFen.EntityModel.Edm {
 
         // ToDictionary requires one group per save type, and grouping guarantees that.
         __udtSaveMethodMap = udtSaveMethodGroups.ToDictionary(smg => smg.SaveType);
+        __udtQueryMethodMap = udtQueryMethodMap;
       }
     }
     private static List<MethodInfo> GetClientAccessMethods(IEnumerable<Assembly> probeAssemblyNames) {
