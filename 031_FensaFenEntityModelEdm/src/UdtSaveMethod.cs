@@ -33,11 +33,12 @@ namespace FensaFen.EntityModel.Edm {
     protected Action<object, object[]> ExecuteAction { get; private set; }
     
     /// <summary>
-    /// Returns null unless the method has exactly one parameter of class type. SingleOrDefault
-    /// returns null for zero parameters and throws for more than one.
+    /// Returns null unless the method has exactly one parameter of class type. Zero parameters
+    /// and more than one both yield null.
     /// </summary>
     protected static Type GetSingleParameterType(MethodInfo method) {
-      var pi = method.GetParameters().SingleOrDefault();
+      var pis = method.GetParameters();
+      var pi = pis.Length == 1 ? pis[0] : null;
       if (pi==null) return null;
       if ( ! pi.ParameterType.IsClass)  return null;
       return pi.ParameterType;
