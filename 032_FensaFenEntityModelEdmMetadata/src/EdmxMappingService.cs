@@ -61,9 +61,10 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     /// <param name="name">Name of the Enum Type ('.' fully qualified if necessary)</param>
     /// <returns>The CsdlEnumType XElement</returns>
     public XElement GetCsdlEnumType(string name) {
-      // Matches the Name attribute exactly, with no namespace trimming, and returns the first
+      // Trims any namespace qualifier, matches the Name attribute, and returns the first
       // match or null. An EnumType element with no Name attribute makes .Value throw.
-      var ele = _enumTypeElements.FirstOrDefault((e) => e.Attribute(XName.Get("Name")).Value == name);
+      var shortName = name.Substring(name.LastIndexOf('.') + 1);
+      var ele = _enumTypeElements.FirstOrDefault((e) => e.Attribute(XName.Get("Name")).Value == shortName);
       return ele;
     }
 
