@@ -77,7 +77,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
 
         // Note: don't include referenceSchemas, since we can't process errors for them.
         // This will only process the errors for the sourceFile
-        if (ProcessErrors(errors, sourcePath, e => { }))
+        if (ProcessErrors(errors, sourcePath, e => _errors.Add(e)))
           return new EdmItemCollection();
 
         return edmItemCollection;
