@@ -15,7 +15,9 @@ namespace FensaFen.EntityModel {
     }
 
     protected override void CloseChannelCore() {
-      ((PushClient)_pushClient).CloseChannel();
+      if (_pushClient != null) {
+        ((PushClient)_pushClient).CloseChannel();
+      }
     }
 
     private INotificationService _pushClient;
