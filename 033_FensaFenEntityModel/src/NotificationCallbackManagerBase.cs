@@ -23,8 +23,8 @@ namespace FensaFen.EntityModel {
       IsRemoteServer = !String.IsNullOrEmpty(serviceUri);
       EntityServerUri = serviceUri;
       // OnNotify posts client callbacks here, so subscribers run on the thread that built the
-      // manager, which is the UI thread when it is built there.
-      _synchronizationContext = SynchronizationContext.Current;
+      // manager, which is the UI thread when it is built there, or on the thread pool otherwise.
+      _synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
     }
 
     public void Dispose() {
@@ -101,9 +101,16 @@ namespace FensaFen.EntityModel {
     /// </summary>
     public void OnNotify(object userToken, params object[] serverArgs) {
       SubscribeWorkState state = null;
-      if (_callbackList.TryGetValue(userToken, out state)) {
-        state.ServiceArgs = serverArgs;
-        _synchronizationContext.Post(NotifyPostCallback, state);
+      bool found;
+      lock (_lock)
+        found = _callbackList.TryGetValue(userToken, out state);
+      if (found) {
+        _synchronizationContext.Post(s => {
+          lock (state) {
+            state.ServiceArgs = serverArgs;
+            NotifyPostCallback(state);
+          }
+        }, null);
       }
     }
 
