@@ -139,12 +139,16 @@ namespace FensaFen.EntityModel.Server {
           throw new FensaFenException("POCO Save error: Unable to locate save methods (using Poco conventions) for type: " + wrapperGroup.Key.FullName);
 
         // Get instance
-        var className = udtSaveMethodGroup.UdtInsertMethod.Method.ReflectedType;
+        var className = udtSaveMethodGroup.UdtInsertMethod != null ? udtSaveMethodGroup.UdtInsertMethod.Method.ReflectedType
+          : udtSaveMethodGroup.UdtUpdateMethod != null ? udtSaveMethodGroup.UdtUpdateMethod.Method.ReflectedType
+          : udtSaveMethodGroup.UdtDeleteMethod.Method.ReflectedType;
         // One instance per declaring class, so types whose save methods share a class share one
         // object for the whole save.
         object instance;
         if (!instanceMap.TryGetValue(className, out instance)) {
-          instance = udtSaveMethodGroup.UdtInsertMethod.InstanceCtor();
+          instance = udtSaveMethodGroup.UdtInsertMethod != null ? udtSaveMethodGroup.UdtInsertMethod.InstanceCtor()
+            : udtSaveMethodGroup.UdtUpdateMethod != null ? udtSaveMethodGroup.UdtUpdateMethod.InstanceCtor()
+            : udtSaveMethodGroup.UdtDeleteMethod.InstanceCtor();
           instanceMap.Add(className, instance);
         }
 
