@@ -39,7 +39,7 @@ namespace FensaFen.EntityModel.Server {
       if (!OnExecuteSave()) {
         return false;
       }
-      return ( _workState.Exception != null);
+      return ( _workState.Exception == null);
     }
 
 
