@@ -263,9 +263,13 @@ namespace FensaFen.EntityModel.Server
       }
 
       // get the server method info
-      ServerMethodInfo methodInfo = GetServerMethodInfo(del);
-      RegisterUser(methodInfo, sessionBundle, workstate.ServiceCallback, 
-        workstate.UserToken, workstate.ClientArgs);
+      ServerMethodInfo methodInfo;
+      lock (((System.Collections.ICollection)_serviceList).SyncRoot)
+      {
+        methodInfo = GetServerMethodInfo(del);
+        RegisterUser(methodInfo, sessionBundle, workstate.ServiceCallback, 
+          workstate.UserToken, workstate.ClientArgs);
+      }
 
       lock (methodInfo)
       {
@@ -313,7 +317,10 @@ namespace FensaFen.EntityModel.Server
     public void Send(Guid serviceKey, params object[] serverArgs)
     {
       ServerMethodInfo delInfo = null;
-      if (!_serviceList.TryGetValue(serviceKey, out delInfo)) return;
+      lock (((System.Collections.ICollection)_serviceList).SyncRoot)
+      {
+        if (!_serviceList.TryGetValue(serviceKey, out delInfo)) return;
+      }
 
       List<SubscriberCallbackInfo> subList = delInfo.SubscriberList;
       lock (((System.Collections.ICollection)subList).SyncRoot)
@@ -469,9 +476,12 @@ namespace FensaFen.EntityModel.Server
         {
           return;
         }
-        subInfo = methodInfo.FindSubscriber(callback, userToken);
-        if (subInfo == null) return;
-        methodInfo.SubscriberList.Remove(subInfo); 
+        lock (((System.Collections.ICollection)methodInfo.SubscriberList).SyncRoot)
+        {
+          subInfo = methodInfo.FindSubscriber(callback, userToken);
+          if (subInfo == null) return;
+          methodInfo.SubscriberList.Remove(subInfo); 
+        }
 
         lock (((System.Collections.ICollection)_callbackList).SyncRoot)
         {
@@ -498,14 +508,16 @@ namespace FensaFen.EntityModel.Server
 
     private void StopService(Guid serviceKey)
     {
+      ServerMethodInfo delInfo = null;
       lock (((System.Collections.ICollection)_serviceList).SyncRoot)
       {
-        ServerMethodInfo delInfo = null;
         if (!_serviceList.TryGetValue(serviceKey, out delInfo)) return;
+        if (delInfo.SubscriberList.Count > 0) return;
 
-        delInfo.ThreadHelper.StopThread();
-
+        _serviceList.Remove(serviceKey);
       }
+      delInfo.ThreadHelper.NotificationThreadCompleted -= NotificationThreadCompleted;
+      delInfo.ThreadHelper.StopThread();
     }
 
     private void AsyncNotify(INotificationServiceCallback callback, 
