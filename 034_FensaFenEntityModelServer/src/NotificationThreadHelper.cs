@@ -90,8 +90,15 @@ namespace FensaFen.EntityModel.Server
     {
       TraceFns.WriteLine(mServerDelegate.Method.Name + " is starting on thread "
         + Thread.CurrentThread.ManagedThreadId.ToString()); 
-      mServerDelegate.Invoke(mServiceId, mManager, mEntityManager);
-      TraceFns.WriteLine(mServerDelegate.Method.Name + " has completed");
+      try
+      {
+        mServerDelegate.Invoke(mServiceId, mManager, mEntityManager);
+        TraceFns.WriteLine(mServerDelegate.Method.Name + " has completed");
+      }
+      catch (Exception ex)
+      {
+        TraceFns.WriteLine("Error in " + mServerDelegate.Method.Name + ": " + ex.ToString());
+      }
       mIsStopping = true;
       OnNotificationThreadCompleted(new NotificationThreadCompletedEventArgs(mServiceId));
     }
