@@ -102,10 +102,16 @@ namespace FensaFen.EntityModel.Server {
             return new ServiceNameInfo { EntityServerName = host.BaseAddresses.First().AbsolutePath };
           }
 
+          // A stale non-opened host is dropped from the map so the new host can be stored.
+          if (host != null) {
+            host.Abort();
+            _entityServerHostMap.Remove(hostKey);
+          }
+
           // Not in map. Create a new EntityServer service.
           host = EntityServerController.Start(dataSourceExtension, compositionContextName, serverKey);
-          // UpdateMap never overwrites an existing key, so a stale non-opened host keeps its entry
-          // and the new host is returned but not stored.
+          // UpdateMap never overwrites an existing key; the stale entry was removed above, so the
+          // new host is stored.
           UpdateMap(hostKey, host);
 
           return new ServiceNameInfo { EntityServerName = host.BaseAddresses.First().AbsolutePath };
