@@ -81,7 +81,8 @@ namespace FensaFen.Persistence
              out pResponseStream);
       // The response is compressed after the rest of the chain has written it. The status from the
       // next sink is returned unchanged.
-      pResponseStream = Compression.Compress(pResponseStream);
+      if (pResponseStream != null)
+        pResponseStream = Compression.Compress(pResponseStream);
       // The client sink decompresses only responses marked as binary; Mono's binary formatter sink
       // leaves the mark out, so it is set here for the compressed payload.
       if (pResponseHeaders != null) pResponseHeaders["Content-Type"] = "application/octet-stream";
