@@ -173,8 +173,8 @@ namespace FensaFen.Persistence
 
     private static string FormatValue(bool pValue)
     {
-      // Booleans are written as 1 and 0.
-      return pValue ? "1" : "0";
+      // Booleans are written as true and false.
+      return pValue ? "true" : "false";
     }
 
     private static string FormatValue(EntityColumn pColumn)
