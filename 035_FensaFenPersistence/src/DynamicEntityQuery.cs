@@ -111,14 +111,15 @@ namespace FensaFen.Persistence {
       List<EntityTypeInfo> typeInfoList = new List<EntityTypeInfo>();
       // The only constructor used by Adapt wraps a dynamic type, so here the list holds one entry.
       // The receiver rebuilds types from it before resolving entityTypeName.
-      if (typeof(DynamicEntity).IsAssignableFrom(mEntityType)) {
-        EntityTypeInfo typeInfo = EntityTypeInfo.GetByType(mEntityType); ;
+      Type entityType = mEntityType ?? mQuery.EntityType;
+      if (typeof(DynamicEntity).IsAssignableFrom(entityType)) {
+        EntityTypeInfo typeInfo = EntityTypeInfo.GetByType(entityType); ;
         typeInfoList.Add(typeInfo);
       } 
 
       typeInfoList.TrimExcess();
 
-      string entityTypeName = mEntityType.AssemblyQualifiedName;
+      string entityTypeName = entityType.AssemblyQualifiedName;
 
       pInfo.AddValue("typeInfoList", typeInfoList);
       pInfo.AddValue("entityTypeName", entityTypeName);
