@@ -81,7 +81,7 @@ namespace FensaFen.Persistence {
     protected override DataRow NewRowFromBuilder(DataRowBuilder pRowBuilder) {
 
       // The row type must have a constructor taking a DataRowBuilder and must derive from DataRow.
-      object row =  Activator.CreateInstance(mRowType, pRowBuilder);
+      object row =  Activator.CreateInstance(GetRowType(), pRowBuilder);
       return (DataRow)row;
     }
 
