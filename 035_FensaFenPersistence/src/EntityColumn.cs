@@ -90,8 +90,10 @@ namespace FensaFen.Persistence {
     /// <returns>EntityColumns associated with this type</returns>
     public static ReadOnlyCollection<EntityColumn> GetEntityColumns(Type pEntityType) {
       ReadOnlyCollection<EntityColumn> entityColumns;
-      if (msEntityColumnsMap.TryGetValue(pEntityType, out entityColumns)) {
-        return entityColumns;
+      lock (msLockObject) {
+        if (msEntityColumnsMap.TryGetValue(pEntityType, out entityColumns)) {
+          return entityColumns;
+        }
       }
 
       List<EntityColumn> columns = new List<EntityColumn>();
