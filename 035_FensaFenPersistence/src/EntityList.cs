@@ -56,7 +56,7 @@ namespace FensaFen.Persistence {
     /// Internal Usage.
     /// </summary>
     public void InitializeRelationConstraint(Entity pParentEntity, EntityRelation pEntityRelation, bool pRefresh) {
-      if (!pParentEntity.GetType().IsAssignableFrom(pEntityRelation.ParentType)) {
+      if (!pEntityRelation.ParentType.IsAssignableFrom(pParentEntity.GetType())) {
         throw new InvalidOperationException("The type of 'pParentEntity' does not match the Parent type of 'pEntityRelation'");
       }
       if (!typeof(T).IsAssignableFrom(pEntityRelation.ChildType)) {
