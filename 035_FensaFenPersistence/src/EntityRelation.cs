@@ -92,9 +92,7 @@ namespace FensaFen.Persistence {
     /// <param name="pCreateConstraint">If true a DataConstraint is created for this relationship</param>
     /// <param name="pRelationName">The relation name</param>
     public EntityRelation(IList pParentColumns, IList pChildColumns, bool pCreateConstraint, string pRelationName) {
-      // Unlike the array overload, this copies the lists into new arrays. It never calls
-      // UpdateColumnMap, so relations built through this overload never appear in
-      // GetRelatedColumns.
+      // Unlike the array overload, this copies the lists into new arrays.
       int first = pParentColumns.Count;
       mParentColumns = new EntityColumn[first];
       mChildColumns = new EntityColumn[pChildColumns.Count];
@@ -104,6 +102,7 @@ namespace FensaFen.Persistence {
       mRelationName = pRelationName;
       UpdateRelationMap(ChildType);
       UpdateRelationMap(ParentType);
+      UpdateColumnMap();
     }
 
     /// <summary>
