@@ -29,6 +29,7 @@ namespace FensaFen.Persistence
     private Dictionary<Type, List<EntityRelation>> mRelationMap = new Dictionary<Type, List<EntityRelation>>();
     private Dictionary<EntityColumn, List<EntityColumn>> mColumnMap = new Dictionary<EntityColumn, List<EntityColumn>>();
     private List<Assembly> mEntityAssemblies = new List<Assembly>();
+    private List<Assembly> mInitializedAssemblies = new List<Assembly>();
 
     #region Ctor
 
@@ -45,7 +46,7 @@ namespace FensaFen.Persistence
     {
       // Only a quick check: two threads can both pass it before the assembly is recorded, so the
       // core method checks again before invoking.
-      if (EntityAssembliesContains(pAssembly)) return;
+      if (InitializedAssembliesContains(pAssembly)) return;
       InitializeEntityRelationsCore(pAssembly);
     }
 
@@ -113,6 +114,20 @@ namespace FensaFen.Persistence
       }
     }
 
+    private bool InitializedAssembliesContains(Assembly asm) {
+      lock (_lock) {
+        return mInitializedAssemblies.Contains(asm);
+      }
+    }
+
+    private bool MarkInitialized(Assembly asm) {
+      lock (_lock) {
+        if (mInitializedAssemblies.Contains(asm)) return false;
+        mInitializedAssemblies.Add(asm);
+        return true;
+      }
+    }
+
     /// <summary>
     /// Retrieves a list of columns related to the supplied column.
     /// </summary>
@@ -161,8 +176,8 @@ namespace FensaFen.Persistence
 
     private void UpdateRelationMap(Type pEntityType, EntityRelation relation)
     {
-      // An assembly is recorded as initialized as soon as any relation touching one of its types
-      // is added, not only when its Initialize has run.
+      // An assembly is listed in EntityAssemblies as soon as any relation touching one of its types
+      // is added; this does not mark its Initialize as run.
       if (!mEntityAssemblies.Contains(pEntityType.Assembly))
         mEntityAssemblies.Add(pEntityType.Assembly);
 
@@ -220,10 +235,9 @@ namespace FensaFen.Persistence
       }
       try
       {
-        // Initialize may already have run, because relations built by another caller add their
-        // types' assemblies in UpdateRelationMap; this skips a second run once the assembly is
-        // recorded.
-        if (EntityAssembliesContains(pAssembly))
+        // Another caller may already have run Initialize for this assembly; this skips a second
+        // run once the assembly is marked as initialized.
+        if (!MarkInitialized(pAssembly))
           return;
         mi.Invoke(null, new object[] { });
       }
