@@ -181,7 +181,7 @@ namespace FensaFen.Persistence {
             WriteRelationEntity(pWriter, pEntity, pi);
           }else {
             pWriter.WriteAttributeString("nil", "http://www.w3.org/2001/XMLSchema-instance", "true");
-            pWriter.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "tns:" + pi.Name);
+            pWriter.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "tns:" + GetRelatedTypeName(pi).Name);
           }
         } else {
           pWriter.WriteStartElement(pi.Name, EntitySerializationHelper.ThisNamespace);
@@ -300,7 +300,7 @@ namespace FensaFen.Persistence {
         }
         else {
           dc.ColumnName = pi.Name;
-          dc.DataType = pi.PropertyType;
+          dc.DataType = Util.TypeFns.GetTypeUnderlyingNullableType(pi.PropertyType);
         }
         table.Columns.Add(dc);
       }
@@ -349,7 +349,7 @@ namespace FensaFen.Persistence {
         }
       }else if (typeof(Entity).IsAssignableFrom(pi.PropertyType)) {
         Entity relatedEntity = pi.GetValue(pEntity, null) as Entity;
-        CreateDataRow(pDataSet, relatedEntity);
+        if (relatedEntity != null) CreateDataRow(pDataSet, relatedEntity);
       }
     }
 
