@@ -15,6 +15,8 @@ namespace FensaFen.Persistence
       new Stack<EntitySubquery>();
     private Stack<EntitySubquery> mSubqueriesWithNotStack =
       new Stack<EntitySubquery>();
+    // for each operand that returned true, the number of un-negated subqueries it contains.
+    private Stack<int> mPendingCountStack = new Stack<int>();
 
     /// <summary>
     /// Constructs an EntitySubqueryProcessor and has it process the specified query.
@@ -68,6 +70,7 @@ namespace FensaFen.Persistence
       // Every subquery is first pushed as un-negated; an enclosing NOT moves it later. Returning
       // true tells the parent operator that a subquery sits directly below it.
       mSubqueriesWithoutNotStack.Push(pSubquery);
+      mPendingCountStack.Push(1);
       return true;
     }
 
@@ -82,6 +85,8 @@ namespace FensaFen.Persistence
                                       bool pArg2) {
       // The result is true when either operand contains a subquery that has not already been moved
       // under a NOT.
+      int lCount = (pArg2 ? mPendingCountStack.Pop() : 0) + (pArg1 ? mPendingCountStack.Pop() : 0);
+      if (lCount > 0) mPendingCountStack.Push(lCount);
       return pArg1 || pArg2;
     }
 
@@ -98,9 +103,11 @@ namespace FensaFen.Persistence
       // if there is a parent with a NOT, then move things around
       // to the "new" stack and return false.
       if (pArg1 && pBoolOp.Equals(EntityBooleanOp.Not)) {
-        // Only the most recently pushed subquery is moved, which assumes the NOT operand produced
-        // that subquery. Returning false stops an outer NOT from moving it a second time.
-        mSubqueriesWithNotStack.Push(mSubqueriesWithoutNotStack.Pop());
+        // All un-negated subqueries produced by the NOT operand are moved. Returning false stops
+        // an outer NOT from moving them a second time.
+        int lCount = mPendingCountStack.Pop();
+        for (int i = 0; i < lCount; i++)
+          mSubqueriesWithNotStack.Push(mSubqueriesWithoutNotStack.Pop());
         return false;
       }
       // Other unary operators, or a NOT over an operand with no pending subquery, pass the flag
