@@ -312,7 +312,9 @@ namespace FensaFen.Persistence {
     /// </summary>
     /// <returns>IEnumerator to walk the collection.</returns>
     public static IEnumerable<EntityTypeInfo> GetAllDynamicTypes() {
-      return msTypeInfoMap.Values;
+      lock (msTypeInfoMap) {
+        return new List<EntityTypeInfo>(msDynamicTypeInfoMap.Values);
+      }
     }
 
     /// <summary>
