@@ -34,9 +34,12 @@ namespace FensaFen.Persistence {
           IIdGenerator hIdGen = (IIdGenerator)Activator.CreateInstance(implementorType);
           if (hIdGen.IsApplicable(pDataSourceKey)) {
             // When several generators apply, the last one found of each kind wins.
-            identityIdGenerator = hIdGen as IIdentityIdGenerator;
+            IIdentityIdGenerator hIdentityIdGen = hIdGen as IIdentityIdGenerator;
             // Identity generators are kept apart so they can be layered over a plain generator.
-            if (identityIdGenerator != null) continue;
+            if (hIdentityIdGen != null) {
+              identityIdGenerator = hIdentityIdGen;
+              continue;
+            }
 
             idGen = hIdGen;
           }
