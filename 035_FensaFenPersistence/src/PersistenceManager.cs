@@ -1724,8 +1724,8 @@ namespace FensaFen.Persistence {
             sourceValues = sourceRow.ItemArray;
           } else {
             // A deleted row has no current values, so values are read from the Original version.
-            // The array is one shorter than the column count, which leaves the last column unset.
-            sourceValues = new object[pSourceTable.Columns.Count - 1];
+            // The array has one entry per column, so every column is copied.
+            sourceValues = new object[pSourceTable.Columns.Count];
             for (int i = 0; i < sourceValues.Length; i++) {
               sourceValues[i] = sourceRow[i, DataRowVersion.Original];
             }
@@ -2508,8 +2508,8 @@ namespace FensaFen.Persistence {
     /// <param name="pChildEntity">The child entity</param>
     /// <param name="pEntityRelation">The relationship to check</param>
     public bool AreRelated(Entity pParentEntity, Entity pChildEntity, EntityRelation pEntityRelation) {
-      object[] lParentValues = pParentEntity.GetColumnValues(pEntityRelation.ChildColumns);
-      object[] lChildValues = pChildEntity.GetColumnValues(pEntityRelation.ParentColumns);
+      object[] lParentValues = pParentEntity.GetColumnValues(pEntityRelation.ParentColumns);
+      object[] lChildValues = pChildEntity.GetColumnValues(pEntityRelation.ChildColumns);
       return CollectionFns.Equals((ICollection)lParentValues, (ICollection)lChildValues);
     }
 
@@ -4740,7 +4740,11 @@ namespace FensaFen.Persistence {
 
       // The prototype is updated and marked initialized first, so later managers and tables built
       // from it skip the schema query.
-      foreach (EntityTable et in XFetchDataSet(query).Tables) {
+      DataSet lSchemaDataSet = XFetchDataSet(query);
+      if (lSchemaDataSet == null) {
+        return;
+      }
+      foreach (EntityTable et in lSchemaDataSet.Tables) {
         et.IsSchemaInitialized = true;
         EntityTypeInfo.SetPrototypeTable(et, DataSourceExtension);
         et.CaseSensitive = CaseSensitive;
