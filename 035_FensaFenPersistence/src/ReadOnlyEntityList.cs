@@ -310,9 +310,8 @@ namespace FensaFen.Persistence {
     /// Sorts the list using the specified <see cref="PropertyDescriptor"/> and <see cref="ListSortDirection"/>.
     /// </summary>
     public void ApplySort(PropertyDescriptor pProperty, ListSortDirection pDirection, bool pKeepListSorted) {
-      // The keep-sorted flag is not passed on; this overload sorts the same way as the
-      // two-argument IBindingList.ApplySort.
-      InnerList.ApplySort(pProperty, pDirection);
+      // The keep-sorted flag is passed on, so the inner list can keep its order as items are added.
+      InnerList.ApplySort(pProperty, pDirection, pKeepListSorted);
     }
 
     /// <summary>
