@@ -282,7 +282,7 @@ namespace FensaFen.Persistence
 			{
 				OrderedEntityTypes.AddRange(pTypes);
 			}
-			orderedTableNames = null;
+			orderedTableNames = new List<string>();
 		}
 
 		private void SetTypesExcludedFromPostSaveRefetch(IList<Type> pTypes)
