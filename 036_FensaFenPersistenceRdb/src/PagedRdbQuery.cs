@@ -320,8 +320,8 @@ namespace FensaFen.Persistence.Rdb {
         return rows;
       //The following two cases determine that we have the last page
       if (rows.Length == 0 || ((rows.Length == 1) && this.PagesShouldOverlap)) {
-        mLastPage = mCurrentPage; //This page is last
-        // We have just learned that this page is the last, so drop the reference values
+        mLastPage = Math.Max(0, mCurrentPage - 1); //The previous page is last
+        // We have just learned that the previous page is the last, so drop the reference values
         if (mPageRefValues.Count > 0)
           mPageRefValues.RemoveAt(mPageRefValues.Count - 1);
         return rows;
