@@ -48,7 +48,7 @@ namespace FensaFen.Persistence.Rdb {
         switch (product) {
           case DatabaseProduct.SqlServer:
             string topClause = String.Format(" TOP {0} ", pQuery.Top);
-            rawSql = @"select " + topClause + disitnctClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause;
+            rawSql = @"select " + disitnctClause + topClause + pQuery.ColumnNames + " from " + pQuery.TableName + whereClause + orderByClause;
             break;
           case DatabaseProduct.Oracle:
             string rowNumClause = String.Format(" ROWNUM <= {0} ", pQuery.Top);
