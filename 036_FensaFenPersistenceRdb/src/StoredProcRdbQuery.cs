@@ -118,6 +118,7 @@ namespace FensaFen.Persistence.Rdb {
               if (!hasSubscriberIdInjected) {
                   String msg = "Security Issue in StoredProcRdbQuery.UpdateDbCommand! SubscriberId injection failed for " + this.mParentQuery.EntityType.FullName;
                   Log.Error(msg);
+                  throw new FensaFenException(msg);
               }
               break;
 
@@ -128,6 +129,7 @@ namespace FensaFen.Persistence.Rdb {
               if (!hasCompanyIdInjected) {
                 String msg = "Security Issue in StoredProcRdbQuery.UpdateDbCommand! SubscriberCompanyId injection failed for " + this.mParentQuery.EntityType.FullName;
                 Log.Error(msg);
+                throw new FensaFenException(msg);
               }
               break;
           default: {
