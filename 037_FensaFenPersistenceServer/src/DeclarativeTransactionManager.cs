@@ -15,8 +15,8 @@ namespace FensaFen.Persistence.Server {
   public class DeclarativeTransactionManager : ServicedComponent, ITransactionManager {
 
     /// <summary>
-    /// This is set once per instance. Because instances are pooled, a reused instance keeps the
-    /// session it was constructed with.
+    /// This is set once per instance. Instances are not returned to the pool, so each instance
+    /// serves only the session it was constructed with.
     /// </summary>
     Garvinex.Server.SessionManagement.Session mGarvinexSession = null;
 
@@ -29,10 +29,10 @@ namespace FensaFen.Persistence.Server {
 
     /// <summary>
     /// Called by COM+/DTC when determining whether this object should be pooled.
-    /// Overridden to return <c>true</c>.
+    /// Overridden to return <c>false</c>.
     /// </summary>
     protected override bool CanBePooled() {
-      return true;
+      return false;
     }
 
     /// <summary>
@@ -47,7 +47,7 @@ namespace FensaFen.Persistence.Server {
     /// <returns>An instance of the DataSet, with the returned changes (if any).</returns>
     public DataSet Save(PersistenceServer pServer, DataSet pDataSet, SaveOptions pSaveOptions,
         DataSourceResolver pDataSourceResolver) {
-      // Deactivating on return sends the object back to the pool after each call, and this makes
+      // Deactivating on return releases the object after each call, and this makes
       // the transaction vote below take effect at the end of the call.
       ContextUtil.DeactivateOnReturn = true;
       // The vote starts as Abort, so an exception thrown from helper.Save leaves the transaction
