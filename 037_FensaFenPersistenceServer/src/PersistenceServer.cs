@@ -195,7 +195,7 @@ namespace FensaFen.Persistence.Server {
         // The session is disposed on every exit, including the early schema return and exceptions.
         using (var session = Garvinex.Server.SessionManagement.Session.GetSession(pSessionBundle.SessionId, realQuery.EntityType, GetType(), "Fetch")) {
 
-          if (session.SubscriberCompanyId == Guid.Empty) {
+          if (session.SubscriberCompanyId == Guid.Empty && Debugger.IsAttached) {
             Debugger.Break();
           }
 
