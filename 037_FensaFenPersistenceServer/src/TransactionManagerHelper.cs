@@ -601,8 +601,9 @@ namespace FensaFen.Persistence.Server
                     {
                         // this is delete of concurreny exception exception
                         // row wasn't found because it doesn't exist
-                        // so just accept the changes
+                        // so just accept the changes and carry on with the remaining deletes
                         exc.Row.AcceptChanges();
+                        ContinueDeletes(pTable, adapter, provider, sourceChanges);
                         return;
                     }
                     // it is a legitimate concurrency exception, merge and rethrow
@@ -669,6 +670,44 @@ namespace FensaFen.Persistence.Server
                     }
                 }
                 throw new PersistenceIdentityInsertException("Identity insert failed.", exc);
+            }
+        }
+
+        // deletes the rows still pending after a row no longer in the database was accepted
+        private void ContinueDeletes (EntityTable pTable, IDataAdapter pAdapter, IAdapterProvider pProvider, DataTable pChanges)
+        {
+            try
+            {
+                pAdapter.Update(pChanges.DataSet);
+            }
+            catch (DBConcurrencyException exc)
+            {
+                Log.Error("Error encountered processing " + pTable.TableName, exc);
+                if (exc.Row.RowState == DataRowState.Deleted)
+                {
+                    DataTable postUpdateReadOnlyCell = exc.Row.Table.Clone();
+                    DataTable refetchSourceCell = postUpdateReadOnlyCell.Clone();
+                    refetchSourceCell.ImportRow(exc.Row);
+                    pProvider.Refetch(pAdapter, refetchSourceCell, postUpdateReadOnlyCell);
+                    if (postUpdateReadOnlyCell.Rows.Count == 0)
+                    {
+                        exc.Row.AcceptChanges();
+                        ContinueDeletes(pTable, pAdapter, pProvider, pChanges);
+                        return;
+                    }
+                }
+                MergeErrors(pChanges, pTable);
+                throw;
+            }
+
+            MergeErrors(pChanges, pTable);
+            foreach (DataRow row in new IterIsolate(pTable.Rows))
+            {
+                if (row.RowState == DataRowState.Deleted
+                    && string.IsNullOrEmpty(row.RowError))
+                {
+                    row.AcceptChanges();
+                }
             }
         }
 
