@@ -55,12 +55,13 @@ namespace FensaFen.Rdb {
       : this(pName, pDbType) { Size = pSize; }
 
     /// <summary>
-    /// ProviderSpecificDbType is not copied, so the copy falls back to its DbType.
+    /// ProviderSpecificDbType is copied along with DbType.
     /// </summary>
     public RdbParameter(RdbParameter pParameter) {
       ParameterName = pParameter.ParameterName;
       IsNullable = pParameter.IsNullable;
       DbType = pParameter.DbType;
+      ProviderSpecificDbType = pParameter.ProviderSpecificDbType;
       Direction = pParameter.Direction;
       ((IDbDataParameter)this).Precision = ((IDbDataParameter)pParameter).Precision;
       ((IDbDataParameter)this).Scale = ((IDbDataParameter)pParameter).Scale;
