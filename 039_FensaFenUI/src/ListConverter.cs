@@ -441,9 +441,9 @@ namespace FensaFen.UI
       }
 
       ValidateRequiredField(value);
-      // Mapping is attempted only when the requested type can be stored in the value member's
+      // Mapping is attempted only when the value member's type can be stored in the requested
       // type. Otherwise the input is returned as given.
-      if (mValueAdapter.GetPropertyType().IsAssignableFrom(desiredType))
+      if (desiredType.IsAssignableFrom(mValueAdapter.GetPropertyType()))
       {
         // loop through underlying list to see if we can match the DisplayPropertyAdapter for this displayed value
         // can't match on property value because that does not have to be unique, at least not with the PropertyAdapter
