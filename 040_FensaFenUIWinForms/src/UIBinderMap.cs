@@ -116,15 +116,15 @@ namespace FensaFen.UI.WinForms {
         return;
       } else {
         // Register the control's base types (without binders) at the front of mMap,
-        // stopping at the first one already present, then the control type itself.
+        // skipping any already present, then the control type itself.
         Type[] lBaseTypes = ReflectionFns.GetBaseTypes(lBinder.ControlType, typeof(Control));
         Array.Reverse(lBaseTypes);
 
         // Base types with no binder are added as null placeholders so their position is fixed
-        // before any binder for them arrives. The loop stops at the first one already present.
+        // before any binder for them arrives. Any one already present is skipped.
         foreach (Type tControlType in lBaseTypes)
         {
-          if (mMap.ContainsKey(tControlType)) break;
+          if (mMap.ContainsKey(tControlType)) continue;
           mMap.Insert(0, tControlType, null);
         }
 
