@@ -327,8 +327,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       }
 
       GridControl gridControl = mColumnView.GridControl;
-      // Reassigned only when different, to avoid a needless rebind of the grid.
-      if (gridControl.DataSource != BindingSource) {
+      // Reassigned only when different, to avoid a needless rebind of the grid; a detail view
+      // gets its rows from the master relation and leaves the shared grid's data source alone.
+      if (!IsDetailView(mColumnView) && gridControl.DataSource != BindingSource) {
         gridControl.DataSource = BindingSource;
       }
 
