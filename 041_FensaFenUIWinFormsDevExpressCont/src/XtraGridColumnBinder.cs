@@ -38,8 +38,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       // From here on work with the editor actually attached to the column, which may be the one
       // that was already there.
       columnEdit = pColumn.ColumnEdit;
-      // ReadOnly and Enabled are read before SetEditorProperties runs in BindColumn, so on a first
-      // bind they reflect the item's previous state, not this converter's editability.
+      // Editability is applied to the item first, so ReadOnly and Enabled reflect this
+      // converter's editability.
+      SetControlEditability(columnEdit, converter.Editability);
       pColumn.OptionsColumn.ReadOnly = columnEdit.ReadOnly;
       pColumn.OptionsColumn.AllowFocus = columnEdit.Enabled;
       // This overrides the AllowFocus value set just above: focus depends only on whether the
