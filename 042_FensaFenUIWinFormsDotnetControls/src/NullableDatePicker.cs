@@ -337,7 +337,9 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     /// <param name="pSender"></param>
     /// <param name="pArgs"></param>
 		private void CalendarLocationChangedHandler(object pSender, EventArgs pArgs) {
-      HideCalendar();
+      if (MonthCalendarForm.Visible) {
+        HideCalendar();
+      } // if
     } // CalendarLocationChangedHandler
 
 
