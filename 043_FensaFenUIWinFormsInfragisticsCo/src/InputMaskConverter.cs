@@ -232,28 +232,27 @@ using Infragistics.Win.UltraWinEditors;
 			if (pDataType == typeof(Char)) {
 				return "a";
 			} else if (pDataType == typeof(Byte)) {
-				return "###";
+				return "##0";
 			} else if (pDataType == typeof(SByte)) {
-				return "###";
+				return "##0";
 			} else if (pDataType == typeof(Int16)) {
-				// With "#" placeholders a zero formats as an empty string, and values longer than
-				// the pattern still print all their digits: 1234567 under "#,###" gives
+				// The trailing "0" placeholder makes a zero format as "0", and values longer than
+				// the pattern still print all their digits: 1234567 under "#,##0" gives
 				// "1,234,567".
-				return "#,###";
+				return "#,##0";
 			} else if (pDataType == typeof(Int32)) {
-				return "###,###,###";
+				return "###,###,##0";
 			} else if (pDataType == typeof(Int64)) {
-				return "###,###,###,###,###,###";
+				return "###,###,###,###,###,##0";
 			} else if (pDataType == typeof(Decimal)) {
-				return "###,###,###,###,###,###.####";
+				return "###,###,###,###,###,##0.####";
 			} else if (pDataType == typeof(Double)) {
-				return "###,###,###,###,###,###.####";
+				return "###,###,###,###,###,##0.####";
 			} else if (pDataType == typeof(Single)) {
-				return "###,###,###.##";
+				return "###,###,##0.##";
 			} else if (pDataType == typeof(DateTime)) {
-				// In .NET format strings "mm" means minutes, so this pattern prints the minute
-				// where the month would appear.
-				return "mm/dd/yyyy";
+				// In .NET format strings "MM" means month and "mm" means minutes.
+				return "MM/dd/yyyy";
 			} else if (pDataType == typeof(String)) {
 				return "a";
 			} else {
