@@ -423,7 +423,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     private void HideAllBoundColumnsIfNoDescriptors()
     {
       // Hide any pre-existing columns if there are no bound descriptors.
-      if (this.Descriptors.Count > 0) return;
+      if (mBindingDescriptorMap.Count > 0) return;
       if (this.AssociatedBand == null) return;
       foreach (var column in this.AssociatedBand.Columns)
       {
