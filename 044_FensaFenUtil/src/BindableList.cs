@@ -124,6 +124,9 @@ namespace FensaFen.Util {
         // Changing the flag drops the cached list. Switching to instance-specific builds a new
         // list at once, and switching back to global leaves it to be fetched lazily.
         if (mUsesGlobalPropertyDescriptors != value) {
+          if (mPropertyDescriptorList != null) {
+            mPropertyDescriptorList.ListChanged -= mWeakPropertyDescriptorListChangedHandler;
+          }
           mPropertyDescriptorList = null;
           mUsesGlobalPropertyDescriptors = value;
           if (!mUsesGlobalPropertyDescriptors) {
