@@ -136,7 +136,7 @@ namespace FensaFen.Util
           {
             // Reached only on a 304 reply. The local file is left as it is, and no exception
             // leaves the method.
-            Trace.Assert(hwr.LastModified < pLastWriteTime);
+            Trace.Assert(hwr.LastModified <= pLastWriteTime);
           }
           else
           {
@@ -316,6 +316,7 @@ namespace FensaFen.Util
       }
       catch (WebException ex)
       {
+        if (ex.Response != null) ex.Response.Close();
         // Only these statuses count as unreachable. Any other WebException, such as a 404 or 500,
         // still proves the server answered, so control falls through to true.
         if (ex.Status == WebExceptionStatus.NameResolutionFailure
