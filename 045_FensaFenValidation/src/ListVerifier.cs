@@ -37,10 +37,12 @@ namespace FensaFen.Validation {
     /// </summary>
     protected override void OnVerifierEngineAttach() {
 
-      // The message is replaced every time the verifier attaches, using the list-membership text
+      // When no message is configured, the list-membership text is used
       // with the display name as its one parameter.
-      ErrorMessageInfo.ErrorMessage = VerifierErrorMessageManager.VerifierInList;
-      ErrorMessageInfo.SetParameters(DisplayName);
+      if (string.IsNullOrEmpty(ErrorMessageInfo.ErrorMessage)) {
+        ErrorMessageInfo.ErrorMessage = VerifierErrorMessageManager.VerifierInList;
+        ErrorMessageInfo.SetParameters(DisplayName);
+      }
     }
 
     /// <summary>
