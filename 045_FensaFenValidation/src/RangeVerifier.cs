@@ -133,10 +133,9 @@ namespace FensaFen.Validation {
     /// <param name="verifierContext">The VerifierContext containing contexual information for the overall execution of the VerifierEngine.</param>
     /// <returns>A VerifierResult.</returns>
     protected override VerifierResult VerifyValue(object itemToVerify, object valueToVerify, TriggerContext triggerContext, VerifierContext verifierContext) {
-      // A null item passes; the value itself is not null here, because nulls were handled in
-      // Verify. A null value reaches this point only when ValidationAttribute-style handling
-      // returns null, which does not apply to this class.
-      if (itemToVerify == null) return new VerifierResult(true);
+      // A null value passes; whether a value is required is decided in Verify, so no
+      // conversion or range check applies to it here.
+      if (valueToVerify == null) return new VerifierResult(true);
       VerifierResult result;
       // The value is converted using the current thread culture, so string inputs parse according
       // to the user's locale; a value that cannot be converted throws, and Execute wraps the
