@@ -93,9 +93,9 @@ namespace FensaFen.Validation {
     /// <param name="verifierContext">The VerifierContext containing contexual information for the overall execution of the VerifierEngine.</param>
     /// <returns>The result of the verification process.</returns>
     protected override VerifierResult VerifyValue(object itemToVerify, object valueToVerify, TriggerContext triggerContext, VerifierContext verifierContext) {
-      // Only the type is passed as the validation context's object, with no instance and no
-      // service provider.
-      var vc = new ValidationContext(DeclaringType, null, null) {
+      // The instance being verified is passed as the validation context's object (the type when
+      // no instance is given), with no service provider.
+      var vc = new ValidationContext(itemToVerify ?? DeclaringType, null, null) {
         MemberName = PropertyName,
         DisplayName = DisplayName
       };
