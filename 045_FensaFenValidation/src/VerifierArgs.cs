@@ -293,10 +293,10 @@ namespace FensaFen.Validation {
       if (triggerLink == null) return;
       _triggerLinks.Remove(triggerLink);
       
-      // When the verifier is attached, the engine is notified with RegisterTrigger, the same call
-      // that AddTriggerLink uses.
+      // When the verifier is attached, the engine is notified with UnregisterTrigger, the
+      // counterpart of the RegisterTrigger call that AddTriggerLink uses.
       if ( Verifier != null && Verifier.VerifierEngine != null ) {
-        Verifier.VerifierEngine.RegisterTrigger(Verifier, triggerItem);
+        Verifier.VerifierEngine.UnregisterTrigger(Verifier, triggerItem);
       }
     }
 
