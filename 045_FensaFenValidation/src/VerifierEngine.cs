@@ -430,7 +430,7 @@ namespace FensaFen.Validation {
 
       // This reverses the type-list additions done in AddVerifier. The order inside each list is
       // kept, so the sorted state is not reset.
-      foreach (var type in _typeVerifiersMap.Keys) {
+      foreach (var type in _typeVerifiersMap.Keys.ToList()) {
         if (IsOrInheritsFrom(type, verifier.ApplicableType)) {
           var verifierList = this.GetAssociatedVerifiersBase(type, false);
           verifierList.Remove(verifier);
@@ -705,8 +705,8 @@ namespace FensaFen.Validation {
     // types must be inserted in order from base to more derived instances.
     private void UpdateInheritenceChain(Type type) {
       // A new type's list is built by scanning every registered verifier once for its applicable
-      // type and once for each trigger type. A verifier is added once per candidate type the new
-      // type inherits from, so it can appear in the list more than once.
+      // type and once for each trigger type. A verifier is added at most once, even when the new
+      // type inherits from several of its candidate types.
       if (!_typeVerifiersMap.ContainsKey(type)) {
         VerifierList verifierList = new VerifierList();
         foreach (var verifier in _verifiers) {
@@ -720,6 +720,7 @@ namespace FensaFen.Validation {
           foreach (Type candidateType in candidateTypes) {
             if (IsOrInheritsFrom(type, candidateType)) {
               verifierList.Add(verifier);
+              break;
             }
           }
         }
@@ -814,6 +815,7 @@ namespace FensaFen.Validation {
     public virtual void DiscoverVerifiers(Type type) {
       // The type is marked as discovered before any work is done. This ends the recursion when
       // AddVerifier calls back into discovery for the same type.
+      if (type == null) return;
       if (_discoveredTypes.Contains(type)) return;
       _discoveredTypes.Add(type);
       // Discovery stops at object, so its members are never scanned.
@@ -913,7 +915,7 @@ namespace FensaFen.Validation {
     /// May be used in conjunction with the <see cref="VerifiersChanged"/> event.
     /// </summary>
     protected internal virtual void UnregisterTrigger(Verifier verifier, TriggerItem trigger) {
-      foreach (var type in _typeVerifiersMap.Keys) {
+      foreach (var type in _typeVerifiersMap.Keys.ToList()) {
         Type s = trigger.Type;
         if (IsOrInheritsFrom(type, s)) {
           var ti = new TriggerItem(type, trigger.MemberName);
