@@ -93,16 +93,17 @@ namespace FensaFen.Validation {
       Object result = null;
       // Caches failures too: a type that cannot be created, such as one with no parameterless
       // constructor, is stored as null and never retried.
-      if (!__instanceMap.TryGetValue(type, out result)) {
-        try {
-          result = Activator.CreateInstance(type);
+      lock (__lock) {
+        if (!__instanceMap.TryGetValue(type, out result)) {
+          try {
+            result = Activator.CreateInstance(type);
+          }
+          catch {
+            result = null;
+          }
+          // __instanceMap is accessed only under __lock, so each type gets a single prototype.
+          __instanceMap[type] = result;
         }
-        catch {
-          result = null;
-        }
-        // __instanceMap is accessed without __lock, so concurrent first calls can create duplicate
-        // instances or corrupt the dictionary.
-        __instanceMap[type] = result;
       }
       return result;
     }
