@@ -146,7 +146,9 @@ namespace FensaFen.Verification {
       mTriggerItem = pTriggerItem;
       // The descriptor is captured and read on every GetTarget call, so the target reflects the
       // current value.
-      mTargetNavigator = (o) => pTriggerItemToTargetDescriptor.GetValue(o);
+      if (pTriggerItemToTargetDescriptor != null) {
+        mTargetNavigator = (o) => pTriggerItemToTargetDescriptor.GetValue(o);
+      }
       mReturnsMultipleTargets = pReturnsMultipleTargets;
     }
 
