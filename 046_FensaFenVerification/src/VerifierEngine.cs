@@ -1107,7 +1107,7 @@ namespace FensaFen.Verification
       }
 
       // Remove from types
-      foreach (Type type in mTypeVerifiersMap.Keys)
+      foreach (Type type in new IterIsolate(mTypeVerifiersMap.Keys))
       {
         if (IsOrInheritsFrom(type, pVerifier.ApplicableType))
         {
@@ -1155,7 +1155,7 @@ namespace FensaFen.Verification
     internal void UnregisterTrigger(Verifier pVerifier, TriggerItem pTrigger)
     {
       // Remove from type
-      foreach (Type type in mTypeVerifiersMap.Keys)
+      foreach (Type type in new IterIsolate(mTypeVerifiersMap.Keys))
       {
         Type triggerType = pTrigger.Type;
         if (IsOrInheritsFrom(type, triggerType))
