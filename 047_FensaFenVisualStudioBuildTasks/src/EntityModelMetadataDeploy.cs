@@ -79,7 +79,7 @@ namespace FensaFen.VisualStudio.Build.Tasks {
 
       this.WriteResourceFiles(modelList);
 
-      this.SetSilverlightLinks(modelList);
+      this.LinkedSilverlightProjects = this.SetSilverlightLinks(modelList).Select(p => (ITaskItem)new TaskItem(p)).ToArray();
 
       this.CleanOldFiles(modelList);
 
@@ -273,7 +273,7 @@ namespace FensaFen.VisualStudio.Build.Tasks {
                 if (!(ex is COMException || ex is ApplicationException || ex is IOException)) {
                   throw;
                 }
-                else if (i > 3) {
+                else if (i >= 3) {
                   throw;
                 }
                 Thread.Sleep(20);
