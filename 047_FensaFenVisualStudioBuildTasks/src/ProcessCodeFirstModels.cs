@@ -322,7 +322,7 @@ namespace FensaFen.VisualStudio.Build.Tasks
       var dcs = new DataContractSerializer(typeof(EntityModelMetadata),
         new Type[] { typeof(Core.TypeWrapper) },
         int.MaxValue, false, true, null);
-      XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings() { Indent = true });
+      XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings() { Indent = true, CloseOutput = true });
       try {
         dcs.WriteObject(writer, Metadata);
         writer.Flush();
