@@ -84,7 +84,8 @@ namespace FensaFen.VisualStudio.DTE {
 
     private static bool IsCompatibleAssemblyName(string assemblyName, string serverAssemblyNameRoot) {
       // Replace removes every occurrence, not just a prefix. For example, root "Shop" accepts
-      // "Shop" and "Shop.Client" but rejects "ShopClient". An empty root would make Replace throw.
+      // "Shop" and "Shop.Client" but rejects "ShopClient". An empty root accepts no name.
+      if (string.IsNullOrEmpty(serverAssemblyNameRoot)) return false;
       var remain = assemblyName.Replace(serverAssemblyNameRoot, "");
       return string.IsNullOrEmpty(remain) || remain.Substring(0, 1) == ".";
     }
