@@ -123,10 +123,9 @@ namespace FensaFen.VisualStudio.DTE {
         // An add element without a key or value attribute throws NullReferenceException.
         var key = e.Attribute("key").Value;
         if (key == "repositoryPath") {
-          var value = e.Attribute("value").Value;
+          var value = Path.Combine(Path.GetDirectoryName(configFile), e.Attribute("value").Value);
           // A repositoryPath that does not exist on disk is skipped and the search continues. A
-          // relative value is checked against the process's current directory, not the config
-          // file's location.
+          // relative value is resolved against the config file's location.
           if (Directory.Exists(value)) {
             return value;
           }
