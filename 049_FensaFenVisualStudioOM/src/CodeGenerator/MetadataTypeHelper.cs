@@ -159,15 +159,15 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
           && !codeClassMap.TryGetValue(MetadataTypeName, out mccs)) {
           throw new Exception("Unable to locate the metadata class:" + MetadataTypeName);
         }
-        // When several classes share the name, each call replaces the map, so only the last
-        // class's members remain.
+        // When several classes share the name, each call adds its members to the same map, so
+        // members of every class remain.
         mccs.ForEach(mcc => ExtractMetadata(mcc));
       }
 
       private void ExtractMetadata(CodeClass codeClass) {
 
         this.MetadataCodeClass = codeClass;
-        this.MetadataAttributeMap = new Dictionary<string, List<CodeAttribute>>();
+        if (this.MetadataAttributeMap == null) this.MetadataAttributeMap = new Dictionary<string, List<CodeAttribute>>();
 
 
 
