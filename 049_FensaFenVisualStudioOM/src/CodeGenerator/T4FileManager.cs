@@ -187,9 +187,9 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
 
       protected override bool BlockExists(Block block) {
         if (_projectItemMap == null) {
-          // Built once on first use and keyed by lower-cased item name; ToDictionary throws if two
-          // items share a name.
-          _projectItemMap = DTEHelper.GetProjectItems(_templateProjectItem.ContainingProject, true, x => true).ToDictionary(pi => pi.Name.ToLowerInvariant());
+          // Built once on first use and keyed by lower-cased item name; when several items share a
+          // name the first one is kept.
+          _projectItemMap = DTEHelper.GetProjectItems(_templateProjectItem.ContainingProject, true, x => true).GroupBy(pi => pi.Name.ToLowerInvariant()).ToDictionary(g => g.Key, g => g.First());
         }
         // Name matching ignores case, so a customizable file that exists anywhere in the project
         // is never overwritten.
