@@ -45,9 +45,9 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
         throw new OMException("Unable to execute " + typeof(T).ToString() + " LoadFrom method");
       } else if (candidates.Length == 1) {
         var first = candidates.First();
-        // Created without arguments, so the chosen type needs a public parameterless constructor;
-        // the transformation is attached afterwards.
-        var template = (T) Activator.CreateInstance(first);
+        // Created with the transformation as its only argument, so the chosen type needs a public
+        // constructor that takes it.
+        var template = (T) Activator.CreateInstance(first, textTransformation);
         template.TextTransformation = textTransformation;
         return template;
       } else {
@@ -55,7 +55,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
         var types = candidates.Select(ot => ot.BaseType);
         var diff = candidates.Except(types);
         var first = diff.First();
-        var template = (T) Activator.CreateInstance(first);
+        var template = (T) Activator.CreateInstance(first, textTransformation);
         template.TextTransformation = textTransformation;
         return template;
       }
@@ -328,7 +328,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
             Tuple.Create("System.ComponentModel.DefaultValueAttribute", AttributeType.DefaultValue),
             Tuple.Create("System.ComponentModel.DataAnnotations.EditableAttribute", AttributeType.Editable),
             Tuple.Create("System.ComponentModel.DataAnnotations.DisplayAttribute", AttributeType.DisplayName),
-            Tuple.Create("System.ComponentModel.DataAnnotations.ReadOnlyAttribute", AttributeType.ReadOnly),
+            Tuple.Create("System.ComponentModel.ReadOnlyAttribute", AttributeType.ReadOnly),
             Tuple.Create("System.ComponentModel.DataAnnotations.RequiredAttribute", AttributeType.Validation),
             Tuple.Create("System.ComponentModel.DataAnnotations.StringLengthAttribute", AttributeType.Validation),
             Tuple.Create("System.ComponentModel.DataAnnotations.RangeAttribute", AttributeType.Validation),
