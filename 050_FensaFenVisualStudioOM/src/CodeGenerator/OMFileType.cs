@@ -39,7 +39,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     }
 
     public static Boolean IsNonLinked(this OMFileType ft) {
-      return (ft & OMFileType.AddedAfter) > 0;
+      return (ft & OMFileType.NonLinked) > 0;
     }
 
     public static Boolean IsLinked(this OMFileType ft) {
