@@ -142,7 +142,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
     /// True if this is the first class used for the current file. This will be true
     /// if there is only one class per generated file.
     /// </summary>
-    public bool IsNewFile { get { return CurrentGroupSize == 1 || _forceNewFile; } }
+    public bool IsNewFile { get { return MaxClassesPerFile == 1 || CurrentGroupSize == 1 || _forceNewFile; } }
 
     /// <summary>
     /// Func to generate a file name given the parameters
