@@ -427,15 +427,21 @@ namespace FensaFen.VisualStudio.OM.Designer {
 
     /// <summary>
     /// Any exception while collecting or parsing other models is caught and counts as no clash, so
-    /// the new key is accepted. Because the exception stops Any partway, models after the failing
-    /// one are never compared.
+    /// the new key is accepted. A model that fails to read or parse is skipped and the remaining
+    /// models are still compared.
     /// </summary>
     private void CheckIfUniqueWithinProject(string dsKeyName) {
       bool exists = true;
       try {
         var docs = GetOtherEdmxProjectItems();
         // Object.Equals compares the string values, and two nulls count as equal.
-        exists = docs.Any(pi => Object.Equals(dsKeyName, GetDataSourceKeyName(pi)));
+        exists = docs.Any(pi => {
+          try {
+            return Object.Equals(dsKeyName, GetDataSourceKeyName(pi));
+          } catch {
+            return false;
+          }
+        });
       } catch {
         exists = false;
       }
