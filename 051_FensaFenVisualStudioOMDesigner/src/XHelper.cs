@@ -1,5 +1,6 @@
 namespace FensaFen.VisualStudio.OM.Designer {
   using System;
+  using System.Globalization;
   using System.Xml.Linq;
   using FensaFen.Core;
   using FensaFen.EntityModel.Edm.Metadata;
@@ -129,9 +130,9 @@ namespace FensaFen.VisualStudio.OM.Designer {
       if (String.IsNullOrEmpty(result)) {
         return nullValue;
       } else {
-        // Parsed with the current culture, matching the culture-dependent ToString used by the
+        // Parsed with the current culture, which also accepts the round-trip text written by the
         // DateTime setter.
-        return DateTime.Parse(result);
+        return DateTime.Parse(result, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
       }
     }
 
@@ -143,7 +144,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
       if (String.IsNullOrEmpty(result)) {
         return null;
       } else {
-        return DateTime.Parse(result);
+        return DateTime.Parse(result, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
       }
     }
 
@@ -156,7 +157,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
     }
 
     public static Boolean SetAttribute(this XElement parent, XName attributeName, DateTime value) {
-      return parent.SetAttribute(attributeName, value.ToString());
+      return parent.SetAttribute(attributeName, value.ToString("o", CultureInfo.InvariantCulture));
     }
 
     public static Boolean SetAttribute<TEnum>(this XElement parent, XName attributeName, TEnum value)
@@ -229,7 +230,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
         string current = attrib.Value;
         if (current != null) {
           // Unchanged values report false so callers can skip needless work.
-          if (current.Equals(value)) {
+          if (current.Equals(value) && (defaultValue == null || value != defaultValue)) {
             return false;
           }
         } else {
