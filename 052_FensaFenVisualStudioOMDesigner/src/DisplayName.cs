@@ -49,10 +49,11 @@ namespace FensaFen.VisualStudio.OM.Designer {
 
   }
   /// <summary>
-  /// Offered only for conceptual complex properties and complex-type properties, not the design
-  /// surface.
+  /// Offered only for conceptual scalar properties, complex properties and complex-type properties,
+  /// not the design surface.
   /// </summary>
   [EntityDesignerExtendedProperty(
+    EntityDesignerSelection.ConceptualModelProperty |
     EntityDesignerSelection.ConceptualModelComplexProperty |
     EntityDesignerSelection.ConceptualModelComplexTypeProperty )]
   [Export(typeof(IEntityDesignerExtendedProperty))]
