@@ -52,9 +52,10 @@ namespace FensaFen.VisualStudio.OM.Designer {
 
       // A project not targeting 4.5 is neither converted nor announced; the reason is written to
       // the DevForce output pane.
-      if (!CheckFramework(context, TargetWindowName)) return;
+      if (!CheckFramework(context, TargetWindowName)) { _isNewModel = false; return; }
 
       TryAddFensaFenNamespace();
+      _isNewModel = false;
 
       GetDTEHelper().WriteToOutputWindow("DevForce 2012 EDM Extension for .NET 4.5:  loaded " + context.ProjectItem.Name);
 
