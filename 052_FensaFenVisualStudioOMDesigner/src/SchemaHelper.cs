@@ -18,8 +18,8 @@ namespace FensaFen.VisualStudio.OM.Designer {
         public static XElement GetEntityContainer(XElement schemaElement) {
             // Only the 2009/11 CSDL namespace is recognised; older EDMX namespaces give no match.
             XName containerName = XName.Get("EntityContainer", "http://schemas.microsoft.com/ado/2009/11/edm");
-            // First throws when no EntityContainer exists below the element given.
-            return schemaElement.Descendants(containerName).First();
+            // First throws when no EntityContainer encloses or lies below the element given.
+            return schemaElement.AncestorsAndSelf(containerName).Concat(schemaElement.Descendants(containerName)).First();
         }
         /// <summary>
         /// /// Every node may have extended properties created for it (for the Property Window) Each of these checks 
