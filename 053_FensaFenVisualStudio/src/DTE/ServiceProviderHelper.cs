@@ -63,14 +63,18 @@ namespace FensaFen.VisualStudio.DTE {
         IVsHierarchy[] hierarchy = new IVsHierarchy[1];
         uint hierarchyCount = 0;
         bool b = true;
+        bool failed = false;
         // The loop ends when Next stops returning S_OK.
         do {
           try {
-            // If Next throws, b keeps its previous value, so the loop tries again instead of
-            // stopping.
+            // If Next throws, the loop asks again; a second failure in a row skips the failing
+            // entry, and the loop goes on while Skip succeeds.
             b = (hierarchies.Next(1, hierarchy, out hierarchyCount) == VSConstants.S_OK);
+            failed = false;
           } catch (Exception) {
             // swallow the exception due to the bug mentioned in http://support.microsoft.com/kb/923105 and continue
+            if (failed) b = (hierarchies.Skip(1) == VSConstants.S_OK);
+            failed = true;
             continue;
           }
           if (b && hierarchyCount == 1) {
