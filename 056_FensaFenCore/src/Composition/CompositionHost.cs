@@ -29,7 +29,7 @@ namespace FensaFen.Core.Composition
         if (__instance == null)
           lock (__lockObject)
           {
-            __instance = new CompositionHost();
+            if (__instance == null) __instance = new CompositionHost();
           }
         return __instance;
       }
