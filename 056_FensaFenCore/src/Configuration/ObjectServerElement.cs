@@ -120,8 +120,8 @@ namespace FensaFen.Core.Configuration {
     /// Returns whether this instance equals the supplied instance.
     /// </summary>
     public override bool Equals(object obj) {
-      // UseDCS is not compared, so two elements that differ only in UseDCS are equal. An element
-      // like that counts as a null instance and is not serialized.
+      // UseDCS is compared, so an element that differs from the defaults only in UseDCS is not
+      // a null instance and is serialized.
       var other = obj as ObjectServerElement;
       if (other == null) return false;
       if (Object.ReferenceEquals(this, obj)) return true;
@@ -130,6 +130,7 @@ namespace FensaFen.Core.Configuration {
       if (other.RemoteBaseUrl.Equals(RemoteBaseUrl)
         && other.ServerPort.Equals(ServerPort)
         && other.ServiceName.Equals(ServiceName)
+        && other.UseDCS.Equals(UseDCS)
         && other.ClientSettings.Equals(ClientSettings)
         ) return true;
       return false;
