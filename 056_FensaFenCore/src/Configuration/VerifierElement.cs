@@ -16,6 +16,7 @@ namespace FensaFen.Core.Configuration {
       Tag = string.Empty;
       ExecutionModes = "Inherit";
       ErrorContinuationMode = "Continue";
+      VerifierArgs = new VerifierArgElementCollection();
     }
 
 
@@ -170,12 +171,12 @@ namespace FensaFen.Core.Configuration {
       }
 
       if (isNullable) {
-        // Conversion uses the current culture, so a value such as "1.5" parses differently under
-        // cultures with a comma decimal separator.
-        return Convert.ChangeType(this[name].Value, TypeFns.GetNonNullableType(type), System.Globalization.CultureInfo.CurrentCulture);
+        // Conversion uses the invariant culture, so a value such as "1.5" parses the same under
+        // every culture.
+        return Convert.ChangeType(this[name].Value, TypeFns.GetNonNullableType(type), System.Globalization.CultureInfo.InvariantCulture);
       }
       else {
-        return Convert.ChangeType(this[name].Value, type, System.Globalization.CultureInfo.CurrentCulture);
+        return Convert.ChangeType(this[name].Value, type, System.Globalization.CultureInfo.InvariantCulture);
       }
     }
   }
