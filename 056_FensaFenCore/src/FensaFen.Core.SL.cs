@@ -703,11 +703,13 @@ namespace FensaFen.Core {
         }
         
         private void PublishHandler(object sender, PublishEventArgs e) {
-            // _isBootstrapping is read without _lock, so a message can race with SetRuntimeLogger.
-            // If it lands in the bootstrap buffer after the replay, it is not replayed.
-            if (_isBootstrapping) {
-                _boostrapLogger.Log(e.TraceMessage);
-                return;
+            // _isBootstrapping is read under _lock, so a message cannot land in the bootstrap
+            // buffer after the replay in SetRuntimeLogger.
+            lock (_lock) {
+                if (_isBootstrapping) {
+                    _boostrapLogger.Log(e.TraceMessage);
+                    return;
+                }
             }
             LogMessage(e.TraceMessage);
         }
@@ -923,9 +925,11 @@ namespace FensaFen.Core {
             if ((mSubscribers.Count == 0)) {
                 return;
             }
-            // The Queue is not locked here, while ProcessQueue dequeues on another thread under
-            // mLockObject2.
-            mTraceQueue.Enqueue(pTraceMessage);
+            // The Queue is locked here with mLockObject2, the same lock ProcessQueue dequeues
+            // under on another thread.
+            lock (mLockObject2) {
+                mTraceQueue.Enqueue(pTraceMessage);
+            }
             ResumeProcessThread();
         }
         
