@@ -38,7 +38,7 @@ namespace FensaFen.Core {
           // Path are different by more than just the drive; add one directory to catch possible case differences.
         } else {
           // Base "C:\a" and "C:\a\b.txt" give ".\b.txt".
-          return fullPath.Replace(fullPath.Substring(iPos, pathLength), ".");
+          return fullPath.Remove(iPos, pathLength).Insert(iPos, ".");
         }
       }
 
@@ -80,8 +80,10 @@ namespace FensaFen.Core {
             // We are the same!
             return fullPath.Replace(fullPath, relPath.Substring(0, relPath.Length - 1));
           } else {
-            // We have a match at some level
-            return fullPath.Replace(fullPath.Substring(iPos, basePath2.Length) + (String.Compare(fullPath, basePath2, StringComparison.OrdinalIgnoreCase) == 0 ? "" : @"\"), relPath);
+            // We have a match at some level; only its first occurrence is replaced
+            var match = fullPath.Substring(iPos, basePath2.Length) + @"\";
+            var matchPos = fullPath.IndexOf(match, StringComparison.Ordinal);
+            return matchPos < 0 ? fullPath : fullPath.Remove(matchPos, match.Length).Insert(matchPos, relPath);
           }
         }
 
