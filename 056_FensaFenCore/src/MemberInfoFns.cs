@@ -159,7 +159,7 @@ namespace FensaFen.Core {
       var p0 = Expression.Parameter(typeof(Object), "p0");
       UnaryExpression expr0 = Expression.Convert(p0, toType);
 
-      LambdaExpression lambdaExpr = System.Linq.Expressions.Expression.Lambda(expr0, new[] { p0 });
+      LambdaExpression lambdaExpr = System.Linq.Expressions.Expression.Lambda(Expression.Convert(expr0, typeof(Object)), new[] { p0 });
       var compiledFn = lambdaExpr.Compile();
       return (Func<Object, Object>)compiledFn;
     }
