@@ -34,9 +34,11 @@ namespace FensaFen.Core {
     public void DiscoverInterceptorsFromAttributes(Type typeContainingInterceptors) {
       if (typeContainingInterceptors == null) return;
       // Runs attribute discovery for this type (and its base types) only the first time the type
-      // is seen; later calls do nothing. Unlike the other public methods, it does not take the
-      // instance lock.
-      GetTargetGroup(typeContainingInterceptors);
+      // is seen; later calls do nothing. Like the other public methods, it takes the instance
+      // lock.
+      lock (_lock) {
+        GetTargetGroup(typeContainingInterceptors);
+      }
     }
 
     public void AddAction(PropertyInterceptorAction interceptorAction) {
