@@ -157,8 +157,12 @@ namespace FensaFen.Core {
     private Type GetTypeUsingMap() {
       var baseName = AssemblyQualifiedName;
       __systemAssemblyMapping.ForEach(p => baseName = baseName.Replace(p.Key, p.Value));
+      KeyValuePair<string, string[]>[] userMappings;
+      lock (__lock) {
+        userMappings = __userAssemblyMapping.ToArray();
+      }
       var type =
-        (from p in __userAssemblyMapping
+        (from p in userMappings
           from v in p.Value
           let baseName2 = baseName.Replace(p.Key, v)
           where !AssemblyQualifiedName.Equals(baseName2, StringComparison.OrdinalIgnoreCase)
