@@ -174,7 +174,11 @@ namespace FensaFen.Core {
       // System assembly prefixes are swapped first, so user mappings are applied to the already
       // mapped name.
       __systemAssemblyMapping.ForEach(p => baseName = baseName.Replace(p.Key, p.Value));
-      var type = __userAssemblyMapping.SelectMany(p =>
+      KeyValuePair<String, String[]>[] userMappings;
+      lock (__lock) {
+        userMappings = __userAssemblyMapping.ToArray();
+      }
+      var type = userMappings.SelectMany(p =>
         p.Value.Select(v => {
           var peerName = baseName.Replace(p.Key, v);
           // A peer name that equals the original name, ignoring case, is skipped because the exact
