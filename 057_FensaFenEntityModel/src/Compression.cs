@@ -62,10 +62,16 @@ namespace FensaFen.EntityModel {
 
       try {
         // this covers most streams, but may fail in some cases
-        byte[] buffer = new byte[pStream.Length];
-        // Reads from the current position but sizes the buffer by total Length, and a single Read
-        // may return fewer bytes than asked.
-        pStream.Read(buffer, 0, (int) pStream.Length);
+        byte[] buffer = new byte[pStream.Length - pStream.Position];
+        // Reads the rest from the current position, looping since a single Read may return fewer
+        // bytes than asked.
+        int total = 0;
+        while (total < buffer.Length) {
+          int nRead = pStream.Read(buffer, total, buffer.Length - total);
+          if (nRead <= 0) break;
+          total += nRead;
+        }
+        if (total < buffer.Length) Array.Resize(ref buffer, total);
         return buffer;
       } catch (Exception) {
         // read byte by byte if all else fails
