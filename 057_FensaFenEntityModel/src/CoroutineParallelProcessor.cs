@@ -20,7 +20,7 @@ namespace FensaFen.EntityModel {
         moreRemain = false;
         try {
           moreRemain = Enumerator.MoveNext();
-          if (CoroutineOperation.Cancelled) break;
+          if (CoroutineOperation.Cancelled) return;
         } catch (Exception ex) {
           CoroutineOperation.OnError(ex);
           return;
