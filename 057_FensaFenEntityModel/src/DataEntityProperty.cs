@@ -103,11 +103,10 @@ namespace FensaFen.EntityModel {
       if (PropertyInfo != null) {
         var dvAttr = PropertyInfo.GetAttribute<DefaultValueAttribute>();
         if (dvAttr != null) {
-          // The attribute value is converted to the underlying non-nullable type using the current
-          // thread culture. For example, a string "1.5" yields 1.5 under an invariant-style
-          // culture but may fail or differ under a culture that uses a comma decimal separator.
+          // The attribute value is converted to the underlying non-nullable type using the invariant
+          // culture, so a string "1.5" yields 1.5 regardless of the machine's culture settings.
           DefaultValue = Convert.ChangeType(dvAttr.Value, DataType.GetNonNullableType(),
-              System.Threading.Thread.CurrentThread.CurrentCulture);
+              System.Globalization.CultureInfo.InvariantCulture);
           return;
         }
       }
