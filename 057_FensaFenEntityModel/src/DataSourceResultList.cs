@@ -18,8 +18,8 @@ namespace FensaFen.EntityModel {
     [DataMember]
     internal List<T> List {
       get { return this; }
-      // The setter appends this instance's items to the incoming list, not the other way round.
-      set { value.AddRange(this); }
+      // The setter appends the incoming list's items to this instance.
+      set { this.AddRange(value); }
     }
 
     IOrderedEnumerable<T> IOrderedEnumerable<T>.CreateOrderedEnumerable<TKey>(
