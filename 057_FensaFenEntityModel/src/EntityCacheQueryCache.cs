@@ -19,7 +19,7 @@ namespace FensaFen.EntityModel {
     /// Query roots count as equal when they target the same entity or element type, whatever the
     /// instance, so equal queries built from different roots match.
     /// </summary>
-    protected virtual bool CompareConstant(ConstantExpression e1, ConstantExpression e2) {
+    protected override bool CompareConstant(ConstantExpression e1, ConstantExpression e2) {
 
       if (e1.Value is EntityQueryProxy && e2.Value is EntityQueryProxy)
         return object.Equals(((EntityQueryProxy)e1.Value).EntityType, ((EntityQueryProxy)e2.Value).EntityType);
