@@ -57,6 +57,8 @@ namespace FensaFen.EntityModel {
           } catch (Exception e) {
             if (i == 1) { 
               this.EntityService.CheckEntityServiceConnection(e);
+            } else {
+              this.EntityService.Initialize();
             }
             continue;
           }
