@@ -1864,9 +1864,11 @@ namespace FensaFen.EntityModel {
     /// </summary>
     private void DoAsyncAction(Action action) {
       if (_connectionState == ConnectionState.Pending) {
-        // The return value is ignored. If the state left Pending between the check above and the
-        // lock inside AddToRequestQueue, this action is neither queued nor run.
-        AddToRequestQueue(action);
+        // If the state left Pending between the check above and the lock inside
+        // AddToRequestQueue, the action is not queued and runs here instead.
+        if (!AddToRequestQueue(action)) {
+          action();
+        }
       } else {
         action();
       }
