@@ -250,7 +250,7 @@ namespace FensaFen.EntityModel
             var sourceRelatedWrappers = sourceLref.Values.Cast<Object>().ToList();
             foreach (var sourceRelatedWrapper in sourceRelatedWrappers) {
                 var targetRelatedWrapper = FindOrMergeTarget(EntityAspect.Wrap(sourceRelatedWrapper), navProp, context);
-                if (inProcessInfo.CanUpdateTarget) {
+                if (inProcessInfo.CanUpdateTarget && targetRelatedWrapper != null) {
                     targetLref.AddEntity(targetRelatedWrapper.Entity, true);
                 }
             }
