@@ -42,14 +42,20 @@ namespace FensaFen.Persistence.Wcf {
       {
         var transportBinding = new HttpTransportBindingElement();
         if (useProxy)
+        {
+          transportBinding.UseDefaultWebProxy = false;
           transportBinding.ProxyAddress = new Uri(FensaFenConfig.Instance.Remoting.ProxyName);
+        }
         elements.Add(transportBinding);
       }
       else if (scheme == "https")
       {
         var transportBinding = new HttpsTransportBindingElement();
         if (useProxy)
+        {
+          transportBinding.UseDefaultWebProxy = false;
           transportBinding.ProxyAddress = new Uri(FensaFenConfig.Instance.Remoting.ProxyName);
+        }
         elements.Add(transportBinding);        
       }
       else if (scheme == "net.tcp")
