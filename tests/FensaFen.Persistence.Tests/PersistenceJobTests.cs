@@ -118,6 +118,19 @@ namespace FensaFen.Persistence.Tests {
     }
 
     [Fact]
+    public void DeletesGoOnPastARowAnotherUserDeletedFirst() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      var ordered = new EntityQuery(typeof(Order));
+      ordered.AddOrderBy(Order.IdEntityColumn);
+      foreach (var order in pm.GetEntities<Order>(ordered).ToArray()) order.Delete();
+      // Another user has deleted the first of them already.
+      TestSupport.Execute("delete from \"Order\" where \"Id\" = 10");
+
+      Assert.True(pm.SaveChanges().Ok);
+      Assert.Equal(0L, TestSupport.Scalar("select count(*) from \"Order\""));
+    }
+
+    [Fact]
     public void SubscriberCompanyScopesTheFetch() {
       Assert.Equal(new[] { "Alpha", "Beta" }, LoggedIn(TestSupport.CompanyA).GetEntities<Customer>(new EntityQuery(typeof(Customer)))
         .Select(c => c.Name).OrderBy(n => n).ToArray());
