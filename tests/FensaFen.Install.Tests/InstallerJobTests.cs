@@ -48,6 +48,31 @@ namespace FensaFen.Install.Tests {
     }
 
     [Fact]
+    public void DatabaseInstallerFindsNoDataFolderOfTheDefaultInstanceWithoutItsSetupKey() {
+      // a throwaway machine registry that has the SQL Server key but not the default instance's Setup key
+      var registry = Path.Combine(Path.GetTempPath(), "ff-registry-" + Guid.NewGuid().ToString("N"));
+      var computerName = Environment.GetEnvironmentVariable("COMPUTERNAME");
+      try {
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        Environment.SetEnvironmentVariable("COMPUTERNAME", "SQLHOST");
+        var domain = AppDomain.CreateDomain("sql", null, new AppDomainSetup { ApplicationBase = ExePath });  // reads it afresh
+        domain.DoCallBack(GetDataFolderOfTheDefaultInstance);
+        var path = domain.GetData("path");
+        AppDomain.Unload(domain);
+        Assert.Equal(string.Empty, path);
+      } finally {
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
+        Environment.SetEnvironmentVariable("COMPUTERNAME", computerName);
+        if (Directory.Exists(registry)) Directory.Delete(registry, true);
+      }
+    }
+
+    private static void GetDataFolderOfTheDefaultInstance() {
+      Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\MicroSoft SQL Server").Close();
+      AppDomain.CurrentDomain.SetData("path", Helper.GetPathFromSqlServerName("SQLHOST"));
+    }
+
+    [Fact]
     public void TutorialInstallerRunsTheTutorialsAndWaitsForThem() {
       var marker = Path.Combine(ExePath, "tutorials.ran");
       File.Delete(marker);
