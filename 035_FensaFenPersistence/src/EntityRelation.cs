@@ -225,10 +225,9 @@ namespace FensaFen.Persistence {
     /// invocations are ignored.
     /// </remarks>
     public static void InitializeEntityRelations(Assembly pAssembly) {
-      // Assemblies are added to msEntityAssemblies by UpdateRelationMap whenever a relation is
-      // constructed, so this check only passes for assemblies where no relation has been built
-      // yet.
-      if (!msEntityAssemblies.Contains(pAssembly)) {
+      // An assembly is marked once its Initialize is invoked. msEntityAssemblies is not used here,
+      // because a relation from another assembly adds this assembly to it before its Initialize runs.
+      if (!msInitializedAssemblies.Contains(pAssembly)) {
         Type entityRelations =
           LocateTypeByBaseClassName(pAssembly, "EntityRelations");
 
@@ -247,6 +246,7 @@ namespace FensaFen.Persistence {
         }
 
         try {
+          msInitializedAssemblies.Add(pAssembly);
           methodInfo.Invoke(null, new object[] { });
         } catch (Exception ex) {
           Log.Warn(ex);
@@ -551,6 +551,7 @@ namespace FensaFen.Persistence {
     private static Dictionary<EntityColumn, List<EntityColumn>> msColumnMap = new Dictionary<EntityColumn, List<EntityColumn>>();
 
     private static List<Assembly> msEntityAssemblies = new List<Assembly>();
+    private static List<Assembly> msInitializedAssemblies = new List<Assembly>();
 
     private string mRelationName;
     private string mParentRelationPropertyName;
