@@ -194,6 +194,53 @@ namespace FensaFen.Persistence.Tests {
     }
 
     [Fact]
+    public void AreRelatedMatchesTheParentKeyWithTheChildForeignKey() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      var alpha = pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 1));
+      var beta = pm.GetEntity<Customer>(new PrimaryKey(typeof(Customer), 2));
+      var order = pm.GetEntity<Order>(new PrimaryKey(typeof(Order), 10));
+      Assert.True(pm.AreRelated(alpha, order, EntityRelations.Customer_Order));
+      Assert.False(pm.AreRelated(beta, order, EntityRelations.Customer_Order));
+    }
+
+    [Fact]
+    public void PagingPastTheLastPageComesBackToTheLastPage() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      var ordered = new EntityQuery(typeof(Order));
+      ordered.AddOrderBy(Order.IdEntityColumn);
+      var pageSize = PagedRdbQuery.DefaultPageSize;
+      PagedRdbQuery.DefaultPageSize = 2;
+      try {
+        var paged = new PagedRdbQuery(ordered);
+        pm.GetEntities<Order>(paged);
+        paged.NextPage();
+        pm.GetEntities<Order>(paged);
+        // Page 3 holds only the boundary row of page 2, so page 2 is the last page.
+        paged.NextPage();
+        pm.GetEntities<Order>(paged);
+        paged.PrevPage();
+        paged.NextPage();
+        Assert.Equal(2, paged.CurrentPage);
+        Assert.Equal(new[] { 11, 12 }, pm.GetEntities<Order>(paged).Select(o => o.Id).ToArray());
+      } finally {
+        PagedRdbQuery.DefaultPageSize = pageSize;
+      }
+    }
+
+    [Fact]
+    public void NotOverTwoSubqueriesNegatesBoth() {
+      EntityRelation.InitializeEntityRelations(typeof(Customer).Assembly);
+      var query = new EntityQuery(typeof(Customer));
+      query.AddSubquery(EntityRelations.Customer_Order).AddClause(Order.AmountEntityColumn, EntityQueryOp.GT, 6m);
+      query.AddSubquery(EntityRelations.Customer_Order).AddClause(Order.AmountEntityColumn, EntityQueryOp.LT, 2m);
+      query.AddOperator(EntityBooleanOp.Or);
+      query.AddOperator(EntityBooleanOp.Not);
+      var processor = new EntitySubqueryProcessor(query);
+      Assert.Equal(2, processor.GetSubqueriesWithNot().Length);
+      Assert.Empty(processor.GetSubqueriesWithoutNot());
+    }
+
+    [Fact]
     public void GatedFeaturesReportTheLicenceErrorWithoutAKey() {
       var pm = LoggedIn(TestSupport.CompanyA);
       Assert.Throws<FensaFenLicenseException>(() => pm.BeginCheckpoint());
