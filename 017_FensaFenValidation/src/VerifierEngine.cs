@@ -675,7 +675,7 @@ namespace FensaFen.Validation {
       }
 
       // Find all types that are the verifier's applicable type or subclasses of the verifier's applicable type.
-      foreach (var pType in _typeVerifiersMap.Keys) {
+      foreach (var pType in _typeVerifiersMap.Keys.ToList()) {
         if (IsOrInheritsFrom(pType, verifier.ApplicableType)) {
           var list = GetAssociatedVerifiersBase(pType, false);
           // Removing an item keeps the order of the rest, so the sorted flag is left as it was.
@@ -750,7 +750,7 @@ namespace FensaFen.Validation {
     /// <param name="trigger"></param>
     protected internal virtual void UnregisterTrigger(Verifier verifier, TriggerItem trigger) {
       // Find all types that are the trigger's type or subclasses of the trigger's type.
-      foreach (var pType in _typeVerifiersMap.Keys) {
+      foreach (var pType in _typeVerifiersMap.Keys.ToList()) {
         var pType2 = trigger.Type;
         if (IsOrInheritsFrom(pType, pType2)) {
           var triggerItem = new TriggerItem(pType, trigger.MemberName);
@@ -894,13 +894,13 @@ namespace FensaFen.Validation {
         var list = new VerifierList();
         foreach (var verifier in this._verifiers) {
           var primaryCandidateType = verifier.ApplicableType;
-          // Each verifier is checked against its ApplicableType and each of its trigger types. The
-          // filter stops a trigger on the applicable type itself from counting twice, but two
-          // trigger links on related types can still add the same verifier twice.
+          // Each verifier is checked against its ApplicableType and each of its trigger types, and
+          // is added at most once, even when the type inherits from several of them.
           var candidateTypes = verifier.TriggerLinks.Select(tl => tl.TriggerItem.Type).Where(t => t != primaryCandidateType).Concat(primaryCandidateType).ToList();
           foreach (var candidateType in candidateTypes) {
             if (IsOrInheritsFrom(type, candidateType)) {
               list.Add(verifier);
+              break;
             }
           }
         }
