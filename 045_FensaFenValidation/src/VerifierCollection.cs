@@ -11,7 +11,7 @@ namespace FensaFen.Validation {
   /// Represents a collection of verifiers.  Returned from calls to <see cref="VerifierEngine.GetVerifiers(System.Type)"/> and
   /// its overloads.
   /// </summary>
-  [DataContract]
+  [CollectionDataContract]
   public class VerifierCollection : List<Verifier> {
 
     /// <summary>
