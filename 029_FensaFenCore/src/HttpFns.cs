@@ -509,6 +509,7 @@ namespace FensaFen.Core {
 
       }
       catch (WebException ex) {        
+        if (ex.Response != null) ex.Response.Close();
         // Only name resolution, timeout and connect failures mean "offline"; every other
         // WebException, including 404 or 500, falls through to the final return true.
         if (ex.Status == WebExceptionStatus.NameResolutionFailure
