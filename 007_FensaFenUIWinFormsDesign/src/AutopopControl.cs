@@ -480,9 +480,9 @@ namespace FensaFen.UI.WinForms.Design {
     /// </summary>
 
     private void GridCellEnterHandler(object sender, DataGridViewCellEventArgs pArgs) {
-      // GetDecl may return null in the formatting handler, but here it is dereferenced without a
-      // check.
-      if (!GetDecl(pArgs.RowIndex).IsAutopop) return;
+      // GetDecl returns null for a row with no declaration, as in the formatting handler.
+      BindingDeclaration decl = GetDecl(pArgs.RowIndex);
+      if (decl == null || !decl.IsAutopop) return;
       if (pArgs.ColumnIndex == mControlTypeDescriptor.Column.Index) {
         this.PopulateControlTypeList(pArgs.RowIndex);
       } else if (pArgs.ColumnIndex == mConverterTypeDescriptor.Column.Index) {
@@ -497,7 +497,7 @@ namespace FensaFen.UI.WinForms.Design {
     private void GridCellValidatedHandler(object sender, DataGridViewCellEventArgs pArgs) {
       if (pArgs.ColumnIndex == mControlTypeDescriptor.Column.Index) {
         BindingDeclaration decl = GetDecl(pArgs.RowIndex);
-        if (!decl.Bound) return;
+        if (decl == null || !decl.Bound) return;
         if (decl.BindingCode == "E") return;
 
         PopulateUIConverterList(pArgs.RowIndex, true);
