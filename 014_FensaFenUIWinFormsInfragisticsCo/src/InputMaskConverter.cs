@@ -222,8 +222,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     /// </summary>
     protected static string Format(object pValue, Type pDataType, string pInputMask) {
       if (pDataType == typeof(int)) {
-        // The mask is a .NET format string; for example, 1234567 with "###,###,###" gives
-        // "1,234,567" under an English culture, and 0 gives an empty string.
+        // The mask is a .NET format string; for example, 1234567 with "###,###,##0" gives
+        // "1,234,567" under an English culture, and 0 gives "0".
         return ((int)pValue).ToString(pInputMask);
       } else if (pDataType == typeof(byte)) {
         return ((byte)pValue).ToString(pInputMask);
@@ -254,21 +254,21 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       if (pDataType == typeof(char)) {
         return "a";
       } else if (pDataType == typeof(System.Byte)) {
-        return "###";
+        return "##0";
       } else if (pDataType == typeof(System.SByte)) {
-        return "###";
+        return "##0";
       } else if (pDataType == typeof(System.Int16)) {
-        return "#,###";
+        return "#,##0";
       } else if (pDataType == typeof(System.Int32)) {
-        return "###,###,###";
+        return "###,###,##0";
       } else if (pDataType == typeof(System.Int64)) {
-        return "###,###,###,###,###,###";
+        return "###,###,###,###,###,##0";
       } else if (pDataType == typeof(System.Decimal)) {
-        return "###,###,###,###,###,###.####";
+        return "###,###,###,###,###,##0.####";
       } else if (pDataType == typeof(System.Double)) {
-        return "###,###,###,###,###,###.####";
+        return "###,###,###,###,###,##0.####";
       } else if (pDataType == typeof(System.Single)) {
-        return "###,###,###.##";
+        return "###,###,##0.##";
       } else if (pDataType == typeof(System.DateTime)) {        
         return "MM/dd/yyyy";
       } else if (pDataType == typeof(System.String)) {
