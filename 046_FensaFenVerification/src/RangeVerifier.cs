@@ -187,8 +187,9 @@ namespace FensaFen.Verification {
     protected override VerifierResult VerifyValue(
       object pItemToVerify, object pValueToVerify, TriggerContext pTriggerContext, VerifierContext pVerifierContext) {
 
-      // With no owning item there is nothing to check, so the value passes.
-      if (pItemToVerify == null) {
+      // A null value passes; whether a value is required is decided in Verify, so no conversion
+      // or range check applies to it here.
+      if (pValueToVerify == null) {
         return new VerifierResult(true);
       }
 
