@@ -55,6 +55,13 @@ namespace FensaFen.UI.Tests {
     }
 
     [Fact]
+    public void ListConverterMapsDisplayToValueForAGeneralTargetType() {
+      var depts = new List<Department> { new Department(2, "Sales"), new Department(1, "Accounts") };
+      var list = new ListConverter(depts, Editability.Optional, false, "Name", "Id");
+      Assert.Equal(2, list.Parse(typeof(object), "Sales"));
+    }
+
+    [Fact]
     public void DefaultConvertersFollowThePropertyType() {
       Assert.IsType<NumericConverter>(DataConverter.GetDefaultConverter(typeof(int?)));
       Assert.IsType<TextConverter>(DataConverter.GetDefaultConverter(typeof(string)));
