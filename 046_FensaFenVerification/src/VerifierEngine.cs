@@ -358,7 +358,9 @@ namespace FensaFen.Verification
       }
 
       // The type is marked before anything else runs. AddVerifier calls DiscoverVerifiers again
-      // for the same type and for base types, and this check ends that re-entry.
+      // for the same type and for base types, and this check ends that re-entry. An interface or
+      // object has no base type, so null arrives here from those calls.
+      if (pType == null) return;
       if (mDiscoveredTypes.Contains(pType)) return;
 
       mDiscoveredTypes.Add(pType);
