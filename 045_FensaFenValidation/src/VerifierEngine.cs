@@ -856,7 +856,7 @@ namespace FensaFen.Validation {
       } catch (Exception ex) {
         // Activator wraps constructor failures in an outer exception, so the message is taken from
         // the inner one.
-        throw BuildVerifierException("Could not instantiate verifier", element, ex.InnerException.Message);
+        throw BuildVerifierException("Could not instantiate verifier", element, (ex.InnerException ?? ex).Message);
       }
       return verifier;
     }
@@ -871,7 +871,7 @@ namespace FensaFen.Validation {
       try {
         args = (VerifierArgs)Activator.CreateInstance(argsType, element);
       } catch (Exception ex) {
-        throw VerifierEngine.BuildVerifierException("Could not instantiate " + argsType.Name, element, ex.InnerException.Message);
+        throw VerifierEngine.BuildVerifierException("Could not instantiate " + argsType.Name, element, (ex.InnerException ?? ex).Message);
       }
       return args;
     }
