@@ -33,5 +33,11 @@ namespace FensaFen.Util.TemplateEngine.Tests {
 
       Assert.Throws<TemplateException>(() => TemplateFormatter.Format("<?foreach e ?>x", Xml, (System.Xml.IXmlNamespaceResolver)null));
     }
+
+    [Fact]
+    public void InsertOfAnXPathThatSelectsNothingGivesTheDefaultValue() {
+      var xml = "<root><e name='Order'>text<p name='Id'/></e></root>";
+      Assert.Equal("[none]", TemplateFormatter.Format("<?foreach e ?>[<?insert q/@name DefaultValue='none' ?>]<?endforeach ?>", xml, (System.Xml.IXmlNamespaceResolver)null));
+    }
   }
 }
