@@ -48,5 +48,19 @@ namespace FensaFen.DevTools.Orm.Tests {
       Assert.Empty(fresh.MetaEntities);
       Assert.Equal("default", fresh.MetaDataSources.Single().Key);
     }
+
+    [Fact]
+    public void ARelationMarkedToCreateItsConstraintKeepsTheMarkInTheFile() {
+      var dir = TestSupport.NewTempDir();
+      var root = TestSupport.NewRoot();
+      var customer = TestSupport.AddTableEntity(root, "Customer", "customer", "id", "System.Int32");
+      var order = TestSupport.AddTableEntity(root, "Orders", "orders", "id", "System.Int32", "customer_id", "System.Int32");
+      TestSupport.AddRelation(root, customer, "Id", order, "CustomerId").ConstraintEnforced = true;
+      root.FileName = Path.Combine(dir, "Model.orm");
+      root.Save(dir);
+
+      var read = OrmRoot.Initialize(Path.Combine(dir, "Model.orm"));
+      Assert.True(read.MetaRelations.Single().ConstraintEnforced);
+    }
   }
 }
