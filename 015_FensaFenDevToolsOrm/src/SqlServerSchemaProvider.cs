@@ -130,7 +130,8 @@ ORDER BY COLS.CONSTRAINT_NAME, COLS.ORDINAL_POSITION"
     protected override IList<FkSchema> GetFkSchemas(string pSchemaName, string pTableName, EntityMap pEntityMap) {
       string lFkCmd = string.Format(
             FkSchemaSelect + @" AND ((PkColumns.TABLE_SCHEMA = '{0}' AND PkColumns.TABLE_NAME = '{1}')
-    OR (FkColumns.TABLE_SCHEMA = '{0}' AND FkColumns.TABLE_NAME = '{1}')) ", EscapeLiteral(pSchemaName), EscapeLiteral(pTableName));
+    OR (FkColumns.TABLE_SCHEMA = '{0}' AND FkColumns.TABLE_NAME = '{1}'))
+  ORDER BY Refs.CONSTRAINT_SCHEMA, Refs.CONSTRAINT_NAME, FkColumns.ORDINAL_POSITION ", EscapeLiteral(pSchemaName), EscapeLiteral(pTableName));
       IList lSchemaRows = AdoHelper.Select(lFkCmd);
       List<FkSchema> lFkSchemas = new List<FkSchema>();
       AddFkSchemas(lFkSchemas, lSchemaRows, pEntityMap);
@@ -143,7 +144,8 @@ ORDER BY COLS.CONSTRAINT_NAME, COLS.ORDINAL_POSITION"
     protected override IList<FkSchema> GetFkSchemas(string pPkSchemaName, string pPkTableName, string pFkSchemaName, string pFkTableName) {
       string lFkCmd = string.Format(
             FkSchemaSelect + @" AND ((PkColumns.TABLE_SCHEMA = '{0}' AND PkColumns.TABLE_NAME = '{1}')
-    OR (FkColumns.TABLE_SCHEMA = '{2}' AND FkColumns.TABLE_NAME = '{3}')) ",
+    OR (FkColumns.TABLE_SCHEMA = '{2}' AND FkColumns.TABLE_NAME = '{3}'))
+  ORDER BY Refs.CONSTRAINT_SCHEMA, Refs.CONSTRAINT_NAME, FkColumns.ORDINAL_POSITION ",
             EscapeLiteral(pPkSchemaName), EscapeLiteral(pPkTableName), EscapeLiteral(pFkSchemaName), EscapeLiteral(pFkTableName));
       IList lSchemaRows = AdoHelper.Select(lFkCmd);
       List<FkSchema> lFkSchemas = new List<FkSchema>();
