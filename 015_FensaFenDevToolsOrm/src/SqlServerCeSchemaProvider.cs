@@ -106,7 +106,8 @@ namespace FensaFen.DevTools.Orm {
    JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS FkColumns 
       ON  Refs.CONSTRAINT_NAME = FkColumns.CONSTRAINT_NAME 
    AND PkColumns.ORDINAL_POSITION = FkColumns.ORDINAL_POSITION 
-   AND (PkColumns.TABLE_NAME = '{0}' OR FkColumns.TABLE_NAME = '{1}') ", EscapeLiteral(pPkTableName), EscapeLiteral(pFkTableName));
+   AND (PkColumns.TABLE_NAME = '{0}' OR FkColumns.TABLE_NAME = '{1}')
+   ORDER BY Refs.CONSTRAINT_NAME, FkColumns.ORDINAL_POSITION ", EscapeLiteral(pPkTableName), EscapeLiteral(pFkTableName));
       
       return AdoHelper.Select(sqlText);
     }
