@@ -150,18 +150,18 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
 
       private void ExtractMetadata(CodeClass codeClass) {
         MetadataCodeClass = codeClass;
-        MetadataAttributeMap = new Dictionary<String, List<CodeAttribute>>();
+        if (MetadataAttributeMap == null) MetadataAttributeMap = new Dictionary<String, List<CodeAttribute>>();
         foreach (CodeElement ce in codeClass.Members) {
           if (ce.Kind == vsCMElement.vsCMElementProperty) {
             var cp = (CodeProperty)ce;
             var propName = cp.Name;
             var cas = cp.Attributes.OfType<CodeAttribute>().ToList();
-            MetadataAttributeMap.Add(propName, cas);
+            MetadataAttributeMap[propName] = cas;
           } else if (ce.Kind == vsCMElement.vsCMElementVariable) {
             var cv = (CodeVariable)ce;
             var propName = cv.Name;
             var cas = cv.Attributes.OfType<CodeAttribute>().ToList();
-            MetadataAttributeMap.Add(propName, cas);
+            MetadataAttributeMap[propName] = cas;
           }
         }
       }
