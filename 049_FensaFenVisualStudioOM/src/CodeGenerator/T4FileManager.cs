@@ -318,7 +318,8 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
       private bool IsCompatibleAssemblyName(String slAssemblyName, String serverAssemblyNameRoot) {
         // Compatible means the client name is the root itself or the root followed by a dotted
         // suffix, for example "Shop.SL"; every occurrence of the root is removed, not only a
-        // leading one.
+        // leading one. An empty root accepts no name.
+        if (String.IsNullOrEmpty(serverAssemblyNameRoot)) return false;
         String testRoot = slAssemblyName.Replace(serverAssemblyNameRoot, "");
         if (String.IsNullOrEmpty(testRoot) || (testRoot.Substring(0, 1) == ".")) {
           return true;
