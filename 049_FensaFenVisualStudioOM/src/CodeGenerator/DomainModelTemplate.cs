@@ -144,9 +144,9 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
         var roots = types.Except(baseTypes);
         type = roots.First();
       }
-      var dmt = (DomainModelTemplate)Activator.CreateInstance(type);
-      // The transformation is set after construction through the private setter, which also caches
-      // the reflected Host and GenerationEnvironment properties.
+      // The transformation is passed to the constructor, which also sets up the code generation
+      // language; the private setter caches the reflected Host and GenerationEnvironment properties.
+      var dmt = (DomainModelTemplate)Activator.CreateInstance(type, textTransformation);
       dmt.TextTransformation = textTransformation;
       return dmt;
     }
@@ -1673,7 +1673,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
       Tuple.Create("System.ComponentModel.DefaultValueAttribute", AttributeType.DefaultValue),
       Tuple.Create("System.ComponentModel.DataAnnotations.EditableAttribute", AttributeType.Editable),
       Tuple.Create("System.ComponentModel.DataAnnotations.DisplayAttribute", AttributeType.Display),
-      Tuple.Create("System.ComponentModel.DataAnnotations.ReadOnlyAttribute", AttributeType.ReadOnly),
+      Tuple.Create("System.ComponentModel.ReadOnlyAttribute", AttributeType.ReadOnly),
       Tuple.Create("System.ComponentModel.DataAnnotations.RequiredAttribute", AttributeType.Required),
       Tuple.Create("System.ComponentModel.DataAnnotations.StringLengthAttribute", AttributeType.Required),
       Tuple.Create("System.ComponentModel.DataAnnotations.RangeAttribute", AttributeType.Required),
