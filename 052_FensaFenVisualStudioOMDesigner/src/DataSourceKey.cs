@@ -52,7 +52,14 @@ namespace FensaFen.VisualStudio.OM.Designer {
       try {
         var edmxProjectItems = GetOtherEdmxProjectItems();
         // Object.Equals lets a null key compare without throwing.
-        isUnique = !edmxProjectItems.Any(pi => Object.Equals(dsKeyName, GetDataSourceKeyName(pi)));
+        // A model that cannot be read or parsed is skipped; the others are still compared.
+        isUnique = !edmxProjectItems.Any(pi => {
+          try {
+            return Object.Equals(dsKeyName, GetDataSourceKeyName(pi));
+          } catch {
+            return false;
+          }
+        });
       } catch {
         isUnique = true;
       }
