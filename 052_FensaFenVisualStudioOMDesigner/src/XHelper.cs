@@ -1,6 +1,7 @@
 namespace FensaFen.VisualStudio.OM.Designer {
   using System;
   using System.Collections.Generic;
+  using System.Globalization;
   using System.Xml.Linq;
 
   public static class XHelper {
@@ -89,9 +90,9 @@ namespace FensaFen.VisualStudio.OM.Designer {
       var attribute = GetAttributeAsString(parent, attributeName);
       if (string.IsNullOrEmpty(attribute))
         return nullValue;
-      // Parsed with the current culture, matching the culture-dependent ToString used by the
-      // DateTime setter; a file written under one culture may fail to parse under another.
-      return DateTime.Parse(attribute);
+      // Parsed with the current culture, which also accepts the round-trip text written by the
+      // DateTime setter.
+      return DateTime.Parse(attribute, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
     }
 
     public static DateTime? GetAttributeAsNullableDateTime(this XElement parent, XName attributeName) {
@@ -99,7 +100,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
       var attribute = GetAttributeAsString(parent, attributeName);
       if (string.IsNullOrEmpty(attribute))
         return null;
-      return DateTime.Parse(attribute);
+      return DateTime.Parse(attribute, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind);
     }
 
     public static bool SetAttribute(this XElement parent, XName attributeName, bool value) {
@@ -112,8 +113,8 @@ namespace FensaFen.VisualStudio.OM.Designer {
     }
 
     public static bool SetAttribute(this XElement parent, XName attributeName, DateTime value) {
-      // Uses the current culture format, so the stored text is not culture-neutral.
-      return SetAttribute(parent, attributeName, value.ToString());
+      // Round-trip text, the same under every culture and to the tick.
+      return SetAttribute(parent, attributeName, value.ToString("o", CultureInfo.InvariantCulture));
     }
 
     public static bool SetAttribute<TEnum>(this XElement parent, XName attributeName, TEnum value) where TEnum : struct {
@@ -180,9 +181,9 @@ namespace FensaFen.VisualStudio.OM.Designer {
             // nothing to do
             return false;
         } else {
-          // An identical value returns false before the default check, so an attribute already
-          // holding the default text is left in place rather than removed.
-          if (currentValue.Equals(value))
+          // An identical value returns false, unless it is the default text, which is removed
+          // below.
+          if (currentValue.Equals(value) && (defaultValue == null || value != defaultValue))
             // nothing to do
             return false;
         }
