@@ -62,14 +62,18 @@ namespace FensaFen.VisualStudio.DTE {
         IVsHierarchy[] hierarchy = new IVsHierarchy[1];
         uint nFetched = 0;
         bool done = false;
+        bool failed = false;
 
         do {
           try {
-            // If Next throws, done stays false and the loop asks for the next item. An enumerator
-            // that keeps throwing would loop here with no end.
+            // If Next throws, done stays false and the loop asks for the next item; a second failure
+            // in a row skips the failing entry, and the loop ends when Skip reaches the end.
             done = enumH.Next(1, hierarchy, out nFetched) != Microsoft.VisualStudio.VSConstants.S_OK;
+            failed = false;
           } catch (Exception) {
             // a known issue specific to Silverlight
+            if (failed) done = enumH.Skip(1) != Microsoft.VisualStudio.VSConstants.S_OK;
+            failed = true;
             continue;
           }
 
