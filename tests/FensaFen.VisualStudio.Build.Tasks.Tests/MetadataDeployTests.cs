@@ -29,6 +29,20 @@ namespace FensaFen.VisualStudio.Build.Tasks.Tests {
     }
 
     [Fact]
+    public void AWrittenMetadataFileIsReleasedSoTheNextBuildCanRewriteIt() {
+      LicenseState.SetLicensed();
+      var file = Path.Combine(Path.GetTempPath(), "buildtask-" + Guid.NewGuid().ToString("N"), "ShopContext.ibmmx");
+      Directory.CreateDirectory(Path.GetDirectoryName(file));
+      var info = new ModelMetadataGenerator(ModelAssembly).GenerateModels().Single();
+      info.FileName = file;
+
+      info.WriteFormattedOutput();
+      info.WriteFormattedOutput();
+
+      Assert.Contains("ShopCodeFirst.Customer", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void WithoutARunningIdeTheTaskWarnsAndAddsNothingToTheProject() {
       var dir = Path.Combine(Path.GetTempPath(), "buildtask-" + Guid.NewGuid().ToString("N"));
       Assert.True(VisualStudioHost.Program.RunBuildTask(dir));
