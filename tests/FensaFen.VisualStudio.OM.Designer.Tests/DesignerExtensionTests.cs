@@ -69,6 +69,48 @@ namespace FensaFen.VisualStudio.OM.Designer.Tests {
       }
     }
 
+    [Fact]
+    public void ModelSettingsAreReadWhenTheEntityContainerIsSelected() {
+      var dir = NewDir();
+      Program.CopySample(dir, false);
+      var doc = XDocument.Load(Path.Combine(dir, "Shop.edmx"));
+      var csdl = (XNamespace)"http://schemas.microsoft.com/ado/2009/11/edm";
+      var context = new PropertyExtensionContext(null, null);
+      using (var container = new CompositionContainer(new AssemblyCatalog(typeof(SchemaHelper).Assembly))) {
+        var entityContainer = doc.Descendants(csdl + "EntityContainer").Single();
+        entityContainer.SetAttributeValue(Ib + "MaxClassesPerFile", "7");
+
+        Assert.Equal("7", Read(container, EntityDesignerSelection.DesignerSurface, entityContainer, context, "MaxClassesPerFile"));
+      }
+    }
+
+    [Fact]
+    public void AnExistingModelLoadedAfterAWizardModelIsEnabledForDevForce() {
+      var dir = NewDir();
+      var projectFile = Program.CopySample(dir, false);
+      var dte = new FolderDte(Path.Combine(dir, "Sample.sln"), projectFile);
+      var project = dte.Solution.Projects.Item(1).As<EnvDTE.Project>();
+      var edmxItem = dte.Solution.FindProjectItem(Path.Combine(dir, "Shop.edmx")).As<EnvDTE.ProjectItem>();
+      using (var container = new CompositionContainer(new AssemblyCatalog(typeof(SchemaHelper).Assembly))) {
+        var transform = container.GetExportedValues<IModelTransformExtension>().Single();
+        container.GetExportedValues<IModelGenerationExtension>().Single().OnAfterModelGenerated(new ModelGenerationExtensionContext(WizardKind.Generate));
+        transform.OnAfterModelLoaded(new ModelTransformExtensionContext(ModelWithoutDevForceSettings(dir), project, edmxItem));
+
+        var existing = ModelWithoutDevForceSettings(dir);
+        transform.OnAfterModelLoaded(new ModelTransformExtensionContext(existing, project, edmxItem));
+
+        var entityContainer = existing.Descendants((XNamespace)"http://schemas.microsoft.com/ado/2009/11/edm" + "EntityContainer").Single();
+        Assert.Equal("true", (string)entityContainer.Attribute(Ib + "DevForceEnabled"));
+      }
+    }
+
+    /// <summary>The sample model as a model not yet opened with the extension: no ib12 declaration, no DevForceEnabled.</summary>
+    private static XDocument ModelWithoutDevForceSettings(string dir) {
+      var doc = XDocument.Load(Path.Combine(dir, "Shop.edmx"));
+      doc.Descendants().Attributes().Where(a => a.Name == XNamespace.Xmlns + "ib12" || a.Name == Ib + "DevForceEnabled").Remove();
+      return doc;
+    }
+
     private static string Read(CompositionContainer container, EntityDesignerSelection selection, XElement element, PropertyExtensionContext context, string name) {
       return container.GetExportedValues<IEntityDesignerExtendedProperty>()
         .Where(f => f.GetType().GetCustomAttributes(typeof(EntityDesignerExtendedPropertyAttribute), false).Cast<EntityDesignerExtendedPropertyAttribute>().Any(a => (a.Selection & selection) != 0))
