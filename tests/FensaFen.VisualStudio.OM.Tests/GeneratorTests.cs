@@ -68,6 +68,12 @@ namespace FensaFen.VisualStudio.OM.Tests {
     }
 
     [Fact]
+    public void ATemplateLoadedFromItsAssemblyGenerates() {
+      var dir = Run("loadfrom", false, tt => BaseDomainModelTemplate.LoadFrom<LicensedTemplate>(typeof(GeneratorTests).Assembly, tt));
+      Assert.Contains("public partial class Customer : IbEm.Entity", File.ReadAllText(Path.Combine(dir, "Shop.IB.Designer.cs")));
+    }
+
+    [Fact]
     public void WithoutALicenceKeyGenerationStops() {
       var e = Assert.ThrowsAny<Exception>(() => Run("nolicence", false, tt => new DomainModelTemplate(tt)));
       Assert.Contains("license key was not found", e.Message);
