@@ -27,8 +27,8 @@ namespace FensaFen.Linq {
       get {
         // Any unbound selector makes the whole collection count as unbound. Otherwise the first
         // selector's type is reported, with no check that the others agree. An empty collection
-        // throws on Selectors[0].
-        if (Selectors.Any(s => s.InstanceType == null)) {
+        // also counts as unbound.
+        if (Selectors.Count == 0 || Selectors.Any(s => s.InstanceType == null)) {
           return null;
         } else {
           var selector = Selectors[0];
