@@ -91,8 +91,8 @@ namespace FensaFen.Linq {
     if (e1.Type != e2.Type) {
       return FalseWithMessage("Type" );
     }
-    // Any node kind not listed here, including Conditional, compares as unequal even when both
-    // trees are identical in structure.
+    // Any node kind not listed here compares as unequal even when both trees are identical in
+    // structure.
     switch (e1.NodeType) {
      case ExpressionType.Add:
      case ExpressionType.AddChecked:
@@ -117,6 +117,7 @@ namespace FensaFen.Linq {
      case ExpressionType.RightShift:
      case ExpressionType.Subtract:
      case ExpressionType.SubtractChecked:
+     case ExpressionType.Power:
        return CompareBinary((BinaryExpression)e1, (BinaryExpression)e2);   
       case ExpressionType.ArrayLength:
       case ExpressionType.Convert:
@@ -124,7 +125,16 @@ namespace FensaFen.Linq {
       case ExpressionType.Not:
       case ExpressionType.Quote:
       case ExpressionType.TypeAs:
+      case ExpressionType.UnaryPlus:
+      case ExpressionType.ConvertChecked:
         return CompareUnary((UnaryExpression)e1, (UnaryExpression)e2);
+      case ExpressionType.Conditional:
+        return CompareExpression(((ConditionalExpression)e1).Test, ((ConditionalExpression)e2).Test)
+          && CompareExpression(((ConditionalExpression)e1).IfTrue, ((ConditionalExpression)e2).IfTrue)
+          && CompareExpression(((ConditionalExpression)e1).IfFalse, ((ConditionalExpression)e2).IfFalse);
+      case ExpressionType.Invoke:
+        return CompareExpression(((InvocationExpression)e1).Expression, ((InvocationExpression)e2).Expression)
+          && AreEquals(((InvocationExpression)e1).Arguments, ((InvocationExpression)e2).Arguments);
       case ExpressionType.TypeIs:
         return CompareTypeIs((TypeBinaryExpression)e1, (TypeBinaryExpression)e2);
       case ExpressionType.ListInit:
@@ -240,7 +250,7 @@ namespace FensaFen.Linq {
       return false;
     }
 
-    return e1.Constructor.Equals(e2.Constructor)
+    return Object.Equals(e1.Constructor, e2.Constructor)
       || FalseWithMessage("Constructor");
 
       
