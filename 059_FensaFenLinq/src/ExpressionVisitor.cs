@@ -175,6 +175,7 @@ namespace FensaFen.Linq {
         case ExpressionType.ArrayLength:
         case ExpressionType.Quote:
         case ExpressionType.TypeAs:
+        case ExpressionType.UnaryPlus:
           UnaryExpression unaryExpression = (UnaryExpression)e;
           Expression operand = VisitExpression(unaryExpression.Operand);
           return VisitUnary(unaryExpression, operand);
@@ -203,6 +204,7 @@ namespace FensaFen.Linq {
         case ExpressionType.LeftShift:
         case ExpressionType.Or:
         case ExpressionType.RightShift:
+        case ExpressionType.Power:
           BinaryExpression binaryExpression = (BinaryExpression)e;
           // Left is visited before right, and the log shows them in that order.
           Expression left = VisitExpression(binaryExpression.Left);
@@ -278,8 +280,7 @@ namespace FensaFen.Linq {
           IEnumerable<Expression> expressions = VisitExpressions(newArrayExpression.Expressions);
           return VisitNewArray(newArrayExpression, expressions);
 
-        // Any node type not listed above makes the whole visit throw, for example Invoke, Power or
-        // UnaryPlus.
+        // Any node type not listed above makes the whole visit throw, for example Invoke.
         default:
           throw new Exception("Unknown Expression type: " + e);
       }
