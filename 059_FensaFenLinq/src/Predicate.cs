@@ -119,7 +119,7 @@ namespace FensaFen.Linq {
       // ElementType.
       var elementType = baseQuery.GetType().GetGenericArgument();
       var whereCallExpr =
-        Expression.Call(typeof(Queryable), "Where", new[] { elementType }, new[] {Expression.Constant(baseQuery), predicateDescription.ToLambdaExpression()});
+        Expression.Call(typeof(Queryable), "Where", new[] { elementType }, new[] {baseQuery.Expression, predicateDescription.ToLambdaExpression()});
       var filteredQuery = baseQuery.Provider.CreateQuery(whereCallExpr);
       return filteredQuery;
     }
