@@ -115,8 +115,11 @@ namespace FensaFen.Linq {
       }
 
       // The constant's value is kept as is and typed by its runtime type rather than newType. A
-      // null value here would throw on GetType.
+      // null value is typed by newType.
       var value = ce.Value;
+      if (value == null) {
+        return System.Linq.Expressions.Expression.Constant(null, newType);
+      }
 
       return System.Linq.Expressions.Expression.Constant(value, value.GetType());
     }
@@ -141,14 +144,18 @@ namespace FensaFen.Linq {
         return ne;
       }
 
-      // Dynamic types get their member list from DynamicTypeInfo. Ordinary types fall back to
-      // GetProperties, whose order must line up with the constructor arguments.
+      // Dynamic types get their member list from DynamicTypeInfo. Ordinary types follow the
+      // original node's members, matched by name, or get none when it has none.
       if (FensaFen.Core.DynamicTypeInfo.IsDynamicType(ctorInfo.DeclaringType)) {
         var typeInfo = FensaFen.Core.DynamicTypeInfo.GetTypeInfoByDynamicTypeName(ctorInfo.DeclaringType.Name);
         return System.Linq.Expressions.Expression.New(ctorInfo, argExpressions, typeInfo.Properties.ToArray());
       }
 
-      return System.Linq.Expressions.Expression.New(ctorInfo, argExpressions, ctorInfo.DeclaringType.GetProperties());
+      if (ne.Members == null) {
+        return System.Linq.Expressions.Expression.New(ctorInfo, argExpressions);
+      }
+      var members = ne.Members.Select(m => (System.Reflection.MemberInfo)ctorInfo.DeclaringType.GetProperty(m.Name.StartsWith("get_") ? m.Name.Substring(4) : m.Name)).ToArray();
+      return System.Linq.Expressions.Expression.New(ctorInfo, argExpressions, members);
     }
 
     protected override System.Linq.Expressions.Expression VisitLambda(System.Linq.Expressions.LambdaExpression le, System.Linq.Expressions.Expression bodyExpr, IEnumerable<System.Linq.Expressions.ParameterExpression> parameterExpressions) {
