@@ -105,6 +105,23 @@ namespace FensaFen.Linq.Tests {
       Assert.Equal(new[] { "Cid" }, Customers.AsQueryable().Where(predicate).Select(c => c.Name));
     }
 
+    // An Any predicate takes a nested predicate built from a property path alone; the nested one is bound to the collection's element type.
+    [Fact]
+    public void PredicateDescription_AnyBindsANestedPredicateWithoutInstanceType() {
+      var bigOrder = new PredicateDescription(typeof(Customer), "Orders", FilterOperator.Any,
+        new PredicateDescription("Amount", FilterOperator.IsGreaterThan, 100m));
+      Assert.Equal(new[] { "Ann" }, Customers.AsQueryable().Where(bigOrder).Select(c => c.Name));
+    }
+
+    // Combining two predicates rebinds the second one's parameter, also inside a constructor call.
+    [Fact]
+    public void PredicateBuilder_AndRebindsAConstructorCall() {
+      Expression<Func<Person, bool>> inOslo = p => p.City == "Oslo";
+      Expression<Func<Person, bool>> bornBefore1990 = p => new DateTime(2024 - p.Age, 1, 1) < new DateTime(1990, 1, 1);
+      var both = PredicateBuilder.And(inOslo, bornBefore1990).Compile();
+      Assert.Equal(new[] { "Bert" }, People.Where(both).Select(p => p.Name));
+    }
+
     // Comparisons with null order null first; a constant that does not convert to the member type, or a string operator on a non-string member, is refused.
     [Fact]
     public void PredicateDescription_NullAndConversionRules() {
