@@ -32,6 +32,14 @@ namespace FensaFen.EntityModel.Edm.Tests {
     }
   }
 
+  /// <summary>A server class whose Add... method with two parameters is not a save method.</summary>
+  [EnableClientAccess]
+  public class OrderNoteService {
+    public void AddOrder(Order order) { }
+
+    public void AddNote(Order order, Order replyTo) { }
+  }
+
   public class UdtMethodMapTests {
     /// <summary>
     /// The probe leaves out assemblies named FensaFen.*, so this one is added as an application
@@ -58,6 +66,13 @@ namespace FensaFen.EntityModel.Edm.Tests {
       var rsm = UdtMethodMap.GetRsmMethod(typeName, "Ping");
       Assert.Equal("pong 1", rsm.Execute(null, null, new object[] { 1 }));
       Assert.Throws<SecurityException>(() => UdtMethodMap.GetRsmMethod(typeName, "NotRemote"));
+    }
+
+    [Fact]
+    public void AnInsertNamedMethodWithTwoParametersIsNoSaveMethod() {
+      ProbeTestAssembly();
+      var group = UdtMethodMap.GetUdtSaveMethodGroup(typeof(Order));
+      Assert.Equal("AddOrder", group.UdtInsertMethod.Method.Name);
     }
   }
 }
