@@ -345,7 +345,10 @@ namespace FensaFen.EntityModel.Server
     public void Send(Guid serviceKey, NotificationSubscriber subscriber, params object[] serverArgs)
     {
       ServerMethodInfo delInfo = null;
-      if (!_serviceList.TryGetValue(serviceKey, out delInfo)) return;
+      lock (((System.Collections.ICollection)_serviceList).SyncRoot)
+      {
+        if (!_serviceList.TryGetValue(serviceKey, out delInfo)) return;
+      }
 
       List<SubscriberCallbackInfo> subList = delInfo.SubscriberList;
       SubscriberCallbackInfo subInfo = null;
@@ -369,7 +372,10 @@ namespace FensaFen.EntityModel.Server
     public NotificationSubscriberCollection GetSubscribers(Guid serviceKey)
     {
       ServerMethodInfo delInfo = null;
-      _serviceList.TryGetValue(serviceKey, out delInfo);
+      lock (((System.Collections.ICollection)_serviceList).SyncRoot)
+      {
+        _serviceList.TryGetValue(serviceKey, out delInfo);
+      }
 
       if (delInfo == null)
       {
