@@ -102,12 +102,20 @@ namespace FensaFen.EntityModel {
     // called from service
     public void OnNotify(object userToken, params object[] serverArgs) {
       SubscribeWorkState workState = null;
+      bool found;
+      lock (_lock) {
+        found = _callbackList.TryGetValue(userToken, out workState);
+      }
       // Notifications for unknown or already removed tokens are silently ignored.
-      if (_callbackList.TryGetValue(userToken, out workState)) {
-        workState.ServiceArgs = serverArgs;
+      if (found) {
         // NOTE: operation appears to be expected to run on the Dispatch UI thread that initiated the subscription.
-        // So we capture this in the ctor and use it here.
-        _synchronizationContext.Post(NotifyPostCallback, workState);
+        // So we capture this in the ctor and use it here. Each post sets its own arguments.
+        _synchronizationContext.Post(s => {
+          lock (workState) {
+            workState.ServiceArgs = serverArgs;
+            NotifyPostCallback(workState);
+          }
+        }, null);
       }
     }
 
