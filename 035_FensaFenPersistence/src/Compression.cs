@@ -87,8 +87,18 @@ namespace FensaFen.Persistence
 
       try
       {
-        var b = new byte[pStream.Length];
-        pStream.Read(b, 0, (Int32)pStream.Length);
+        var b = new byte[pStream.Length - pStream.Position];
+        // A single Read may return fewer bytes than asked, so read until the rest is in.
+        int total = 0;
+        while (total < b.Length)
+        {
+          int read = pStream.Read(b, total, b.Length - total);
+          if (read <= 0)
+            break;
+          total += read;
+        }
+        if (total < b.Length)
+          Array.Resize(ref b, total);
 
         return b;
       }
