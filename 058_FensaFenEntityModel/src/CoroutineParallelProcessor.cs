@@ -34,8 +34,8 @@ namespace FensaFen.EntityModel
         try {
           movedNext = Enumerator.MoveNext();
 
-          // The body may cancel the operation while yielding; nothing more is pulled after that.
-          if (CoroutineOperation.Cancelled) break;
+          // The body may cancel the operation while yielding; cancelling already completed it.
+          if (CoroutineOperation.Cancelled) return;
         }
         catch (Exception ex) {
           CoroutineOperation.OnError(ex);
