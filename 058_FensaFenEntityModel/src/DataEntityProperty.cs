@@ -59,15 +59,15 @@ namespace FensaFen.EntityModel
 
     /// <summary>
     /// A DefaultValueAttribute takes precedence. Its value is converted to the underlying
-    /// non-nullable type using the current thread culture, so a string such as "1,5" may parse
-    /// differently per culture. For example, the attribute value "3" on an int? property becomes
+    /// non-nullable type using the invariant culture, so a string such as "1.5" parses the same
+    /// on every machine. For example, the attribute value "3" on an int? property becomes
     /// the int 3.
     /// </summary>
     private void UpdateDefaultValue() {
       if (this.PropertyInfo != null) {
         DefaultValueAttribute defaultAttr = this.PropertyInfo.GetAttribute<DefaultValueAttribute>();
         if (defaultAttr != null) {
-          this.DefaultValue = Convert.ChangeType(defaultAttr.Value, this.DataType.GetNonNullableType(), Thread.CurrentThread.CurrentCulture);
+          this.DefaultValue = Convert.ChangeType(defaultAttr.Value, this.DataType.GetNonNullableType(), System.Globalization.CultureInfo.InvariantCulture);
           return;
         }
       }
