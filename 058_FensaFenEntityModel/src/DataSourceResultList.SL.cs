@@ -25,9 +25,8 @@ namespace FensaFen.EntityModel {
         return this;
       }
       set {
-        // The setter appends this list's items onto the incoming value rather than taking them in,
-        // so a fresh list is left unchanged.
-        value.AddRange(this);
+        // The setter takes the incoming list's items into this list.
+        this.AddRange(value);
       }
     }
     /// <summary>
