@@ -16,7 +16,7 @@ namespace FensaFen.EntityModel {
     /// Query roots match by entity or element type alone, so separate query instances over the same
     /// type count as equal cache keys.
     /// </summary>
-    protected virtual bool CompareConstant(ConstantExpression e1, ConstantExpression e2) {
+    protected override bool CompareConstant(ConstantExpression e1, ConstantExpression e2) {
       if (e1.Value is EntityQueryProxy && e2.Value is EntityQueryProxy) {
         return object.Equals(((EntityQueryProxy) e1.Value).EntityType, ((EntityQueryProxy) e2.Value).EntityType);
       } else if (e1.Value is EntityQuery && e2.Value is EntityQuery) {
