@@ -1143,12 +1143,12 @@ namespace FensaFen.EntityModel {
 
     /// <summary>
     /// The Pending check here is unlocked. If the connection completes between this check and the
-    /// locked recheck, AddToRequestQueue returns false and its result is not used here.
+    /// locked recheck, AddToRequestQueue returns false and the action runs here instead.
     /// </summary>
     private void DoAsyncAction(Action action) {
-      if (_connectionState == ConnectionState.Pending)
-        AddToRequestQueue(action);
-      else
+      if (_connectionState == ConnectionState.Pending) {
+        if (!AddToRequestQueue(action)) action();
+      } else
         action();
     }
     #endregion
