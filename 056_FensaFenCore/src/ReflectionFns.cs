@@ -78,7 +78,7 @@ namespace FensaFen.Core {
     }
 
     public static Type[] GetTypesImplementing(Type type, IEnumerable<string> probeAssemblyNames, Cardinality expectedCardinality, bool checkUserAssembliesIfNotFound) {
-      var types = GetTypesImplementing(type, probeAssemblyNames);
+      var types = GetTypesImplementing(type, probeAssemblyNames).Where(t => t != type || !t.IsAbstract).ToArray();
       var valid = (types.Length == 0) && ((expectedCardinality & Cardinality.ZeroOrOne) > 0);
       valid = valid || ((types.Length == 1) && ((expectedCardinality & Cardinality.One) > 0));
       valid = valid || ((types.Length > 1) && ((expectedCardinality & Cardinality.ZeroOrMore) > 0));
