@@ -226,7 +226,7 @@ namespace FensaFen.Core {
     internal static Func<Object, Object> BuildStaticCast(Type toType) {
       // (object p0) => (toType)p0
       var p0 = Expression.Parameter(typeof(Object), "p0");
-      Expression callExpr = Expression.Convert(p0, toType);
+      Expression callExpr = Expression.Convert(Expression.Convert(p0, toType), typeof(Object));
       var lambdaExpr = Expression.Lambda(callExpr, new ParameterExpression[] { p0 });
       var func = (Func<Object, Object>)lambdaExpr.Compile();
       return func;
