@@ -34,8 +34,8 @@ namespace FensaFen.Core.Configuration {
       var isNullable = type.IsNullableType();
       if (this[name] == null)
         return isNullable ? null : type.GetDefaultValue();
-      return isNullable ? Convert.ChangeType(this[name].Value, type.GetNonNullableType(), CultureInfo.CurrentCulture) :
-        Convert.ChangeType(this[name].Value, type, CultureInfo.CurrentCulture);
+      return isNullable ? Convert.ChangeType(this[name].Value, type.GetNonNullableType(), CultureInfo.InvariantCulture) :
+        Convert.ChangeType(this[name].Value, type, CultureInfo.InvariantCulture);
     }
   }
 }
