@@ -441,7 +441,7 @@ namespace FensaFen.Core {
         // through the hierarchy. If it does not, mi is null and Invoke throws
         // NullReferenceException.
         var result = mi.Invoke(null, new Object[] { input });
-        return (IEnumerable)result;
+        return result;
       } 
       
       var ienum = (input as IEnumerable);
