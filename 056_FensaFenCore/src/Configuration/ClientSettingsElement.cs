@@ -68,7 +68,7 @@ namespace FensaFen.Core.Configuration {
     }
 
     public override int GetHashCode() {
-      return base.GetHashCode() ^ IsDistributed.GetHashCode();
+      return IsDistributed.GetHashCode();
     }
 
     #endregion
