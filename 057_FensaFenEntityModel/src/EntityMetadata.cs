@@ -154,9 +154,9 @@ namespace FensaFen.EntityModel {
     }
 
     internal static Type GetBaseEntitySubtype(Type type) {
-      // Recurses until a type whose direct base is IEntity; a type with no such ancestor reaches a
-      // null base and throws.
-      if (type.BaseType == typeof(IEntity)) return type;
+      // Recurses until a type whose direct base is Entity (for C : B : Entity, B); a type with no
+      // such ancestor reaches a null base and throws.
+      if (type.BaseType == typeof(Entity)) return type;
       return GetBaseEntitySubtype(type.BaseType);
     }
 
