@@ -86,7 +86,7 @@ namespace FensaFen.EntityModel {
 
     public bool LoadMetadataFromEmbeddedResources(Assembly assembly) {
       // Each assembly is read only once; a repeat call returns false without merging again.
-      lock (_codeFirstAssemblies) {
+      lock (_lock) {
         if (_codeFirstAssemblies.Contains(assembly))
           return false;
         _codeFirstAssemblies.Add(assembly);
@@ -195,7 +195,7 @@ namespace FensaFen.EntityModel {
       lock (_lock) {
         List<EntityRelation> list = null;
         if (_relationMap.TryGetValue(type, out list)) {
-          return list;
+          return list.ToList();
         } else {
           return _emptyRelations;
         }
@@ -285,12 +285,12 @@ namespace FensaFen.EntityModel {
           instance = Activator.CreateInstance(t);
           // The assembly is marked only after an IEntityRelations type is created, so a type that
           // fails to create leaves the next type free to try.
-          if (_reflectedAssemblies.Contains(assembly)) return;
-          _reflectedAssemblies.Add(assembly);
+          if (!_reflectedAssemblies.Contains(assembly)) _reflectedAssemblies.Add(assembly);
           FieldInfo[] fa = instance.GetType().GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
           var relations = fa.Select(fi => fi.GetValue(instance)).OfType<EntityRelation>();
           relations.ForEach(er => {
-            UpdateRelation(er);
+            // A relation its constructor already registered is not registered again.
+            if (GetEntityRelation(er.RelationName, false) == null) UpdateRelation(er);
           });
         } catch (Exception e) {
           // A failing type is traced and skipped; the remaining types are still processed.
