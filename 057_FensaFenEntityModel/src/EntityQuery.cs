@@ -379,8 +379,9 @@ namespace FensaFen.EntityModel {
       var query = obj as EntityQuery;
       if (query == null) return false;
       if (!GetExpressionWrapper().Equals(query.GetExpressionWrapper())) return false;
-      // Include paths are compared one way only: this query's paths must all appear in the
-      // other's, so paths the other query has in addition are not checked.
+      // Include paths must match in count, and this query's paths must all appear in the
+      // other's, regardless of order.
+      if (IncludePaths.Count != query.IncludePaths.Count) return false;
       if (!IncludePaths.All(p => query.IncludePaths.Contains(p))) return false;
       return true;
     }
