@@ -624,7 +624,7 @@ namespace FensaFen.EntityModel {
     /// defaultValue if source is empty; otherwise, source.
     /// </returns>
     public static IEntityQuery<TSource> DefaultIfEmpty<TSource>(this IEntityQuery<TSource> source, TSource defaultValue) {
-      return (IEntityQuery<TSource>)((IQueryable<TSource>)source).DefaultIfEmpty();
+      return (IEntityQuery<TSource>)((IQueryable<TSource>)source).DefaultIfEmpty(defaultValue);
     }
 
     /// <summary>
