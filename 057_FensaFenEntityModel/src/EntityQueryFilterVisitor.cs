@@ -148,12 +148,13 @@ namespace FensaFen.EntityModel {
         throw new Exception("Invalid filter expression: Unable to apply a filter expression that is a projection or changes the return type of the expression.");
       }
       // Argument 1 is the quoted lambda of the outer call; unwrapping the quote lets Enumerable
-      // accept it as a delegate expression. Only the outermost call of the filter is carried over.
+      // accept it as a delegate expression. Inner calls of the filter are carried over recursively.
       var lambda = (fqMce.Arguments[1] as UnaryExpression).Operand;
       
       // Overload resolution for .Where doesn't support passing a lambda expression.
       // instead we need copy over any inner 'MakeGenericType' and create a new "MakeGenericType" for the 'memberExpression.Type.
-      var args = Enumerable.Empty<Expression>().Concat(memberExpression).Concat(lambda);
+      Expression source = fqMce.Arguments[0] is MethodCallExpression ? ModifyExpression(memberExpression, fqMce.Arguments[0]) : memberExpression;
+      var args = Enumerable.Empty<Expression>().Concat(source).Concat(lambda);
       var fqReturnType = fqMce.Method.ReturnType.GetGenericArguments()[0];    // IQueryable<T>
       // Takes the first Enumerable overload whose name matches, so the overload picked depends on
       // reflection order.
