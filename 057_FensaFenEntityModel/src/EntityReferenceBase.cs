@@ -292,8 +292,9 @@ namespace FensaFen.EntityModel {
       /// underlying entity references.
       /// </summary>
       internal virtual void Clear() {
-        // The related entities are kept, and the loaded flag is reset without updating the
+        // The related entities are kept, and the loaded flag is reset along with the
         // wrapper's set of loaded property names.
+        if (_isLoaded) FromWrapper.AddLoadedNavigationPropertyName(PropertyName, false);
         _isLoaded = false;
       }
 
