@@ -91,9 +91,8 @@ namespace FensaFen.EntityModel {
 
     private void SetLocalQuery(IEnumerable<EntityAspect> wrappers) {
       LocalQuery = EntityQueryBuilder.BuildQuery(wrappers.ToList(), _relationLink);
-      // The server fetch always uses PreserveChanges, so pending local edits on related entities
-      // are kept.
-      LocalQuery.QueryStrategy = new QueryStrategy(FetchStrategy.DataSourceAndCache, MergeStrategy.PreserveChanges);
+      // The server fetch uses the caller's merge strategy when merging related entities.
+      LocalQuery.QueryStrategy = new QueryStrategy(FetchStrategy.DataSourceAndCache, QueryStrategy.MergeStrategy);
     }
 
     private void ExecuteFindThenFetch() {
