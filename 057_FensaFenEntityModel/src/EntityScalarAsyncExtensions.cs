@@ -701,7 +701,7 @@ namespace FensaFen.EntityModel {
       projectionSelector = UpdateIfNeeded(projectionSelector, source.ElementType);
       // The lambda's numeric return type selects the Average overload, in the same way as for Sum.
       var method = GetNumericQueryableMethodByName((EntityQuery)source, "Average", projectionSelector.ToLambdaExpression());
-      return ExecImmediateQueryAsync(projectionSelector.ProjectionType, source, method, projectionSelector.ToLambdaExpression(), userCallback, userState);
+      return ExecImmediateQueryAsync(method.ReturnType, source, method, projectionSelector.ToLambdaExpression(), userCallback, userState);
     }
 
     /// <summary>
@@ -843,19 +843,19 @@ namespace FensaFen.EntityModel {
       // constant that is actually compared.
       var method = TypeFns.GetMethodByExample((IQueryable<TSource> s) => s.Contains(item));
 
-      // Expression.Constant(item) takes its type from the runtime value. A null item therefore
-      // becomes an Object-typed constant, and building the call with that argument throws.
-      return ExecImmediateQueryAsync(source, method, Expression.Constant(item), userCallback, userState);
+      // The constant is typed as TSource, so a null item or a nullable value still matches the
+      // parameter type when the call is built.
+      return ExecImmediateQueryAsync(source, method, Expression.Constant(item, typeof(TSource)), userCallback, userState);
 
     }
 
 
     /// <summary>
     /// Untyped core path. The caller supplies resultType because it is not known at compile time:
-    /// the element type for First, Single, Min and similar, or the projection type for projected
-    /// Min, Max, Sum and Average. The cast to EntityQuery throws InvalidCastException for any
-    /// IEntityQuery that does not derive from EntityQuery. Execution goes to the query's own
-    /// manager, or to the default manager when it has none.
+    /// the element type for First, Single, Min and similar, the projection type for projected
+    /// Min, Max and Sum, or the method's return type for Average. The cast to EntityQuery throws
+    /// InvalidCastException for any IEntityQuery that does not derive from EntityQuery. Execution
+    /// goes to the query's own manager, or to the default manager when it has none.
     /// </summary>
     private static EntityScalarQueryOperation ExecImmediateQueryAsync(Type resultType, IEntityQuery source, MethodInfo method, Expression nextExpr, Action<EntityScalarQueryOperation> userCallback, Object userState) {
 
