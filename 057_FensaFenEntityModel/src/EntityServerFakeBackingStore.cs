@@ -42,23 +42,26 @@ namespace FensaFen.EntityModel {
         // The cache state is fetched remotely but written to the file on the caller's side, inside
         // the completion callback and before onCompletedAction runs.
         var op = GetEntityCacheStateAsync(op1 => {
-          var ecs = (EntityCacheState)op1.Result;
-          ecs.Save(fileName);
-          // Called even when op1 carries an error, but op1.Result is cast and saved first, so a
-          // failed fetch fails before the caller is notified.
+          if (!op1.HasError) {
+            var ecs = (EntityCacheState)op1.Result;
+            ecs.Save(fileName);
+          }
+          // Called even when op1 carries an error; the save is skipped then, so the caller still
+          // receives the failed operation.
           onCompletedAction(op1);
         });
         return op;
       }
 
       /// <summary>
-      /// useBinaryFormat is accepted but not passed to Save, so the stream is written in the
-      /// default format of EntityCacheState.Save.
+      /// useBinaryFormat is passed to Save, so the stream is written in the requested format.
       /// </summary>
       public InvokeServerMethodOperation SaveAsync(Stream stream, bool useBinaryFormat = true, Action<InvokeServerMethodOperation> onCompletedAction = null) {
         var op = GetEntityCacheStateAsync(op1 => {
-          var ecs = (EntityCacheState)op1.Result;
-          ecs.Save(stream);
+          if (!op1.HasError) {
+            var ecs = (EntityCacheState)op1.Result;
+            ecs.Save(stream, useBinaryFormat: useBinaryFormat);
+          }
           if (onCompletedAction != null) {
             onCompletedAction(op1);
           }
@@ -303,7 +306,7 @@ namespace FensaFen.EntityModel {
       public void Save(Stream stream, bool useBinaryFormat = true) {
         AsyncErrorIfSilverlight();
         var ecs = GetEntityCacheState();
-        ecs.Save(stream);
+        ecs.Save(stream, useBinaryFormat: useBinaryFormat);
       }
 
       /// <summary>
