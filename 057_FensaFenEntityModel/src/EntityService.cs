@@ -43,6 +43,8 @@ namespace FensaFen.EntityModel {
           return __localInstance;
         try {
           lock (__lock) {
+            if (__localInstance != null)
+              return __localInstance;
             __localInstance = new EntityService();
             TraceFns.WriteLine("Created local EntityService");
             return __localInstance;
