@@ -20,6 +20,11 @@ namespace FensaFen.EntityModel {
       // Reads back the entry that GetObjectData writes under "exceptionType", so the two names
       // must stay identical.
       _exceptionType = (LoginExceptionType) pInfo.GetValue("exceptionType", typeof(LoginExceptionType));
+      foreach (SerializationEntry entry in pInfo) {
+        if (entry.Name == "loginMessage") {
+          _message = (string) entry.Value;
+        }
+      }
     }
 
     /// <summary>Called to create the object graph.</summary>
@@ -29,6 +34,7 @@ namespace FensaFen.EntityModel {
       base.GetObjectData(pInfo, pContext);
       // Stored under the same name the serialization constructor reads.
       pInfo.AddValue("exceptionType", _exceptionType);
+      pInfo.AddValue("loginMessage", _message);
     }
 
     /// <summary>
