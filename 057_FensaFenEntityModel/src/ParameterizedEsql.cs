@@ -141,7 +141,7 @@ namespace FensaFen.EntityModel
       // Equals. Equal objects always hash the same.
       return
           this.Esql.GetHashCode() ^
-          this.QueryParameters.Sum(p => p.GetHashCode());
+          this.QueryParameters.Aggregate(0, (h, p) => unchecked(h + p.GetHashCode()));
           
     }
 
@@ -168,8 +168,8 @@ namespace FensaFen.EntityModel
         };
         sb.Append(parameter.Name);
         sb.Append("=");
-        // A null parameter value throws here.
-        sb.Append(parameter.Value.ToString());
+        // A null parameter value appends nothing.
+        sb.Append(parameter.Value);
       }
       if (sb == null)
       {
