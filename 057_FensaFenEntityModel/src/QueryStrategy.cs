@@ -120,10 +120,10 @@ namespace FensaFen.EntityModel {
     /// <param name="transactionSettings">Transaction settings to use for this query</param>
     /// <param name="cacheQueryOptions">Cache query options to use for this query</param>
     public QueryStrategy(QueryStrategy queryStrategy, TransactionSettings transactionSettings, CacheQueryOptions cacheQueryOptions = null) {
-      // This copy constructor runs no validation and does not copy InversionMode, which stays at
-      // the enum's default value.
+      // This copy constructor runs no validation.
       _fetchStrategy = queryStrategy._fetchStrategy;
       _mergeStrategy = queryStrategy._mergeStrategy;
+      _inversionMode = queryStrategy._inversionMode;
       // TransactionSettings is not checked for null here, unlike the main constructor; GetHashCode
       // would then throw.
       _transactionSettings = transactionSettings;
