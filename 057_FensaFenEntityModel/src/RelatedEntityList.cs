@@ -108,6 +108,7 @@ namespace FensaFen.EntityModel {
       // During materialization or serialization we don't want to attach within a List ctor
       // also within orphaned nav props we don't have a List ref
       if (SerializationContext.ThreadLocalValue != null || ListReference == null) {
+        _itemInProgress = null;
         AddOrInsertCore(index, item);
         return;
       }
@@ -137,7 +138,7 @@ namespace FensaFen.EntityModel {
       T item = _innerList[index];
       _innerList.RemoveAt(index);
 
-      if (ListReference == null && EntityAspect.Wrap(item).EntityMetadata.IsCodeFirst) {
+      if (ListReference == null) {
         return;
       }
 
@@ -173,7 +174,7 @@ namespace FensaFen.EntityModel {
     private void RemoveInverse(T otherEntity) {
       // This occurs during POCO rollback where we can't unwind the changes
       var otherAspect = EntityAspect.Wrap(otherEntity);
-      if (ListReference == null && otherAspect.EntityMetadata.IsCodeFirst) {
+      if (ListReference == null) {
         return;
       }
       EntityAspect thisAspect = ListReference.FromWrapper;
