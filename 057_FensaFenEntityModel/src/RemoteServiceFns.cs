@@ -208,7 +208,7 @@ namespace FensaFen.EntityModel {
         pd.MaxReceivedMessageSize = int.MaxValue;
         pd.MaxBufferSize = int.MaxValue;
         if (scheme == Uri.UriSchemeHttps) {
-          pd.Security.Mode = Enum.Parse(securityModeType, "Transport");
+          pd.Security.Mode = (dynamic)Enum.Parse(securityModeType, "Transport");
         }
         binding = pd;
       } else {
