@@ -24,6 +24,7 @@ namespace FensaFen.EntityModel {
       UpdatePersistenceOrder(saveOptions.PersistenceOrder);
       TransactionSettings = saveOptions.TransactionSettings;
       FixupTempIds = saveOptions.FixupTempIds;
+      PocoSaveMode = saveOptions.PocoSaveMode;
       EntityTypesExcludedFromPostSaveRefetch = 
         saveOptions.EntityTypesExcludedFromPostSaveRefetch.ToList();
     }
