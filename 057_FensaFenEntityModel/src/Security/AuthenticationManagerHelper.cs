@@ -14,10 +14,11 @@ namespace FensaFen.EntityModel.Security {
   internal class AuthenticationManagerHelper {
 
     /// <summary>
-    /// Static flag shared by all threads, set for the duration of a probe so that a re-entrant call
+    /// Per-thread static flag, set for the duration of a probe so that a re-entrant call
     /// during LinkAuthentication returns false instead of recursing.
     /// </summary>
-    private static Boolean _probing = false;  // Avoid recursion at all costs
+    [ThreadStatic]
+    private static Boolean _probing;  // Avoid recursion at all costs
     private static Dictionary<string, IAuthenticationManager> _amMap = new Dictionary<string, IAuthenticationManager>();
     private static Object _lock = new Object();
 
