@@ -205,10 +205,9 @@ namespace FensaFen.EntityModel
         /// <returns></returns>
         public override int GetHashCode()
         {
-          // Throws if ElementType or ProcedureName is null, even though the constructor accepts a
-          // null return type.
-          return ElementType.GetHashCode() ^
-                 ProcedureName.GetHashCode() ^
+          // A null ElementType or ProcedureName contributes zero to the hash.
+          return (ElementType == null ? 0 : ElementType.GetHashCode()) ^
+                 (ProcedureName == null ? 0 : ProcedureName.GetHashCode()) ^
                  this.Parameters.GetAggregateHashCode();
 
         }
