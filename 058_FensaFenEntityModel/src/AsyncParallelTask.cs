@@ -175,10 +175,10 @@ namespace FensaFen.EntityModel {
             wrapper.ExecuteLocal(this, input);
           } catch (Exception e) {
             var args = new AsyncEventArgs(e, false, null);
-            var x = HandleException(wrapper, args);
-            // A false return means the handler forced completion, so the remaining actions are
+            MarkCompleted(wrapper, args);
+            // A finished run means the handler forced completion, so the remaining actions are
             // never started.
-            if (!x) return;
+            if (Finished) return;
           }
         }
       }
