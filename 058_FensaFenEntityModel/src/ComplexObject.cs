@@ -395,7 +395,7 @@ namespace FensaFen.EntityModel {
     internal ComplexObject GetOriginalVersion() {
       var originalClone = ComplexObject.Create(Parent, ParentProperty);
       var metadata = EntityMetadataStore.Instance.GetEntityMetadata(this.GetType());
-      metadata.DataProperties.ForEach((p, i) => originalClone.CurrentValues[i] = originalClone.GetOriginalValue(p));
+      metadata.DataProperties.ForEach((p, i) => originalClone.CurrentValues[i] = this.GetOriginalValue(p));
       return originalClone;
     }
 
