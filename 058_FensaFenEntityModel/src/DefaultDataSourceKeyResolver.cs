@@ -37,11 +37,6 @@ namespace FensaFen.EntityModel {
         var compareFunc = probe.Value;
 
         matchingKey = FindKeyInConfig(matchKeyName, compareFunc, onServer, keys);
-        if (matchingKey == null) {
-          // CreateKey always yields a key, so the first probe always returns and later probes are
-          // never reached.
-          matchingKey = CreateKey(matchKeyName, compareFunc, onServer);
-        }
         if (matchingKey != null) {
           return matchingKey;
         }
@@ -51,7 +46,7 @@ namespace FensaFen.EntityModel {
       if (matchingKey == null) {
         // Reached only if every probe came back null; uses the first (strict) probe name, which
         // includes the extension when one is given.
-        matchingKey = new ClientEdmKey(orderedProbes.First().Key, String.Empty);
+        matchingKey = CreateKey(orderedProbes.First().Key, orderedProbes.First().Value, onServer);
       }
 
       return matchingKey;
@@ -64,7 +59,7 @@ namespace FensaFen.EntityModel {
       var matchingPKey = keys.FirstOrDefault(k => compareFunc(k.Name, matchKeyName));
       if (matchingPKey != null) {
         // Only EdmKeyElement entries convert; any other matching element yields null, which then
-        // falls through to CreateKey.
+        // falls through to the next probe.
         return ToDataSourceKey(matchingPKey, onServer);
       }
       return null;
