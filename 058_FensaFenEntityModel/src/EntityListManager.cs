@@ -35,7 +35,7 @@ namespace FensaFen.EntityModel {
         Type itemType = list.GetListItemType();
         // Every item added is cast to T, so a list whose item type is not T or a base of it would
         // fail on the first add.
-        if (!typeof(T).IsAssignableFrom(itemType))
+        if (!itemType.IsAssignableFrom(typeof(T)))
           throw new ArgumentException("List item type must match the generic EntityListManager type");
 
         ManageList(list, shouldRefresh);
