@@ -156,10 +156,10 @@ namespace FensaFen.EntityModel
     {
       var val1 = func(t1);
       var val2 = func(t2);
-      // val1 must not be null, or Equals throws.
-      if (!val1.Equals(val2))
+      // Either value may be null.
+      if (!object.Equals(val1, val2))
       {
-        results.AddError(name + "  val1=" + val1.ToString() + "  val2=" + val2.ToString());
+        results.AddError(name + "  val1=" + val1 + "  val2=" + val2);
       }
     }
 
