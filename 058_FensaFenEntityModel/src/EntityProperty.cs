@@ -111,10 +111,10 @@ namespace FensaFen.EntityModel {
     public PropertyInfo PropertyInfo {
       get {
         if (!_propertyInfoCached) {
-          // DeclaredOnly means the property must be declared on EntityType itself; one declared
-          // only on a base type resolves to null here.
+          // Inherited properties are included, so one declared only on a base type of EntityType
+          // resolves here as well.
           _propertyInfo = ReflectionFns.GetProperty(EntityType, Name,
-            BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
           _propertyInfoCached = true;
         }
         return _propertyInfo;
