@@ -244,9 +244,9 @@ namespace FensaFen.EntityModel {
       var entity = Queryable.FirstOrDefault<TEntity>(source1);
       // A detached entity counts the same as no match, so callers get the manager's null entity
       // instead of an object cut off from any EntityManager. A null EntityManager on the query
-      // gives a NullReferenceException here; this path does not fall back to DefaultManager.
+      // falls back to DefaultManager.
       if ((entity == null) || (EntityStateFns.IsDetached(EntityWrapper.Wrap(entity).EntityState))) {
-        return source1.EntityManager.GetNullEntity<TEntity>();
+        return GetEntityManager(source1).GetNullEntity<TEntity>();
       }
       return entity;
     }
@@ -260,7 +260,7 @@ namespace FensaFen.EntityModel {
       // Same rule as the overload without a predicate: a null or detached result is replaced by
       // the manager's null entity.
       if ((entity == null) || (EntityStateFns.IsDetached(EntityWrapper.Wrap(entity).EntityState))) {
-        return source1.EntityManager.GetNullEntity<TEntity>();
+        return GetEntityManager(source1).GetNullEntity<TEntity>();
       }
       return entity;
     }
