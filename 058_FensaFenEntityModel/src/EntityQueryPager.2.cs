@@ -233,6 +233,7 @@ namespace FensaFen.EntityModel {
       // int.MaxValue means the end of the data source is not yet known.
       _lastDsPageIndex = int.MaxValue;
       _totalDsCount = -1;
+      _totalItemCount = -1;
     }
 
     /// <summary>
@@ -277,6 +278,9 @@ namespace FensaFen.EntityModel {
     }
 
     private bool GetPage(int pageIndex) {
+      if (IsPageChanging) {
+        throw new InvalidOperationException("A synchronous page move cannot be made while an asynchronous page change is pending.");
+      }
       _isAsync = false;
       if (pageIndex < 0) {
         return false;
@@ -427,7 +431,7 @@ namespace FensaFen.EntityModel {
         op = GetPageDsThenCache(pageIndex);
         yield return op;
         pageIndex--;
-        if (pageIndex < 0) {
+        if (pageIndex < 0 && !op.PageWasFound) {
           // iterated through all pages already - no results found
           PageIndex = -1;
           _totalItemCount = 0;
