@@ -237,13 +237,13 @@ namespace FensaFen.EntityModel {
     }
 
     /// <summary>
-    /// Zero or ZeroOrOne gives a scalar reference; anything else gives a list reference typed to
+    /// Zero, One or ZeroOrOne gives a scalar reference; anything else gives a list reference typed to
     /// the target role's entity type.
     /// </summary>
     private static EntityReferenceBase Create(EntityRelationLink relationLink) {
       object value;
       // This will create an EntityReference of the correct type.
-      if (relationLink.ToRole.Multiplicity == Multiplicity.Zero || relationLink.ToRole.Multiplicity == Multiplicity.ZeroOrOne) {
+      if (relationLink.ToRole.Multiplicity == Multiplicity.Zero || relationLink.ToRole.Multiplicity == Multiplicity.One || relationLink.ToRole.Multiplicity == Multiplicity.ZeroOrOne) {
         value = TypeFns.ConstructGenericInstance(typeof(ScalarEntityReference<>), new Type[] { relationLink.ToRole.EntityType }, null, relationLink);
       } else {
         // Multiplicity.Many;
