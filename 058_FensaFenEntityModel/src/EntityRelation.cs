@@ -392,9 +392,9 @@ namespace FensaFen.EntityModel {
       List<EntityRelation> relations = null;
       lock (__lock) {
         if (__relationMap.TryGetValue(type, out relations)) {
-          // Returns the live list from the map, not a copy, so callers can see later additions;
-          // enumerating it while another thread registers a relation can fail.
-          return relations;
+          // Returns a snapshot taken inside the lock, so enumerating it is safe while another
+          // thread registers a relation.
+          return relations.ToList();
         } else {
           return __emptyRelations;
         }
@@ -644,7 +644,7 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// A navigation property can be registered before its relation exists. It waits in the map,
     /// keyed by RelationName, until UpdateStatics on that relation resolves it. Loading the
-    /// assembly's relations here may resolve it at once.
+    /// assembly's relations here, or a relation that already exists, may resolve it at once.
     /// </summary>
     internal static void RegisterNavigationProperty(NavigationEntityProperty navProperty) {
       List<NavigationEntityProperty> navPropertyList;
@@ -655,6 +655,8 @@ namespace FensaFen.EntityModel {
         }
         navPropertyList.Add(navProperty);
         InitializeEntityRelations(navProperty.EntityType.Assembly);
+        var existingRelation = GetEntityRelation(navProperty.RelationName, false);
+        if (existingRelation != null) existingRelation.UpdateUnresolvedNavigationProperties();
       }
     }
 
@@ -676,14 +678,14 @@ namespace FensaFen.EntityModel {
     }
 
     /// <summary>
-    /// Records the type's assembly as known, so a later InitializeEntityRelations call for that
-    /// assembly returns without creating instances.
+    /// Initializes the relations of the type's assembly if that assembly is not yet known, so its
+    /// metadata relations are created before it is recorded.
     /// </summary>
     void UpdateRelationMap(Type entityType) {
       List<EntityRelation> relations;
       lock (__lock) {
         if (!__entityAssemblies.Contains(entityType.Assembly)) {
-          __entityAssemblies.Add(entityType.Assembly);
+          InitializeEntityRelations(entityType.Assembly);
         }
         if (!__relationMap.TryGetValue(entityType, out relations)) {
           relations = new List<EntityRelation>();
