@@ -74,8 +74,10 @@ namespace FensaFen.EntityModel {
         // onCompletedAction must be non-null here, because it is called without a check.
         var operation = GetEntityCacheStateAsync(
           op => {
-            var entityCacheState = (EntityCacheState)op.Result;
-            entityCacheState.Save(fileName);
+            if (!op.HasError) {
+              var entityCacheState = (EntityCacheState)op.Result;
+              entityCacheState.Save(fileName);
+            }
             onCompletedAction(op);
           });
         return operation;
@@ -92,7 +94,7 @@ namespace FensaFen.EntityModel {
           op => {
             var entityCacheState = (EntityCacheState)op.Result;
             // The stream is closed after saving; callers must not reuse it.
-            entityCacheState.Save(stream, shouldCloseStream: true);
+            entityCacheState.Save(stream, shouldCloseStream: true, useBinaryFormat: useBinaryFormat);
             if (onCompletedAction != null) onCompletedAction(op);
           });
         return operation;
@@ -259,7 +261,7 @@ namespace FensaFen.EntityModel {
         AsyncErrorIfSilverlight();
         var entityCacheState = GetEntityCacheState();
         // Closes the stream after saving.
-        entityCacheState.Save(stream, shouldCloseStream: true);
+        entityCacheState.Save(stream, shouldCloseStream: true, useBinaryFormat: useBinaryFormat);
       }
 
       /// <summary>
