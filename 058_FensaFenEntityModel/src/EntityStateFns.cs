@@ -58,21 +58,21 @@ namespace FensaFen.EntityModel
     /// IsAddedOrModifiedOrDeleted returns true if the EntityState is "Added" or "Modified" or "Deleted".
     /// </summary>
     public static Boolean IsAddedOrModifiedOrDeleted(this EntityState es) {
-      return (es & EntityState.AddedOrModifiedOrDeleted) > 0;
+      return (es & (EntityState.Added | EntityState.Modified | EntityState.Deleted)) > 0;
     }
 
     /// <summary>
     /// IsDeletedOrDetached returns true if the EntityState is "Deleted" or "Detached".
     /// </summary>
     public static Boolean IsDeletedOrDetached(this EntityState es) {
-      return (es & EntityState.DeletedOrDetached) > 0;
+      return (es & (EntityState.Deleted | EntityState.Detached)) > 0;
     }
 
     /// <summary>
     /// IsDeletedOrModified returns true if the EntityState is "Deleted" or "Modified".
     /// </summary>
     public static Boolean IsDeletedOrModified(this EntityState es) {
-      return (es & EntityState.DeletedOrModified) > 0;
+      return (es & (EntityState.Deleted | EntityState.Modified)) > 0;
     }
 
   }
