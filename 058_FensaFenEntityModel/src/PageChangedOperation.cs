@@ -70,9 +70,8 @@ namespace FensaFen.EntityModel {
     /// <c>true</c> if this instance is page changed cancelled; otherwise, <c>false</c>.
     /// </value>
     public bool Cancelled {
-      // Reading this before the operation completes goes through PcArgs while it is still null and
-      // throws NullReferenceException.
-      get { return PcArgs.Cancelled; }
+      // Reading this before the operation completes finds PcArgs still null and returns false.
+      get { return PcArgs != null && PcArgs.Cancelled; }
       protected internal set { PcArgs.Cancelled = value;  }
     }
 
