@@ -93,9 +93,9 @@ namespace FensaFen.EntityModel {
     /// </returns>
     public override int GetHashCode() {
       // Summing the parameter hashes ignores order, so two instances that Equals treats as
-      // different can share a hash, which is allowed. Sum is checked, so it can throw
-      // OverflowException when the parameter hashes add up past the int range.
-      return Esql.GetHashCode() ^ QueryParameters.Sum(p => p.GetHashCode());
+      // different can share a hash, which is allowed. The sum is unchecked, so it wraps
+      // when the parameter hashes add up past the int range.
+      return Esql.GetHashCode() ^ QueryParameters.Aggregate(0, (h, p) => unchecked(h + p.GetHashCode()));
     }
 
     /// <summary>
