@@ -191,13 +191,8 @@ using System.Text;
     IEntityQuery IEntityQuerySurrogate.ToIEntityQuery() {
       // Once built or supplied, the same query instance is returned on every call.
       if (_query != null) return _query;
-      // Wrapper return types are rebuilt without a queryable type, and all others pass the
-      // deserialized queryable type back in.
-      if (_returnType.IsCompatibleWith(typeof(EntityWrapper))) {
-        _query = new PassthruEsqlQuery(_returnType, _esql);
-      } else {
-        _query = new PassthruEsqlQuery(_returnType, _queryableType, _esql); 
-      }
+      // Every return type passes the deserialized queryable type back in.
+      _query = new PassthruEsqlQuery(_returnType, _queryableType, _esql);
       _query.Tag = _tag;
       // Assigning through the property means a null strategy keeps the default DataSourceOnly.
       _query.QueryStrategy = _queryStrategy;
