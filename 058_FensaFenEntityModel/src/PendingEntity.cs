@@ -137,10 +137,11 @@ namespace FensaFen.EntityModel {
       }
 
       // force a refresh of the underlying reference
-      var propName = pendingItem.FromEntity.GetEntityReference(pendingItem.Link).PropertyName;
-      // Uses pendingItem after the null check above; if no item was found for the wrapper, this
-      // dereference throws NullReferenceException.
-      pendingItem.FromEntity.OnPropertyChanged(new PropertyChangedEventArgs(propName));
+      if (pendingItem != null) {
+        var propName = pendingItem.FromEntity.GetEntityReference(pendingItem.Link).PropertyName;
+        // Skipped when no item was found for the wrapper.
+        pendingItem.FromEntity.OnPropertyChanged(new PropertyChangedEventArgs(propName));
+      }
     }
 
     public IEnumerable<PendingEntityItem> FindByFromEntity(EntityWrapper fromEntity) {
