@@ -175,6 +175,10 @@ namespace FensaFen.EntityModel
             {
                 ReplaceOriginalCore(this, copy);
             }
+            else
+            {
+                _originalBackupEntity = copy ? DeepClone(sourceOriginal) : sourceOriginal;
+            }
             _proposedBackupEntity = ((PocoEntityAspect)sourceAspect)._proposedBackupEntity;
         }
 
