@@ -187,7 +187,7 @@ namespace FensaFen.EntityModel
             var originalBackupEntity = ((PocoEntityWrapper)sourceWrapper)._originalBackupEntity;
             if (originalBackupEntity == null)
             {
-                ReplaceOriginalCore(this, copy);
+                ReplaceOriginalCore(this, true);
             }
             // The proposed backup is shared by reference with the source, not cloned.
             _proposedBackupEntity = ((PocoEntityWrapper)sourceWrapper)._proposedBackupEntity;
