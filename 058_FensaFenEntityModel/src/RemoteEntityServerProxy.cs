@@ -37,7 +37,7 @@ namespace FensaFen.EntityModel {
       // When this happens, an exception is thrown from within the finalizer - resulting in the failure of the app as the finalizer is 
       // running on its own thread.
       // This is addressed by reconnections initiated by non-UI threads being forwarded to the UI thread.
-      if (_syncContext != SynchronizationContext.Current) {
+      if (_syncContext != null && _syncContext != SynchronizationContext.Current) {
         // The service proxy is pinged from the calling thread before the server client is rebuilt
         // on the captured thread.
         RemoteEntityServiceProxyBase.Instance.Reconnect();
