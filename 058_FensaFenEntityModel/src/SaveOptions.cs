@@ -33,8 +33,9 @@ namespace FensaFen.EntityModel {
     /// <param name="saveOptions"><see cref="SaveOptions"/> from which to copy values.</param>
     public SaveOptions(SaveOptions saveOptions) {
       // The persistence order and the exclusion list are copied rather than shared, so the clone
-      // can be changed on its own. Tag and PocoSaveMode are not copied.
+      // can be changed on its own. Tag is not copied.
       this.UpdatePersistenceOrder(saveOptions.PersistenceOrder);
+      this.PocoSaveMode = saveOptions.PocoSaveMode;
       this.TransactionSettings = saveOptions.TransactionSettings;
       this.FixupTempIds = saveOptions.FixupTempIds;
       this.EntityTypesExcludedFromPostSaveRefetch = saveOptions.EntityTypesExcludedFromPostSaveRefetch.ToList();
@@ -46,7 +47,7 @@ namespace FensaFen.EntityModel {
     /// <param name="tag">The new Tag</param>
     /// <returns>The cloned SaveOptions object.</returns>
     public SaveOptions WithTag(object tag) {
-      // Because the copy constructor leaves PocoSaveMode out, the clone keeps the default
+      // Because the copy constructor copies PocoSaveMode, the clone keeps this object's
       // PocoSaveMode.
       return new SaveOptions(this) { Tag = tag };
     }
