@@ -50,6 +50,7 @@ namespace FensaFen.Linq {
         case ExpressionType.RightShift:
         case ExpressionType.Subtract:
         case ExpressionType.SubtractChecked:
+        case ExpressionType.Power:
           return t ^ GetHashCodeBinary((BinaryExpression)e);
         case ExpressionType.ArrayLength:
         case ExpressionType.Convert:
@@ -57,6 +58,9 @@ namespace FensaFen.Linq {
         case ExpressionType.Not:
         case ExpressionType.Quote:
         case ExpressionType.TypeAs:
+        case ExpressionType.ConvertChecked:
+        case ExpressionType.NegateChecked:
+        case ExpressionType.UnaryPlus:
           return t ^ GetHashCodeUnary((UnaryExpression)e);
         case ExpressionType.TypeIs:
           return t ^ GetHashCodeTypeIs((TypeBinaryExpression)e);
@@ -83,6 +87,9 @@ namespace FensaFen.Linq {
           return t ^ GetHashCodeParameter((ParameterExpression)e);
         case ExpressionType.Conditional:
           return t ^ GetHashCodeConditional((ConditionalExpression)e);
+        case ExpressionType.Invoke:
+          return t ^ GetExpressionHashCode(((InvocationExpression)e).Expression)
+            ^ GetHashCodeExpressions(((InvocationExpression)e).Arguments);
         default:
           // Unknown node kinds throw here, while the comparer simply returns false for them.
           throw new Exception("Unknown Expression type");
