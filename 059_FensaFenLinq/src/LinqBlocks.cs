@@ -310,11 +310,11 @@ namespace FensaFen.Linq {
       Method = TranslateMethod(be.Method);
       LeftBlock = left;
       RightBlock = right;
-      // The translated form rebuilds with only the node type and operands, not IsLiftedToNull or
-      // Method; those are applied by ToExpression.
+      // The translated form rebuilds with the node type, operands, IsLiftedToNull and Method,
+      // as ToExpression does.
       if (WasTranslated || LeftBlock.WasTranslated || RightBlock.WasTranslated) {
         TranslatedExpression = GetExpression(() =>
-          Expression.MakeBinary(NodeType, LeftBlock.TranslatedExpression, RightBlock.TranslatedExpression));
+          Expression.MakeBinary(NodeType, LeftBlock.TranslatedExpression, RightBlock.TranslatedExpression, IsLiftedToNull, Method));
       }
     }
 
@@ -456,7 +456,7 @@ namespace FensaFen.Linq {
       : base(context, nae) {
       ExpressionBlocks = exprBlocks;
       if (WasTranslated || ExpressionBlocks.Any(b => b.WasTranslated)) {
-        TranslatedExpression = GetExpression(() => Expression.NewArrayInit(Type, ExpressionBlocks.Select(b => b.TranslatedExpression)));
+        TranslatedExpression = GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
       }
     }
 
@@ -465,7 +465,7 @@ namespace FensaFen.Linq {
       // this block's cache.
       ExpressionBlocks.ForEach(b => b.Context = Context);
       var expressions = ExpressionBlocks.Select(b => b.ToExpression());
-      return GetExpression(() => Expression.NewArrayInit(Type, expressions));
+      return GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), expressions));
     }
 
     [DataMember]
