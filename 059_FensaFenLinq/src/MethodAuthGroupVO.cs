@@ -139,13 +139,15 @@ namespace FensaFen.Linq {
       }
       if (this.FilterOperator == FilterOperator.InList) {
         // For InList, Value must implement IList<propType> and every item must have exactly
-        // propType. Subtypes and null items are rejected.
+        // propType (or its underlying type for Nullable<T>). Subtypes are rejected, and null items
+        // are accepted only for Nullable<T> properties.
         Type listType = typeof(IList<>).MakeGenericType(propType);
+        Type itemType = Nullable.GetUnderlyingType(propType) ?? propType;
         if (!listType.IsAssignableFrom(Value.GetType())) {
           throw new ArgumentException("Invalid values for InList operation - Value must be of type: " + listType.ToString());
         }
         var items = ((System.Collections.IEnumerable)Value).Cast<Object>();
-        if (!items.All(o => o.GetType() == propType)) {
+        if (!items.All(o => o == null ? itemType != propType : o.GetType() == itemType)) {
           throw new ArgumentException("Invalid values for InList operation - not all values of type: " + propType.ToString());
         }
       } else {
