@@ -108,7 +108,7 @@ namespace FensaFen.Linq {
     }
 
     protected override Expression VisitMemberAccess(MemberExpression me, Expression expr) {
-      ExpressionBlock instanceBlock = PopExpression();
+      ExpressionBlock instanceBlock = (me.Expression != null) ? PopExpression() : null;
       var memberExpressionBlock = new MemberExpressionBlock(SerializedExpression, me, instanceBlock);
       Push(memberExpressionBlock);
       return memberExpressionBlock.TranslatedExpression;
@@ -203,7 +203,7 @@ namespace FensaFen.Linq {
       var initializerBlockList = new List<InitializerBlock>();
       foreach (ElementInit e in initializers) {
         // VisitInitializer pushes one InitializerBlock per element, collected here into one list.
-        initList.Add(VisitInitializer(e, e.Arguments));
+        initList.Add(VisitInitializer(e, VisitExpressions(e.Arguments)));
         initializerBlockList.Add(PopInitializer());
       }
       Push(initializerBlockList);
