@@ -181,7 +181,9 @@ namespace FensaFen.EntityModel.Server {
       DevForceTypes.StopController();
 
       // Read a tailing line feed if one exists.
-      Console.ReadLine();
+      try {
+        while (Console.KeyAvailable) Console.ReadKey(true);
+      } catch (InvalidOperationException) { }
 
       // Force garbage collection to make sure any final instances are
       // removed before EXIT.
