@@ -34,6 +34,7 @@ namespace FensaFen.Install.ToolBoxInstaller
         }
 
         string errorMsg = string.Empty;
+        EnvDTE.DTE obj = null;
         Program program = new Program();
         // The filter has to be in place before the first call into the IDE; Revoke in finally runs
         // whether the session succeeds or throws.
@@ -41,7 +42,7 @@ namespace FensaFen.Install.ToolBoxInstaller
         try
         {
           // Passing true allows a non-public constructor to be used.
-          EnvDTE.DTE obj = (EnvDTE.DTE)Activator.CreateInstance(IDEType, true);
+          obj = (EnvDTE.DTE)Activator.CreateInstance(IDEType, true);
           // GetTempFileName creates an empty file; only its name is reused, so each run gets a
           // distinct project folder.
           string randomName = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetTempFileName());
@@ -109,12 +110,31 @@ namespace FensaFen.Install.ToolBoxInstaller
           ((EnvDTE._Solution)((EnvDTE._DTE)obj).Solution).Close(false);
           ((EnvDTE._DTE)obj).Quit();
           System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+          obj = null;
         }
         catch (Exception e)
         {
           // Only the message text is kept, so the caller can go on to the next IDE version and
           // join the messages.
           errorMsg = string.Format("Error processing {0}: {1}\n", pDteName, e.Message);
+          if (obj != null)
+          {
+            try
+            {
+              ((EnvDTE._DTE)obj).Quit();
+            }
+            catch (Exception)
+            {
+            }
+            try
+            {
+              System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+            }
+            catch (Exception)
+            {
+            }
+            obj = null;
+          }
         }
         finally
         {
