@@ -338,9 +338,9 @@ namespace FensaFen.EntityModel {
       // replaced by the null entity just like an empty result. The null check runs first, so Wrap
       // is never handed null.
       if (first == null || EntityStateFns.IsDetached(EntityAspect.Wrap(first).EntityState)) {
-        // The null entity comes from the query's own EntityManager and uses the query's
-        // ElementType.
-        return query.EntityManager.GetNullEntity(query.ElementType);
+        // The null entity comes from the query's EntityManager (or the fallback manager when it
+        // has none) and uses the query's ElementType.
+        return GetEntityManager(query).GetNullEntity(query.ElementType);
       } else {
         return first;
       }
@@ -420,7 +420,7 @@ namespace FensaFen.EntityModel {
       // The same found-or-null-entity rule applies here, using the typed GetNullEntity.
       var first = source1.FirstOrDefault();
       if (first == null || EntityStateFns.IsDetached(EntityAspect.Wrap(first).EntityState)) {
-        return source1.EntityManager.GetNullEntity<TEntity>();
+        return GetEntityManager(source1).GetNullEntity<TEntity>();
       } else {
         return first;
       }
@@ -450,7 +450,7 @@ namespace FensaFen.EntityModel {
       // still yields the null entity.
       var first = source1.FirstOrDefault(predicate);
       if (first == null || EntityStateFns.IsDetached(EntityAspect.Wrap(first).EntityState)) {
-        return source1.EntityManager.GetNullEntity<TEntity>();
+        return GetEntityManager(source1).GetNullEntity<TEntity>();
       } else {
         return first;
       }
