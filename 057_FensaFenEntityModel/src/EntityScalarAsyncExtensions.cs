@@ -672,7 +672,7 @@ namespace FensaFen.EntityModel {
       // Average, like Sum, is resolved from the source's element type among the per-type numeric
       // overloads.
       var method = GetNumericQueryableMethodByName((EntityQuery) source, "Average");
-      return ExecImmediateQueryAsync(source.ElementType, source, method, null, userCallback, userState);
+      return ExecImmediateQueryAsync(method.ReturnType, source, method, null, userCallback, userState);
 
     }
 
