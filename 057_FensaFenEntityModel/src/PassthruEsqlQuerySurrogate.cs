@@ -33,13 +33,8 @@ namespace FensaFen.EntityModel {
         return _query;
       }
 
-      // Entity return types go through the constructor without a queryable type, so a serialized
-      // queryable type is dropped for them.
-      if (typeof(EntityAspect).IsAssignableFrom(_returnType) || typeof(IEntity).IsAssignableFrom(_returnType)) {
-        _query = new PassthruEsqlQuery(_returnType, _esql);
-      } else {
-        _query = new PassthruEsqlQuery(_returnType, _queryableType, _esql);
-      }
+      // The serialized queryable type is passed back in for every return type.
+      _query = new PassthruEsqlQuery(_returnType, _queryableType, _esql);
       _query.Tag = _tag;
       // A null deserialized strategy is ignored by the setter, so the default is kept.
       _query.QueryStrategy = _queryStrategy;
