@@ -45,5 +45,16 @@ namespace FensaFen.EntityModel.Tests {
       Assert.Contains(order1, beta.Orders);
       Assert.DoesNotContain(order1, alpha.Orders);
     }
+
+    [Fact]
+    public void FilterWithTwoWhereClausesAppliesBothToNavigationCollections() {
+      Customer alpha, beta;
+      var em = Fill(out alpha, out beta);
+      var filters = new EntityQueryFilterCollection();
+      filters.AddFilter<Order>(q => q.Where(o => o.Amount > 15).Where(o => o.Amount < 45));
+      var customers = new EntityQuery<Customer>("Customers", em).With(QueryStrategy.CacheOnly)
+        .Where(c => c.Orders.Count() > 1).Filter(filters);
+      Assert.Equal(new[] { 2 }, customers.Execute().Select(c => c.Id));
+    }
   }
 }
