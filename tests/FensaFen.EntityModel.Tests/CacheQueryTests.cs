@@ -56,5 +56,14 @@ namespace FensaFen.EntityModel.Tests {
         .Where(c => c.Orders.Count() > 1).Filter(filters);
       Assert.Equal(new[] { 2 }, customers.Execute().Select(c => c.Id));
     }
+
+    [Fact]
+    public void DefaultIfEmptyReturnsTheGivenDefaultValue() {
+      Customer alpha, beta;
+      var em = Fill(out alpha, out beta);
+      var ids = (IEntityQuery<int>)new EntityQuery<Order>("Orders", em).With(QueryStrategy.CacheOnly)
+        .Where(o => o.Amount > 100).Select(o => o.Id);
+      Assert.Equal(new[] { -1 }, ids.DefaultIfEmpty(-1).Execute());
+    }
   }
 }
