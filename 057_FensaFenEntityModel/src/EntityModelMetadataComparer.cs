@@ -123,13 +123,13 @@ namespace FensaFen.EntityModel {
     }
 
     /// <summary>
-    /// func must not return null for t1, because Equals is called on that value.
+    /// Either value func returns may be null.
     /// </summary>
     private void CompareExpr<T>(string name, T t1, T t2, CompareResults results, Func<T, Object> func) {
       var val1 = func(t1);
       var val2 = func(t2);
-      if (!val1.Equals(val2)) {
-        results.AddError(name + "  val1=" + val1.ToString() + "  val2=" + val2.ToString());
+      if (!Object.Equals(val1, val2)) {
+        results.AddError(name + "  val1=" + val1 + "  val2=" + val2);
       }
 
     }
