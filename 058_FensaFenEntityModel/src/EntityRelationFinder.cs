@@ -101,8 +101,8 @@ namespace FensaFen.EntityModel {
     }
     private void SetLocalQuery(IEnumerable<EntityWrapper> wrappers) {
       LocalQuery = EntityQueryBuilder.BuildQuery(wrappers.ToList(), _relationLink);
-      // Server results keep pending local edits.
-      LocalQuery.QueryStrategy = new QueryStrategy(FetchStrategy.DataSourceAndCache, MergeStrategy.PreserveChanges);
+      // Server results are merged with the caller's merge strategy.
+      LocalQuery.QueryStrategy = new QueryStrategy(FetchStrategy.DataSourceAndCache, QueryStrategy.MergeStrategy);
     }
 
     private void ExecuteFindThenFetch() {
