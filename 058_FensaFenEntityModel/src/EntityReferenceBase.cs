@@ -145,9 +145,10 @@ namespace FensaFen.EntityModel {
     private bool _isLoaded;
 
     /// <summary>
-    /// Resets only the flag field, so the owner's loaded-property list is not updated here.
+    /// Resets the flag field and removes the property from the owner's loaded-property list.
     /// </summary>
     internal virtual void Clear() {
+      if (_isLoaded) FromWrapper.AddLoadedNavigationPropertyName(PropertyName, false);
       _isLoaded = false;
     }
 
