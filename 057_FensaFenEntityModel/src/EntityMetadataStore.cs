@@ -232,8 +232,8 @@ namespace FensaFen.EntityModel {
 
     public void InitializeEntityRelations(Assembly assembly) {
       lock (this._lock) {
-        // An assembly counts as handled once it is in _reflectedAssemblies, including assemblies
-        // added by UpdateRelationMap.
+        // An assembly counts as handled once it is in _reflectedAssemblies; UpdateRelationMap
+        // initializes the assembly of each role type through here.
         if (_reflectedAssemblies.Contains(assembly)) return;
         InitializeEntityRelationsCore(assembly);
       }
@@ -333,7 +333,7 @@ namespace FensaFen.EntityModel {
     }
     private void UpdateRelationMap(EntityRelation relation, Type entityType) {
       if (!_reflectedAssemblies.Contains(entityType.Assembly)) {
-        _reflectedAssemblies.Add(entityType.Assembly);
+        InitializeEntityRelations(entityType.Assembly);
       }
       List<EntityRelation> relations;
       if (!_relationMap.TryGetValue(entityType, out relations)) {
