@@ -1,4 +1,5 @@
 using System;
+using FensaFen.EntityModel.Tests.Cascade;
 using FensaFen.EntityModel.Tests.Model;
 using Xunit;
 
@@ -27,6 +28,35 @@ namespace FensaFen.EntityModel.Tests {
       string result;
       try {
         result = (order.Customer == customer) + " " + customer.Orders.Count;
+      } catch (Exception ex) {
+        result = ex.GetType().Name + ": " + ex.Message;
+      }
+      AppDomain.CurrentDomain.SetData("result", result);
+    }
+
+    [Fact]
+    public void NavigationWorksWhenARelationFieldIsTouchedBeforeAnyEntity() {
+      var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
+      var domain = AppDomain.CreateDomain("relation-first", null, setup);
+      try {
+        domain.DoCallBack(NavigateAfterARelationFieldIsTouchedFirst);
+        Assert.Equal("2", domain.GetData("result"));
+      } finally {
+        AppDomain.Unload(domain);
+      }
+    }
+
+    static void NavigateAfterARelationFieldIsTouchedFirst() {
+      string result;
+      try {
+        // the other relations class of this assembly is not touched by hand
+        var relation = EntityRelations.FK_Order_Customer;
+        var em = TestEnv.NewManager();
+        var folder = new Folder { Id = 1 };
+        em.AttachEntity(folder);
+        em.AttachEntity(new Page { Id = 1, FolderId = 1 });
+        em.AttachEntity(new Page { Id = 2, FolderId = 1 });
+        result = folder.Pages.Count.ToString();
       } catch (Exception ex) {
         result = ex.GetType().Name + ": " + ex.Message;
       }
