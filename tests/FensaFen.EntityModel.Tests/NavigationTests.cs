@@ -35,6 +35,16 @@ namespace FensaFen.EntityModel.Tests {
     }
 
     [Fact]
+    public void AListWithoutAReferenceTakesBackAnItemRemovedFromIt() {
+      var customer = new Customer { Id = 1 };
+      var list = new RelatedEntityList<Customer>(new Customer[0]);
+      list.Add(customer);
+      list.Remove(customer);
+      list.Add(customer);
+      Assert.Equal(1, list.Count);
+    }
+
+    [Fact]
     public void NavigationWorksWhenARelationFieldIsTouchedBeforeAnyEntity() {
       var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
       var domain = AppDomain.CreateDomain("relation-first", null, setup);
