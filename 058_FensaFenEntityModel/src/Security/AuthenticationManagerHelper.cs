@@ -6,6 +6,7 @@ namespace FensaFen.EntityModel.Security {
   internal class AuthenticationManagerHelper {
 
     private static Dictionary<string, IAuthenticationManager> _amMap = new Dictionary<string,IAuthenticationManager>();
+    [System.ThreadStatic]
     private static bool _probing;
     private static object _lock = new object();
     
