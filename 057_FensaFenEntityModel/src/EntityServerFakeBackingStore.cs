@@ -79,7 +79,7 @@ namespace FensaFen.EntityModel {
       }
 
       public InvokeServerMethodOperation RestoreAsync(Stream stream, bool shouldReplace = true, MergeStrategy mergeStrategy = MergeStrategy.OverwriteChanges, bool useBinaryFormat = true, Action<InvokeServerMethodOperation> onCompletedAction = null) {
-        var ecs = EntityCacheState.Restore(stream, useBinaryFormat);
+        var ecs = EntityCacheState.Restore(stream, useBinaryFormat: useBinaryFormat);
         return RestoreAsync(ecs, shouldReplace, mergeStrategy, onCompletedAction);
       }
 
@@ -192,7 +192,7 @@ namespace FensaFen.EntityModel {
 
       public void Save(Stream stream, bool useBinaryFormat = true) {
         lock (_lock) {
-          this.EntityManager.CacheStateManager.SaveCacheState(stream, useBinaryFormat);
+          this.EntityManager.CacheStateManager.SaveCacheState(stream, useBinaryFormat: useBinaryFormat);
         }
       }
 
@@ -320,7 +320,7 @@ namespace FensaFen.EntityModel {
 
       public void Restore(Stream stream, bool shouldReplace = true, MergeStrategy mergeStrategy = MergeStrategy.OverwriteChanges, bool useBinaryFormat = true) {
         AsyncErrorIfSilverlight();
-        var ecs = EntityCacheState.Restore(stream, useBinaryFormat);
+        var ecs = EntityCacheState.Restore(stream, useBinaryFormat: useBinaryFormat);
         Restore(ecs, shouldReplace, mergeStrategy);
       }
 
