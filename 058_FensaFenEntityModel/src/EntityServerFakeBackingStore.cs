@@ -92,9 +92,11 @@ namespace FensaFen.EntityModel {
       public InvokeServerMethodOperation SaveAsync(Stream stream, bool useBinaryFormat = true, Action<InvokeServerMethodOperation> onCompletedAction = null) {
         var operation = GetEntityCacheStateAsync(
           op => {
-            var entityCacheState = (EntityCacheState)op.Result;
-            // The stream is closed after saving; callers must not reuse it.
-            entityCacheState.Save(stream, shouldCloseStream: true, useBinaryFormat: useBinaryFormat);
+            if (!op.HasError) {
+              var entityCacheState = (EntityCacheState)op.Result;
+              // The stream is closed after saving; callers must not reuse it.
+              entityCacheState.Save(stream, shouldCloseStream: true, useBinaryFormat: useBinaryFormat);
+            }
             if (onCompletedAction != null) onCompletedAction(op);
           });
         return operation;
