@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using FensaFen.Core.Composition;
 using FensaFen.EntityModel.Tests.Model;
 using Xunit;
 
@@ -32,6 +33,23 @@ namespace FensaFen.EntityModel.Tests {
       Assert.Same(alpha2, order.Customer);
       alpha2.EntityAspect.RejectChanges();
       Assert.Equal("Alpha", alpha2.Name);
+    }
+
+    [Fact]
+    public void FakeBackingStoreSavedToAStreamInXmlFormatRestoresWithTheSameFlag() {
+      var em = TestEnv.NewManager();
+      em.AttachEntity(new Customer { Id = 1, Name = "Alpha" });
+      var store = EntityServerFakeBackingStore.Local.GetInstance(CompositionContext.Default.Name);
+      store.Restore(em.CacheStateManager.GetCacheState());
+
+      var stream = new MemoryStream();
+      store.Save(stream, false);
+      store.Restore(new MemoryStream(stream.ToArray()), useBinaryFormat: false);
+
+      var em2 = TestEnv.NewManager();
+      em2.CacheStateManager.RestoreCacheState(store.GetEntityCacheState());
+      store.Remove();
+      Assert.Equal("Alpha", ((Customer)em2.FindEntity(new EntityKey(typeof(Customer), 1))).Name);
     }
   }
 }
