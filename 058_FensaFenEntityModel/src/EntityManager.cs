@@ -69,10 +69,10 @@ namespace FensaFen.EntityModel {
         InitializeFromContext(context);
         _defaultQueryStrategy = null;
         _defaultSaveOptions = null;
-        OnEntityManagerCreated(new EntityManagerCreatedEventArgs(this));
-        // Clear runs after the created event, so it builds the cache, maps and id state that every
-        // later operation expects, and raises Cleared.
+        // Clear runs before the created event, so it builds the cache, maps and id state that the
+        // handlers and every later operation expect, and raises Cleared.
         Clear();
+        OnEntityManagerCreated(new EntityManagerCreatedEventArgs(this));
       } catch (Exception e) {
         throw new FensaFenException("Unable to initialize EntityManager\n" + e.Message, e);
       }
@@ -1095,13 +1095,15 @@ namespace FensaFen.EntityModel {
           try {
             ((EntityServerProxy)EntityServer).Connect(ConnectAction.PostAction);
             // Only a fully successful post-connect step moves the state to Connected. A failure
-            // leaves it Pending, unless the error handler reclassifies it as a connection failure.
+            // moves it to Disconnected, or to ConnectionError if the error handler reclassifies it
+            // as a connection failure.
             _connectionState = ConnectionState.Connected;
           } catch (Exception ex) {
             op.AsyncArgs.WorkState.Error = ex;
           }
         }
         if (op.Error != null) {
+          _connectionState = ConnectionState.Disconnected;
           HandleEntityServerException(op, true, PersistenceOperation.Connect);
         }
         return op;
@@ -1112,11 +1114,9 @@ namespace FensaFen.EntityModel {
     /// <summary>
     /// Runs when a connect attempt finishes. Requests queued while the connection was Pending run
     /// here, in order, on the completing thread and under _requestLock. A connect error that no
-    /// EntityServerError handler took is rethrown before the queue is drained, so queued requests
-    /// stay queued.
+    /// EntityServerError handler took is rethrown after the queue is drained.
     /// </summary>
     void AsyncConnection_Completed(Object sender, AsyncEventArgs e) {
-      if (e.HasError && !e.IsErrorHandled) throw e.Error;
       Action request;
       lock (_requestLock) {
         while (_requestQueue.Count > 0) {
@@ -1124,6 +1124,7 @@ namespace FensaFen.EntityModel {
           request();
         }
       }
+      if (e.HasError && !e.IsErrorHandled) throw e.Error;
     }
 
     /// <summary>
