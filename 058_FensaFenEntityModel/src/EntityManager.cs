@@ -140,8 +140,8 @@ namespace FensaFen.EntityModel {
           _entityServerProxy = entityManager.EntityServer;
           CompositionContext = entityManager.CompositionContext;
         }
-        OnEntityManagerCreated(new EntityManagerCreatedEventArgs(this));
         Clear();
+        OnEntityManagerCreated(new EntityManagerCreatedEventArgs(this));
       } catch (Exception e) {
         throw new FensaFenException("Unable to initialize EntityManager\n" + e.Message, e);
       }
