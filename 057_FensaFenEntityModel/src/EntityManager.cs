@@ -1805,14 +1805,15 @@ namespace FensaFen.EntityModel {
         if (op.Error == null && op.AsyncArgs.WorkState.Error == null) {
           try {
             ((EntityServerProxy)EntityServer).Connect(ConnectAction.PostAction);
-            // Connected is set only after every phase succeeded. On failure the state stays
-            // Pending unless the error handler below changes it to ConnectionError.
+            // Connected is set only after every phase succeeded. On failure the state moves to
+            // Disconnected, or to ConnectionError if the error handler below reclassifies it.
             _connectionState = ConnectionState.Connected;
           } catch (Exception ex) {
             op.AsyncArgs.WorkState.Error = ex;
           }
         }
         if (op.Error != null) {
+          _connectionState = ConnectionState.Disconnected;
           this.HandleEntityServerException(op, true, PersistenceOperation.Connect);
         }
         return op;
@@ -1821,14 +1822,10 @@ namespace FensaFen.EntityModel {
     }
 
     /// <summary>
-    /// Runs once the async connect finishes. An unhandled connect error is rethrown here and the
-    /// queue is not drained, so queued requests stay waiting. On success, every queued action runs
-    /// in FIFO order while the request lock is held.
+    /// Runs once the async connect finishes. Every queued action runs in FIFO order while the
+    /// request lock is held; an unhandled connect error is rethrown after the queue is drained.
     /// </summary>
     private void AsyncConnection_Completed(object sender, AsyncEventArgs e) {
-      if (e.HasError && !e.IsErrorHandled) {
-        throw e.Error;
-      }
       Action action;
       lock (_requestLock) {
         // The actions run while the lock is held, so an action that calls AddToRequestQueue from
@@ -1837,6 +1834,9 @@ namespace FensaFen.EntityModel {
           action = _requestQueue.Dequeue();
           action();
         }
+      }
+      if (e.HasError && !e.IsErrorHandled) {
+        throw e.Error;
       }
     }
 
