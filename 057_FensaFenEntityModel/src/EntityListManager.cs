@@ -89,9 +89,9 @@ namespace FensaFen.EntityModel {
 
       if (list != null) {
         var listItemType = ReflectionFns.GetListItemType(list);
-        // Rejects a list whose item type T cannot hold; otherwise the (T) casts in ApplyToList and
-        // the handlers would fail later.
-        if (!typeof(T).IsAssignableFrom(listItemType)) {
+        // Rejects a list whose item type cannot hold a T (T or a base of it); otherwise adding the
+        // entities in ApplyToList and the handlers would fail later.
+        if (!listItemType.IsAssignableFrom(typeof(T))) {
           throw new ArgumentException("List item type must match the generic EntityListManager type");
         }
         ManageList(list, shouldRefresh);
