@@ -106,7 +106,7 @@ namespace FensaFen.Persistence {
 
       if (pList != null) {
         Type itemType = ReflectionFns.GetListItemType(pList);
-        if (!typeof(T).IsAssignableFrom(itemType)) {
+        if (!itemType.IsAssignableFrom(typeof(T))) {
           throw new ArgumentException("List item type must match the generic EntityListManager type");
         }
         ManageList(pList, pRefresh);
