@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace FensaFen.EntityModel.Tests {
@@ -40,6 +41,20 @@ namespace FensaFen.EntityModel.Tests {
       Assert.Equal(1, completions);
       Assert.True(done.Completed && done.Ok);
       Assert.Equal("one", done.CompletionMap["first"].UserState);
+    }
+
+    [Fact]
+    public void ParallelTaskCompletesWhenAnActionThrowsAsItStarts() {
+      Action<AsyncEventArgs> second = null;
+      AsyncParallelTaskCompletedArgs done = null;
+      AsyncParallelTask.Create()
+        .AddAsyncAction<AsyncEventArgs>("first", (o, callback) => { throw new InvalidOperationException("start failed"); }, null)
+        .AddAsyncAction<AsyncEventArgs>("second", (o, callback) => second = callback, null)
+        .AddExceptionHandler(e => { })
+        .Execute(args => done = args);
+      second(new AsyncEventArgs("two"));
+      Assert.True(done.Completed);
+      Assert.Equal("start failed", done.Errors.Single().Exception.Message);
     }
   }
 }
