@@ -65,5 +65,17 @@ namespace FensaFen.EntityModel.Tests {
         .Where(o => o.Amount > 100).Select(o => o.Id);
       Assert.Equal(new[] { -1 }, ids.DefaultIfEmpty(-1).Execute());
     }
+
+    [Fact]
+    public void PagerForgetsItsItemCountWhenTheManagerIsCleared() {
+      Customer alpha, beta;
+      var em = Fill(out alpha, out beta);
+      var orders = new EntityQuery<Order>("Orders", em).With(QueryStrategy.CacheOnly);
+      var pager = EntityQueryPager.Create(orders, new SortSelector(typeof(Order), "Amount"), 2);
+      Assert.True(pager.MoveToLastPage());
+      Assert.Equal(5, pager.TotalItemCount);
+      em.Clear();
+      Assert.Equal(-1, pager.TotalItemCount);
+    }
   }
 }
