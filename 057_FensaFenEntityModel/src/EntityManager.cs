@@ -1786,6 +1786,7 @@ namespace FensaFen.EntityModel {
           // having completed synchronously.
           op.AsyncArgs.CompletedSynchronously = this.IsConnected;
         } catch (Exception ex) {
+          _connectionState = ConnectionState.Disconnected;
           op.AsyncArgs.WorkState.Error = ex;
         }
         return op;
