@@ -1081,6 +1081,7 @@ namespace FensaFen.EntityModel {
           // synchronous.
           op.AsyncArgs.CompletedSynchronously = IsConnected;
         } catch (Exception ex) {
+          _connectionState = ConnectionState.Disconnected;
           op.AsyncArgs.WorkState.Error = ex;
         }
         return op;
