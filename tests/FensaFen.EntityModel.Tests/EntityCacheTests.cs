@@ -38,5 +38,18 @@ namespace FensaFen.EntityModel.Tests {
       Assert.Contains(EntityAction.Rollback, changed);
       Assert.Contains(EntityAction.Remove, changed);
     }
+
+    [Fact]
+    public void ARequestAfterAFailedConnectIsNotLeftWaiting() {
+      TestEnv.NewManager();
+      // no service is configured, so the connect fails as it starts
+      var em = new EntityManager(new EntityManagerContext(false, null, EntityServiceOption.UseDistributedService));
+      var connect = em.ConnectAsync(op => op.MarkErrorAsHandled());
+      for (int i = 0; i < 100 && !connect.IsCompleted; i++) System.Threading.Thread.Sleep(50);
+      Assert.True(connect.HasError);
+      // the manager is disconnected, not left pending: a login is refused at once instead of
+      // being queued behind a connect that will never finish
+      Assert.Throws<InvalidOperationException>(() => em.LoginAsync(null, op => op.MarkErrorAsHandled()));
+    }
   }
 }
