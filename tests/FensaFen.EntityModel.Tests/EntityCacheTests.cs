@@ -40,6 +40,15 @@ namespace FensaFen.EntityModel.Tests {
     }
 
     [Fact]
+    public void AListManagerFillsAListTypedToABaseOfItsEntityType() {
+      var em = TestEnv.NewManager();
+      em.AttachEntities(new[] { new Customer { Id = 1, Name = "Alpha" }, new Customer { Id = 2, Name = "Beta" } });
+      var list = new List<Entity>();
+      new EntityListManager<Customer>(em, c => c.Id > 1, null, list, true);
+      Assert.Equal(new[] { 2 }, list.Cast<Customer>().Select(c => c.Id));
+    }
+
+    [Fact]
     public void ARequestAfterAFailedConnectIsNotLeftWaiting() {
       TestEnv.NewManager();
       // no service is configured, so the connect fails as it starts
