@@ -186,11 +186,13 @@ namespace FensaFen.EntityModel {
 
       // POCO functionality
       CopyValues(sourceWrapper.Entity, Entity);
-      // The source's original backup is used only as a null test and is never copied; when it is
-      // null, this wrapper's own current values become its original.
+      // When the source has no original backup, this wrapper's own current values become its
+      // original; otherwise the source's original is taken.
       var osourceEntity = ((PocoEntityAspect)sourceWrapper)._originalBackupEntity;
       if (osourceEntity == null) {
         ReplaceOriginalCore(this, copy);
+      } else {
+        _originalBackupEntity = copy ? DeepClone(osourceEntity) : osourceEntity;
       }
       _proposedBackupEntity = ((PocoEntityAspect)sourceWrapper)._proposedBackupEntity;
     }
