@@ -60,5 +60,26 @@ namespace FensaFen.EntityModel.Tests {
       // being queued behind a connect that will never finish
       Assert.Throws<InvalidOperationException>(() => em.LoginAsync(null, op => op.MarkErrorAsHandled()));
     }
+
+    public class PocoCustomer {
+      [System.ComponentModel.DataAnnotations.Key]
+      public Int32 Id { get; set; }
+      public String Name { get; set; }
+    }
+
+    [Fact]
+    public void ImportOverwritingAPocoEntityTakesTheOriginalValuesOfTheSource() {
+      var em = TestEnv.NewManager();
+      var target = new PocoCustomer { Id = 1, Name = "Alpha" };
+      em.AttachEntity(target);
+      var source = new PocoCustomer { Id = 1, Name = "Gamma" };
+      TestEnv.NewManager().AttachEntity(source);
+      var name = EntityAspect.Wrap(source).EntityMetadata.DataProperties["Name"];
+      EntityAspect.Wrap(source).SetValueWithChangeNotification(name, "Delta");
+
+      em.ImportEntities(new[] { source }, MergeStrategy.OverwriteChanges);
+      Assert.Equal("Delta", target.Name);
+      Assert.Equal("Gamma", EntityAspect.Wrap(target).GetValue(name, EntityVersion.Original));
+    }
   }
 }
