@@ -173,7 +173,7 @@ namespace FensaFen.EntityModel
             // just above, become the original.
             if (sourceOriginal == null)
             {
-                ReplaceOriginalCore(this, copy);
+                ReplaceOriginalCore(this, true);
             }
             else
             {
