@@ -183,11 +183,15 @@ namespace FensaFen.EntityModel
             // if current copy was in the backup. 
             CopyValues(sourceWrapper.Entity, Entity);
             // When the source has no original backup, the values just copied become the original;
-            // otherwise the existing original backup is kept.
+            // otherwise the source's original backup is taken.
             var originalBackupEntity = ((PocoEntityWrapper)sourceWrapper)._originalBackupEntity;
             if (originalBackupEntity == null)
             {
                 ReplaceOriginalCore(this, true);
+            }
+            else
+            {
+                _originalBackupEntity = copy ? DeepClone(originalBackupEntity) : originalBackupEntity;
             }
             // The proposed backup is shared by reference with the source, not cloned.
             _proposedBackupEntity = ((PocoEntityWrapper)sourceWrapper)._proposedBackupEntity;
