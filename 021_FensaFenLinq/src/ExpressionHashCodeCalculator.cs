@@ -57,6 +57,7 @@ namespace FensaFen.Linq {
               case ExpressionType.RightShift:
               case ExpressionType.Subtract:
               case ExpressionType.SubtractChecked:
+              case ExpressionType.Power:
                   return hash ^ GetHashCodeBinary((BinaryExpression)e);
               //UnaryExpression.
               case ExpressionType.ArrayLength:
@@ -65,6 +66,9 @@ namespace FensaFen.Linq {
               case ExpressionType.Not:
               case ExpressionType.Quote:
               case ExpressionType.TypeAs:
+              case ExpressionType.ConvertChecked:
+              case ExpressionType.NegateChecked:
+              case ExpressionType.UnaryPlus:
                   return hash ^ GetHashCodeUnary((UnaryExpression)e);
               case ExpressionType.TypeIs:
                   return hash ^ GetHashCodeTypeIs((TypeBinaryExpression)e);
@@ -90,6 +94,9 @@ namespace FensaFen.Linq {
                   return hash ^ GetHashCodeParameter((ParameterExpression)e);
               case ExpressionType.Conditional:
                   return hash ^ GetHashCodeConditional((ConditionalExpression)e);
+              case ExpressionType.Invoke:
+                  return hash ^ GetExpressionHashCode(((InvocationExpression)e).Expression)
+                      ^ GetHashCodeExpressions(((InvocationExpression)e).Arguments);
               // Any node type not listed here throws. A new node kind needs its own case before
               // trees containing it can be hashed.
               default:
