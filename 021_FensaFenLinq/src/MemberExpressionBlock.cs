@@ -18,11 +18,10 @@ namespace FensaFen.Linq {
       Member = TranslateMember(me.Member);
       ExpressionBlock = expressionBlock;
 
-      // ExpressionBlock is read without a null check, so this constructor needs a non-null block
-      // even for static members.
-      if (WasTranslated || ExpressionBlock.WasTranslated) {
+      // ExpressionBlock is null for static members, so it is checked before it is read.
+      if (WasTranslated || (ExpressionBlock != null && ExpressionBlock.WasTranslated)) {
         TranslatedExpression = GetExpression(()
-          => Expression.MakeMemberAccess(ExpressionBlock.TranslatedExpression, Member));
+          => Expression.MakeMemberAccess(ExpressionBlock == null ? null : ExpressionBlock.TranslatedExpression, Member));
       }
     }
 
@@ -32,9 +31,11 @@ namespace FensaFen.Linq {
     /// </summary>
     /// <returns></returns>
     public override Expression ToExpression() {
-      // ExpressionBlock gets Context before it is rebuilt into the accessed instance.
-      ExpressionBlock.Context = Context;
-      return GetExpression(() => Expression.MakeMemberAccess(ExpressionBlock.ToExpression(), Member));
+      // ExpressionBlock gets Context before it is rebuilt into the accessed instance; it is null
+      // for static members.
+      if (ExpressionBlock != null) { ExpressionBlock.Context = Context; }
+      var instanceExpr = ExpressionBlock == null ? null : ExpressionBlock.ToExpression();
+      return GetExpression(() => Expression.MakeMemberAccess(instanceExpr, Member));
     }
 
     /// <summary>

@@ -106,7 +106,7 @@ namespace FensaFen.Linq {
     }
 
     protected override Expression VisitMemberAccess(MemberExpression me, Expression expr) {
-      var contextBlock = PopExpression();
+      var contextBlock = (me.Expression != null) ? PopExpression() : null;
       var exprBlock = new MemberExpressionBlock(SerializedExpression, me, contextBlock);
       Push(exprBlock);
       return exprBlock.TranslatedExpression;
