@@ -132,14 +132,14 @@ namespace FensaFen.Linq {
         throw new InvalidOperationException("This operator can only operate on properties of type 'string'");
       }
       // The value must implement IList<T> for exactly the member's return type. Each element must
-      // also be assignable to that type.
+      // also be assignable to that type; a null element only to a Nullable<T> type.
       if (FilterOperator == FilterOperator.InList) {
         Type listType = typeof(IList<>).MakeGenericType(returnType);
         if (!listType.IsAssignableFrom(Value.GetType())) {
           throw new ArgumentException("Invalid values for InList operation - Value must be of type: " + listType.ToString());
         }
         var objs = ((System.Collections.IEnumerable)Value).Cast<Object>();
-        if (!objs.All(o => returnType.IsAssignableFrom(o.GetType())))
+        if (!objs.All(o => o == null ? returnType.IsNullableType() : returnType.IsAssignableFrom(o.GetType())))
           throw new ArgumentException("Invalid values for InList operation - not all values of type: " + returnType.ToString());
       } else if ((FilterOperator == FilterOperator.Any) || (FilterOperator == FilterOperator.All)) {
         Type eltType = TypeFns.GetElementType(returnType);
