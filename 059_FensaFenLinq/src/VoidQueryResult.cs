@@ -131,7 +131,10 @@ namespace FensaFen.Linq {
         return nae;
       }
 
-      return System.Linq.Expressions.Expression.NewArrayInit(newType, expressions);
+      if (nae.NodeType == System.Linq.Expressions.ExpressionType.NewArrayBounds) {
+        return System.Linq.Expressions.Expression.NewArrayBounds(newType.GetElementType(), expressions);
+      }
+      return System.Linq.Expressions.Expression.NewArrayInit(newType.GetElementType(), expressions);
     }
 
     protected override System.Linq.Expressions.Expression VisitNew(System.Linq.Expressions.NewExpression ne, IEnumerable<System.Linq.Expressions.Expression> argExpressions) {
