@@ -133,6 +133,8 @@ namespace FensaFen.Linq {
       var type = TypeTranslator.TranslateType(nae.Type);
       if (nae.Type == type && nae.Expressions.SequenceEqual(expressions)) {
         return nae;
+      } else if (nae.NodeType == ExpressionType.NewArrayBounds) {
+        return Expression.NewArrayBounds(type.GetElementType(), expressions);
       } else {
         return Expression.NewArrayInit(type.GetElementType(), expressions);
       }
