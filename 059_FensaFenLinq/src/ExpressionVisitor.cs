@@ -171,6 +171,7 @@ namespace FensaFen.Linq {
         case ExpressionType.Convert:
         case ExpressionType.ConvertChecked:
         case ExpressionType.Negate:
+        case ExpressionType.NegateChecked:
         case ExpressionType.Not:
         case ExpressionType.ArrayLength:
         case ExpressionType.Quote:
