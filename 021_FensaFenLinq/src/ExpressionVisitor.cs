@@ -229,6 +229,7 @@ namespace FensaFen.Linq {
         case ExpressionType.Convert:
         case ExpressionType.ConvertChecked:
         case ExpressionType.Negate:
+        case ExpressionType.NegateChecked:
         case ExpressionType.Not:
         case ExpressionType.Quote:
         case ExpressionType.TypeAs:
