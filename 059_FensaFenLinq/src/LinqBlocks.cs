@@ -456,7 +456,9 @@ namespace FensaFen.Linq {
       : base(context, nae) {
       ExpressionBlocks = exprBlocks;
       if (WasTranslated || ExpressionBlocks.Any(b => b.WasTranslated)) {
-        TranslatedExpression = GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
+        TranslatedExpression = GetExpression(() => NodeType == ExpressionType.NewArrayBounds
+          ? Expression.NewArrayBounds(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression))
+          : Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
       }
     }
 
@@ -465,7 +467,9 @@ namespace FensaFen.Linq {
       // this block's cache.
       ExpressionBlocks.ForEach(b => b.Context = Context);
       var expressions = ExpressionBlocks.Select(b => b.ToExpression());
-      return GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), expressions));
+      return GetExpression(() => NodeType == ExpressionType.NewArrayBounds
+        ? Expression.NewArrayBounds(Type.GetElementType(), expressions)
+        : Expression.NewArrayInit(Type.GetElementType(), expressions));
     }
 
     [DataMember]
