@@ -19,8 +19,9 @@ namespace FensaFen.Linq {
       // Any child that was translated makes the whole array translated, because each element needs
       // the translated form of its block.
       if (WasTranslated || ExpressionBlocks.Any(b => b.WasTranslated)) {
-        TranslatedExpression = GetExpression(()
-          => Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
+        TranslatedExpression = GetExpression(() => NodeType == ExpressionType.NewArrayBounds
+          ? Expression.NewArrayBounds(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression))
+          : Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
       }
     }
 
@@ -35,7 +36,9 @@ namespace FensaFen.Linq {
       ExpressionBlocks.ForEach(b => b.Context = Context);
       var expressions = ExpressionBlocks.Select(b => b.ToExpression());
       // An empty ExpressionBlocks list gives an empty array of the element type.
-      return GetExpression(() => Expression.NewArrayInit(Type.GetElementType(), expressions));
+      return GetExpression(() => NodeType == ExpressionType.NewArrayBounds
+        ? Expression.NewArrayBounds(Type.GetElementType(), expressions)
+        : Expression.NewArrayInit(Type.GetElementType(), expressions));
     }
 
     /// <summary>
