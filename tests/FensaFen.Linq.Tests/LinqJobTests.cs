@@ -133,5 +133,13 @@ namespace FensaFen.Linq.Tests {
       Assert.Throws<InvalidCastException>(() => names(FilterOperator.IsEqualTo, "abc"));
       Assert.Throws<InvalidOperationException>(() => names(FilterOperator.StartsWith, "1"));
     }
+
+    // A static field or property read inside a serialised expression has no instance block.
+    [Fact]
+    public void SerializedExpression_StaticMemberRoundTrip() {
+      Expression<Func<Person, bool>> expr = p => p.Name != string.Empty && p.Age < DateTime.MaxValue.Year / 200;
+      var restored = (Func<Person, bool>)RoundTrip(expr).Compile();
+      Assert.Equal(new[] { "Anna", "alma", "Carl", "Axel" }, People.Where(restored).Select(p => p.Name));
+    }
   }
 }
