@@ -141,5 +141,12 @@ namespace FensaFen.Linq.Tests {
       var restored = (Func<Person, bool>)RoundTrip(expr).Compile();
       Assert.Equal(new[] { "Anna", "alma", "Carl", "Axel" }, People.Where(restored).Select(p => p.Name));
     }
+
+    // An InList predicate on a nullable property takes a list that holds null.
+    [Fact]
+    public void PredicateDescription_InListWithNullItem() {
+      var inList = new PredicateDescription(typeof(Customer), "Rank", FilterOperator.InList, new List<int?> { 3, null });
+      Assert.Equal(new[] { "Bob", "Cid" }, Customers.AsQueryable().Where(inList).Select(c => c.Name));
+    }
   }
 }
