@@ -148,5 +148,13 @@ namespace FensaFen.Linq.Tests {
       var inList = new PredicateDescription(typeof(Customer), "Rank", FilterOperator.InList, new List<int?> { 3, null });
       Assert.Equal(new[] { "Bob", "Cid" }, Customers.AsQueryable().Where(inList).Select(c => c.Name));
     }
+
+    // An array created by its length, not by its elements, keeps that length through serialisation.
+    [Fact]
+    public void SerializedExpression_ArrayBoundsRoundTrip() {
+      Expression<Func<Person, bool>> expr = p => new int[p.Age / 10].Length > 3;
+      var restored = (Func<Person, bool>)RoundTrip(expr).Compile();
+      Assert.Equal(new[] { "Bert", "alma", "Dora" }, People.Where(restored).Select(p => p.Name));
+    }
   }
 }
