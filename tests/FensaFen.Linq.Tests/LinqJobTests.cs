@@ -156,5 +156,18 @@ namespace FensaFen.Linq.Tests {
       var restored = (Func<Person, bool>)RoundTrip(expr).Compile();
       Assert.Equal(new[] { "Bert", "alma", "Dora" }, People.Where(restored).Select(p => p.Name));
     }
+
+    // Trees that the comparer calls equal hash equal, also with an invocation or a power node.
+    [Fact]
+    public void ExpressionHashCode_InvocationAndPowerTrees() {
+      Func<double, bool> isLarge = d => d > 10;
+      Func<LambdaExpression> build = () => {
+        var x = Expression.Parameter(typeof(double), "x");
+        return Expression.Lambda(Expression.Invoke(Expression.Constant(isLarge), Expression.Power(x, Expression.Constant(2.0))), x);
+      };
+      LambdaExpression a = build(), b = build();
+      Assert.True(ExpressionComparer.AreEqual(a, b));
+      Assert.Equal(ExpressionHashCodeCalculator.CalculateHashCode(a), ExpressionHashCodeCalculator.CalculateHashCode(b));
+    }
   }
 }
