@@ -19,9 +19,7 @@ namespace FensaFen.Linq {
       // Any child that was translated makes the whole array translated, because each element needs
       // the translated form of its block.
       if (WasTranslated || ExpressionBlocks.Any(b => b.WasTranslated)) {
-        TranslatedExpression = GetExpression(() => NodeType == ExpressionType.NewArrayBounds
-          ? Expression.NewArrayBounds(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression))
-          : Expression.NewArrayInit(Type.GetElementType(), ExpressionBlocks.Select(b => b.TranslatedExpression)));
+        TranslatedExpression = GetExpression(() => NewArray(ExpressionBlocks.Select(b => b.TranslatedExpression)));
       }
     }
 
@@ -36,9 +34,14 @@ namespace FensaFen.Linq {
       ExpressionBlocks.ForEach(b => b.Context = Context);
       var expressions = ExpressionBlocks.Select(b => b.ToExpression());
       // An empty ExpressionBlocks list gives an empty array of the element type.
-      return GetExpression(() => NodeType == ExpressionType.NewArrayBounds
+      return GetExpression(() => NewArray(expressions));
+    }
+
+    // An array created by its length (new T[n]) is rebuilt as such, not as an initialized array.
+    private Expression NewArray(IEnumerable<Expression> expressions) {
+      return NodeType == ExpressionType.NewArrayBounds
         ? Expression.NewArrayBounds(Type.GetElementType(), expressions)
-        : Expression.NewArrayInit(Type.GetElementType(), expressions));
+        : Expression.NewArrayInit(Type.GetElementType(), expressions);
     }
 
     /// <summary>
