@@ -4,7 +4,7 @@ using DevForceSilverlightApp;
 
 namespace SampleClients {
   /// <summary>
-  /// 055's host: the page would create MainPageViewModel and bind its grids to Employees and Orders;
+  /// DFSilverlightApp's host: the page would create MainPageViewModel and bind its grids to Employees and Orders;
   /// reading Orders creates the virtual view, which loads the order count and the first page, and
   /// scrolling reads rows past the loaded ones, which loads their page on demand.
   /// </summary>
@@ -29,7 +29,7 @@ namespace SampleClients {
       ui.Invoke(() => viewModel.Orders[45]);
       ui.WaitFor(() => LoadedOrders(viewModel, 45, 1).Length == 1);
       ui.Invoke(() => {
-        Console.WriteLine("055 DFSilverlightApp: employees " + string.Join(", ", viewModel.Employees.Select(e => e.LastName))
+        Console.WriteLine("DFSilverlightApp: employees " + string.Join(", ", viewModel.Employees.Select(e => e.LastName))
           + "; " + viewModel.Orders.VirtualItemCount + " orders, loaded " + LoadedOrders(viewModel, 0, viewModel.Orders.VirtualItemCount).Length
           + ", row 46 is order " + viewModel.Orders[45].OrderID);
         return true;

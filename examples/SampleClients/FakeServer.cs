@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FensaFen.Core.Composition;
 using FensaFen.EntityModel;
-using Sample055 = DevForceSilverlightApp;
 
 namespace SampleClients {
   /// <summary>
@@ -34,7 +33,7 @@ namespace SampleClients {
       EntityServerFakeBackingStore.Local.GetInstance(CompositionContext.Default.Name).Restore(em.CacheStateManager.GetCacheState());
     }
 
-    /// <summary>060: five customers (one with two orders).</summary>
+    /// <summary>MvvmLightDemo: five customers (one with two orders).</summary>
     static IEnumerable<object> MvvmLightDemoRows() {
       var names = new[] { "Wide World Importers", "Alpine Ski House", "Northwind Traders", "Contoso Foods", "Fabrikam Goods" };
       var customers = names.Select(n => new MvvmLightDemo.Customer { CustomerID = Guid.NewGuid(), CompanyName = n, Country = "Norway" }).ToList();
@@ -42,17 +41,17 @@ namespace SampleClients {
       return customers.Cast<object>().Concat(orders);
     }
 
-    /// <summary>011: 60 order lines, orders 10248 to 10259 with products 1 to 5; Quantity runs 1 to 60.</summary>
+    /// <summary>SilverlightApplication1: 60 order lines, orders 10248 to 10259 with products 1 to 5; Quantity runs 1 to 60.</summary>
     static IEnumerable<object> OrderDetailRows() {
       return Enumerable.Range(0, 60).Select(i => new SilverlightApplication1.Order_Detail {
         OrderID = 10248 + i / 5, ProductID = 1 + i % 5, UnitPrice = 10m + i, Quantity = (short)(1 + i), Discount = 0f
       });
     }
 
-    /// <summary>055: three employees and 50 orders (OrderID 1 to 50), taken in turn by the employees.</summary>
+    /// <summary>DFSilverlightApp: three employees and 50 orders (OrderID 1 to 50), taken in turn by the employees.</summary>
     static IEnumerable<object> EmployeeAndOrderRows() {
-      var employees = new[] { "Davolio", "Fuller", "Leverling" }.Select((n, i) => new Sample055.Employee { EmployeeID = i + 1, LastName = n, FirstName = "E" + (i + 1) }).ToList();
-      var orders = Enumerable.Range(1, 50).Select(i => new Sample055.Order { OrderID = i, EmployeeID = 1 + i % 3, ShipCity = "City " + i });
+      var employees = new[] { "Davolio", "Fuller", "Leverling" }.Select((n, i) => new DevForceSilverlightApp.Employee { EmployeeID = i + 1, LastName = n, FirstName = "E" + (i + 1) }).ToList();
+      var orders = Enumerable.Range(1, 50).Select(i => new DevForceSilverlightApp.Order { OrderID = i, EmployeeID = 1 + i % 3, ShipCity = "City " + i });
       return employees.Cast<object>().Concat(orders);
     }
   }

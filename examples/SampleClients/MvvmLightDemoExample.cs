@@ -5,7 +5,7 @@ using MvvmLightDemo.ViewModel;
 
 namespace SampleClients {
   /// <summary>
-  /// 060's host: App.xaml would hold the ViewModelLocator as a resource and MainPage bind to its Main;
+  /// MvvmLightDemo's host: App.xaml would hold the ViewModelLocator as a resource and MainPage bind to its Main;
   /// creating the locator builds MainViewModel, which starts loading the customers.
   /// </summary>
   public static class MvvmLightDemoExample {
@@ -27,7 +27,7 @@ namespace SampleClients {
       var main = Start(ui);
       WaitLoaded(ui, main);
       ui.Invoke(() => {
-        Console.WriteLine("060 MvvmLightDemo: " + main.Message + " " + string.Join(", ", main.Customers.Select(c => c.CompanyName)));
+        Console.WriteLine("MvvmLightDemo: " + main.Message + " " + string.Join(", ", main.Customers.Select(c => c.CompanyName)));
         return true;
       });
     }

@@ -7,7 +7,7 @@ using Telerik.Windows.Data;
 
 namespace SampleClients {
   /// <summary>
-  /// 011's host: MainPage sets its DataContext to a new MyDataContext and the grid binds to Data,
+  /// SilverlightApplication1's host: MainPage sets its DataContext to a new MyDataContext and the grid binds to Data,
   /// whose first read loads page 1; the grid's filter row, column header and pager then put a filter
   /// and a sort on the view and move to page 2, each change reloading from the server.
   /// </summary>
@@ -49,7 +49,7 @@ namespace SampleClients {
       Reload(ui, context, data => data.MoveToPage(1));
       ui.Invoke(() => {
         var rows = context.Data.Cast<Order_Detail>().Select(d => d.OrderID + "/" + d.ProductID + " x" + d.Quantity);
-        Console.WriteLine("011 SilverlightApplication1: page " + (context.Data.PageIndex + 1) + " of " + context.Data.PageCount
+        Console.WriteLine("SilverlightApplication1: page " + (context.Data.PageIndex + 1) + " of " + context.Data.PageCount
           + ", " + context.Data.TotalItemCount + " order lines: " + string.Join(", ", rows));
         return true;
       });

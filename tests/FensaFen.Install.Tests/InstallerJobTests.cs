@@ -17,7 +17,7 @@ namespace FensaFen.Install.Tests {
   /// </summary>
   public class InstallerJobTests {
     private static readonly string ExePath = AppDomain.CurrentDomain.BaseDirectory;
-    // The template folder that 063's code copies from and to, read from its source.
+    // The template folder that TemplateInstaller's code copies from and to, read from its source.
     private static readonly string Folder = System.Text.RegularExpressions.Regex.Match(
       File.ReadAllText(Path.Combine(ExePath, "../../../../../TemplateInstaller/src/Install.cs")), @"Visual C#\\([^\\]+)\\").Groups[1].Value;
     private static readonly string UnitsPath = Path.Combine(ExePath, "Instructional Units");
