@@ -1,6 +1,6 @@
 namespace FensaFen.Core {
   /// <summary>
-  /// The naming part of InternalFns (the loading part is 053's src/FensaFen/Core/InternalFns.cs).
+  /// The naming part of InternalFns (the loading part is FensaFen.VisualStudio.TemplateWizards' src/FensaFen/Core/InternalFns.cs).
   /// </summary>
   internal static partial class InternalFns {
 
