@@ -245,7 +245,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
 			if (property != null && property.TypeUsage.Facets.TryGetValue("ConcurrencyMode", true, out facet) &&
 				facet != null) {
 
-				var value = (object)facet.Value;
+				var value = facet.Value;
 
 				// The facet value is matched by text against instance names. A value that matches
 				// nothing falls back to None.

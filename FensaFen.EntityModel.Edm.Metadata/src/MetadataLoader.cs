@@ -225,7 +225,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
         var compilerError = new CompilerError(error.SchemaLocation,
           error.Line,
           error.Column,
-          error.ErrorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture),
+          error.ErrorCode.ToString(CultureInfo.InvariantCulture),
           error.Message);
         compilerError.IsWarning = error.Severity == EdmSchemaErrorSeverity.Warning;
         wasErrors |= (error.Severity == EdmSchemaErrorSeverity.Error);
@@ -328,7 +328,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
         var compilerError = new CompilerError(error.SchemaLocation,
           error.Line,
           error.Column,
-          error.ErrorCode.ToString((IFormatProvider)CultureInfo.InvariantCulture),
+          error.ErrorCode.ToString(CultureInfo.InvariantCulture),
           error.Message);
         compilerError.IsWarning = error.Severity == EdmSchemaErrorSeverity.Warning;
         wasErrors |= (error.Severity == EdmSchemaErrorSeverity.Error);

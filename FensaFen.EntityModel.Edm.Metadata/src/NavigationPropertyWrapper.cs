@@ -74,7 +74,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     public EntityTypeWrapper ToEntityType {
       get {
         // Each access creates a new wrapper, so results must not be compared by reference.
-        return new EntityTypeWrapper(Csdl, (EntityType)Value.ToEndMember.GetEntityType());
+        return new EntityTypeWrapper(Csdl, Value.ToEndMember.GetEntityType());
       }
     }
 

@@ -47,7 +47,7 @@ namespace FensaFen.EntityModel.Edm
     ///</summary>
     ///<param name = "keyName">name of the configured key</param>
     public static EdmKey LocateEdmKey(string keyName) {
-      var edmKeyElement = (EdmKeyElement)FensaFenConfig.Instance.EdmKeys[keyName];
+      var edmKeyElement = FensaFenConfig.Instance.EdmKeys[keyName];
       if (edmKeyElement == null) {
         return null;
       }
@@ -282,11 +282,11 @@ namespace FensaFen.EntityModel.Edm
       var serverMetadata = EntityMetadataBuilder.BuildEntityModelMetadata(_metadataWorkspace);
 
       var serClientModelMetadata = new MemoryStream();
-      SerializationFns.Save(serverMetadata, serClientModelMetadata, false, (IEnumerable<Type>)null, true);
+      SerializationFns.Save(serverMetadata, serClientModelMetadata, false, null, true);
       serClientModelMetadata.Position = 0;
       var restoredClientMetadata = (EntityModelMetadata)SerializationFns.Restore(
-        typeof(EntityModelMetadata), serClientModelMetadata, true, (IEnumerable<Type>)null, true);
-      SerializationFns.Save(serverMetadata, "c:/temp/" + Name + ".ibmmx", (IEnumerable<Type>)null, false);
+        typeof(EntityModelMetadata), serClientModelMetadata, true, null, true);
+      SerializationFns.Save(serverMetadata, "c:/temp/" + Name + ".ibmmx", null, false);
 
       var comparer = new EntityModelMetadataComparer(serverMetadata, restoredClientMetadata);
       var comparison = comparer.ComparisonResults;

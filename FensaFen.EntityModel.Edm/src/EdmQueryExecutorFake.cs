@@ -105,7 +105,7 @@ namespace FensaFen.EntityModel.Edm
             // The query is redirected to the backing store's manager and run against its cache, so
             // the fake store answers it without any data source (a named query too, whose strategy
             // may only be DataSourceOnly).
-            var q = query.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager);
+            var q = query.With(_backingStore.EntityManager);
             var result = q.ExecuteCacheQuery();
             // Translate the result into a DataQueryresultCollection
             if (query.ElementType.IsPredefinedType(true)) {
@@ -125,7 +125,7 @@ namespace FensaFen.EntityModel.Edm
 
         private DataQueryResultCollection ProcessQuery(EntityQuery entityQuery)
         {
-            var query = entityQuery.With(((EntityServerFakeBackingStore.AsyncBackingStore)_backingStore).EntityManager);
+            var query = entityQuery.With(_backingStore.EntityManager);
             var result = query.ExecuteCacheQuery();
             var entityType = entityQuery.ElementType;
             // Anonymous or projected types are passed as null so the result processor treats them

@@ -281,7 +281,7 @@ namespace FensaFen.EntityModel.Edm {
       if (entity.EntityAspect.OriginalValuesMap == null) return entity;
 
       var ovTpls = entity.EntityAspect.OriginalValuesMap
-        .Select(kvp => new { kvp, dp = (DataEntityProperty)entityMetadata.DataProperties[kvp.Key] })
+        .Select(kvp => new { kvp, dp = entityMetadata.DataProperties[kvp.Key] })
         .Where(a => a.dp != null && a.dp.IsForeignKeyProperty)
         .Select(a => Tuple.Create(a.dp, a.kvp.Value));
 
@@ -389,8 +389,8 @@ namespace FensaFen.EntityModel.Edm {
     private void MarkStoreGeneratedId(IEntity entity, EntityMetadata metadata) {
       if (!metadata.HasStoreGeneratedId) return;
       // Keep track of any pending store-generated keys
-      var keyProp = (DataEntityProperty)metadata.KeyProperties.First(kp => kp.IsAutoIncrementing);
-      var uid = new UniqueId(keyProp, keyProp.GetValue((object)entity));
+      var keyProp = metadata.KeyProperties.First(kp => kp.IsAutoIncrementing);
+      var uid = new UniqueId(keyProp, keyProp.GetValue(entity));
       if (_workState.TempIds.Contains(uid)) {
         _storeGeneratedIdMap.Add(entity, uid);
       }
@@ -402,7 +402,7 @@ namespace FensaFen.EntityModel.Edm {
         IEntity entity = pair.Key;
         UniqueId uid = pair.Value;
         DataEntityProperty property = uid.Property;
-        object realId = property.GetValue((object)entity);
+        object realId = property.GetValue(entity);
         _workState.TempIdMap[uid] = realId;
       }
     }

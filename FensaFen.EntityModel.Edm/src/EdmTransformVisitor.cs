@@ -82,7 +82,7 @@ namespace FensaFen.EntityModel.Edm {
                 // any other expression leaves unaryExpr null and the next line throws.
                 var unaryExpr = ((MemberAssignment)b).Expression as UnaryExpression;
                 if (unaryExpr.NodeType == ExpressionType.Convert && unaryExpr.Type == typeof(object)) {
-                  return (MemberBinding)Expression.Bind(b.Member, unaryExpr.Operand);
+                  return Expression.Bind(b.Member, unaryExpr.Operand);
                 }
               }
               return b;

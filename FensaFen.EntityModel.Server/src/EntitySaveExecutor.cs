@@ -99,7 +99,7 @@ namespace FensaFen.EntityModel.Server {
 
     private void SavePoco(SaveWorkState workState) {
 
-      ((IEntityServerHelper)_entityServer).CreateServerEntityManager(workState);
+      _entityServer.CreateServerEntityManager(workState);
       // Filters on EdmKey rather than ClientEdmKey, so key types that are neither are handled
       // here.
       var groupedWrappers = workState.EntityWrappersGroupedByType.Where(g => 

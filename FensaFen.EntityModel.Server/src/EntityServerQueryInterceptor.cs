@@ -139,7 +139,7 @@ namespace FensaFen.EntityModel.Server {
       EntityQuery eq = this.Query as EntityQuery;
       if (eq != null){
         CheckClientQueryPermissions(eq);
-        if (eq.IsNamedQuery) eq = (EntityQuery)eq.OriginalClientQuery;
+        if (eq.IsNamedQuery) eq = eq.OriginalClientQuery;
         types = eq.GetReferencedEntityTypes(true);
       } else {
         types = this.Query.GetReferencedEntityTypes(true);
@@ -160,7 +160,7 @@ namespace FensaFen.EntityModel.Server {
 
     private void CheckClientQueryPermissions(EntityQuery entityQuery){
       var clientPermissions = GetClientQueryPermission(entityQuery);
-      if (entityQuery.IsNamedQuery) entityQuery = (EntityQuery)entityQuery.OriginalClientQuery;
+      if (entityQuery.IsNamedQuery) entityQuery = entityQuery.OriginalClientQuery;
       var queryPermissions = ClientQueryPermissions.Minimal;
       if (entityQuery.QueryableType != entityQuery.ElementType) 
         queryPermissions |= ClientQueryPermissions.AllowProjections;

@@ -104,7 +104,7 @@ namespace FensaFen.EntityModel.Server {
         }
       }
       var principal = ss != null ? ss.Principal : null;
-      EntityManager entityManager = ((IEntityServerHelper)_entityServer).CreateServerEntityManager(null);
+      EntityManager entityManager = _entityServer.CreateServerEntityManager(null);
 
       _loginManager.Logout(principal, entityManager);
       return true;
@@ -216,7 +216,7 @@ namespace FensaFen.EntityModel.Server {
     /// and only its message is kept.
     /// </summary>
     private System.Security.Principal.IPrincipal GetPrincipalFromCredential(ILoginCredential pCredential) {
-      var entityManager = ((IEntityServerHelper)_entityServer).CreateServerEntityManager(null);
+      var entityManager = _entityServer.CreateServerEntityManager(null);
       try {
         return _loginManager.Login(pCredential, entityManager);
       } catch (LoginException) {

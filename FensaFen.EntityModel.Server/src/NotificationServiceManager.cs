@@ -275,7 +275,7 @@ namespace FensaFen.EntityModel.Server
       {
         if (methodInfo.ThreadHelper == null)
         {
-          var em = ((IEntityServerHelper)_entityServer).CreateServerEntityManager(null);
+          var em = _entityServer.CreateServerEntityManager(null);
           methodInfo.ThreadHelper = new NotificationThreadHelper(methodInfo.ServiceKey, 
             this, del, em, null); 
           methodInfo.ThreadHelper.NotificationThreadCompleted += NotificationThreadCompleted;
