@@ -25,13 +25,13 @@ namespace FensaFen.EntityModel.Edm.Metadata {
       // Every element lookup below this point assumes the EDMX layout exists: Element returns null
       // for a missing node, and the next call on it throws NullReferenceException. All maps are
       // built here once, so later lookups are only dictionary reads.
-      var csldSchemaEle = cmEle.Element(CsdlNs + "Schema");
+      var csdlSchemaEle = cmEle.Element(CsdlNs + "Schema");
 
       // Useful later
-      _enumTypeElements = csldSchemaEle.Descendants(CsdlNs + "EnumType").ToList();
+      _enumTypeElements = csdlSchemaEle.Descendants(CsdlNs + "EnumType").ToList();
 
-      // Capture the complete list of csldProp -> QName mappings as a dictionary
-      _cPropertyMap = BuildCsldPropertyMap(csldSchemaEle);
+      // Capture the complete list of csdlProp -> QName mappings as a dictionary
+      _cPropertyMap = BuildCsdlPropertyMap(csdlSchemaEle);
 
       // Get cPropQn -> mPropQn mappings
       _cTomMap = BuildCToMMappings(runtimeEle, _cPropertyMap);
@@ -47,7 +47,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     /// <param name="propertyName"></param>
     /// <returns></returns>
     public EdmxQName GetCsdlProperty(string typeName, string propertyName) {
-      // The key must use the same "Type.Property" format as BuildCsldPropertyMap, e.g. "Customer"
+      // The key must use the same "Type.Property" format as BuildCsdlPropertyMap, e.g. "Customer"
       // and "Name" give "Customer.Name". An unknown key leaves csdlQname null and returns null.
       var key = typeName + '.' + propertyName;
       EdmxQName csdlQname = null;
@@ -110,7 +110,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     /// <summary>
     /// ToDictionary throws ArgumentException if two types produce the same "Type.Property" key.
     /// </summary>
-    private Dictionary<string, EdmxQName> BuildCsldPropertyMap(XElement csdlSchemaEle) {
+    private Dictionary<string, EdmxQName> BuildCsdlPropertyMap(XElement csdlSchemaEle) {
       var typeEles = csdlSchemaEle.Descendants(CsdlNs + "EntityType").Concat(csdlSchemaEle.Descendants(CsdlNs + "ComplexType"));
       // Descendants also collects Property elements nested anywhere below each type.
       var propEles = typeEles.SelectMany((e) => e.Descendants(CsdlNs + "Property")).ToList();
