@@ -235,7 +235,7 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     /// </summary>
     public int MaxClassesPerFile {
       // Defaults to 100 classes per file when the model does not set the attribute.
-      get { return GetAttributeAsInt32(EntityContainer.Value, "MaxClassesPerFile", 100); }
+      get { return GetAttributeAsInt32(EntityContainer.Value, "MaxClassesPerFile", IBConstants.MaxClassesPerFile.DefaultValue); }
     }
 
     private string _licenseKey;
