@@ -366,10 +366,8 @@ namespace FensaFen.Core {
           if (assm.FullName.StartsWith("Microsoft")) { continue; }
           if (assm.FullName.StartsWith("EnvDTE")) { continue; }
           //Obviously this is a hack until I can find a better way to detect EF dynamic proxies
-          //See B# 24005
           if (assm.FullName.StartsWith("EntityFramework")) { continue; }
           //This looks to be a simple way to detect ASP.net's dynamic assemblies for DataControls
-          //See B# 26013
           if (assm.FullName.StartsWith("Anonymously Hosted")) { continue; }
           // Assemblies whose name contains "_FensaFen" bypass the dynamic and in-memory checks. Any
           // other AssemblyBuilder, or any assembly with an empty Location, is skipped.
