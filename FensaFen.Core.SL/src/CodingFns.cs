@@ -92,13 +92,13 @@ namespace FensaFen.Core {
 
         ConvertSextets(a , b, c, d, out x, out y, out z);
 
-        if ( x != -1 ) {
+        if ( x != EOF ) {
           octets.Add((Byte) x);
         }
-        if ( y != -1 ) {
+        if ( y != EOF ) {
           octets.Add((Byte) y);
         }
-        if ( z != -1 ) {
+        if ( z != EOF ) {
           octets.Add((Byte) z);
         }
       } while ( index < length );

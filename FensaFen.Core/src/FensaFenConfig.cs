@@ -627,7 +627,7 @@ namespace FensaFen.Core {
       // Establish default ObjectServer and EDM settings for Distributed clients.
       if (string.IsNullOrEmpty(bag.ObjectServer.RemoteBaseUrl) && bag.ObjectServer.ServiceKeys.Count == 0) {
         bag.ObjectServer.RemoteBaseUrl = "http://localhost";
-        bag.ObjectServer.ServerPort = 9009;
+        bag.ObjectServer.ServerPort = ObjectServerElement.DefaultServerPort;
         bag.ObjectServer.ServiceName = "EntityService";
       }
       bag.ObjectServer.ClientSettings.IsDistributed = true;
@@ -647,7 +647,7 @@ namespace FensaFen.Core {
 
       if (string.IsNullOrEmpty(bag.ObjectServer.RemoteBaseUrl) && bag.ObjectServer.ServiceKeys.Count == 0) {
         bag.ObjectServer.RemoteBaseUrl = "http://localhost";
-        bag.ObjectServer.ServerPort = 9009;
+        bag.ObjectServer.ServerPort = ObjectServerElement.DefaultServerPort;
         bag.ObjectServer.ServiceName = "EntityService";
       }
 
@@ -681,7 +681,7 @@ namespace FensaFen.Core {
       var config = new FensaFenConfig();
       config.Logging.LogFile = "DevForceDebugLog.xml";
       config.ObjectServer.RemoteBaseUrl = "http://localhost";
-      config.ObjectServer.ServerPort = 9009;
+      config.ObjectServer.ServerPort = ObjectServerElement.DefaultServerPort;
       config.ObjectServer.ServiceName = "EntityService";
       return config;
     }
