@@ -169,8 +169,7 @@ namespace FensaFen.Aop {
     /// The clone is shallow: reference-typed fields stay shared with the original.
     /// </summary>
     object IComplexObjectSvcs.ShallowClone(){
-      var members = (object)MemberwiseCloneFunc();
-      return members;
+      return MemberwiseCloneFunc();
     }
 
     #endregion

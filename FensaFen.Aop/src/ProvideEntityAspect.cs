@@ -228,7 +228,7 @@ namespace FensaFen.Aop
     private static bool HasSubclassBindings(EntityProperty ep, LocationInterceptionArgs locArgs) {
       // The binding object is a nested type generated inside the class that owns the property, so
       // its DeclaringType identifies that class.
-      var instanceType = ((object)locArgs.Binding).GetType().DeclaringType;
+      var instanceType = locArgs.Binding.GetType().DeclaringType;
       if (ep == null) return false;
       // A property reached through its own entity type needs no per-subclass lookup; returning
       // false makes the caller capture args.Binding directly.
