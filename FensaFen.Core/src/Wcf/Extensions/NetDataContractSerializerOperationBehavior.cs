@@ -30,7 +30,7 @@ namespace FensaFen.Core.Wcf.Extensions {
     }
 
     public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes) {
-      return new NetDataContractSerializer(name, ns) { };
+      return new NetDataContractSerializer(name, ns);
     }
 
     public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes) {
