@@ -87,7 +87,7 @@ namespace FensaFen.Validation {
       // reading MinValueCore still sees no bound.
       get { return ((Int32?)MinValueCore ?? Int32.MinValue); }
       // Only assignments are stored. A bound that is never set stays null in MinValueCore.
-      set { MinValueCore = (object) value; }
+      set { MinValueCore = value; }
     }
 
     /// <summary>

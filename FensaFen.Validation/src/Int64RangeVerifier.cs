@@ -66,7 +66,7 @@ namespace FensaFen.Validation {
     public new Int64 MinValue {
       // An unset minimum reads as Int64.MinValue, while MinValueCore remains null.
       get { return ((Int64?)MinValueCore ?? Int64.MinValue); }
-      set { MinValueCore = (object) value; }
+      set { MinValueCore = value; }
     }
 
     /// <summary>

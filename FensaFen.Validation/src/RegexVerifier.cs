@@ -85,7 +85,7 @@ namespace FensaFen.Validation {
 
       // RegEx requires non-nullable string types.
       VerifierResultCode resultCode;
-      if (stringVal == null || ((string)stringVal).Trim() == String.Empty) {
+      if (stringVal == null || stringVal.Trim() == String.Empty) {
         if (TypedVerifierArgs.IsRequired) {
           resultCode = VerifierResultCode.Error;
         }
