@@ -27,7 +27,7 @@ namespace FensaFen.Linq.Tests {
     public List<Order> Orders { get; set; }
   }
 
-  public class LinqJobTests {
+  public class LinqTests {
 
     private static readonly List<Customer> Customers = new List<Customer> {
       new Customer { Name = "Ann", Rank = 1, Orders = new List<Order> { new Order { Amount = 50 }, new Order { Amount = 150 } } },
@@ -52,7 +52,7 @@ namespace FensaFen.Linq.Tests {
       new Person { Name = "Axel", Age = 30, City = "Bergen" },
     };
 
-    // Job "Dynamic queries": predicates, sorts and projections built from strings.
+    // Predicates, sorts and projections built from strings.
     [Fact]
     public void DynamicQuery_FiltersOrdersAndProjectsIntoDynamicType() {
       // Age >= "30" (coerced to int) and (Name starts with "a", any case, or City == "Oslo")
@@ -72,7 +72,7 @@ namespace FensaFen.Linq.Tests {
       Assert.Equal(new[] { "alma:41", "Axel:30", "Bert:52", "Anna:34" }, rows.ToArray());
     }
 
-    // Job "Query serialisation": an expression tree through SerializedExpression and a DataContractSerializer round trip.
+    // An expression tree through SerializedExpression and a DataContractSerializer round trip.
     [Fact]
     public void SerializedExpression_RoundTripGivesSameResults() {
       Expression<Func<IEnumerable<Person>, IEnumerable<object>>> expr =
