@@ -1612,9 +1612,9 @@ namespace FensaFen.EntityModel {
     /// cache contents. With an empty list, All is true, so the cache is kept.
     /// </summary>
     private void RemoveEntityWrappers (List<EntityAspect> wrappers, bool? clearQueryCache = null) {
-      var newValue = clearQueryCache ?? !wrappers.All(e => (e.EntityState & EntityState.Added) > 0);
+      var clear = clearQueryCache ?? !wrappers.All(e => (e.EntityState & EntityState.Added) > 0);
       wrappers.ForEach(ew => RemoveEntityWrapper(ew));
-      if (newValue) {
+      if (clear) {
         QueryCache.Clear();
       }
     }

@@ -56,9 +56,9 @@ namespace FensaFen.EntityModel {
       this.ListReference = listReference;
 
       if (listReference != null) {
-        var fwef = listReference.Link.ToNavigationEntityProperty;
-        if (fwef != null) {
-          _isReadOnly = fwef.IsCollectionReadOnly;
+        var navProp = listReference.Link.ToNavigationEntityProperty;
+        if (navProp != null) {
+          _isReadOnly = navProp.IsCollectionReadOnly;
         }
         else {
           _isReadOnly = false;
