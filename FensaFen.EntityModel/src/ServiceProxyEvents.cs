@@ -12,7 +12,7 @@ namespace FensaFen.EntityModel {
   [DefaultExport(typeof(ServiceProxyEvents))]
   public class ServiceProxyEvents
     {
-        #region 6171 changes
+        #region Endpoint hook
 
         /// <summary>
         /// Called when a service endpoint has been created.
