@@ -84,7 +84,7 @@ namespace FensaFen.EntityModel {
 
       // Receive size is raised to Int32.MaxValue so large query results are not rejected by the
       // transport limit.
-      transportElement.MaxReceivedMessageSize = 2147483647;
+      transportElement.MaxReceivedMessageSize = Int32.MaxValue;
       bindingElements.Add(transportElement);
 
       BinaryMessageEncodingBindingElement binaryElement = new BinaryMessageEncodingBindingElement();
