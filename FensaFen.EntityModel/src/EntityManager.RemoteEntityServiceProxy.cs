@@ -14,15 +14,15 @@ namespace FensaFen.EntityModel {
     private static Dictionary<string, RemoteEntityServiceProxy> __serviceMap = new Dictionary<string, RemoteEntityServiceProxy>();
 
     internal static RemoteEntityServiceProxy GetInstance(string serviceKey) {
-      var badKey = (serviceKey == null) ? String.Empty : serviceKey;
+      var mapKey = (serviceKey == null) ? String.Empty : serviceKey;
       lock (__serviceMap) {
         RemoteEntityServiceProxy rsp;
-        if (__serviceMap.TryGetValue(badKey, out rsp)) {
+        if (__serviceMap.TryGetValue(mapKey, out rsp)) {
           return rsp;
         }
         
         rsp = new RemoteEntityServiceProxy(serviceKey);
-        __serviceMap.Add(badKey, rsp); 
+        __serviceMap.Add(mapKey, rsp); 
         return rsp;
       }
     }
