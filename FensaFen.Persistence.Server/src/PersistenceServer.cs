@@ -420,7 +420,7 @@ namespace FensaFen.Persistence.Server {
           var allowRpcAttr = (AllowRpcAttribute)ReflectionFns.GetAttribute(method, typeof(AllowRpcAttribute));
           // The attribute is checked after the method is resolved but before anything is invoked.
           // Methods without it never run.
-          if (allowRpcAttr == AllowRpcAttribute.None) {
+          if (allowRpcAttr == null) {
             throw new SecurityException(type.Name + "." + pMethodName + " is not marked with the AllowRpcAttribute.");
           }
 

@@ -7,9 +7,5 @@ namespace FensaFen.Persistence
   /// </summary>
   [AttributeUsage(AttributeTargets.Method)]
   public sealed class AllowRpcAttribute : Attribute {
-    /// <summary>
-    /// Stands for "no attribute": what the attribute lookup returns for a method that lacks it.
-    /// </summary>
-    public static readonly AllowRpcAttribute None = null;
   }
 }
