@@ -112,10 +112,10 @@ namespace FensaFen.Persistence.Server {
       var dsKey = DataSourceResolver.GetDataSourceKey(pDataSourceKeyName);
       // A missing key is reported before any connection is attempted.
       if (dsKey == null) {
-        return DataSourceKeyStatus.NotFound;
+        return DataSourceKeyStatus.UnableToLocate;
       }
       if (!dsKey.CheckConnection()) {
-        return DataSourceKeyStatus.ConnectFailed;
+        return DataSourceKeyStatus.UnableToConnect;
       }
       return DataSourceKeyStatus.Ok;
     }

@@ -90,7 +90,7 @@ namespace FensaFen.Persistence.Server
                 }
                 else
                 {
-                    throw new LoginException(LoginExceptionType.PersistenceLoginManagerNotFound, 
+                    throw new LoginException(LoginExceptionType.NoLoginManager, 
                         pCredential.Domain, pCredential.UserName);
                 }
             }
@@ -224,7 +224,7 @@ namespace FensaFen.Persistence.Server
             {
                 if (FensaFenConfig.Instance.LoginManagerRequired)
                 {
-                    throw new LoginException(LoginExceptionType.PersistenceLoginManagerNotFound,
+                    throw new LoginException(LoginExceptionType.NoLoginManager,
                         null, pSessionBundle.UserId.ToString());
                 }
                 else

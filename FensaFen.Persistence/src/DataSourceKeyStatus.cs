@@ -23,16 +23,6 @@ namespace FensaFen.Persistence
         /// Denotes a data source key that _can_ be located but cannot connect to
         /// the key.
 		/// </summary>
-		UnableToConnect = 3,
-
-		/// <summary>
-		/// Same as <see cref="UnableToLocate"/>.
-		/// </summary>
-		NotFound = UnableToLocate,
-
-		/// <summary>
-		/// Same as <see cref="UnableToConnect"/>.
-		/// </summary>
-		ConnectFailed = UnableToConnect
+		UnableToConnect = 3
 	}
 }

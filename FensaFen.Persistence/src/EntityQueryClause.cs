@@ -127,7 +127,7 @@ namespace FensaFen.Persistence {
     /// <param name="pValue">The value to compare against the <c>ColumnName</c>'s column value.</param>
     public EntityQueryClause(string pColumnName, EntityQueryOp pOperator, object pValue) {
       // Validate the constructor arguments.
-      if (pOperator.OpType != EntityQueryOpType.NoValue) {
+      if (pOperator.OpType != EntityQueryOpType.Zero) {
         // In and Between must be given a collection, and every other valued operator must be given
         // a non-collection. For example, EQ with a list is rejected.
         if ((pOperator == EntityQueryOp.In || pOperator == EntityQueryOp.Between) != (pValue is ICollection)) {
@@ -143,7 +143,7 @@ namespace FensaFen.Persistence {
 
       mColumnName = pColumnName;
       mOperator = pOperator;
-      if (pOperator.OpType != EntityQueryOpType.NoValue) {
+      if (pOperator.OpType != EntityQueryOpType.Zero) {
         // Change any queries where the value is null into an IsNull or IsNotNull query.
         if (pValue == null || pValue == DBNull.Value) {
           // A null value cannot be compared with EQ-style operators, so the clause becomes IsNull.
@@ -216,7 +216,7 @@ namespace FensaFen.Persistence {
         // Non-valued operators by definition do not reference their value in the underlying
         // query. We use it only for our own purposes of deciding what to do with null values
         // so skip transforming it below.
-        if (this.Operator.OpType == EntityQueryOpType.NoValue) return;
+        if (this.Operator.OpType == EntityQueryOpType.Zero) return;
 
         var collection = ColumnValue as ICollection;
         if (collection != null) {

@@ -23,11 +23,6 @@ namespace FensaFen.Persistence
 		/// <summary>
 		/// Indicates the <see cref="EntityQuery"/> should return one or more results.
 		/// </summary>
-		OneOrMore = 3,
-
-		/// <summary>
-		/// Same as <see cref="Zero"/>: the operator takes no value (Is Null, Is Not Null).
-		/// </summary>
-		NoValue = Zero
+		OneOrMore = 3
 	}
 }

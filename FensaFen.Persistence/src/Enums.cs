@@ -37,11 +37,7 @@ namespace FensaFen.Persistence {
     /// <summary>
     /// The login was OK, but the user does not belongto the subscriber and do not have access to the requested data. 
     /// </summary>
-    UnauthorizedForCompany,
-    /// <summary>
-    /// The name the server's session manager uses for <see cref="NoLoginManager"/>.
-    /// </summary>
-    PersistenceLoginManagerNotFound = NoLoginManager
+    UnauthorizedForCompany
   }
 
   /// <summary>
