@@ -253,7 +253,7 @@ namespace FensaFen.Persistence.Rdb {
         newQuery.Parameters.Add(new RdbParameter(parameter));
       }
 
-      return (object)newQuery;
+      return newQuery;
 
     }
 

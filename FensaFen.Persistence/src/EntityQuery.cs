@@ -856,13 +856,13 @@ namespace FensaFen.Persistence {
     }
     private void AddExpression(IEntityQueryExpression pExpr) {
       if (pExpr is EntityQueryClause) {
-        AddClause((EntityQueryClause)(object)pExpr);
+        AddClause((EntityQueryClause)pExpr);
       }
       else if (pExpr is EntityBooleanOp) {
-        AddOperator((EntityBooleanOp)(object)pExpr);
+        AddOperator((EntityBooleanOp)pExpr);
       }
       else if (pExpr is EntitySubquery) {
-        EntitySubquery sq = (EntitySubquery)(object)pExpr;
+        EntitySubquery sq = (EntitySubquery)pExpr;
         AddSubquery((EntitySubquery)sq.Clone());
       }
       else {
@@ -882,7 +882,7 @@ namespace FensaFen.Persistence {
       ICollection ic;
       foreach (var qexpr in QueryExpressions) {
         if (qexpr is EntityQueryClause) {
-          EntityQueryClause qc = (EntityQueryClause)(object)qexpr;
+          EntityQueryClause qc = (EntityQueryClause)qexpr;
           // A single-clause query with no subquery, so FindRows takes the cache-filter path. It
           // carries over the internal strategy and the UDF flag; setting that flag to true runs
           // the authorization check again.
@@ -895,13 +895,13 @@ namespace FensaFen.Persistence {
           stack.Push(ic);
         }
         else if (qexpr is EntitySubquery) {
-          EntitySubquery subquery = (EntitySubquery)(object)qexpr;
+          EntitySubquery subquery = (EntitySubquery)qexpr;
           subquery.InternalQueryStrategy = this.InternalQueryStrategy;
           ic = subquery.FindSuperRows(pPersistenceManager);
           stack.Push(ic);
         }
         else if (qexpr is EntityBooleanOp) {
-          EntityBooleanOp op = (EntityBooleanOp)(object)qexpr;
+          EntityBooleanOp op = (EntityBooleanOp)qexpr;
           if (op == EntityBooleanOp.Not) {
             if (stack.Count < 1) {
               continue;

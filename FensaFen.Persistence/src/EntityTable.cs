@@ -329,7 +329,7 @@ using System;
     public void UpdateSourceMapping(IDataSourceKey pDataSourceKey) {
       // The interceptor runs only when the key is not null and differs from the last key applied,
       // so repeated calls with the same key do nothing.
-      if (pDataSourceKey != null && !((object) pDataSourceKey).Equals(mDataSourceKey)) {
+      if (pDataSourceKey != null && !pDataSourceKey.Equals(mDataSourceKey)) {
         mDataSourceKey = pDataSourceKey;
         DataSourceMappingInterceptor.Instance.UpdateSourceMapping(pDataSourceKey,this);
       }
