@@ -258,7 +258,7 @@ namespace FensaFen.UI.WinForms.Design {
 
       Control label;
       Control control;
-      IControlConfigurator configurator = ((UIBinderMap)DataBinderMap).GetConfigurator(pDecl.UIControlType);
+      IControlConfigurator configurator = DataBinderMap.GetConfigurator(pDecl.UIControlType);
       Type preferredLabelType = (configurator == null) ? typeof(Label) : configurator.PreferredLabelType;
       labelName = BindingDesignFns.FormatDesignName(pDecl.PropertyPath, preferredLabelType, BindingDesignFns.NamingConventionFormatString, BindingDesignFns.UseLowerCamelCase);
       // Uniqueness is checked over the whole designee, recursively, because design names must be
@@ -279,7 +279,7 @@ namespace FensaFen.UI.WinForms.Design {
       // on the grid.
       control.Location = new Point(Ceil8(label.Location.X + label.Width), label.Location.Y);
 
-      IControlConfigurator configurator2 = ((UIBinderMap)DataBinderMap).GetConfigurator(control.GetType());
+      IControlConfigurator configurator2 = DataBinderMap.GetConfigurator(control.GetType());
       if (configurator2 == null) {
         throw new Exception("Unable to configure control:" + control.Name);
       }

@@ -112,7 +112,7 @@ namespace FensaFen.UI.WinForms.Design {
         if (pBinderMap.GetType() == typeof(ControlBinderMap)) {
           if (!IncludeBinder(binder)) continue;
         }
-        var configurator = pBinderMap.GetConfigurator((IUIBinder)binder);
+        var configurator = pBinderMap.GetConfigurator(binder);
         if (!configurator.CanConfigureControl(type)) continue;
         types.Add(type);
       }

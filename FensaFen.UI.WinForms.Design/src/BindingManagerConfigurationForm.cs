@@ -169,8 +169,7 @@ namespace FensaFen.UI.WinForms.Design {
     }
 
     private PropertyDescriptorCollection GetProperties(Type pType) {
-      PropertyDescriptorCollection lCollection = TypeDescriptor.GetProperties(pType);
-      return lCollection;
+      return TypeDescriptor.GetProperties(pType);
     }
 
     private void ShowChangeTypeDialog() {

@@ -34,7 +34,7 @@ namespace FensaFen.UI.WinForms.Design {
 
       //// Now we can initialize the Control Binder Map and set a BinderFilter function
       BindingDesignFns.InitializeControlBinderMap();
-      ((UIDataBinderMap)ControlBinderMap.Instance).IncludeBinderDelegate = new IncludeBinderDelegate(BindingDesignFns.IncludeBinder);
+      ControlBinderMap.Instance.IncludeBinderDelegate = new IncludeBinderDelegate(BindingDesignFns.IncludeBinder);
 
       // Now we can initialize the ExistingBindingsControl and AutopopControl
       this.mExistingBindingsControl.Designee = this.Binder.ParentControl;

@@ -77,7 +77,7 @@ namespace FensaFen.UI.WinForms.Design
       List<string> vUICtrlNameList = new List<string>();
       foreach (Control vControl in vBindableCtrlList)
       {
-        ControlDataBinder vControlBinder = ControlBinderMap.Instance.GetDataBinder(vControl.GetType()) as ControlDataBinder;
+        ControlDataBinder vControlBinder = ControlBinderMap.Instance.GetDataBinder(vControl.GetType());
         if (vControlBinder == null) continue;
         // Radio buttons are left out even when their binder is suitable for the declaration.
         if (vControlBinder is RadioButtonDataBinder) continue;

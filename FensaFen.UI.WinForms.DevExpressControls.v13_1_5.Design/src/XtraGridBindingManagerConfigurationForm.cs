@@ -32,7 +32,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls.Design
     /// Ctor
     /// </summary>
     public XtraGridBindingManagerConfigurationForm(XtraGridBindingManager pBinder, XtraGridBindingManagerDesigner pDesigner)
-      : base((GridBindingManager)pBinder, pDesigner)
+      : base(pBinder, pDesigner)
     {
       InitializeComponent();
     }

@@ -35,7 +35,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       base.InitializeControl(pControl, pDescriptor);
       var converter = pDescriptor.DataConverter;
       var control = (ButtonEdit) pControl;
-      var properties = (RepositoryItemButtonEdit) control.Properties;
+      var properties = control.Properties;
       // MaxLength comes only from a TextConverter; other converters leave the editor's limit
       // unchanged.
       if (converter is TextConverter)

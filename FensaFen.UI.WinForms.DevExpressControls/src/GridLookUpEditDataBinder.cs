@@ -54,7 +54,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       if (converter == null) return;
 
       GridLookUpEdit lookUpEdit = (GridLookUpEdit)pControl;
-      RepositoryItemGridLookUpEdit properties = (RepositoryItemGridLookUpEdit)lookUpEdit.Properties;
+      RepositoryItemGridLookUpEdit properties = lookUpEdit.Properties;
 
       ConfigureGridLookUpEdit(converter, properties);
 

@@ -39,8 +39,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
           return 50.0;
         }
       } else {
-        double result = 10.0;
-        return result;
+        return 10.0;
       }
       return 10.0;
     }

@@ -51,7 +51,6 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     /// <param name="pDescriptor"></param>
     public override void SetColumnProperties(GridColumn pColumn, ViewDescriptor pDescriptor) {
       base.SetColumnProperties(pColumn, pDescriptor);
-      var converter = pDescriptor.DataConverter;
     }
 
 

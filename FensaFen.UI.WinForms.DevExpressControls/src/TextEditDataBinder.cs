@@ -33,7 +33,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       base.InitializeControl(pControl, pDescriptor);
       var converter = pDescriptor.DataConverter;
       var control = (TextEdit) pControl;
-      var properties = (RepositoryItemTextEdit) control.Properties;
+      var properties = control.Properties;
       if (converter is TextConverter)
         properties.MaxLength = ((TextConverter) converter).MaxLength;
     }

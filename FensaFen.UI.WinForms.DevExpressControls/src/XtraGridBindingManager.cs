@@ -171,7 +171,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
           if (mColumnView.GridControl != null) {
             // Detach the old grid from the binding source before clearing its columns so the old
             // view stops showing this manager's data.
-            mColumnView.GridControl.DataSource = (GridControl) null;
+            mColumnView.GridControl.DataSource = null;
             mColumnView.Columns.Clear();
           }
         }
@@ -582,7 +582,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       XtraGridBindingDescriptor lDescriptor;
       var lView = (ColumnView) pSender;
       // Falls back to the field name when the column is not linked to a descriptor.
-      lDescriptor = Descriptors.Get(lView.FocusedColumn) as XtraGridBindingDescriptor;
+      lDescriptor = Descriptors.Get(lView.FocusedColumn);
       if (lDescriptor == null) {
         lDescriptor = Descriptors.GetByBindingName(lView.FocusedColumn.FieldName, 0) as XtraGridBindingDescriptor;
       }

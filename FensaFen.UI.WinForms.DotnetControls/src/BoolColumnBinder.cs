@@ -29,7 +29,6 @@ public class BoolColumnBinder : DataGridColumnBinder {
     base.BindColumn(pColumnStyle, pViewDescriptor);
 
     DataGridBoolColumn boolColumnStyle = (DataGridBoolColumn) pColumnStyle;
-    IDataConverter dataConverter = pViewDescriptor.DataConverter;
 
     // The cell never offers a null state, so it only toggles between true and false.
     boolColumnStyle.AllowNull = false;

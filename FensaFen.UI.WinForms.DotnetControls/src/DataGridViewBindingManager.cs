@@ -198,7 +198,7 @@ namespace FensaFen.UI.WinForms.DotnetControls
                 this.mEventAdapterMap[pBindingName] = eventAdapter;
 
                 //let the binder do the work to make the view look pretty
-                binder.BindColumn((DataGridViewBindingDescriptor)descriptor);
+                binder.BindColumn(descriptor);
             }
         }
    

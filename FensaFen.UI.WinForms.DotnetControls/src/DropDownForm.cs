@@ -146,7 +146,6 @@ namespace FensaFen.UI.WinForms.DotnetControls
             if (this.Visible) {
                 this.UpdateOwner();
                 this.UpdateLocation();
-                Form owner = this.Owner;
             }
         }
 

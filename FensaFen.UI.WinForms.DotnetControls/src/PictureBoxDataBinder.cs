@@ -150,7 +150,7 @@ namespace FensaFen.UI.WinForms.DotnetControls {
       if ((pArgs.Value == null) || (pArgs.Value == System.DBNull.Value)) {
         // Null and DBNull show as the shared empty image, which ParseHandler turns back into
         // DBNull.
-        pArgs.Value = (object)msNullImage;
+        pArgs.Value = msNullImage;
       } // if
     } // FormatHandler
     #endregion Base Class Overrides

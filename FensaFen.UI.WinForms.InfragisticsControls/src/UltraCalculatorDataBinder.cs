@@ -28,7 +28,6 @@ using Infragistics.Win.UltraWinEditors.UltraWinCalc;
         public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {
 			base.InitializeControl(pControl, pDescriptor);
 			var control = (UltraCalculator)pControl;
-			var converter = pDescriptor.DataConverter;
 		}
 	}
 }

@@ -27,7 +27,6 @@ using Infragistics.Win.UltraWinEditors.UltraWinCalc;
         public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {
 			base.InitializeControl(pControl, pDescriptor);
 			var control = (UltraCalculatorDropDown)pControl;
-			var converter = pDescriptor.DataConverter;
 
 		}
 		/// <summary>

@@ -29,7 +29,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
           throw new NotSupportedException("No UltraGridColumnBinder is compatible with column " + pViewDescriptor.DisplayName + ". Are you missing an assembly reference?");
         }
         else {
-          mControlType = (Type) binder.PreferredControlType;
+          mControlType = binder.PreferredControlType;
         }
       }
     }

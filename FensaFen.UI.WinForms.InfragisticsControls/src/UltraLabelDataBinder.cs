@@ -37,7 +37,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     protected override void SetControlEditability(Control pControl, Editability pEditability)
     {
       base.SetControlEditability(pControl, pEditability);
-      ((Control)(UltraLabel)pControl).Enabled = (pEditability != Editability.Disabled);
+      ((UltraLabel)pControl).Enabled = (pEditability != Editability.Disabled);
     }
   }
 }

@@ -35,8 +35,7 @@ using Infragistics.Win.UltraWinEditors;
 		/// </summary>
 		protected override void SetControlEditability(Control pControl, Editability pEditability) {
 			base.SetControlEditability(pControl, pEditability);
-			var control2 = (Control)(UltraPictureBox)pControl;
-			control2.Enabled = (pEditability == Editability.Optional) || (pEditability == Editability.Required);
+			((UltraPictureBox)pControl).Enabled = (pEditability == Editability.Optional) || (pEditability == Editability.Required);
 		}
 	}
 }

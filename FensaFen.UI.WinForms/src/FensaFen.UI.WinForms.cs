@@ -140,7 +140,7 @@ if (this.DataSource == null)
 throw new InvalidOperationException("Can't bind to a null datasource");
 // Binders are looked up by the control's runtime type. Null means no loaded binder assembly
 // supports this control.
-ControlDataBinder lDataBinder = (ControlDataBinder) ControlBinderMap.Instance.GetDataBinder(lCtrl.GetType());
+ControlDataBinder lDataBinder = ControlBinderMap.Instance.GetDataBinder(lCtrl.GetType());
 if (lDataBinder == null)
 throw new NotSupportedException("Could not locate a suitable binder for a " + lCtrl.GetType().Name + ". Are you missing an assembly reference?");
 PropertyDescriptor lPropertyDesc = lDescriptor.ViewDescriptor.PropertyDescriptor;
@@ -160,7 +160,7 @@ if (lBinding.ErrorProvider == null) lBinding.ErrorProvider = this.mErrorProvider
 protected override void UnbindCore(BindingDescriptor pDescriptor) {
 ControlBindingDescriptor lDescriptor = (ControlBindingDescriptor) pDescriptor;
 Control lCtrl = lDescriptor.Control;
-ControlDataBinder lDataBinder = (ControlDataBinder) ControlBinderMap.Instance.GetDataBinder(lCtrl.GetType());
+ControlDataBinder lDataBinder = ControlBinderMap.Instance.GetDataBinder(lCtrl.GetType());
 lDataBinder.Unbind(lCtrl);
 } // UnbindCore
 } // class ControlBindingManager
