@@ -74,7 +74,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
   internal class UltraSentinelPropertyDescriptor : PropertyDescriptor
   {
     Type mComponentType;
-    private static foo[] fooList = new foo[] {};
+    private static EmptyListItem[] msEmptyList = new EmptyListItem[] {};
 
 
     internal UltraSentinelPropertyDescriptor(string pName, Type pComponentType)
@@ -96,7 +96,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     public override object GetValue(object component)
     {
       // Every call returns this one shared empty array.
-      return fooList;
+      return msEmptyList;
     }
 
     public override void SetValue(object component, object value)
@@ -128,9 +128,9 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
   /// <summary>
   /// Element type of the empty list; Name is always an empty string.
   /// </summary>
-  internal class foo
+  internal class EmptyListItem
   {
-    public foo()
+    public EmptyListItem()
     {
       mName = String.Empty;
     }
