@@ -82,7 +82,7 @@ namespace FensaFen.UI.WinForms {
     /// NOT Documented
     ///</summary>
     public void MarkPreferredAssembly(Assembly pAssembly) {
-      AdjustBinderFitness(pAssembly, 4d);
+      AdjustBinderFitness(pAssembly, UIFitness.PreferredAssemblyWeight);
     }
   }
 
