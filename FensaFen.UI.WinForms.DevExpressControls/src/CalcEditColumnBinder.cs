@@ -27,12 +27,12 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       // Only editable numbers fit: decimals score 50, other numeric types 30.
       if ((pConverter is NumericConverter) && pConverter.IsEditable) {
         if (pConverter.DataType == typeof(decimal)) {
-          return 50.0;
+          return UIFitness.Moderate;
         } else {
-          return 30.0;
+          return UIFitness.Low;
         }
       }
-      return 0;
+      return UIFitness.None;
     }
 
     /// <summary>

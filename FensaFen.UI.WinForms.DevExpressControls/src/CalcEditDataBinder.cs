@@ -34,12 +34,12 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
         if (pConverter.DataType == typeof(decimal)) {
           // Decimal data scores 50 against 30 for other numeric types, matching the spin binder
           // only for decimals.
-          return 50;
+          return UIFitness.Moderate;
         }
-        return 30;
+        return UIFitness.Low;
       }
 
-      return 0;
+      return UIFitness.None;
 
     }
 

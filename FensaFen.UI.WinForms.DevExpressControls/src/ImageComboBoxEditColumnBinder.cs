@@ -22,8 +22,8 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Scores zero for any other converter, and the column setup below casts the converter to
       // ImageListConverter unchecked.
-      if(!(pConverter is ImageListConverter)) return 0;
-      return 100; // Best match is an image converter
+      if(!(pConverter is ImageListConverter)) return UIFitness.None;
+      return UIFitness.Maximum; // Best match is an image converter
     }
     public override RepositoryItem GetColumnEdit() {
       return new RepositoryItemImageComboBox();

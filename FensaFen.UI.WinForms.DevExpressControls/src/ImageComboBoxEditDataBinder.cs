@@ -28,9 +28,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Only image lists fit, with the top score of 100.
       if (!(pConverter is ImageListConverter)) {
-        return 0;
+        return UIFitness.None;
       }
-      return 100;
+      return UIFitness.Maximum;
     }
 
     /// <summary>

@@ -28,9 +28,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       // Only images and raw byte arrays qualify, scoring 80; any other type gets 0.
       if (pConverter.DataType != typeof(System.Drawing.Image) &&
         pConverter.DataType != typeof(byte[])) {
-        return 0;
+        return UIFitness.None;
       }
-      return 80;
+      return UIFitness.High;
     }
 
     /// <summary>

@@ -21,11 +21,11 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
 
       // Image based fitness
       if(pConverter.DataType != typeof(Image) &&
-        pConverter.DataType != typeof(byte[])) return 0;
+        pConverter.DataType != typeof(byte[])) return UIFitness.None;
 
       // One below PictureEditDataBinder's 81, so image edit loses to picture edit for the same
       // data.
-      return 80;
+      return UIFitness.High;
     }
   }
 }

@@ -32,17 +32,17 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
           // Opposite of MemoExEdit: short text (100 chars or fewer) scores 60, longer 30, so short
           // text favours this editor over the popup memo.
           if (textConverter.MaxLength > 100) {
-            return 30.0;
+            return UIFitness.Low;
           } else {
-            return 60.0;
+            return UIFitness.ModeratelyHigh;
           }
         } else if (pConverter.DataType == typeof(string)) {
-          return 50.0;
+          return UIFitness.Moderate;
         }
       } else {
-        return 10.0;
+        return UIFitness.Minimum;
       }
-      return 10.0;
+      return UIFitness.Minimum;
     }
 
     /// <summary>

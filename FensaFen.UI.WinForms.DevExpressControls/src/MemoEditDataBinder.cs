@@ -22,17 +22,17 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       // Scores for picking a memo editor: 10 when not editable, 60 for a TextConverter up to 100
       // characters, 30 above 100, 50 for other string data, otherwise 10. For example, a MaxLength
       // of 100 scores 60.
-      if (!pConverter.IsEditable) return 10;
+      if (!pConverter.IsEditable) return UIFitness.Minimum;
       var text = pConverter as TextConverter;
       if (text != null) {
         if (text.MaxLength > 100)
-          return 30;
-        return 60;
+          return UIFitness.Low;
+        return UIFitness.ModeratelyHigh;
       }
       if (pConverter.DataType == typeof(string)) {
-        return 50;
+        return UIFitness.Moderate;
       }
-      return 10;
+      return UIFitness.Minimum;
     }
   }
 }

@@ -18,17 +18,17 @@ namespace FensaFen.UI.WinForms.DevExpressControls
     }
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Low fitness for non-editable strings makes plain memo edit better chosen
-      if(!pConverter.IsEditable) return 10;
+      if(!pConverter.IsEditable) return UIFitness.Minimum;
       var converter = pConverter as TextConverter;
       // Multi-line fitness depends upon max length
       if(converter != null) {
         // Example: MaxLength 100 scores 30, MaxLength 101 scores 60.
-        if(converter.MaxLength <= 100) return 30;
-        return 60;
+        if(converter.MaxLength <= 100) return UIFitness.Low;
+        return UIFitness.ModeratelyHigh;
       }
       // Maximum length is not defined for string - it is a multi-line string
-      if(pConverter.DataType == typeof(string)) return 50;
-      return 10;
+      if(pConverter.DataType == typeof(string)) return UIFitness.Moderate;
+      return UIFitness.Minimum;
     }
     public override RepositoryItem GetColumnEdit() {
       return new RepositoryItemMemoExEdit();

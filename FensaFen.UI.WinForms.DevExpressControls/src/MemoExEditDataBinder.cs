@@ -30,18 +30,18 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
         TextConverter textConverter = pConverter as TextConverter;
         if (textConverter != null) {
           if (textConverter.MaxLength <= 100) {
-            return 30.0;
+            return UIFitness.Low;
           } else {
-            return 60.0;
+            return UIFitness.ModeratelyHigh;
           }
         } else if (pConverter.DataType == typeof(string)) {
           // Plain editable strings without a text converter score 50; read-only values score 10.
-          return 50.0;
+          return UIFitness.Moderate;
         }
       } else {
-        return 10.0;
+        return UIFitness.Minimum;
       }
-      return 10.0;
+      return UIFitness.Minimum;
     }
 
     /// <summary>

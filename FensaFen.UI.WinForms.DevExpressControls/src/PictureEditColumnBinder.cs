@@ -21,7 +21,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     }
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // A score of zero means this binder is never chosen by fitness.
-      return 0; // Don't use this one yet
+      return UIFitness.None; // Don't use this one yet
     }
     public override DevExpress.XtraEditors.Repository.RepositoryItem GetColumnEdit() {
       return new RepositoryItemPictureEdit();

@@ -19,7 +19,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Image based fitness
       if(pConverter.DataType != typeof(Image) &&
-        pConverter.DataType != typeof(byte[])) return 0;
+        pConverter.DataType != typeof(byte[])) return UIFitness.None;
 
       // Scores 81 against ImageEditDataBinder's 80, so picture edit wins for the same image data.
       return 81; // Slightly better than image edit

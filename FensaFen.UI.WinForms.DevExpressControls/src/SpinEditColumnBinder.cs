@@ -27,9 +27,9 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Any numeric converter, editable or not, scores 50.
       if (! (pConverter is NumericConverter)) {
-        return 0;
+        return UIFitness.None;
       }
-      return 50.0;
+      return UIFitness.Moderate;
     }
 
     /// <summary>

@@ -30,11 +30,11 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
 
       // Any non-numeric converter scores 0, so this binder is never chosen for it.
-      if (!(pConverter is NumericConverter)) return 0;
+      if (!(pConverter is NumericConverter)) return UIFitness.None;
       
       // Equals the calc binder's score for decimal data, so any tie between the two is settled by
       // the map and by fitness adjustments.
-      return 50;
+      return UIFitness.Moderate;
       
     }
 

@@ -33,10 +33,10 @@ public class ButtonDataBinder : ControlDataBinder {
         pConverter.DataType != typeof(System.DateTime) &&
         pConverter.DataType != typeof(bool) &&
         !(pConverter is NumericConverter)) {
-      return 0;
+      return UIFitness.None;
     }
     // Every supported type gets the same fixed score of 30.
-    return 30;
+    return UIFitness.Low;
   }
 
 #endregion

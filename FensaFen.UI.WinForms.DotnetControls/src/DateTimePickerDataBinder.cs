@@ -35,9 +35,9 @@ namespace FensaFen.UI.WinForms.DotnetControls {
         /// </summary>
         protected override double GetBaseFitness(IDataConverter pConverter) {
             if (pConverter.DataType != typeof(DateTime)) {
-                return 0;
+                return UIFitness.None;
             }
-            return 80;
+            return UIFitness.High;
         }
 
         protected override void ParseHandler(object pSender, ConvertEventArgs pArgs) {

@@ -29,8 +29,8 @@ namespace FensaFen.UI.WinForms.DotnetControls {
       if ((pConverter.DataType != typeof(Image))
         && (pConverter.DataType != typeof(System.Drawing.Image))
         && (pConverter.DataType != typeof(byte[])))
-        return 0.0;
-      return 80.0;
+        return UIFitness.None;
+      return UIFitness.High;
     } // GetBaseFitness
 
     public override DataGridViewColumn CreateColumn() {

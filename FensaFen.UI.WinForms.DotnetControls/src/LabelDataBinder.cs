@@ -50,13 +50,13 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Editable data lowers the score from 40 to 30, because a Label can only display the value
       // and binders that allow editing can then rank above it.
-      double lFitness = pConverter.IsEditable ? 30.0 : 40.0;
+      double lFitness = pConverter.IsEditable ? UIFitness.Low : UIFitness.ModeratelyLow;
       // supports only string, DateTime, bool type, and numeric data
       if ((pConverter.DataType != typeof(string))
         && (pConverter.DataType != typeof(DateTime))
         && (pConverter.DataType != typeof(Boolean))
         && !(pConverter is NumericConverter))
-        return 0.0;
+        return UIFitness.None;
       // Reached only for string, DateTime, bool or numeric-converter data; every other type has
       // already returned 0.
       return lFitness;

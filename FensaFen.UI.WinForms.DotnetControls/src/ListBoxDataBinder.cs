@@ -49,9 +49,9 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // supports only the ListConverter
       if (!(pConverter is ListConverter))
-        return 0.0;
+        return UIFitness.None;
       // Only a ListConverter scores 60; any other converter has already returned 0.
-      return 60.0;
+      return UIFitness.ModeratelyHigh;
     } // GetBaseFitness
 
     /// <summary>

@@ -67,9 +67,9 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // supports only DateTime type
       if (pConverter.DataType != typeof(DateTime))
-        return 0.0;
+        return UIFitness.None;
       // DateTime data scores 60 whatever the converter class; all other types score 0.
-      return 60.0;
+      return UIFitness.ModeratelyHigh;
     } // GetBaseFitness
 
 

@@ -50,9 +50,9 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // supports only numeric converters
       if (!(pConverter is NumericConverter))
-        return 0.0;
+        return UIFitness.None;
       // Any NumericConverter scores 50; other converters score 0.
-      return 50.0;
+      return UIFitness.Moderate;
     } // GetBaseFitness
 
 

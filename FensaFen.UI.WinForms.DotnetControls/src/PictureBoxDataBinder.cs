@@ -59,7 +59,7 @@ namespace FensaFen.UI.WinForms.DotnetControls {
       if ((pConverter.DataType != typeof(Image))
         && (pConverter.DataType != typeof(System.Drawing.Image))
         && (pConverter.DataType != typeof(byte[])))
-        return 0.0;
+        return UIFitness.None;
       // Image and byte[] data score 81; all other types score 0.
       return 81.0;
     } // GetBaseFitness

@@ -50,11 +50,11 @@ namespace FensaFen.UI.WinForms.DotnetControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // images are not supported
       if (pConverter.DataType.IsAssignableFrom(typeof(Image)))
-        return 0.0;
+        return UIFitness.None;
       // if we get here we should be able to support it, even though
       // this will be one of the last resort binders if nothing else
       // appeared closer when resolving a non-bool type to a radio control.
-      return 10.0;
+      return UIFitness.Minimum;
     } // GetBaseFitness
 
     /// <summary>

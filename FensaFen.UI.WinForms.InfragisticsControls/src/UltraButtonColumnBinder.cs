@@ -18,7 +18,7 @@ using Infragistics.Win.Misc;
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			// A fixed low score of 10 for every data type, so any binder that scores higher is
 			// preferred.
-			return 10;
+			return UIFitness.Minimum;
 		}
 		public override object GetColumnEdit() {
 			return new UltraButton();

@@ -20,9 +20,9 @@ using Infragistics.Win.UltraWinEditors.UltraWinCalc;
 			// Any NumericConverter scores 50, below the 60 of the calculator drop-down, so the
 			// drop-down is chosen when both are available.
 			if (pConverter is NumericConverter) {
-				return 50;
+				return UIFitness.Moderate;
 			}
-			return 0;
+			return UIFitness.None;
 		}
 
         public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {

@@ -19,17 +19,17 @@ using Infragistics.Win.UltraWinGrid;
 			// Int16 columns always score 0, whatever their editability.
 			if (pConverter.DataType == typeof(Int16)) {
 				// number of values should never be > 32K for this control
-				return 0;
+				return UIFitness.None;
 			}
 			// ReadOnly columns score 0 even when numeric, so only other editability levels can
 			// select this binder.
 			if (pConverter.Editability == Editability.ReadOnly) {
-				return 0;
+				return UIFitness.None;
 			}
             if (pConverter is NumericConverter) {
-				return 60;
+				return UIFitness.ModeratelyHigh;
 			}
-			return 0;
+			return UIFitness.None;
 		}
 		public override object GetColumnEdit() {
 			return new UltraCalculatorDropDown();

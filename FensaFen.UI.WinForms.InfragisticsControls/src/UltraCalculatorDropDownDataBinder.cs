@@ -19,9 +19,9 @@ using Infragistics.Win.UltraWinEditors.UltraWinCalc;
 
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			if (pConverter is NumericConverter) {
-				return 60;
+				return UIFitness.ModeratelyHigh;
 			}
-			return 0;
+			return UIFitness.None;
 		}
 
         public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {

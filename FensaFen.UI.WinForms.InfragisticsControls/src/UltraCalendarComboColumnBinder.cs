@@ -17,7 +17,7 @@ using Infragistics.Win.UltraWinGrid;
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			// A score of 0 for every type means this binder is only used when it is chosen
 			// directly.
-			return 0;
+			return UIFitness.None;
 		}
 		public override object GetColumnEdit() {
 			return new UltraCalendarCombo();

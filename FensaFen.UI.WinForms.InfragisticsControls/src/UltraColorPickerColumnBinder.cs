@@ -18,9 +18,9 @@ using Infragistics.Win.UltraWinGrid;
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			// Only the exact Color type scores anything; other types score 0.
 			if (pConverter.DataType != typeof(Color)) {
-				return 0;
+				return UIFitness.None;
 			}
-			return 80;
+			return UIFitness.High;
 		}
 		public override object GetColumnEdit() {
 			return new UltraColorPicker();

@@ -22,9 +22,9 @@ using Infragistics.Win.UltraWinEditors;
 
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			if (pConverter.DataType != typeof(Color)) {
-				return 0;
+				return UIFitness.None;
 			}
-			return 80;
+			return UIFitness.High;
 		}
 		protected override void SetControlEditability(Control pControl, Editability pEditability) {
 			base.SetControlEditability(pControl, pEditability);

@@ -19,12 +19,12 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
     protected override double GetBaseFitness(IDataConverter pConverter) {
       // Nullable fields score zero so another binder that can show an empty value wins.
       if (pConverter.Editability == Editability.Optional) {
-        return 0.0;
+        return UIFitness.None;
       }
       if (pConverter as NumericConverter != null) {
-        return 40.0;
+        return UIFitness.ModeratelyLow;
       }
-      return 0.0;
+      return UIFitness.None;
     }
 
     public override object GetColumnEdit() {

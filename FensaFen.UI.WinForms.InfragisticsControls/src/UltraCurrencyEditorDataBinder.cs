@@ -28,9 +28,9 @@ namespace FensaFen.UI.WinForms.InfragisticsControls {
     /// </summary>
     protected override double GetBaseFitness(IDataConverter pConverter) {
       if (pConverter as NumericConverter != null) {
-        return 40.0;
+        return UIFitness.ModeratelyLow;
       }
-      return 0;
+      return UIFitness.None;
     }
 
     public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {

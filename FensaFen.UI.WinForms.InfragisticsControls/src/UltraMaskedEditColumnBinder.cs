@@ -30,9 +30,9 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       // Only IConvertible types can go through a mask; booleans and read-only values are left to
       // other binders.
       if (!(typeof(IConvertible).IsAssignableFrom(pConverter.DataType)))
-        return 0.0;
-      if (pConverter.DataType == typeof(bool)) return 0.0;
-      if (pConverter.Editability == Editability.ReadOnly) return 0.0;
+        return UIFitness.None;
+      if (pConverter.DataType == typeof(bool)) return UIFitness.None;
+      if (pConverter.Editability == Editability.ReadOnly) return UIFitness.None;
       return GetStandardTextBoxFitness(pConverter) - 1;
     }
 

@@ -24,7 +24,7 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     /// </summary>
     protected override double GetBaseFitness(IDataConverter pConverter)
     {
-      if (!(typeof(IConvertible).IsAssignableFrom(pConverter.DataType))) return 0;
+      if (!(typeof(IConvertible).IsAssignableFrom(pConverter.DataType))) return UIFitness.None;
 
       return GetStandardTextBoxFitness(pConverter) - 1;
     }

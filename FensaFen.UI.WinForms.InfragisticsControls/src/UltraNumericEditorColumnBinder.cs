@@ -18,8 +18,8 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
     /// </summary>
     protected override double GetBaseFitness(IDataConverter pConverter)
     {
-      if (pConverter is NumericConverter) return 80;
-      return 0;
+      if (pConverter is NumericConverter) return UIFitness.High;
+      return UIFitness.None;
     }
 
     public override object GetColumnEdit()

@@ -20,9 +20,9 @@ using Infragistics.Win.UltraWinGrid;
             // binder is never picked for them.
             if ((pConverter.DataType == typeof(Image)) ||
                 (pConverter.DataType == typeof(byte[]))) {
-					return 90;
+					return UIFitness.VeryHigh;
 			}
-			return 0;
+			return UIFitness.None;
 		}
 		public override object GetColumnEdit() {
 			return new UltraPictureBox();

@@ -20,9 +20,9 @@ using Infragistics.Win.UltraWinEditors;
 		protected override double GetBaseFitness(IDataConverter pConverter) {
 			if ((pConverter.DataType == typeof(Image)) ||
                 (pConverter.DataType == typeof(byte[]))) {
-					return 90;
+					return UIFitness.VeryHigh;
 			}
-			return 0;
+			return UIFitness.None;
 		}
 
         public override void InitializeControl(Control pControl, ViewDescriptor pDescriptor) {

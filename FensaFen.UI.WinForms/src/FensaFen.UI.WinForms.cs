@@ -385,34 +385,34 @@ protected abstract double GetBaseFitness(IDataConverter pConverter);
 protected double GetStandardTextBoxFitness(IDataConverter pConverter) {
 if (pConverter.DataType == typeof(string)) {
 if (pConverter is ListConverter)
-return 60d;
+return UIFitness.ModeratelyHigh;
 else
-return 80d;
+return UIFitness.High;
 } // if
 if (pConverter is NumericConverter)
-return 60d;
+return UIFitness.ModeratelyHigh;
 if (pConverter.DataType == typeof(DateTime))
-return 30d;
+return UIFitness.Low;
 if (pConverter.DataType == typeof(bool))
-return 30d;
+return UIFitness.Low;
 if (typeof(IList).IsAssignableFrom(pConverter.DataType))
-return 10d;
-return 20d;
+return UIFitness.Minimum;
+return UIFitness.VeryLow;
 } // GetStandardTextBoxFitness
 protected double GetStandardComboBoxFitness(IDataConverter pConverter) {
 if (pConverter is ListConverter)
-return 80d;
-return 0d;
+return UIFitness.High;
+return UIFitness.None;
 } // GetStandardComboBoxFitness
 protected double GetStandardDatePickerFitness(IDataConverter pConverter) {
 if (pConverter.DataType == typeof(DateTime))
-return 80d;
-return 0d;
+return UIFitness.High;
+return UIFitness.None;
 } // GetStandardDatePickerFitness
 protected double GetStandardCheckBoxFitness(IDataConverter pConverter) {
 if (pConverter.DataType == typeof(bool))
-return 80d;
-return 0d;
+return UIFitness.High;
+return UIFitness.None;
 } // GetStandardCheckBoxFitness
 public abstract UIDataBinderMap BinderMap {get;}
 /// <summary>
