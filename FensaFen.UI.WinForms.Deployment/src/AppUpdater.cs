@@ -186,14 +186,14 @@ namespace FensaFen.UI.WinForms.Deployment {
       string lTempSubfolderName;
       string lPath;
       Random lRand = new Random();
-      int lRetriesLeft = 0;
+      int lFailedAttempts = 0;
       while (true) {
         lTempSubfolderName = pBaseName + "_" + lRand.Next(1000);
         lPath = Path.Combine(Path.GetTempPath(), lTempSubfolderName);
         try {
           Directory.CreateDirectory(lPath);
         } catch (Exception pException) {
-          if (++lRetriesLeft==10) throw pException;
+          if (++lFailedAttempts==10) throw pException;
           continue;
         }
         break;
