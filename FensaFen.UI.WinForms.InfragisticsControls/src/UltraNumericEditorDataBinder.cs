@@ -40,26 +40,26 @@ namespace FensaFen.UI.WinForms.InfragisticsControls
       ViewDescriptor pDescriptor)
     {
       base.InitializeControl(pControl, pDescriptor);
-      UltraNumericEditor lUIA = (UltraNumericEditor)pControl;
+      UltraNumericEditor lUNE = (UltraNumericEditor)pControl;
       // The control accepts null unless the converter is Required; NullText only matters when it is
       // nullable.
-      lUIA.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
-      if (lUIA.Nullable)
-        lUIA.NullText = UltraFns.NullValueText;
+      lUNE.Nullable = ! (pDescriptor.DataConverter.Editability == Editability.Required);
+      if (lUNE.Nullable)
+        lUNE.NullText = UltraFns.NullValueText;
 
       // An InputMaskConverter takes precedence. Mask and numeric type are set, and the
       // format-string branch is skipped.
       if (pDescriptor.DataConverter is InputMaskConverter)
       {
         InputMaskConverter lIMC = (InputMaskConverter)pDescriptor.DataConverter;
-        lUIA.MaskInput = lIMC.InputMask;
-        lUIA.NumericType = lIMC.NumericType;
+        lUNE.MaskInput = lIMC.InputMask;
+        lUNE.NumericType = lIMC.NumericType;
       }
       else
       if (pDescriptor.DataConverter is NumericConverter)
       {
-        NumericConverter lIMC = (NumericConverter)pDescriptor.DataConverter;
-        lUIA.FormatString = lIMC.FormatString;
+        NumericConverter lNC = (NumericConverter)pDescriptor.DataConverter;
+        lUNE.FormatString = lNC.FormatString;
       }
     }
   }
