@@ -45,11 +45,11 @@ namespace FensaFen.UI
     /// <see cref="DataType"/> owned by the <see cref="ListConverter"/>.
     /// </returns>
     public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext pContext) {
-      ListConverter lRB = pContext.Instance as ListConverter;
+      ListConverter lLC = pContext.Instance as ListConverter;
       // A context whose instance is not a ListConverter gets an empty list instead of an
       // exception, so the designer dropdown simply shows nothing.
-      if (lRB == null) return new StandardValuesCollection(new string[0]);
-      IList lStndValues = GetPropertyNames(lRB.DataType);
+      if (lLC == null) return new StandardValuesCollection(new string[0]);
+      IList lStndValues = GetPropertyNames(lLC.DataType);
       // "__Self" is placed first, ahead of the sorted property names, so it always heads the list
       // the designer shows and is never mixed into the alphabetical order.
       lStndValues.Insert(0, "__Self");
