@@ -306,8 +306,8 @@ namespace FensaFen.UI.WinForms.Design
 
 		private void TreeViewItemDragHandler(object sender, ItemDragEventArgs pArgs)
 		{
-			TreeNode pDraggedNode = (TreeNode)pArgs.Item;
-			string vPath = GetPathFromNode(pDraggedNode);
+			TreeNode vDraggedNode = (TreeNode)pArgs.Item;
+			string vPath = GetPathFromNode(vDraggedNode);
 			object vText = mOwner.ConvertForDragDrop(vPath);
 			// The owner decides what is dragged. DragEnter accepts every drag as Move, so any drop
 			// on the tree reaches the owner.

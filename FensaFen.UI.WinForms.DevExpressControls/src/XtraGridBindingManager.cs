@@ -611,16 +611,16 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
         return;
       }
 
-      DevExpress.XtraGrid.Columns.GridColumn pColumn = mColumnView.Columns[0];
-      if (pColumn.Visible) {
-        int lIndex = pColumn.VisibleIndex;
+      DevExpress.XtraGrid.Columns.GridColumn lColumn = mColumnView.Columns[0];
+      if (lColumn.Visible) {
+        int lIndex = lColumn.VisibleIndex;
         // Toggling visibility of the first column, keeping its index, makes the view recompute its
         // visible columns.
-        pColumn.Visible = false;
-        pColumn.VisibleIndex = lIndex;
+        lColumn.Visible = false;
+        lColumn.VisibleIndex = lIndex;
       } else {
-        pColumn.Visible = true;
-        pColumn.Visible = false;
+        lColumn.Visible = true;
+        lColumn.Visible = false;
       }
     }
 
