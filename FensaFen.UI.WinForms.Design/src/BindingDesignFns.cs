@@ -201,9 +201,9 @@ namespace FensaFen.UI.WinForms.Design {
     /// rejects the binder.
     /// </summary>
     public static bool IsSuitableBinder(DataBinder pBinder, IDataConverter pConverter) {
-      if (pBinder.GetFitness(pConverter) < 20d) return false;
+      if (pBinder.GetFitness(pConverter) < UIFitness.VeryLow) return false;
 
-      if (pBinder.GetBaseFitnessInternal(pConverter) < 20d) return false;
+      if (pBinder.GetBaseFitnessInternal(pConverter) < UIFitness.VeryLow) return false;
       return true;
     }
 
