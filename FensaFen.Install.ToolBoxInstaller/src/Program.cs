@@ -52,7 +52,7 @@ namespace FensaFen.Install.ToolBoxInstaller
         {
           Application.EnableVisualStyles();
           Application.SetCompatibleTextRenderingDefault(false);
-          Application.Run(new Form1());
+          Application.Run(new ToolBoxInstallerForm());
         }
       }
       catch (Exception e)

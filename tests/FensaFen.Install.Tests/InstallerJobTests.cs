@@ -179,21 +179,21 @@ namespace FensaFen.Install.Tests {
 
     [Fact]
     public void ToolBoxInstallerListsTheSuitesAndReportsThatCOMIsMissing() {
-      using (var form = new FensaFen.Install.ToolBoxInstaller.Form1()) {
-        var list = (CheckedListBox)typeof(FensaFen.Install.ToolBoxInstaller.Form1)
+      using (var form = new FensaFen.Install.ToolBoxInstaller.ToolBoxInstallerForm()) {
+        var list = (CheckedListBox)typeof(FensaFen.Install.ToolBoxInstaller.ToolBoxInstallerForm)
           .GetField("mCheckedListBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         Assert.Equal(new[] { ".NET (Permanent)", "DevExpress" }, new[] { list.Items[0].ToString(), list.Items[1].ToString() });
         Assert.Equal(new[] { CheckState.Checked, CheckState.Unchecked }, new[] { list.GetItemCheckState(0), list.GetItemCheckState(1) });
       }
-      var entry = typeof(FensaFen.Install.ToolBoxInstaller.Form1).Assembly.EntryPoint;
+      var entry = typeof(FensaFen.Install.ToolBoxInstaller.ToolBoxInstallerForm).Assembly.EntryPoint;
       var messages = MessageBoxes.Answer(() => entry.Invoke(null, new object[] { new[] { "install" } }));
       Assert.Equal(new[] { "Unable to install/uninstall the Visual Studio Toolbox\n\nUnmanaged activation is not supported" }, messages);
     }
 
     [Fact]
     public void ToolBoxFormRefusesAnUnlicensedSuiteAndKeepsTheDotnetSuite() {
-      using (var form = new FensaFen.Install.ToolBoxInstaller.Form1()) {
-        var list = (CheckedListBox)typeof(FensaFen.Install.ToolBoxInstaller.Form1)
+      using (var form = new FensaFen.Install.ToolBoxInstaller.ToolBoxInstallerForm()) {
+        var list = (CheckedListBox)typeof(FensaFen.Install.ToolBoxInstaller.ToolBoxInstallerForm)
           .GetField("mCheckedListBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         form.Show();
         var messages = MessageBoxes.Answer(() => { list.SetItemChecked(1, true); list.SetItemChecked(0, false); });

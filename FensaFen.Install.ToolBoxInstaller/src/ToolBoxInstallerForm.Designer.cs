@@ -1,6 +1,6 @@
 namespace FensaFen.Install.ToolBoxInstaller
 {
-  partial class Form1
+  partial class ToolBoxInstallerForm
   {
     /// <summary>
     /// Required designer variable.
@@ -28,7 +28,7 @@ namespace FensaFen.Install.ToolBoxInstaller
     /// </summary>
     private void InitializeComponent()
     {
-      System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
+      System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ToolBoxInstallerForm));
       this.mAddButton = new System.Windows.Forms.Button();
       this.mRemoveButton = new System.Windows.Forms.Button();
       this.mCloseButton = new System.Windows.Forms.Button();
@@ -106,7 +106,7 @@ namespace FensaFen.Install.ToolBoxInstaller
       this.textBox1.Text = "Add or remove FensaFen DevForce Toolbox support for selected third party controls" +
     "";
       // 
-      // Form1
+      // ToolBoxInstallerForm
       // 
       this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
       this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -121,7 +121,7 @@ namespace FensaFen.Install.ToolBoxInstaller
       this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
       this.MaximizeBox = false;
       this.MinimizeBox = false;
-      this.Name = "Form1";
+      this.Name = "ToolBoxInstallerForm";
       this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
       this.Text = "FensaFen ToolBox Installer";
       this.mStatusStrip.ResumeLayout(false);

@@ -10,9 +10,9 @@ using FensaFen.DevTools.DTE;
 
 namespace FensaFen.Install.ToolBoxInstaller
 {
-  public partial class Form1 : Form
+  public partial class ToolBoxInstallerForm : Form
   {
-    public Form1()
+    public ToolBoxInstallerForm()
     {
       InitializeComponent();
       Initialize();
