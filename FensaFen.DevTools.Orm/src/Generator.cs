@@ -42,7 +42,7 @@ namespace FensaFen.DevTools.Orm {
       if (this.mUIType == OrmUIType.None) {
         BuildProject(pRoot);
       } else {
-        Control ctrl = GlobalUI.MainForm as Control;
+        Control ctrl = GlobalUI.MainForm;
         using (new WaitCursor(ctrl)) {
           BuildProject(pRoot);
         }

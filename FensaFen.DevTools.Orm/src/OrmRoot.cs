@@ -380,7 +380,7 @@ namespace FensaFen.DevTools.Orm {
 			// Iterates a copy because removal changes the list. A relation property whose relation
 			// no longer resolves is dropped directly.
 			foreach (MetaRelationProperty lMetaRelationProperty in new IterIsolate(pMetaEntity.MetaRelationProperties)) {
-				MetaRelation lMetaRelation = (MetaRelation)lMetaRelationProperty.MetaRelation;
+				MetaRelation lMetaRelation = lMetaRelationProperty.MetaRelation;
 				if (lMetaRelation == null)
 					pMetaEntity.MetaRelationProperties.Remove(lMetaRelationProperty);
 				else if (lMetaRelation.IsInherited)

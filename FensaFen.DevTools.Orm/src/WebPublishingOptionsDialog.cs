@@ -51,7 +51,7 @@ namespace FensaFen.DevTools.Orm {
 
       var binder = new ControlBindingManager(typeof(OrmRoot));
       binder.Descriptors.AddGroup(mOptionsPanel, new ViewDescriptor(typeof(OrmRoot), "WebPublishing"));
-      ((BindingDescriptor) binder.Descriptors.Add(mServiceNameTextBox, "PublishedServiceName")).DataSourceUpdateMode = DataSourceUpdateMode.OnPropertyChanged;
+      binder.Descriptors.Add(mServiceNameTextBox, "PublishedServiceName").DataSourceUpdateMode = DataSourceUpdateMode.OnPropertyChanged;
 
       binder.BindingSource.DataSource = mRoot;
       mPublishWcfServiceRadioButton.Enabled = InternalFns.IsNet30Installed();

@@ -172,15 +172,14 @@ namespace FensaFen.DevTools.PropertyEditor {
     }
     /// <summary>
     /// Setting this resets the baseline, so a freshly shown config never counts as changed. The
-    /// value must not be null, since the cast passes null through and SerializeToByteArray would
-    /// then be called on it.
+    /// value must not be null, since SerializeToByteArray is then called on it.
     /// </summary>
     private FensaFenConfig Current {
       get { return mPropertyGrid.SelectedObject as FensaFenConfig; }
       set { mPropertyGrid.SelectedObject = value;
             mPropertyGrid.ExpandAllGridItems();
             CollapseGrid();
-            mOriginalBytes = ((FensaFenConfig) value).SerializeToByteArray(); }
+            mOriginalBytes = value.SerializeToByteArray(); }
     }
 
     private void Refresh() {

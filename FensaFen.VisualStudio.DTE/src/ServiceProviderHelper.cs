@@ -32,7 +32,7 @@ namespace FensaFen.VisualStudio.DTE {
     /// <summary>
     /// VSITEMID_ROOT selects the hierarchy's root node, meaning the project itself.
     /// </summary>
-    const uint VSITEMID_ROOT = (uint)0xfffffffe; // 4294967294;
+    const uint VSITEMID_ROOT = 0xfffffffe; // 4294967294;
 
     const Int32 VSHPROPID_Caption = -2003;
     const Int32 VSHPROPID_Name = -2012; // Returns the name of the project, solution or the project item.

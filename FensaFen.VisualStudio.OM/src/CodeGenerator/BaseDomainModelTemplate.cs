@@ -2389,7 +2389,7 @@ namespace FensaFen.VisualStudio.OM.CodeGenerator {
       // A project item with several files yields one OMFileItem per file, all sharing that
       // ProjectItem.
       for (short i = 0; i < projectItem.FileCount; i++) {
-        yield return new OMFileItem(projectItem.get_FileNames((short)i), projectItem);
+        yield return new OMFileItem(projectItem.get_FileNames(i), projectItem);
       }
       foreach (ProjectItem childItem in projectItem.ProjectItems) {
         foreach (var fileItem in GetFileItems(childItem)) {

@@ -64,7 +64,7 @@ namespace FensaFen.VisualStudio.TemplateWizards {
       project.Properties.Item("WebApplication.StartPageUrl").Value = "Default.aspx";
       project.Properties.Item("WebApplication.SilverlightDebugging").Value = true;
       project.Properties.Item("WebApplication.DebugStartAction").Value = 1;
-      ((Solution) this._DTE.Solution).SolutionBuild.StartupProjects = project.UniqueName;
+      this._DTE.Solution.SolutionBuild.StartupProjects = project.UniqueName;
       // Runs after the project properties and startup project are set, once the project exists in
       // the solution.
       _packageInstaller.InstallNugetPackages(project);
