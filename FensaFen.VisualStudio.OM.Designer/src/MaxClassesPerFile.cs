@@ -24,13 +24,13 @@ namespace FensaFen.VisualStudio.OM.Designer {
       get {
         // A missing attribute reads as 100, matching DefaultValue so the grid shows it as
         // unchanged.
-        return _parent.GetAttributeAsInt(IBConstants.MaxClassesPerFile.XAttributeName, 100);
+        return _parent.GetAttributeAsInt(IBConstants.MaxClassesPerFile.XAttributeName, IBConstants.MaxClassesPerFile.DefaultValue);
       }
       set {
         using (EntityDesignerChangeScope scope = _context.CreateChangeScope("Max. Classes Per File")) {
           // The third argument is the default, passed alongside the value so that 100 is handled
           // as the default when written.
-          _parent.SetAttribute(IBConstants.MaxClassesPerFile.XAttributeName, value, 100);
+          _parent.SetAttribute(IBConstants.MaxClassesPerFile.XAttributeName, value, IBConstants.MaxClassesPerFile.DefaultValue);
           scope.Complete();
         }
       }
