@@ -337,7 +337,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
   [EntityDesignerExtendedProperty(EntityDesignerSelection.DesignerSurface)]
   [Export(typeof(IEntityDesignerExtendedProperty))]
   [PartCreationPolicy(CreationPolicy.Shared)]
-  class ModelNameNameFactory : IEntityDesignerExtendedProperty {
+  class EntityManagerNameFactory : IEntityDesignerExtendedProperty {
 
     #region IEntityDesignerExtendedProperty Members
 

@@ -48,10 +48,7 @@ namespace FensaFen.VisualStudio.OM.Designer {
   [Export(typeof(IEntityDesignerExtendedProperty))]
   [EntityDesignerExtendedProperty(EntityDesignerSelection.DesignerSurface)]
   [PartCreationPolicy(CreationPolicy.Shared)]
-  internal class ModelNameNameFactory : IEntityDesignerExtendedProperty {
-    /// <summary>
-    /// Factory class name differs from the property class it creates.
-    /// </summary>
+  internal class EntityManagerNameFactory : IEntityDesignerExtendedProperty {
     public object CreateProperty(XElement element, PropertyExtensionContext context) {
       if (SchemaHelper.ShouldCreateProperty(element) == false) return null;
       return new EntityManagerNameProperty(element, context);
