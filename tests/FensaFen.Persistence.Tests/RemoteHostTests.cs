@@ -64,7 +64,7 @@ namespace FensaFen.Persistence.Tests {
         try {
           Assert.True(WaitForPrompt(host));
           using (TestSupport.Licensed()) {
-            var pm = PersistenceJobTests.LoggedIn(TestSupport.CompanyA, PersistenceServiceOption.UseRemoteService);
+            var pm = PersistenceTests.LoggedIn(TestSupport.CompanyA, PersistenceServiceOption.UseRemoteService);
             Assert.True(pm.UsesRemotePersistenceService);
             var beta = pm.GetEntities<Customer>(new EntityQuery(typeof(Customer), Customer.NameEntityColumn, EntityQueryOp.EQ, "Beta")).Single();
             Assert.Equal(new[] { 12 }, beta.Orders.Select(o => o.Id).ToArray());
@@ -135,7 +135,7 @@ namespace FensaFen.Persistence.Tests {
         Assert.NotEqual(0, pid);
         WaitForPort(9111);
         using (TestSupport.Licensed()) {
-          var pm = PersistenceJobTests.LoggedIn(TestSupport.CompanyB, PersistenceServiceOption.UseRemoteService);
+          var pm = PersistenceTests.LoggedIn(TestSupport.CompanyB, PersistenceServiceOption.UseRemoteService);
           Assert.Equal("Gamma", pm.GetEntities<Customer>(new EntityQuery(typeof(Customer))).Single().Name);
         }
       } finally {

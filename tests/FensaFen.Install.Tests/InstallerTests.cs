@@ -15,7 +15,7 @@ namespace FensaFen.Install.Tests {
   /// One test per installer helper, each through the helper's own entry. The helpers find their
   /// folders beside the running assembly (no install registry key here): this output folder.
   /// </summary>
-  public class InstallerJobTests {
+  public class InstallerTests {
     private static readonly string ExePath = AppDomain.CurrentDomain.BaseDirectory;
     // The template folder that TemplateInstaller's code copies from and to, read from its source.
     private static readonly string Folder = System.Text.RegularExpressions.Regex.Match(

@@ -12,8 +12,8 @@ namespace FensaFen.Persistence.Tests {
   /// PostgreSQL. The tests share the database and the stand-in's anonymous session, so they run one at a time.
   /// </summary>
   [Collection("Database")]
-  public class PersistenceJobTests {
-    public PersistenceJobTests() {
+  public class PersistenceTests {
+    public PersistenceTests() {
       TestSupport.CreateSchema();
     }
 
