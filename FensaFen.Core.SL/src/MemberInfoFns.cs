@@ -131,7 +131,7 @@ namespace FensaFen.Core {
 
       MethodCallExpression expr1 = System.Linq.Expressions.Expression.Call(expr0, method, argsConverted.ToArray());
 
-      LambdaExpression lambdaExpr = System.Linq.Expressions.Expression.Lambda(expr1, new ParameterExpression[] { p0, argsExpr });
+      LambdaExpression lambdaExpr = System.Linq.Expressions.Expression.Lambda<Action<Object, Object[]>>(expr1, new ParameterExpression[] { p0, argsExpr });
       var compiledFn = lambdaExpr.Compile();
       return (Action<Object, Object[]>)compiledFn;
     }

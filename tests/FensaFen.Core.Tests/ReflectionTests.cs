@@ -10,6 +10,9 @@ namespace FensaFen.Core.Tests {
   public class ScoreBoard {
     public string Name { get; set; }
     public SortedDictionary<string, int> Scores { get; set; }
+    public int Rename(string name) { Name = name; return name.Length; }
+    public static string LastTitle;
+    public static int SetTitle(string title) { LastTitle = title; return title.Length; }
   }
 
   public class ReflectionTests {
@@ -35,6 +38,19 @@ namespace FensaFen.Core.Tests {
       Assert.False(set.Add(new ScoreBoard()));
       Assert.True(set.Add(new ScoreBoard { Name = "final" }));
       Assert.Equal(2, set.Count);
+    }
+
+    [Fact]
+    public void FastVoidMethodInvokeCallsAMethodThatReturnsAValue() {
+      var board = new ScoreBoard();
+      MemberInfoFns.FastVoidMethodInvoke(board, typeof(ScoreBoard).GetMethod("Rename"), "final");
+      Assert.Equal("final", board.Name);
+    }
+
+    [Fact]
+    public void StaticVoidMethodCallCallsAMethodThatReturnsAValue() {
+      MemberInfoFns.BuildStaticVoidMethodCall(typeof(ScoreBoard).GetMethod("SetTitle"))(new object[] { "final" });
+      Assert.Equal("final", ScoreBoard.LastTitle);
     }
   }
 }

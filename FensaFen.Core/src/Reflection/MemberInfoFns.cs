@@ -160,9 +160,8 @@ namespace FensaFen.Core {
       // add array accessors for each value.
       callExpr = Expression.Call(callExpr, method, callArgsExpr.ToArray());
 
-      // The lambda type comes from the void body and two parameters, so the cast to Action<Object,
-      // Object[]> matches.
-      var lambdaExpr = Expression.Lambda(callExpr, p0, argExpr);
+      // The lambda is typed as Action<Object, Object[]>, so a non-void result is discarded.
+      var lambdaExpr = Expression.Lambda<Action<Object, Object[]>>(callExpr, p0, argExpr);
 
       var func = (Action<Object, Object[]>)lambdaExpr.Compile();
       return func;
@@ -213,7 +212,7 @@ namespace FensaFen.Core {
       // add array accessors for each value.
       Expression callExpr = Expression.Call(method, callArgsExpr.ToArray());
 
-      var lambdaExpr = Expression.Lambda(callExpr, argExpr);
+      var lambdaExpr = Expression.Lambda<Action<Object[]>>(callExpr, argExpr);
 
       var func = (Action<Object[]>)lambdaExpr.Compile();
       return func;
