@@ -348,7 +348,7 @@ namespace FensaFen.UI.WinForms.Design
       pDecl.UIControl       = null;
       pDecl.UIControlType   = null;
       pDecl.UIControlName   = null;
-      pDecl.Converter       = null;
+      pDecl.ConverterType   = null;
       pDecl.IsAutopop       = false;
       Declarations.ResetItem(pDecl);
     }

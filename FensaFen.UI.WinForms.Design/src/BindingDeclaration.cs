@@ -273,12 +273,9 @@ namespace FensaFen.UI.WinForms.Design
         mConverter = value;
         if (mConverter != null)
         {
-          // Assigning an instance keeps ConverterType in step. Assigning null clears both.
+          // Assigning an instance keeps ConverterType in step. Assigning null keeps ConverterType,
+          // so the getter creates a new converter of that type.
           mConverterType = mConverter.GetType();
-        }
-        else
-        {
-          mConverterType = null;
         }
       } 
       

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.Design.Serialization;
 using System.Windows.Forms;
+using FensaFen.UI.WinForms.Design;
 using Xunit;
 
 namespace FensaFen.UI.WinForms.Design.Tests {
@@ -33,6 +34,16 @@ namespace FensaFen.UI.WinForms.Design.Tests {
       Assert.Same(required.DataConverter, ((object[])code.Arguments)[3]);
       var rebuilt = (ControlBindingDescriptor)code.Invoke();
       Assert.Equal("FirstName", rebuilt.ViewDescriptor.PropertyPath);
+    }
+
+    [Fact]
+    public void DeclarationConverterSetToNullIsCreatedAgainFromItsType() {
+      var decl = new BindingDeclaration { DataBinderMap = ControlBinderMap.Instance, DeclaringType = typeof(Employee),
+                                          PropertyPath = "FirstName", UIControl = new TextBox() };
+      Assert.NotNull(decl.Converter);
+      decl.Converter = null;
+      Assert.Equal(typeof(DefaultConverter), decl.ConverterType);
+      Assert.IsType<DefaultConverter>(decl.Converter);
     }
   }
 }
