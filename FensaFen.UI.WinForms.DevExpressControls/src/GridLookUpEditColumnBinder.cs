@@ -48,7 +48,7 @@ namespace FensaFen.UI.WinForms.DevExpressControls {
       GridLookUpEditDataBinder.ConfigureGridLookUpEdit(listConv, properties);
 
       // 39:Add a Delete Button to the ComboBoxEdit
-      if (listConv.Editability == Editability.ReadOnly && !ContainsDeleteButton(properties.Buttons)) {
+      if (listConv.Editability == Editability.Optional && !ContainsDeleteButton(properties.Buttons)) {
         // Inserted at index 0, which moves the existing drop-down button to index 1, hence
         // ActionButtonIndex is set to 1.
         properties.Buttons.Insert(0, new EditorButton(ButtonPredefines.Delete));

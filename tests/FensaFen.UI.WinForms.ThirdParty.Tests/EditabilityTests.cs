@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid;
@@ -42,6 +43,18 @@ namespace FensaFen.UI.WinForms.ThirdParty.Tests {
       Assert.True(view.Columns[1].OptionsColumn.AllowFocus);
       var lookUp = (RepositoryItemLookUpEdit)view.Columns[2].ColumnEdit;
       Assert.Equal(ButtonPredefines.Delete, lookUp.Buttons[0].Kind);
+    }
+
+    [Fact]
+    public void GridLookUpColumnGetsAClearButtonOnlyWhenOptional() {
+      var binder = new GridLookUpEditColumnBinder();
+      var optional = new RepositoryItemGridLookUpEdit();
+      binder.SetEditorProperties(optional, new ListConverter(Employee.Departments(), Editability.Optional, true, "Name", "Id"));
+      Assert.Equal(ButtonPredefines.Delete, optional.Buttons[0].Kind);
+      Assert.Equal(1, optional.ActionButtonIndex);
+      var readOnly = new RepositoryItemGridLookUpEdit();
+      binder.SetEditorProperties(readOnly, new ListConverter(Employee.Departments(), Editability.ReadOnly, true, "Name", "Id"));
+      Assert.DoesNotContain(readOnly.Buttons.Cast<EditorButton>(), b => b.Kind == ButtonPredefines.Delete);
     }
   }
 }
