@@ -404,6 +404,8 @@ namespace FensaFen.Persistence.Rdb {
       bool specifiedSubscriberCo = false;
       bool specifiedSubscriberId = false;
       bool specifiedUserId = false;
+      // a caller's clause makes the injection redundant only as an EQ on the session's own value with no OR/NOT in the query
+      bool onlyAnded = !pEntityQuery.QueryExpressions.Any(e => EntityBooleanOp.Or.Equals(e) || EntityBooleanOp.Not.Equals(e));
 
       // iterate through query expressions, creating a ParameterizedSql object for each, adding to stack
       // popping operators off stack when they are encountered, and using them to combine
@@ -411,8 +413,9 @@ namespace FensaFen.Persistence.Rdb {
       foreach (IEntityQueryExpression queryExpr in pEntityQuery.QueryExpressions) {
         if (queryExpr is EntityQueryClause) {
           string colName = ((EntityQueryClause)queryExpr).ColumnName;
-          specifiedSubscriberCo = specifiedSubscriberCo || colName == "SubscriberCompanyID";
-          specifiedSubscriberId = specifiedSubscriberId || colName == "SubscriberID";
+          bool sessionEq = onlyAnded && ((EntityQueryClause)queryExpr).Operator == EntityQueryOp.EQ;
+          specifiedSubscriberCo = specifiedSubscriberCo || (colName == "SubscriberCompanyID" && sessionEq && mGarvinexSession.SubscriberCompanyId.Equals(((EntityQueryClause)queryExpr).ColumnValue));
+          specifiedSubscriberId = specifiedSubscriberId || (colName == "SubscriberID" && sessionEq && mGarvinexSession.SubscriberId.Equals(((EntityQueryClause)queryExpr).ColumnValue));
           specifiedUserId = specifiedUserId || colName == "UserID";
           ParameterizedSql simpleExpr = GetSimpleExpression(etInfo, (EntityQueryClause)queryExpr, ref pNextBindingId);
           clauseStack.Push(simpleExpr);

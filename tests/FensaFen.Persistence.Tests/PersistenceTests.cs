@@ -139,6 +139,17 @@ namespace FensaFen.Persistence.Tests {
     }
 
     [Fact]
+    public void ACallerClauseOnTheSubscriberCompanyStillScopesTheFetch() {
+      var pm = LoggedIn(TestSupport.CompanyA);
+      Assert.Empty(pm.GetEntities<Customer>(new EntityQuery(typeof(Customer), Customer.SubscriberCompanyIDEntityColumn, EntityQueryOp.NE, TestSupport.CompanyA)));
+      var query = new EntityQuery(typeof(Customer), Customer.NameEntityColumn, EntityQueryOp.EQ, "Gamma");
+      query.AddClause(Customer.SubscriberCompanyIDEntityColumn, EntityQueryOp.EQ, TestSupport.CompanyA);
+      query.AddOperator(EntityBooleanOp.Or);
+      Assert.Equal(new[] { "Alpha", "Beta" }, pm.GetEntities<Customer>(query).Select(c => c.Name).OrderBy(n => n).ToArray());
+      Assert.Equal(2, pm.GetEntities<Customer>(new EntityQuery(typeof(Customer), Customer.SubscriberCompanyIDEntityColumn, EntityQueryOp.EQ, TestSupport.CompanyA)).Count);
+    }
+
+    [Fact]
     public void LogCommentRecordsThroughTheSessionLayer() {
       var appender = new log4net.Appender.MemoryAppender();
       log4net.Config.BasicConfigurator.Configure(appender);
