@@ -29,8 +29,10 @@ namespace FensaFen.Persistence.Wcf {
     /// Closes the hosts opened for each data source extension; called when the service stops.
     /// </summary>
     internal void CloseHosts() {
-      foreach (ServiceHost host in mPersistenceServerHostMap.Values) {
-        ((ICommunicationObject)host).Close();
+      lock (msLockObject) {
+        foreach (ServiceHost host in mPersistenceServerHostMap.Values) {
+          ((ICommunicationObject)host).Close();
+        }
       }
     }
 
@@ -152,8 +154,8 @@ namespace FensaFen.Persistence.Wcf {
     public override IPersistenceServer GetPersistenceServer(string pDataSourceExtensionName) {
 
       IWcfPersistenceServer persistenceServer;
-      if (!mPersistenceServerMap.TryGetValue(pDataSourceExtensionName, out persistenceServer)) {
-        lock (msLockObject) {
+      lock (msLockObject) {
+        if (!mPersistenceServerMap.TryGetValue(pDataSourceExtensionName, out persistenceServer)) {
           persistenceServer = new WcfPersistenceServer(pDataSourceExtensionName);
           mPersistenceServerMap[pDataSourceExtensionName] = persistenceServer;
         }
@@ -178,14 +180,14 @@ namespace FensaFen.Persistence.Wcf {
       // Configfile indicates a not-hosted service (and uses the file to do it)
       // Are we running an endpoint for this extension?
       ServiceHost host;
-      if (mPersistenceServerHostMap.TryGetValue(pDataSourceExtensionName, out host)
-        && (host.State == CommunicationState.Opened))
-        return persistenceServerName; // reuse it
-
-      // create dynamically a service for this extension ...
-      var ps = GetPersistenceServer(pDataSourceExtensionName) as IWcfPersistenceServer;
       // serialize all requests for a host ... 
       lock (msLockObject) {
+        if (mPersistenceServerHostMap.TryGetValue(pDataSourceExtensionName, out host)
+          && (host.State == CommunicationState.Opened))
+          return persistenceServerName; // reuse it
+
+        // create dynamically a service for this extension ...
+        var ps = GetPersistenceServer(pDataSourceExtensionName) as IWcfPersistenceServer;
         host = WcfPersistenceServerConfigurator.Service.Start(ps, persistenceServerName);
         mPersistenceServerHostMap[pDataSourceExtensionName] = host;
       }

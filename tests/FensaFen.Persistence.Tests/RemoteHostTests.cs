@@ -119,6 +119,22 @@ namespace FensaFen.Persistence.Tests {
     }
 
     [Fact]
+    public void TheWcfServiceGivesConcurrentCallersOneServerPerExtension() {
+      var service = new FensaFen.Persistence.Wcf.WcfPersistenceService();
+      for (int round = 0; round < 20; round++) {
+        var servers = new IPersistenceServer[8];
+        var start = new Barrier(servers.Length);
+        var threads = Enumerable.Range(0, servers.Length).Select(i => new Thread(() => {
+          start.SignalAndWait();
+          servers[i] = service.GetPersistenceServer("race" + round);
+        })).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        Assert.All(servers, s => Assert.Same(servers[0], s));
+      }
+    }
+
+    [Fact]
     public void ServiceHostStartsAndStopsUnderMonoService() {
       TestSupport.CreateSchema();
       var lockFile = Path.Combine(Path.GetTempPath(), "persistence-service-" + Guid.NewGuid().ToString("N") + ".lock");
