@@ -37,7 +37,7 @@ namespace FensaFen.Rdb {
     /// The assembly name for the underlying provider.
     /// This property can be set for specific providers handled by derived classes.
     /// </summary>
-    public static string AssemblyName {
+    public string AssemblyName {
       get { return mAssemblyName; }
       set { mAssemblyName = value; }
     }
@@ -46,7 +46,7 @@ namespace FensaFen.Rdb {
     /// The assembly version for the underlying provider.
     /// This property can be set for specific providers handled by derived classes.
     /// </summary>
-    public static string AssemblyVersion {
+    public string AssemblyVersion {
       get { return mAssemblyVersion; }
       set { mAssemblyVersion = value; }
     }
@@ -55,7 +55,7 @@ namespace FensaFen.Rdb {
     /// The assembly culture for the underlying provider.
     /// This property can be set for specific providers handled by derived classes.
     /// </summary>
-    public static string AssemblyCulture {
+    public string AssemblyCulture {
       get { return mAssemblyCulture; }
       set { mAssemblyCulture = value; }
     }
@@ -64,7 +64,7 @@ namespace FensaFen.Rdb {
     /// The assembly PublicKeyToken for the underlying provider.
     /// This property can be set for specific providers handled by derived classes.
     /// </summary>
-    public static string AssemblyPublicKeyToken {
+    public string AssemblyPublicKeyToken {
       get { return mAssemblyPublicKeyToken; }
       set { mAssemblyPublicKeyToken = value; }
     }
@@ -72,7 +72,7 @@ namespace FensaFen.Rdb {
     /// <summary>
     /// The assembly display name for the underlying provider.
     /// </summary>
-    public static string AssemblyDisplayName {
+    public string AssemblyDisplayName {
       get {
         string name = AssemblyName;
         if (AssemblyVersion != null) {
@@ -91,7 +91,7 @@ namespace FensaFen.Rdb {
     /// <summary>
     /// The assembly the underlying provider.
     /// </summary>
-    public static Assembly ProviderAssembly {
+    public Assembly ProviderAssembly {
       get {
         // A failed load is not cached, so the next access tries again.
         if (mAssembly == null) {
@@ -208,8 +208,8 @@ namespace FensaFen.Rdb {
           // With no assembly part, the loop ends and false is returned; with a name but no
           // attributes, the name alone is kept and false is returned as well.
           if (typeInfo.Length < 2) break;
-          // Only fields still null are filled, so names set before the first construction take
-          // precedence over the registered provider entry.
+          // Only fields still null are filled, so names a derived LoadInfo sets before calling this
+          // take precedence over the registered provider entry.
           if (mAssemblyName == null)
             AssemblyName = typeInfo[1].Trim();
           if (typeInfo.Length < 3) break;
@@ -246,21 +246,20 @@ namespace FensaFen.Rdb {
     /// </summary>
     private static log4net.ILog Log = log4net.LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
 
-    private static string mAssemblyName;
-    private static string mAssemblyCulture;
-    private static string mAssemblyVersion;
-    private static string mAssemblyPublicKeyToken;
+    private string mAssemblyName;
+    private string mAssemblyCulture;
+    private string mAssemblyVersion;
+    private string mAssemblyPublicKeyToken;
 
-    private static Assembly mAssembly;
+    private Assembly mAssembly;
 
     /// <summary>
-    /// These caches are static on the abstract base, so every derived helper in the process shares
-    /// one provider assembly, one parameter type and one DeriveParameters method; whichever helper
-    /// fills them first decides them for all.
+    /// These caches are per helper, so each derived helper keeps its own provider assembly,
+    /// parameter type and DeriveParameters method.
     /// </summary>
-    private static Type mParameterType;
+    private Type mParameterType;
 
-    private static MethodInfo mDeriveParametersMethodInfo;
+    private MethodInfo mDeriveParametersMethodInfo;
 
     #endregion
 

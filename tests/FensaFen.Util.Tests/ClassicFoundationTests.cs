@@ -117,6 +117,30 @@ namespace FensaFen.Util.Tests {
       Assert.Contains("no_such_db", e.Message);
     }
 
+    private class SqlClientHelper : DynamicProviderHelper {
+      protected override string ParameterTypeName { get { return "SqlParameter"; } }
+      public override string DataProvider { get { return "System.Data.SqlClient"; } }
+      public override string ParameterPrefix { get { return "@"; } }
+      public override string ParameterPlaceholder { get { return String.Empty; } }
+      public override DatabaseDriver GetDatabaseDriver(string pConnectionString) { throw new NotSupportedException(); }
+    }
+
+    private class SqliteHelper : SqlClientHelper {
+      protected override string ParameterTypeName { get { return "SqliteParameter"; } }
+      public override string DataProvider { get { return "Mono.Data.Sqlite"; } }
+    }
+
+    [Fact]
+    public void EachDynamicProviderHelperSizesTheParametersOfItsOwnProvider() {
+      var row = new System.Data.DataTable().Columns.Add("ColumnSize", typeof(int)).Table.Rows.Add(42);
+      var sqlParam = System.Data.Common.DbProviderFactories.GetFactory("System.Data.SqlClient").CreateParameter();
+      var sqliteParam = System.Data.Common.DbProviderFactories.GetFactory("Mono.Data.Sqlite").CreateParameter();
+      new SqlClientHelper().QualifyParameter(sqlParam, row);
+      new SqliteHelper().QualifyParameter(sqliteParam, row);
+      Assert.Equal(42, sqlParam.Size);
+      Assert.Equal(42, sqliteParam.Size);
+    }
+
     [Fact]
     public void ClassicLicenceWithoutAKeyIsNotAuthorized() {
       var auth = AuthHelper.Instance;
