@@ -97,11 +97,11 @@ namespace FensaFen.DevTools.Orm {
       TraceFns.Assert(pFkSchema.PkTableName == lParentEntity.SourceName && pFkSchema.PkOwnerName == lParentEntity.Owner);
       TraceFns.Assert(pFkSchema.FkTableName == lChildEntity.SourceName && pFkSchema.FkOwnerName == lChildEntity.Owner);
 
+      IList<MetaProperty> lParentProperties = new List<MetaProperty>();
+      IList<MetaProperty> lChildProperties = new List<MetaProperty>();
       foreach (FkSchema.FkColumnMapping lColumnMapping in pFkSchema.ColumnMappings) {
         string lPkColumnName = lColumnMapping.PkColumnName;
         string lFkColumnName = lColumnMapping.FkColumnName;
-        IList<MetaProperty> lParentProperties = new List<MetaProperty>();
-        IList<MetaProperty> lChildProperties = new List<MetaProperty>();
         lParentProperties.Add(lParentEntity.MetaProperties.GetByRdbColumnName(lPkColumnName));
         lChildProperties.Add(lChildEntity.MetaProperties.GetByRdbColumnName(lFkColumnName));
         pMetaRelation.SetProperties(lParentProperties, lChildProperties);

@@ -42,6 +42,27 @@ namespace FensaFen.DevTools.Orm.Tests {
     }
 
     [Fact]
+    public void PartialRelationIsFilledWithEveryColumnOfATwoColumnForeignKey() {
+      TestSupport.RunSql("drop schema if exists orm_pair cascade; create schema orm_pair;" +
+        "create table orm_pair.region (country char(2), code int, primary key (country, code));" +
+        "create table orm_pair.store (id int primary key, country char(2), code int, foreign key (country, code) references orm_pair.region);");
+      using (TestSupport.Licensed()) {
+        var root = TestSupport.NewRoot();
+        root.ShouldUpdateRelationSchemas = false;  // the relation is left to be filled below
+        var source = TestSupport.AddPgSource(root);
+        TestSupport.AddClasses(root, source, source.SchemaHelper.SchemaProvider.GetMetaTables("orm_pair", 100, false));
+        var region = root.MetaEntities.Single(e => e.SourceName == "region");
+        var store = root.MetaEntities.Single(e => e.SourceName == "store");
+        var relation = new MetaRelation { ParentClassId = region.ClassId, ChildClassId = store.ClassId, Cardinality = RelationCardinality.OneToMany };
+        root.MetaRelations.Add(relation);
+
+        Assert.True(source.SchemaHelper.UpdatePartialRelation(relation));
+        Assert.Equal(new[] { "country", "code" }, relation.ColumnPairs.Select(p => p.ChildProperty.RdbColumnName).ToArray());
+        Assert.Equal(new[] { "country", "code" }, relation.ColumnPairs.Select(p => p.ParentProperty.RdbColumnName).ToArray());
+      }
+    }
+
+    [Fact]
     public void WithoutTheRightForOtherDatabasesTheSourceReportsItAndHasNoSchema() {
       var source = TestSupport.AddPgSource(TestSupport.NewRoot());
       Assert.Equal("PostgreSql is supported in the Enterprise version only", source.Status);
