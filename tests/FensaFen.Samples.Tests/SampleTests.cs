@@ -79,5 +79,15 @@ namespace FensaFen.Samples.Tests {
       Assert.True(_ui.WaitFor(() => DFSilverlightAppExample.LoadedOrders(viewModel, 40, 10).Length == 10));
       Assert.Equal(46, _ui.Invoke(() => viewModel.Orders[45].OrderID));
     }
+
+    [Fact]
+    public void DFSilverlightAppSupplierListsItsProducts() {
+      var em = new FensaFen.EntityModel.EntityManager(false) { DefaultQueryStrategy = FensaFen.EntityModel.QueryStrategy.CacheOnly };
+      var supplier = new DevForceSilverlightApp.Supplier { SupplierID = 7 };
+      em.AttachEntity(supplier);
+      foreach (var id in new[] { 1, 2 }) em.AttachEntity(new DevForceSilverlightApp.Product { ProductID = id, SupplierID = 7 });
+      em.AttachEntity(new DevForceSilverlightApp.Product { ProductID = 3, SupplierID = 8 });
+      Assert.Equal(new[] { 1, 2 }, supplier.Products.Select(p => p.ProductID).OrderBy(i => i));
+    }
   }
 }
