@@ -412,12 +412,13 @@ namespace FensaFen.Persistence.Rdb {
       // the objects on top of the stack.
       foreach (IEntityQueryExpression queryExpr in pEntityQuery.QueryExpressions) {
         if (queryExpr is EntityQueryClause) {
-          string colName = ((EntityQueryClause)queryExpr).ColumnName;
-          bool sessionEq = onlyAnded && ((EntityQueryClause)queryExpr).Operator == EntityQueryOp.EQ;
-          specifiedSubscriberCo = specifiedSubscriberCo || (colName == "SubscriberCompanyID" && sessionEq && mGarvinexSession.SubscriberCompanyId.Equals(((EntityQueryClause)queryExpr).ColumnValue));
-          specifiedSubscriberId = specifiedSubscriberId || (colName == "SubscriberID" && sessionEq && mGarvinexSession.SubscriberId.Equals(((EntityQueryClause)queryExpr).ColumnValue));
+          EntityQueryClause clause = (EntityQueryClause)queryExpr;
+          string colName = clause.ColumnName;
+          bool sessionEq = onlyAnded && clause.Operator == EntityQueryOp.EQ;
+          specifiedSubscriberCo = specifiedSubscriberCo || (colName == "SubscriberCompanyID" && sessionEq && mGarvinexSession.SubscriberCompanyId.Equals(clause.ColumnValue));
+          specifiedSubscriberId = specifiedSubscriberId || (colName == "SubscriberID" && sessionEq && mGarvinexSession.SubscriberId.Equals(clause.ColumnValue));
           specifiedUserId = specifiedUserId || colName == "UserID";
-          ParameterizedSql simpleExpr = GetSimpleExpression(etInfo, (EntityQueryClause)queryExpr, ref pNextBindingId);
+          ParameterizedSql simpleExpr = GetSimpleExpression(etInfo, clause, ref pNextBindingId);
           clauseStack.Push(simpleExpr);
         } else if (queryExpr is EntitySubquery) {
             ParameterizedSql subquerySimpleExpr = GetSubqueryExpression((EntitySubquery) queryExpr, ref pNextBindingId);
