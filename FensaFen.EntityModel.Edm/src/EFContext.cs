@@ -46,8 +46,9 @@ namespace FensaFen.EntityModel.Edm {
     private void CheckEntityConnection(EntityConnection ec) {
       const String mName = "_stateChangeEventHandler";
       // Reads the private delegate field of DbConnection by reflection, since the event does not
-      // expose its invocation list.
-      var fi = typeof(DbConnection).GetField(mName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+      // expose its invocation list. Mono's DbConnection names the field after the event.
+      var fi = typeof(DbConnection).GetField(mName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+        ?? typeof(DbConnection).GetField("StateChange", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
       
       var mDelegate = (MulticastDelegate)fi.GetValue(ec);
       if (mDelegate != null) {
