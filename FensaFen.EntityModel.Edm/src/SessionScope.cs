@@ -46,7 +46,7 @@ namespace FensaFen.EntityModel.Edm {
       if (_sessionLock == null || _isNestedScope) return;
 
       ServerSessionInfo.SessionScope = null;
-      // don't need to deal with any locks if this is a 'PerOperation' session.
+      // A Server scope holds no session lock, only the connections locked inside it.
       if (_sessionType == PersistentConnectionSessionType.Shared) {
         // Connections are released before the session lock so no other scope can gain the session
         // while this thread still holds a connection.
@@ -55,6 +55,8 @@ namespace FensaFen.EntityModel.Edm {
       } else if (_sessionType == PersistentConnectionSessionType.Exclusive) {
         UnlockAllConnectionsOnCurrentThread();
         _sessionLock.ExitWriteLock();
+      } else {
+        UnlockAllConnectionsOnCurrentThread();
       }
     }
 

@@ -1,6 +1,12 @@
+using System;
 using System.Data.Entity.Core;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using FensaFen.Core;
 using System.Xml.Linq;
 using FensaFen.Core.Composition;
 using FensaFen.EntityModel.Edm.Tests.Shop;
@@ -37,6 +43,34 @@ namespace FensaFen.EntityModel.Edm.Tests {
       Assert.IsType<EntityException>(ex);
       Assert.Contains("failed on Open", ex.Message);
       Assert.Equal(typeof(Customer).Assembly, key.ClientAssembly);
+    }
+
+    [Fact]
+    public void ASaveReleasesTheSessionsPersistentConnectionForItsNextQuery() {
+      var settings = FensaFenConfig.Instance.ObjectServer.ServerSettings;
+      settings.UsePersistentDbConnectionPerSession = true;
+      try {
+        var bundle = new SessionBundle(Guid.NewGuid());
+        SessionBundle.CurrentSessionBundle = bundle;
+        var key = new EdmKey("ShopEntities", "", false, null);
+        var pc = bundle.GetServerSessionInfo().PersistentConnectionMap.GetOrCreate(key.Name);
+        pc.EntityConnection = new EntityConnection(EdmxTests.LoadShop().MetadataWorkspace, new SqlConnection());
+        // A save works in a Server scope (EntityServer.SaveChanges), its context on the session's connection.
+        using (new SessionScope(PersistentConnectionSessionType.Server)) {
+          new EFContext(new ObjectContext(pc.EntityConnection), key).Dispose();
+        }
+        // The session's next query comes on another thread, in a Shared scope (EntityServer.Fetch).
+        var query = Task.Run(() => {
+          SessionBundle.CurrentSessionBundle = bundle;
+          using (new SessionScope(PersistentConnectionSessionType.Shared)) {
+            new EFContext(new ObjectContext(pc.EntityConnection), key).Dispose();
+          }
+        });
+        Assert.True(query.Wait(5000));
+      } finally {
+        settings.UsePersistentDbConnectionPerSession = false;
+        SessionBundle.CurrentSessionBundle = null;
+      }
     }
   }
 }
