@@ -33,11 +33,11 @@ namespace FensaFen.EntityModel.Edm.Metadata {
     public const string DefaultValueName = "Standard";
 
     /// <summary>
-    /// Returns the inclusive collection of bindable mode instances. 
+    /// Returns the inclusive collection of template instances. 
     /// </summary>
-    /// <returns>The bindable mode instances.</returns>
-    public static IEnumerable<BindableMode> GetInstances() {
-      return EnumClass.GetInstances<BindableMode>();
+    /// <returns>The template instances.</returns>
+    public static IEnumerable<DevForceTemplate> GetInstances() {
+      return EnumClass.GetInstances<DevForceTemplate>();
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Linq;
+using FensaFen.EntityModel.Edm.Metadata;
 using FensaFen.EntityModel.Edm.Tests.Shop;
 using Xunit;
 
@@ -22,6 +23,12 @@ namespace FensaFen.EntityModel.Edm.Tests {
       Assert.Equal(typeof(Order), relation.Role1.EntityType);
       Assert.Equal(typeof(Customer), relation.Role2.EntityType);
       Assert.Equal(new[] { "CustomerId" }, relation.Role1.Properties.Select(p => p.Name));
+    }
+
+    [Fact]
+    public void TheTemplateClassListsItsTemplates() {
+      Assert.Equal(new object[] { DevForceTemplate.Standard, DevForceTemplate.CodeFirst, DevForceTemplate.DoNotGenerate },
+        DevForceTemplate.GetInstances().Cast<object>());
     }
   }
 }
