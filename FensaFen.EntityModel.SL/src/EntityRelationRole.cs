@@ -186,10 +186,10 @@ namespace FensaFen.EntityModel {
           return EntityRelationRefConstraint.Principal;
         } else if (this.Multiplicity == Multiplicity.ZeroOrOne) {
           // otherMult can only be ZeroOrOne or One
-          return EntityRelationRefConstraint.Principal;
+          return EntityRelationRefConstraint.Dependent;
         } else if (otherMult == Multiplicity.ZeroOrOne) {
           // this.Mult can only be One
-          return EntityRelationRefConstraint.Dependent;
+          return EntityRelationRefConstraint.Principal;
         }
         // Reached only when both sides are One.
         return GetRefConstraintBasedOnKeyProperties();

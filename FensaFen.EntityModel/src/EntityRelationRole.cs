@@ -202,8 +202,9 @@ namespace FensaFen.EntityModel {
 
     /// <summary>
     /// This can be used to identify whether an EntityRelationRole represents a "principal end" or "dependent end" 
-    /// for an entity relation. In a one-to-one or zero-to-one relationship, the principal end is the the entity for
-    /// which the foreign key is also the primary key, and the dependent end is the other. In a one-to-many 
+    /// for an entity relation. In a one-to-one relationship, the principal end is the the entity for
+    /// which the foreign key is also the primary key, and the dependent end is the other; in a one-to-zero-or-one
+    /// relationship the "one" end is the principal end. In a one-to-many 
     /// relationship or many-to-many relationship the "many" end is always considered to be the dependent end. 
     /// In zero-to-many it doesn't matter. If the multiplicity is the same, and the foreign key is given by the 
     /// primary key of this entity type, it is principal, otherwise it is dependent.
@@ -226,7 +227,10 @@ namespace FensaFen.EntityModel {
 				if (otherM == Multiplicity.Many) return EntityRelationRefConstraint.Principal;
 				if (thisM == Multiplicity.ZeroOrMore) return EntityRelationRefConstraint.Principal;
 				if (otherM == Multiplicity.ZeroOrMore) return EntityRelationRefConstraint.Dependent;
-				// Left for one-to-one style pairs such as One with ZeroOrOne, where the key
+				// One with ZeroOrOne: the required One end is principal and the optional end dependent.
+				if (thisM == Multiplicity.One && otherM == Multiplicity.ZeroOrOne) return EntityRelationRefConstraint.Principal;
+				if (thisM == Multiplicity.ZeroOrOne && otherM == Multiplicity.One) return EntityRelationRefConstraint.Dependent;
+				// Left for pairs of equal multiplicity such as One with One, where the key
 				// properties decide.
 				return GetRefConstraintBasedOnKeyProperties();
       }

@@ -40,10 +40,43 @@ namespace FensaFen.EntityModel.Tests.Cascade {
     public Folder Folder { get { return PropertyMetadata.Folder.GetValue(this); } set { PropertyMetadata.Folder.SetValue(this, value); } }
   }
 
+  // A one-to-zero-or-one relation sharing the key, with the optional end as role 1 as the EF
+  // metadata builder orders it.
+  [DataContract(IsReference = true)]
+  public class Account : Entity {
+    public class PropertyMetadata {
+      public static readonly DataEntityProperty<Account, Int32> Id = new DataEntityProperty<Account, Int32>("Id", false, true, ConcurrencyStrategy.None, false, null, true);
+      public static readonly NavigationScalarEntityProperty<Account, Profile> Profile = new NavigationScalarEntityProperty<Account, Profile>("Profile", true, "FK_Profile_Account", QueryDirection.ToRole1, true);
+    }
+
+    [DataMember, Key]
+    public Int32 Id { get { return PropertyMetadata.Id.GetValue(this); } set { PropertyMetadata.Id.SetValue(this, value); } }
+
+    [DataMember]
+    public Profile Profile { get { return PropertyMetadata.Profile.GetValue(this); } set { PropertyMetadata.Profile.SetValue(this, value); } }
+  }
+
+  [DataContract(IsReference = true)]
+  public class Profile : Entity {
+    public class PropertyMetadata {
+      public static readonly DataEntityProperty<Profile, Int32> AccountId = new DataEntityProperty<Profile, Int32>("AccountId", false, true, ConcurrencyStrategy.None, false, "Account", true);
+      public static readonly NavigationScalarEntityProperty<Profile, Account> Account = new NavigationScalarEntityProperty<Profile, Account>("Account", true, "FK_Profile_Account", QueryDirection.ToRole2, true);
+    }
+
+    [DataMember, Key]
+    public Int32 AccountId { get { return PropertyMetadata.AccountId.GetValue(this); } set { PropertyMetadata.AccountId.SetValue(this, value); } }
+
+    [DataMember]
+    public Account Account { get { return PropertyMetadata.Account.GetValue(this); } set { PropertyMetadata.Account.SetValue(this, value); } }
+  }
+
   public class CascadeRelations : IEntityRelations {
     public static EntityRelation FK_Page_Folder = new EntityRelation(typeof(Page), typeof(Folder),
       new DataEntityProperty[] { Page.PropertyMetadata.FolderId }, new DataEntityProperty[] { Folder.PropertyMetadata.Id },
       Multiplicity.Many, Multiplicity.One, OnDeleteMode.Cascade, OnDeleteMode.Cascade, "FK_Page_Folder", true);
+    public static EntityRelation FK_Profile_Account = new EntityRelation(typeof(Profile), typeof(Account),
+      new DataEntityProperty[] { Profile.PropertyMetadata.AccountId }, new DataEntityProperty[] { Account.PropertyMetadata.Id },
+      Multiplicity.ZeroOrOne, Multiplicity.One, OnDeleteMode.None, OnDeleteMode.None, "FK_Profile_Account", true);
   }
 }
 
@@ -64,6 +97,24 @@ namespace FensaFen.EntityModel.Tests {
       // Each entity is deleted once: the cascade back from a page stops at the folder.
       Assert.Equal(3, deleted.Count);
       Assert.All(pages.Cast<object>().Concat(new[] { folder }), e => Assert.Contains(e, deleted));
+    }
+
+    [Fact]
+    public void DeletingTheRequiredEndOfAOneToZeroOrOneRelationDeletesTheOptionalEndNotTheReverse() {
+      var em = TestEnv.NewManager();
+      var account = new Account { Id = 1 };
+      var profile = new Profile { AccountId = 1 };
+      em.AttachEntity(account);
+      em.AttachEntity(profile);
+      Assert.Same(account, profile.Account);
+      Assert.Same(profile, account.Profile);
+
+      profile.EntityAspect.Delete();
+      Assert.Equal(EntityState.Unchanged, account.EntityAspect.EntityState);
+      profile.EntityAspect.RejectChanges();
+
+      account.EntityAspect.Delete();
+      Assert.Equal(EntityState.Deleted, profile.EntityAspect.EntityState);
     }
   }
 }
