@@ -96,7 +96,7 @@ namespace FensaFen.EntityModel {
       if (realWrapper == null) {
         // A removed pending entity resolves to the null entity of its own type, so the rest of the
         // method never handles a null realWrapper.
-        realWrapper = EntityWrapper.Wrap(pendingWrapper.EntityManager.GetNullEntity(pendingWrapper.GetType()));
+        realWrapper = EntityWrapper.Wrap(pendingWrapper.EntityManager.GetNullEntity(pendingWrapper.Entity.GetType()));
       }
 
       var pendingItem = FindByPendingEntity(pendingWrapper);
