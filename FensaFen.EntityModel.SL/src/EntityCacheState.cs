@@ -239,11 +239,11 @@ namespace FensaFen.EntityModel {
 
     private void FixupTempIds(EntityManager manager, IEnumerable<IGrouping<Type, EntityAspect>> entityWrappersGroupedByType) {
       UniqueIdMap idMap = null;
-      // Each property that holds a temp id is processed once, however many temp ids it has.
-      var propertiesWithTempIds = _tempIds.Select(uid => uid.Property).Distinct();
       idMap = GetTempIdFixupMap(manager);
       // An empty map means there is nothing to renumber, and _fixedEntityKeys stays unset.
       if (idMap.Count == 0) return;
+      // Each property that holds a temp id is processed once, however many temp ids it has.
+      var propertiesWithTempIds = _tempIds.Select(uid => uid.Property).Distinct();
       // remembers all of the Ids that have been used as keys ... which need to be updated first
       _fixedEntityKeys = new List<UniqueId>();
       // only relevant for entities using identity keys and tempIds assigned using increasingly negative numbers.
