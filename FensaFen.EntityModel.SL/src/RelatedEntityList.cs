@@ -234,9 +234,12 @@ namespace FensaFen.EntityModel {
       // afterwards.
       var oldList = _innerList.ToList();
       _innerList.Clear();
-      // Unlike RemoveAt, Clear raises Reset and records no many-to-many changes, and it notifies
-      // even when change notification is disabled on the entity group.
+      // Unlike RemoveAt, Clear raises Reset, and it notifies even when change notification is
+      // disabled on the entity group.
       oldList.ForEach(item => RemoveInverse(item));
+      if (ListReference.Link.EntityRelation.IsManyToMany) {
+        oldList.ForEach(item => ListReference.FromWrapper.AddManyToManyChange(ListReference.PropertyName, item, false));
+      }
       OnPropertyChanged("Count");
       OnPropertyChanged("Items[]");
       OnNotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));

@@ -286,6 +286,9 @@ namespace FensaFen.EntityModel {
 
       removedItems.ForEach(item => {
         RemoveInverse(item);
+        if (ListReference != null && ListReference.Link.EntityRelation.IsManyToMany) {
+          ListReference.FromWrapper.AddManyToManyChange(ListReference.PropertyName, item, false);
+        }
       });
 
       OnPropertyChanged("Count");
