@@ -87,7 +87,7 @@ namespace FensaFen.EntityModel {
         if (entities != null) {
           SaveOptions = new SaveOptions(em.DefaultSaveOptions);
           // passing in entities implies 'partial save mode'
-          SaveOptions.FixupTempIds = em.AnyStoreGeneratedTempIds ? FixupTempIds.Server : FixupTempIds.None;
+          SaveOptions.FixupTempIds = em.AnyStoreGeneratedTempIds ? FixupTempIds.InSaveListOnly : FixupTempIds.None;
         } else {
           SaveOptions = em.DefaultSaveOptions;
         }

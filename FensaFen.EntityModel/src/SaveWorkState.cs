@@ -103,10 +103,10 @@ namespace FensaFen.EntityModel {
         if (entities != null) {
           // only use smart default if client has not explicitly set SaveOptions.
           SaveOptions = new SaveOptions(em.DefaultSaveOptions);
-          // For an explicit entity list, temp ids are fixed up only when the manager holds
-          // store-generated temp ids. The other default options are copied, so
-          // em.DefaultSaveOptions is not modified.
-          SaveOptions.FixupTempIds = em.AnyStoreGeneratedTempIds ? FixupTempIds.All : FixupTempIds.None;
+          // For an explicit entity list, when the manager holds store-generated temp ids, only
+          // the temp ids of the listed entities are fixed up. The other default options are
+          // copied, so em.DefaultSaveOptions is not modified.
+          SaveOptions.FixupTempIds = em.AnyStoreGeneratedTempIds ? FixupTempIds.InSaveListOnly : FixupTempIds.None;
         } else {
           // With no entity list and no options, the manager's own SaveOptions instance is shared,
           // not copied.

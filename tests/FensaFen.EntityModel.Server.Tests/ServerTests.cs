@@ -62,6 +62,19 @@ namespace FensaFen.EntityModel.Server.Tests {
     }
 
     [Fact]
+    public void SavingAListGivesRealIdsToTheListedOrdersOnly() {
+      var em = ServerFixture.NewRemoteManager();
+      var saved = NewOrder(em, "Gjovik", "Saved");
+      var later = NewOrder(em, "Gjovik", "Later");
+      Assert.True(em.SaveChanges(new[] { saved }).Ok);
+      Assert.True(saved.OrderID > 0);
+      // The order left out keeps its temp id until it is saved itself.
+      Assert.True(later.OrderID < 0);
+      Assert.True(em.SaveChanges(new[] { later }).Ok);
+      Assert.True(later.OrderID > 0);
+    }
+
+    [Fact]
     public void AVerifierFailureRefusesTheSaveWithTheBrokenRule() {
       var em = ServerFixture.NewRemoteManager();
       var order = NewOrder(em, "Oslo", new string('x', 41));
