@@ -110,9 +110,10 @@ namespace FensaFen.EntityModel {
         p.Value = item.Value;
         clone.Parameters.Add(p);
       }
-      // DataSourceKeyName, Tag, QueryStrategy and CommandTimeout are not copied, so the clone
-      // falls back to their defaults.
+      // Tag and QueryStrategy are not copied, so the clone falls back to their defaults.
       clone.EntityManager = EntityManager;
+      clone.DataSourceKeyName = DataSourceKeyName;
+      clone.CommandTimeout = CommandTimeout;
       return clone;
     }
 

@@ -83,9 +83,8 @@ namespace FensaFen.EntityModel
         /// <returns>a deep copy of the current stored procedure query.</returns>
         public virtual object Clone()
         {
-            // Only ElementType, ProcedureName, Parameters and EntityManager are copied;
-            // DataSourceKeyName, Tag, QueryStrategy and CommandTimeout keep their defaults on the
-            // clone.
+            // ElementType, ProcedureName, Parameters, EntityManager, DataSourceKeyName and
+            // CommandTimeout are copied; Tag and QueryStrategy keep their defaults on the clone.
             StoredProcQuery sqry = new StoredProcQuery(this.ElementType, this.ProcedureName);
             foreach (QueryParameter param in this.Parameters)
             {
@@ -97,6 +96,8 @@ namespace FensaFen.EntityModel
             }
 
             sqry.EntityManager = this.EntityManager;
+            sqry.DataSourceKeyName = this.DataSourceKeyName;
+            sqry.CommandTimeout = this.CommandTimeout;
 
             return sqry;
         }
