@@ -112,6 +112,10 @@ namespace FensaFen.UI.WinForms.Design {
         // BoundType must be set before CheckForRdbReferences, which tests Component.BoundType.
         Component.BoundType = pForm.BoundType;
         CheckForRdbReferences();
+        PropertyDescriptor lDescr = TypeDescriptor.GetProperties(Component)["Descriptors"];
+        // The Changing and Changed notifications let the design host record the Descriptors
+        // change, Changing before it and Changed after. The old and new values are passed as null.
+        RaiseComponentChanging(lDescr);
         IList lList = Component.Descriptors;
         // The descriptors are replaced as a whole, in the order of the form's Declarations.
         lList.Clear();
@@ -121,10 +125,6 @@ namespace FensaFen.UI.WinForms.Design {
           lDesc.DataConverter = lDec.Converter;
           lList.Add(lDesc);
         }
-        PropertyDescriptor lDescr = TypeDescriptor.GetProperties(Component)["Descriptors"];
-        // The Changing and Changed notifications let the design host record the Descriptors
-        // change. The old and new values are passed as null.
-        RaiseComponentChanging(lDescr);
         RaiseComponentChanged(lDescr, null, null);
       }
     }

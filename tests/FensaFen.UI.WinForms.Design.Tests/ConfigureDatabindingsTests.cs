@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.ComponentModel.Design;
 using System.ComponentModel.Design.Serialization;
 using System.Windows.Forms;
 using FensaFen.UI.WinForms.Design;
@@ -39,6 +40,30 @@ namespace FensaFen.UI.WinForms.Design.Tests {
         var code = (InstanceDescriptor)TypeDescriptor.GetConverter(descriptor).ConvertTo(descriptor, typeof(InstanceDescriptor));
         Assert.Equal(typeof(ControlBindingDescriptor), code.MemberInfo.DeclaringType);
         Assert.Equal(new object[] { first, typeof(Employee), "FirstName" }, code.Arguments);
+      }
+    }
+
+    [Fact]
+    public void DescriptorsChangingIsRaisedBeforeTheDescriptorsAreReplaced() {
+      using (var host = new Host()) {
+        host.Add<TextBox>("firstNameTextBox");
+        var manager = (ControlBindingManager)host.DesignerHost.CreateComponent(typeof(ControlBindingManager), "employeeBindingManager");
+        manager.BoundType = typeof(Employee);
+        var countsAtChanging = new System.Collections.Generic.List<int>();
+        var changes = (IComponentChangeService)host.DesignerHost.GetService(typeof(IComponentChangeService));
+        changes.ComponentChanging += (s, e) => {
+          if (e.Component == manager && e.Member != null && e.Member.Name == "Descriptors") countsAtChanging.Add(manager.Descriptors.Count);
+        };
+
+        host.InvokeVerb(manager, "Configure Databindings", dialog => {
+          var existing = Host.Find<ExistingBindingsControl>(dialog);
+          Host.DragProperty(dialog, existing, "FirstName");
+          Host.PickInCell(existing.Grid, "Control Name", 0, "firstNameTextBox");
+          Host.Ok(dialog);
+        });
+
+        Assert.Equal(new[] { 0 }, countsAtChanging);
+        Assert.Equal(1, manager.Descriptors.Count);
       }
     }
   }
