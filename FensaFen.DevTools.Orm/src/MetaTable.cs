@@ -201,10 +201,9 @@ namespace FensaFen.DevTools.Orm
         {
             get
             {
-                // Cached after the first read, including the empty placeholder. A later change to
-                // EnumIdColumnName through its own setter does not refresh it.
+                // Cached once looked up; the empty placeholder is not cached. A later change to
+                // EnumIdColumnName through its own setter does not refresh a property looked up.
                 if (mEnumIdProperty != null) return mEnumIdProperty;
-                mEnumIdProperty = new MetaProperty();
 
                 // With no id column, or no owning entity, a blank MetaProperty is returned rather
                 // than null.
@@ -213,10 +212,10 @@ namespace FensaFen.DevTools.Orm
                     MetaEntity parent = (MetaEntity)GetParentOfType(typeof(MetaEntity));
                     if (parent != null)
                     {
-                        mEnumIdProperty = parent.MetaProperties.GetByRdbColumnName(mEnumIdColumnName);
+                        return mEnumIdProperty = parent.MetaProperties.GetByRdbColumnName(mEnumIdColumnName);
                     }
                 }
-                return mEnumIdProperty;
+                return new MetaProperty();
             }
             set
             {

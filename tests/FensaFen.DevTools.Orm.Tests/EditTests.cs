@@ -42,5 +42,16 @@ namespace FensaFen.DevTools.Orm.Tests {
         Assert.Same(restored, root.MetaEntities.Single(e => e.SourceName == "customer"));
       }
     }
+
+    [Fact]
+    public void EnumIdPropertyReadBeforeItsColumnIsSetFollowsTheColumn() {
+      var root = TestSupport.NewRoot();
+      var status = TestSupport.AddTableEntity(root, "Status", "status", "id", "System.Int32", "label", "System.String");
+      Assert.Equal("", status.MetaTable.EnumIdPropertyName);
+
+      status.MetaTable.EnumIdColumnName = "id";
+      Assert.Same(status.MetaProperties.GetByRdbColumnName("id"), status.MetaTable.EnumIdProperty);
+      Assert.Equal("Id", status.MetaTable.EnumIdPropertyName);
+    }
   }
 }
