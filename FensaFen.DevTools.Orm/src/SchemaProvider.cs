@@ -175,10 +175,12 @@ namespace FensaFen.DevTools.Orm {
       foreach (DataColumn lColumn in lColumns) {
         lColumn.AllowDBNull = true;
       }
-      // Every listed name must be a column of pTable; the string indexer returns null for an
-      // unknown name.
+      // A listed name that is not a column of pTable is skipped; the string indexer returns null
+      // for an unknown name.
       foreach (string lNonNullColumn in lNonNullColumns) {
-        lColumns[lNonNullColumn].AllowDBNull = false;
+        DataColumn lNonNullDataColumn = lColumns[lNonNullColumn];
+        if (lNonNullDataColumn == null) continue;
+        lNonNullDataColumn.AllowDBNull = false;
       }
     }
   }

@@ -42,6 +42,22 @@ namespace FensaFen.DevTools.Orm.Tests {
     }
 
     [Fact]
+    public void ANotNullColumnOfTheSameNamedTableInAnotherSchemaDoesNotStopTheUpdate() {
+      TestSupport.RunSql("drop table if exists public.orm_nn_item; drop schema if exists orm_nn cascade; create schema orm_nn;" +
+        "create table public.orm_nn_item (id int primary key, note text);" +
+        "create table orm_nn.orm_nn_item (id int primary key, label text not null);");
+      using (TestSupport.Licensed()) {
+        var root = TestSupport.NewRoot();
+        var source = TestSupport.AddPgSource(root);
+        // a table with no owner, as a mapping file without one has it: the search path finds public's
+        TestSupport.AddClasses(root, source, new[] { new MetaTable { SqlTableName = "orm_nn_item" } });
+        var item = root.MetaEntities.Single();
+        Assert.Equal(new[] { "id", "note" }, item.MetaProperties.Select(p => p.RdbColumnName).ToArray());
+        Assert.Equal(new[] { false, true }, item.MetaProperties.Select(p => p.AllowNull).ToArray());
+      }
+    }
+
+    [Fact]
     public void PartialRelationIsFilledWithEveryColumnOfATwoColumnForeignKey() {
       TestSupport.RunSql("drop schema if exists orm_pair cascade; create schema orm_pair;" +
         "create table orm_pair.region (country char(2), code int, primary key (country, code));" +
