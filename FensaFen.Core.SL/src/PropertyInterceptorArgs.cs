@@ -19,10 +19,14 @@ namespace FensaFen.Core {
     /// </summary>
     public Object Value {
       // Both accessors forward to the explicit interface implementation, which a derived class
-      // supplies; this class keeps no value of its own.
+      // supplies; one that does not gets the one below, which keeps the value here.
       get { return ((IPropertyInterceptorArgs)this).Value; }
       set { ((IPropertyInterceptorArgs)this).Value = value; }
     }
+
+    Object IPropertyInterceptorArgs.Instance { get { return null; } }
+
+    Object IPropertyInterceptorArgs.Value { get; set; }
 
     /// <summary>
     /// Whether the action (just) taken should be cancelled.

@@ -26,6 +26,12 @@ namespace FensaFen.Core {
       set { ((IPropertyInterceptorArgs) this).Value = value; } 
     }
 
+    // A subclass that does not implement the interface again reads these: the value is kept here,
+    // and the instance is not known.
+    object IPropertyInterceptorArgs.Instance { get { return null; } }
+
+    object IPropertyInterceptorArgs.Value { get; set; }
+
     /// <summary>
     /// Whether the operation that instigated the interceptor should be canceled.
     /// This does not actually cancel the instigating operation, but the actionargs

@@ -62,5 +62,14 @@ namespace FensaFen.Core.Tests {
       [BeforeSet("Value")]
       public static void Refuse(PropertyInterceptorArgs<Guarded, int> args) { args.Cancel = true; }
     }
+
+    public class PlainArgs : PropertyInterceptorArgs { }
+
+    [Fact]
+    public void ArgsDerivedFromTheUntypedBaseKeepTheirValue() {
+      var args = new PlainArgs { Value = 5 };
+      Assert.Equal(5, args.Value);
+      Assert.Null(args.Instance);
+    }
   }
 }
