@@ -34,6 +34,13 @@ namespace ProbedParts {
       Assert.Equal(new[] { "ProbedParts.AppLoggerProvider", "FensaFen.Core.DefaultLoggerProvider", "ProbedParts.AppLoggerProvider" }, parts.Skip(1));
     }
 
+    [Fact]
+    public void WithGeneratorLeavesTheGeneratorsOfTheSourceContextAlone() {
+      var first = CompositionContext.Default.WithGenerator(typeof(IProbedService), () => new ProbedService());
+      first.WithGenerator(typeof(IProbedService), () => new ProbedService());
+      Assert.Single(first.GetExportedInstances(typeof(IProbedService)).Cast<object>());
+    }
+
     static void Compose() {
       var host = CompositionHost.Instance;
       AppDomain.CurrentDomain.SetData("result", string.Join("|",

@@ -67,9 +67,8 @@ namespace FensaFen.Core.Composition {
     Dictionary<Type, Func<Export, Boolean>> _exportFilterMap = new Dictionary<Type, Func<Export, Boolean>>();
 
     /// <summary>
-    /// The copy is unnamed and stays out of the registry until WithName is used. The maps are
-    /// copied shallowly, so the generator lists stay shared with the source, and AddGenerator on a
-    /// contract type already present also alters the source.
+    /// The copy is unnamed and stays out of the registry until WithName is used. Each generator
+    /// list is copied too, so AddGenerator on the copy leaves the source unchanged.
     /// </summary>
     CompositionContext(CompositionContext cc) {
       _name = cc._name;
@@ -77,7 +76,7 @@ namespace FensaFen.Core.Composition {
       IsFake = cc.IsFake;
       _baseFilter = cc._baseFilter;
       _exportFilterMap = cc._exportFilterMap.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
-      _exportTypeMap = cc._exportTypeMap.ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+      _exportTypeMap = cc._exportTypeMap.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToList());
     }
 
     CompositionContext(string name) {
