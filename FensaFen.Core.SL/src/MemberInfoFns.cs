@@ -218,8 +218,7 @@ namespace FensaFen.Core {
       if (property.GetGetMethod(true).IsStatic) {
         throw new ArgumentException("method only works with instance properties");
       }
-      // Checked up front because the lambda body is typed as the property type, and the cast to
-      // Func<Object, T> below only succeeds when that type lines up with T.
+      // Checked up front because the property value is converted to T below.
       if (!TypeFns.IsCompatibleWith(property.PropertyType, typeof(T))) {
         throw new ArgumentException("property type is not compatible with generic type " + typeof(T).ToString());
       }
@@ -228,7 +227,8 @@ namespace FensaFen.Core {
       var p0 = Expression.Parameter(typeof(Object), "p0");
       UnaryExpression expr0 = Expression.Convert(p0, property.DeclaringType);
       MemberExpression memberExpr = Expression.Property(expr0, property);
-      LambdaExpression lambdaExpr = Expression.Lambda(memberExpr, new ParameterExpression[] { p0 });
+      UnaryExpression expr2 = Expression.Convert(memberExpr, typeof(T));
+      LambdaExpression lambdaExpr = Expression.Lambda(expr2, new ParameterExpression[] { p0 });
       var compiledFn = lambdaExpr.Compile();
       return (Func<Object, T>)compiledFn;
     }

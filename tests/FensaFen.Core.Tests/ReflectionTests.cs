@@ -41,6 +41,12 @@ namespace FensaFen.Core.Tests {
     }
 
     [Fact]
+    public void PropertyGetReadsANumberAsObject() {
+      var getLength = MemberInfoFns.BuildPropertyGet<object>(typeof(string).GetProperty("Length"));
+      Assert.Equal(5, getLength("final"));
+    }
+
+    [Fact]
     public void FastVoidMethodInvokeCallsAMethodThatReturnsAValue() {
       var board = new ScoreBoard();
       MemberInfoFns.FastVoidMethodInvoke(board, typeof(ScoreBoard).GetMethod("Rename"), "final");

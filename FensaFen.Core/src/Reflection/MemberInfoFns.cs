@@ -316,8 +316,9 @@ namespace FensaFen.Core {
       var p0 = Expression.Parameter(typeof(Object), "p0");
       Expression execExpr = Expression.Convert(p0, property.DeclaringType);
       execExpr = Expression.Property(execExpr, property);
-      // No conversion to T is added, so the lambda type must match exactly; if the property type
-      // is not exactly T, the cast below throws InvalidCastException.
+      // Converted to T (boxing or widening to a nullable where needed), so the lambda matches the
+      // delegate type below.
+      execExpr = Expression.Convert(execExpr, typeof(T));
       var lambdaExpr = Expression.Lambda(execExpr, new ParameterExpression[] { p0 });
 
       var func = (Func<Object, T>)lambdaExpr.Compile();
