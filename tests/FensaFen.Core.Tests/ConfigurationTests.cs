@@ -32,6 +32,13 @@ namespace FensaFen.Core.Tests {
       var ex = Assert.Throws<FensaFenException>(() => IsolatedDomain.Run<string>(IsolatedDomain.Create(null), AssertNonDefault, "result"));
     }
 
+    [Fact]
+    public void VerifierIndexerGivesTheValueOfAnArgument() {
+      var element = new Configuration.VerifierElement();
+      element.VerifierArgs.Add(new Configuration.VerifierArgElement { Name = "minValue", Value = "5" });
+      Assert.Equal("5", element["minValue"]);
+    }
+
     static void ReadConfig() {
       var cfg = FensaFenConfig.Instance;
       AppDomain.CurrentDomain.SetData("result", string.Join("|", cfg.IsDefaultVersion, cfg.ObjectServer.ServerPort,

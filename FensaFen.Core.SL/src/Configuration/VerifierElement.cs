@@ -94,7 +94,7 @@ namespace FensaFen.Core.Configuration {
         }
 
         // Returns null if no matching argument
-        return this.VerifierArgs[name];
+        return this.VerifierArgs[name]?.Value;
 
       }
     }

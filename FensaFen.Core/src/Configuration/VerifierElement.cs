@@ -125,7 +125,7 @@ namespace FensaFen.Core.Configuration {
           return GetType().GetPropertyValue(name, this);
         } catch (Exception) {
           // Fallback to getting the value from the verifier argument collection
-          return VerifierArgs[name];
+          return VerifierArgs[name]?.Value;
         }
       }
     }
