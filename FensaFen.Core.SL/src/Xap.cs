@@ -173,12 +173,14 @@ namespace FensaFen.Core {
 
     private void LoadFromUri(Uri uri) {
       var wc = new WebClient();
-      // The completion handler runs later, so the exception thrown here cannot reach the
-      // constructor's caller.
+      // The completion handler runs later, so a failure cannot reach the constructor's caller; it
+      // goes to the Loaded subscribers instead.
       wc.OpenReadCompleted += (o, e) => {
         if (e.Cancelled) return;
-        if (e.Error != null) 
-          throw new FensaFenException("Error loading DynamicXap: " + e.Error.Message, e);
+        if (e.Error != null) {
+          OnLoaded(new FensaFenException("Error loading DynamicXap: " + e.Error.Message, e.Error));
+          return;
+        }
         LoadFromStream(e.Result);
       };
       wc.OpenReadAsync(uri);
@@ -210,11 +212,11 @@ namespace FensaFen.Core {
 
 
 
-    private void OnLoaded() {
-      this.IsLoaded = true;
+    private void OnLoaded(Exception error = null) {
+      this.IsLoaded = error == null;
       EventHandler evt = this._loaded;
       if (evt != null) {
-        evt(this, EventArgs.Empty);
+        evt(this, error == null ? EventArgs.Empty : new DynamicXapLoadedEventArgs(error));
       }
     }
 
