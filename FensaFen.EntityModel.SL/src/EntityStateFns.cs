@@ -49,9 +49,9 @@ namespace FensaFen.EntityModel
     /// IsAddedOrModified returns true if the EntityState is &quot;Added&quot; or &quot;Modified&quot;.
     /// </summary>
     public static Boolean IsAddedOrModified(this EntityState es) {
-      // A combined member matches when any of its bits is present in es. It does not require all
+      // The combined mask matches when any of its bits is present in es. It does not require all
       // of them.
-      return (es & EntityState.AddedOrModified) > 0;
+      return (es & (EntityState.Added | EntityState.Modified)) > 0;
     }
 
     /// <summary>
